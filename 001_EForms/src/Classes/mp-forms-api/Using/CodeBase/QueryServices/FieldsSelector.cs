@@ -1,0 +1,13 @@
+using System;
+using System.Linq.Expressions;
+using System.Net.Http;
+
+namespace E_Forms.WebApi.Version1.QueryServices
+{
+    public interface IFieldsSelector
+    {
+        string[] GetFieldsRequested(string fieldsStr = null);
+        /// <param name="fieldList">field selector object pulled out of query string</param>
+        bool IsSelected<TValue>(Expression<Func<TValue>> expression, string[] fieldList = null);
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using System.Web.Http.Routing;
+using QuaraZo.EntityModels;
+using E_Forms.Infrastructure.Security;
+
+namespace E_Forms.WebApi.Version1.QueryServices
+{
+    /// <summary>
+    /// This interface allows us to pass general context information without cluttering the
+    /// ApiQueryParameters interface.  
+    /// </summary>
+    public interface IWebApiContext
+    {
+        IEntityContext AppContext { get; set; }
+        LfFormsUser CurrentLogonUserStub { get; set; }
+        UrlHelper UrlHelper { get; set; }
+    }
+
+}

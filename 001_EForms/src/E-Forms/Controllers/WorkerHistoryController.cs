@@ -1,0 +1,6 @@
+namespace E_Forms.WebApi.Version1.Controllers
+{
+    public class WorkerHistoryController: MainController
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace E_Forms.Classes
+{
+    public enum BookmarkIndex
+    {
+        Manage, MyTasks, MyInstances, MyReports
+    }
+}

@@ -1,0 +1,15 @@
+using E_Forms.Infrastructure.Security;
+using QuaraZo.EntityModels;
+using System;
+using System.Net.Http;
+using System.Web.Http.Routing;
+
+namespace E_Forms.WebApi.Version1.QueryServices {
+    public class WebApiContext : IWebApiContext {
+        public IEntityContext AppContext { get; set; }
+
+        public UrlHelper UrlHelper { get; set; }
+
+        public LfFormsUser CurrentLogonUserStub { get; set; }
+    }
+}

@@ -1,0 +1,27 @@
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+namespace E_Forms.WebApi.Version1.DataContract
+{
+    [DataContract(Name = "routingObject", Namespace = "")]
+    public class RoutingObjectDC
+    {
+        [DataMember(Name = "steps", EmitDefaultValue = false)]
+        public List<StepDC> StepList { get; set; }
+        [DataMember(Name = "transitions", EmitDefaultValue = false)]
+        public List<TransitionDC> TransitionList { get; set; }
+    }
+
+    [CollectionDataContract(Name = "steps", ItemName = "step", Namespace = "")]
+    public class StepDCList : QuaraZo.Api.DataContract.BaseModelList<StepDC>
+    {
+    }
+
+    [DataContract(Name = "stepResponse", Namespace = "")]
+    public class StepDCListResponse
+    {
+        [DataMember(Name = "totalCount")]
+        public int? TotalCount { get; set; }
+        [DataMember(Name = "steps")]
+        public StepDCList StepDCList { get; set; }
+    }
+}

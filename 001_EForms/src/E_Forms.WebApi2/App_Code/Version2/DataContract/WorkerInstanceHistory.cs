@@ -1,0 +1,18 @@
+using System.Runtime.Serialization;
+using WebCommonCtrls;
+namespace E_Forms.WebApi.Version1.DataContract
+{
+    [CollectionDataContract(Name = "stepExecutions", ItemName = "stepExecution", Namespace = "")]
+    public class WorkerInstanceHistoryDCList : QuaraZo.Api.DataContract.BaseModelList<WorkerInstanceHistoryDC>
+    {
+    }
+
+    [DataContract(Name = "stepExecutionResponse", Namespace = "")]
+    public class WorkerInstanceHistoryDCListResponse
+    {
+        [DataMember(Name = "totalCount")]
+        public int? TotalCount { get; set; }
+        [DataMember(Name = "stepExecutions")]
+        public WorkerInstanceHistoryDCList WorkerInstanceHistoryDCList { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace E_Forms.Models.ViewModels
+{
+    public class EmptyViewModel : BaseViewModel
+    {
+        public EmptyViewModel()
+        {
+
+        }
+    }
+}

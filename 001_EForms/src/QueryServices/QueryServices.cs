@@ -1,0 +1,38 @@
+using E_Forms.Infrastructure.Security;
+using E_Forms.WebApi.Version1.DataContracts;
+using Obnevio.Api.Object;
+using QuaraZo.EntityModels;
+using QuaraZo.EntityModels.QueryObjects;
+using System.Collections.Generic;
+using System.Web;
+
+namespace E_Forms.WebApi.Version1.QueryServices
+{
+    /// <summary>
+    /// Information of Users/Groups that are participants of E-Forms in an organization tree view,
+    /// </summary>
+    public class UserGroupInternalDC
+    {
+        /// <summary>
+        /// All participant accounts subscribed to current E-Forms necessary for tree 'check' process.
+        /// </summary>
+        public List<cf_v_user_group_in_role> Accounts { set; get; } 
+
+        /// <summary>
+        /// Total number of participating accounts
+        /// </summary>
+        public int TotalAccounts { set; get; } 
+
+        /// <summary>
+        /// Total number of activated participants
+        /// </summary>
+        public int ActivatedParticipants { set; get; } 
+
+        public UserGroupInternalDC()
+        {
+            Accounts = new List<cf_v_user_group_in_role>();
+            TotalAccounts = 0;
+            ActivatedParticipants = 0;
+        }
+    }
+}

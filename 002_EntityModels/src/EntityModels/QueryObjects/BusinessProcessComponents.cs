@@ -1,0 +1,7 @@
+namespace QuaraZo.EntityModels.QueryObjects
+{
+    public enum BusinessProcessComponents : int
+    {
+        Processes,
+    }
+}

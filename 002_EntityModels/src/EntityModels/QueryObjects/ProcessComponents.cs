@@ -1,0 +1,12 @@
+namespace QuaraZo.EntityModels.QueryObjects
+{
+    public enum ProcessComponents : int
+    {
+        Steps,
+        RoutingObjects,
+        RoutingObjectsWithFormMapped,
+        Forms,
+        Attributes,
+        SubProcesses
+    }
+}

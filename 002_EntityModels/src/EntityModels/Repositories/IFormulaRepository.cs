@@ -1,0 +1,14 @@
+using QuaraZo.EntityModels.Context;
+using QuaraZo.Utilities;
+using System.Collections.Generic;
+using System.Linq.Expressions;
+
+namespace QuaraZo.EntityModels.Repositories
+{
+    public interface IFormulaRepository : IEntityRepository<formula>
+    {
+        List<int> ObtainFieldFormulaIds(int formId);
+        void DeleteFieldFormulas(List<int> formulaIdList);
+        void UpdateDBFormulas();
+    }
+}

@@ -1,0 +1,11 @@
+using QuaraZo.EntityModels.Context;
+
+namespace QuaraZo.EntityModels.Repositories
+{
+    public interface ILandingRepository :  IEntityRepository<landing>
+    {
+        landing GetFirstLandingByFriendlyName(string friendlyName);
+        landing GetFirstLandingByName(string landingName);
+        bool FriendlyNameAlreadyExist(string friendly_name);
+    }
+}

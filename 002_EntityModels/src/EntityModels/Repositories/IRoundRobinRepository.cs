@@ -1,0 +1,11 @@
+using QuaraZo.EntityModels.Context;
+using QuaraZo.Utilities;
+using System.Linq.Expressions;
+
+namespace QuaraZo.EntityModels.Repositories
+{
+    public interface IRoundRobinRepository : IEntityRepository<round_robin_distribution>
+    {
+        round_robin_distribution FindWithProcessIdAndStepId(int process_id, int step_id);
+    }
+}

@@ -1,0 +1,16 @@
+using WebCommonCtrls;
+
+namespace QuaraZo.EntityModels
+{
+    public class LFFormsEntities : FormsEntities
+    {
+        private static string ConnectionString;
+
+    // Call the base class
+    public LFFormsEntities()
+            : base(ClandestineConfigItem.DecryptConnectionString(
+				ref ConnectionString,"FormsEntities","ConnectionStringSettings"))
+        {
+        }
+    }
+}
