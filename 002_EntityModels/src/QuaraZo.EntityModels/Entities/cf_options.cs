@@ -1,0 +1,14 @@
+namespace QuaraZo.EntityModels
+{
+    using System;
+    using System.Collections.Generic;
+    using System.ComponentModel.DataAnnotations;
+    using System.ComponentModel.DataAnnotations.Schema;
+
+    [Table("cf_options")]
+    public partial class cf_options : IAggregateRoot
+    {
+        [Key]
+        public int id { get; set; }
+    }
+}

@@ -1,0 +1,18 @@
+namespace QuaraZo.EntityModels
+{
+    using System;
+    using System.Collections.Generic;
+    using System.ComponentModel.DataAnnotations;
+    using System.ComponentModel.DataAnnotations.Schema;
+
+    [Table("cf_sessions")]
+    public partial class cf_sessions : IAggregateRoot
+    {
+        [Key]
+        public int id { get; set; }
+        public string auth_code { get; set; }
+        public string last_active { get; set; }
+        public string machine { get; set; }
+        public virtual cf_users cf_users { get; set; }
+    }
+}

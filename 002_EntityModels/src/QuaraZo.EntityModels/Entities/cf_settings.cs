@@ -1,0 +1,15 @@
+namespace QuaraZo.EntityModels
+{
+    using System;
+    using System.Collections.Generic;
+    using System.ComponentModel.DataAnnotations;
+    using System.ComponentModel.DataAnnotations.Schema;
+
+    [Table("cf_settings")]
+    public partial class cf_settings : IAggregateRoot
+    {
+        [Key]
+        public int id { get; set; }
+        public string setting { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+namespace QuaraZo.EntityModels
+{
+    using System;
+    using System.Collections.Generic;
+    using System.ComponentModel.DataAnnotations;
+    using System.ComponentModel.DataAnnotations.Schema;
+
+    [Table("cf_tenants")]
+    public partial class cf_tenants : IAggregateRoot
+    {
+        [Key]
+        public int tenant_id { get; set; }
+        public string name { get; set; }
+    }
+}

@@ -1,0 +1,21 @@
+namespace QuaraZo.EntityModels
+{
+    using System;
+    using System.Collections.Generic;
+    using System.ComponentModel.DataAnnotations;
+    using System.ComponentModel.DataAnnotations.Schema;
+
+    [Table("cf_v_operational_approver_totals")]
+    public partial class cf_v_operational_approver_totals : IAggregateRoot
+    {
+        [Key]
+        public int id { get; set; }
+        public string dueWithin24Hours { get; set; }
+        public bool isDeleted { get; set; }
+        public string name { get; set; }
+        public string onTime { get; set; }
+        public string overdue { get; set; }
+        [ForeignKey("userSnapshot")]
+        public virtual cf_user_snapshot userSnapshot { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+namespace QuaraZo.EntityModels
+{
+    using System;
+    using System.Collections.Generic;
+    using System.ComponentModel.DataAnnotations;
+    using System.ComponentModel.DataAnnotations.Schema;
+
+    [Table("cf_v_signup_user_in_role")]
+    public partial class cf_v_signup_user_in_role : IAggregateRoot
+    {
+        [Key]
+        public int id { get; set; }
+        public string Email { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+namespace QuaraZo.EntityModels
+{
+    using System;
+    using System.Collections.Generic;
+    using System.ComponentModel.DataAnnotations;
+    using System.ComponentModel.DataAnnotations.Schema;
+
+    [Table("simulation_bp_definition")]
+    public partial class simulation_bp_definition : IAggregateRoot
+    {
+        [Key]
+        public int id { get; set; }
+    }
+}

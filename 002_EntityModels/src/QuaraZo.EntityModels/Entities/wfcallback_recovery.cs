@@ -1,0 +1,14 @@
+namespace QuaraZo.EntityModels
+{
+    using System;
+    using System.Collections.Generic;
+    using System.ComponentModel.DataAnnotations;
+    using System.ComponentModel.DataAnnotations.Schema;
+
+    [Table("wfcallback_recovery")]
+    public partial class wfcallback_recovery : IAggregateRoot
+    {
+        [Key]
+        public int id { get; set; }
+    }
+}

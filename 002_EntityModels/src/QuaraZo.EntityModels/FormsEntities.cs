@@ -1,0 +1,149 @@
+namespace QuaraZo.EntityModels
+{
+    using System.Data.Entity;
+    using System.Data.Entity.Core.Objects;
+    using System.Data.Entity.Infrastructure;
+    using System.Data.Entity.ModelConfiguration.Conventions;
+
+    /// <summary>
+    /// The Entity Framework context over the forms database: one set for each table and view, mapped code-first
+    /// to the tables and columns of the same names.
+    /// </summary>
+    public partial class FormsEntities : DbContext, IFormsEntities
+    {
+        /// <summary>
+        /// Opens the database that the connection string named FormsEntities in the configuration points at.
+        /// </summary>
+        public FormsEntities()
+            : base("name=FormsEntities")
+        {
+        }
+
+        /// <summary>
+        /// Opens the database of the given connection string (or name of one in the configuration).
+        /// </summary>
+        public FormsEntities(string nameOrConnectionString)
+            : base(nameOrConnectionString)
+        {
+        }
+
+        /// <summary>
+        /// The Entity Framework object context under this context.
+        /// </summary>
+        public ObjectContext ConvertToObjectContext()
+        {
+            return ((IObjectContextAdapter)this).ObjectContext;
+        }
+
+        protected override void OnModelCreating(DbModelBuilder modelBuilder)
+        {
+            modelBuilder.Conventions.Remove<PluralizingTableNameConvention>();
+            modelBuilder.Conventions.Remove<OneToManyCascadeDeleteConvention>();
+        }
+
+        public virtual DbSet<attributes_grouping_key> attributes_grouping_key { get; set; }
+        public virtual DbSet<attributes_grouping_map> attributes_grouping_map { get; set; }
+        public virtual DbSet<bp_instance_error> bp_instance_error { get; set; }
+        public virtual DbSet<business_rule> business_rule { get; set; }
+        public virtual DbSet<cf_api_session> cf_api_session { get; set; }
+        public virtual DbSet<cf_authorization_objects> cf_authorization_objects { get; set; }
+        public virtual DbSet<cf_blobcache> cf_blobcache { get; set; }
+        public virtual DbSet<cf_bp_attachment_data> cf_bp_attachment_data { get; set; }
+        public virtual DbSet<cf_bp_chart_config> cf_bp_chart_config { get; set; }
+        public virtual DbSet<cf_bp_collection_attributes> cf_bp_collection_attributes { get; set; }
+        public virtual DbSet<cf_bp_custom_errors> cf_bp_custom_errors { get; set; }
+        public virtual DbSet<cf_bp_data> cf_bp_data { get; set; }
+        public virtual DbSet<cf_bp_dataset> cf_bp_dataset { get; set; }
+        public virtual DbSet<cf_bp_dataset_collections> cf_bp_dataset_collections { get; set; }
+        public virtual DbSet<cf_bp_instance_approvers> cf_bp_instance_approvers { get; set; }
+        public virtual DbSet<cf_bp_lfrepo_profiles> cf_bp_lfrepo_profiles { get; set; }
+        public virtual DbSet<cf_bp_main_instances> cf_bp_main_instances { get; set; }
+        public virtual DbSet<cf_bp_milestones> cf_bp_milestones { get; set; }
+        public virtual DbSet<cf_bp_non_executables> cf_bp_non_executables { get; set; }
+        public virtual DbSet<cf_bp_processes> cf_bp_processes { get; set; }
+        public virtual DbSet<cf_bp_signals> cf_bp_signals { get; set; }
+        public virtual DbSet<cf_bp_static_reports> cf_bp_static_reports { get; set; }
+        public virtual DbSet<cf_bp_step_form_mapping> cf_bp_step_form_mapping { get; set; }
+        public virtual DbSet<cf_bp_steps> cf_bp_steps { get; set; }
+        public virtual DbSet<cf_bp_swimming_lanes> cf_bp_swimming_lanes { get; set; }
+        public virtual DbSet<cf_bp_task_reminders> cf_bp_task_reminders { get; set; }
+        public virtual DbSet<cf_bp_transitions> cf_bp_transitions { get; set; }
+        public virtual DbSet<cf_bp_worker_instance_history> cf_bp_worker_instance_history { get; set; }
+        public virtual DbSet<cf_bp_worker_instances> cf_bp_worker_instances { get; set; }
+        public virtual DbSet<cf_bp_worker_instnc_to_resume> cf_bp_worker_instnc_to_resume { get; set; }
+        public virtual DbSet<cf_bp_worker_instnc_to_resume_archive> cf_bp_worker_instnc_to_resume_archive { get; set; }
+        public virtual DbSet<cf_business_processes> cf_business_processes { get; set; }
+        public virtual DbSet<cf_external_datasources> cf_external_datasources { get; set; }
+        public virtual DbSet<cf_field_column_mapping> cf_field_column_mapping { get; set; }
+        public virtual DbSet<cf_fields> cf_fields { get; set; }
+        public virtual DbSet<cf_form_submissions> cf_form_submissions { get; set; }
+        public virtual DbSet<cf_forms> cf_forms { get; set; }
+        public virtual DbSet<cf_lookup_rules> cf_lookup_rules { get; set; }
+        public virtual DbSet<cf_lookup_tokens> cf_lookup_tokens { get; set; }
+        public virtual DbSet<cf_options> cf_options { get; set; }
+        public virtual DbSet<cf_roles> cf_roles { get; set; }
+        public virtual DbSet<cf_rule_criterion> cf_rule_criterion { get; set; }
+        public virtual DbSet<cf_rule_target> cf_rule_target { get; set; }
+        public virtual DbSet<cf_rules> cf_rules { get; set; }
+        public virtual DbSet<cf_sessions> cf_sessions { get; set; }
+        public virtual DbSet<cf_settings> cf_settings { get; set; }
+        public virtual DbSet<cf_stl_access_tokens> cf_stl_access_tokens { get; set; }
+        public virtual DbSet<cf_submissions> cf_submissions { get; set; }
+        public virtual DbSet<cf_templates> cf_templates { get; set; }
+        public virtual DbSet<cf_tenant_group_mapping> cf_tenant_group_mapping { get; set; }
+        public virtual DbSet<cf_tenant_user_mapping> cf_tenant_user_mapping { get; set; }
+        public virtual DbSet<cf_tenants> cf_tenants { get; set; }
+        public virtual DbSet<cf_theme> cf_theme { get; set; }
+        public virtual DbSet<cf_timers> cf_timers { get; set; }
+        public virtual DbSet<cf_user_profile> cf_user_profile { get; set; }
+        public virtual DbSet<cf_user_snapshot> cf_user_snapshot { get; set; }
+        public virtual DbSet<cf_usergroups> cf_usergroups { get; set; }
+        public virtual DbSet<cf_usergroups_in_role> cf_usergroups_in_role { get; set; }
+        public virtual DbSet<cf_users> cf_users { get; set; }
+        public virtual DbSet<cf_v_milestone_totals> cf_v_milestone_totals { get; set; }
+        public virtual DbSet<cf_v_operational_approver_totals> cf_v_operational_approver_totals { get; set; }
+        public virtual DbSet<cf_v_operational_tasks> cf_v_operational_tasks { get; set; }
+        public virtual DbSet<cf_v_reports_with_fav> cf_v_reports_with_fav { get; set; }
+        public virtual DbSet<cf_v_signup_user_in_role> cf_v_signup_user_in_role { get; set; }
+        public virtual DbSet<cf_v_user_group_in_role> cf_v_user_group_in_role { get; set; }
+        public virtual DbSet<cf_v_user_performance> cf_v_user_performance { get; set; }
+        public virtual DbSet<cf_view_profile_by_bp> cf_view_profile_by_bp { get; set; }
+        public virtual DbSet<cf_view_security> cf_view_security { get; set; }
+        public virtual DbSet<cf_volumes> cf_volumes { get; set; }
+        public virtual DbSet<dashboard> dashboard { get; set; }
+        public virtual DbSet<dashboard_security> dashboard_security { get; set; }
+        public virtual DbSet<dataset_typed_formula> dataset_typed_formula { get; set; }
+        public virtual DbSet<draft_lockout_data> draft_lockout_data { get; set; }
+        public virtual DbSet<email_approval_to_resume> email_approval_to_resume { get; set; }
+        public virtual DbSet<entity> entity { get; set; }
+        public virtual DbSet<field_typed_formula> field_typed_formula { get; set; }
+        public virtual DbSet<file_table> file_table { get; set; }
+        public virtual DbSet<formula> formula { get; set; }
+        public virtual DbSet<global_lfrepo_profiles> global_lfrepo_profiles { get; set; }
+        public virtual DbSet<landing> landing { get; set; }
+        public virtual DbSet<list> list { get; set; }
+        public virtual DbSet<list_option> list_option { get; set; }
+        public virtual DbSet<logo> logo { get; set; }
+        public virtual DbSet<member> member { get; set; }
+        public virtual DbSet<payment_gateway> payment_gateway { get; set; }
+        public virtual DbSet<prediction_engine_security> prediction_engine_security { get; set; }
+        public virtual DbSet<prediction_engines> prediction_engines { get; set; }
+        public virtual DbSet<report_email_scheduling> report_email_scheduling { get; set; }
+        public virtual DbSet<report_subview> report_subview { get; set; }
+        public virtual DbSet<round_robin_distribution> round_robin_distribution { get; set; }
+        public virtual DbSet<simulation_beta_distribution> simulation_beta_distribution { get; set; }
+        public virtual DbSet<simulation_bp_definition> simulation_bp_definition { get; set; }
+        public virtual DbSet<simulation_configuration> simulation_configuration { get; set; }
+        public virtual DbSet<simulation_task> simulation_task { get; set; }
+        public virtual DbSet<static_report_process_mapping> static_report_process_mapping { get; set; }
+        public virtual DbSet<static_report_security> static_report_security { get; set; }
+        public virtual DbSet<submission_extended_data> submission_extended_data { get; set; }
+        public virtual DbSet<submission_recovery> submission_recovery { get; set; }
+        public virtual DbSet<team> team { get; set; }
+        public virtual DbSet<team_member> team_member { get; set; }
+        public virtual DbSet<team_role> team_role { get; set; }
+        public virtual DbSet<v_dashboard> v_dashboard { get; set; }
+        public virtual DbSet<v_total_cycle_by_milestone> v_total_cycle_by_milestone { get; set; }
+        public virtual DbSet<wfcallback_recovery> wfcallback_recovery { get; set; }
+    }
+}
