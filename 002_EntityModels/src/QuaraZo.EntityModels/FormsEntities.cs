@@ -39,6 +39,57 @@ namespace QuaraZo.EntityModels
         {
             modelBuilder.Conventions.Remove<PluralizingTableNameConvention>();
             modelBuilder.Conventions.Remove<OneToManyCascadeDeleteConvention>();
+            // Navigations over the foreign keys the code sets.
+            modelBuilder.Entity<cf_bp_data>().HasRequired(x => x.cf_bp_dataset).WithMany(t => t.cf_bp_data).HasForeignKey(x => x.attribute_id);
+            modelBuilder.Entity<cf_bp_data>().HasRequired(x => x.cf_submissions).WithMany(t => t.cf_bp_data).HasForeignKey(x => x.submission_id);
+            modelBuilder.Entity<cf_bp_instance_approvers>().HasOptional(x => x.cf_user_snapshot).WithMany().HasForeignKey(x => x.user_snapshot_id);
+            modelBuilder.Entity<cf_bp_instance_approvers>().HasOptional(x => x.team).WithMany().HasForeignKey(x => x.team_id);
+            modelBuilder.Entity<cf_bp_main_instances>().HasOptional(x => x.cf_bp_processes).WithMany(t => t.cf_bp_main_instances).HasForeignKey(x => x.process_id);
+            modelBuilder.Entity<cf_bp_main_instances>().HasRequired(x => x.cf_user_snapshot).WithMany().HasForeignKey(x => x.user_snapshot_id);
+            modelBuilder.Entity<cf_bp_processes>().HasOptional(x => x.cf_bp_processes_parent).WithMany().HasForeignKey(x => x.parent_process_id);
+            modelBuilder.Entity<cf_bp_processes>().HasOptional(x => x.cf_bp_processes_root).WithMany().HasForeignKey(x => x.root_process_id);
+            modelBuilder.Entity<cf_bp_processes>().HasOptional(x => x.cf_business_processes).WithMany(t => t.cf_bp_processes).HasForeignKey(x => x.bp_id);
+            modelBuilder.Entity<cf_bp_step_form_mapping>().HasOptional(x => x.cf_forms).WithMany().HasForeignKey(x => x.form_id);
+            modelBuilder.Entity<cf_bp_steps>().HasOptional(x => x.cf_bp_processes).WithMany().HasForeignKey(x => x.process_id);
+            modelBuilder.Entity<cf_bp_worker_instance_history>().HasOptional(x => x.cf_bp_steps).WithMany().HasForeignKey(x => x.step_id);
+            modelBuilder.Entity<cf_bp_worker_instance_history>().HasRequired(x => x.cf_bp_worker_instances).WithMany(t => t.cf_bp_worker_instance_history).HasForeignKey(x => x.instance_id);
+            modelBuilder.Entity<cf_bp_worker_instance_history>().HasOptional(x => x.submission).WithMany().HasForeignKey(x => x.submission_id);
+            modelBuilder.Entity<cf_bp_worker_instance_history>().HasRequired(x => x.team).WithMany().HasForeignKey(x => x.team_id);
+            modelBuilder.Entity<cf_bp_worker_instances>().HasRequired(x => x.cf_bp_main_instances).WithMany(t => t.cf_bp_worker_instances).HasForeignKey(x => x.bp_instance_id);
+            modelBuilder.Entity<cf_bp_worker_instances>().HasRequired(x => x.cf_bp_steps).WithMany().HasForeignKey(x => x.current_step_id);
+            modelBuilder.Entity<cf_bp_worker_instnc_to_resume>().HasRequired(x => x.cf_bp_worker_instances).WithMany(t => t.cf_bp_worker_instnc_to_resume).HasForeignKey(x => x.worker_instance_id);
+            modelBuilder.Entity<cf_bp_worker_instnc_to_resume>().HasOptional(x => x.cf_submissions).WithMany(t => t.cf_bp_worker_instnc_to_resume).HasForeignKey(x => x.last_submission_id);
+            modelBuilder.Entity<cf_bp_worker_instnc_to_resume>().HasOptional(x => x.task_owner_snapshot).WithMany().HasForeignKey(x => x.owner_snapshot_id);
+            modelBuilder.Entity<cf_bp_worker_instnc_to_resume>().HasOptional(x => x.team).WithMany().HasForeignKey(x => x.team_id);
+            modelBuilder.Entity<cf_business_processes>().HasOptional(x => x.cf_volumes).WithMany(t => t.cf_business_processes).HasForeignKey(x => x.volume_id);
+            modelBuilder.Entity<cf_field_column_mapping>().HasRequired(x => x.cf_fields).WithMany(t => t.cf_field_column_mapping).HasForeignKey(x => x.field_id);
+            modelBuilder.Entity<cf_field_column_mapping>().HasRequired(x => x.cf_lookup_rules).WithMany(t => t.cf_field_column_mapping).HasForeignKey(x => x.lookup_rule_id);
+            modelBuilder.Entity<cf_fields>().HasRequired(x => x.cf_forms).WithMany(t => t.cf_fields).HasForeignKey(x => x.form_id);
+            modelBuilder.Entity<cf_form_submissions>().HasOptional(x => x.cf_bp_main_instances).WithMany().HasForeignKey(x => x.bp_instance_id);
+            modelBuilder.Entity<cf_form_submissions>().HasOptional(x => x.cf_bp_step_form_mapping).WithMany().HasForeignKey(x => x.step_id);
+            modelBuilder.Entity<cf_form_submissions>().HasRequired(x => x.cf_user_snapshot).WithMany().HasForeignKey(x => x.user_snapshot_id);
+            modelBuilder.Entity<cf_lookup_tokens>().HasRequired(x => x.cf_lookup_rules).WithMany(t => t.cf_lookup_tokens).HasForeignKey(x => x.lookup_rule_id);
+            modelBuilder.Entity<cf_rules>().HasRequired(x => x.cf_forms).WithMany(t => t.cf_rules).HasForeignKey(x => x.form_id);
+            modelBuilder.Entity<cf_submissions>().HasOptional(x => x.cf_bp_main_instances).WithMany(t => t.cf_submissions).HasForeignKey(x => x.bp_instance_id);
+            modelBuilder.Entity<cf_submissions>().HasRequired(x => x.cf_user_snapshot).WithMany().HasForeignKey(x => x.user_snapshot_id);
+            modelBuilder.Entity<cf_tenant_group_mapping>().HasRequired(x => x.cf_usergroups).WithMany(t => t.cf_tenant_group_mapping).HasForeignKey(x => x.group_id);
+            modelBuilder.Entity<cf_tenant_user_mapping>().HasRequired(x => x.cf_tenants).WithMany().HasForeignKey(x => x.tenant_id);
+            modelBuilder.Entity<cf_tenant_user_mapping>().HasOptional(x => x.cf_users).WithMany(t => t.cf_tenant_user_mapping).HasForeignKey(x => x.user_id);
+            modelBuilder.Entity<cf_theme>().HasOptional(x => x.logo).WithMany().HasForeignKey(x => x.logo_id);
+            modelBuilder.Entity<cf_user_snapshot>().HasOptional(x => x.cf_users).WithMany().HasForeignKey(x => x.user_id);
+            modelBuilder.Entity<cf_usergroups_in_role>().HasRequired(x => x.cf_usergroups).WithMany(t => t.cf_usergroups_in_role).HasForeignKey(x => x.group_id);
+            modelBuilder.Entity<dashboard>().HasRequired(x => x.cf_business_processes).WithMany(t => t.dashboard).HasForeignKey(x => x.bp_id);
+            modelBuilder.Entity<member>().HasOptional(x => x.entity_associated).WithMany().HasForeignKey(x => x.entity_associated_id);
+            modelBuilder.Entity<member>().HasRequired(x => x.parent_entity).WithMany().HasForeignKey(x => x.parent_entity_id);
+            modelBuilder.Entity<team>().HasRequired(x => x.cf_tenants).WithMany().HasForeignKey(x => x.tenant_id);
+            modelBuilder.Entity<team>().HasOptional(x => x.cf_updated_by_usersnapshot).WithMany().HasForeignKey(x => x.updated_by_snapshotid);
+            modelBuilder.Entity<team_member>().HasRequired(x => x.cf_users).WithMany(t => t.team_member).HasForeignKey(x => x.user_id);
+            modelBuilder.Entity<team_member>().HasRequired(x => x.team).WithMany(t => t.team_member).HasForeignKey(x => x.team_id);
+            modelBuilder.Entity<team_role>().HasOptional(x => x.team).WithMany(t => t.team_role).HasForeignKey(x => x.team_id);
+            // A step's form mapping shares the step's key.
+            modelBuilder.Entity<cf_bp_steps>().HasOptional(s => s.cf_bp_step_form_mapping).WithRequired(m => m.cf_bp_steps);
+            // A worker instance points at its parent and at the instance it came from.
+            modelBuilder.Entity<cf_bp_worker_instances>().HasOptional(w => w.cf_bp_worker_instances_prev).WithMany().Map(m => m.MapKey("prev_instance_id"));
         }
 
         public virtual DbSet<attributes_grouping_key> attributes_grouping_key { get; set; }

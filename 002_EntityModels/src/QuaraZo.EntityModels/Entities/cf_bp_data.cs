@@ -17,12 +17,10 @@ namespace QuaraZo.EntityModels
         public int bp_data_id { get; set; }
         public int attribute_id { get; set; }
         public virtual ICollection<cf_bp_attachment_data> cf_bp_attachment_data { get; set; }
-        [ForeignKey("attribute_id")]
         public virtual cf_bp_dataset cf_bp_dataset { get; set; }
-        [ForeignKey("submission_id")]
         public virtual cf_submissions cf_submissions { get; set; }
         public string member_path { get; set; }
-        public string submission_id { get; set; }
+        public int submission_id { get; set; }
         public string value { get; set; }
         public int repeat_id { get; set; }
     }

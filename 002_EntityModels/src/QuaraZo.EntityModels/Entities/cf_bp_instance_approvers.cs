@@ -10,9 +10,7 @@ namespace QuaraZo.EntityModels
     {
         [Key]
         public int id { get; set; }
-        [ForeignKey("user_snapshot_id")]
         public virtual cf_user_snapshot cf_user_snapshot { get; set; }
-        [ForeignKey("team_id")]
         public virtual team team { get; set; }
         public int? team_id { get; set; }
         public int? user_snapshot_id { get; set; }

@@ -17,11 +17,9 @@ namespace QuaraZo.EntityModels
         [Key]
         public int bp_instance_id { get; set; }
         public string bp_name { get; set; }
-        [ForeignKey("process_id")]
         public virtual cf_bp_processes cf_bp_processes { get; set; }
         public virtual ICollection<cf_bp_worker_instances> cf_bp_worker_instances { get; set; }
         public virtual ICollection<cf_submissions> cf_submissions { get; set; }
-        [ForeignKey("user_snapshot_id")]
         public virtual cf_user_snapshot cf_user_snapshot { get; set; }
         public DateTime? end_date { get; set; }
         public DateTime? lastacted_date { get; set; }

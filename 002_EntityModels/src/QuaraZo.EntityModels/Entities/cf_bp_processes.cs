@@ -24,15 +24,12 @@ namespace QuaraZo.EntityModels
         public virtual ICollection<cf_bp_dataset> cf_bp_dataset { get; set; }
         public virtual cf_bp_milestones cf_bp_milestones { get; set; }
         public virtual cf_bp_non_executables cf_bp_non_executables { get; set; }
-        [ForeignKey("parent_process_id")]
         public virtual cf_bp_processes cf_bp_processes_parent { get; set; }
-        [ForeignKey("root_process_id")]
         public virtual cf_bp_processes cf_bp_processes_root { get; set; }
         public virtual ICollection<cf_bp_steps> cf_bp_steps { get; set; }
         public virtual cf_bp_swimming_lanes cf_bp_swimming_lanes { get; set; }
         public virtual cf_bp_task_reminders cf_bp_task_reminders { get; set; }
         public virtual ICollection<cf_bp_transitions> cf_bp_transitions { get; set; }
-        [ForeignKey("bp_id")]
         public virtual cf_business_processes cf_business_processes { get; set; }
         public virtual ICollection<cf_forms> cf_forms { get; set; }
         public string customized_title { get; set; }

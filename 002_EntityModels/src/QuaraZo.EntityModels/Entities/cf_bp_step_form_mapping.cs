@@ -9,12 +9,9 @@ namespace QuaraZo.EntityModels
     public partial class cf_bp_step_form_mapping : IAggregateRoot
     {
         [Key]
-        public int id { get; set; }
-        [ForeignKey("step_id")]
+        public int step_id { get; set; }
         public virtual cf_bp_steps cf_bp_steps { get; set; }
-        [ForeignKey("form_id")]
         public virtual cf_forms cf_forms { get; set; }
         public int? form_id { get; set; }
-        public int? step_id { get; set; }
     }
 }

@@ -12,7 +12,6 @@ namespace QuaraZo.EntityModels
         public int step_id { get; set; }
         public int auto_offline { get; set; }
         public virtual cf_bp_milestones cf_bp_milestones { get; set; }
-        [ForeignKey("process_id")]
         public virtual cf_bp_processes cf_bp_processes { get; set; }
         public virtual cf_bp_step_form_mapping cf_bp_step_form_mapping { get; set; }
         public virtual cf_bp_processes cf_bp_subprocesses_called { get; set; }

@@ -11,9 +11,7 @@ namespace QuaraZo.EntityModels
         [Key]
         public int history_id { get; set; }
         public string archived_worker_instnc_to_resume { get; set; }
-        [ForeignKey("step_id")]
         public virtual cf_bp_steps cf_bp_steps { get; set; }
-        [ForeignKey("instance_id")]
         public virtual cf_bp_worker_instances cf_bp_worker_instances { get; set; }
         public virtual cf_bp_worker_instnc_to_resume_archive cf_bp_worker_instnc_to_resume_archive { get; set; }
         public string external_op { get; set; }
@@ -24,12 +22,10 @@ namespace QuaraZo.EntityModels
         public DateTime? start_date { get; set; }
         public int status { get; set; }
         public int? step_id { get; set; }
-        [ForeignKey("submission_id")]
         public virtual cf_form_submissions submission { get; set; }
         public int? submission_id { get; set; }
         public int team_id { get; set; }
         public DateTime task_first_assigned_date { get; set; }
-        [ForeignKey("team_id")]
         public virtual team team { get; set; }
     }
 }

@@ -21,12 +21,9 @@ namespace QuaraZo.EntityModels
         public bool ExecuteCurrentStep { get; set; }
         public bool ToBeDeleted { get; set; }
         public int bp_instance_id { get; set; }
-        [ForeignKey("bp_instance_id")]
         public virtual cf_bp_main_instances cf_bp_main_instances { get; set; }
-        [ForeignKey("current_step_id")]
         public virtual cf_bp_steps cf_bp_steps { get; set; }
         public virtual ICollection<cf_bp_worker_instance_history> cf_bp_worker_instance_history { get; set; }
-        [ForeignKey("parent_instance_id")]
         public virtual cf_bp_worker_instances cf_bp_worker_instances_parent { get; set; }
         public virtual cf_bp_worker_instances cf_bp_worker_instances_prev { get; set; }
         public virtual ICollection<cf_bp_worker_instnc_to_resume> cf_bp_worker_instnc_to_resume { get; set; }

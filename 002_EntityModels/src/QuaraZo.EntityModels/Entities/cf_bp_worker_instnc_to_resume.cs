@@ -16,9 +16,7 @@ namespace QuaraZo.EntityModels
         [Key]
         public string resume_id { get; set; }
         public virtual ICollection<cf_bp_instance_approvers> cf_bp_instance_approvers { get; set; }
-        [ForeignKey("worker_instance_id")]
         public virtual cf_bp_worker_instances cf_bp_worker_instances { get; set; }
-        [ForeignKey("last_submission_id")]
         public virtual cf_submissions cf_submissions { get; set; }
         public byte current_priority { get; set; }
         public DateTime date_created { get; set; }
@@ -31,9 +29,7 @@ namespace QuaraZo.EntityModels
         public int status { get; set; }
         public int? step_id { get; set; }
         public string step_name { get; set; }
-        [ForeignKey("owner_snapshot_id")]
         public virtual cf_user_snapshot task_owner_snapshot { get; set; }
-        [ForeignKey("team_id")]
         public virtual team team { get; set; }
         public int? team_id { get; set; }
         public int worker_instance_id { get; set; }

@@ -25,7 +25,6 @@ namespace QuaraZo.EntityModels
         public virtual ICollection<cf_bp_processes> cf_bp_processes { get; set; }
         public virtual ICollection<cf_external_datasources> cf_external_datasources { get; set; }
         public virtual ICollection<cf_view_profile_by_bp> cf_view_profile_by_bp { get; set; }
-        [ForeignKey("volume_id")]
         public virtual cf_volumes cf_volumes { get; set; }
         public string created_by { get; set; }
         public virtual cf_user_snapshot creator_snapshot { get; set; }

@@ -13,14 +13,12 @@ namespace QuaraZo.EntityModels
         public string IsColumnTableExpanded { get; set; }
         public string cf_lookup_parent_fields { get; set; }
         public string cf_lookup_populated_fields { get; set; }
-        [ForeignKey("lookup_rule_id")]
         public virtual cf_lookup_rules cf_lookup_rules { get; set; }
         public string external_datasource_column { get; set; }
         public int field_id { get; set; }
         public int form_id { get; set; }
         public int lookup_rule_id { get; set; }
         public int position { get; set; }
-        [ForeignKey("field_id")]
         public virtual cf_fields cf_fields { get; set; }
     }
 }

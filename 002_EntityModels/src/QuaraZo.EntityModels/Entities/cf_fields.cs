@@ -29,7 +29,6 @@ namespace QuaraZo.EntityModels
         public int? attribute_id { get; set; }
         public virtual ICollection<cf_bp_dataset> cf_bp_dataset { get; set; }
         public virtual ICollection<cf_field_column_mapping> cf_field_column_mapping { get; set; }
-        [ForeignKey("form_id")]
         public virtual cf_forms cf_forms { get; set; }
         public string choices { get; set; }
         public string class_names { get; set; }

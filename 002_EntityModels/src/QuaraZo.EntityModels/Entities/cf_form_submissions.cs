@@ -20,7 +20,6 @@ namespace QuaraZo.EntityModels
         public int? bp_instance_id { get; set; }
         public virtual cf_bp_step_form_mapping cf_bp_step_form_mapping { get; set; }
         public virtual ICollection<cf_bp_worker_instnc_to_resume> cf_bp_worker_instnc_to_resume { get; set; }
-        [ForeignKey("user_snapshot_id")]
         public virtual cf_user_snapshot cf_user_snapshot { get; set; }
         public string comment { get; set; }
         public string created_by { get; set; }
@@ -36,7 +35,6 @@ namespace QuaraZo.EntityModels
         public int? step_id { get; set; }
         public virtual submission_extended_data submission_extended_data { get; set; }
         public bool IsAnonymousDraft { get; set; }
-        [ForeignKey("bp_instance_id")]
         public virtual cf_bp_main_instances cf_bp_main_instances { get; set; }
         public string cf_payment_history { get; set; }
         public DateTime? step_start_date { get; set; }

@@ -10,7 +10,6 @@ namespace QuaraZo.EntityModels
     {
         [Key]
         public int id { get; set; }
-        [ForeignKey("lookup_rule_id")]
         public virtual cf_lookup_rules cf_lookup_rules { get; set; }
         public string external_datasource_column { get; set; }
         public int form_id { get; set; }

@@ -31,7 +31,6 @@ namespace QuaraZo.EntityModels
         public string op { get; set; }
         public int position { get; set; }
         public int? target { get; set; }
-        [ForeignKey("form_id")]
         public virtual cf_forms cf_forms { get; set; }
     }
 }

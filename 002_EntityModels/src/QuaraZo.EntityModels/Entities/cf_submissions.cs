@@ -20,11 +20,9 @@ namespace QuaraZo.EntityModels
         public string action { get; set; }
         public int? bp_instance_id { get; set; }
         public virtual ICollection<cf_bp_data> cf_bp_data { get; set; }
-        [ForeignKey("bp_instance_id")]
         public virtual cf_bp_main_instances cf_bp_main_instances { get; set; }
         public virtual ICollection<cf_bp_worker_instnc_to_resume> cf_bp_worker_instnc_to_resume { get; set; }
         public string cf_payment_history { get; set; }
-        [ForeignKey("user_snapshot_id")]
         public virtual cf_user_snapshot cf_user_snapshot { get; set; }
         public string comment { get; set; }
         public string created_by { get; set; }

@@ -13,7 +13,6 @@ namespace QuaraZo.EntityModels
         public virtual cf_roles cf_roles { get; set; }
         public int group_id { get; set; }
         public int tenant_id { get; set; }
-        [ForeignKey("group_id")]
         public virtual cf_usergroups cf_usergroups { get; set; }
     }
 }

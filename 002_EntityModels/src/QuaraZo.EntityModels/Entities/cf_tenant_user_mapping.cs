@@ -11,9 +11,7 @@ namespace QuaraZo.EntityModels
         [Key]
         public int cf_tenant_user_id { get; set; }
         public virtual cf_roles cf_roles { get; set; }
-        [ForeignKey("tenant_id")]
         public virtual cf_tenants cf_tenants { get; set; }
-        [ForeignKey("user_id")]
         public virtual cf_users cf_users { get; set; }
         public int tenant_id { get; set; }
         public int? user_id { get; set; }

@@ -12,7 +12,6 @@ namespace QuaraZo.EntityModels
         public int id { get; set; }
         public string css { get; set; }
         public string json { get; set; }
-        [ForeignKey("logo_id")]
         public virtual logo logo { get; set; }
         public int? logo_id { get; set; }
         public string name { get; set; }

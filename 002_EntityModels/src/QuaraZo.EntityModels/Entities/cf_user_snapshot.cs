@@ -10,7 +10,6 @@ namespace QuaraZo.EntityModels
     {
         [Key]
         public int id { get; set; }
-        [ForeignKey("user_id")]
         public virtual cf_users cf_users { get; set; }
         public string displayname { get; set; }
         public string email { get; set; }

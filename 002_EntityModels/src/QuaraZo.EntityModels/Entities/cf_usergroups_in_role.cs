@@ -12,7 +12,6 @@ namespace QuaraZo.EntityModels
         public int id { get; set; }
         public string bizprocess_applied { get; set; }
         public virtual cf_user_snapshot cf_user_snapshot { get; set; }
-        [ForeignKey("group_id")]
         public virtual cf_usergroups cf_usergroups { get; set; }
         public DateTime date_updated { get; set; }
         public int group_id { get; set; }

@@ -15,7 +15,6 @@ namespace QuaraZo.EntityModels
         public string name { get; set; }
         public string onTime { get; set; }
         public string overdue { get; set; }
-        [ForeignKey("userSnapshot")]
         public virtual cf_user_snapshot userSnapshot { get; set; }
     }
 }

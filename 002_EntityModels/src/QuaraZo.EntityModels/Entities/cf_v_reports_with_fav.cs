@@ -18,7 +18,6 @@ namespace QuaraZo.EntityModels
         public int view_id { get; set; }
         public virtual ICollection<cf_business_processes> business_processes { get; set; }
         public int chartType { get; set; }
-        [ForeignKey("created_by")]
         public virtual cf_user_snapshot created_by { get; set; }
         public string hasSchedule { get; set; }
         public bool is_favorite { get; set; }

@@ -16,7 +16,6 @@ namespace QuaraZo.EntityModels
         [Key]
         public int id { get; set; }
         public int bp_id { get; set; }
-        [ForeignKey("bp_id")]
         public virtual cf_business_processes cf_business_processes { get; set; }
         public virtual ICollection<dashboard_security> dashboard_security { get; set; }
     }

@@ -9,7 +9,7 @@ namespace QuaraZo.EntityModels
     public partial class logo : IAggregateRoot
     {
         [Key]
-        public string logo_id { get; set; }
+        public int logo_id { get; set; }
         public virtual file_table file_table { get; set; }
         public Guid unique_id { get; set; }
     }

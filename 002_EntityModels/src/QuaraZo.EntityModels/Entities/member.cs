@@ -17,13 +17,11 @@ namespace QuaraZo.EntityModels
         public int id { get; set; }
         public virtual ICollection<cf_bp_dataset> cf_bp_dataset { get; set; }
         public string display_name { get; set; }
-        [ForeignKey("entity_associated_id")]
         public virtual entity entity_associated { get; set; }
         public int? entity_associated_id { get; set; }
         public int member_type_id { get; set; }
         public string multiplicity { get; set; }
         public string name { get; set; }
-        [ForeignKey("parent_entity_id")]
         public virtual entity parent_entity { get; set; }
         public int parent_entity_id { get; set; }
         public int? unique_id { get; set; }

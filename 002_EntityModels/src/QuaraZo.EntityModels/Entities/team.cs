@@ -16,9 +16,7 @@ namespace QuaraZo.EntityModels
 
         [Key]
         public int id { get; set; }
-        [ForeignKey("tenant_id")]
         public virtual cf_tenants cf_tenants { get; set; }
-        [ForeignKey("updated_by_snapshotid")]
         public virtual cf_user_snapshot cf_updated_by_usersnapshot { get; set; }
         public virtual cf_user_snapshot creator_snapshot { get; set; }
         public DateTime date_created { get; set; }

@@ -17,13 +17,11 @@ namespace QuaraZo.EntityModels
         public int id { get; set; }
         public TeamAdminRights admin_rights { get; set; }
         public virtual cf_user_snapshot cf_updated_by_usersnapshot { get; set; }
-        [ForeignKey("user_id")]
         public virtual cf_users cf_users { get; set; }
         public DateTime date_updated { get; set; }
         public DateTime join_date { get; set; }
         public DateTime? leave_date { get; set; }
         public TeamMemberRights member_rights { get; set; }
-        [ForeignKey("team_id")]
         public virtual team team { get; set; }
         public int team_id { get; set; }
         public virtual ICollection<team_role> team_role { get; set; }

@@ -20,7 +20,6 @@ namespace QuaraZo.EntityModels
         public string description { get; set; }
         public bool is_deleted { get; set; }
         public string name { get; set; }
-        [ForeignKey("team_id")]
         public virtual team team { get; set; }
         public int? team_id { get; set; }
         public virtual ICollection<team_member> team_member { get; set; }
