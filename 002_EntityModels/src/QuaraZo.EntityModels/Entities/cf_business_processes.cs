@@ -20,7 +20,6 @@ namespace QuaraZo.EntityModels
 
         [Key]
         public int bp_id { get; set; }
-        public DateTime UpdateOption { get; set; }
         public int attachment_migration_status { get; set; }
         public virtual ICollection<cf_bp_processes> cf_bp_processes { get; set; }
         public virtual ICollection<cf_external_datasources> cf_external_datasources { get; set; }

@@ -38,7 +38,7 @@ namespace QuaraZo.EntityModels
         public string email_add { get; set; }
         public string email_txt { get; set; }
         public string form_js { get; set; }
-        public string form_type { get; set; }
+        public FormType form_type { get; set; }
         public int? form_width { get; set; }
         public string friendly_name { get; set; }
         public int is_headershown { get; set; }

@@ -31,7 +31,7 @@ namespace QuaraZo.EntityModels
         public string sid { get; set; }
         public DateTime? sync_expiry_date { get; set; }
         public virtual ICollection<team_member> team_member { get; set; }
-        public string user_type { get; set; }
+        public UserType user_type { get; set; }
         public string username { get; set; }
 
         /// <summary>Column is_activated read and written as a flag.</summary>

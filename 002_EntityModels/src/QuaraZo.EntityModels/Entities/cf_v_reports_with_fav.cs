@@ -23,7 +23,7 @@ namespace QuaraZo.EntityModels
         public bool is_favorite { get; set; }
         public DateTime? last_updated { get; set; }
         public virtual ICollection<report_subview> subviews { get; set; }
-        public string type { get; set; }
+        public ReportType type { get; set; }
         public string view_name { get; set; }
     }
 }

@@ -21,6 +21,6 @@ namespace QuaraZo.EntityModels
         public string name { get; set; }
         public virtual cf_tenants tenant { get; set; }
         public virtual cf_bp_processes top_level_process { get; set; }
-        public string type { get; set; }
+        public entity_type type { get; set; }
     }
 }

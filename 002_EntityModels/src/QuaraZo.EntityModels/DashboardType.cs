@@ -1,0 +1,10 @@
+namespace QuaraZo.EntityModels
+{
+    /// <summary>
+    /// The kind of a dashboard.
+    /// </summary>
+    public enum DashboardType
+    {
+        PerformanceDashboard = 0
+    }
+}

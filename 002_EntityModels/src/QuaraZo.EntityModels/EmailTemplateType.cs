@@ -1,0 +1,12 @@
+namespace QuaraZo.EntityModels
+{
+    /// <summary>
+    /// The kind of an e-mail template (column cf_templates.templates_type).
+    /// </summary>
+    public enum EmailTemplateType
+    {
+        ParticipantEmail = 0,
+        ValidationNotificationEmail = 1,
+        AutomatedDigest = 2
+    }
+}
