@@ -44,13 +44,14 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_bp_data>().HasRequired(x => x.cf_submissions).WithMany(t => t.cf_bp_data).HasForeignKey(x => x.submission_id);
             modelBuilder.Entity<cf_bp_instance_approvers>().HasOptional(x => x.cf_user_snapshot).WithMany().HasForeignKey(x => x.user_snapshot_id);
             modelBuilder.Entity<cf_bp_instance_approvers>().HasOptional(x => x.team).WithMany().HasForeignKey(x => x.team_id);
-            modelBuilder.Entity<cf_bp_main_instances>().HasOptional(x => x.cf_bp_processes).WithMany(t => t.cf_bp_main_instances).HasForeignKey(x => x.process_id);
+            modelBuilder.Entity<cf_bp_main_instances>().HasRequired(x => x.cf_bp_processes).WithMany(t => t.cf_bp_main_instances).HasForeignKey(x => x.process_id);
             modelBuilder.Entity<cf_bp_main_instances>().HasRequired(x => x.cf_user_snapshot).WithMany().HasForeignKey(x => x.user_snapshot_id);
             modelBuilder.Entity<cf_bp_processes>().HasOptional(x => x.cf_bp_processes_parent).WithMany().HasForeignKey(x => x.parent_process_id);
             modelBuilder.Entity<cf_bp_processes>().HasOptional(x => x.cf_bp_processes_root).WithMany().HasForeignKey(x => x.root_process_id);
             modelBuilder.Entity<cf_bp_processes>().HasOptional(x => x.cf_business_processes).WithMany(t => t.cf_bp_processes).HasForeignKey(x => x.bp_id);
+            modelBuilder.Entity<cf_bp_processes>().HasOptional(x => x.starting_entity).WithMany().HasForeignKey(x => x.start_entity_id);
             modelBuilder.Entity<cf_bp_step_form_mapping>().HasOptional(x => x.cf_forms).WithMany().HasForeignKey(x => x.form_id);
-            modelBuilder.Entity<cf_bp_steps>().HasOptional(x => x.cf_bp_processes).WithMany().HasForeignKey(x => x.process_id);
+            modelBuilder.Entity<cf_bp_steps>().HasRequired(x => x.cf_bp_processes).WithMany().HasForeignKey(x => x.process_id);
             modelBuilder.Entity<cf_bp_worker_instance_history>().HasOptional(x => x.cf_bp_steps).WithMany().HasForeignKey(x => x.step_id);
             modelBuilder.Entity<cf_bp_worker_instance_history>().HasRequired(x => x.cf_bp_worker_instances).WithMany(t => t.cf_bp_worker_instance_history).HasForeignKey(x => x.instance_id);
             modelBuilder.Entity<cf_bp_worker_instance_history>().HasOptional(x => x.submission).WithMany().HasForeignKey(x => x.submission_id);
@@ -65,9 +66,7 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_field_column_mapping>().HasRequired(x => x.cf_fields).WithMany(t => t.cf_field_column_mapping).HasForeignKey(x => x.field_id);
             modelBuilder.Entity<cf_field_column_mapping>().HasRequired(x => x.cf_lookup_rules).WithMany(t => t.cf_field_column_mapping).HasForeignKey(x => x.lookup_rule_id);
             modelBuilder.Entity<cf_fields>().HasRequired(x => x.cf_forms).WithMany(t => t.cf_fields).HasForeignKey(x => x.form_id);
-            modelBuilder.Entity<cf_form_submissions>().HasOptional(x => x.cf_bp_main_instances).WithMany().HasForeignKey(x => x.bp_instance_id);
             modelBuilder.Entity<cf_form_submissions>().HasOptional(x => x.cf_bp_step_form_mapping).WithMany().HasForeignKey(x => x.step_id);
-            modelBuilder.Entity<cf_form_submissions>().HasRequired(x => x.cf_user_snapshot).WithMany().HasForeignKey(x => x.user_snapshot_id);
             modelBuilder.Entity<cf_lookup_tokens>().HasRequired(x => x.cf_lookup_rules).WithMany(t => t.cf_lookup_tokens).HasForeignKey(x => x.lookup_rule_id);
             modelBuilder.Entity<cf_rules>().HasRequired(x => x.cf_forms).WithMany(t => t.cf_rules).HasForeignKey(x => x.form_id);
             modelBuilder.Entity<cf_submissions>().HasOptional(x => x.cf_bp_main_instances).WithMany(t => t.cf_submissions).HasForeignKey(x => x.bp_instance_id);
@@ -129,6 +128,8 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_fields> cf_fields { get; set; }
         public virtual DbSet<cf_form_submissions> cf_form_submissions { get; set; }
         public virtual DbSet<cf_forms> cf_forms { get; set; }
+        public virtual DbSet<cf_lookup_parent_fields> cf_lookup_parent_fields { get; set; }
+        public virtual DbSet<cf_lookup_populated_fields> cf_lookup_populated_fields { get; set; }
         public virtual DbSet<cf_lookup_rules> cf_lookup_rules { get; set; }
         public virtual DbSet<cf_lookup_tokens> cf_lookup_tokens { get; set; }
         public virtual DbSet<cf_options> cf_options { get; set; }

@@ -56,6 +56,8 @@ namespace QuaraZo.EntityModels
         DbSet<cf_fields> cf_fields { get; set; }
         DbSet<cf_form_submissions> cf_form_submissions { get; set; }
         DbSet<cf_forms> cf_forms { get; set; }
+        DbSet<cf_lookup_parent_fields> cf_lookup_parent_fields { get; set; }
+        DbSet<cf_lookup_populated_fields> cf_lookup_populated_fields { get; set; }
         DbSet<cf_lookup_rules> cf_lookup_rules { get; set; }
         DbSet<cf_lookup_tokens> cf_lookup_tokens { get; set; }
         DbSet<cf_options> cf_options { get; set; }

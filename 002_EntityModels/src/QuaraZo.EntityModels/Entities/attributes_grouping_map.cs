@@ -11,6 +11,6 @@ namespace QuaraZo.EntityModels
         [Key]
         public int id { get; set; }
         public virtual attributes_grouping_key attributes_grouping_key { get; set; }
-        public string attributes_grouping_key_guid { get; set; }
+        public Guid attributes_grouping_key_guid { get; set; }
     }
 }

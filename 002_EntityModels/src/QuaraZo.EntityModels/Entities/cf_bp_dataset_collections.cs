@@ -10,6 +10,6 @@ namespace QuaraZo.EntityModels
     {
         [Key]
         public int collection_id { get; set; }
-        public int parent_collection_id { get; set; }
+        public int? parent_collection_id { get; set; }
     }
 }

@@ -23,11 +23,11 @@ namespace QuaraZo.EntityModels
         public virtual cf_user_snapshot cf_user_snapshot { get; set; }
         public DateTime? end_date { get; set; }
         public DateTime? lastacted_date { get; set; }
-        public int? process_id { get; set; }
+        public int process_id { get; set; }
         public int? ref_bp_instance_id { get; set; }
         public DateTime? start_date { get; set; }
         public bool stats_removed { get; set; }
-        public int? status { get; set; }
+        public int status { get; set; }
         public bool submission_data_removed { get; set; }
         public string title { get; set; }
         public string initiator { get; set; }

@@ -11,7 +11,11 @@ namespace QuaraZo.EntityModels
         public cf_bp_processes()
         {
             this.cf_bp_dataset = new HashSet<cf_bp_dataset>();
+            this.cf_bp_milestones = new HashSet<cf_bp_milestones>();
+            this.cf_bp_non_executables = new HashSet<cf_bp_non_executables>();
             this.cf_bp_steps = new HashSet<cf_bp_steps>();
+            this.cf_bp_swimming_lanes = new HashSet<cf_bp_swimming_lanes>();
+            this.cf_bp_task_reminders = new HashSet<cf_bp_task_reminders>();
             this.cf_bp_transitions = new HashSet<cf_bp_transitions>();
             this.cf_forms = new HashSet<cf_forms>();
             this.cf_bp_main_instances = new HashSet<cf_bp_main_instances>();
@@ -22,13 +26,13 @@ namespace QuaraZo.EntityModels
         public string @namespace { get; set; }
         public int? bp_id { get; set; }
         public virtual ICollection<cf_bp_dataset> cf_bp_dataset { get; set; }
-        public virtual cf_bp_milestones cf_bp_milestones { get; set; }
-        public virtual cf_bp_non_executables cf_bp_non_executables { get; set; }
+        public virtual ICollection<cf_bp_milestones> cf_bp_milestones { get; set; }
+        public virtual ICollection<cf_bp_non_executables> cf_bp_non_executables { get; set; }
         public virtual cf_bp_processes cf_bp_processes_parent { get; set; }
         public virtual cf_bp_processes cf_bp_processes_root { get; set; }
         public virtual ICollection<cf_bp_steps> cf_bp_steps { get; set; }
-        public virtual cf_bp_swimming_lanes cf_bp_swimming_lanes { get; set; }
-        public virtual cf_bp_task_reminders cf_bp_task_reminders { get; set; }
+        public virtual ICollection<cf_bp_swimming_lanes> cf_bp_swimming_lanes { get; set; }
+        public virtual ICollection<cf_bp_task_reminders> cf_bp_task_reminders { get; set; }
         public virtual ICollection<cf_bp_transitions> cf_bp_transitions { get; set; }
         public virtual cf_business_processes cf_business_processes { get; set; }
         public virtual ICollection<cf_forms> cf_forms { get; set; }
@@ -41,8 +45,8 @@ namespace QuaraZo.EntityModels
         public int? parent_process_id { get; set; }
         public string process_name { get; set; }
         public int? root_process_id { get; set; }
-        public int start_entity_id { get; set; }
-        public string starting_entity { get; set; }
+        public int? start_entity_id { get; set; }
+        public virtual entity starting_entity { get; set; }
         public string style_json { get; set; }
         public string type { get; set; }
         public string tz_setting { get; set; }

@@ -20,7 +20,7 @@ namespace QuaraZo.EntityModels
         public int? is_firststep { get; set; }
         public int is_inactive { get; set; }
         public string name { get; set; }
-        public int? process_id { get; set; }
+        public int process_id { get; set; }
         public string step_sub_type { get; set; }
         public string step_type { get; set; }
         public string style_json { get; set; }

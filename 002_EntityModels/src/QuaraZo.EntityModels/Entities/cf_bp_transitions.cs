@@ -15,10 +15,10 @@ namespace QuaraZo.EntityModels
         public int is_default { get; set; }
         public string name { get; set; }
         public string priority { get; set; }
-        public int? process_id { get; set; }
+        public int process_id { get; set; }
         public int source_step_id { get; set; }
         public string style_json { get; set; }
-        public int? target_step_id { get; set; }
+        public int target_step_id { get; set; }
 
         /// <summary>Column is_default read and written as a flag.</summary>
         [NotMapped]

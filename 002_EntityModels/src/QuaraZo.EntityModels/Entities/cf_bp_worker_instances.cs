@@ -27,7 +27,7 @@ namespace QuaraZo.EntityModels
         public virtual cf_bp_worker_instances cf_bp_worker_instances_parent { get; set; }
         public virtual cf_bp_worker_instances cf_bp_worker_instances_prev { get; set; }
         public virtual ICollection<cf_bp_worker_instnc_to_resume> cf_bp_worker_instnc_to_resume { get; set; }
-        public int current_priority { get; set; }
+        public byte current_priority { get; set; }
         public int current_process_id { get; set; }
         public int current_step_id { get; set; }
         public int? group_id { get; set; }

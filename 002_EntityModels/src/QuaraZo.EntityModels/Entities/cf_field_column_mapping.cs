@@ -11,8 +11,6 @@ namespace QuaraZo.EntityModels
         [Key]
         public int mapping_id { get; set; }
         public string IsColumnTableExpanded { get; set; }
-        public string cf_lookup_parent_fields { get; set; }
-        public string cf_lookup_populated_fields { get; set; }
         public virtual cf_lookup_rules cf_lookup_rules { get; set; }
         public string external_datasource_column { get; set; }
         public int field_id { get; set; }

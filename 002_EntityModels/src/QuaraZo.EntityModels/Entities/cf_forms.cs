@@ -56,10 +56,10 @@ namespace QuaraZo.EntityModels
         public string tags { get; set; }
         public int? theme_id { get; set; }
         public string title { get; set; }
-        public int? unique_id { get; set; }
+        public Guid unique_id { get; set; }
         public string update_by { get; set; }
         public virtual cf_user_snapshot updater_snapshot { get; set; }
-        public string validation_level { get; set; }
+        public ValidationLevel? validation_level { get; set; }
         public string wrapper { get; set; }
 
         /// <summary>Column is_headershown read and written as a flag.</summary>

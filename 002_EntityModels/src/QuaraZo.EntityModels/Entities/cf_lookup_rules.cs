@@ -21,7 +21,6 @@ namespace QuaraZo.EntityModels
         public string IsSortAscending { get; set; }
         public virtual cf_external_datasources cf_external_datasources { get; set; }
         public virtual ICollection<cf_field_column_mapping> cf_field_column_mapping { get; set; }
-        public string cf_lookup_populated_fields { get; set; }
         public virtual ICollection<cf_lookup_tokens> cf_lookup_tokens { get; set; }
         public string created_by { get; set; }
         public DateTime? date_created { get; set; }

@@ -27,7 +27,7 @@ namespace QuaraZo.EntityModels
         public int? field_id { get; set; }
         public int form_id { get; set; }
         public bool is_disabled { get; set; }
-        public int? num { get; set; }
+        public int num { get; set; }
         public string op { get; set; }
         public int position { get; set; }
         public int? target { get; set; }

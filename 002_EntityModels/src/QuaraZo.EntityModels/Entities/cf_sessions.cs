@@ -11,7 +11,7 @@ namespace QuaraZo.EntityModels
         [Key]
         public int id { get; set; }
         public string auth_code { get; set; }
-        public string last_active { get; set; }
+        public DateTime last_active { get; set; }
         public string machine { get; set; }
         public virtual cf_users cf_users { get; set; }
     }

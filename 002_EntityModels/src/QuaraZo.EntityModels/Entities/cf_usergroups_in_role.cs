@@ -10,7 +10,7 @@ namespace QuaraZo.EntityModels
     {
         [Key]
         public int id { get; set; }
-        public string bizprocess_applied { get; set; }
+        public int? bizprocess_applied { get; set; }
         public virtual cf_user_snapshot cf_user_snapshot { get; set; }
         public virtual cf_usergroups cf_usergroups { get; set; }
         public DateTime date_updated { get; set; }

@@ -10,13 +10,13 @@ namespace QuaraZo.EntityModels
     {
         [Key]
         public int id { get; set; }
-        public string dueIn24Hrs { get; set; }
-        public string likelyOverdue { get; set; }
-        public string onTime { get; set; }
-        public string overdue { get; set; }
+        public int dueIn24Hrs { get; set; }
+        public int likelyOverdue { get; set; }
+        public int onTime { get; set; }
+        public int overdue { get; set; }
         public string stage { get; set; }
         public string stepId { get; set; }
         public string taskName { get; set; }
-        public string total { get; set; }
+        public int total { get; set; }
     }
 }

@@ -22,7 +22,7 @@ namespace QuaraZo.EntityModels
         public string Name { get; set; }
         public string Password { get; set; }
         public string RDN { get; set; }
-        public int? RoleId { get; set; }
+        public int RoleId { get; set; }
         public string Sid { get; set; }
     }
 }

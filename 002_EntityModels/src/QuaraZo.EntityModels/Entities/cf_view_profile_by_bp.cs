@@ -22,7 +22,7 @@ namespace QuaraZo.EntityModels
         public virtual ICollection<cf_view_security> cf_view_security { get; set; }
         public bool is_deleted { get; set; }
         public virtual ICollection<report_subview> report_subview { get; set; }
-        public int unique_id { get; set; }
+        public Guid unique_id { get; set; }
         public string view_name { get; set; }
     }
 }

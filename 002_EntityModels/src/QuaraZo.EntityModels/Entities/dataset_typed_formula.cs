@@ -5,10 +5,7 @@ namespace QuaraZo.EntityModels
     using System.ComponentModel.DataAnnotations;
     using System.ComponentModel.DataAnnotations.Schema;
 
-    [Table("dataset_typed_formula")]
-    public partial class dataset_typed_formula : IAggregateRoot
+    public partial class dataset_typed_formula : formula
     {
-        [Key]
-        public int id { get; set; }
     }
 }

@@ -5,8 +5,7 @@ namespace QuaraZo.EntityModels
     using System.ComponentModel.DataAnnotations;
     using System.ComponentModel.DataAnnotations.Schema;
 
-    [Table("field_typed_formula")]
-    public partial class field_typed_formula : IAggregateRoot
+    public partial class field_typed_formula : formula
     {
         public field_typed_formula()
         {
@@ -14,8 +13,6 @@ namespace QuaraZo.EntityModels
             this.populated_fields = new HashSet<cf_fields>();
         }
 
-        [Key]
-        public int id { get; set; }
         public string expression { get; set; }
         public virtual ICollection<member> operands { get; set; }
         public string order { get; set; }

@@ -26,7 +26,7 @@ namespace QuaraZo.EntityModels
         public int team_id { get; set; }
         public virtual ICollection<team_role> team_role { get; set; }
         public int type { get; set; }
-        public int? user_group_id { get; set; }
+        public int user_group_id { get; set; }
         public int user_id { get; set; }
         public bool is_deleted { get; set; }
     }
