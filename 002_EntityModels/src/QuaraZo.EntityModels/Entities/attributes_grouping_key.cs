@@ -10,6 +10,6 @@ namespace QuaraZo.EntityModels
     {
         [Key]
         public int id { get; set; }
-        public int subview_id { get; set; }
+        public int? subview_id { get; set; }
     }
 }

@@ -10,7 +10,7 @@ namespace QuaraZo.EntityModels
     {
         [Key]
         public int history_id { get; set; }
-        public string archived_worker_instnc_to_resume { get; set; }
+        public int? archived_worker_instnc_to_resume { get; set; }
         public virtual cf_bp_steps cf_bp_steps { get; set; }
         public virtual cf_bp_worker_instances cf_bp_worker_instances { get; set; }
         public virtual cf_bp_worker_instnc_to_resume_archive cf_bp_worker_instnc_to_resume_archive { get; set; }

@@ -10,7 +10,6 @@ namespace QuaraZo.EntityModels
     {
         public cf_fields()
         {
-            this.cf_bp_dataset = new HashSet<cf_bp_dataset>();
             this.cf_field_column_mapping = new HashSet<cf_field_column_mapping>();
         }
 
@@ -27,7 +26,7 @@ namespace QuaraZo.EntityModels
         public int allow_QR { get; set; }
         public int append_choices { get; set; }
         public int? attribute_id { get; set; }
-        public virtual ICollection<cf_bp_dataset> cf_bp_dataset { get; set; }
+        public virtual cf_bp_dataset cf_bp_dataset { get; set; }
         public virtual ICollection<cf_field_column_mapping> cf_field_column_mapping { get; set; }
         public virtual cf_forms cf_forms { get; set; }
         public string choices { get; set; }

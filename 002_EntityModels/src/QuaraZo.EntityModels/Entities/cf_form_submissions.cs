@@ -17,5 +17,6 @@ namespace QuaraZo.EntityModels
         public int? process_id { get; set; }
         public int? step_id { get; set; }
         public bool IsAnonymousDraft { get; set; }
+        public string draft_contains { get; set; }
     }
 }

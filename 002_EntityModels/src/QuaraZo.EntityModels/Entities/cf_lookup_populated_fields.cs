@@ -7,5 +7,6 @@ namespace QuaraZo.EntityModels
 
     public partial class cf_lookup_populated_fields : cf_field_column_mapping
     {
+        public int field_populated { get; set; }
     }
 }

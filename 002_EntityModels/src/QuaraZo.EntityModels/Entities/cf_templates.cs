@@ -11,5 +11,7 @@ namespace QuaraZo.EntityModels
         [Key]
         public int id { get; set; }
         public int templates_type { get; set; }
+        public string body { get; set; }
+        public string subject { get; set; }
     }
 }

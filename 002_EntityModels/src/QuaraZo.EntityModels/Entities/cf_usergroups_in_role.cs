@@ -16,5 +16,6 @@ namespace QuaraZo.EntityModels
         public DateTime date_updated { get; set; }
         public int group_id { get; set; }
         public int? role_id { get; set; }
+        public virtual cf_roles cf_roles { get; set; }
     }
 }

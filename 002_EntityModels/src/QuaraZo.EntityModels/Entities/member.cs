@@ -20,7 +20,7 @@ namespace QuaraZo.EntityModels
         public virtual entity entity_associated { get; set; }
         public int? entity_associated_id { get; set; }
         public int member_type_id { get; set; }
-        public string multiplicity { get; set; }
+        public int? multiplicity { get; set; }
         public string name { get; set; }
         public virtual entity parent_entity { get; set; }
         public int parent_entity_id { get; set; }

@@ -1,0 +1,53 @@
+namespace QuaraZo.EntityModels
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Linq.Expressions;
+
+    /// <summary>
+    /// A variable of a business process instance as the instance lists show it, with the group it belongs to.
+    /// </summary>
+    public class BPInstanceAttrItem
+    {
+        public int attribute_id { get; set; }
+        public string attribute_grouping_name { get; set; }
+        public Guid attribute_grouping_id { get; set; }
+    }
+
+    /// <summary>
+    /// The filter of an instance list: what the database query cannot decide is applied afterwards through
+    /// <see cref="postProcessingExpression"/>.
+    /// </summary>
+    public class BPInstancesFilter
+    {
+        /// <summary>Whether the filter's conditions contradict each other, so that no instance can match.</summary>
+        public bool FilterConflict { get; set; }
+
+        /// <summary>Whether weekends count in the durations the filter compares; null when the filter does not say.</summary>
+        public bool? IncludeWeekends { get; set; }
+
+        /// <summary>Whether <see cref="postProcessingExpression"/> must be applied to the query's results.</summary>
+        public bool requiresPostProcessing { get; set; }
+
+        /// <summary>The part of the filter applied to the instances after the database query.</summary>
+        public Expression<Func<cf_bp_main_instances, bool>> postProcessingExpression { get; set; }
+    }
+
+    /// <summary>
+    /// A step of a business process instance that can still be acted on.
+    /// </summary>
+    public class BPStepDef
+    {
+        public int id;
+        public string name;
+    }
+
+    /// <summary>
+    /// A business process with the start event its landing page starts it through.
+    /// </summary>
+    public class BPWithStartEvt
+    {
+        public cf_business_processes bp { get; set; }
+        public cf_bp_steps startEvt { get; set; }
+    }
+}
