@@ -1,9 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects;
 using System.Linq;
 using System.Linq.Expressions;
-using System.Linq.Dynamic;
 using QuaraZo.EntityModels.QueryObjects.Specifications;
 
 namespace QuaraZo.EntityModels.QueryObjects
@@ -110,7 +109,7 @@ namespace QuaraZo.EntityModels.QueryObjects
         private string GetEntitySetName(string entityTypeName)
         {
             return _ctx.MetadataWorkspace
-                    .GetEntityContainer(_ctx.DefaultContainerName, System.Data.Metadata.Edm.DataSpace.CSpace)
+                    .GetEntityContainer(_ctx.DefaultContainerName, System.Data.Entity.Core.Metadata.Edm.DataSpace.CSpace)
                     .BaseEntitySets
                     .Where(meta => meta.ElementType.Name == entityTypeName)
                     .Select(meta => meta.Name)
@@ -120,7 +119,7 @@ namespace QuaraZo.EntityModels.QueryObjects
         private void GetEntityContext(IEntityContext entityContext)
         {
             if (_ctx == null && entityContext != null)
-                _ctx = entityContext.GetPersistenceContext();
+                _ctx = entityContext.GetPersistenceContext().ConvertToObjectContext();
         }
 
         #region IQueryObject Interface
