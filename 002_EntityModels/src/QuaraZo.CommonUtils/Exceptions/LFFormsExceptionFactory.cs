@@ -93,6 +93,14 @@ namespace QuaraZo.CommonUtils.Exceptions
         }
 
         /// <summary>
+        /// An exception for the error code in a process instance of the business process <paramref name="bpId"/>, to be logged.
+        /// </summary>
+        public LFFormsException NewExceptionToLog(int instanceId, int bpId, FormsErrorCode errorCode, params object[] args)
+        {
+            return NewExceptionToLog(bpId, errorCode, args).SetInstanceId(instanceId);
+        }
+
+        /// <summary>
         /// An exception for the error code caused by <paramref name="inner"/> in the business process
         /// <paramref name="bpId"/>, to be logged.
         /// </summary>
