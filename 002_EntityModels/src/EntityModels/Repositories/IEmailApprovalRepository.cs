@@ -1,5 +1,4 @@
 using QuaraZo.EntityModels.Context;
-using QuaraZo.Utilities;
 
 namespace QuaraZo.EntityModels.Repositories
 {

@@ -1,5 +1,4 @@
 using QuaraZo.EntityModels.Context;
-using QuaraZo.Utilities;
 using System.Linq;
 using System.Linq.Expressions;
 

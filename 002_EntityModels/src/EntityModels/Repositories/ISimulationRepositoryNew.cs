@@ -1,5 +1,4 @@
 using QuaraZo.EntityModels.Context;
-using QuaraZo.Utilities;
 using System;
 
 namespace QuaraZo.EntityModels.Repositories

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using QuaraZo.DataObjects;
 using QuaraZo.EntityModels.Context;
-using QuaraZo.Utilities;
 
 namespace QuaraZo.EntityModels.Repositories
 {

@@ -1,5 +1,4 @@
 using QuaraZo.EntityModels.Context;
-using QuaraZo.Utilities;
 using System.Collections.Generic;
 
 namespace QuaraZo.EntityModels.Repositories

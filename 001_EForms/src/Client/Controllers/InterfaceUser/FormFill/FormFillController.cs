@@ -17,14 +17,12 @@ using E_Forms.Models;
 using QuaraZo.Objects.BusinessProcess;
 using QuaraZo.Objects.FormData;
 using QuaraZo.EntityModels;
-using QuaraZo.Utilities;
 using Obnevio.RepositoryAccess.ApiProxies;
 using QuaraZo.CommonUtils.TenantResources;
 using E_Forms.Models.ViewModels.BusinessProcess;
 using QuaraZo.DocumentService.PropertyBags;
 using System.Security.Authentication;
 using QuaraZo.FormServerClient;
-using QuaraZo.Utilities.Encryption;
 
 namespace E_Forms.Models.ViewModels.Form
 {
