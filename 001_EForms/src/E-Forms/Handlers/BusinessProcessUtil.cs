@@ -10,7 +10,7 @@ using FormsResource;
 using QuaraZo.Api.DataContract;
 using QuaraZo.Api.DataContract.ProcessImport;
 using QuaraZo.CommonUtils;
-using QuaraZo.CommonUtils.LicenseFeatures;
+using static QuaraZo.CommonUtils.LicenseFeatures;
 using QuaraZo.EntityModels;
 using QuaraZo.SharedServices.DataContracts;
 using QuaraZo.SharedServices.QueryServices;

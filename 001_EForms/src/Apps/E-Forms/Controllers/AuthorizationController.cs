@@ -10,7 +10,7 @@ using System.Web.Script.Serialization;
 using System.Web.UI;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
-using QuaraZo.CommonUtils.LicenseFeatures;
+using static QuaraZo.CommonUtils.LicenseFeatures;
 using QuaraZo.EntityModels;
 using E_Forms.Infrastructure;
 using E_Forms.Models.ViewModels;

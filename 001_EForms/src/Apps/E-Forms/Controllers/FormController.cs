@@ -9,7 +9,7 @@ using Obnevio.AuditTrail.Models.V1.Forms;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.CommonUtils.FormsEditConstants;
-using QuaraZo.CommonUtils.LicenseFeatures;
+using static QuaraZo.CommonUtils.LicenseFeatures;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Repositories;
 using Obnevio.RepositoryAccess;

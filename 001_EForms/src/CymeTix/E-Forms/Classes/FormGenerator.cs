@@ -17,7 +17,7 @@ using WebCommonCtrls.XML_Extensions;
 using E_Forms.Controllers;
 using LF.Encryption;
 using Newtonsoft.Json;
-using QuaraZo.CommonUtils.LicenseFeatures;
+using static QuaraZo.CommonUtils.LicenseFeatures;
 using E_Forms.Infrastructure;
 using QuaraZo.DataObjects;
 using QuaraZo.Api.DataObjects;

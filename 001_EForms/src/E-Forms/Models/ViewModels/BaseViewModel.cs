@@ -13,7 +13,7 @@ using Forms.Persistence.EntityFramework.Repositories;
 using QuaraZo.Api.DataContract;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
-using QuaraZo.CommonUtils.LicenseFeatures;
+using static QuaraZo.CommonUtils.LicenseFeatures;
 using QuaraZo.Configuration;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.AuditTrail;

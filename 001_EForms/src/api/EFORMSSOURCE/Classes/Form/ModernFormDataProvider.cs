@@ -5,7 +5,7 @@ using QuaraZo.Api.DataContract;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.CommonUtils.FreezeOut;
-using QuaraZo.CommonUtils.LicenseFeatures;
+using static QuaraZo.CommonUtils.LicenseFeatures;
 using QuaraZo.EntityModels;
 using QuaraZo.Routing;
 using QuaraZo.SharedServices.CacheServices;
