@@ -1,4 +1,4 @@
-namespace E_Forms.Infrastructure.Security
+namespace QuaraZo.CommonUtils
 {
     using FormsResource;
     using Newtonsoft.Json;
