@@ -1,6 +1,6 @@
 using System;
 
-namespace E_Forms.WebApi.Version1.QueryServices.QueryParameters
+namespace QuaraZo.SharedServices.QueryServices.QueryParameters
 {
 
     public enum UserListingMode

@@ -4,7 +4,7 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Runtime.Serialization;
 
-namespace E_Forms.WebApi.Version1.QueryServices
+namespace QuaraZo.SharedServices.QueryServices
 {
     /// <summary>
     /// DCFieldsSelectorBase contains methods and variables to test which property a Data Contract should populate

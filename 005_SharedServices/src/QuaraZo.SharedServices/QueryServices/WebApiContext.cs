@@ -4,7 +4,7 @@ using System;
 using System.Net.Http;
 using System.Web.Http.Routing;
 
-namespace E_Forms.WebApi.Version1.QueryServices {
+namespace QuaraZo.SharedServices.QueryServices {
     public class WebApiContext : IWebApiContext {
         public IEntityContext AppContext { get; set; }
 

@@ -2,7 +2,7 @@ using System;
 using System.Linq.Expressions;
 using System.Net.Http;
 
-namespace E_Forms.WebApi.Version1.QueryServices
+namespace QuaraZo.SharedServices.QueryServices
 {
     public interface IFieldsSelector
     {

@@ -1,7 +1,6 @@
 using BoundObject = QuaraZo.EntityModels;
 using QuaraZo.EntityModels.QueryObjects;
-using E_Forms.WebApi.Version1.QueryServices;
-namespace E_Forms.WebApi.Version1.QueryServices.QueryParameters
+namespace QuaraZo.SharedServices.QueryServices.QueryParameters
 {
     public interface IDraftQueryParameters : IApiQueryParameters
     {

@@ -9,7 +9,7 @@ using System.Net.Http;
 using Newtonsoft.Json;
 
 
-namespace E_Forms.WebApi.Version1.QueryServices
+namespace QuaraZo.SharedServices.QueryServices
 {
     public interface IQuerySortParameter
     {

@@ -3,7 +3,7 @@ using System.Web.Http.Routing;
 using QuaraZo.EntityModels;
 using E_Forms.Infrastructure.Security;
 
-namespace E_Forms.WebApi.Version1.QueryServices
+namespace QuaraZo.SharedServices.QueryServices
 {
     /// <summary>
     /// This interface allows us to pass general context information without cluttering the

@@ -2,7 +2,7 @@ using QuaraZo.EntityModels.QueryObjects;
 using System;
 using System.Linq.Expressions;
 
-namespace E_Forms.WebApi.Version1.QueryServices
+namespace QuaraZo.SharedServices.QueryServices
 {
     public class QuerySortParameter<T, P>: IQuerySortParameter
     {

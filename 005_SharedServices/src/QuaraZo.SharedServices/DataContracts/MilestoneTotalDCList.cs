@@ -1,0 +1,9 @@
+using System.Runtime.Serialization;
+
+namespace QuaraZo.SharedServices.DataContracts
+{
+    [CollectionDataContract(Name = "milestonetotals", Namespace = "", ItemName = "milestonetotal")]
+    public class MilestoneTotalDCList : BaseModelList<MilestoneTotalDC>
+    {
+    }
+}

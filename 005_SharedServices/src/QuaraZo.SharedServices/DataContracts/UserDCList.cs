@@ -1,0 +1,9 @@
+using System.Runtime.Serialization;
+
+namespace QuaraZo.SharedServices.DataContracts
+{
+    [CollectionDataContract(Name = "users", Namespace = "", ItemName = "user")]
+    public class UserDCList : BaseModelList<UserDC>
+    {
+    }
+}
