@@ -9,7 +9,7 @@ namespace QuaraZo.SharedServices.QueryServices
     /// <summary>
     /// DCFieldsSelectorBase contains methods and variables to test which property a Data Contract should populate
     /// </summary>
-    public abstract class DCFieldsSelectorBase : IFieldsSelector
+    public abstract partial class DCFieldsSelectorBase : IFieldsSelector
     {
         protected virtual string _FieldArrayStr { get; set; }
 

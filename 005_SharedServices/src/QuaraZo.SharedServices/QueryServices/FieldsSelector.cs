@@ -4,7 +4,7 @@ using System.Net.Http;
 
 namespace QuaraZo.SharedServices.QueryServices
 {
-    public interface IFieldsSelector
+    public partial interface IFieldsSelector
     {
         string[] GetFieldsRequested(string fieldsStr = null);
         /// <param name="fieldList">field selector object pulled out of query string</param>
