@@ -1,7 +1,6 @@
 using System;
 using System.Web.Http.Routing;
 using QuaraZo.EntityModels;
-using E_Forms.Infrastructure.Security;
 
 namespace QuaraZo.SharedServices.QueryServices
 {
@@ -9,7 +8,7 @@ namespace QuaraZo.SharedServices.QueryServices
     /// This interface allows us to pass general context information without cluttering the
     /// ApiQueryParameters interface.  
     /// </summary>
-    public interface IWebApiContext
+    public partial interface IWebApiContext
     {
         IEntityContext AppContext { get; set; }
         LfFormsUser CurrentLogonUserStub { get; set; }

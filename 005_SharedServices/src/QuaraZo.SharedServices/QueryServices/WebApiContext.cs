@@ -1,11 +1,10 @@
-using E_Forms.Infrastructure.Security;
 using QuaraZo.EntityModels;
 using System;
 using System.Net.Http;
 using System.Web.Http.Routing;
 
 namespace QuaraZo.SharedServices.QueryServices {
-    public class WebApiContext : IWebApiContext {
+    public partial class WebApiContext : IWebApiContext {
         public IEntityContext AppContext { get; set; }
 
         public UrlHelper UrlHelper { get; set; }

@@ -1,0 +1,21 @@
+using QuaraZo.EntityModels.Repositories;
+
+namespace QuaraZo.SharedServices.QueryServices
+{
+    /// <summary>
+    /// The repositories of the request's application context, as the query services reach them.
+    /// </summary>
+    public partial interface IWebApiContext
+    {
+        ITeamRepository TeamRepository { get; }
+        IUserRepository UserRepository { get; }
+        IOptionRepository OptionRepository { get; }
+        IBusinessProcessRepository BusinessProcessRepository { get; }
+        IDashboardRepository DashboardRepository { get; }
+        IPredictionRepository PredictionRepository { get; }
+        ITenantRepository TenantRepository { get; }
+        IFormRepository FormRepository { get; }
+        IWorkerInstanceToResumeRepository WorkerInstanceToResumeRepository { get; }
+        IWorkerInstanceToResumeArchiveRepository WorkerInstanceToResumeArchiveRepository { get; }
+    }
+}

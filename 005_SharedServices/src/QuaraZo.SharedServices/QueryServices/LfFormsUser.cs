@@ -1,0 +1,71 @@
+using System;
+using QuaraZo.CommonUtils;
+using QuaraZo.EntityModels;
+
+namespace QuaraZo.SharedServices.QueryServices
+{
+    /// <summary>
+    /// The signed-in user a query service works for: who it is, its tenant, and its time zone for the dates of the data contracts.
+    /// </summary>
+    public class LfFormsUser
+    {
+        public string SID { get; set; }
+        public int UserId { get; set; }
+        public int TenantId { get; set; }
+        public IEntityContext AppContext { get; set; }
+
+        private TimeZoneInfo _TimeZone;
+
+        public LfFormsUser()
+        {
+        }
+
+        public LfFormsUser(IEntityContext appContext)
+        {
+            AppContext = appContext;
+        }
+
+        public LfFormsUser(IEntityContext appContext, ObnevioIdentity identity)
+            : this(appContext)
+        {
+            SID = identity.SID;
+            UserId = identity.UserId;
+            TenantId = identity.TenantId;
+        }
+
+        public virtual cf_users GetUserObject()
+        {
+            if (string.IsNullOrEmpty(SID) || AppContext == null)
+            {
+                return null;
+            }
+            return AppContext.UserRepository.GetSingleUserBySid(SID);
+        }
+
+        public void SetTimeZone(TimeZoneInfo tz)
+        {
+            _TimeZone = tz;
+        }
+
+        public virtual TimeZoneInfo GetTimeZone()
+        {
+            if (_TimeZone == null)
+            {
+                if (AppContext == null)
+                {
+                    throw new ArgumentNullException("appContext");
+                }
+                _TimeZone = TimeZoneInfo.FindSystemTimeZoneById(AppContext.UserRepository.TryGetTimeZoneBySID(SID));
+            }
+            return _TimeZone;
+        }
+
+        /// <summary>
+        /// A date as the database keeps it (UTC) in this user's time zone, as the data contracts show it.
+        /// </summary>
+        public DateTime LocalizeDateForDC(DateTime utcDate)
+        {
+            return TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(utcDate, DateTimeKind.Utc), GetTimeZone());
+        }
+    }
+}
