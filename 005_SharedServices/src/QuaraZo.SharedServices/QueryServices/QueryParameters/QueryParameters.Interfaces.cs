@@ -107,7 +107,7 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
 
     }
 
-    public interface ISubmissionQueryParameters : IApiQueryParameters
+    public partial interface ISubmissionQueryParameters : IApiQueryParameters
     {
         SubmissionListingMode SubmissionPopulationMode { get; }
 
@@ -119,11 +119,11 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
 
     }
 
-    public interface IUserQueryParameters : IApiQueryParameters
+    public partial interface IUserQueryParameters : IApiQueryParameters
     {
-        UserListingMode UserPopulationMode { get; }
+        UserListingMode UserPopulationMode { get; set; }
         IDraftQueryParameters DraftQueryParameters {get;}
-        DraftListingMode DraftMode { get; }
+        DraftListingMode DraftMode { get; set; }
 
     }
 
@@ -149,7 +149,7 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
         IWorkerResumeQueryParameters WorkerResumeQueryParameters { get; set; }
     }
 
-    public interface IWorkerResumeQueryParameters : IApiQueryParameters
+    public partial interface IWorkerResumeQueryParameters : IApiQueryParameters
     {
 
         WorkerResumeListingMode WorkerResumeListingMode { get; }

@@ -1,9 +1,8 @@
-using E_Forms.Infrastructure;
 using QuaraZo.EntityModels;
 using System;
 using System.Web;
 
-namespace E_Forms.WebApi.Version1.QueryServices.QueryParameters
+namespace QuaraZo.SharedServices.QueryServices.QueryParameters
 {
     /// <summary>
     /// Used by UserDC specifically to determine fields in DraftDC
@@ -33,7 +32,7 @@ namespace E_Forms.WebApi.Version1.QueryServices.QueryParameters
         public void Initialize(string draftMode, string draft_fields)
         {
             Enum.TryParse(draftMode, true, out _DraftMode);
-            if (_DraftMode != DraftListingMode.None)
+            if (_DraftMode != DraftListingMode.NONE)
             {
                 _FieldArrayStr = draft_fields;
             }

@@ -1,9 +1,9 @@
 using QuaraZo.EntityModels;
 using System;
 
-namespace E_Forms.WebApi.Version1.QueryServices.QueryParameters
+namespace QuaraZo.SharedServices.QueryServices.QueryParameters
 {
-    public class UserQueryParameters : DCFieldsSelectorBase, IUserQueryParameters
+    public partial class UserQueryParameters : DCFieldsSelectorBase, IUserQueryParameters
     {
         private UserListingMode _UserMode;
         private IDraftQueryParameters _DraftQueryParameters;
