@@ -1,4 +1,3 @@
-using QuaraZo.EntityModels;
 using System.Runtime.Serialization;
 
 namespace QuaraZo.SharedServices.DataContracts
@@ -16,7 +15,7 @@ namespace QuaraZo.SharedServices.DataContracts
         public string DisplayName { get; set; }
 
         [DataMember(Name = "userType")]
-        public UserType? UserType { get; set; }
+        public string UserType { get; set; }
 
         [DataMember(Name = "isActivated")]
         public bool IsActivated { get; set; }
