@@ -4,9 +4,9 @@ using QuaraZo.EntityModels.QueryObjects;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace E_Forms.WebApi.Version1.QueryServices.QueryParameters
+namespace QuaraZo.SharedServices.QueryServices.QueryParameters
 {
-    public class WorkerResumeQueryParameters : DCFieldsSelectorBase, IWorkerResumeQueryParameters, IApiQueryParameters
+    public partial class WorkerResumeQueryParameters : DCFieldsSelectorBase, IWorkerResumeQueryParameters, IApiQueryParameters
     {
         WorkerResumeListingMode _WorkerResumeMode;
         InstanceListingMode _InstanceListingMode;
