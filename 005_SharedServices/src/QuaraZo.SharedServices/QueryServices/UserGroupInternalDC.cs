@@ -1,12 +1,9 @@
-using E_Forms.Infrastructure.Security;
-using E_Forms.WebApi.Version1.DataContracts;
-using Obnevio.Api.Object;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.QueryObjects;
 using System.Collections.Generic;
 using System.Web;
 
-namespace E_Forms.WebApi.Version1.QueryServices
+namespace QuaraZo.SharedServices.QueryServices
 {
     /// <summary>
     /// Information of Users/Groups that are participants of E-Forms in an organization tree view,
