@@ -20,14 +20,6 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
         ITeamRoleQueryParameters GetTeamRoleQueryParameters();
     }
 
-    public interface ITeamMemberQueryParameters : IApiQueryParameters
-    {
-    }
-
-    public interface ITeamRoleQueryParameters : IApiQueryParameters
-    {
-    }
-
     public partial interface IWorkerResumeQueryParameters
     {
         /// <summary>Sid of the task owner to filter by ("none": tasks nobody owns).</summary>

@@ -32,20 +32,4 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
             return _TeamRoleQueryParameters;
         }
     }
-
-    public class TeamMemberQueryParameters : DCFieldsSelectorBase, ITeamMemberQueryParameters
-    {
-        public TeamMemberQueryParameters(string member_fields)
-        {
-            _FieldArrayStr = member_fields;
-        }
-    }
-
-    public class TeamRoleQueryParameters : DCFieldsSelectorBase, ITeamRoleQueryParameters
-    {
-        public TeamRoleQueryParameters(string role_fields)
-        {
-            _FieldArrayStr = role_fields;
-        }
-    }
 }
