@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
-using QuaraZo.EntityModels.Context;
 using QuaraZo.DataObjects;
 using QuaraZo.BackendCommon;
 using System.Linq;

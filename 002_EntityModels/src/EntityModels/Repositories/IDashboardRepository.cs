@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using QuaraZo.EntityModels.Context;
 
 namespace QuaraZo.EntityModels.Repositories
 {

@@ -1,4 +1,3 @@
-using QuaraZo.EntityModels.Context;
 
 namespace QuaraZo.EntityModels.Repositories
 {

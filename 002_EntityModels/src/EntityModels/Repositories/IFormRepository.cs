@@ -1,4 +1,3 @@
-using QuaraZo.EntityModels.Context;
 using System;
 using System.Collections.Generic;
 

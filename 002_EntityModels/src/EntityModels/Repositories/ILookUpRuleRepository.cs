@@ -1,4 +1,3 @@
-using QuaraZo.EntityModels.Context;
 using System.Collections.Generic;
 
 namespace QuaraZo.EntityModels.Repositories

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq.Expressions;
-using QuaraZo.EntityModels.Context;
 
 namespace QuaraZo.EntityModels.Repositories
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using QuaraZo.EntityModels.Context;
 using QuaraZo.DataObjects;
 using WebCommonCtrls;
 

@@ -1,4 +1,3 @@
-using QuaraZo.EntityModels.Context;
 using System.Linq.Expressions;
 
 namespace QuaraZo.EntityModels.Repositories

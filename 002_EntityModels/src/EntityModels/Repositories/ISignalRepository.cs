@@ -1,4 +1,3 @@
-using QuaraZo.EntityModels.Context;
 using System.Linq;
 
 namespace QuaraZo.EntityModels.Repositories

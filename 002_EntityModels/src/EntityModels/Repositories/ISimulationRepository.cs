@@ -1,4 +1,3 @@
-using QuaraZo.EntityModels.Context;
 using System.Linq;
 using System.Linq.Expressions;
 

@@ -1,4 +1,3 @@
-using QuaraZo.EntityModels.Context;
 using System;
 
 namespace QuaraZo.EntityModels.Repositories

@@ -1,4 +1,3 @@
-using QuaraZo.EntityModels.Context;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using QuaraZo.DataObjects;
-using QuaraZo.EntityModels.Context;
 
 namespace QuaraZo.EntityModels.Repositories
 {
