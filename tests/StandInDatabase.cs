@@ -1,0 +1,30 @@
+using QuaraZo.EntityModels;
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>Lets the compiler emit a module initializer on .NET Framework (the attribute ships with .NET 5+).</summary>
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
+    }
+}
+
+namespace Tests
+{
+    /// <summary>
+    /// Opens the forms database (the SQL Server stand-in that App.config registers) when the tests load,
+    /// before any test starts System.Web: System.Web swaps the configuration system, after which the
+    /// provider and the connection string of App.config could no longer be read.
+    /// </summary>
+    internal static class StandInDatabase
+    {
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Open()
+        {
+            using (var db = new FormsEntities())
+            {
+                db.Database.Initialize(false);
+            }
+        }
+    }
+}
