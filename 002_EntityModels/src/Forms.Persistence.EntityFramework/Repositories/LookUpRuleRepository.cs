@@ -13,12 +13,12 @@ namespace Forms.Persistence.EntityFramework.Repositories
 
         private IQueryable<cf_lookup_rules> Rules(bool includeDisabled)
         {
-            return includeDisabled ? All : All.Where(r => r.is_disabled == 0);
+            return includeDisabled ? All : All.Where(r => !r.IsDisabled);
         }
 
         public IEnumerable<cf_lookup_rules> GetLookUpRulesByDataSourceId(int sourceId, bool includeDisabled = false)
         {
-            return Rules(includeDisabled).Where(r => r.source_id == sourceId).ToList();
+            return Rules(includeDisabled).Where(r => r.external_datasource_id == sourceId).ToList();
         }
 
         public IEnumerable<cf_lookup_rules> GetLookUpRulesByFormId(int formId, bool includeDisabled = false)

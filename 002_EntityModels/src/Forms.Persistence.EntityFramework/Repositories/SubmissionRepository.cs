@@ -14,13 +14,13 @@ namespace Forms.Persistence.EntityFramework.Repositories
         /// <summary>Turns a draft into submitted process data.</summary>
         public void ConvertDraftTypeToBpData(cf_form_submissions Submission)
         {
-            Submission.submission_type = (short)SubmissionType.BPData;
+            Submission.IsDraft = false;
         }
 
-        /// <summary>The unique ids of the submissions of the given main instances.</summary>
+        /// <summary>The unique ids of the submissions of the given main instances (their routing requests are filed under them).</summary>
         public IEnumerable<string> GetSubmissionUqidByMainInsts(int[] mainInstIds)
         {
-            return All.Where(s => s.bp_main_instance_id.HasValue && mainInstIds.Contains(s.bp_main_instance_id.Value))
+            return All.Where(s => s.bp_instance_id.HasValue && mainInstIds.Contains(s.bp_instance_id.Value))
                 .Select(s => s.unique_id.ToString())
                 .ToList();
         }
