@@ -23,6 +23,26 @@ namespace Forms.Persistence.EntityFramework.Repositories
             AppContext = appContext;
         }
 
+        /// <summary>Over a database context that the caller opened (and disposes) itself.</summary>
+        protected BaseRepository(FormsEntities context) : this(new OwnContext(context))
+        {
+        }
+
+        private class OwnContext : IEntityContext
+        {
+            private readonly FormsEntities _context;
+
+            public OwnContext(FormsEntities context)
+            {
+                _context = context;
+            }
+
+            public FormsEntities GetPersistenceContext()
+            {
+                return _context;
+            }
+        }
+
         /// <summary>The database context of the application context.</summary>
         protected FormsEntities Context
         {
