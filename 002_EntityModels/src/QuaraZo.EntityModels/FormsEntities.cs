@@ -76,7 +76,7 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_tenant_user_mapping>().HasRequired(x => x.cf_tenants).WithMany().HasForeignKey(x => x.tenant_id);
             modelBuilder.Entity<cf_tenant_user_mapping>().HasOptional(x => x.cf_users).WithMany(t => t.cf_tenant_user_mapping).HasForeignKey(x => x.user_id);
             modelBuilder.Entity<cf_theme>().HasOptional(x => x.logo).WithMany().HasForeignKey(x => x.logo_id);
-            modelBuilder.Entity<cf_user_snapshot>().HasOptional(x => x.cf_users).WithMany().HasForeignKey(x => x.user_id);
+            modelBuilder.Entity<cf_user_snapshot>().HasOptional(x => x.cf_users).WithMany(t => t.cf_user_snapshot).HasForeignKey(x => x.user_id);
             modelBuilder.Entity<cf_usergroups_in_role>().HasRequired(x => x.cf_usergroups).WithMany(t => t.cf_usergroups_in_role).HasForeignKey(x => x.group_id);
             modelBuilder.Entity<dashboard>().HasRequired(x => x.cf_business_processes).WithMany(t => t.dashboard).HasForeignKey(x => x.bp_id);
             modelBuilder.Entity<member>().HasOptional(x => x.entity_associated).WithMany().HasForeignKey(x => x.entity_associated_id);

@@ -11,5 +11,7 @@ namespace QuaraZo.EntityModels
         [Key]
         public int id { get; set; }
         public int? subview_id { get; set; }
+        public Guid attributes_grouping_key_guid { get; set; }
+        public string attributes_grouping_name { get; set; }
     }
 }

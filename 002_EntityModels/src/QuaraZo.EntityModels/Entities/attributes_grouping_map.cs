@@ -12,5 +12,6 @@ namespace QuaraZo.EntityModels
         public int id { get; set; }
         public virtual attributes_grouping_key attributes_grouping_key { get; set; }
         public Guid attributes_grouping_key_guid { get; set; }
+        public int attribute_id { get; set; }
     }
 }

@@ -9,6 +9,8 @@ namespace QuaraZo.EntityModels
     public partial class cf_blobcache : IAggregateRoot
     {
         [Key]
-        public int id { get; set; }
+        public string unique_key { get; set; }
+        public int tenant_id { get; set; }
+        public DateTime date_created { get; set; }
     }
 }

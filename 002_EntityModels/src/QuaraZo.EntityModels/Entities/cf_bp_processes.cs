@@ -53,6 +53,7 @@ namespace QuaraZo.EntityModels
         public int? unique_id { get; set; }
         public virtual cf_bp_lfrepo_profiles cf_bp_lfrepo_profiles { get; set; }
         public virtual ICollection<cf_bp_main_instances> cf_bp_main_instances { get; set; }
+        public bool is_autoTriggered { get; set; }
 
         /// <summary>Column is_deleted read and written as a flag.</summary>
         [NotMapped]

@@ -27,5 +27,7 @@ namespace QuaraZo.EntityModels
         public int team_id { get; set; }
         public DateTime task_first_assigned_date { get; set; }
         public virtual team team { get; set; }
+        public byte current_priority { get; set; }
+        public DateTime? due_date { get; set; }
     }
 }

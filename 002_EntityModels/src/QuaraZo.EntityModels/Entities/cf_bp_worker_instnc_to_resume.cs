@@ -34,5 +34,7 @@ namespace QuaraZo.EntityModels
         public int? team_id { get; set; }
         public int worker_instance_id { get; set; }
         public string form_name { get; set; }
+        public DateTime? assign_date { get; set; }
+        public int bp_worker_instance_id { get; set; }
     }
 }

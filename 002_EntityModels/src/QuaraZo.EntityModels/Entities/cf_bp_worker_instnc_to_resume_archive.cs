@@ -13,5 +13,15 @@ namespace QuaraZo.EntityModels
         public virtual cf_bp_worker_instances cf_bp_worker_instances { get; set; }
         public int id { get; set; }
         public string step_name { get; set; }
+        public DateTime archive_date { get; set; }
+        public int archive_reason { get; set; }
+        public virtual cf_user_snapshot archived_by { get; set; }
+        public int bp_worker_instance_id { get; set; }
+        public virtual cf_submissions cf_submissions { get; set; }
+        public byte current_priority { get; set; }
+        public int? draft_id { get; set; }
+        public DateTime? due_date { get; set; }
+        public int? owner_snapshot_id { get; set; }
+        public int status { get; set; }
     }
 }

@@ -69,6 +69,7 @@ namespace QuaraZo.EntityModels
         public string updated_by { get; set; }
         public virtual cf_user_snapshot updater_snapshot { get; set; }
         public int? volume_id { get; set; }
+        public bool IsPublished { get; set; }
 
         /// <summary>Column is_deleted read and written as a flag.</summary>
         [NotMapped]

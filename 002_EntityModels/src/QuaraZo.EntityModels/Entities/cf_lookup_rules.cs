@@ -16,9 +16,9 @@ namespace QuaraZo.EntityModels
 
         [Key]
         public int lookup_rule_id { get; set; }
-        public string IsAutoFillHidden { get; set; }
-        public string IsDisabled { get; set; }
-        public string IsSortAscending { get; set; }
+        public bool IsAutoFillHidden { get; set; }
+        public bool IsDisabled { get; set; }
+        public bool IsSortAscending { get; set; }
         public virtual cf_external_datasources cf_external_datasources { get; set; }
         public virtual ICollection<cf_field_column_mapping> cf_field_column_mapping { get; set; }
         public virtual ICollection<cf_lookup_tokens> cf_lookup_tokens { get; set; }

@@ -13,6 +13,7 @@ namespace QuaraZo.EntityModels
             this.cf_tenant_user_mapping = new HashSet<cf_tenant_user_mapping>();
             this.cf_usergroups = new HashSet<cf_usergroups>();
             this.team_member = new HashSet<team_member>();
+            this.cf_user_snapshot = new HashSet<cf_user_snapshot>();
         }
 
         [Key]
@@ -33,6 +34,7 @@ namespace QuaraZo.EntityModels
         public virtual ICollection<team_member> team_member { get; set; }
         public UserType user_type { get; set; }
         public string username { get; set; }
+        public virtual ICollection<cf_user_snapshot> cf_user_snapshot { get; set; }
 
         /// <summary>Column is_activated read and written as a flag.</summary>
         [NotMapped]

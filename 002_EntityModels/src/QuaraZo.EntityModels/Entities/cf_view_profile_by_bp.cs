@@ -24,5 +24,7 @@ namespace QuaraZo.EntityModels
         public virtual ICollection<report_subview> report_subview { get; set; }
         public Guid unique_id { get; set; }
         public string view_name { get; set; }
+        public string external_url { get; set; }
+        public bool include_archived_inst { get; set; }
     }
 }

@@ -8,7 +8,7 @@ namespace QuaraZo.EntityModels
     [Table("draft_lockout_data")]
     public partial class draft_lockout_data : IAggregateRoot
     {
-        [Key]
-        public int id { get; set; }
+        [Key, DatabaseGenerated(DatabaseGeneratedOption.None)]
+        public int submission_id { get; set; }
     }
 }

@@ -9,6 +9,9 @@ namespace QuaraZo.EntityModels
     public partial class email_approval_to_resume : IAggregateRoot
     {
         [Key]
-        public int id { get; set; }
+        public string resume_id { get; set; }
+        public int action_by { get; set; }
+        public DateTime action_date { get; set; }
+        public string action_name { get; set; }
     }
 }

@@ -8,7 +8,13 @@ namespace QuaraZo.EntityModels
     [Table("list")]
     public partial class list : IAggregateRoot
     {
+        public list()
+        {
+            this.list_option = new HashSet<list_option>();
+        }
+
         [Key]
         public int id { get; set; }
+        public virtual ICollection<list_option> list_option { get; set; }
     }
 }

@@ -10,5 +10,7 @@ namespace QuaraZo.EntityModels
     {
         [Key]
         public int id { get; set; }
+        public int process_id { get; set; }
+        public int step_id { get; set; }
     }
 }

@@ -9,6 +9,7 @@ namespace QuaraZo.EntityModels
     public partial class wfcallback_recovery : IAggregateRoot
     {
         [Key]
-        public int id { get; set; }
+        public Guid unique_id { get; set; }
+        public int submission_id { get; set; }
     }
 }
