@@ -1,5 +1,9 @@
 using QuaraZo.EntityModels;
 
+// The database must be opened before any test starts System.Web (see StandInDatabase); tests running in
+// parallel could start System.Web while it is being opened, so they run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace System.Runtime.CompilerServices
 {
     /// <summary>Lets the compiler emit a module initializer on .NET Framework (the attribute ships with .NET 5+).</summary>

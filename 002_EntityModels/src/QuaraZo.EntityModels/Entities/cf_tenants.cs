@@ -12,7 +12,7 @@ namespace QuaraZo.EntityModels
         public int tenant_id { get; set; }
         public string name { get; set; }
         public string created_by { get; set; }
-        public DateTime date_created { get; set; }
+        public DateTime? date_created { get; set; }
         public string description { get; set; }
     }
 }
