@@ -10,10 +10,11 @@ namespace Tests
     /// <summary>The team repository over the stand-in database: listing by mode, names in use, deletes.</summary>
     public class TeamRepositoryTests
     {
-        private class AppContext : IEntityContext
+        private class AppContext : EntityContext
         {
-            private readonly FormsEntities db = new FormsEntities();
-            public FormsEntities GetPersistenceContext() => db;
+            public AppContext() : base(new FormsEntities())
+            {
+            }
         }
 
         private readonly AppContext app = new AppContext();

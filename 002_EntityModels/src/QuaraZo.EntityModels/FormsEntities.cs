@@ -35,6 +35,31 @@ namespace QuaraZo.EntityModels
             return ((IObjectContextAdapter)this).ObjectContext;
         }
 
+        /// <summary>
+        /// Stops detecting changes on every call into the context, for writing many rows at once.
+        /// </summary>
+        public void DisableAutoChangeTrack()
+        {
+            this.Configuration.AutoDetectChangesEnabled = false;
+        }
+
+        /// <summary>
+        /// Detects the changes made meanwhile and detects them on every call into the context again.
+        /// </summary>
+        public void EnableAutoChangeTrack()
+        {
+            this.ChangeTracker.DetectChanges();
+            this.Configuration.AutoDetectChangesEnabled = true;
+        }
+
+        /// <summary>
+        /// Starts a transaction on the database connection of this context.
+        /// </summary>
+        public DbContextTransaction BeginTransaction()
+        {
+            return this.Database.BeginTransaction();
+        }
+
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
             modelBuilder.Conventions.Remove<PluralizingTableNameConvention>();

@@ -18,6 +18,9 @@ namespace QuaraZo.EntityModels
         DbSet<TEntity> Set<TEntity>() where TEntity : class;
         int SaveChanges();
         ObjectContext ConvertToObjectContext();
+        void DisableAutoChangeTrack();
+        void EnableAutoChangeTrack();
+        DbContextTransaction BeginTransaction();
 
         DbSet<attributes_grouping_key> attributes_grouping_key { get; set; }
         DbSet<attributes_grouping_map> attributes_grouping_map { get; set; }

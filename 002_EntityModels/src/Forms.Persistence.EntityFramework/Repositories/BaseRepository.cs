@@ -24,23 +24,8 @@ namespace Forms.Persistence.EntityFramework.Repositories
         }
 
         /// <summary>Over a database context that the caller opened (and disposes) itself.</summary>
-        protected BaseRepository(FormsEntities context) : this(new OwnContext(context))
+        protected BaseRepository(FormsEntities context) : this(new EntityContext(context))
         {
-        }
-
-        private class OwnContext : IEntityContext
-        {
-            private readonly FormsEntities _context;
-
-            public OwnContext(FormsEntities context)
-            {
-                _context = context;
-            }
-
-            public FormsEntities GetPersistenceContext()
-            {
-                return _context;
-            }
         }
 
         /// <summary>The database context of the application context.</summary>

@@ -1,0 +1,179 @@
+using System;
+using System.Data.Entity.Core.Objects;
+using System.Data.Entity.Infrastructure;
+using System.Linq;
+using Forms.Persistence.EntityFramework.Repositories;
+using QuaraZo.EntityModels.Repositories;
+
+namespace QuaraZo.EntityModels
+{
+    /// <summary>
+    /// The application context the web application's and the services' contexts build on: it opens the forms
+    /// database (<see cref="LFFormsEntities"/>) on first use, or works over a database context it is given,
+    /// saves its changes, and makes the repositories over itself on first use.
+    /// </summary>
+    public class EntityContext : IEntityContext, IUnitOfWork, IDisposable
+    {
+        /// <summary>The database context of this application context; null until first used.</summary>
+        protected IFormsEntities _dbContext;
+
+        /// <summary>Whether this context opened <see cref="_dbContext"/> itself, and so disposes it.</summary>
+        private bool _ownsDbContext;
+
+        public EntityContext()
+        {
+        }
+
+        /// <summary>
+        /// An application context over a database context that the caller opened and disposes.
+        /// </summary>
+        public EntityContext(IFormsEntities dbContext)
+        {
+            _dbContext = dbContext;
+        }
+
+        public virtual FormsEntities GetPersistenceContext()
+        {
+            if (_dbContext == null)
+            {
+                InitializePersistenceContext();
+            }
+            return (FormsEntities)_dbContext;
+        }
+
+        public virtual void InitializePersistenceContext()
+        {
+            ClearPersistenceContext();
+            _dbContext = new LFFormsEntities();
+            _ownsDbContext = true;
+        }
+
+        public virtual void ClearPersistenceContext()
+        {
+            if (_dbContext != null && _ownsDbContext)
+            {
+                _dbContext.Dispose();
+            }
+            _dbContext = null;
+            _ownsDbContext = false;
+            ClearRepositories();
+        }
+
+        public void Commit()
+        {
+            if (_dbContext != null)
+            {
+                _dbContext.SaveChanges();
+            }
+        }
+
+        public void Commit(int retries)
+        {
+            while (true)
+            {
+                try
+                {
+                    Commit();
+                    return;
+                }
+                catch (DbUpdateConcurrencyException ex)
+                {
+                    if (retries-- <= 0)
+                    {
+                        throw;
+                    }
+                    foreach (var entry in ex.Entries)
+                    {
+                        entry.Reload();
+                    }
+                }
+            }
+        }
+
+        public bool TryCommit()
+        {
+            return TryCommit<object>(null);
+        }
+
+        public bool TryCommit<T>(T modelToRefresh)
+        {
+            try
+            {
+                Commit();
+                return true;
+            }
+            catch (DbUpdateConcurrencyException ex)
+            {
+                foreach (var entry in ex.Entries)
+                {
+                    entry.Reload();
+                }
+                object model = modelToRefresh;
+                if (model != null && !(model is ValueType) && GetPersistenceContext().ChangeTracker.Entries().Any(e => e.Entity == model))
+                {
+                    GetPersistenceContext().ConvertToObjectContext().Refresh(RefreshMode.StoreWins, model);
+                }
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Loads the named navigation property (a reference or a collection) of an entity of this context.
+        /// </summary>
+        public void ForceLoadNavigationProperty<T>(T entity, string navigationProperty) where T : class
+        {
+            var entry = GetPersistenceContext().Entry(entity);
+            if (entry.Member(navigationProperty) is System.Data.Entity.Infrastructure.DbCollectionEntry)
+            {
+                entry.Collection(navigationProperty).Load();
+            }
+            else
+            {
+                entry.Reference(navigationProperty).Load();
+            }
+        }
+
+        #region Repositories
+
+        private IFormRepository _FormRepository;
+        public IFormRepository FormRepository { get { return _FormRepository ?? (_FormRepository = new FormRepository(this)); } }
+
+        private ILandingRepository _LandingRepository;
+        public ILandingRepository LandingRepository { get { return _LandingRepository ?? (_LandingRepository = new LandingRepository(this)); } }
+
+        private ILookUpRuleRepository _LookUpRuleRepository;
+        public ILookUpRuleRepository LookUpRuleRepository { get { return _LookUpRuleRepository ?? (_LookUpRuleRepository = new LookUpRuleRepository(this)); } }
+
+        private IMemberRepository _MemberRepository;
+        public IMemberRepository MemberRepository { get { return _MemberRepository ?? (_MemberRepository = new MemberRepository(this)); } }
+
+        private ISubmissionRepository _SubmissionRepository;
+        public ISubmissionRepository SubmissionRepository { get { return _SubmissionRepository ?? (_SubmissionRepository = new SubmissionRepository(this)); } }
+
+        private ITenantRepository _TenantRepository;
+        public ITenantRepository TenantRepository { get { return _TenantRepository ?? (_TenantRepository = new TenantRepository(this)); } }
+
+        private IThemeRepository _ThemeRepository;
+        public IThemeRepository ThemeRepository { get { return _ThemeRepository ?? (_ThemeRepository = new ThemeRepository(this)); } }
+
+        /// <summary>The repositories work over the database context: a new one gets new repositories.</summary>
+        private void ClearRepositories()
+        {
+            _FormRepository = null;
+            _LandingRepository = null;
+            _LookUpRuleRepository = null;
+            _MemberRepository = null;
+            _SubmissionRepository = null;
+            _TenantRepository = null;
+            _ThemeRepository = null;
+        }
+
+        #endregion
+
+        public void Dispose()
+        {
+            ClearPersistenceContext();
+            GC.SuppressFinalize(this);
+        }
+    }
+}
