@@ -1,5 +1,9 @@
 namespace QuaraZo.EntityModels
 {
+    using System;
+    using System.Collections.Concurrent;
+    using System.Configuration;
+    using System.Data.Common;
     using System.Data.Entity;
     using System.Data.Entity.Core.Objects;
     using System.Data.Entity.Infrastructure;
@@ -20,11 +24,36 @@ namespace QuaraZo.EntityModels
         }
 
         /// <summary>
-        /// Opens the database of the given connection string (or name of one in the configuration).
+        /// Opens the database of the given connection string (or name of one in the configuration) through the
+        /// provider that the configuration names for it: a plain connection string goes through the provider of
+        /// the configuration's FormsEntities connection string (SQL Server where it names none).
         /// </summary>
         public FormsEntities(string nameOrConnectionString)
-            : base(nameOrConnectionString)
+            : base(Connect(nameOrConnectionString), true)
         {
+        }
+
+        /// <summary>Each configured connection string with its provider, once read.</summary>
+        private static readonly ConcurrentDictionary<string, Tuple<DbProviderFactory, string>> Configured = new ConcurrentDictionary<string, Tuple<DbProviderFactory, string>>();
+
+        private static DbConnection Connect(string nameOrConnectionString)
+        {
+            string name = nameOrConnectionString.StartsWith("name=", StringComparison.OrdinalIgnoreCase)
+                ? nameOrConnectionString.Substring(5).Trim()
+                : (nameOrConnectionString.Contains("=") ? null : nameOrConnectionString);
+            Tuple<DbProviderFactory, string> configured = Configured.GetOrAdd(name ?? "FormsEntities", n =>
+            {
+                ConnectionStringSettings settings = ConfigurationManager.ConnectionStrings[n];
+                if (settings == null && name != null)
+                {
+                    throw new ConfigurationErrorsException("The connection string '" + n + "' is not in the configuration.");
+                }
+                return Tuple.Create(DbProviderFactories.GetFactory(settings == null || string.IsNullOrEmpty(settings.ProviderName)
+                    ? "System.Data.SqlClient" : settings.ProviderName), settings == null ? null : settings.ConnectionString);
+            });
+            DbConnection connection = configured.Item1.CreateConnection();
+            connection.ConnectionString = name != null ? configured.Item2 : nameOrConnectionString;
+            return connection;
         }
 
         /// <summary>
