@@ -16,7 +16,8 @@ namespace System.Runtime.CompilerServices
 namespace Tests
 {
     /// <summary>
-    /// Opens the forms database (the SQL Server stand-in that App.config registers) when the tests load,
+    /// Opens the forms database (the SQL Server stand-in that App.config registers), as FormsEntities and as
+    /// LFFormsEntities (which reads its connection string once), when the tests load,
     /// before any test starts System.Web: System.Web swaps the configuration system, after which the
     /// provider and the connection string of App.config could no longer be read.
     /// </summary>
@@ -26,6 +27,10 @@ namespace Tests
         internal static void Open()
         {
             using (var db = new FormsEntities())
+            {
+                db.Database.Initialize(false);
+            }
+            using (var db = new LFFormsEntities())
             {
                 db.Database.Initialize(false);
             }

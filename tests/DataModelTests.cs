@@ -1,0 +1,77 @@
+using System;
+using System.Linq;
+using QuaraZo.EntityModels;
+using QuaraZo.EntityModels.Factories;
+using QuaraZo.EntityModels.QueryObjects;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The data model over the forms database that LFFormsEntities opens (the stand-in, as App.config says):
+    /// rows created, read through a query object with a filter over a navigation, updated and deleted.
+    /// </summary>
+    public class DataModelTests
+    {
+        private readonly string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        private static team_member[] Members(string teamName)
+        {
+            using (var db = new LFFormsEntities())
+            using (var app = new EntityContext(db))
+            {
+                return new QueryObject<team_member>()
+                    .DoQuery(m => m.team.name == teamName && m.leave_date == null, new[] { "team", "cf_users" }, app)
+                    .ToArray();
+            }
+        }
+
+        [Fact]
+        public void RowsAreCreatedReadThroughANavigationUpdatedAndDeleted()
+        {
+            using (var db = new LFFormsEntities())
+            using (var app = new EntityContext(db))
+            {
+                var now = DateTime.UtcNow;
+                var tenant = new cf_tenants { name = "tenant " + tag };
+                var user = new cf_users { username = "manager" + tag, sid = "S-" + tag, is_activated = 1 };
+                var team = new team { name = "team " + tag, cf_tenants = tenant, date_created = now, date_updated = now };
+                var member = new TeamMemberFactory().Instance.CreateTemplateByType(DefaultTeamMemberTypes.Manager);
+                member.team = team;
+                member.cf_users = user;
+                member.join_date = now;
+                member.date_updated = now;
+                app.GetPersistenceContext().team_member.Add(member);
+                app.Commit();
+                Assert.NotEqual(0, member.id);
+            }
+
+            var read = Members("team " + tag).Single();
+            Assert.Equal("manager" + tag, read.cf_users.username);
+            Assert.Equal(TeamMemberRights.Manager, read.member_rights);
+            Assert.True(read.admin_rights.HasFlag(TeamAdminRights.AssignTask));
+            Assert.Empty(Members("team of nobody " + tag));
+
+            using (var db = new LFFormsEntities())
+            using (var app = new EntityContext(db))
+            {
+                var member = db.team_member.Single(m => m.id == read.id);
+                member.admin_rights = TeamAdminRights.None;
+                member.leave_date = DateTime.UtcNow;
+                app.Commit();
+            }
+            Assert.Empty(Members("team " + tag));
+
+            using (var db = new LFFormsEntities())
+            using (var app = new EntityContext(db))
+            {
+                var member = db.team_member.Single(m => m.id == read.id);
+                Assert.Equal(TeamAdminRights.None, member.admin_rights);
+                db.team_member.Remove(member);
+                app.Commit();
+                Assert.False(db.team_member.Any(m => m.id == read.id));
+                Assert.True(db.team.Any(t => t.name == "team " + tag));
+            }
+        }
+    }
+}
