@@ -1,5 +1,8 @@
 using QuaraZo.EntityModels;
 
+// One test at a time: the database is opened once, before any test starts System.Web (see below).
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace System.Runtime.CompilerServices
 {
     /// <summary>Lets the compiler emit a module initializer on .NET Framework (the attribute ships with .NET 5+).</summary>
