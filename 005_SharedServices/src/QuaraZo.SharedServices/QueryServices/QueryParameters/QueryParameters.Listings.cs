@@ -1,0 +1,179 @@
+using System;
+
+namespace QuaraZo.SharedServices.QueryServices.QueryParameters
+{
+
+    public enum UserListingMode
+    {
+        ALL = -1,
+        NONE = 0
+    }
+
+
+    [Flags]
+    public enum InstanceCategory
+    {
+        RUNNING = 0x01,
+        COMPLETED = 0x02,
+        CANCELLED = 0x04,
+        TERMINATED = 0x8,
+        ARCHIVED = 0x10,
+        ALL = RUNNING | COMPLETED | CANCELLED | TERMINATED // all cats, excluding null cat (Instances)
+    }
+
+    public enum InstanceListingMode
+    {
+        ALL = -1,
+        NONE = 0
+    }
+
+    public enum InstanceSummaryListingMode
+    {
+        None = 0,
+        ALL = 1
+    }
+
+    public enum WorkerInstanceListingMode
+    {
+        ALL = -1,
+        NONE = 0,
+        UNASSIGNED = 0x01
+    }
+
+    public enum WorkerResumeListingMode
+    {
+        ALL = -1,
+        NONE = 0
+    }
+
+    [Flags]
+    public enum WorkerInstanceHistoryListingMode
+    {
+        ALL = -1,
+        NONE = 0,
+        RUNNING = 0x0001,
+        COMPLETE = 0x0002,
+        TERMINATED = 0x0004,
+        SUSPENDED = 0x0008,
+        INTERRUPTED = 0x0010
+    }
+
+
+    public enum StepListingMode
+    {
+        ALL = -1,
+        NONE = 0,
+        UNASSIGNED = 0x01
+    }
+
+    public enum TransitionListingMode
+    {
+        NONE = 0,
+        ALL = 1,
+        UNASSIGNED = 2
+    }
+
+    public enum VariableListingMode
+    {
+        ALL = -1,
+        NONE = 0
+    }
+
+    public enum DataListingMode
+    {
+        ALL = -1,
+        NONE = 0,
+        Variable = 0x01,
+        Instance = 0x02,
+        Submission = 0x04,
+        NullVariable = 0x08
+    }
+
+    public enum FieldListingMode
+    {
+        ALL = -1,
+        NONE = 0
+    }
+
+    public enum FormListingMode
+    {
+        ALL = -1,
+        NONE = 0
+    }
+
+    public enum AttributeListingMode
+    {
+        ALL = -1,
+        NONE = 0,
+        UNASSIGNED = 0x01,
+        ASSIGNED = 0x02
+    }
+
+    public enum BPAccessRight
+    {
+        ALL = 0,
+        ADMIN = 1,
+        DATA_ADMIN = 2,
+        SUBMITTER = 3
+    }
+
+    public enum BPIsActivatedFilter
+    {
+        BOTH = 0,
+        TRUE = 1,
+        FALSE = 2
+    }
+
+    [Flags]
+    public enum BusinessProcessCategory
+    {
+        ALL = -1,
+        PUBLISHED = 0x01,
+        NONPUBLISHED = 0x02,
+        FAVORITE = 0x04,
+        NONFAVORITE = 0x08,
+        FAVORITEPUBLISHED = FAVORITE | PUBLISHED
+    }
+
+    public enum DraftListingMode
+    {
+        ALL = -1,
+        NONE = 0,
+        UNASSIGNED = 0x01
+    }
+
+    public enum FieldRuleListingMode
+    {
+        All = -1,
+        NONE = 0
+    }
+
+    public enum ProcessListingMode
+    {
+        ALL = -1,
+        NONE = 0,
+        TOPLEVEL = 0x01
+    }
+
+    public enum RoutingObjectListingMode
+    {
+        ALL = -1,
+        NONE = 0,
+        STEP = 0x01,
+        TRANSITION = 0x02
+    }
+
+    public enum SubmissionListingMode
+    {
+        ALL = -1,
+        NONE = 0,
+        UNASSIGNED = 0x01
+    }
+
+    public enum TotalCountListingMode
+    {
+        Hide = 0,
+        Show = 1
+    }
+
+}
