@@ -1,0 +1,6 @@
+// The query-service base types (IFieldsSelector, DCFieldsSelectorBase, IApiQueryParameters, IApiQueryServices,
+// IWebApiContext, the query parameters ...) that the web application's query services in
+// E_Forms.WebApi.Version1.QueryServices name without qualification live in part 005 under
+// QuaraZo.SharedServices.QueryServices, the namespace of the shared query services.
+global using QuaraZo.SharedServices.QueryServices;
+global using QuaraZo.SharedServices.QueryServices.QueryParameters;
