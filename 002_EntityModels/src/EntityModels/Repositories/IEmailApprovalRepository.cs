@@ -1,5 +1,3 @@
-using QuaraZo.EntityModels.Context;
-using QuaraZo.Utilities;
 
 namespace QuaraZo.EntityModels.Repositories
 {
