@@ -14,11 +14,13 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
 
         public TeamListingMode TeamMode { get; set; }
 
+        /// <summary>Fields of the teams of each user; when the parameters were not given team fields (the users
+        /// listed inside a team), the teams are named by their id and name only.</summary>
         public ITeamQueryParameters TeamQueryParameters
         {
             get
             {
-                return _TeamQueryParameters;
+                return _TeamQueryParameters ?? (_TeamQueryParameters = new TeamQueryParameters("id,name", "", "", ""));
             }
         }
 
