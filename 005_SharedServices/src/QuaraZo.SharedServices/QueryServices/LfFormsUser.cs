@@ -1,4 +1,5 @@
 using System;
+using Forms.Persistence.EntityFramework.Repositories;
 using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
 
@@ -39,7 +40,7 @@ namespace QuaraZo.SharedServices.QueryServices
             {
                 return null;
             }
-            return AppContext.UserRepository.GetSingleUserBySid(SID);
+            return new UserRepository(AppContext).GetSingleUserBySid(SID);
         }
 
         public void SetTimeZone(TimeZoneInfo tz)
@@ -55,7 +56,7 @@ namespace QuaraZo.SharedServices.QueryServices
                 {
                     throw new ArgumentNullException("appContext");
                 }
-                _TimeZone = TimeZoneInfo.FindSystemTimeZoneById(AppContext.UserRepository.TryGetTimeZoneBySID(SID));
+                _TimeZone = TimeZoneInfo.FindSystemTimeZoneById(new UserRepository(AppContext).TryGetTimeZoneBySID(SID));
             }
             return _TimeZone;
         }
