@@ -1,29 +1,61 @@
+using System.Data.Common;
+using System.Data.Entity;
+using System.Data.Entity.Infrastructure;
 using QuaraZo.EntityModels;
-
-namespace System.Runtime.CompilerServices
-{
-    /// <summary>Lets the compiler emit a module initializer on .NET Framework (the attribute ships with .NET 5+).</summary>
-    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
-    internal sealed class ModuleInitializerAttribute : Attribute
-    {
-    }
-}
+using SqlServerStandIn;
 
 namespace Tests
 {
     /// <summary>
-    /// Opens the forms database (the SQL Server stand-in that App.config registers) when the tests load,
-    /// before any test starts System.Web: System.Web swaps the configuration system, after which the
-    /// provider and the connection string of App.config could no longer be read.
+    /// The forms database of the tests: the SQL Server stand-in that App.config registers. The same registration
+    /// is also made in code, and the database is opened by its connection string rather than by its name in
+    /// App.config, because a test that starts System.Web swaps the configuration system of the process, after
+    /// which App.config can no longer be read.
     /// </summary>
     internal static class StandInDatabase
     {
-        [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void Open()
+        private class Configuration : DbConfiguration
         {
-            using (var db = new FormsEntities())
+            public Configuration()
             {
-                db.Database.Initialize(false);
+                SetProviderFactory("SqlServerStandIn", StandInProviderFactory.Instance);
+                SetProviderServices("SqlServerStandIn", StandInProviderServices.Instance);
+                SetDefaultConnectionFactory(new ConnectionFactory());
+            }
+        }
+
+        private class ConnectionFactory : IDbConnectionFactory
+        {
+            public DbConnection CreateConnection(string connectionString)
+            {
+                var connection = StandInProviderFactory.Instance.CreateConnection();
+                connection.ConnectionString = connectionString;
+                return connection;
+            }
+        }
+
+        /// <summary>The connection string of App.config's FormsEntities.</summary>
+        public const string ConnectionString = "Data Source=Forms";
+
+        /// <summary>A new context over the forms database.</summary>
+        public static FormsEntities Context()
+        {
+            Open();
+            return new FormsEntities(ConnectionString);
+        }
+
+        private static readonly object Lock = new object();
+        private static bool opened;
+
+        public static void Open()
+        {
+            lock (Lock)
+            {
+                if (!opened)
+                {
+                    DbConfiguration.SetConfiguration(new Configuration());
+                    opened = true;
+                }
             }
         }
     }

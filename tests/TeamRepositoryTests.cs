@@ -12,7 +12,7 @@ namespace Tests
     {
         private class AppContext : IEntityContext
         {
-            private readonly FormsEntities db = new FormsEntities();
+            private readonly FormsEntities db = StandInDatabase.Context();
             public FormsEntities GetPersistenceContext() => db;
         }
 
@@ -91,7 +91,7 @@ namespace Tests
 
             Assert.False(repo.IsTeamNameUsed("sales" + tag));
             Assert.Null(repo.GetFirstTeamByName("sales" + tag));
-            using (var fresh = new FormsEntities())
+            using (var fresh = StandInDatabase.Context())
             {
                 var stored = fresh.team.Single(x => x.id == t.id);
                 Assert.True(stored.is_deleted);
