@@ -1,0 +1,41 @@
+using Forms.Persistence.EntityFramework.Repositories;
+using QuaraZo.EntityModels;
+using QuaraZo.EntityModels.Repositories;
+using SimpleInjector;
+using SimpleInjector.Integration.WebApi;
+
+namespace E_Forms
+{
+    /// <summary>
+    /// The dependency container of the web application: made once, with the services every request may ask for.
+    /// </summary>
+    public static class DependencyInjectionHelper
+    {
+        public static Container Container { get; private set; }
+
+        /// <summary>Makes the container; what it registers as scoped lives as long as one Web API request.</summary>
+        public static void CreateContainer()
+        {
+            Container = new Container();
+            Container.Options.DefaultScopedLifestyle = new WebApiRequestLifestyle();
+        }
+
+        /// <summary>
+        /// Registers the repositories, each over the application context (IEntityContext) of the request.
+        /// </summary>
+        public static void RegisterBaseServices(Container container)
+        {
+            container.Register<ITeamRepository>(() => new TeamRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<ISignalRepository>(() => new SignalRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<ICustomErrorEventRepository>(() => new CustomErrorEventRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<ILandingRepository>(() => new LandingRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<ILogoRepository>(() => new LogoRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IMainInstanceRepository>(() => new MainInstanceRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<ISTLTokenRepository>(() => new STLTokenRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IMemberRepository>(() => new MemberRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IFormRepository>(() => new FormRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IThemeRepository>(() => new ThemeRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IVarEntityRepository>(() => new VarEntityRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+        }
+    }
+}
