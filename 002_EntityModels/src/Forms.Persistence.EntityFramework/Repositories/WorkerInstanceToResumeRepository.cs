@@ -60,7 +60,7 @@ namespace Forms.Persistence.EntityFramework.Repositories
             var archive = new cf_bp_worker_instnc_to_resume_archive
             {
                 resume_id = resume.resume_id,
-                bp_worker_instance_id = resume.bp_worker_instance_id,
+                cf_bp_worker_instances = resume.cf_bp_worker_instances,
                 step_name = resume.step_name,
                 status = resume.status,
                 due_date = resume.due_date,
@@ -86,7 +86,7 @@ namespace Forms.Persistence.EntityFramework.Repositories
             var resume = Find(resumeId);
             if (resume == null)
             {
-                throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.ResumeIdNotFound, resumeId);
+                throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.WorkerResumeNotFound, resumeId);
             }
             if (!CheckAuthority(resume, userId))
             {
