@@ -11,19 +11,13 @@ namespace Tests
     /// <summary>The web application's container hands out the repositories over the request's application context.</summary>
     public class DependencyInjectionHelperTests
     {
-        private class AppContext : IEntityContext
-        {
-            private readonly FormsEntities db = StandInDatabase.Context();
-            public FormsEntities GetPersistenceContext() => db;
-        }
-
         [Fact]
         public void RepositoriesComeOverTheApplicationContextOfTheRequest()
         {
             DependencyInjectionHelper.CreateContainer();
             var container = DependencyInjectionHelper.Container;
             DependencyInjectionHelper.RegisterBaseServices(container);
-            container.Register<IEntityContext>(() => new AppContext(), Lifestyle.Scoped);
+            container.Register<IEntityContext>(() => new TestAppContext(), Lifestyle.Scoped);
 
             using (container.BeginExecutionContextScope())
             {

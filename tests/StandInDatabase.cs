@@ -6,6 +6,13 @@ using SqlServerStandIn;
 
 namespace Tests
 {
+    /// <summary>An application context over its own context of the forms database (the stand-in).</summary>
+    internal class TestAppContext : IEntityContext
+    {
+        private readonly FormsEntities db = StandInDatabase.Context();
+        public FormsEntities GetPersistenceContext() => db;
+    }
+
     /// <summary>
     /// The forms database of the tests: the SQL Server stand-in that App.config registers. The same registration
     /// is also made in code, and the database is opened by its connection string rather than by its name in

@@ -10,13 +10,7 @@ namespace Tests
     /// <summary>The team repository over the stand-in database: listing by mode, names in use, deletes.</summary>
     public class TeamRepositoryTests
     {
-        private class AppContext : IEntityContext
-        {
-            private readonly FormsEntities db = StandInDatabase.Context();
-            public FormsEntities GetPersistenceContext() => db;
-        }
-
-        private readonly AppContext app = new AppContext();
+        private readonly TestAppContext app = new TestAppContext();
         private readonly string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
         private readonly cf_tenants tenant;
 
