@@ -16,7 +16,7 @@ namespace Tests
 
         public TeamRepositoryTests()
         {
-            tenant = new cf_tenants { name = "tenant " + tag };
+            tenant = new cf_tenants { name = "tenant " + tag, date_created = DateTime.UtcNow };
             app.GetPersistenceContext().cf_tenants.Add(tenant);
         }
 

@@ -1,6 +1,8 @@
 using Forms.Persistence.EntityFramework.Repositories;
+using Forms.Persistence.EntityFramework.Repositories.Variables;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Repositories;
+using QuaraZo.EntityModels.Repositories.Variables;
 using SimpleInjector;
 using SimpleInjector.Integration.WebApi;
 
@@ -36,6 +38,21 @@ namespace E_Forms
             container.Register<IFormRepository>(() => new FormRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
             container.Register<IThemeRepository>(() => new ThemeRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
             container.Register<IVarEntityRepository>(() => new VarEntityRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<ICacheRepository>(() => new CacheRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IDraftLockoutRepository>(() => new DraftLockoutRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IEmailApprovalRepository>(() => new EmailApprovalRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IFileRepository>(() => new FileRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IListRepository>(() => new ListRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<ILookUpRuleRepository>(() => new LookUpRuleRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IRoundRobinRepository>(() => new RoundRobinRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<ISubmissionRecoveryRepository>(() => new SubmissionRecoveryRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<ISubmissionRepository>(() => new SubmissionRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<ITenantRepository>(() => new TenantRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IViewRepository>(() => new ViewRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IWorkerInstanceToResumeRepository>(() => new WorkerInstanceToResumeRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IWorkerInstanceToResumeArchiveRepository>(() => new WorkerInstanceToResumeArchiveRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IWorkflowRecoveryRepository>(() => new WorkflowRecoveryRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IDatasetRepository>(() => new DatasetRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
         }
     }
 }

@@ -1,6 +1,7 @@
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Repositories;
 using System;
+using System.Linq;
 
 namespace Forms.Persistence.EntityFramework.Repositories
 {
@@ -13,12 +14,12 @@ namespace Forms.Persistence.EntityFramework.Repositories
         {
         }
 
-        /// <summary>Adds the record of the task unless it is there already.</summary>
+        /// <summary>Adds the record of the task (no action taken yet) unless it is there already.</summary>
         public void CreateIfNotFound(string resumeId)
         {
             if (Find(resumeId) == null)
             {
-                Set.Add(new email_approval_to_resume { resume_id = resumeId });
+                Set.Add(new email_approval_to_resume { resume_id = resumeId, action_date = DateTime.UtcNow });
             }
         }
 
@@ -28,8 +29,8 @@ namespace Forms.Persistence.EntityFramework.Repositories
             var record = Find(resumeId);
             if (record == null)
             {
-                record = new email_approval_to_resume { resume_id = resumeId };
-                Set.Add(record);
+                CreateIfNotFound(resumeId);
+                record = Set.Local.First(r => r.resume_id == resumeId);
             }
             record.action_name = action;
             record.action_by = userId;
