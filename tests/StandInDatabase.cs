@@ -4,6 +4,9 @@ using System.Data.Entity.Infrastructure;
 using QuaraZo.EntityModels;
 using SqlServerStandIn;
 
+// One test at a time: no test starts System.Web while another opens the database.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>An application context over its own context of the forms database (the stand-in).</summary>
