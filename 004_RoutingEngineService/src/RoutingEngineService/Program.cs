@@ -2,20 +2,44 @@ using System;
 using System.Collections.Generic;
 using System.ServiceModel;
 using System.Threading;
+using FormsModel.SharedContracts.Base;
 
 namespace QuaraZo.Routing
 {
     /// <summary>
-    /// The routing engine service's start: opens the WCF service hosts that this part defines (their
-    /// endpoints are on localhost in App.config) and runs until Enter, Ctrl+C or the end of its input.
+    /// The routing engine service's start: starts the background jobs (timers, threads) that this part holds, opens
+    /// the WCF service hosts that it defines (their endpoints are on localhost in App.config) and runs until Enter,
+    /// Ctrl+C or the end of its input; then it closes the hosts and stops the jobs in reverse order.
     /// </summary>
     public static class Program
     {
         /// <summary>The WCF services the routing engine hosts.</summary>
         private static readonly Type[] WcfServices = { };
 
+        /// <summary>The jobs that start and stop themselves, in the order they start.</summary>
+        private static IEnumerable<ISelfManagedService> SelfManagedServices()
+        {
+            yield break;
+        }
+
         public static int Main(string[] args)
         {
+            object[] serviceArgs = args;
+            var started = new List<ISelfManagedService>();
+            foreach (ISelfManagedService job in SelfManagedServices())
+            {
+                try
+                {
+                    job.ServiceStart(serviceArgs);
+                    started.Add(job);
+                    Console.WriteLine("{0} started", job.GetType().Name);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("{0} did not start: {1}", job.GetType().Name, ex.Message);
+                }
+            }
+
             var hosts = new List<ServiceHost>();
             foreach (Type service in WcfServices)
             {
@@ -35,6 +59,18 @@ namespace QuaraZo.Routing
             stop.WaitOne();
 
             hosts.ForEach(host => host.Close());
+            started.Reverse();
+            foreach (ISelfManagedService job in started)
+            {
+                try
+                {
+                    job.ServiceStop();
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("{0} did not stop cleanly: {1}", job.GetType().Name, ex.Message);
+                }
+            }
             Console.WriteLine("Routing engine service stopped.");
             return 0;
         }

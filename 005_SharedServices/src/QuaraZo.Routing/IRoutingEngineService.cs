@@ -1,0 +1,25 @@
+using System.ServiceModel;
+using QuaraZo.DataObjects;
+
+namespace QuaraZo.Routing
+{
+    /// <summary>
+    /// The routing engine service's WCF contract: the web application starts routing of a submission through it
+    /// (waiting for the answer or not), cancels process instances and asks whether the engine can work.
+    /// </summary>
+    [ServiceContract]
+    public interface IRoutingEngineService
+    {
+        [OperationContract]
+        void CancelProcessInstance(int[] bpInstanceIdList);
+
+        [OperationContract]
+        RoutingResponseParameters StartRouting_Sync(RoutingRequestParameters requestParameters);
+
+        [OperationContract(IsOneWay = true)]
+        void StartRouting_Async(RoutingRequestParameters requestParameters);
+
+        [OperationContract]
+        bool IsInGoodCondition(bool isDemo);
+    }
+}
