@@ -1,0 +1,126 @@
+using System;
+using System.ServiceModel;
+using QuaraZo.CommonUtils;
+using QuaraZo.DataObjects;
+using QuaraZo.EntityModels;
+
+namespace QuaraZo.Routing
+{
+    /// <summary>
+    /// The routing engine's WCF service: routes a submission (waiting for the answer or in the background), cancels
+    /// process instances and tells whether the engine can work. Each call gets its own RoutingEngineAppContext
+    /// (<see cref="RoutingEngineAppContextBehaviorAttribute"/>).
+    /// </summary>
+    [RoutingEngineAppContextBehavior]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    public class RoutingEngineService : IRoutingEngineService
+    {
+        public RoutingResponseParameters StartRouting_Sync(RoutingRequestParameters requestParameters)
+        {
+            RoutingEngineThrottler.StartNewSubmission();
+            if (RoutingEngineThrottler.IsRoutingEngineDisabled)
+            {
+                return new RoutingResponseParameters { WaitForLater = true };
+            }
+            RoutingEngineAppContext.Current.IsSyncTrigger = true;
+            Route(RoutingEngineAppContext.Current, requestParameters);
+            return RoutingEngineAppContext.Current.RoutingResponse ?? new RoutingResponseParameters { ActionSuccess = true };
+        }
+
+        public void StartRouting_Async(RoutingRequestParameters requestParameters)
+        {
+            StartRouting_Async(requestParameters, RoutingMode.Normal);
+        }
+
+        /// <summary>
+        /// Routes the request on a thread of its own with a context of its own; the throttler counts it while it runs.
+        /// </summary>
+        public void StartRouting_Async(RoutingRequestParameters requestParameters, RoutingMode routingMode)
+        {
+            if (routingMode == RoutingMode.Normal)
+            {
+                RoutingEngineThrottler.StartNewSubmission();
+            }
+            RoutingEngineThrottler.AddAsyncWorkingOnCount();
+            FormsTaskFactory.StartNew<RoutingEngineAppContext>(() =>
+            {
+                try
+                {
+                    Route(RoutingEngineAppContext.Current, requestParameters);
+                }
+                catch (Exception ex)
+                {
+                    FormsLoggingService.Current.HandleError(RoutingEngineAppContext.Current, ex);
+                }
+                finally
+                {
+                    RoutingEngineThrottler.DecrementAsyncWorkingOnCount();
+                    RoutingEngineAppContext.Current.ClearPersistenceContext();
+                    RoutingEngineAppContext.Current.Detach();
+                }
+            }, false);
+        }
+
+        public void CancelProcessInstance(int[] bpInstanceIdList)
+        {
+            RoutingEngineAppContext context = RoutingEngineAppContext.Current;
+            cf_users systemUser = cf_users.GetSingleUserById(context, BuiltInUsers.SYSTEM);
+            foreach (int bpInstanceId in bpInstanceIdList)
+            {
+                try
+                {
+                    RoutingMainProcessInstance instance = new RoutingMainProcessInstance();
+                    instance._AppContext = context;
+                    instance.MainProcessInstanceId = bpInstanceId;
+                    instance.CancelProcessInstance(systemUser, BPInstanceCancelMode.Terminate);
+                }
+                catch (Exception ex)
+                {
+                    FormsLoggingService.Current.HandleError(context, ex);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Whether the engine can take routing requests: its database answers and the throttler has not stopped it.
+        /// </summary>
+        public bool IsInGoodCondition(bool isDemo)
+        {
+            return RoutingEngineAppContext.Current.CheckDbConnection() && !RoutingEngineThrottler.IsRoutingEngineDisabled;
+        }
+
+        /// <summary>
+        /// Starts a new instance of the request's process (no worker instance given) or resumes the worker instance
+        /// with the request's action.
+        /// </summary>
+        private static void Route(RoutingEngineAppContext context, RoutingRequestParameters request)
+        {
+            context.Initiate(request);
+            if (!string.IsNullOrEmpty(request.FormsHost))
+            {
+                context.FormsHost = request.FormsHost;
+            }
+            RoutingDispatcher dispatcher = new RoutingDispatcher();
+            if (request.ProcessWorkerInstanceId == 0)
+            {
+                dispatcher.RunProcess(request.CurrentStepId, 0, request.ProcessId, 0, request.ProcessDataSet,
+                    request.MainProcessInstanceId, 0, request.LastSubmissionId);
+            }
+            else
+            {
+                dispatcher.RunProcess(request.CurrentStepId, request.ProcessWorkerInstanceId, 0, request.ProcessDataSet,
+                    request.MainProcessInstanceId, request.LastSubmissionId, false, null, null,
+                    request.ActionType == ActionType.None ? ActionType.Normal : request.ActionType, request.ActionComment);
+            }
+        }
+    }
+
+    /// <summary>How a routing request reached the engine.</summary>
+    public enum RoutingMode
+    {
+        /// <summary>From the web application.</summary>
+        Normal,
+        /// <summary>Replayed from the overflow submissions kept while the engine was throttled.</summary>
+        OverflowRouting
+    }
+}
