@@ -1,5 +1,6 @@
 using System.Web.Http;
 using QuaraZo.SharedServices.DataContracts;
+using E_Forms.WebApi.Version1.DataContract;
 using System.Web.Http.Description;
 using E_Forms.WebApi.InternalObjects.Documentation;
 using E_Forms.WebApi.InternalObjects.ErrorHandling;
