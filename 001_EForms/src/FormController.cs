@@ -25,7 +25,7 @@ using QuaraZo.FormsModel;
 
 namespace E_Forms.Controllers
 {
-    public class FormController : _MasterController
+    public partial class FormController : _MasterController
     {
         /// <summary>
         /// Send submitted PDF to email recipients

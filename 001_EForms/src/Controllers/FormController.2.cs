@@ -27,7 +27,6 @@ namespace E_Forms.Controllers
     {
         #region Films
 
-        private static ConcurrentDictionary<string, Tuple<int, DateTime?, cf_forms>> SuccessfulFriendlyRequest = new();
 
         [NonAction]
         private bool VerifyAuthentication(cf_business_processes bp, bool AdminUser, bool TestingTriggerForm, bool Embedded)

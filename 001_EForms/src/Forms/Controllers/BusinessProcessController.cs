@@ -17,8 +17,7 @@ using System.Web.Mvc;
 
 namespace E_Forms.Controllers
 {
-    [SessionState(System.Web.SessionState.SessionStateBehavior.ReadOnly)]
-    public class BusinessProcessController : _MasterController
+    public partial class BusinessProcessController : _MasterController
     {
         [ActionName("ProcessModeler")]
         public ViewResult ProcessModeler(int bpId)

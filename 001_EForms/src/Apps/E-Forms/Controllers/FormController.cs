@@ -33,7 +33,7 @@ using HttpPostAttribute = System.Web.Mvc.HttpPostAttribute;
 
 namespace E_Forms.Controllers
 {
-    public class FormController : _MasterController
+    public partial class FormController : _MasterController
 	{
         public ActionResult ViewDraft(int submissionid)
         {
