@@ -75,30 +75,35 @@ namespace E_Forms.Controllers
         }
 
         /// <summary>The page shown while the installation is not configured yet.</summary>
+        [NonAction]
         public ActionResult ConfigNotYet()
         {
             return InstallationStatus("ConfigNotYet");
         }
 
         /// <summary>The page shown when the installation holds no valid licence.</summary>
+        [NonAction]
         public ActionResult InvalidLicense()
         {
             return InstallationStatus("InvalidLicense");
         }
 
         /// <summary>The page shown when the database's version is not one this release supports.</summary>
+        [NonAction]
         public ActionResult DBVersionNotSupported()
         {
             return InstallationStatus("DBVersionNotSupported");
         }
 
         /// <summary>The page shown when the database was upgraded by a newer release than this one.</summary>
+        [NonAction]
         public ActionResult MismatchVersionHigher()
         {
             return InstallationStatus("MismatchVersionHigher");
         }
 
         /// <summary>The page shown when the database has not been upgraded to this release yet.</summary>
+        [NonAction]
         public ActionResult MismatchVersionLower()
         {
             return InstallationStatus("MismatchVersionLower");
