@@ -10,7 +10,7 @@ namespace E_Forms.Controllers
     /// Base of the application's MVC controllers: the state of the installation that every page checks before it
     /// runs (configured, licensed), the licence's features, and the helpers the controllers share.
     /// </summary>
-    public abstract class _MasterController : Controller
+    public abstract partial class _MasterController : Controller
     {
         private static readonly Regex MobileUserAgentPattern = new Regex(
             "android|iphone|ipod|ipad|blackberry|iemobile|windows phone|opera mini|mobile",
