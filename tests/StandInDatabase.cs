@@ -1,7 +1,6 @@
 using QuaraZo.EntityModels;
 
-// The database must be opened before any test starts System.Web (see StandInDatabase); tests running in
-// parallel could start System.Web while it is being opened, so they run one after another.
+// One test at a time: the database is opened once, before any test starts System.Web (see below).
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace System.Runtime.CompilerServices
@@ -15,18 +14,26 @@ namespace System.Runtime.CompilerServices
 
 namespace Tests
 {
+    /// <summary>An application context over its own context of the forms database (the stand-in).</summary>
+    internal class TestAppContext : EntityContext
+    {
+        public TestAppContext() : base(StandInDatabase.Context())
+        {
+        }
+    }
+
     /// <summary>
-    /// Opens the forms database (the SQL Server stand-in that App.config registers), as FormsEntities and as
-    /// LFFormsEntities (which reads its connection string once), when the tests load,
+    /// Opens the forms database (the SQL Server stand-in that App.config registers) when the tests load,
     /// before any test starts System.Web: System.Web swaps the configuration system, after which the
-    /// provider and the connection string of App.config could no longer be read.
+    /// provider and the connection string of App.config could no longer be read. FormsEntities (and
+    /// LFFormsEntities) keep what they read the first time, and later contexts reuse it.
     /// </summary>
     internal static class StandInDatabase
     {
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Open()
         {
-            using (var db = new FormsEntities())
+            using (var db = Context())
             {
                 db.Database.Initialize(false);
             }
@@ -34,6 +41,12 @@ namespace Tests
             {
                 db.Database.Initialize(false);
             }
+        }
+
+        /// <summary>A new context over the forms database.</summary>
+        public static FormsEntities Context()
+        {
+            return new FormsEntities("name=FormsEntities");
         }
     }
 }
