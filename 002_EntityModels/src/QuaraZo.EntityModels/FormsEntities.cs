@@ -127,14 +127,19 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_submissions>().HasOptional(x => x.cf_bp_main_instances).WithMany(t => t.cf_submissions).HasForeignKey(x => x.bp_instance_id);
             modelBuilder.Entity<cf_submissions>().HasRequired(x => x.cf_user_snapshot).WithMany().HasForeignKey(x => x.user_snapshot_id);
             modelBuilder.Entity<cf_tenant_group_mapping>().HasRequired(x => x.cf_usergroups).WithMany(t => t.cf_tenant_group_mapping).HasForeignKey(x => x.group_id);
-            modelBuilder.Entity<cf_tenant_user_mapping>().HasRequired(x => x.cf_tenants).WithMany().HasForeignKey(x => x.tenant_id);
+            modelBuilder.Entity<cf_tenant_user_mapping>().HasRequired(x => x.cf_tenants).WithMany(t => t.cf_tenant_user_mapping).HasForeignKey(x => x.tenant_id);
             modelBuilder.Entity<cf_tenant_user_mapping>().HasOptional(x => x.cf_users).WithMany(t => t.cf_tenant_user_mapping).HasForeignKey(x => x.user_id);
             modelBuilder.Entity<cf_theme>().HasOptional(x => x.logo).WithMany().HasForeignKey(x => x.logo_id);
             modelBuilder.Entity<cf_user_snapshot>().HasOptional(x => x.cf_users).WithMany(t => t.cf_user_snapshot).HasForeignKey(x => x.user_id);
+            modelBuilder.Entity<cf_usergroups_in_role>().HasOptional(x => x.cf_roles).WithMany().HasForeignKey(x => x.role_id);
             modelBuilder.Entity<cf_usergroups_in_role>().HasRequired(x => x.cf_usergroups).WithMany(t => t.cf_usergroups_in_role).HasForeignKey(x => x.group_id);
+            modelBuilder.Entity<cf_users_in_role>().HasRequired(x => x.cf_roles).WithMany().HasForeignKey(x => x.role_id);
+            modelBuilder.Entity<cf_users_in_role>().HasRequired(x => x.cf_users).WithMany().HasForeignKey(x => x.user_id);
             modelBuilder.Entity<dashboard>().HasRequired(x => x.cf_business_processes).WithMany(t => t.dashboard).HasForeignKey(x => x.bp_id);
+            modelBuilder.Entity<dashboard_security>().HasRequired(x => x.dashboard).WithMany(t => t.dashboard_security).HasForeignKey(x => x.dash_id);
             modelBuilder.Entity<member>().HasOptional(x => x.entity_associated).WithMany().HasForeignKey(x => x.entity_associated_id);
             modelBuilder.Entity<member>().HasRequired(x => x.parent_entity).WithMany().HasForeignKey(x => x.parent_entity_id);
+            modelBuilder.Entity<report_email_scheduling>().HasRequired(x => x.report_subview).WithMany().HasForeignKey(x => x.subview_id);
             modelBuilder.Entity<team>().HasRequired(x => x.cf_tenants).WithMany().HasForeignKey(x => x.tenant_id);
             modelBuilder.Entity<team>().HasOptional(x => x.cf_updated_by_usersnapshot).WithMany().HasForeignKey(x => x.updated_by_snapshotid);
             modelBuilder.Entity<team_member>().HasRequired(x => x.cf_users).WithMany(t => t.team_member).HasForeignKey(x => x.user_id);
@@ -207,6 +212,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_usergroups> cf_usergroups { get; set; }
         public virtual DbSet<cf_usergroups_in_role> cf_usergroups_in_role { get; set; }
         public virtual DbSet<cf_users> cf_users { get; set; }
+        public virtual DbSet<cf_users_in_role> cf_users_in_role { get; set; }
         public virtual DbSet<cf_v_milestone_totals> cf_v_milestone_totals { get; set; }
         public virtual DbSet<cf_v_operational_approver_totals> cf_v_operational_approver_totals { get; set; }
         public virtual DbSet<cf_v_operational_tasks> cf_v_operational_tasks { get; set; }
@@ -218,6 +224,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_view_security> cf_view_security { get; set; }
         public virtual DbSet<cf_volumes> cf_volumes { get; set; }
         public virtual DbSet<dashboard> dashboard { get; set; }
+        public virtual DbSet<dashboard_favorite> dashboard_favorite { get; set; }
         public virtual DbSet<dashboard_security> dashboard_security { get; set; }
         public virtual DbSet<dataset_typed_formula> dataset_typed_formula { get; set; }
         public virtual DbSet<draft_lockout_data> draft_lockout_data { get; set; }
@@ -236,6 +243,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<prediction_engine_security> prediction_engine_security { get; set; }
         public virtual DbSet<prediction_engines> prediction_engines { get; set; }
         public virtual DbSet<report_email_scheduling> report_email_scheduling { get; set; }
+        public virtual DbSet<report_email_scheduling_favorite> report_email_scheduling_favorite { get; set; }
         public virtual DbSet<report_subview> report_subview { get; set; }
         public virtual DbSet<round_robin_distribution> round_robin_distribution { get; set; }
         public virtual DbSet<simulation_beta_distribution> simulation_beta_distribution { get; set; }

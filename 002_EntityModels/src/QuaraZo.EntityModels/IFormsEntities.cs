@@ -83,6 +83,7 @@ namespace QuaraZo.EntityModels
         DbSet<cf_usergroups> cf_usergroups { get; set; }
         DbSet<cf_usergroups_in_role> cf_usergroups_in_role { get; set; }
         DbSet<cf_users> cf_users { get; set; }
+        DbSet<cf_users_in_role> cf_users_in_role { get; set; }
         DbSet<cf_v_milestone_totals> cf_v_milestone_totals { get; set; }
         DbSet<cf_v_operational_approver_totals> cf_v_operational_approver_totals { get; set; }
         DbSet<cf_v_operational_tasks> cf_v_operational_tasks { get; set; }
@@ -94,6 +95,7 @@ namespace QuaraZo.EntityModels
         DbSet<cf_view_security> cf_view_security { get; set; }
         DbSet<cf_volumes> cf_volumes { get; set; }
         DbSet<dashboard> dashboard { get; set; }
+        DbSet<dashboard_favorite> dashboard_favorite { get; set; }
         DbSet<dashboard_security> dashboard_security { get; set; }
         DbSet<dataset_typed_formula> dataset_typed_formula { get; set; }
         DbSet<draft_lockout_data> draft_lockout_data { get; set; }
@@ -112,6 +114,7 @@ namespace QuaraZo.EntityModels
         DbSet<prediction_engine_security> prediction_engine_security { get; set; }
         DbSet<prediction_engines> prediction_engines { get; set; }
         DbSet<report_email_scheduling> report_email_scheduling { get; set; }
+        DbSet<report_email_scheduling_favorite> report_email_scheduling_favorite { get; set; }
         DbSet<report_subview> report_subview { get; set; }
         DbSet<round_robin_distribution> round_robin_distribution { get; set; }
         DbSet<simulation_beta_distribution> simulation_beta_distribution { get; set; }

@@ -10,5 +10,9 @@ namespace QuaraZo.EntityModels
     {
         [Key]
         public int id { get; set; }
+        public bool is_deleted { get; set; }
+        public string name { get; set; }
+        public int? team_id { get; set; }
+        public string script { get; set; }
     }
 }

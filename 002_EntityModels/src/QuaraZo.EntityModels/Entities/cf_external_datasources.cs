@@ -16,5 +16,6 @@ namespace QuaraZo.EntityModels
         [Key]
         public int datasource_id { get; set; }
         public virtual ICollection<cf_business_processes> cf_business_processes { get; set; }
+        public short allow_offline { get; set; }
     }
 }

@@ -10,5 +10,8 @@ namespace QuaraZo.EntityModels
     {
         [Key]
         public int id { get; set; }
+        public string option_name { get; set; }
+        public string option_value { get; set; }
+        public int tenant_id { get; set; }
     }
 }

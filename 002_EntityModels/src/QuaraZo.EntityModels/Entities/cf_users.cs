@@ -35,6 +35,7 @@ namespace QuaraZo.EntityModels
         public UserType user_type { get; set; }
         public string username { get; set; }
         public virtual ICollection<cf_user_snapshot> cf_user_snapshot { get; set; }
+        public string lfds_sid { get; set; }
 
         /// <summary>Column is_activated read and written as a flag.</summary>
         [NotMapped]

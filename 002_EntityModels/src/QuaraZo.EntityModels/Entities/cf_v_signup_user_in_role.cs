@@ -11,5 +11,7 @@ namespace QuaraZo.EntityModels
         [Key]
         public int id { get; set; }
         public string Email { get; set; }
+        public int is_activated { get; set; }
+        public int tenant_id { get; set; }
     }
 }

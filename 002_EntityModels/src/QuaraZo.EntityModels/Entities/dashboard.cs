@@ -18,5 +18,7 @@ namespace QuaraZo.EntityModels
         public int bp_id { get; set; }
         public virtual cf_business_processes cf_business_processes { get; set; }
         public virtual ICollection<dashboard_security> dashboard_security { get; set; }
+        public string name { get; set; }
+        public DashboardType type { get; set; }
     }
 }

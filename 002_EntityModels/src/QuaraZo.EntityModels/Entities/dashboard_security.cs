@@ -12,5 +12,7 @@ namespace QuaraZo.EntityModels
         public int id { get; set; }
         public int user_group_id { get; set; }
         public int type { get; set; }
+        public int dash_id { get; set; }
+        public virtual dashboard dashboard { get; set; }
     }
 }

@@ -31,5 +31,7 @@ namespace QuaraZo.EntityModels
         public string private_key { get; set; }
         public string public_key { get; set; }
         public string transaction_key { get; set; }
+        public string name { get; set; }
+        public int tenant_id { get; set; }
     }
 }

@@ -10,5 +10,6 @@ namespace QuaraZo.EntityModels
     {
         [Key]
         public int id { get; set; }
+        public Guid engine_id { get; set; }
     }
 }

@@ -9,6 +9,8 @@ namespace QuaraZo.EntityModels
     public partial class prediction_engines : IAggregateRoot
     {
         [Key]
-        public int id { get; set; }
+        public Guid engine_id { get; set; }
+        public int bp_id { get; set; }
+        public bool is_enabled { get; set; }
     }
 }

@@ -15,5 +15,8 @@ namespace QuaraZo.EntityModels
         public string scheduling_definition_json { get; set; }
         public int status { get; set; }
         public int subview_id { get; set; }
+        public virtual cf_user_snapshot creator_snapshot { get; set; }
+        public virtual report_subview report_subview { get; set; }
+        public string scheduling_name { get; set; }
     }
 }

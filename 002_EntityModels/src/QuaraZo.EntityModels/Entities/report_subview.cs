@@ -17,5 +17,6 @@ namespace QuaraZo.EntityModels
         public int subview_id { get; set; }
         public virtual ICollection<cf_bp_chart_config> cf_bp_chart_config { get; set; }
         public int type { get; set; }
+        public int view_id { get; set; }
     }
 }

@@ -9,6 +9,12 @@ namespace QuaraZo.EntityModels
     public partial class simulation_beta_distribution : IAggregateRoot
     {
         [Key]
-        public int id { get; set; }
+        public int beta_id { get; set; }
+        public int alpha { get; set; }
+        public double average { get; set; }
+        public int beta { get; set; }
+        public bool exclude_weekend { get; set; }
+        public int max { get; set; }
+        public int min { get; set; }
     }
 }

@@ -9,6 +9,7 @@ namespace QuaraZo.EntityModels
     public partial class simulation_bp_definition : IAggregateRoot
     {
         [Key]
-        public int id { get; set; }
+        public int sim_bp_def_id { get; set; }
+        public string sim_def { get; set; }
     }
 }

@@ -9,6 +9,11 @@ namespace QuaraZo.EntityModels
     public partial class simulation_configuration : IAggregateRoot
     {
         [Key]
-        public int id { get; set; }
+        public int config_id { get; set; }
+        public DateTime end_date { get; set; }
+        public int sim_bp_def_id { get; set; }
+        public string sim_config { get; set; }
+        public DateTime start_date { get; set; }
+        public string startby { get; set; }
     }
 }

@@ -9,6 +9,13 @@ namespace QuaraZo.EntityModels
     public partial class simulation_task : IAggregateRoot
     {
         [Key]
-        public int id { get; set; }
+        public int task_id { get; set; }
+        public int due_date_param { get; set; }
+        public int duration_param { get; set; }
+        public int priority { get; set; }
+        public int process_id { get; set; }
+        public string resource_list { get; set; }
+        public int step_id { get; set; }
+        public int task_type { get; set; }
     }
 }
