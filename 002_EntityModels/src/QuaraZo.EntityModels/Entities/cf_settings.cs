@@ -8,7 +8,7 @@ namespace QuaraZo.EntityModels
     [Table("cf_settings")]
     public partial class cf_settings : IAggregateRoot
     {
-        [Key]
+        [Key, DatabaseGenerated(DatabaseGeneratedOption.None)]
         public int id { get; set; }
         public string setting { get; set; }
     }

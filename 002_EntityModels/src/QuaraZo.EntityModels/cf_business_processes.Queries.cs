@@ -1,0 +1,33 @@
+using System;
+using System.Linq;
+using System.Linq.Expressions;
+
+namespace QuaraZo.EntityModels
+{
+    public partial class cf_business_processes
+    {
+        /// <summary>
+        /// The business process with the given id that meets the condition (when one is given), as a query
+        /// the caller can go on composing.
+        /// </summary>
+        public static IQueryable<cf_business_processes> _GetBusinessProcessByBpId(IFormsEntities entityContext, int bpId,
+            Expression<Func<cf_business_processes, bool>> condition = null)
+        {
+            var query = entityContext.cf_business_processes.Where(bp => bp.bp_id == bpId);
+            return condition == null ? query : query.Where(condition);
+        }
+
+        /// <summary>The business process with the given id that meets the condition (when one is given), or null.</summary>
+        public static cf_business_processes GetBusinessProcessByBpId(IEntityContext appContext, int bpId,
+            Expression<Func<cf_business_processes, bool>> condition = null)
+        {
+            return _GetBusinessProcessByBpId(appContext.GetPersistenceContext(), bpId, condition).FirstOrDefault();
+        }
+
+        /// <summary>The name of the business process with the given id, or null.</summary>
+        public static string GetBusinessProcessNameByBpId(IEntityContext appContext, int bpId)
+        {
+            return _GetBusinessProcessByBpId(appContext.GetPersistenceContext(), bpId).Select(bp => bp.name).FirstOrDefault();
+        }
+    }
+}

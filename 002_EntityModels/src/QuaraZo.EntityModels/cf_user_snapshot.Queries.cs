@@ -1,0 +1,17 @@
+namespace QuaraZo.EntityModels
+{
+    public partial class cf_user_snapshot
+    {
+        /// <summary>The name to show: the display name, or the user name where there is none.</summary>
+        public string GetDisplayName()
+        {
+            return string.IsNullOrEmpty(this.displayname) ? this.username : this.displayname;
+        }
+
+        /// <summary>The display name as recorded (null where there was none).</summary>
+        public string GetRawDisplayName()
+        {
+            return this.displayname;
+        }
+    }
+}
