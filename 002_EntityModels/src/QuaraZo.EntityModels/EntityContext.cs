@@ -135,11 +135,29 @@ namespace QuaraZo.EntityModels
 
         #region Repositories
 
+        private ICustomErrorEventRepository _CustomErrorEventRepository;
+        public ICustomErrorEventRepository CustomErrorEventRepository { get { return _CustomErrorEventRepository ?? (_CustomErrorEventRepository = new CustomErrorEventRepository(this)); } }
+
+        private IDashboardRepository _DashboardRepository;
+        public IDashboardRepository DashboardRepository { get { return _DashboardRepository ?? (_DashboardRepository = new DashboardRepository(this)); } }
+
+        private IDraftLockoutRepository _DraftLockoutRepository;
+        public IDraftLockoutRepository DraftLockoutRepository { get { return _DraftLockoutRepository ?? (_DraftLockoutRepository = new DraftLockoutRepository(this)); } }
+
+        private IFileRepository _FileRepository;
+        public IFileRepository FileRepository { get { return _FileRepository ?? (_FileRepository = new FileRepository(this)); } }
+
         private IFormRepository _FormRepository;
         public IFormRepository FormRepository { get { return _FormRepository ?? (_FormRepository = new FormRepository(this)); } }
 
         private ILandingRepository _LandingRepository;
         public ILandingRepository LandingRepository { get { return _LandingRepository ?? (_LandingRepository = new LandingRepository(this)); } }
+
+        private IListRepository _ListRepository;
+        public IListRepository ListRepository { get { return _ListRepository ?? (_ListRepository = new ListRepository(this)); } }
+
+        private ILogoRepository _LogoRepository;
+        public ILogoRepository LogoRepository { get { return _LogoRepository ?? (_LogoRepository = new LogoRepository(this)); } }
 
         private ILookUpRuleRepository _LookUpRuleRepository;
         public ILookUpRuleRepository LookUpRuleRepository { get { return _LookUpRuleRepository ?? (_LookUpRuleRepository = new LookUpRuleRepository(this)); } }
@@ -147,8 +165,20 @@ namespace QuaraZo.EntityModels
         private IMemberRepository _MemberRepository;
         public IMemberRepository MemberRepository { get { return _MemberRepository ?? (_MemberRepository = new MemberRepository(this)); } }
 
+        private IPredictionRepository _PredictionRepository;
+        public IPredictionRepository PredictionRepository { get { return _PredictionRepository ?? (_PredictionRepository = new PredictionRepository(this)); } }
+
+        private IReportSchedulingRepository _ReportSchedulingRepository;
+        public IReportSchedulingRepository ReportSchedulingRepository { get { return _ReportSchedulingRepository ?? (_ReportSchedulingRepository = new ReportSchedulingRepository(this)); } }
+
+        private ISimulationRepository _SimulationRepository;
+        public ISimulationRepository SimulationRepository { get { return _SimulationRepository ?? (_SimulationRepository = new SimulationRepository(this)); } }
+
         private ISubmissionRepository _SubmissionRepository;
         public ISubmissionRepository SubmissionRepository { get { return _SubmissionRepository ?? (_SubmissionRepository = new SubmissionRepository(this)); } }
+
+        private ITeamRepository _TeamRepository;
+        public ITeamRepository TeamRepository { get { return _TeamRepository ?? (_TeamRepository = new TeamRepository(this)); } }
 
         private ITenantRepository _TenantRepository;
         public ITenantRepository TenantRepository { get { return _TenantRepository ?? (_TenantRepository = new TenantRepository(this)); } }
@@ -156,16 +186,46 @@ namespace QuaraZo.EntityModels
         private IThemeRepository _ThemeRepository;
         public IThemeRepository ThemeRepository { get { return _ThemeRepository ?? (_ThemeRepository = new ThemeRepository(this)); } }
 
+        private IUserRepository _UserRepository;
+        public IUserRepository UserRepository { get { return _UserRepository ?? (_UserRepository = new UserRepository(this)); } }
+
+        private IVarEntityRepository _VarEntityRepository;
+        public IVarEntityRepository VarEntityRepository { get { return _VarEntityRepository ?? (_VarEntityRepository = new VarEntityRepository(this)); } }
+
+        private IWorkerInstanceHistoryRepository _WorkerInstanceHistoryRepository;
+        public IWorkerInstanceHistoryRepository WorkerInstanceHistoryRepository { get { return _WorkerInstanceHistoryRepository ?? (_WorkerInstanceHistoryRepository = new WorkerInstanceHistoryRepository(this)); } }
+
+        private IWorkerInstanceToResumeRepository _WorkerInstanceToResumeRepository;
+        public IWorkerInstanceToResumeRepository WorkerInstanceToResumeRepository { get { return _WorkerInstanceToResumeRepository ?? (_WorkerInstanceToResumeRepository = new WorkerInstanceToResumeRepository(this)); } }
+
+        private IWorkerInstanceToResumeArchiveRepository _WorkerInstanceToResumeArchiveRepository;
+        public IWorkerInstanceToResumeArchiveRepository WorkerInstanceToResumeArchiveRepository { get { return _WorkerInstanceToResumeArchiveRepository ?? (_WorkerInstanceToResumeArchiveRepository = new WorkerInstanceToResumeArchiveRepository(this)); } }
+
         /// <summary>The repositories work over the database context: a new one gets new repositories.</summary>
         private void ClearRepositories()
         {
+            _CustomErrorEventRepository = null;
+            _DashboardRepository = null;
+            _DraftLockoutRepository = null;
+            _FileRepository = null;
             _FormRepository = null;
             _LandingRepository = null;
+            _ListRepository = null;
+            _LogoRepository = null;
             _LookUpRuleRepository = null;
             _MemberRepository = null;
+            _PredictionRepository = null;
+            _ReportSchedulingRepository = null;
+            _SimulationRepository = null;
             _SubmissionRepository = null;
+            _TeamRepository = null;
             _TenantRepository = null;
             _ThemeRepository = null;
+            _UserRepository = null;
+            _VarEntityRepository = null;
+            _WorkerInstanceHistoryRepository = null;
+            _WorkerInstanceToResumeRepository = null;
+            _WorkerInstanceToResumeArchiveRepository = null;
         }
 
         #endregion

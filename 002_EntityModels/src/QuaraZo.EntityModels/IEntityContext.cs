@@ -38,5 +38,7 @@ namespace QuaraZo.EntityModels
         bool TryCommit<T>(T modelToRefresh);
 
         IFormRepository FormRepository { get; }
+
+        IUserRepository UserRepository { get; }
     }
 }
