@@ -134,7 +134,7 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_usergroups_in_role>().HasOptional(x => x.cf_roles).WithMany().HasForeignKey(x => x.role_id);
             modelBuilder.Entity<cf_usergroups_in_role>().HasRequired(x => x.cf_usergroups).WithMany(t => t.cf_usergroups_in_role).HasForeignKey(x => x.group_id);
             modelBuilder.Entity<cf_users_in_role>().HasRequired(x => x.cf_roles).WithMany().HasForeignKey(x => x.role_id);
-            modelBuilder.Entity<cf_users_in_role>().HasRequired(x => x.cf_users).WithMany().HasForeignKey(x => x.user_id);
+            modelBuilder.Entity<cf_users_in_role>().HasRequired(x => x.cf_users).WithMany(t => t.cf_users_in_role).HasForeignKey(x => x.user_id);
             modelBuilder.Entity<dashboard>().HasRequired(x => x.cf_business_processes).WithMany(t => t.dashboard).HasForeignKey(x => x.bp_id);
             modelBuilder.Entity<dashboard_security>().HasRequired(x => x.dashboard).WithMany(t => t.dashboard_security).HasForeignKey(x => x.dash_id);
             modelBuilder.Entity<member>().HasOptional(x => x.entity_associated).WithMany().HasForeignKey(x => x.entity_associated_id);

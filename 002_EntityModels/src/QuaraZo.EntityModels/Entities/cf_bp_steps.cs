@@ -25,7 +25,7 @@ namespace QuaraZo.EntityModels
         public string step_type { get; set; }
         public string style_json { get; set; }
         public int? subprocess_id { get; set; }
-        public int? unique_id { get; set; }
+        public Guid? unique_id { get; set; }
 
         /// <summary>Column is_deleted read and written as a flag.</summary>
         [NotMapped]

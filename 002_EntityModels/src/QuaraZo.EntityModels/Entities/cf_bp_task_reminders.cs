@@ -11,6 +11,6 @@ namespace QuaraZo.EntityModels
         [Key]
         public int reminder_id { get; set; }
         public int process_id { get; set; }
-        public int is_deleted { get; set; }
+        public bool is_deleted { get; set; }
     }
 }

@@ -19,7 +19,7 @@ namespace QuaraZo.EntityModels
         public virtual cf_bp_worker_instances cf_bp_worker_instances { get; set; }
         public virtual cf_submissions cf_submissions { get; set; }
         public byte current_priority { get; set; }
-        public DateTime date_created { get; set; }
+        public DateTime? date_created { get; set; }
         public int? draft_id { get; set; }
         public DateTime? due_date { get; set; }
         public int? form_id { get; set; }

@@ -72,6 +72,8 @@ namespace QuaraZo.EntityModels
         public string type { get; set; }
         public string validation_pattern { get; set; }
         public string wrapper { get; set; }
+        public string field_display_type { get; set; }
+        public bool readonly_value { get; set; }
 
         /// <summary>Column is_otherallowed read and written as a flag.</summary>
         [NotMapped]

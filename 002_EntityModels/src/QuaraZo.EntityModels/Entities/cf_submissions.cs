@@ -29,7 +29,7 @@ namespace QuaraZo.EntityModels
         public DateTime date_created { get; set; }
         public string ip_address { get; set; }
         public int? prev_submission_id { get; set; }
-        public int priority { get; set; }
+        public byte priority { get; set; }
         public int status { get; set; }
         public DateTime? step_start_date { get; set; }
         public virtual submission_extended_data submission_extended_data { get; set; }

@@ -12,6 +12,7 @@ namespace QuaraZo.EntityModels
         {
             this.cf_tenant_group_mapping = new HashSet<cf_tenant_group_mapping>();
             this.cf_usergroups_in_role = new HashSet<cf_usergroups_in_role>();
+            this.cf_users = new HashSet<cf_users>();
         }
 
         [Key]
@@ -23,5 +24,6 @@ namespace QuaraZo.EntityModels
         public string group_type { get; set; }
         public int is_activated { get; set; }
         public string sid { get; set; }
+        public virtual ICollection<cf_users> cf_users { get; set; }
     }
 }

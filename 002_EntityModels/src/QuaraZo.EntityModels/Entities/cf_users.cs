@@ -14,11 +14,11 @@ namespace QuaraZo.EntityModels
             this.cf_usergroups = new HashSet<cf_usergroups>();
             this.team_member = new HashSet<team_member>();
             this.cf_user_snapshot = new HashSet<cf_user_snapshot>();
+            this.cf_users_in_role = new HashSet<cf_users_in_role>();
         }
 
         [Key]
         public int user_id { get; set; }
-        public string UserType { get; set; }
         public virtual ICollection<cf_tenant_user_mapping> cf_tenant_user_mapping { get; set; }
         public virtual ICollection<cf_usergroups> cf_usergroups { get; set; }
         public string displayname { get; set; }
@@ -36,6 +36,7 @@ namespace QuaraZo.EntityModels
         public string username { get; set; }
         public virtual ICollection<cf_user_snapshot> cf_user_snapshot { get; set; }
         public string lfds_sid { get; set; }
+        public virtual ICollection<cf_users_in_role> cf_users_in_role { get; set; }
 
         /// <summary>Column is_activated read and written as a flag.</summary>
         [NotMapped]

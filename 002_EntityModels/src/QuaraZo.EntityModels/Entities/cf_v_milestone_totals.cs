@@ -12,6 +12,6 @@ namespace QuaraZo.EntityModels
         public int id { get; set; }
         public int cycleTime { get; set; }
         public string name { get; set; }
-        public string total { get; set; }
+        public int? total { get; set; }
     }
 }

@@ -10,11 +10,11 @@ namespace QuaraZo.EntityModels
     {
         [Key]
         public int id { get; set; }
-        public string dueWithin24Hours { get; set; }
+        public int? dueWithin24Hours { get; set; }
         public bool isDeleted { get; set; }
         public string name { get; set; }
-        public string onTime { get; set; }
-        public string overdue { get; set; }
+        public int? onTime { get; set; }
+        public int? overdue { get; set; }
         public virtual cf_user_snapshot userSnapshot { get; set; }
     }
 }

@@ -15,7 +15,7 @@ namespace QuaraZo.EntityModels
         public int onTime { get; set; }
         public int overdue { get; set; }
         public string stage { get; set; }
-        public string stepId { get; set; }
+        public int? stepId { get; set; }
         public string taskName { get; set; }
         public int total { get; set; }
     }

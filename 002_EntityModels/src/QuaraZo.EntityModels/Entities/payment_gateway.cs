@@ -15,7 +15,7 @@ namespace QuaraZo.EntityModels
         public string currency { get; set; }
         public PaymentGateway gateway_type { get; set; }
         public bool is_sandbox { get; set; }
-        public int merchant_id { get; set; }
+        public string merchant_id { get; set; }
         public bool? opt_b_address { get; set; }
         public bool? opt_b_city { get; set; }
         public bool? opt_b_company { get; set; }
