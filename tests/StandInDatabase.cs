@@ -30,5 +30,16 @@ namespace Tests
                 db.Database.Initialize(false);
             }
         }
+
+        /// <summary>A new context over the forms database, as the program opens it.</summary>
+        internal static FormsEntities Context()
+        {
+            return new LFFormsEntities();
+        }
+    }
+
+    /// <summary>An application context of the tests: the program's own, opening the forms database on first use.</summary>
+    internal class TestAppContext : EntityContext
+    {
     }
 }
