@@ -51,6 +51,16 @@ namespace Tests
         }
 
         [Fact]
+        public void DefaultRouteTakesControllerAndActionWithAnOptionalPage()
+        {
+            RouteData data = Match("Home/Tasks");
+            Assert.Equal("Home", data.Values["controller"]);
+            Assert.Equal("Tasks", data.Values["action"]);
+            Assert.Equal("3", Match("Home/Tasks/3").Values["page"]);
+            Assert.Null(Match("api/Tasks"));
+        }
+
+        [Fact]
         public void LandingPageAnswersGetOnly()
         {
             Assert.Equal("GetLandingPage", Match("form/Landing").Values["action"]);

@@ -852,7 +852,7 @@ namespace E_Forms
             routes.MapRoute(
                 name: "Default",
                 url: "{controller}/{action}/{page}",
-                defaults: new { controller = "Home", action = "Inbox", id = UrlParameter.Optional },
+                defaults: new { controller = "Home", action = "Inbox", page = UrlParameter.Optional },
                 constraints: new { controller = @"^\b(?!(api|lfauth))\w*\b$" }
             );
         }
