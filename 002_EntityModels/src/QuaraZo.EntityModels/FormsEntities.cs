@@ -1,5 +1,9 @@
 namespace QuaraZo.EntityModels
 {
+    using System;
+    using System.Collections.Concurrent;
+    using System.Configuration;
+    using System.Data.Common;
     using System.Data.Entity;
     using System.Data.Entity.Core.Objects;
     using System.Data.Entity.Infrastructure;
@@ -20,11 +24,36 @@ namespace QuaraZo.EntityModels
         }
 
         /// <summary>
-        /// Opens the database of the given connection string (or name of one in the configuration).
+        /// Opens the database of the given connection string (or name of one in the configuration) through the
+        /// provider that the configuration names for it: a plain connection string goes through the provider of
+        /// the configuration's FormsEntities connection string (SQL Server where it names none).
         /// </summary>
         public FormsEntities(string nameOrConnectionString)
-            : base(nameOrConnectionString)
+            : base(Connect(nameOrConnectionString), true)
         {
+        }
+
+        /// <summary>Each configured connection string with its provider, once read.</summary>
+        private static readonly ConcurrentDictionary<string, Tuple<DbProviderFactory, string>> Configured = new ConcurrentDictionary<string, Tuple<DbProviderFactory, string>>();
+
+        private static DbConnection Connect(string nameOrConnectionString)
+        {
+            string name = nameOrConnectionString.StartsWith("name=", StringComparison.OrdinalIgnoreCase)
+                ? nameOrConnectionString.Substring(5).Trim()
+                : (nameOrConnectionString.Contains("=") ? null : nameOrConnectionString);
+            Tuple<DbProviderFactory, string> configured = Configured.GetOrAdd(name ?? "FormsEntities", n =>
+            {
+                ConnectionStringSettings settings = ConfigurationManager.ConnectionStrings[n];
+                if (settings == null && name != null)
+                {
+                    throw new ConfigurationErrorsException("The connection string '" + n + "' is not in the configuration.");
+                }
+                return Tuple.Create(DbProviderFactories.GetFactory(settings == null || string.IsNullOrEmpty(settings.ProviderName)
+                    ? "System.Data.SqlClient" : settings.ProviderName), settings == null ? null : settings.ConnectionString);
+            });
+            DbConnection connection = configured.Item1.CreateConnection();
+            connection.ConnectionString = name != null ? configured.Item2 : nameOrConnectionString;
+            return connection;
         }
 
         /// <summary>
@@ -33,6 +62,31 @@ namespace QuaraZo.EntityModels
         public ObjectContext ConvertToObjectContext()
         {
             return ((IObjectContextAdapter)this).ObjectContext;
+        }
+
+        /// <summary>
+        /// Stops detecting changes on every call into the context, for writing many rows at once.
+        /// </summary>
+        public void DisableAutoChangeTrack()
+        {
+            this.Configuration.AutoDetectChangesEnabled = false;
+        }
+
+        /// <summary>
+        /// Detects the changes made meanwhile and detects them on every call into the context again.
+        /// </summary>
+        public void EnableAutoChangeTrack()
+        {
+            this.ChangeTracker.DetectChanges();
+            this.Configuration.AutoDetectChangesEnabled = true;
+        }
+
+        /// <summary>
+        /// Starts a transaction on the database connection of this context.
+        /// </summary>
+        public DbContextTransaction BeginTransaction()
+        {
+            return this.Database.BeginTransaction();
         }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
@@ -65,6 +119,7 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_business_processes>().HasOptional(x => x.cf_volumes).WithMany(t => t.cf_business_processes).HasForeignKey(x => x.volume_id);
             modelBuilder.Entity<cf_field_column_mapping>().HasRequired(x => x.cf_fields).WithMany(t => t.cf_field_column_mapping).HasForeignKey(x => x.field_id);
             modelBuilder.Entity<cf_field_column_mapping>().HasRequired(x => x.cf_lookup_rules).WithMany(t => t.cf_field_column_mapping).HasForeignKey(x => x.lookup_rule_id);
+            modelBuilder.Entity<cf_fields>().HasOptional(x => x.cf_bp_dataset).WithMany(t => t.cf_fields).HasForeignKey(x => x.attribute_id);
             modelBuilder.Entity<cf_fields>().HasRequired(x => x.cf_forms).WithMany(t => t.cf_fields).HasForeignKey(x => x.form_id);
             modelBuilder.Entity<cf_form_submissions>().HasOptional(x => x.cf_bp_step_form_mapping).WithMany().HasForeignKey(x => x.step_id);
             modelBuilder.Entity<cf_lookup_tokens>().HasRequired(x => x.cf_lookup_rules).WithMany(t => t.cf_lookup_tokens).HasForeignKey(x => x.lookup_rule_id);
@@ -75,7 +130,7 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_tenant_user_mapping>().HasRequired(x => x.cf_tenants).WithMany().HasForeignKey(x => x.tenant_id);
             modelBuilder.Entity<cf_tenant_user_mapping>().HasOptional(x => x.cf_users).WithMany(t => t.cf_tenant_user_mapping).HasForeignKey(x => x.user_id);
             modelBuilder.Entity<cf_theme>().HasOptional(x => x.logo).WithMany().HasForeignKey(x => x.logo_id);
-            modelBuilder.Entity<cf_user_snapshot>().HasOptional(x => x.cf_users).WithMany().HasForeignKey(x => x.user_id);
+            modelBuilder.Entity<cf_user_snapshot>().HasOptional(x => x.cf_users).WithMany(t => t.cf_user_snapshot).HasForeignKey(x => x.user_id);
             modelBuilder.Entity<cf_usergroups_in_role>().HasRequired(x => x.cf_usergroups).WithMany(t => t.cf_usergroups_in_role).HasForeignKey(x => x.group_id);
             modelBuilder.Entity<dashboard>().HasRequired(x => x.cf_business_processes).WithMany(t => t.dashboard).HasForeignKey(x => x.bp_id);
             modelBuilder.Entity<member>().HasOptional(x => x.entity_associated).WithMany().HasForeignKey(x => x.entity_associated_id);
