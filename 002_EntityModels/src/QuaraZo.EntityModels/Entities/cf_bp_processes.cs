@@ -50,7 +50,7 @@ namespace QuaraZo.EntityModels
         public string style_json { get; set; }
         public string type { get; set; }
         public string tz_setting { get; set; }
-        public int? unique_id { get; set; }
+        public Guid? unique_id { get; set; }
         public virtual cf_bp_lfrepo_profiles cf_bp_lfrepo_profiles { get; set; }
         public virtual ICollection<cf_bp_main_instances> cf_bp_main_instances { get; set; }
         public bool is_autoTriggered { get; set; }

@@ -64,7 +64,7 @@ namespace QuaraZo.EntityModels
         public string suspend_email_template { get; set; }
         public int? tenant_id { get; set; }
         public string terminal_email_template { get; set; }
-        public int? unique_id { get; set; }
+        public Guid? unique_id { get; set; }
         public short? update_option { get; set; }
         public string updated_by { get; set; }
         public virtual cf_user_snapshot updater_snapshot { get; set; }

@@ -37,6 +37,6 @@ namespace QuaraZo.EntityModels
         public int user_snapshot_id { get; set; }
         public virtual ICollection<cf_bp_worker_instance_history> worker_instance_history { get; set; }
         public string ip_address_internal { get; set; }
-        public int unique_id { get; set; }
+        public Guid unique_id { get; set; }
     }
 }

@@ -24,7 +24,7 @@ namespace QuaraZo.EntityModels
         public string name { get; set; }
         public virtual entity parent_entity { get; set; }
         public int parent_entity_id { get; set; }
-        public int? unique_id { get; set; }
+        public Guid? unique_id { get; set; }
         public bool is_deleted { get; set; }
     }
 }

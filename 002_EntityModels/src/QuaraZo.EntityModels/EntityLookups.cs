@@ -1,0 +1,114 @@
+using System;
+using System.Data.Entity;
+using System.Linq;
+using System.Linq.Expressions;
+
+namespace QuaraZo.EntityModels
+{
+    public partial class cf_users
+    {
+        /// <summary>The first user that meets the filter, or null.</summary>
+        public static cf_users GetSingleUser(IEntityContext appContext, Expression<Func<cf_users, bool>> filter)
+        {
+            return appContext.GetPersistenceContext().cf_users.Where(filter).FirstOrDefault();
+        }
+
+        /// <summary>The activated user with the given user name, or null.</summary>
+        public static cf_users GetActiveUser(IEntityContext appContext, string userName)
+        {
+            return GetSingleUser(appContext, u => u.username == userName && u.is_activated == 1);
+        }
+    }
+
+    public partial class cf_view_profile_by_bp
+    {
+        /// <summary>The view (report) with the given id, or null.</summary>
+        public static cf_view_profile_by_bp GetViewProfile(IEntityContext appContext, int viewId)
+        {
+            return appContext.GetPersistenceContext().cf_view_profile_by_bp.FirstOrDefault(v => v.view_id == viewId);
+        }
+    }
+
+    public partial class report_subview
+    {
+        /// <summary>The subview with the given id, or null.</summary>
+        public static report_subview GetReportSubView(IEntityContext appContext, int subViewId)
+        {
+            return appContext.GetPersistenceContext().report_subview.FirstOrDefault(v => v.subview_id == subViewId);
+        }
+    }
+
+    public partial class cf_bp_processes
+    {
+        /// <summary>The process the form with the given id belongs to, or null.</summary>
+        public static cf_bp_processes GetProcessByFormId(IEntityContext appContext, int formId)
+        {
+            return appContext.GetPersistenceContext().cf_bp_processes.FirstOrDefault(p => p.cf_forms.Any(f => f.form_id == formId));
+        }
+    }
+
+    public partial class cf_business_processes
+    {
+        /// <summary>The business process with the given unique id, or null.</summary>
+        public static cf_business_processes GetBusinessProcessByUniqueId(IEntityContext appContext, Guid uniqueId)
+        {
+            return appContext.GetPersistenceContext().cf_business_processes.FirstOrDefault(bp => bp.unique_id == uniqueId);
+        }
+    }
+
+    public partial class cf_submissions
+    {
+        /// <summary>The submission with the given id, with the related rows the preloading mode names, or null.</summary>
+        public static cf_submissions GetSubmissionById(IEntityContext appContext, int submissionId, SubmissionPreLoading preLoading = SubmissionPreLoading.None)
+        {
+            IQueryable<cf_submissions> query = appContext.GetPersistenceContext().cf_submissions;
+            if (preLoading == SubmissionPreLoading.ALL)
+            {
+                query = query.Include(s => s.cf_bp_data).Include(s => s.cf_user_snapshot).Include(s => s.cf_bp_main_instances);
+            }
+            return query.FirstOrDefault(s => s.submission_id == submissionId);
+        }
+    }
+
+    public partial class cf_bp_main_instances
+    {
+        /// <summary>The main instance with the given id, with the related rows the preloading mode names, or null.</summary>
+        public static cf_bp_main_instances GetMainProcessInstanceByProcessMainInstanceId(IEntityContext appContext, int mainInstanceId,
+            MainInstancePreLoading preLoading = MainInstancePreLoading.None)
+        {
+            IQueryable<cf_bp_main_instances> query = appContext.GetPersistenceContext().cf_bp_main_instances;
+            if (preLoading == MainInstancePreLoading.cf_bp_processes)
+            {
+                query = query.Include(m => m.cf_bp_processes);
+            }
+            return query.FirstOrDefault(m => m.bp_instance_id == mainInstanceId);
+        }
+    }
+
+    public partial class cf_bp_steps
+    {
+        /// <summary>The process's first step (the one marked first and not deleted), or null.</summary>
+        public static cf_bp_steps GetFirstStep(cf_bp_processes process)
+        {
+            return process.cf_bp_steps.FirstOrDefault(s => s.is_firststep == 1 && s.is_deleted == 0);
+        }
+    }
+
+    public partial class cf_bp_attachment_data
+    {
+        /// <summary>The attachment with the given id, or null.</summary>
+        public static cf_bp_attachment_data GetAttachmentById(IEntityContext appContext, int attachmentId)
+        {
+            return appContext.GetPersistenceContext().cf_bp_attachment_data.FirstOrDefault(a => a.attachment_id == attachmentId);
+        }
+    }
+
+    public partial class cf_bp_dataset
+    {
+        /// <summary>The variable with the given id, or null.</summary>
+        public static cf_bp_dataset GetDatasetById(IEntityContext appContext, int attributeId)
+        {
+            return appContext.GetPersistenceContext().cf_bp_dataset.FirstOrDefault(d => d.attribute_id == attributeId);
+        }
+    }
+}
