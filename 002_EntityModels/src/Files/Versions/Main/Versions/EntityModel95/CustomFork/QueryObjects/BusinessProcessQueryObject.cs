@@ -148,7 +148,7 @@ namespace QuaraZo.EntityModels.QueryObjects
         {
             switch (bpComponent)
             {
-                case BusinessProcessComponents.Versions: return new string[] { "cf_bp_processes" };
+                case BusinessProcessComponents.Processes: return new string[] { "cf_bp_processes" };
                 default: return null;
             }            
         }
