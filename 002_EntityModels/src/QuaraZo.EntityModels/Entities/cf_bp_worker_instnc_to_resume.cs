@@ -26,7 +26,7 @@ namespace QuaraZo.EntityModels
         public int? last_submission_id { get; set; }
         public int? owner_snapshot_id { get; set; }
         public int resume_count { get; set; }
-        public int status { get; set; }
+        public WorkerInstanceToResumeStatus status { get; set; }
         public int step_id { get; set; }
         public string step_name { get; set; }
         public virtual cf_user_snapshot task_owner_snapshot { get; set; }

@@ -22,6 +22,6 @@ namespace QuaraZo.EntityModels
         public int? draft_id { get; set; }
         public DateTime? due_date { get; set; }
         public int? owner_snapshot_id { get; set; }
-        public int status { get; set; }
+        public WorkerInstanceToResumeStatus status { get; set; }
     }
 }

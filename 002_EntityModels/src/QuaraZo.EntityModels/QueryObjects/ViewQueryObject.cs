@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Entity;
+using System.Linq;
+using System.Linq.Expressions;
+
+namespace QuaraZo.EntityModels.QueryObjects
+{
+    /// <summary>
+    /// A query object whose listings filter, sort by a key and then by a second one, and take a page.
+    /// </summary>
+    public abstract class ViewQueryObject<TDomainObject> : QueryObject<TDomainObject> where TDomainObject : class, IAggregateRoot
+    {
+        /// <summary>How many rows meet the filter.</summary>
+        public int DoQueryForCounts(Expression<Func<TDomainObject, bool>> where, IEntityContext entityContext = null)
+        {
+            return Filtered(where, entityContext).Count();
+        }
+
+        protected IQueryable<TDomainObject> Filtered(Expression<Func<TDomainObject, bool>> where, IEntityContext entityContext)
+        {
+            return where == null ? GetQuery(entityContext) : GetQuery(where, entityContext);
+        }
+
+        protected static IQueryable<TDomainObject> Include(IQueryable<TDomainObject> query, IEnumerable<string> paths)
+        {
+            if (paths != null)
+            {
+                foreach (string path in paths)
+                {
+                    query = query.Include(path);
+                }
+            }
+            return query;
+        }
+
+        /// <summary>The rows that meet the filter, sorted by the key and then by the second key, the given page of them.</summary>
+        protected IEnumerable<TDomainObject> Page<TSort, TThenSort>(Expression<Func<TDomainObject, bool>> where,
+            Expression<Func<TDomainObject, TSort>> sortExpression, SortDirection sortDirection,
+            Expression<Func<TDomainObject, TThenSort>> thenExpression, SortDirection thenDirection,
+            int? maximumRows, int startRowIndex, IEnumerable<string> eagerLoadingEntities, IEntityContext entityContext)
+        {
+            IQueryable<TDomainObject> query = Include(Filtered(where, entityContext), eagerLoadingEntities);
+            IOrderedQueryable<TDomainObject> sorted = sortDirection == SortDirection.ASC ? query.OrderBy(sortExpression) : query.OrderByDescending(sortExpression);
+            if (thenExpression != null)
+            {
+                sorted = thenDirection == SortDirection.ASC ? sorted.ThenBy(thenExpression) : sorted.ThenByDescending(thenExpression);
+            }
+            query = sorted.Skip(startRowIndex);
+            if (maximumRows.HasValue && maximumRows.Value >= 0)
+            {
+                query = query.Take(maximumRows.Value);
+            }
+            return query.ToList();
+        }
+    }
+
+    /// <summary>Queries the main instances of business processes.</summary>
+    public class InstanceQueryObject : ViewQueryObject<cf_bp_main_instances>
+    {
+        public cf_bp_main_instances DoViewQueryByKey(int keyValue, InstancePreLoadingComponents eagerLoadingMode = null,
+            Expression<Func<cf_bp_main_instances, bool>> where = null, IEntityContext entityContext = null)
+        {
+            return QueryByKey("bp_instance_id", keyValue, null, where, entityContext);
+        }
+
+        public IEnumerable<cf_bp_main_instances> DoViewQuery<TSort, TThenSort>(Expression<Func<cf_bp_main_instances, bool>> where,
+            Expression<Func<cf_bp_main_instances, TSort>> sortExpression, SortDirection sortDirection,
+            Expression<Func<cf_bp_main_instances, TThenSort>> thenExpression, SortDirection thenDirection,
+            int maximumRows, int startRowIndex, InstancePreLoadingComponents eagerLoadingMode, IEntityContext entityContext = null)
+        {
+            return Page(where, sortExpression, sortDirection, thenExpression, thenDirection, maximumRows, startRowIndex, null, entityContext);
+        }
+
+        public IEnumerable<cf_bp_main_instances> DoViewQuery<TSort, TThenSort>(Expression<Func<cf_bp_main_instances, bool>> where,
+            Expression<Func<cf_bp_main_instances, TSort>> sortExpression, SortDirection sortDirection,
+            Expression<Func<cf_bp_main_instances, TThenSort>> thenExpression, SortDirection thenDirection,
+            List<string> eagerLoadingStrings, IEntityContext entityContext = null)
+        {
+            return Page(where, sortExpression, sortDirection, thenExpression, thenDirection, null, 0, eagerLoadingStrings, entityContext);
+        }
+    }
+
+    /// <summary>Queries the submissions.</summary>
+    public class SubmissionQueryObject : ViewQueryObject<cf_submissions>
+    {
+        public IEnumerable<cf_submissions> DoViewQuery<TSort, TThenSort>(Expression<Func<cf_submissions, bool>> where,
+            Expression<Func<cf_submissions, TSort>> sortExpression, SortDirection sortDirection,
+            Expression<Func<cf_submissions, TThenSort>> thenExpression, SortDirection thenDirection,
+            int maximumRows, int startRowIndex, InstancePreLoadingComponents eagerLoadingMode, IEntityContext entityContext = null)
+        {
+            return Page(where, sortExpression, sortDirection, thenExpression, thenDirection, maximumRows, startRowIndex, null, entityContext);
+        }
+    }
+
+    /// <summary>Queries the tasks (worker instances to resume).</summary>
+    public class WorkerResumeQueryObject : ViewQueryObject<cf_bp_worker_instnc_to_resume>
+    {
+        public IEnumerable<cf_bp_worker_instnc_to_resume> DoViewQuery<TSort, TThenSort>(Expression<Func<cf_bp_worker_instnc_to_resume, bool>> where,
+            Expression<Func<cf_bp_worker_instnc_to_resume, TSort>> sortExpression, SortDirection sortDirection,
+            Expression<Func<cf_bp_worker_instnc_to_resume, TThenSort>> thenExpression, SortDirection thenDirection,
+            int maximumRows, int startRowIndex, InstancePreLoadingComponents eagerLoadingMode, IEntityContext entityContext = null)
+        {
+            return Page(where, sortExpression, sortDirection, thenExpression, thenDirection, maximumRows, startRowIndex, null, entityContext);
+        }
+    }
+
+    /// <summary>Queries the teams.</summary>
+    public class TeamQueryObject : ViewQueryObject<team>
+    {
+        public IEnumerable<team> DoViewQuery<TSort>(Expression<Func<team, bool>> where,
+            Expression<Func<team, TSort>> sortExpression, SortDirection sortDirection,
+            int maximumRows, int startRowIndex, TeamPreLoadingComponents eagerLoadingMode, IEntityContext entityContext = null)
+        {
+            return Page<TSort, int>(where, sortExpression, sortDirection, null, SortDirection.ASC, maximumRows, startRowIndex,
+                GetEagerLoadingEntities(eagerLoadingMode), entityContext);
+        }
+
+        private static IEnumerable<string> GetEagerLoadingEntities(TeamPreLoadingComponents eagerLoadingMode)
+        {
+            if (eagerLoadingMode == null || eagerLoadingMode.Components == null)
+            {
+                return null;
+            }
+            return eagerLoadingMode.Components.Select(c => c == TeamComponents.TeamMember ? "team_member.team_role" : "team_member.cf_users").Distinct();
+        }
+    }
+}
