@@ -125,4 +125,30 @@ namespace QuaraZo.EntityModels.QueryObjects
             return eagerLoadingMode.Components.Select(c => c == TeamComponents.TeamMember ? "team_member.team_role" : "team_member.cf_users").Distinct();
         }
     }
+
+    /// <summary>Queries the users, and the users as their snapshots recorded them.</summary>
+    public class UserQueryObject : ViewQueryObject<cf_users>
+    {
+        public IEnumerable<cf_users> DoViewQuery<TSort, TThenSort>(Expression<Func<cf_users, bool>> where,
+            Expression<Func<cf_users, TSort>> sortExpression, SortDirection sortDirection,
+            Expression<Func<cf_users, TThenSort>> thenExpression, SortDirection thenDirection,
+            int maximumRows, int startRowIndex, InstancePreLoadingComponents eagerLoadingMode, IEntityContext entityContext = null)
+        {
+            return Page(where, sortExpression, sortDirection, thenExpression, thenDirection, maximumRows, startRowIndex, null, entityContext);
+        }
+
+        /// <summary>
+        /// The snapshots that meet the filter; with <paramref name="latestOnly"/>, only the newest snapshot of
+        /// each user (by security identifier).
+        /// </summary>
+        public IEnumerable<cf_user_snapshot> DoQueryOnSnapshot(Expression<Func<cf_user_snapshot, bool>> where, bool latestOnly, IEntityContext entityContext)
+        {
+            IQueryable<cf_user_snapshot> snapshots = entityContext.GetPersistenceContext().cf_user_snapshot.Where(where);
+            if (latestOnly)
+            {
+                snapshots = snapshots.GroupBy(s => s.sid).Select(g => g.OrderByDescending(s => s.id).FirstOrDefault());
+            }
+            return snapshots.ToList();
+        }
+    }
 }
