@@ -4,7 +4,6 @@ using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Repositories;
 using QuaraZo.FormsModel.AttributeTokens;
 using QuaraZo.Routing;
-using Obnevio.IdentityModel;
 using E_Forms.Controllers.Services;
 using E_Forms.Infrastructure;
 using FormsResource.Properties;

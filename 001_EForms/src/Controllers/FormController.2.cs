@@ -2,7 +2,6 @@ using E_Forms.Classes;
 using E_Forms.Infrastructure;
 using Forms.Persistence.EntityFramework;
 using Forms.Persistence.EntityFramework.Repositories;
-using Obnevio.AuditTrail.Models;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.DataObjects;

@@ -2,7 +2,6 @@ using Forms.Auditing.Event;
 using Forms.Auditing.Event.Result;
 using Forms.Auditing.Model;
 using Forms.Auditing.Service;
-using Obnevio.AuditTrail.Models.V1.Forms;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.EntityModels;

@@ -20,7 +20,6 @@ using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Repositories;
 using QuaraZo.SharedContracts;
 using QuaraZo.SharedServices;
-using Obnevio.PushNotificationService.SharedContract;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

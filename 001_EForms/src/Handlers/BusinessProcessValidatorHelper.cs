@@ -1,8 +1,5 @@
 using E_Forms.WorkflowServices.Common.Properties;
 using FormsCommonUtils.Api;
-using Obnevio.Api.Client.OAuth2;
-using Obnevio.Api.Client.OAuth2.Token;
-using Obnevio.DocumentServices;
 using QuaraZo.Api.DataContract;
 using QuaraZo.Api.DataContract.ProcessImport;
 using QuaraZo.Api.DataContract.Repository;
@@ -11,13 +8,11 @@ using QuaraZo.EntityModels;
 using QuaraZo.Repo;
 using QuaraZo.SharedServices;
 using QuaraZo.SharedServices.DataContracts;
-using Obnevio.IdentityModel;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using Obnevio.RepositoryAccess.DataAccess;
 using Team = FormsModel.Api.DataContract.Team;
 
 namespace E_Forms.Handlers

@@ -1,7 +1,6 @@
 namespace QuaraZo.Api.Host
 {
     using Forms.Persistence.EntityFramework;
-    using Obnevio.AuditTrail.WorkflowAuditTrail;
     using QuaraZo.CommonUtils;
     using WebCommonCtrls;
     using QuaraZo.EntityModels;

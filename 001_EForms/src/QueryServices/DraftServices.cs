@@ -1,13 +1,10 @@
 using E_Forms.Infrastructure.Security;
 using E_Forms.WebApi.Version1.DataContract;
 using E_Forms.WebApi.Version1.QueryServices.QueryParameters;
-using Obnevio.Api.ClientServices;
-using Obnevio.Api.ClientServices.Searches;
 using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.DataModel;
 using QuaraZo.EntityModels.QueryObjects;
-using Obnevio.ObnevioServices;
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;

@@ -15,7 +15,6 @@ using Forms.Auditing.Service;
 using Forms.Auditing.Model;
 using Forms.Auditing.Event;
 using System.Web;
-using Obnevio.AuditTrail.Models.V1.Forms;
 using E_Forms.Models;
 
 namespace E_Forms.Controllers

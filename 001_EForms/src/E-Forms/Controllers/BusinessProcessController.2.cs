@@ -35,7 +35,6 @@ using QuaraZo.SharedServices.DataContracts;
 using QuaraZo.SharedServices.Repos;
 using QuaraZo.Utils;
 using QuaraZo.WebCommonCtrls.AjaxControlToolkitPlus;
-using Obnevio.RepositoryAccess.Services;
 using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.IO;
 using System;

@@ -1,7 +1,6 @@
 using Forms.Auditing.Event;
 using Forms.Auditing.Model;
 using Forms.Auditing.Service;
-using Obnevio.AuditTrail.Models.V1.Forms;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.CustomAttributes;
 using QuaraZo.CommonUtils.Exceptions;

@@ -6,7 +6,6 @@ using E_Forms.Models.ViewModels.BusinessProcess;
 using Forms.Auditing.Event;
 using Forms.Auditing.Service;
 using FormsModel.SharedContracts;
-using Obnevio.AuditTrail.Models.V1.Forms;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Cache;
 using QuaraZo.CommonUtils.Exceptions;

@@ -1,7 +1,5 @@
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Repositories;
-using Obnevio.LFIntegrationServer.Extension.FormsServerExtension;
-using Obnevio.RepositoryAccess.PublicApi;
 using System;
 using System.Collections.Generic;
 using System.Linq;

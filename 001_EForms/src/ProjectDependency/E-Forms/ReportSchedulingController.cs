@@ -2,7 +2,6 @@ using E_Forms.WebApi.Version1.QueryServices;
 using Forms.Auditing.Event;
 using Forms.Auditing.Service;
 using FormsModel.SharedContracts;
-using Obnevio.AuditTrail.Models.V1.Forms;
 using QuaraZo.Api.DataContract;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Web;
 using QuaraZo.EntityModels;
-using Obnevio.Foms.BusinessLogic;
 using E_Forms.WebApi.InternalObjects;
 using E_Forms.Infrastructure;
 using E_Forms.WebCommonCtrlOverrides;

@@ -16,7 +16,6 @@ using E_Forms.Infrastructure;
 using E_Forms.Models.ViewModels;
 using Forms.Auditing.Service;
 using Forms.Auditing.Event;
-using Obnevio.AuditTrail.Models.V1.Forms;
 using QuaraZo.EntityModels;
 using WebCommonCtrls;
 

@@ -21,7 +21,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Forms.Auditing.Event;
 using Forms.Auditing.Service;
-using Obnevio.AuditTrail.Models.V1.Forms;
 using System.IdentityModel.Services;
 using System.Configuration;
 using System.IdentityModel.Services.Configuration;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using QuaraZo;
-using Obnevio.RepositoryAccess;
 using QuaraZo.EntityModels;
 using QuaraZo.CommonUtils;
 

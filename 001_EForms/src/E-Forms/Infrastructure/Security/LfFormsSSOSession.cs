@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Obnevio.RepositoryAccess;
 using System.Security.Claims;
 using QuaraZo.EntityModels;
 

@@ -1,4 +1,3 @@
-using Obnevio.RepositoryAccess;
 using System;
 using System.Collections.Generic;
 using System.Linq;

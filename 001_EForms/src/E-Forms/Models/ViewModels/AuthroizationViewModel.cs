@@ -12,7 +12,6 @@ using QuaraZo.EntityModels.Factories;
 using QuaraZo.EntityModels.Repositories;
 using QuaraZo.SharedServices;
 using QuaraZo.SharedServices.QueryServices;
-using Obnevio.RepositoryAccess.DataObjects.REST;
 
 namespace E_Forms.Models.ViewModels
 {

@@ -27,7 +27,6 @@ using Forms.Auditing.Event;
 using Forms.Auditing.Model;
 using Forms.Auditing.Service;
 using Forms.Persistence.EntityFramework.Repositories;
-using Obnevio.AuditTrail.Models.V1.Forms;
 
 namespace E_Forms.Controllers
 {

@@ -7,7 +7,6 @@ using Forms.Auditing.Event;
 using Forms.Auditing.Model;
 using Forms.Auditing.Service;
 using FormsResource;
-using Obnevio.AuditTrail.Models.V1.Forms;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.CommonUtils.User_Controls;

@@ -15,7 +15,6 @@ using E_Forms.WebApi.Version1.QueryServices;
 using Forms.Auditing.Event;
 using Forms.Auditing.Model;
 using Forms.Auditing.Service;
-using Obnevio.AuditTrail.Models.V1.Forms;
 using E_Forms.Infrastructure;
 
 namespace E_Forms.WebApi.Version1.Controllers

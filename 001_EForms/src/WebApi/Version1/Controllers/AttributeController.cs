@@ -5,7 +5,6 @@ using QuaraZo.Objects.FormData;
 using QuaraZo.Objects.LfRepository;
 using QuaraZo.Objects.Serialization;
 using QuaraZo.ObjectTransform;
-using Obnevio.RepositoryAccess.Foundation;
 using E_Forms.WebApi.InternalObjects;
 using E_Forms.WebApi.Version1.DataContracts;
 using E_Forms.WebApi.Version1.QueryServices;

@@ -17,7 +17,6 @@ using QuaraZo.SharedServices;
 using Forms.Persistence.EntityFramework.EntityFramework.Services.Checkouts;
 using QuaraZo.EntityModels.Common;
 using QuaraZo.CommonUtils.DataFilter;
-using Obnevio.AuditTrail.Models.V1.Forms;
 using QuaraZo.Versions;
 using Forms.Auditing.Service;
 using Forms.Auditing.Event;

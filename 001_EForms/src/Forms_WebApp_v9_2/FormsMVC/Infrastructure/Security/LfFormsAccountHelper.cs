@@ -4,7 +4,6 @@ using QuaraZo.CommonUtils.SharedDataContract;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Repositories;
 using QuaraZo.Persistence.EntityFramework.Repositories;
-using Obnevio.Workflow.WfElements;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;

@@ -2,7 +2,6 @@ using E_Forms.WebApi.Version1.QueryServices;
 using Forms.Auditing.Event;
 using Forms.Auditing.Model;
 using Forms.Auditing.Service;
-using Obnevio.AuditTrail.Models.V1.Forms;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.EntityModels;
 using QuaraZo.SharedServices.DataContracts;

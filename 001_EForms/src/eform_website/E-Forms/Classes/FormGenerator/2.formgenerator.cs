@@ -1,7 +1,6 @@
 using QuaraZo.Api.DataContract;
 using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
-using Obnevio.RepositoryAccess.DataContracts;
 using FormsCommonUtils.Serialization;
 using FormsModel.AppSetting.Serializable;
 using FormsModel.SharedContracts;

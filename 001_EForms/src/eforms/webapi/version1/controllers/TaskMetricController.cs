@@ -1,5 +1,4 @@
 using Forms.Auditing.Event;
-using Obnevio.AuditTrail.Models.V1.Forms;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.EntityModels;

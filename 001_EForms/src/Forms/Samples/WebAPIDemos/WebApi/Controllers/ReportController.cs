@@ -11,7 +11,6 @@ using QuaraZo.DataContracts;
 using Forms.Auditing.DataContracts;
 using QuaraZo.EntityModels;
 using Forms.Auditing.Entities;
-using Obnevio.EFormsAuditingHelper;
 
 namespace E_Forms.WebApi.Version1.Controllers
 {

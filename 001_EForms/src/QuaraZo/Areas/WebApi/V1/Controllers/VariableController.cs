@@ -20,7 +20,6 @@ using System.Runtime.Remoting.Contexts;
 
 using Forms.Auditing.Service;
 using Forms.Auditing.Event;
-using Obnevio.AuditTrail.Models.V1.Forms;
 using QuaraZo.EntityModels.Services.DataTransfer;
 using QuaraZo.SharedServices.DataContracts.QueryParameters;
 using QuaraZo.SharedServices.DataContracts.Impl;
