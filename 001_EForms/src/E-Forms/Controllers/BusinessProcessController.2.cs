@@ -60,7 +60,6 @@ using QuaraZo.Model.Common;
 using QuaraZo.Model.CustomTemplates;
 using QuaraZo.Model.Enums;
 using QuaraZo.Model.Extensions.Wizards;
-using Laserfieche.Forms.DataMigration;
 using QuaraZo.Model.ViewModel.General;
 using QuaraZo.Model.ViewModel.Gateway;
 using QuaraZo.Model.ViewModel.Gateway.Gateway;
