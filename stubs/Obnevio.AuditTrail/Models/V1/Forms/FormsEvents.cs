@@ -1,146 +1,497 @@
 // Stand-in for the forms events of the maker's audit trail client library (Obnevio.AuditTrail.Models.V1.Forms),
-// which cannot be had here: the events that part 001 names as types, as plain data (see AuditEvent).
+// which cannot be had here: the events that part 001 names or records (the values of the product's
+// FormsAuditEventFactory calls, one event or, for the *Bulk calls, several), as plain data (see AuditEvent).
 using Obnevio.AuditTrail.Models;
 
 namespace Obnevio.AuditTrail.Models.V1.Forms
 {
-    /// <summary>
-    /// Recorded when access rights on a business process were granted.
-    /// </summary>
+    /// <summary>Recorded when access rights on a business process were granted.</summary>
     public class BusinessProcessAccessRightsAdd : AuditEvent
     {
     }
 
-    /// <summary>
-    /// Recorded when access rights on a business process were changed.
-    /// </summary>
+    /// <summary>Recorded when access rights on a business process were changed.</summary>
     public class BusinessProcessAccessRightsChange : AuditEvent
     {
     }
 
-    /// <summary>
-    /// Recorded when the access right settings of a business process were changed.
-    /// </summary>
+    /// <summary>Recorded when access rights on a business process were removed.</summary>
+    public class BusinessProcessAccessRightsRemove : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when the access right settings of a business process were changed.</summary>
     public class BusinessProcessAccessRightsSettingsChange : AuditEvent
     {
     }
 
-    /// <summary>
-    /// Recorded when a custom report was created, changed or copied.
-    /// </summary>
+    /// <summary>Recorded when the custom error messages of a business process were changed.</summary>
+    public class BusinessProcessChangeErrorMessages : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a business process was downloaded.</summary>
+    public class BusinessProcessDownload : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when the custom error messages of a business process were downloaded.</summary>
+    public class BusinessProcessDownloadErrorMessages : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a custom report was changed.</summary>
+    public class CustomReportChange : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a custom report was copied.</summary>
+    public class CustomReportCopy : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a custom report was created.</summary>
     public class CustomReportCreate : AuditEvent
     {
     }
 
-    /// <summary>
-    /// Recorded when a drill-down of a custom report was viewed.
-    /// </summary>
+    /// <summary>Recorded when a custom report was deleted.</summary>
+    public class CustomReportDelete : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a custom report was downloaded.</summary>
+    public class CustomReportDownload : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a drill-down of a custom report was downloaded.</summary>
+    public class CustomReportDrilldownDownload : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a drill-down of a custom report was viewed.</summary>
     public class CustomReportDrilldownView : AuditEvent
     {
     }
 
-    /// <summary>
-    /// Recorded when a custom report was viewed.
-    /// </summary>
+    /// <summary>Recorded when a custom report was viewed.</summary>
     public class CustomReportView : AuditEvent
     {
     }
 
-    /// <summary>
-    /// Recorded when a custom theme was added.
-    /// </summary>
+    /// <summary>Recorded when a custom theme was added.</summary>
     public class CustomThemeAdd : AuditEvent
     {
     }
 
-    /// <summary>
-    /// Recorded when a custom theme was overwritten.
-    /// </summary>
+    /// <summary>Recorded when a custom theme was overwritten.</summary>
     public class CustomThemeOverwrite : AuditEvent
     {
     }
 
-    /// <summary>
-    /// Recorded when access rights on a data source were granted.
-    /// </summary>
+    /// <summary>Recorded when the data maintenance settings of a business process were changed.</summary>
+    public class DataMaintenanceSettingsChange : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when access rights on a data source were granted.</summary>
     public class DataSourceAccessRightsAdd : AuditEvent
     {
     }
 
-    /// <summary>
-    /// Recorded when access rights on a data source were removed.
-    /// </summary>
+    /// <summary>Recorded when access rights on a data source were removed.</summary>
     public class DataSourceAccessRightsRemove : AuditEvent
     {
     }
 
-    /// <summary>
-    /// Recorded when business processes were added to or removed from a data source.
-    /// </summary>
+    /// <summary>Recorded when a data source was changed.</summary>
+    public class DataSourceChange : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a data source was created.</summary>
+    public class DataSourceCreate : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a data source was deleted.</summary>
+    public class DataSourceDelete : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when business processes were added to or removed from a data source.</summary>
     public class DataSourceProcessesAddOrRemove : AuditEvent
     {
     }
 
-    /// <summary>
-    /// Recorded when the instances of an insights report were viewed.
-    /// </summary>
+    /// <summary>Recorded when the details of a draft were viewed.</summary>
+    public class DraftViewDetail : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a form was created.</summary>
+    public class FormCreate : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a form was deleted.</summary>
+    public class FormDelete : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when the instances of an insights report were downloaded.</summary>
+    public class InsightsReportInstancesDownload : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when the instances of an insights report were viewed.</summary>
     public class InsightsReportInstancesView : AuditEvent
     {
     }
 
-    /// <summary>
-    /// Recorded when an insights report was viewed.
-    /// </summary>
+    /// <summary>Recorded when the tasks of an insights report were downloaded.</summary>
+    public class InsightsReportTasksDownload : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when the tasks of an insights report were viewed.</summary>
+    public class InsightsReportTasksView : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when an insights report was viewed.</summary>
     public class InsightsReportView : AuditEvent
     {
     }
 
-    /// <summary>
-    /// Recorded when the list of instances of a business process was viewed.
-    /// </summary>
+    /// <summary>Recorded when a list of business process instances was downloaded.</summary>
+    public class InstanceDownloadList : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a step of a business process instance was interrupted.</summary>
+    public class InstanceInterruptStep : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a step of a business process instance was restarted.</summary>
+    public class InstanceRestartStep : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a step of a business process instance was retried.</summary>
+    public class InstanceRetryStep : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a step of a business process instance was skipped.</summary>
+    public class InstanceSkipStep : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a business process instance was stopped.</summary>
+    public class InstanceStop : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a list of business process instances was viewed.</summary>
     public class InstanceViewList : AuditEvent
     {
     }
 
-    /// <summary>
-    /// Recorded when access rights on a report were granted.
-    /// </summary>
+    /// <summary>Recorded when the LDAP server profile was configured.</summary>
+    public class LDAPServerProfileConfigure : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when the LDAP server profile was deleted.</summary>
+    public class LDAPServerProfileDelete : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a landing page filter was copied.</summary>
+    public class LandingFilterCopy : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a landing page filter was created.</summary>
+    public class LandingFilterCreate : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a landing page filter was deleted.</summary>
+    public class LandingFilterDelete : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a landing page filter was modified.</summary>
+    public class LandingFilterModify : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a named user was deleted.</summary>
+    public class NamedUserDelete : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when offline lookup tables were added to or removed from a business process.</summary>
+    public class OfflineLookupTablesAddOrRemove : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a participant was added.</summary>
+    public class ParticipantAdd : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a participant was deleted.</summary>
+    public class ParticipantDelete : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when the licence of a participant was changed.</summary>
+    public class ParticipantLicenseChange : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when the participant settings were changed.</summary>
+    public class ParticipantSettingsChange : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a process overview report was downloaded.</summary>
+    public class ProcessOverviewReportDownload : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when access rights on a report were granted.</summary>
     public class ReportAccessRightsAdd : AuditEvent
     {
     }
 
-    /// <summary>
-    /// Recorded when business processes were added to or removed from a repository profile.
-    /// </summary>
+    /// <summary>Recorded when access rights on a report were removed.</summary>
+    public class ReportAccessRightsRemove : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a report schedule was deleted.</summary>
+    public class ReportScheduleDelete : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when access rights on the snapshots of a report schedule were granted.</summary>
+    public class ReportScheduleSnapshotsAccessRightsAdd : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when access rights on the snapshots of a report schedule were removed.</summary>
+    public class ReportScheduleSnapshotsAccessRightsRemove : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when access rights on a repository profile were granted.</summary>
+    public class RepositoryProfileAccessRightsAdd : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when access rights on a repository profile were removed.</summary>
+    public class RepositoryProfileAccessRightsRemove : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a repository profile was changed.</summary>
+    public class RepositoryProfileChange : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a repository profile was created.</summary>
+    public class RepositoryProfileCreate : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a repository profile was deleted.</summary>
+    public class RepositoryProfileDelete : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when business processes were added to or removed from a repository profile.</summary>
     public class RepositoryProfileProcessesAddOrRemove : AuditEvent
     {
     }
 
-    /// <summary>
-    /// Recorded when access rights on a report snapshot were granted.
-    /// </summary>
+    /// <summary>Recorded when the roles of a user or group were changed.</summary>
+    public class RoleChange : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a user signed in.</summary>
+    public class SessionLogin : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a user signed out.</summary>
+    public class SessionLogout : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when access rights on a report snapshot were granted.</summary>
     public class SnapshotAccessRightsAdd : AuditEvent
     {
     }
 
-    /// <summary>
-    /// Recorded when access rights on a report snapshot were removed.
-    /// </summary>
+    /// <summary>Recorded when access rights on a report snapshot were removed.</summary>
     public class SnapshotAccessRightsRemove : AuditEvent
     {
     }
 
-    /// <summary>
-    /// Recorded when the details of a task were viewed.
-    /// </summary>
+    /// <summary>Recorded when a report snapshot was created.</summary>
+    public class SnapshotCreate : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a report snapshot was deleted.</summary>
+    public class SnapshotDelete : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a report snapshot was downloaded.</summary>
+    public class SnapshotDownload : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a report snapshot was renamed.</summary>
+    public class SnapshotRename : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a report snapshot was viewed.</summary>
+    public class SnapshotView : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a synchronization of a group's members was started.</summary>
+    public class SynchronizeGroupMembersTrigger : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a task was completed.</summary>
+    public class TaskComplete : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a list of tasks was downloaded.</summary>
+    public class TaskDownloadList : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when the due date of a task was changed.</summary>
+    public class TaskEditDueDate : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when the priority of a task was changed.</summary>
+    public class TaskEditPriority : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a task was reassigned.</summary>
+    public class TaskReassign : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when the details of a task were viewed.</summary>
     public class TaskViewDetail : AuditEvent
     {
     }
 
-    /// <summary>
-    /// Recorded when an image of a theme was deleted.
-    /// </summary>
+    /// <summary>Recorded when a list of tasks was viewed.</summary>
+    public class TaskViewList : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a team was created.</summary>
+    public class TeamCreate : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a team was deleted.</summary>
+    public class TeamDelete : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a team was exported.</summary>
+    public class TeamExport : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a team was imported.</summary>
+    public class TeamImport : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a member was added to a team.</summary>
+    public class TeamMemberAdd : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a member was removed from a team.</summary>
+    public class TeamMemberRemove : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when the roles of a team member were modified.</summary>
+    public class TeamMemberRolesModify : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when the options of a team were changed.</summary>
+    public class TeamOptionsChange : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a team role was added.</summary>
+    public class TeamRoleAdd : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a team role was changed.</summary>
+    public class TeamRoleChange : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a team role was deleted.</summary>
+    public class TeamRoleDelete : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when an image was added to a theme.</summary>
+    public class ThemeImageAdd : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when an image of a theme was deleted.</summary>
     public class ThemeImageDelete : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a synchronization of the users was started by hand.</summary>
+    public class UsersManualTriggerSynchronize : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when the data maintenance settings of a variable were changed.</summary>
+    public class VariableDataMaintenanceSettingsChange : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a variable was deleted.</summary>
+    public class VariableDelete : AuditEvent
+    {
+    }
+
+    /// <summary>Recorded when a variable was renamed.</summary>
+    public class VariableRename : AuditEvent
     {
     }
 }
