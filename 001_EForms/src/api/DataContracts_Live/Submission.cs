@@ -19,7 +19,6 @@ using WebCommonCtrls.XML_Extensions;
 using System.ServiceModel.Web;
 using System.Drawing.Imaging;
 using System.Web.Hosting;
-using CommonUtils.EqualityComparers;
 
 namespace QuaraZo.Api.DataContract
 {

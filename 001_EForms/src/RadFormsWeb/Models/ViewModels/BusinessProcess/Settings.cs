@@ -1,7 +1,6 @@
 using System.Web;
 using E_Forms.Infrastructure.Security;
 using QuaraZo.EntityModels;
-using FormsCommonUtils;
 
 namespace E_Forms.Models.ViewModels.BusinessProcess
 {
