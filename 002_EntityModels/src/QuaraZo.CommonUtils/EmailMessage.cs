@@ -37,5 +37,8 @@ namespace QuaraZo.CommonUtils
 
         /// <summary>The attachments.</summary>
         public List<AttachmentData> Attachments { get; set; }
+
+        /// <summary>Whether <see cref="EmailDeliverFactory"/> tries again when the mail server fails.</summary>
+        public bool AutoRetryWithinFactory { get; set; }
     }
 }
