@@ -1,6 +1,9 @@
 using System;
+using System.Configuration;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Configuration;
 using System.Net.Mail;
 using System.Threading.Tasks;
 using QuaraZo.CommonUtils.Exceptions;
@@ -54,6 +57,18 @@ namespace QuaraZo.CommonUtils
                     }
                 }
 
+                // Mono's SmtpClient does not read the delivery method of the configuration: apply it here.
+                SmtpSection settings = ConfigurationManager.GetSection("system.net/mailSettings/smtp") as SmtpSection;
+                if (settings != null && settings.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
+                {
+                    client.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
+                    client.PickupDirectoryLocation = settings.SpecifiedPickupDirectory.PickupDirectoryLocation;
+                    Directory.CreateDirectory(client.PickupDirectoryLocation);
+                }
+                if (mail.From == null && settings != null && !string.IsNullOrEmpty(settings.From))
+                {
+                    mail.From = new MailAddress(settings.From);
+                }
                 if (client.DeliveryMethod == SmtpDeliveryMethod.Network && !string.IsNullOrEmpty(message.SMTPServer))
                 {
                     client.Host = message.SMTPServer;
