@@ -412,6 +412,7 @@ namespace QuaraZo.CommonUtils.Exceptions
         WORKSPACE_OBJ_DATA_ERROR = 1398,
         X_CannotChangeBpDashboardSettingBecauseBpIsDeleted = 1399,
         X_FilterInvalid = 1400,
+        ErrorMessage_VolumeDoesNotExist = 1401,
         E504000 = 504000,
         E533100 = 533100,
         E533103 = 533103

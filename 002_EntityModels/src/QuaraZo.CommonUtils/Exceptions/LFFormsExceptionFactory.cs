@@ -47,14 +47,6 @@ namespace QuaraZo.CommonUtils.Exceptions
         }
 
         /// <summary>
-        /// An exception with a message of its own (an internal error).
-        /// </summary>
-        public LFFormsException NewException(string message)
-        {
-            return Create(FormsErrorCode.InternalError, message, null, false);
-        }
-
-        /// <summary>
         /// An exception for the error code, to be logged.
         /// </summary>
         public LFFormsException NewExceptionToLog(FormsErrorCode errorCode, params object[] args)
