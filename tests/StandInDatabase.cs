@@ -18,7 +18,8 @@ namespace Tests
     /// <summary>
     /// Opens the forms database (the SQL Server stand-in that App.config registers) when the tests load,
     /// before any test starts System.Web: System.Web swaps the configuration system, after which the
-    /// provider and the connection string of App.config could no longer be read.
+    /// provider and the connection string of App.config could no longer be read. LFFormsEntities reads its
+    /// connection string once, so it is opened here too.
     /// </summary>
     internal static class StandInDatabase
     {
@@ -26,6 +27,10 @@ namespace Tests
         internal static void Open()
         {
             using (var db = new FormsEntities())
+            {
+                db.Database.Initialize(false);
+            }
+            using (var db = Context())
             {
                 db.Database.Initialize(false);
             }

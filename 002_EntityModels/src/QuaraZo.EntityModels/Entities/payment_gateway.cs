@@ -15,7 +15,7 @@ namespace QuaraZo.EntityModels
         public string currency { get; set; }
         public PaymentGateway gateway_type { get; set; }
         public bool is_sandbox { get; set; }
-        public int merchant_id { get; set; }
+        public string merchant_id { get; set; }
         public bool? opt_b_address { get; set; }
         public bool? opt_b_city { get; set; }
         public bool? opt_b_company { get; set; }
@@ -31,5 +31,7 @@ namespace QuaraZo.EntityModels
         public string private_key { get; set; }
         public string public_key { get; set; }
         public string transaction_key { get; set; }
+        public string name { get; set; }
+        public int tenant_id { get; set; }
     }
 }
