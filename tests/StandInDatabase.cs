@@ -1,72 +1,48 @@
-using System.Data.Common;
-using System.Data.Entity;
-using System.Data.Entity.Infrastructure;
 using QuaraZo.EntityModels;
-using SqlServerStandIn;
 
-// One test at a time: no test starts System.Web while another opens the database.
+// One test at a time: the database is opened once, before any test starts System.Web (see below).
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>Lets the compiler emit a module initializer on .NET Framework (the attribute ships with .NET 5+).</summary>
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
+    }
+}
 
 namespace Tests
 {
     /// <summary>An application context over its own context of the forms database (the stand-in).</summary>
-    internal class TestAppContext : IEntityContext
+    internal class TestAppContext : EntityContext
     {
-        private readonly FormsEntities db = StandInDatabase.Context();
-        public FormsEntities GetPersistenceContext() => db;
+        public TestAppContext() : base(StandInDatabase.Context())
+        {
+        }
     }
 
     /// <summary>
-    /// The forms database of the tests: the SQL Server stand-in that App.config registers. The same registration
-    /// is also made in code, and the database is opened by its connection string rather than by its name in
-    /// App.config, because a test that starts System.Web swaps the configuration system of the process, after
-    /// which App.config can no longer be read.
+    /// Opens the forms database (the SQL Server stand-in that App.config registers) when the tests load,
+    /// before any test starts System.Web: System.Web swaps the configuration system, after which the
+    /// provider and the connection string of App.config could no longer be read. FormsEntities keeps what
+    /// it read the first time, and later contexts reuse it.
     /// </summary>
     internal static class StandInDatabase
     {
-        private class Configuration : DbConfiguration
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Open()
         {
-            public Configuration()
+            using (var db = Context())
             {
-                SetProviderFactory("SqlServerStandIn", StandInProviderFactory.Instance);
-                SetProviderServices("SqlServerStandIn", StandInProviderServices.Instance);
-                SetDefaultConnectionFactory(new ConnectionFactory());
+                db.Database.Initialize(false);
             }
         }
-
-        private class ConnectionFactory : IDbConnectionFactory
-        {
-            public DbConnection CreateConnection(string connectionString)
-            {
-                var connection = StandInProviderFactory.Instance.CreateConnection();
-                connection.ConnectionString = connectionString;
-                return connection;
-            }
-        }
-
-        /// <summary>The connection string of App.config's FormsEntities.</summary>
-        public const string ConnectionString = "Data Source=Forms";
 
         /// <summary>A new context over the forms database.</summary>
         public static FormsEntities Context()
         {
-            Open();
-            return new FormsEntities(ConnectionString);
-        }
-
-        private static readonly object Lock = new object();
-        private static bool opened;
-
-        public static void Open()
-        {
-            lock (Lock)
-            {
-                if (!opened)
-                {
-                    DbConfiguration.SetConfiguration(new Configuration());
-                    opened = true;
-                }
-            }
+            return new FormsEntities("name=FormsEntities");
         }
     }
 }
