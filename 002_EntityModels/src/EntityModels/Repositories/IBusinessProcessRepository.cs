@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using QuaraZo.DataObjects;
-using QuaraZo.BackendCommon;
 using System.Linq;
 
 namespace QuaraZo.EntityModels.Repositories
