@@ -167,6 +167,12 @@ namespace Forms.Persistence.EntityFramework.Repositories
             return (TResult)value;
         }
 
+        /// <summary>Forgets what the *Memoize methods found, so that they read again.</summary>
+        protected void ClearMemo()
+        {
+            _memo.Clear();
+        }
+
         /// <summary>The latest snapshot of the user: who did a change, as it is recorded.</summary>
         protected cf_user_snapshot GetLatestSnapshot(cf_users user)
         {
