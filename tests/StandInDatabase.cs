@@ -1,6 +1,7 @@
 using QuaraZo.EntityModels;
 
-// One test at a time: the database is opened once, before any test starts System.Web (see below).
+// The database must be opened before any test starts System.Web (see StandInDatabase); tests running in
+// parallel could start System.Web while it is being opened, so they run one after another.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace System.Runtime.CompilerServices
@@ -14,35 +15,31 @@ namespace System.Runtime.CompilerServices
 
 namespace Tests
 {
-    /// <summary>An application context over its own context of the forms database (the stand-in).</summary>
-    internal class TestAppContext : EntityContext
-    {
-        public TestAppContext() : base(StandInDatabase.Context())
-        {
-        }
-    }
-
     /// <summary>
     /// Opens the forms database (the SQL Server stand-in that App.config registers) when the tests load,
     /// before any test starts System.Web: System.Web swaps the configuration system, after which the
-    /// provider and the connection string of App.config could no longer be read. FormsEntities keeps what
-    /// it read the first time, and later contexts reuse it.
+    /// provider and the connection string of App.config could no longer be read.
     /// </summary>
     internal static class StandInDatabase
     {
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Open()
         {
-            using (var db = Context())
+            using (var db = new FormsEntities())
             {
                 db.Database.Initialize(false);
             }
         }
 
-        /// <summary>A new context over the forms database.</summary>
-        public static FormsEntities Context()
+        /// <summary>A new context over the forms database, as the program opens it.</summary>
+        internal static FormsEntities Context()
         {
-            return new FormsEntities("name=FormsEntities");
+            return new LFFormsEntities();
         }
+    }
+
+    /// <summary>An application context of the tests: the program's own, opening the forms database on first use.</summary>
+    internal class TestAppContext : EntityContext
+    {
     }
 }
