@@ -263,8 +263,8 @@ namespace Forms.Persistence.EntityFramework.Repositories
         public int CountOfFormsUsingDataSource(int bpId, HashSet<int> tableSpIdListInDataSource)
         {
             var sources = tableSpIdListInDataSource.ToList();
-            return GetFormsByBpId(bpId).Count(f => f.cf_lookup_tokens.Any(t => sources.Contains(t.cf_lookup_rules.external_datasource_id))
-                || f.cf_fields.Any(fd => fd.cf_field_column_mapping.Any(m => sources.Contains(m.cf_lookup_rules.external_datasource_id))));
+            return GetFormsByBpId(bpId).Count(f => f.cf_lookup_tokens.Any(t => sources.Contains(t.cf_lookup_rules.cf_external_datasources.datasource_id))
+                || f.cf_fields.Any(fd => fd.cf_field_column_mapping.Any(m => sources.Contains(m.cf_lookup_rules.cf_external_datasources.datasource_id))));
         }
 
         /// <summary>A new business process (not published yet) of the tenant, made by the user.</summary>

@@ -18,7 +18,7 @@ namespace Forms.Persistence.EntityFramework.Repositories
 
         public IEnumerable<cf_lookup_rules> GetLookUpRulesByDataSourceId(int sourceId, bool includeDisabled = false)
         {
-            return Rules(includeDisabled).Where(r => r.external_datasource_id == sourceId).ToList();
+            return Rules(includeDisabled).Where(r => r.cf_external_datasources.datasource_id == sourceId).ToList();
         }
 
         public IEnumerable<cf_lookup_rules> GetLookUpRulesByFormId(int formId, bool includeDisabled = false)
