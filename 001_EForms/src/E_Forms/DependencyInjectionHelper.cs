@@ -27,6 +27,15 @@ namespace E_Forms
         /// </summary>
         public static void RegisterBaseServices(Container container)
         {
+            container.Register<IBusinessProcessRepository>(() => new BusinessProcessRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IUserRepository>(() => new UserRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IDashboardRepository>(() => new DashboardRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IPredictionRepository>(() => new PredictionRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<ISimulationRepository>(() => new SimulationRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<ISimulationRepositoryNew>(() => new SimulationRepositoryNew(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IReportSchedulingRepository>(() => new ReportSchedulingRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IBusinessRuleRepository>(() => new BusinessRuleRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IWorkerInstanceHistoryRepository>(() => new WorkerInstanceHistoryRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
             container.Register<ITeamRepository>(() => new TeamRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
             container.Register<ISignalRepository>(() => new SignalRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
             container.Register<ICustomErrorEventRepository>(() => new CustomErrorEventRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);

@@ -1,3 +1,4 @@
+using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.QueryObjects;
 using QuaraZo.EntityModels.Repositories;
@@ -340,19 +341,58 @@ namespace Forms.Persistence.EntityFramework.Repositories
         }
 
         /// <summary>
-        /// The time the instances spent in each milestone reached by the step: started and ended within the ranges
-        /// (in the user's time zone, <paramref name="timezoneOffset"/> minutes from UTC), in progress or ended
-        /// (<paramref name="isInprogress"/>: 1 in progress, 0 ended, 2 either), weekends counted or not.
+        /// How long the instances of the business process that went through the step stayed in each milestone:
+        /// for each milestone, the instances counted and the average minutes one spent in its steps (weekends left
+        /// out when asked; a step not finished yet counts until now). Only instances started and ended within the
+        /// ranges (given in the user's time zone, <paramref name="timezoneOffset"/> minutes from UTC) count, in
+        /// progress or ended as <paramref name="isInprogress"/> says (1 in progress, 0 ended, 2 either). A query
+        /// that fails is tried again up to <paramref name="retryCount"/> times.
         /// </summary>
         public IEnumerable<v_total_cycle_by_milestone> GetStepStageCycleTimes(int bpid, int step_id, DateTime? startDateFrom, DateTime? startDateTo, DateTime? endDateFrom, DateTime? endDateTo, int timezoneOffset, bool excludeWeekends, bool backgroundQuery, int retryCount = 0, int isInprogress = 2, DateTime? currentUtcTime = null)
         {
+            var now = currentUtcTime ?? DateTime.UtcNow;
             Func<DateTime?, DateTime?> utc = d => d.HasValue ? d.Value.AddMinutes(-timezoneOffset) : (DateTime?)null;
             DateTime? startFrom = utc(startDateFrom), startTo = utc(startDateTo), endFrom = utc(endDateFrom), endTo = utc(endDateTo);
-            var rows = Context.v_total_cycle_by_milestone.Where(v => v.bp_id == bpid && v.step_id == step_id && v.exclude_weekends == excludeWeekends
-                && (startFrom == null || v.start_date >= startFrom) && (startTo == null || v.start_date <= startTo)
-                && (endFrom == null || v.end_date >= endFrom) && (endTo == null || v.end_date <= endTo)
-                && (isInprogress == 2 || (isInprogress == 1) == (v.end_date == null)));
-            return rows.ToList();
+            var instances = Context.cf_bp_main_instances.Where(i => i.cf_bp_processes.bp_id == bpid
+                    && i.cf_bp_worker_instances.Any(w => w.cf_bp_worker_instance_history.Any(h => h.step_id == step_id))
+                    && (startFrom == null || i.start_date >= startFrom) && (startTo == null || i.start_date <= startTo)
+                    && (endFrom == null || i.end_date >= endFrom) && (endTo == null || i.end_date <= endTo)
+                    && (isInprogress == 2 || (isInprogress == 1 ? i.end_date == null : i.end_date != null)))
+                .Select(i => i.bp_instance_id);
+            var query = Context.cf_bp_worker_instance_history
+                .Where(h => instances.Contains(h.cf_bp_worker_instances.bp_instance_id) && h.cf_bp_steps.cf_bp_milestones != null && h.start_date != null)
+                .Select(h => new
+                {
+                    instance = h.cf_bp_worker_instances.bp_instance_id,
+                    milestone = h.cf_bp_steps.cf_bp_milestones.milestone_id,
+                    name = h.cf_bp_steps.cf_bp_milestones.name,
+                    start = h.start_date.Value,
+                    finish = h.finish_date
+                });
+            for (int attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    return query.ToList()
+                        .GroupBy(h => new { h.milestone, h.name })
+                        .Select(g =>
+                        {
+                            int count = g.Select(h => h.instance).Distinct().Count();
+                            double minutes = g.Sum(h => excludeWeekends
+                                ? DateTimeHelper.DateDiffExcludingWeekends(h.start, h.finish ?? now)
+                                : ((h.finish ?? now) - h.start).TotalMinutes);
+                            return new v_total_cycle_by_milestone { id = g.Key.milestone, milestone = g.Key.milestone, milestone_name = g.Key.name, main_instance_count = count, total_cycle_time = minutes / count };
+                        })
+                        .ToList();
+                }
+                catch (System.Data.Entity.Core.EntityCommandExecutionException)
+                {
+                    if (attempt >= retryCount)
+                    {
+                        throw;
+                    }
+                }
+            }
         }
 
         /// <summary>The user tasks (not deleted or inactive) of the business process's processes.</summary>
