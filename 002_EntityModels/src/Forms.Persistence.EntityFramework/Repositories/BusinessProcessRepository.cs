@@ -117,7 +117,7 @@ namespace Forms.Persistence.EntityFramework.Repositories
             {
                 favorites.Add(id);
             }
-            var profile = Context.cf_user_profile.FirstOrDefault(p => p.sid == SID);
+            var profile = Context.cf_user_profile.Local.FirstOrDefault(p => p.sid == SID) ?? Context.cf_user_profile.FirstOrDefault(p => p.sid == SID);
             if (profile == null)
             {
                 profile = new cf_user_profile { sid = SID };
