@@ -10,20 +10,13 @@ namespace Tests
     /// <summary>The team repository over the stand-in database: listing by mode, names in use, deletes.</summary>
     public class TeamRepositoryTests
     {
-        private class AppContext : EntityContext
-        {
-            public AppContext() : base(new FormsEntities())
-            {
-            }
-        }
-
-        private readonly AppContext app = new AppContext();
+        private readonly TestAppContext app = new TestAppContext();
         private readonly string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
         private readonly cf_tenants tenant;
 
         public TeamRepositoryTests()
         {
-            tenant = new cf_tenants { name = "tenant " + tag };
+            tenant = new cf_tenants { name = "tenant " + tag, date_created = DateTime.UtcNow };
             app.GetPersistenceContext().cf_tenants.Add(tenant);
         }
 
@@ -92,7 +85,7 @@ namespace Tests
 
             Assert.False(repo.IsTeamNameUsed("sales" + tag));
             Assert.Null(repo.GetFirstTeamByName("sales" + tag));
-            using (var fresh = new FormsEntities())
+            using (var fresh = StandInDatabase.Context())
             {
                 var stored = fresh.team.Single(x => x.id == t.id);
                 Assert.True(stored.is_deleted);
