@@ -1,0 +1,117 @@
+using System.Runtime.Serialization;
+using QuaraZo.EntityModels;
+
+namespace QuaraZo.Routing
+{
+    /// <summary>
+    /// A step of a business process as the process designer defines it (BPMN): read from the step's definition JSON
+    /// (cf_bp_steps.definition_json, whose "__type" member names the kind of step, as cf_bp_steps.step_type does).
+    /// </summary>
+    [DataContract(Namespace = "")]
+    public abstract class FlowObject
+    {
+        /// <summary>The step's id (cf_bp_steps.step_id).</summary>
+        [DataMember(Name = "stepId", EmitDefaultValue = false)]
+        public int StepId { get; set; }
+
+        /// <summary>The step's name as the designer shows it.</summary>
+        [DataMember(Name = "name", EmitDefaultValue = false)]
+        public string Name { get; set; }
+
+        /// <summary>The application context the step works in (not part of its definition).</summary>
+        [IgnoreDataMember]
+        public IEntityContext _AppContext { get; set; }
+    }
+
+    /// <summary>An event that waits for something to happen (a start, a message, a timer).</summary>
+    [DataContract(Namespace = "")]
+    public abstract class CatchEvent : FlowObject
+    {
+    }
+
+    /// <summary>The step a process starts with: the trigger form's submission, and what the submitter sees after it.</summary>
+    [DataContract(Name = "startEvent", Namespace = "")]
+    public class StartEvent : CatchEvent
+    {
+        /// <summary>What follows the submission: "url" (go to <see cref="UrlContent"/>) or a message (<see cref="MsgContent"/>).</summary>
+        [DataMember(Name = "confirmationOpt", EmitDefaultValue = false)]
+        public string ConfirmationOpt { get; set; }
+
+        /// <summary>The address the submitter is sent to (may hold tokens).</summary>
+        [DataMember(Name = "urlContent", EmitDefaultValue = false)]
+        public string UrlContent { get; set; }
+
+        /// <summary>The message the submitter is shown (may hold tokens).</summary>
+        [DataMember(Name = "msgContent", EmitDefaultValue = false)]
+        public string MsgContent { get; set; }
+
+        /// <summary>Whether the submitter is shown the submitted form after the message.</summary>
+        [DataMember(Name = "showFormSubmission", EmitDefaultValue = false)]
+        public bool? ShowFormSubmission { get; set; }
+
+        /// <summary>Whether the submitter may have a copy of the submission mailed.</summary>
+        [DataMember(Name = "allowEmailSubmission", EmitDefaultValue = false)]
+        public bool? AllowEmailSubmission { get; set; }
+
+        /// <summary>Whether the submitter's next task opens after the submission.</summary>
+        [DataMember(Name = "autoLoadNextForm", EmitDefaultValue = false)]
+        public bool AutoLoadNextForm { get; set; }
+
+        /// <summary>Whether the next task opens also when the form was not opened from the inbox.</summary>
+        [DataMember(Name = "autoLoadNextFormOutsideInbox", EmitDefaultValue = false)]
+        public bool AutoLoadNextFormOutsideInbox { get; set; }
+    }
+
+    /// <summary>An event in the middle of a process that waits (a message, a timer).</summary>
+    [DataContract(Name = "catchEvent", Namespace = "")]
+    public class IntermediateCatchEvent : CatchEvent
+    {
+    }
+
+    /// <summary>An event attached to a step that interrupts or branches from it (a timer, an error).</summary>
+    [DataContract(Name = "boundaryEvent", Namespace = "")]
+    public class BoundaryEvent : FlowObject
+    {
+    }
+
+    /// <summary>An event in the middle of a process that sends something (a message, a signal).</summary>
+    [DataContract(Name = "throwEvent", Namespace = "")]
+    public class IntermediateThrowEvent : FlowObject
+    {
+    }
+
+    /// <summary>The step a path of a process ends with.</summary>
+    [DataContract(Name = "endEvent", Namespace = "")]
+    public class EndEvent : FlowObject
+    {
+    }
+
+    /// <summary>A task a participant does with a form.</summary>
+    [DataContract(Name = "userTask", Namespace = "")]
+    public class UserTask : FlowObject
+    {
+        /// <summary>Whether the participant's next task opens after this one is submitted.</summary>
+        [DataMember(Name = "autoLoadNextForm", EmitDefaultValue = false)]
+        public bool AutoLoadNextForm { get; set; }
+
+        /// <summary>Whether the next task opens also when the task was not opened from the inbox.</summary>
+        [DataMember(Name = "autoLoadNextFormOutsideInbox", EmitDefaultValue = false)]
+        public bool AutoLoadNextFormOutsideInbox { get; set; }
+
+        /// <summary>Whether the task's form offers "save draft" while it is reviewed.</summary>
+        [DataMember(Name = "allowSaveDraftBtnForTaskReview", EmitDefaultValue = false)]
+        public bool AllowSaveDraftBtnForTaskReview { get; set; }
+    }
+
+    /// <summary>A task the engine does itself (mail, saving to the repository, a web request, a workflow).</summary>
+    [DataContract(Name = "serviceTask", Namespace = "")]
+    public class ServiceTask : FlowObject
+    {
+    }
+
+    /// <summary>A step where the paths of a process split or join.</summary>
+    [DataContract(Name = "gateway", Namespace = "")]
+    public class Gateway : FlowObject
+    {
+    }
+}
