@@ -29,7 +29,7 @@ namespace QuaraZo.Routing
 
         public void StartRouting_Async(RoutingRequestParameters requestParameters)
         {
-            StartRouting_Async(requestParameters, RoutingMode.Normal);
+            StartRouting_Async(requestParameters, RoutingMode.Standard);
         }
 
         /// <summary>
@@ -37,7 +37,7 @@ namespace QuaraZo.Routing
         /// </summary>
         public void StartRouting_Async(RoutingRequestParameters requestParameters, RoutingMode routingMode)
         {
-            if (routingMode == RoutingMode.Normal)
+            if (routingMode == RoutingMode.Standard)
             {
                 RoutingEngineThrottler.StartNewSubmission();
             }
@@ -113,14 +113,5 @@ namespace QuaraZo.Routing
                     request.ActionType == ActionType.None ? ActionType.Normal : request.ActionType, request.ActionComment);
             }
         }
-    }
-
-    /// <summary>How a routing request reached the engine.</summary>
-    public enum RoutingMode
-    {
-        /// <summary>From the web application.</summary>
-        Normal,
-        /// <summary>Replayed from the overflow submissions kept while the engine was throttled.</summary>
-        OverflowRouting
     }
 }
