@@ -60,6 +60,38 @@ namespace QuaraZo.Routing
         /// <summary>Whether the next task opens also when the form was not opened from the inbox.</summary>
         [DataMember(Name = "autoLoadNextFormOutsideInbox", EmitDefaultValue = false)]
         public bool AutoLoadNextFormOutsideInbox { get; set; }
+
+        /// <summary>The text of the form's submit button.</summary>
+        [DataMember(Name = "submitText", EmitDefaultValue = false)]
+        public string SubmitText { get; set; }
+
+        /// <summary>Whether the submitter may save the form as a draft.</summary>
+        [DataMember(Name = "isDraftAllowed", EmitDefaultValue = false)]
+        public bool IsDraftAllowed { get; set; }
+
+        /// <summary>Whether an anonymous submitter who saves a draft is mailed a link to it.</summary>
+        [DataMember(Name = "enableConfirmEmailForPublicDraft", EmitDefaultValue = false)]
+        public bool EnableConfirmEmailForPublicDraft { get; set; }
+
+        /// <summary>Whether the form asks for a reCAPTCHA.</summary>
+        [DataMember(Name = "isReCaptchaNeeded", EmitDefaultValue = false)]
+        public bool IsReCaptchaNeeded { get; set; }
+
+        /// <summary>Whether the step's form takes a payment.</summary>
+        [DataMember(Name = "isPaymentCollected", EmitDefaultValue = false)]
+        public bool IsPaymentCollected { get; set; }
+
+        /// <summary>The amount to pay (a number, or a token of the form's data).</summary>
+        [DataMember(Name = "totalAmount", EmitDefaultValue = false)]
+        public string TotalAmount { get; set; }
+
+        /// <summary>The payment gateway account the payment goes to.</summary>
+        [DataMember(Name = "paymentAccountId", EmitDefaultValue = false)]
+        public string PaymentAccountId { get; set; }
+
+        /// <summary>The gateway type of processes designed before gateway accounts ("0": Braintree, else Authorize.Net).</summary>
+        [DataMember(Name = "paymentAccount", EmitDefaultValue = false)]
+        public string PaymentAccount { get; set; }
     }
 
     /// <summary>An event in the middle of a process that waits (a message, a timer).</summary>
@@ -101,6 +133,22 @@ namespace QuaraZo.Routing
         /// <summary>Whether the task's form offers "save draft" while it is reviewed.</summary>
         [DataMember(Name = "allowSaveDraftBtnForTaskReview", EmitDefaultValue = false)]
         public bool AllowSaveDraftBtnForTaskReview { get; set; }
+
+        /// <summary>Whether the step's form takes a payment.</summary>
+        [DataMember(Name = "isPaymentCollected", EmitDefaultValue = false)]
+        public bool IsPaymentCollected { get; set; }
+
+        /// <summary>The amount to pay (a number, or a token of the form's data).</summary>
+        [DataMember(Name = "totalAmount", EmitDefaultValue = false)]
+        public string TotalAmount { get; set; }
+
+        /// <summary>The payment gateway account the payment goes to.</summary>
+        [DataMember(Name = "paymentAccountId", EmitDefaultValue = false)]
+        public string PaymentAccountId { get; set; }
+
+        /// <summary>The gateway type of processes designed before gateway accounts ("0": Braintree, else Authorize.Net).</summary>
+        [DataMember(Name = "paymentAccount", EmitDefaultValue = false)]
+        public string PaymentAccount { get; set; }
     }
 
     /// <summary>A task the engine does itself (mail, saving to the repository, a web request, a workflow).</summary>
