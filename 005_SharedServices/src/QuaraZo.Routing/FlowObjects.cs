@@ -5,9 +5,12 @@ namespace QuaraZo.Routing
 {
     /// <summary>
     /// A step of a business process as the process designer defines it (BPMN): read from the step's definition JSON
-    /// (cf_bp_steps.definition_json, whose "__type" member names the kind of step, as cf_bp_steps.step_type does).
+    /// (cf_bp_steps.definition_json, whose "__type" member names the kind of step, as cf_bp_steps.step_type does: the
+    /// data contract JSON serializer's type hint of the contracts below, whose namespace is empty).
     /// </summary>
     [DataContract(Namespace = "")]
+    [KnownType(typeof(StartEvent)), KnownType(typeof(IntermediateCatchEvent)), KnownType(typeof(BoundaryEvent)), KnownType(typeof(IntermediateThrowEvent))]
+    [KnownType(typeof(EndEvent)), KnownType(typeof(UserTask)), KnownType(typeof(ServiceTask)), KnownType(typeof(Gateway))]
     public abstract class FlowObject
     {
         /// <summary>The step's id (cf_bp_steps.step_id).</summary>
