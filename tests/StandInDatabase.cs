@@ -1,6 +1,7 @@
 using QuaraZo.EntityModels;
 
-// One test at a time: the database is opened once, before any test starts System.Web (see below).
+// The database must be opened before any test starts System.Web (see StandInDatabase); tests running in
+// parallel could start System.Web while it is being opened, so they run one after another.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace System.Runtime.CompilerServices
