@@ -1,12 +1,10 @@
 namespace QuaraZo.Api.Host
 {
     using Forms.Persistence.EntityFramework;
-    using Obnevio.AuditTrail.WorkflowAuditTrail;
     using QuaraZo.CommonUtils;
     using WebCommonCtrls;
     using QuaraZo.EntityModels;
     using E_Forms.Infrastructure;
-    using E_Forms.Infrastructure.FormsAuthentication;
     using FormsResource.Properties;
     using System;
     using System.Collections.Specialized;
