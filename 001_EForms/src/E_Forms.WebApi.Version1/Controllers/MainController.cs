@@ -40,7 +40,14 @@ namespace E_Forms.WebApi.Version1.Controllers
         }
 
         /// <summary>
-        /// Sets up the HTTP part of the controller, then the Web API context of the request.
+        /// The by-pass keys handed out to the pages that call the Web API without a session.
+        /// </summary>
+        private static readonly IApiAuthKeyManager _AuthKeyManager = new ApiAuthKeyManager();
+
+        /// <summary>
+        /// Sets up the HTTP part of the controller, then the Web API context of the request. An auth key the call
+        /// carries must be a by-pass key handed out (and not used yet), else the call is refused (401): the actions
+        /// skip some authority checks for a call with an auth key.
         /// </summary>
         protected override void Initialize(HttpControllerContext controllerContext)
         {
@@ -48,6 +55,11 @@ namespace E_Forms.WebApi.Version1.Controllers
             string authkey = controllerContext.Request.GetQueryNameValuePairs()
                 .Where(q => string.Equals(q.Key, AuthKeyParameter, StringComparison.OrdinalIgnoreCase))
                 .Select(q => q.Value).FirstOrDefault();
+            Guid key;
+            if (authkey != null && !(Guid.TryParse(authkey, out key) && _AuthKeyManager.IsBypassKeyValid(key)))
+            {
+                throw new HttpResponseException(HttpStatusCode.Unauthorized);
+            }
             InitializeWebApiContext(authkey);
         }
 
