@@ -5,7 +5,7 @@ using System.Web;
 using System.Web.Security;
 using System.Data.SqlClient;
 using System.Data;
-using Obnevio.Util;
+using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
 using QuaraZo.Api.DataContract;
 using FormsResource.Properties;
