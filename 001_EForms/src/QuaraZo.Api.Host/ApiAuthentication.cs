@@ -5,7 +5,6 @@ namespace QuaraZo.Api.Host
     using WebCommonCtrls;
     using QuaraZo.EntityModels;
     using E_Forms.Infrastructure;
-    using E_Forms.Infrastructure.FormsAuthentication;
     using FormsResource.Properties;
     using System;
     using System.Collections.Specialized;
