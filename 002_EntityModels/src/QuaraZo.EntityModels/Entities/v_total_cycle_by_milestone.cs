@@ -10,7 +10,7 @@ namespace QuaraZo.EntityModels
     {
         [Key]
         public int id { get; set; }
-        public string main_instance_count { get; set; }
+        public int main_instance_count { get; set; }
         public int milestone { get; set; }
         public string milestone_name { get; set; }
         public double? total_cycle_time { get; set; }
