@@ -12,11 +12,6 @@ using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Factories;
 using QuaraZo.Migration;
-using Obnevio.IdentityModel;
-using Obnevio.RepositoryAccess;
-using Obnevio.RepositoryAccess.Constants;
-using Obnevio.RepositoryAccess.DataContracts;
-using Obnevio.RepositoryAccess.EntryPath;
 using E_Forms.Infrastructure;
 using E_Forms.Infrastructure.Extensions;
 using E_Forms.Models.ViewModels;
@@ -27,7 +22,6 @@ using Forms.Auditing.Event;
 using Forms.Auditing.Model;
 using Forms.Auditing.Service;
 using Forms.Persistence.EntityFramework.Repositories;
-using Obnevio.AuditTrail.Models.V1.Forms;
 
 namespace E_Forms.Controllers
 {
