@@ -7,6 +7,8 @@ namespace QuaraZo.EntityModels
     {
         ParticipantEmail = 0,
         ValidationNotificationEmail = 1,
-        AutomatedDigest = 2
+        AutomatedDigest = 2,
+        TerminalNotification = 3,
+        SuspendNotification = 4
     }
 }

@@ -201,9 +201,21 @@ namespace QuaraZo.EntityModels
         private IWorkerInstanceToResumeArchiveRepository _WorkerInstanceToResumeArchiveRepository;
         public IWorkerInstanceToResumeArchiveRepository WorkerInstanceToResumeArchiveRepository { get { return _WorkerInstanceToResumeArchiveRepository ?? (_WorkerInstanceToResumeArchiveRepository = new WorkerInstanceToResumeArchiveRepository(this)); } }
 
+        private IBusinessProcessRepository _BusinessProcessRepository;
+        public IBusinessProcessRepository BusinessProcessRepository { get { return _BusinessProcessRepository ?? (_BusinessProcessRepository = new BusinessProcessRepository(this)); } }
+
+        private IOptionRepository _OptionRepository;
+        public IOptionRepository OptionRepository { get { return _OptionRepository ?? (_OptionRepository = new OptionRepository(this)); } }
+
+        private IStaticReportRepository _StaticReportRepository;
+        public IStaticReportRepository StaticReportRepository { get { return _StaticReportRepository ?? (_StaticReportRepository = new StaticReportRepository(this)); } }
+
         /// <summary>The repositories work over the database context: a new one gets new repositories.</summary>
         private void ClearRepositories()
         {
+            _BusinessProcessRepository = null;
+            _OptionRepository = null;
+            _StaticReportRepository = null;
             _CustomErrorEventRepository = null;
             _DashboardRepository = null;
             _DraftLockoutRepository = null;

@@ -250,6 +250,9 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<simulation_bp_definition> simulation_bp_definition { get; set; }
         public virtual DbSet<simulation_configuration> simulation_configuration { get; set; }
         public virtual DbSet<simulation_task> simulation_task { get; set; }
+        public virtual DbSet<static_report_data> static_report_data { get; set; }
+        public virtual DbSet<static_report_favorite> static_report_favorite { get; set; }
+        public virtual DbSet<static_report_generation_progress> static_report_generation_progress { get; set; }
         public virtual DbSet<static_report_process_mapping> static_report_process_mapping { get; set; }
         public virtual DbSet<static_report_security> static_report_security { get; set; }
         public virtual DbSet<submission_extended_data> submission_extended_data { get; set; }

@@ -37,6 +37,8 @@ namespace QuaraZo.EntityModels
         /// </summary>
         bool TryCommit<T>(T modelToRefresh);
 
+        IBusinessProcessRepository BusinessProcessRepository { get; }
+
         IFormRepository FormRepository { get; }
 
         IUserRepository UserRepository { get; }

@@ -121,6 +121,9 @@ namespace QuaraZo.EntityModels
         DbSet<simulation_bp_definition> simulation_bp_definition { get; set; }
         DbSet<simulation_configuration> simulation_configuration { get; set; }
         DbSet<simulation_task> simulation_task { get; set; }
+        DbSet<static_report_data> static_report_data { get; set; }
+        DbSet<static_report_favorite> static_report_favorite { get; set; }
+        DbSet<static_report_generation_progress> static_report_generation_progress { get; set; }
         DbSet<static_report_process_mapping> static_report_process_mapping { get; set; }
         DbSet<static_report_security> static_report_security { get; set; }
         DbSet<submission_extended_data> submission_extended_data { get; set; }

@@ -1,9 +1,10 @@
 namespace QuaraZo.EntityModels
 {
     /// <summary>
-    /// The state of a static report instance. Stored as a number; the code names none of the values.
+    /// The state of a static report instance (column cf_bp_static_reports.status).
     /// </summary>
     public enum StaticReportStatus
     {
+        InProgress = 0
     }
 }

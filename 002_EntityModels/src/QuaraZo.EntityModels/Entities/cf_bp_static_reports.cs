@@ -21,5 +21,12 @@ namespace QuaraZo.EntityModels
         public virtual ICollection<static_report_process_mapping> static_report_process_mapping { get; set; }
         public string created_by_sid { get; set; }
         public virtual ICollection<static_report_security> static_report_security { get; set; }
+        public int? chart_type { get; set; }
+        public string column_defs { get; set; }
+        public string created_by { get; set; }
+        public DateTime date_created { get; set; }
+        public ReportType report_type { get; set; }
+        public string sr_def_name { get; set; }
+        public StaticReportStatus status { get; set; }
     }
 }

@@ -16,6 +16,7 @@ namespace QuaraZo.EntityModels
             this.dashboard = new HashSet<dashboard>();
             this.global_lfrepo_profiles = new HashSet<global_lfrepo_profiles>();
             this.static_report_process_mapping = new HashSet<static_report_process_mapping>();
+            this.cf_blobcache = new HashSet<cf_blobcache>();
         }
 
         [Key]
@@ -70,6 +71,7 @@ namespace QuaraZo.EntityModels
         public virtual cf_user_snapshot updater_snapshot { get; set; }
         public int? volume_id { get; set; }
         public bool IsPublished { get; set; }
+        public virtual ICollection<cf_blobcache> cf_blobcache { get; set; }
 
         /// <summary>Column is_deleted read and written as a flag.</summary>
         [NotMapped]

@@ -17,5 +17,6 @@ namespace QuaraZo.EntityModels
         public int group_id { get; set; }
         public int? role_id { get; set; }
         public virtual cf_roles cf_roles { get; set; }
+        public int group_role_id { get; set; }
     }
 }
