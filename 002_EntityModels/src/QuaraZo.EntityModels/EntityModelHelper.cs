@@ -9,7 +9,7 @@ namespace QuaraZo.EntityModels
     public static class EntityModelHelper
     {
         /// <summary>The database context of the application context.</summary>
-        public static FormsEntities GetEntityContext(IEntityContext appContext)
+        public static FormsEntities GetEntityContext(this IEntityContext appContext)
         {
             return appContext.GetPersistenceContext();
         }
