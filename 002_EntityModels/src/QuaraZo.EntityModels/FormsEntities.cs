@@ -138,7 +138,7 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<dashboard>().HasRequired(x => x.cf_business_processes).WithMany(t => t.dashboard).HasForeignKey(x => x.bp_id);
             modelBuilder.Entity<dashboard_security>().HasRequired(x => x.dashboard).WithMany(t => t.dashboard_security).HasForeignKey(x => x.dash_id);
             modelBuilder.Entity<member>().HasOptional(x => x.entity_associated).WithMany().HasForeignKey(x => x.entity_associated_id);
-            modelBuilder.Entity<member>().HasRequired(x => x.parent_entity).WithMany().HasForeignKey(x => x.parent_entity_id);
+            modelBuilder.Entity<member>().HasRequired(x => x.parent_entity).WithMany(t => t.members).HasForeignKey(x => x.parent_entity_id);
             modelBuilder.Entity<report_email_scheduling>().HasRequired(x => x.report_subview).WithMany().HasForeignKey(x => x.subview_id);
             modelBuilder.Entity<team>().HasRequired(x => x.cf_tenants).WithMany().HasForeignKey(x => x.tenant_id);
             modelBuilder.Entity<team>().HasOptional(x => x.cf_updated_by_usersnapshot).WithMany().HasForeignKey(x => x.updated_by_snapshotid);
