@@ -4,7 +4,7 @@ namespace QuaraZo.EntityModels.Services
 {
     public interface IFormulaParsingService
     {
-        void ParseFieldTyped(int formId, List<member> memberList, field_typed_formula formula);
+        HashSet<int> ParseFieldTyped(int formId, List<member> memberList, field_typed_formula formula);
 
         void ParseDatasetTyped(List<member> memberList, dataset_typed_formula formula);
     }

@@ -413,6 +413,12 @@ namespace QuaraZo.CommonUtils.Exceptions
         X_CannotChangeBpDashboardSettingBecauseBpIsDeleted = 1399,
         X_FilterInvalid = 1400,
         ErrorMessage_VolumeDoesNotExist = 1401,
+        /// <summary>A formula is not well formed, or calls a function that does not exist or with the wrong number of arguments.</summary>
+        FormulaSyntaxError = 1402,
+        /// <summary>A formula divides by zero.</summary>
+        FormulaDivideByZero = 1403,
+        /// <summary>A formula uses a value where it cannot (a text that is no number in arithmetic, a position out of range...).</summary>
+        FormulaInvalidValue = 1404,
         E504000 = 504000,
         E533100 = 533100,
         E533103 = 533103

@@ -7,5 +7,7 @@ namespace QuaraZo.EntityModels
 
     public partial class dataset_typed_formula : formula
     {
+        public string expression { get; set; }
+        public string parsed_expression { get; set; }
     }
 }
