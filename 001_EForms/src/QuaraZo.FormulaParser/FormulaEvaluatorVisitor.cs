@@ -18,6 +18,7 @@ namespace QuaraZo.FormulaParser
     /// </summary>
     public class FormulaEvaluatorVisitor : IFormulaVisitor<object>, IFormulaEvaluationService
     {
+        private static readonly HashSet<string> Arithmetic = new HashSet<string> { "_ADD", "_SUB", "_MUL", "_DIV", "_POW", "_NEG", "_PCT" };
         private static readonly Regex PlainNumber = new Regex(@"^-?\d+(\.\d+)?$");
 
         private readonly XmlDocument _Data;
@@ -59,7 +60,7 @@ namespace QuaraZo.FormulaParser
                 }
             }
             EvaluationResult result = FunctionLibrary.Current.ToResult(FormulaExpressionParser.Parse(formula.parsed_expression).Accept(this));
-            result.ConvertedBlanktoZero = _BlankTakenAsZero;
+            result.ConvertedBlanktoZero = _BlankTakenAsZero && result.Type == EvalType.DOUBLE;
             return result;
         }
 
@@ -120,7 +121,7 @@ namespace QuaraZo.FormulaParser
                     return node.Arguments.Count > 2 ? node.Arguments[2].Accept(this) : false;
             }
             object[] args = node.Arguments.Select(a => a.Accept(this)).ToArray();
-            if (name.StartsWith("_", StringComparison.Ordinal) && name != "_CAT" && name != "_BN" && args.Contains(null))
+            if (Arithmetic.Contains(name) && args.Contains(null))
             {
                 _BlankTakenAsZero = true;
             }

@@ -28,6 +28,8 @@ namespace QuaraZo.FormulaParser
         };
 
         private static readonly DateTime TimeBase = new DateTime(1899, 12, 30);
+        private static readonly double MinDate = new DateTime(100, 1, 1).ToOADate();
+        private static readonly double MaxDate = DateTime.MaxValue.AddDays(-1).ToOADate();
 
         private class Function
         {
@@ -174,6 +176,10 @@ namespace QuaraZo.FormulaParser
             DateTime date;
             if (result.Type == EvalType.DATE || result.Type == EvalType.DOUBLE)
             {
+                if (result.DVal < MinDate || result.DVal > MaxDate)
+                {
+                    return null;
+                }
                 date = DateTime.FromOADate(result.DVal);
             }
             else if (string.IsNullOrWhiteSpace(result.SVal))
@@ -197,6 +203,10 @@ namespace QuaraZo.FormulaParser
             DateTime time;
             if (result.Type == EvalType.DATE || result.Type == EvalType.DOUBLE)
             {
+                if (result.DVal < MinDate || result.DVal > MaxDate)
+                {
+                    return null;
+                }
                 time = DateTime.FromOADate(result.DVal);
             }
             else if (string.IsNullOrWhiteSpace(result.SVal))
@@ -328,7 +338,17 @@ namespace QuaraZo.FormulaParser
             {
                 return date;
             }
-            return DateTime.FromOADate(ToNumber(value));
+            return FromSerial(ToNumber(value));
+        }
+
+        // The date of a date serial number (days since 1899-12-30).
+        private static DateTime FromSerial(double serial)
+        {
+            if (serial < MinDate || serial > MaxDate)
+            {
+                throw ValueError(serial);
+            }
+            return DateTime.FromOADate(serial);
         }
 
         private static LFFormsException ValueError(object value)
@@ -363,13 +383,13 @@ namespace QuaraZo.FormulaParser
         private static object AddValues(object x, object y)
         {
             double sum = ToNumber(x) + ToNumber(y);
-            return (x is DateTime) != (y is DateTime) ? (object)DateTime.FromOADate(sum) : sum;
+            return (x is DateTime) != (y is DateTime) ? (object)FromSerial(sum) : sum;
         }
 
         private static object SubtractValues(object x, object y)
         {
             double difference = ToNumber(x) - ToNumber(y);
-            return x is DateTime && !(y is DateTime) ? (object)DateTime.FromOADate(difference) : difference;
+            return x is DateTime && !(y is DateTime) ? (object)FromSerial(difference) : difference;
         }
 
         private static double Divide(double n, double d)
@@ -443,8 +463,15 @@ namespace QuaraZo.FormulaParser
             {
                 throw ValueError(a.Length);
             }
-            DateTime date = new DateTime((int)ToNumber(a[0]), 1, 1).AddMonths((int)ToNumber(a[1]) - 1).AddDays(ToNumber(a[2]) - 1);
-            return a.Length == 6 ? date.AddHours(ToNumber(a[3])).AddMinutes(ToNumber(a[4])).AddSeconds(ToNumber(a[5])) : date;
+            try
+            {
+                DateTime date = new DateTime((int)ToNumber(a[0]), 1, 1).AddMonths((int)ToNumber(a[1]) - 1).AddDays(ToNumber(a[2]) - 1);
+                return a.Length == 6 ? date.AddHours(ToNumber(a[3])).AddMinutes(ToNumber(a[4])).AddSeconds(ToNumber(a[5])) : date;
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                throw ValueError(string.Join("-", a.Select(ToText)));
+            }
         }
 
         // INDEX(values, n): the n-th value (from 1) of a repeating variable.

@@ -14,7 +14,6 @@ using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Configuration;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.CommonUtils.FileServices;
-using QuaraZo.CommonUtils.FormulaParsing;
 using QuaraZo.CommonUtils.SessionManagement;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Constants;
