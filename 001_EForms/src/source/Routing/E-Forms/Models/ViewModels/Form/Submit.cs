@@ -2059,7 +2059,7 @@ namespace E_Forms.Models.ViewModels.Form
                             {
                                 result = new EvaluationResult
                                 {
-                                    Type = EvalType.String,
+                                    Type = EvalType.STRING,
                                     SVal = ""
                                 };
                             }
