@@ -29,7 +29,7 @@ namespace QuaraZo.EntityModels
         public DateTime date_created { get; set; }
         public string ip_address { get; set; }
         public int? prev_submission_id { get; set; }
-        public int priority { get; set; }
+        public byte priority { get; set; }
         public int status { get; set; }
         public DateTime? step_start_date { get; set; }
         public virtual submission_extended_data submission_extended_data { get; set; }
@@ -37,6 +37,6 @@ namespace QuaraZo.EntityModels
         public int user_snapshot_id { get; set; }
         public virtual ICollection<cf_bp_worker_instance_history> worker_instance_history { get; set; }
         public string ip_address_internal { get; set; }
-        public int unique_id { get; set; }
+        public Guid unique_id { get; set; }
     }
 }
