@@ -1,5 +1,4 @@
 using System;
-using Forms.Persistence.EntityFramework.Repositories;
 using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
 
@@ -40,7 +39,7 @@ namespace QuaraZo.SharedServices.QueryServices
             {
                 return null;
             }
-            return new UserRepository(AppContext).GetSingleUserBySid(SID);
+            return AppContext.UserRepository.GetSingleUserBySid(SID);
         }
 
         public void SetTimeZone(TimeZoneInfo tz)
@@ -56,7 +55,7 @@ namespace QuaraZo.SharedServices.QueryServices
                 {
                     throw new ArgumentNullException("appContext");
                 }
-                _TimeZone = TimeZoneInfo.FindSystemTimeZoneById(new UserRepository(AppContext).TryGetTimeZoneBySID(SID));
+                _TimeZone = TimeZoneInfo.FindSystemTimeZoneById(AppContext.UserRepository.TryGetTimeZoneBySID(SID));
             }
             return _TimeZone;
         }

@@ -15,12 +15,12 @@ namespace QuaraZo.SharedServices.QueryServices
             AppContext = appContext;
         }
 
-        // Each repository is made on first use over the application context, so that they share its unit of work.
+        // The repositories the application context holds are its own; each other one is made on first use over the
+        // application context, so that they all share its unit of work.
         private ITeamRepository _TeamRepository;
         public ITeamRepository TeamRepository { get { return _TeamRepository ?? (_TeamRepository = new TeamRepository(AppContext)); } }
 
-        private IUserRepository _UserRepository;
-        public IUserRepository UserRepository { get { return _UserRepository ?? (_UserRepository = new UserRepository(AppContext)); } }
+        public IUserRepository UserRepository { get { return AppContext.UserRepository; } }
 
         private IOptionRepository _OptionRepository;
         public IOptionRepository OptionRepository { get { return _OptionRepository ?? (_OptionRepository = new OptionRepository(AppContext)); } }
@@ -37,8 +37,7 @@ namespace QuaraZo.SharedServices.QueryServices
         private ITenantRepository _TenantRepository;
         public ITenantRepository TenantRepository { get { return _TenantRepository ?? (_TenantRepository = new TenantRepository(AppContext)); } }
 
-        private IFormRepository _FormRepository;
-        public IFormRepository FormRepository { get { return _FormRepository ?? (_FormRepository = new FormRepository(AppContext)); } }
+        public IFormRepository FormRepository { get { return AppContext.FormRepository; } }
 
         private IWorkerInstanceToResumeRepository _WorkerInstanceToResumeRepository;
         public IWorkerInstanceToResumeRepository WorkerInstanceToResumeRepository { get { return _WorkerInstanceToResumeRepository ?? (_WorkerInstanceToResumeRepository = new WorkerInstanceToResumeRepository(AppContext)); } }
