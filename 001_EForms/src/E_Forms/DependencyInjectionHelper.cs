@@ -36,6 +36,7 @@ namespace E_Forms
             container.Register<IReportSchedulingRepository>(() => new ReportSchedulingRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
             container.Register<IBusinessRuleRepository>(() => new BusinessRuleRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
             container.Register<IWorkerInstanceHistoryRepository>(() => new WorkerInstanceHistoryRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IFormulaRepository>(() => new FormulaRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
             container.Register<ITeamRepository>(() => new TeamRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
             container.Register<ISignalRepository>(() => new SignalRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
             container.Register<ICustomErrorEventRepository>(() => new CustomErrorEventRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
