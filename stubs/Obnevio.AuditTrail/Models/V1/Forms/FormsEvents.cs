@@ -28,6 +28,8 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     /// <summary>Recorded when the custom error messages of a business process were changed.</summary>
     public class BusinessProcessChangeErrorMessages : AuditEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when a business process was downloaded.</summary>
@@ -243,6 +245,12 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     /// <summary>Recorded when a participant was added.</summary>
     public class ParticipantAdd : AuditEvent
     {
+        public string AccountName { get; set; }
+        public string AccountDisplayName { get; set; }
+        public string AccountEmail { get; set; }
+        public string AccountSid { get; set; }
+        /// <summary>Whether the participants were added from an uploaded CSV file.</summary>
+        public bool UploadCsvFile { get; set; }
     }
 
     /// <summary>Recorded when a participant was deleted.</summary>
