@@ -5,7 +5,6 @@ using System.Text;
 using System.Web;
 using System.Web.Mvc;
 using QuaraZo.CommonUtils;
-using QuaraZo.Model;
 
 
 namespace E_Forms.Models.ViewModels

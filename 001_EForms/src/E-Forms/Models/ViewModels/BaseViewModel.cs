@@ -16,7 +16,6 @@ using QuaraZo.CommonUtils.Exceptions;
 using static QuaraZo.CommonUtils.LicenseFeatures;
 using QuaraZo.Configuration;
 using QuaraZo.EntityModels;
-using QuaraZo.EntityModels.AuditTrail;
 using QuaraZo.EntityModels.Repositories;
 using QuaraZo.SharedServices.QueryServices;
 
