@@ -13,10 +13,8 @@ namespace QuaraZo.EntityModels
             this.populated_fields = new HashSet<cf_fields>();
         }
 
-        public string expression { get; set; }
         public virtual ICollection<member> operands { get; set; }
         public string order { get; set; }
-        public string parsed_expression { get; set; }
         public virtual ICollection<cf_fields> populated_fields { get; set; }
     }
 }
