@@ -37,6 +37,9 @@ namespace E_Forms
             container.Register<IBusinessRuleRepository>(() => new BusinessRuleRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
             container.Register<IWorkerInstanceHistoryRepository>(() => new WorkerInstanceHistoryRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
             container.Register<IFormulaRepository>(() => new FormulaRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IOptionRepository>(() => new OptionRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<ISystemSettingRepository>(() => new SystemSettingRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IStaticReportRepository>(() => new StaticReportRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
             container.Register<ITeamRepository>(() => new TeamRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
             container.Register<ISignalRepository>(() => new SignalRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
             container.Register<ICustomErrorEventRepository>(() => new CustomErrorEventRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
