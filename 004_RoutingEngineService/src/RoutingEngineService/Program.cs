@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.ServiceModel;
 using System.Threading;
 using FormsModel.SharedContracts.Base;
+using WebCommonCtrls;
 
 namespace QuaraZo.Routing
 {
@@ -24,6 +26,7 @@ namespace QuaraZo.Routing
 
         public static int Main(string[] args)
         {
+            Logger.Initialize("Routing Engine Service", ConfigurationManager.AppSettings["LogLevel"]);
             object[] serviceArgs = args;
             var started = new List<ISelfManagedService>();
             foreach (ISelfManagedService job in SelfManagedServices())
