@@ -1,5 +1,6 @@
 using E_Forms.Infrastructure;
 using E_Forms.Infrastructure.Security;
+using QuaraZo.CommonUtils;
 using E_Forms.WebApi.Version1.DataContracts;
 using QuaraZo.EntityModels;
 using System.Runtime.Serialization;

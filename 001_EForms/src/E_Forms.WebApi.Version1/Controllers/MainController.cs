@@ -74,8 +74,7 @@ namespace E_Forms.WebApi.Version1.Controllers
             _WebApiContext = new WebApiContext(FormsAppContext.Current)
             {
                 CurrentLogonUserStub = GetCurrentLogonUser(authkey != null),
-                UrlHelper = Url,
-                Authkey = authkey
+                UrlHelper = Url
             };
         }
 

@@ -1,4 +1,5 @@
 using QuaraZo.EntityModels;
+using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels.Repositories;
 using System;
 using System.Collections.Generic;

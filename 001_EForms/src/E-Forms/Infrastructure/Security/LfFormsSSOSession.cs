@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Claims;
 using QuaraZo.EntityModels;
+using QuaraZo.CommonUtils;
 
 namespace E_Forms.Infrastructure.Security
 {
