@@ -73,5 +73,31 @@ namespace Tests
                 Assert.True(db.team.Any(t => t.name == "team " + tag));
             }
         }
+            [Fact]
+        public void APageOfRowsIsReadSortedThroughTheQueryObject()
+        {
+            var start = new DateTime(2020, 1, 1);
+            using (var db = new LFFormsEntities())
+            using (var app = new EntityContext(db))
+            {
+                var team = new team { name = "paged " + tag, cf_tenants = new cf_tenants { name = "tenant " + tag }, date_created = start, date_updated = start };
+                for (int day = 0; day < 5; day++)
+                {
+                    var user = new cf_users { username = "user" + day + tag, sid = "S-" + day + tag, is_activated = 1 };
+                    db.team_member.Add(new team_member { team = team, cf_users = user, join_date = start.AddDays(day), date_updated = start });
+                }
+                app.Commit();
+            }
+
+            using (var db = new LFFormsEntities())
+            using (var app = new EntityContext(db))
+            {
+                var page = new QueryObject<team_member>()
+                    .DoQuery(m => m.team.name == "paged " + tag, m => m.join_date, SortDirection.DESC, 2, 2, new[] { "cf_users" }, app)
+                    .Select(m => m.cf_users.username)
+                    .ToArray();
+                Assert.Equal(new[] { "user2" + tag, "user1" + tag }, page);
+            }
+        }
     }
 }
