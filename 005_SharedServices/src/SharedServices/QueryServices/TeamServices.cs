@@ -820,7 +820,7 @@ namespace QuaraZo.SharedServices.QueryServices
             }
             if (_FieldSelector.IsSelected<UserDC>(() => t.CreatedBy))
             {
-                t.CreatedBy = UserServices.ConvertToDataContract(team.creator_snapshot);
+                t.CreatedBy = UserServices.ConvertToDataContract(team.creator_snapshot, null);
             }
             if (_FieldSelector.IsSelected<TeamMemberDCList>(() => t.Members))
             {
@@ -1001,7 +1001,7 @@ namespace QuaraZo.SharedServices.QueryServices
 
             if (tmqp.IsSelected<UserDC>(() => tdc.User))
             {
-                tdc.User = this.UserServices.ConvertToDataContract(mem.cf_users);
+                tdc.User = this.UserServices.ConvertToDataContract(mem.cf_users, null);
             }
 
             return tdc;

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using QuaraZo.SharedServices.QueryServices.CachingQueryParameterAdapters;
 using QuaraZo.SharedServices.SecurityContext;
-using LFFormsDataObjects;
 using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.QueryObjects;
@@ -235,7 +233,7 @@ namespace QuaraZo.SharedServices.QueryServices
         public UserDCList GetFromSnapshot(string[] sids)
         {
             Expression<Func<cf_user_snapshot, bool>> sidFilter =
-                Forms.EntityModels.QueryObjects.Utility.FastContains(
+                QuaraZo.EntityModels.QueryObjects.Utility.FastContains(
                     sids.ToList(), "sid");
             var users = _UserQueryObject.DoQueryOnSnapshot(sidFilter, true, _WebApiContext.AppContext);
             UserDCList userDCList = new UserDCList();
@@ -256,7 +254,7 @@ namespace QuaraZo.SharedServices.QueryServices
         {
             UserQueryObject query = new UserQueryObject();
             Expression<Func<cf_user_snapshot, bool>> sidFilter =
-                Forms.EntityModels.QueryObjects.Utility.FastContains(
+                QuaraZo.EntityModels.QueryObjects.Utility.FastContains(
                     sids.ToList(), "sid");
             var snapshots = query.DoQueryOnSnapshot(sidFilter, true, entityContext).ToList();
             return snapshots.ToDictionary(snapshot => snapshot.sid, snapshot => snapshot);
@@ -361,7 +359,7 @@ namespace QuaraZo.SharedServices.QueryServices
                 }
             }
 
-            if (_UserQueryParameters.TeamMode != Forms.EntityModels.Repositories.TeamListingMode.NONE)
+            if (_UserQueryParameters.TeamMode != QuaraZo.EntityModels.Repositories.TeamListingMode.NONE)
             {
                 // do not include users in teams.
                 var teamParameters = _UserQueryParameters.TeamQueryParameters;
@@ -460,7 +458,7 @@ namespace QuaraZo.SharedServices.QueryServices
 
             }
 
-            if (_UserQueryParameters.TeamMode != Forms.EntityModels.Repositories.TeamListingMode.NONE)
+            if (_UserQueryParameters.TeamMode != QuaraZo.EntityModels.Repositories.TeamListingMode.NONE)
             {
                 // do not include users in teams.
                 var teamParameters = _UserQueryParameters.TeamQueryParameters;
@@ -534,7 +532,7 @@ namespace QuaraZo.SharedServices.QueryServices
             u.FullName = _FieldSelector.IsSelected(() => u.FullName) ? user.username : "__NA";
             u.Sid = _FieldSelector.IsSelected(() => u.Sid) ? user.sid : "__NA";
 
-            if (_UserQueryParameters.TeamMode != Forms.EntityModels.Repositories.TeamListingMode.NONE)
+            if (_UserQueryParameters.TeamMode != QuaraZo.EntityModels.Repositories.TeamListingMode.NONE)
             {
                 // do not include users in teams.
                 var teamParameters = _UserQueryParameters.TeamQueryParameters;
