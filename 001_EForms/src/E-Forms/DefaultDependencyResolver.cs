@@ -3,7 +3,6 @@ using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Repositories;
 using QuaraZo.EntityModels.Services;
-using SharedServices;
 using SimpleInjector;
 using SimpleInjector.Integration.WebApi;
 using System.Web.Http;
