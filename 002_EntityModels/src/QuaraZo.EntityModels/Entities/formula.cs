@@ -10,5 +10,7 @@ namespace QuaraZo.EntityModels
     {
         [Key]
         public int id { get; set; }
+        public string expression { get; set; }
+        public string parsed_expression { get; set; }
     }
 }
