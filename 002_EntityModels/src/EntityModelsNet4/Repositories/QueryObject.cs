@@ -241,6 +241,19 @@ namespace QuaraZo.EntityModels.QueryObjects
             return BuildEagerLoadingQuery(BuildQuery<TSort>(where, sortExpression, sortDirection, maximumRows, startRowIndex, entityContext), eagerLoadingEntities).AsEnumerable();
         }
 
+        /// <summary>
+        /// The objects that satisfy <paramref name="where"/>, ordered by the sort key and then by the then-sort key;
+        /// the page from <paramref name="startRowIndex"/> of <paramref name="maximumRows"/> rows (all of them when 0).
+        /// </summary>
+        public virtual IEnumerable<TDomainObject> DoQuery<TSort, TThenSort>(Expression<Func<TDomainObject, bool>> where, Expression<Func<TDomainObject, TSort>> sortExpression, SortDirection sortDirection, Expression<Func<TDomainObject, TThenSort>> thenSortExpression, SortDirection thenSortDirection, int maximumRows, int startRowIndex, IEnumerable<string> eagerLoadingEntities, IEntityContext entityContext = null)
+        {
+            IQueryable<TDomainObject> query = BuildEagerLoadingQuery(BuildQuery(where, entityContext), eagerLoadingEntities);
+            var sorted = sortDirection == SortDirection.Ascending ? query.OrderBy(sortExpression) : query.OrderByDescending(sortExpression);
+            sorted = thenSortDirection == SortDirection.Ascending ? sorted.ThenBy(thenSortExpression) : sorted.ThenByDescending(thenSortExpression);
+            query = sorted.Skip(startRowIndex);
+            return (maximumRows > 0 ? query.Take(maximumRows) : query).AsEnumerable();
+        }
+
         public virtual TDomainObject QueryByKey(string keyProperty, object keyValue, IEnumerable<string> eagerLoadingEntities, Expression<Func<TDomainObject, bool>> where = null, IEntityContext entityContext = null)
         {
             IEnumerable<TDomainObject> results = EnumerableQueryByKey(keyProperty, keyValue, eagerLoadingEntities, where, entityContext);

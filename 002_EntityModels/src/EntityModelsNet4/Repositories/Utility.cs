@@ -4,7 +4,7 @@ using System.Linq.Expressions;
 
 namespace QuaraZo.EntityModels.QueryObjects
 {
-    public static class Utility
+    public static partial class Utility
     {
         public static Expression<T> Compose<T>(this Expression<T> first, Expression<T> second, Func<Expression, Expression, Expression> merge)
         {

@@ -91,6 +91,17 @@ namespace Forms.Persistence.EntityFramework.Repositories
                 .Distinct();
         }
 
+        /// <summary>
+        /// The users who are active members (in person, type 0) of every one of the teams (not deleted).
+        /// </summary>
+        public IQueryable<cf_users> GetCommonTeamMembers(List<int> teamIds)
+        {
+            int teamCount = teamIds.Distinct().Count();
+            return Context.cf_users.Where(u => u.team_member
+                .Where(m => m.type == 0 && m.leave_date == null && !m.team.is_deleted && teamIds.Contains(m.team_id))
+                .Select(m => m.team_id).Distinct().Count() == teamCount);
+        }
+
         public team GetFirstTeamByName(string name)
         {
             return All.FirstOrDefault(t => t.name == name && !t.is_deleted);

@@ -24,6 +24,9 @@ namespace QuaraZo.EntityModels.Repositories
         IQueryable<team> AllTeamsBelong(int userGroupId, byte type, TeamListingMode mode);
 
         team GetFirstTeamByName(string name);
+
+        /// <summary>The users who are active members of every one of the teams.</summary>
+        IQueryable<cf_users> GetCommonTeamMembers(List<int> teamIds);
     }
 
     [Flags]
@@ -32,6 +35,7 @@ namespace QuaraZo.EntityModels.Repositories
         ALL = ~0,
         NONE = 0,
         ADMIN = 1 << 0,
-        MEMBER = 1 << 1
+        MEMBER = 1 << 1,
+        AllComponents = ADMIN | MEMBER
     }
 }

@@ -132,7 +132,7 @@ namespace QuaraZo.SharedServices.QueryServices
         public TeamDCList Get(cf_users user, TeamListingMode listingMode)
         {
             var list = new TeamDCList();
-            IEnumerable<team> favteams = _WebApiContext.TeamRepository.AllTeamsBelong(user, listingMode).OrderBy(s => s.name.ToUpper());
+            IEnumerable<team> favteams = _WebApiContext.TeamRepository.AllTeamsBelong(user.user_id, 0, listingMode).OrderBy(s => s.name.ToUpper());
 
             foreach (team t in favteams)
             {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using QuaraZo.SharedServices.SecurityContext;
 using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.QueryObjects;
@@ -233,7 +232,7 @@ namespace QuaraZo.SharedServices.QueryServices
         public UserDCList GetFromSnapshot(string[] sids)
         {
             Expression<Func<cf_user_snapshot, bool>> sidFilter =
-                QuaraZo.EntityModels.QueryObjects.Utility.FastContains(
+                QuaraZo.EntityModels.QueryObjects.Utility.FastContains<cf_user_snapshot, string>(
                     sids.ToList(), "sid");
             var users = _UserQueryObject.DoQueryOnSnapshot(sidFilter, true, _WebApiContext.AppContext);
             UserDCList userDCList = new UserDCList();
@@ -254,7 +253,7 @@ namespace QuaraZo.SharedServices.QueryServices
         {
             UserQueryObject query = new UserQueryObject();
             Expression<Func<cf_user_snapshot, bool>> sidFilter =
-                QuaraZo.EntityModels.QueryObjects.Utility.FastContains(
+                QuaraZo.EntityModels.QueryObjects.Utility.FastContains<cf_user_snapshot, string>(
                     sids.ToList(), "sid");
             var snapshots = query.DoQueryOnSnapshot(sidFilter, true, entityContext).ToList();
             return snapshots.ToDictionary(snapshot => snapshot.sid, snapshot => snapshot);

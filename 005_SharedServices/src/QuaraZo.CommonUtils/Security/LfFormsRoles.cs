@@ -1,0 +1,140 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Web;
+using QuaraZo.EntityModels;
+
+namespace QuaraZo.CommonUtils
+{
+    /// <summary>
+    /// The rights the query services ask for. The low bits are the tiers a user holds on one business process (its
+    /// cf_users_in_role / cf_usergroups_in_role rows of role type "b"), the high bits the tiers of the system role that
+    /// the tenant mapping of the user or of one of the user's groups gives (role types "u" and "s"). A higher tier holds
+    /// every right of the lower ones; a participant (role type "p") holds no system tier and on a business process
+    /// only the submitter's.
+    /// </summary>
+    public enum FormsBusinessProcessRole
+    {
+        NONE = 0x0,
+        ViewSubmissions = 0x1,              // "submitter"
+        MONITOR_INSTANCES_ROLE = 0x3,       // "data admin"
+        VIEW_PROCESS_ADMIN_ROLE = 0x7,      // "admin"
+        FILL_FORMS_NECESSARY_INFO_RO = 0x10, // any named (not participant) user
+        TeamAdministrator = 0x70,           // "system administrator"
+        SYSTEM_ADMIN = 0x70                 // "system administrator"
+    }
+
+    /// <summary>Which tenant's role assignments a role check reads.</summary>
+    public enum TenantScope
+    {
+        TENANT,            // the tenant of the signed-in user; a business process must belong to it
+        ParticipantTenant  // the built-in tenant (0), where the participants are
+    }
+
+    /// <summary>Role checks of the signed-in user (the ObnevioIdentity of the request, or of the thread outside a request).</summary>
+    public class LfFormsRoles
+    {
+        private const int SYSTEM_TIERS = 0x70;
+
+        public static LfFormsRoles Current { get; } = new LfFormsRoles();
+
+        public ObnevioIdentity GetObnevioIdentity()
+        {
+            var principal = HttpContext.Current != null ? HttpContext.Current.User : Thread.CurrentPrincipal;
+            var identity = principal == null ? null : principal.Identity as ObnevioIdentity;
+            return identity != null && identity.IsAuthenticated ? identity : null;
+        }
+
+        /// <summary>True when the signed-in user is a participant account of the built-in tenant.</summary>
+        public bool IsParticipant(IEntityContext appContext)
+        {
+            var identity = GetObnevioIdentity();
+            return identity != null && identity.TenantId == 0 && appContext.UserRepository.IsParticipantUser(identity.SID);
+        }
+
+        /// <summary>
+        /// Whether the signed-in user holds <paramref name="role"/>: a system right through the user's (or a group's)
+        /// tenant mapping, or a business process right on <paramref name="businessProcessId"/>, which must belong to
+        /// the tenant of <paramref name="scope"/>. A system administrator holds every right.
+        /// </summary>
+        public bool IsUserInRole(IEntityContext appContext, FormsBusinessProcessRole role, int businessProcessId = -1, TenantScope scope = TenantScope.TENANT)
+        {
+            var identity = GetObnevioIdentity();
+            if (identity == null)
+            {
+                return false;
+            }
+            var db = appContext.GetPersistenceContext();
+            int tenantId = scope == TenantScope.ParticipantTenant ? 0 : identity.TenantId;
+            string sid = identity.SID;
+            var groupSids = (identity.GroupSidList ?? Enumerable.Empty<string>()).ToList();
+
+            var systemRoles = db.cf_tenant_user_mapping.Where(m => m.tenant_id == tenantId && m.cf_users.sid == sid && m.cf_roles != null).Select(m => m.cf_roles)
+                .Concat(db.cf_tenant_group_mapping.Where(m => m.tenant_id == tenantId && m.cf_usergroups.is_activated != 0 && groupSids.Contains(m.cf_usergroups.sid) && m.cf_roles != null).Select(m => m.cf_roles))
+                .ToList();
+            bool participant = systemRoles.Any(r => r.role_type == "p");
+            int held = participant ? 0 : systemRoles.Aggregate(0, (tiers, r) => tiers | SystemTier(r));
+            if ((held & SYSTEM_TIERS) == SYSTEM_TIERS)
+            {
+                return true;
+            }
+            if (((int)role & SYSTEM_TIERS) != 0)
+            {
+                return (held & (int)role) == (int)role;
+            }
+            if (businessProcessId <= 0 || !db.cf_business_processes.Any(b => b.bp_id == businessProcessId && b.tenant_id == tenantId))
+            {
+                return false;
+            }
+            var bpRoles = db.cf_users_in_role.Where(ur => ur.bizprocess_applied == businessProcessId && ur.cf_users.sid == sid && ur.cf_roles != null).Select(ur => ur.cf_roles)
+                .Concat(db.cf_usergroups_in_role.Where(gr => gr.bizprocess_applied == businessProcessId && gr.cf_usergroups.is_activated != 0 && groupSids.Contains(gr.cf_usergroups.sid) && gr.cf_roles != null).Select(gr => gr.cf_roles))
+                .ToList();
+            int bpHeld = bpRoles.Aggregate(0, (tiers, r) => tiers | BusinessProcessTier(r));
+            if (participant && role != FormsBusinessProcessRole.ViewSubmissions)
+            {
+                return false;
+            }
+            return (bpHeld & (int)role) == (int)role;
+        }
+
+        private static int SystemTier(cf_roles role)
+        {
+            if (role.role_type != "s" && role.role_type != "u")
+            {
+                return 0;
+            }
+            switch (role.lowered_role_name)
+            {
+                case "system administrator": return (int)FormsBusinessProcessRole.SYSTEM_ADMIN;
+                case "creator": return 0x30;
+                default: return (int)FormsBusinessProcessRole.FILL_FORMS_NECESSARY_INFO_RO;
+            }
+        }
+
+        private static int BusinessProcessTier(cf_roles role)
+        {
+            if (role.role_type != "b")
+            {
+                return 0;
+            }
+            switch (role.lowered_role_name)
+            {
+                case "admin": return (int)FormsBusinessProcessRole.VIEW_PROCESS_ADMIN_ROLE;
+                case "data admin": return (int)FormsBusinessProcessRole.MONITOR_INSTANCES_ROLE;
+                case "submitter": return (int)FormsBusinessProcessRole.ViewSubmissions;
+                default: return 0;
+            }
+        }
+    }
+
+    /// <summary>The role checks as the query services call them (a seam over <see cref="LfFormsRoles"/>).</summary>
+    public class LfFormsRolesServices
+    {
+        public static LfFormsRolesServices Current { get; } = new LfFormsRolesServices();
+
+        public virtual bool IsUserInRole(IEntityContext appContext, FormsBusinessProcessRole role, int businessProcessId = -1, TenantScope scope = TenantScope.TENANT)
+        {
+            return LfFormsRoles.Current.IsUserInRole(appContext, role, businessProcessId, scope);
+        }
+    }
+}
