@@ -1065,7 +1065,7 @@ namespace QuaraZo.SharedServices.QueryServices
             Expression<Func<team, bool>> filterExpression = (t => t.name.Contains(filter));
             if (idList.Count > 0)
             {
-                Utility.And(filterExpression, t => idList.Contains(t.id.ToString()));
+                filterExpression = Utility.And(filterExpression, t => idList.Contains(t.id.ToString()));
             }
             
             return this._TeamQueryObject.DoViewQuery(filterExpression, sortingMode.SortKey, sortingMode.SortDirection, recordQueriedCount, recordSkippedCount, this._TeamPreLoadingMode, this._WebApiContext.AppContext);
