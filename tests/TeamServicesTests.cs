@@ -12,14 +12,17 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The team query service over the stand-in database: listing (filter, sort, paging, fields), rights, errors.</summary>
-    public class TeamServicesTests : IDisposable
+    /// <summary>
+    /// Data of the query-service tests: a tenant of their own, users with a tenant role, teams, and the signed-in user
+    /// (as the web application signs it in, with its ObnevioIdentity on the thread).
+    /// </summary>
+    public abstract class QueryServicesTestBase : IDisposable
     {
         internal readonly TestAppContext app = new TestAppContext();
         internal readonly string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
         internal readonly cf_tenants tenant;
 
-        public TeamServicesTests()
+        protected QueryServicesTestBase()
         {
             tenant = new cf_tenants { name = "tenant " + tag, date_created = DateTime.UtcNow };
             app.GetPersistenceContext().cf_tenants.Add(tenant);
@@ -69,6 +72,11 @@ namespace Tests
             Thread.CurrentPrincipal = null;
         }
 
+    }
+
+    /// <summary>The team query service over the stand-in database: listing (filter, sort, paging, fields), rights, errors.</summary>
+    public class TeamServicesTests : QueryServicesTestBase
+    {
         [Fact]
         public void ListsTeamsFilteredSortedPagedWithTheSelectedFields()
         {
