@@ -22,7 +22,7 @@ namespace WebHost
                 return 2;
             }
             int port = int.Parse(args[0]);
-            string appDir = Path.GetFullPath(args[1]);
+            string appDir = Path.GetFullPath(args[1]).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; // as IIS gives it: the application base ends with a separator
             // ApplicationHost loads the host type from the application's bin folder.
             string self = typeof(Program).Assembly.Location;
             File.Copy(self, Path.Combine(appDir, "bin", Path.GetFileName(self)), true);
@@ -128,6 +128,10 @@ namespace WebHost
 
         public override string GetHttpVerbName() { return method; }
         public override string GetUriPath() { return path; }
+        // The whole path is the file path (SimpleWorkerRequest would take all after the first segment as path info).
+        public override string GetFilePath() { return path; }
+        public override string GetPathInfo() { return ""; }
+        public override string GetFilePathTranslated() { return Path.Combine(GetAppPathTranslated(), path.TrimStart('/').Replace('/', Path.DirectorySeparatorChar)); }
         public override string GetQueryString() { return query; }
         public override byte[] GetQueryStringRawBytes() { return Encoding.UTF8.GetBytes(query); }
         public override string GetRawUrl() { return string.IsNullOrEmpty(query) ? path : path + "?" + query; }
