@@ -13,7 +13,6 @@ using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Repositories;
-using E_Forms.DataAccess.Repositories;
 using E_Forms.Classes;
 using FormsModel.SharedContracts;
 

@@ -1,5 +1,3 @@
-using E_Forms.Models.ViewModels.UserView;
-using E_Forms.Models.Data;
 using QuaraZo.Api.DataContract;
 
 namespace E_Forms.Models.ViewModels.Form

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using QuaraZo.EntityModels.EntityViewModel;
 using QuaraZo.EntityModels;
-using E_Forms.Common;
 
 namespace E_Forms.Models.ViewModels.Form
 {

@@ -1,5 +1,6 @@
 using E_Forms.Infrastructure;
 using E_Forms.Infrastructure.Security;
+using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels.EntityViewModel;
 
 namespace E_Forms.Models.ViewModels.Form

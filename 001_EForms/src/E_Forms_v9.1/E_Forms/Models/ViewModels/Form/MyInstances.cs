@@ -1,4 +1,5 @@
 using E_Forms.Infrastructure.Security;
+using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels.EntityViewModel;
 
 namespace E_Forms.Models.ViewModels.Form
