@@ -126,7 +126,7 @@ namespace E_Forms.Models.ViewModels.Form
             }
             FormCss = MvcHtmlString.Create(string.IsNullOrEmpty(css) ? "" : "<style>" + css + "</style>");
 
-            LookupRule = new QuaraZo.CommonUtils.LookupServiceProvider(formId, _DB).LoadLookupRule(-1);
+            LookupRule = new E_Forms.Classes.LookupServiceProvider(formId, _DB).LoadLookupRule(-1);
         }
 
         /// <summary>

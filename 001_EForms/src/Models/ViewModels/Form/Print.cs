@@ -290,7 +290,7 @@ namespace E_Forms.Models.ViewModels.Form
                 this.FormCss = MvcHtmlString.Create("");
             }
 
-            var lookupServiceProvider = new QuaraZo.CommonUtils.LookupServiceProvider(FormId, _DB);
+            var lookupServiceProvider = new E_Forms.Classes.LookupServiceProvider(FormId, _DB);
             this.LookupRule = lookupServiceProvider.LoadLookupRule(-1);
 
         }
