@@ -65,15 +65,20 @@ namespace WebHost
                 }
                 context.Response.ContentLength64 = reply.Body.Length;
                 context.Response.OutputStream.Write(reply.Body, 0, reply.Body.Length);
+                context.Response.Close();
             }
             catch (Exception ex)
             {
-                Console.Error.WriteLine(ex);
-                context.Response.StatusCode = 500;
-            }
-            finally
-            {
-                context.Response.Close();
+                Console.Error.WriteLine(ex.Message);
+                try
+                {
+                    context.Response.StatusCode = 500;
+                    context.Response.Close();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // the listener has answered the request itself (a POST without a length gets 411)
+                }
             }
         }
     }
