@@ -1,4 +1,7 @@
+using QuaraZo.CommonUtils;
+using QuaraZo.EntityModels;
 using System;
+using System.Linq.Expressions;
 using System.Runtime.Serialization;
 
 namespace QuaraZo.SharedServices.DataContracts
@@ -18,11 +21,8 @@ namespace QuaraZo.SharedServices.DataContracts
         public DraftDCList DraftsDCList { get; set; }
     }
 
-    /// <summary>
-    /// A draft: a form submission a user saved without submitting it.
-    /// </summary>
     [DataContract(Name = "draft", Namespace = "")]
-    public class DraftDC : BaseModel
+    public class DraftDC
     {
         [DataMember(Name = "id")]
         public int Id { get; set; }
@@ -44,6 +44,9 @@ namespace QuaraZo.SharedServices.DataContracts
 
         [DataMember(Name = "createdBy")]
         public UserDC CreatedBy { get; set; }
+
+        [DataMember(Name = "status")]
+        public SubmissionStatus Status { get; set; }
 
         [System.ComponentModel.DefaultValue("__NA")]
         [DataMember(Name = "draftEmail")]
