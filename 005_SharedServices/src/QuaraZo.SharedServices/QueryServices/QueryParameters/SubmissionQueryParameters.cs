@@ -1,7 +1,7 @@
 using System;
 using QuaraZo.EntityModels;
 
-namespace E_Forms.WebApi.Version1.QueryServices.QueryParameters
+namespace QuaraZo.SharedServices.QueryServices.QueryParameters
 {
     public class SubmissionQueryParameters : DCFieldsSelectorBase, ISubmissionQueryParameters, IApiQueryParameters
     {

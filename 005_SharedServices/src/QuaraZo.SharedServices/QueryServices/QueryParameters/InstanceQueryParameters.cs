@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 
-namespace E_Forms.WebApi.Version1.QueryServices.QueryParameters
+namespace QuaraZo.SharedServices.QueryServices.QueryParameters
 {
     public class InstanceQueryParameters : DCFieldsSelectorBase, IInstanceQueryParameters, IApiQueryParameters
     {

@@ -2,7 +2,7 @@ using System;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.QueryObjects;
 
-namespace E_Forms.WebApi.Version1.QueryServices.QueryParameters
+namespace QuaraZo.SharedServices.QueryServices.QueryParameters
 {
     public class WorkerInstanceQueryParameters : DCFieldsSelectorBase, IWorkerInstanceQueryParameters, IApiQueryParameters
     {
