@@ -4,3 +4,4 @@
 // QuaraZo.SharedServices.QueryServices, the namespace of the shared query services.
 global using QuaraZo.SharedServices.QueryServices;
 global using QuaraZo.SharedServices.QueryServices.QueryParameters;
+global using QuaraZo.SharedServices.DataContracts;

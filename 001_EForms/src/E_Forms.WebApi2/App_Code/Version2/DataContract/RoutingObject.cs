@@ -12,7 +12,7 @@ namespace E_Forms.WebApi.Version1.DataContract
     }
 
     [CollectionDataContract(Name = "steps", ItemName = "step", Namespace = "")]
-    public class StepDCList : QuaraZo.Api.DataContract.BaseModelList<StepDC>
+    public class StepDCList : BaseModelList<StepDC>
     {
     }
 

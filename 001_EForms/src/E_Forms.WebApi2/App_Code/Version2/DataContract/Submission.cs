@@ -6,7 +6,7 @@ using System.Runtime.Serialization;
 namespace E_Forms.WebApi.Version1.DataContract
 {
     [CollectionDataContract(Name = "submissions", ItemName = "submission", Namespace = "")]
-    public class SubmissionDCList : QuaraZo.Api.DataContract.BaseModelList<SubmissionDC>
+    public class SubmissionDCList : BaseModelList<SubmissionDC>
     {
     }
 

@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 namespace E_Forms.WebApi.Version1.DataContract
 {
     [CollectionDataContract(Name = "transitions", ItemName = "transition", Namespace = "")]
-    public class TransitionDCList : QuaraZo.Api.DataContract.BaseModelList<TransitionDC>
+    public class TransitionDCList : BaseModelList<TransitionDC>
     {
     }
 

@@ -3,7 +3,7 @@ using WebCommonCtrls;
 namespace E_Forms.WebApi.Version1.DataContract
 {
     [CollectionDataContract(Name = "stepExecutions", ItemName = "stepExecution", Namespace = "")]
-    public class WorkerInstanceHistoryDCList : QuaraZo.Api.DataContract.BaseModelList<WorkerInstanceHistoryDC>
+    public class WorkerInstanceHistoryDCList : BaseModelList<WorkerInstanceHistoryDC>
     {
     }
 
