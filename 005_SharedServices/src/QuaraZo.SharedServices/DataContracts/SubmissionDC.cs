@@ -1,9 +1,8 @@
-using E_Forms.WebApi.Version1.DataContracts;
 using QuaraZo.EntityModels;
 using System;
 using System.ComponentModel;
 using System.Runtime.Serialization;
-namespace E_Forms.WebApi.Version1.DataContract
+namespace QuaraZo.SharedServices.DataContracts
 {
     [CollectionDataContract(Name = "submissions", ItemName = "submission", Namespace = "")]
     public class SubmissionDCList : BaseModelList<SubmissionDC>

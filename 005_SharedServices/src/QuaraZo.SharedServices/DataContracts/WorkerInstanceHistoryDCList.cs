@@ -1,6 +1,6 @@
 using System.Runtime.Serialization;
 using WebCommonCtrls;
-namespace E_Forms.WebApi.Version1.DataContract
+namespace QuaraZo.SharedServices.DataContracts
 {
     [CollectionDataContract(Name = "stepExecutions", ItemName = "stepExecution", Namespace = "")]
     public class WorkerInstanceHistoryDCList : BaseModelList<WorkerInstanceHistoryDC>

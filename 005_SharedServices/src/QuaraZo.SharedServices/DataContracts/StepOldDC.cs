@@ -1,11 +1,9 @@
-using E_Forms.WebApi.Version1.DataContract;
-using QuaraZo.Api.DataContract;
 using QuaraZo.Api.InternalObject;
 using QuaraZo.EntityModels;
 using System;
 using System.Runtime.Serialization;
 
-namespace E_Forms.WebApi.Version1.DataContract
+namespace QuaraZo.SharedServices.DataContracts
 {
     [DataContract(Name = "step", Namespace = "")]
     public class StepOldDC : BaseModel
