@@ -4,4 +4,5 @@
 // QuaraZo.SharedServices.QueryServices, the namespace of the shared query services.
 global using QuaraZo.SharedServices.QueryServices;
 global using QuaraZo.SharedServices.QueryServices.QueryParameters;
+// The data contracts moved down from 001 (BaseModelList, StepDC, ...) are reached the same way.
 global using QuaraZo.SharedServices.DataContracts;
