@@ -18,5 +18,8 @@ namespace Obnevio.AuditTrail.Models
 
         /// <summary>When the event happened (UTC).</summary>
         public DateTime EventTime { get; set; } = DateTime.UtcNow;
+
+        /// <summary>The action the event is part of: the events of one action (one request, a bulk change) share it.</summary>
+        public Guid? ActionId { get; set; }
     }
 }

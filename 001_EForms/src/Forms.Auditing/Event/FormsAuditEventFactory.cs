@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Principal;
@@ -22,11 +23,433 @@ namespace Forms.Auditing.Event
 
         public static BusinessProcessChangeErrorMessages BusinessProcessChangeErrorMessages(string userAgent, IIdentity identity, int? processId, string processName)
         {
-            BusinessProcessChangeErrorMessages e = New<BusinessProcessChangeErrorMessages>(userAgent, identity);
+            return Process<BusinessProcessChangeErrorMessages>(userAgent, identity, processId, processName);
+        }
+        /// <summary>A new event of the process with the user agent and user.</summary>
+        private static T Process<T>(string userAgent, IIdentity identity, int? processId, string processName) where T : AuditEvent, IProcessEvent, new()
+        {
+            T e = New<T>(userAgent, identity);
             e.ProcessId = processId;
             e.ProcessName = processName;
             return e;
         }
+
+        /// <summary>A new event of the report (custom report or snapshot) and its business processes.</summary>
+        private static T Report<T>(string userAgent, IIdentity identity, int? reportId, string reportName, IEnumerable<int> processIds, IEnumerable<string> processNames, Guid? actionId = null) where T : AuditEvent, IReportEvent, new()
+        {
+            T e = New<T>(userAgent, identity);
+            e.ReportId = reportId;
+            e.ReportName = reportName;
+            e.ProcessIds = processIds?.ToList();
+            e.ProcessNames = processNames?.ToList();
+            e.ActionId = actionId;
+            return e;
+        }
+
+        /// <summary>A new event of the item (theme, landing filter, data source, repository profile ...) by its id and name.</summary>
+        private static T Item<T>(string userAgent, IIdentity identity, int? itemId, string itemName, Guid? actionId = null) where T : AuditEvent, IItemEvent, new()
+        {
+            T e = New<T>(userAgent, identity);
+            e.ItemId = itemId;
+            e.ItemName = itemName;
+            e.ActionId = actionId;
+            return e;
+        }
+
+        /// <summary>A new event of the account (user or group) of a participant action.</summary>
+        private static T Account<T>(string userAgent, IIdentity identity, AuditAccountInfoModel account) where T : AuditEvent, IAccountEvent, new()
+        {
+            T e = New<T>(userAgent, identity);
+            e.Account = account;
+            return e;
+        }
+
+        public static BusinessProcessDownload BusinessProcessDownload(string userAgent, IIdentity identity, int? processId, string processName)
+        {
+            return Process<BusinessProcessDownload>(userAgent, identity, processId, processName);
+        }
+
+        public static BusinessProcessDownloadErrorMessages BusinessProcessDownloadErrorMessages(string userAgent, IIdentity identity, int? processId, string processName)
+        {
+            return Process<BusinessProcessDownloadErrorMessages>(userAgent, identity, processId, processName);
+        }
+
+        public static InsightsReportInstancesView InsightsReportInstancesView(string userAgent, IIdentity identity, int? processId, string processName)
+        {
+            return Process<InsightsReportInstancesView>(userAgent, identity, processId, processName);
+        }
+
+        public static InsightsReportInstancesDownload InsightsReportInstancesDownload(string userAgent, IIdentity identity, int? processId, string processName)
+        {
+            return Process<InsightsReportInstancesDownload>(userAgent, identity, processId, processName);
+        }
+
+        public static InsightsReportTasksView InsightsReportTasksView(string userAgent, IIdentity identity, int? processId, string processName)
+        {
+            return Process<InsightsReportTasksView>(userAgent, identity, processId, processName);
+        }
+
+        public static InsightsReportTasksDownload InsightsReportTasksDownload(string userAgent, IIdentity identity, int? processId, string processName)
+        {
+            return Process<InsightsReportTasksDownload>(userAgent, identity, processId, processName);
+        }
+
+        public static ProcessOverviewReportDownload ProcessOverviewReportDownload(string userAgent, IIdentity identity, int? processId, string processName)
+        {
+            return Process<ProcessOverviewReportDownload>(userAgent, identity, processId, processName);
+        }
+
+        public static InsightsReportView InsightsReportView(string userAgent, IIdentity identity, int? processId, string processName, AuditReportType reportType)
+        {
+            InsightsReportView e = Process<InsightsReportView>(userAgent, identity, processId, processName);
+            e.ReportType = reportType.ToString();
+            return e;
+        }
+
+        /// <summary>The instances of a business process or of a snapshot (<paramref name="source"/>: "Process" or "Snapshot") were downloaded as a list.</summary>
+        public static InstanceDownloadList InstanceDownloadList(string userAgent, IIdentity identity, int? sourceId, string sourceName, string source)
+        {
+            InstanceDownloadList e = Item<InstanceDownloadList>(userAgent, identity, sourceId, sourceName);
+            e.Source = source;
+            return e;
+        }
+
+        /// <summary>The tasks of a business process or of a snapshot (<paramref name="source"/>: "Process" or "Snapshot") were downloaded as a list.</summary>
+        public static TaskDownloadList TaskDownloadList(string userAgent, IIdentity identity, int? sourceId, string sourceName, string source)
+        {
+            TaskDownloadList e = Item<TaskDownloadList>(userAgent, identity, sourceId, sourceName);
+            e.Source = source;
+            return e;
+        }
+
+        public static InstanceViewList InstanceViewList(string userAgent, IIdentity identity, string source, int? processId, string processName, AuditListingAllProcess listing)
+        {
+            InstanceViewList e = Process<InstanceViewList>(userAgent, identity, processId, processName);
+            e.Source = source;
+            e.Listing = listing.ToString();
+            return e;
+        }
+
+        public static TaskViewList TaskViewList(string userAgent, IIdentity identity, AuditListingAllProcess listing, int? processId, string processName)
+        {
+            TaskViewList e = Process<TaskViewList>(userAgent, identity, processId, processName);
+            e.Listing = listing.ToString();
+            return e;
+        }
+
+        public static CustomReportView CustomReportView(string userAgent, IIdentity identity, int? reportId, string reportName, IEnumerable<int> processIds, IEnumerable<string> processNames)
+        {
+            return Report<CustomReportView>(userAgent, identity, reportId, reportName, processIds, processNames);
+        }
+
+        public static CustomReportDrilldownView CustomReportDrilldownView(string userAgent, IIdentity identity, int? reportId, string reportName, IEnumerable<int> processIds, IEnumerable<string> processNames)
+        {
+            return Report<CustomReportDrilldownView>(userAgent, identity, reportId, reportName, processIds, processNames);
+        }
+
+        public static CustomReportDownload CustomReportDownload(string userAgent, IIdentity identity, int? reportId, string reportName, IEnumerable<int> processIds, IEnumerable<string> processNames)
+        {
+            return Report<CustomReportDownload>(userAgent, identity, reportId, reportName, processIds, processNames);
+        }
+
+        public static CustomReportDrilldownDownload CustomReportDrilldownDownload(string userAgent, IIdentity identity, int? reportId, string reportName, IEnumerable<int> processIds, IEnumerable<string> processNames)
+        {
+            return Report<CustomReportDrilldownDownload>(userAgent, identity, reportId, reportName, processIds, processNames);
+        }
+
+        public static CustomReportCreate CustomReportCreate(string userAgent, IIdentity identity, int? reportId, string reportName, IEnumerable<int> processIds, IEnumerable<string> processNames, Guid? actionId = null)
+        {
+            return Report<CustomReportCreate>(userAgent, identity, reportId, reportName, processIds, processNames, actionId);
+        }
+
+        public static CustomReportChange CustomReportChange(string userAgent, IIdentity identity, int? reportId, string reportName, IEnumerable<int> processIds, IEnumerable<string> processNames, Guid? actionId = null)
+        {
+            return Report<CustomReportChange>(userAgent, identity, reportId, reportName, processIds, processNames, actionId);
+        }
+
+        /// <summary>A custom report was copied as the report <paramref name="copyId"/>.</summary>
+        public static CustomReportCopy CustomReportCopy(string userAgent, IIdentity identity, int? reportId, string reportName, int? copyId, string copyName, IEnumerable<int> processIds, IEnumerable<string> processNames, Guid? actionId = null)
+        {
+            CustomReportCopy e = Report<CustomReportCopy>(userAgent, identity, reportId, reportName, processIds, processNames, actionId);
+            e.CopyId = copyId;
+            e.CopyName = copyName;
+            return e;
+        }
+
+        public static IEnumerable<CustomReportDelete> CustomReportDeleteBulk(string userAgent, IIdentity identity, IEnumerable<AuditReportModel> reports, Guid? actionId = null)
+        {
+            return reports.Select(r => Report<CustomReportDelete>(userAgent, identity, r.ReportId, r.ReportName, r.ProcessIdList, r.ProcessNameList, actionId)).ToList();
+        }
+
+        public static SnapshotView SnapshotView(string userAgent, IIdentity identity, int? snapshotId, string snapshotName, IEnumerable<int> processIds, IEnumerable<string> processNames)
+        {
+            return Report<SnapshotView>(userAgent, identity, snapshotId, snapshotName, processIds, processNames);
+        }
+
+        public static SnapshotDownload SnapshotDownload(string userAgent, IIdentity identity, int? snapshotId, string snapshotName, IEnumerable<int> processIds, IEnumerable<string> processNames)
+        {
+            return Report<SnapshotDownload>(userAgent, identity, snapshotId, snapshotName, processIds, processNames);
+        }
+
+        public static SnapshotDelete SnapshotDelete(string userAgent, IIdentity identity, int? snapshotId, string snapshotName, IEnumerable<int> processIds, IEnumerable<string> processNames, Guid? actionId = null)
+        {
+            return Report<SnapshotDelete>(userAgent, identity, snapshotId, snapshotName, processIds, processNames, actionId);
+        }
+
+        /// <summary>A snapshot was taken of the custom report <paramref name="viewId"/>.</summary>
+        public static SnapshotCreate SnapshotCreate(string userAgent, IIdentity identity, int? snapshotId, string snapshotName, int? viewId, string viewName, IEnumerable<int> processIds, IEnumerable<string> processNames)
+        {
+            SnapshotCreate e = Report<SnapshotCreate>(userAgent, identity, snapshotId, snapshotName, processIds, processNames);
+            e.CustomReportId = viewId;
+            e.CustomReportName = viewName;
+            return e;
+        }
+
+        public static IEnumerable<ReportScheduleDelete> ReportScheduleDeleteBulk(string userAgent, IIdentity identity, IEnumerable<AuditScheduleModel> schedules, Guid? actionId = null)
+        {
+            return schedules.Select(s =>
+            {
+                ReportScheduleDelete e = Item<ReportScheduleDelete>(userAgent, identity, s.ScheduleId, s.ScheduleName, actionId);
+                e.ProcessIds = s.ProcessIds;
+                e.ProcessNames = s.ProcessNames;
+                return e;
+            }).ToList();
+        }
+
+        public static CustomThemeAdd CustomThemeAdd(string userAgent, IIdentity identity, int? themeId, string themeName)
+        {
+            return Item<CustomThemeAdd>(userAgent, identity, themeId, themeName);
+        }
+
+        public static CustomThemeOverwrite CustomThemeOverwrite(string userAgent, IIdentity identity, int? themeId, string themeName)
+        {
+            return Item<CustomThemeOverwrite>(userAgent, identity, themeId, themeName);
+        }
+
+        /// <summary>An image was added for themes (the image, when it was saved).</summary>
+        public static ThemeImageAdd ThemeImageAdd(string userAgent, IIdentity identity, int? imageId = null, string fileName = null)
+        {
+            return Item<ThemeImageAdd>(userAgent, identity, imageId, fileName);
+        }
+
+        public static ThemeImageDelete ThemeImageDelete(string userAgent, IIdentity identity, int? imageId, string fileName)
+        {
+            return Item<ThemeImageDelete>(userAgent, identity, imageId, fileName);
+        }
+
+        public static LandingFilterDelete LandingFilterDelete(string userAgent, IIdentity identity, int? landingId, string landingName)
+        {
+            return Item<LandingFilterDelete>(userAgent, identity, landingId, landingName);
+        }
+
+        /// <summary>A landing page filter was copied as the filter <paramref name="newId"/>.</summary>
+        public static LandingFilterCopy LandingFilterCopy(string userAgent, IIdentity identity, int? landingId, string landingName, int? newId, string newName)
+        {
+            LandingFilterCopy e = Item<LandingFilterCopy>(userAgent, identity, landingId, landingName);
+            e.CopyId = newId;
+            e.CopyName = newName;
+            return e;
+        }
+
+        /// <summary>A landing page filter was created (a failure: not saved, with no id).</summary>
+        public static LandingFilterCreate LandingFilterCreate(string userAgent, IIdentity identity, AuditLandingFilterModel landing)
+        {
+            return LandingFilterCreate(userAgent, identity, null, landing);
+        }
+
+        public static LandingFilterCreate LandingFilterCreate(string userAgent, IIdentity identity, int? landingId, AuditLandingFilterModel landing)
+        {
+            LandingFilterCreate e = Item<LandingFilterCreate>(userAgent, identity, landingId, landing?.Name);
+            e.Landing = landing;
+            return e;
+        }
+
+        public static LandingFilterModify LandingFilterModify(string userAgent, IIdentity identity, int? landingId, AuditLandingFilterModel oldLanding, AuditLandingFilterModel newLanding)
+        {
+            LandingFilterModify e = Item<LandingFilterModify>(userAgent, identity, landingId, newLanding?.Name);
+            e.Landing = new Change<object>(oldLanding, newLanding);
+            return e;
+        }
+
+        public static DataSourceDelete DataSourceDelete(string userAgent, IIdentity identity, int? dataSourceId, string dataSourceName)
+        {
+            return Item<DataSourceDelete>(userAgent, identity, dataSourceId, dataSourceName);
+        }
+
+        /// <summary>A data source was created (a failure: not saved, with no id).</summary>
+        public static DataSourceCreate DataSourceCreate(string userAgent, IIdentity identity, AuditDataSourceInfo dataSource)
+        {
+            return DataSourceCreate(userAgent, identity, null, dataSource?.DisplayName, dataSource);
+        }
+
+        public static DataSourceCreate DataSourceCreate(string userAgent, IIdentity identity, int? dataSourceId, string dataSourceName, AuditDataSourceInfo dataSource)
+        {
+            DataSourceCreate e = Item<DataSourceCreate>(userAgent, identity, dataSourceId, dataSourceName);
+            e.DataSource = dataSource;
+            return e;
+        }
+
+        public static DataSourceChange DataSourceChange(string userAgent, IIdentity identity, int? dataSourceId, string dataSourceName, AuditDataSourceInfo oldDataSource, AuditDataSourceInfo newDataSource)
+        {
+            DataSourceChange e = Item<DataSourceChange>(userAgent, identity, dataSourceId, dataSourceName);
+            e.DataSource = new Change<object>(oldDataSource, newDataSource);
+            return e;
+        }
+
+        public static DataSourceProcessesAddOrRemove DataSourceProcessesAddOrRemove(string userAgent, IIdentity identity, int? dataSourceId, string dataSourceName, string[] addedProcesses, string[] removedProcesses)
+        {
+            DataSourceProcessesAddOrRemove e = Item<DataSourceProcessesAddOrRemove>(userAgent, identity, dataSourceId, dataSourceName);
+            e.Added = addedProcesses;
+            e.Removed = removedProcesses;
+            return e;
+        }
+
+        public static OfflineLookupTablesAddOrRemove OfflineLookupTablesAddOrRemove(string userAgent, IIdentity identity, int? dataSourceId, string dataSourceName, string[] addedTables, string[] removedTables)
+        {
+            OfflineLookupTablesAddOrRemove e = Item<OfflineLookupTablesAddOrRemove>(userAgent, identity, dataSourceId, dataSourceName);
+            e.Added = addedTables;
+            e.Removed = removedTables;
+            return e;
+        }
+
+        public static DataSourceAccessRightsAdd DataSourceAccessRightsAdd(string userAgent, IIdentity identity, int? dataSourceId, string dataSourceName, string accountName, string accountSid, bool isGroup, Guid? actionId = null)
+        {
+            return Grant(Item<DataSourceAccessRightsAdd>(userAgent, identity, dataSourceId, dataSourceName, actionId), accountName, accountSid, isGroup);
+        }
+
+        public static DataSourceAccessRightsRemove DataSourceAccessRightsRemove(string userAgent, IIdentity identity, int? dataSourceId, string dataSourceName, string accountName, string accountSid, bool isGroup, Guid? actionId = null)
+        {
+            return Grant(Item<DataSourceAccessRightsRemove>(userAgent, identity, dataSourceId, dataSourceName, actionId), accountName, accountSid, isGroup);
+        }
+
+        public static RepositoryProfileAccessRightsAdd RepositoryProfileAccessRightsAdd(string userAgent, IIdentity identity, int? profileId, string profileName, string accountName, string accountSid, bool isGroup, Guid? actionId = null)
+        {
+            return Grant(Item<RepositoryProfileAccessRightsAdd>(userAgent, identity, profileId, profileName, actionId), accountName, accountSid, isGroup);
+        }
+
+        public static RepositoryProfileAccessRightsRemove RepositoryProfileAccessRightsRemove(string userAgent, IIdentity identity, int? profileId, string profileName, string accountName, string accountSid, bool isGroup, Guid? actionId = null)
+        {
+            return Grant(Item<RepositoryProfileAccessRightsRemove>(userAgent, identity, profileId, profileName, actionId), accountName, accountSid, isGroup);
+        }
+
+        /// <summary>The account that was given or lost the access right of the event.</summary>
+        private static T Grant<T>(T e, string accountName, string accountSid, bool isGroup) where T : AuditEvent, IAccessRightEvent
+        {
+            e.AccountName = accountName;
+            e.AccountSid = accountSid;
+            e.AccountType = (isGroup ? AuditAccountType.Group : AuditAccountType.User).ToString();
+            return e;
+        }
+
+        public static RepositoryProfileDelete RepositoryProfileDelete(string userAgent, IIdentity identity, int? profileId, string profileName)
+        {
+            return Item<RepositoryProfileDelete>(userAgent, identity, profileId, profileName);
+        }
+
+        /// <summary>A repository profile was created (<paramref name="isGlobal"/>: a global profile, not a process's).</summary>
+        public static RepositoryProfileCreate RepositoryProfileCreate(string userAgent, IIdentity identity, AuditRepoProfileModel profile, bool isGlobal)
+        {
+            RepositoryProfileCreate e = Item<RepositoryProfileCreate>(userAgent, identity, profile?.ProfileId, profile?.ProfileName);
+            e.Profile = profile;
+            e.IsGlobal = isGlobal;
+            return e;
+        }
+
+        public static RepositoryProfileChange RepositoryProfileChange(string userAgent, IIdentity identity, AuditRepoProfileModel oldProfile, AuditRepoProfileModel newProfile)
+        {
+            RepositoryProfileChange e = Item<RepositoryProfileChange>(userAgent, identity, newProfile?.ProfileId, newProfile?.ProfileName);
+            e.Profile = new Change<object>(oldProfile, newProfile);
+            return e;
+        }
+
+        /// <summary>Business processes (by id: name) started or stopped using the repository profile.</summary>
+        public static RepositoryProfileProcessesAddOrRemove RepositoryProfileProcessesAddOrRemove(string userAgent, IIdentity identity, int? profileId, string profileName, Dictionary<int, string> addedProcesses, Dictionary<int, string> removedProcesses, Guid? actionId = null)
+        {
+            RepositoryProfileProcessesAddOrRemove e = Item<RepositoryProfileProcessesAddOrRemove>(userAgent, identity, profileId, profileName, actionId);
+            e.AddedProcesses = addedProcesses;
+            e.RemovedProcesses = removedProcesses;
+            return e;
+        }
+
+        public static SessionLogin SessionLogin(string userAgent, string userSid, string userName, string ipAddress)
+        {
+            return new SessionLogin { UserAgent = userAgent, UserName = userName, UserSid = userSid, IpAddress = ipAddress };
+        }
+
+        public static SessionLogout SessionLogout(string userAgent, string userSid, string userName)
+        {
+            return new SessionLogout { UserAgent = userAgent, UserName = userName, UserSid = userSid };
+        }
+
+        public static UsersManualTriggerSynchronize UsersManualTriggerSynchronize(string userAgent, IIdentity identity)
+        {
+            return New<UsersManualTriggerSynchronize>(userAgent, identity);
+        }
+
+        /// <summary>The members of all groups, or of the group <paramref name="groupName"/>, were synchronized.</summary>
+        public static SynchronizeGroupMembersTrigger SynchronizeGroupMembersTrigger(string userAgent, IIdentity identity, AuditSynchronizeGroupType groupType, string groupName = null)
+        {
+            SynchronizeGroupMembersTrigger e = New<SynchronizeGroupMembersTrigger>(userAgent, identity);
+            e.GroupType = groupType.ToString();
+            e.GroupName = groupName;
+            return e;
+        }
+
+        public static DraftViewDetail DraftViewDetail(string userAgent, IIdentity identity, int? submissionId, string draftName, int? processId, string processName)
+        {
+            DraftViewDetail e = Process<DraftViewDetail>(userAgent, identity, processId, processName);
+            e.SubmissionId = submissionId;
+            e.DraftName = draftName;
+            return e;
+        }
+
+        public static TaskViewDetail TaskViewDetail(string userAgent, IIdentity identity, AuditTaskModel task)
+        {
+            TaskViewDetail e = New<TaskViewDetail>(userAgent, identity);
+            e.Task = task;
+            return e;
+        }
+
+        public static TaskComplete TaskComplete(string userAgent, IIdentity identity, AuditTaskCompleteModel task)
+        {
+            TaskComplete e = New<TaskComplete>(userAgent, identity);
+            e.Task = task;
+            return e;
+        }
+
+        /// <summary>A participant's settings were changed (a failure: no change was made).</summary>
+        public static ParticipantSettingsChange ParticipantSettingsChange(string userAgent, IIdentity identity, AuditAccountInfoModel account)
+        {
+            return ParticipantSettingsChange(userAgent, identity, account, account);
+        }
+
+        public static ParticipantSettingsChange ParticipantSettingsChange(string userAgent, IIdentity identity, AuditAccountInfoModel oldAccount, AuditAccountInfoModel newAccount)
+        {
+            ParticipantSettingsChange e = Account<ParticipantSettingsChange>(userAgent, identity, newAccount);
+            e.Settings = new Change<object>(oldAccount, newAccount);
+            return e;
+        }
+
+        public static IEnumerable<ParticipantDelete> ParticipantDeleteBulk(string userAgent, IIdentity identity, IEnumerable<AuditAccountInfoModel> accounts)
+        {
+            return accounts.Select(a => Account<ParticipantDelete>(userAgent, identity, a)).ToList();
+        }
+
+        public static IEnumerable<NamedUserDelete> NamedUserDeleteBulk(string userAgent, IIdentity identity, IEnumerable<AuditAccountInfoModel> accounts)
+        {
+            return accounts.Select(a => Account<NamedUserDelete>(userAgent, identity, a)).ToList();
+        }
+
+        public static IEnumerable<ParticipantLicenseChange> ParticipantLicenseChangeBulk(string userAgent, IIdentity identity, IEnumerable<AuditAccountInfoModel> accounts)
+        {
+            return accounts.Select(a => Account<ParticipantLicenseChange>(userAgent, identity, a)).ToList();
+        }
+
+        public static IEnumerable<RoleChange> RoleChangeBulk(string userAgent, IIdentity identity, IEnumerable<AuditAccountInfoModel> accounts)
+        {
+            return accounts.Select(a => Account<RoleChange>(userAgent, identity, a)).ToList();
+        }
+
 
         public static ParticipantAdd ParticipantAdd(string userAgent, IIdentity identity, UploadCsvFile uploadCsvFile = UploadCsvFile.False)
         {
@@ -40,10 +463,7 @@ namespace Forms.Auditing.Event
             return accounts.Select(a =>
             {
                 ParticipantAdd e = ParticipantAdd(userAgent, identity, uploadCsvFile);
-                e.AccountName = a.Name;
-                e.AccountDisplayName = a.DisplayName;
-                e.AccountEmail = a.Email;
-                e.AccountSid = a.Sid;
+                e.Account = a;
                 return e;
             }).ToList();
         }

@@ -1,10 +1,50 @@
 // Stand-in for the forms events of the maker's audit trail client library (Obnevio.AuditTrail.Models.V1.Forms),
 // which cannot be had here: the events that part 001 names or records (the values of the product's
 // FormsAuditEventFactory calls, one event or, for the *Bulk calls, several), as plain data (see AuditEvent).
+// The members of each event are those the factory sets; the product's own audit models (Forms.Auditing.Model,
+// part 001) go in as values of type object, the interfaces name the members several events share.
+using System.Collections.Generic;
 using Obnevio.AuditTrail.Models;
 
 namespace Obnevio.AuditTrail.Models.V1.Forms
 {
+    /// <summary>The members that the process events share.</summary>
+    public interface IProcessEvent
+    {
+        int? ProcessId { get; set; }
+        string ProcessName { get; set; }
+    }
+
+    /// <summary>The members that the report events share.</summary>
+    public interface IReportEvent
+    {
+        int? ReportId { get; set; }
+        string ReportName { get; set; }
+        List<int> ProcessIds { get; set; }
+        List<string> ProcessNames { get; set; }
+    }
+
+    /// <summary>The members that the item events share.</summary>
+    public interface IItemEvent
+    {
+        int? ItemId { get; set; }
+        string ItemName { get; set; }
+    }
+
+    /// <summary>The members that the account events share.</summary>
+    public interface IAccountEvent
+    {
+        object Account { get; set; }
+    }
+
+    /// <summary>The members that the accessright events share.</summary>
+    public interface IAccessRightEvent
+    {
+        string AccountName { get; set; }
+        string AccountSid { get; set; }
+        string AccountType { get; set; }
+    }
+
     /// <summary>Recorded when access rights on a business process were granted.</summary>
     public class BusinessProcessAccessRightsAdd : AuditEvent
     {
@@ -26,70 +66,112 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when the custom error messages of a business process were changed.</summary>
-    public class BusinessProcessChangeErrorMessages : AuditEvent
+    public class BusinessProcessChangeErrorMessages : AuditEvent, IProcessEvent
     {
         public int? ProcessId { get; set; }
         public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when a business process was downloaded.</summary>
-    public class BusinessProcessDownload : AuditEvent
+    public class BusinessProcessDownload : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when the custom error messages of a business process were downloaded.</summary>
-    public class BusinessProcessDownloadErrorMessages : AuditEvent
+    public class BusinessProcessDownloadErrorMessages : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when a custom report was changed.</summary>
-    public class CustomReportChange : AuditEvent
+    public class CustomReportChange : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a custom report was copied.</summary>
-    public class CustomReportCopy : AuditEvent
+    public class CustomReportCopy : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
+        public int? CopyId { get; set; }
+        public string CopyName { get; set; }
     }
 
     /// <summary>Recorded when a custom report was created.</summary>
-    public class CustomReportCreate : AuditEvent
+    public class CustomReportCreate : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a custom report was deleted.</summary>
-    public class CustomReportDelete : AuditEvent
+    public class CustomReportDelete : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a custom report was downloaded.</summary>
-    public class CustomReportDownload : AuditEvent
+    public class CustomReportDownload : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a drill-down of a custom report was downloaded.</summary>
-    public class CustomReportDrilldownDownload : AuditEvent
+    public class CustomReportDrilldownDownload : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a drill-down of a custom report was viewed.</summary>
-    public class CustomReportDrilldownView : AuditEvent
+    public class CustomReportDrilldownView : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a custom report was viewed.</summary>
-    public class CustomReportView : AuditEvent
+    public class CustomReportView : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a custom theme was added.</summary>
-    public class CustomThemeAdd : AuditEvent
+    public class CustomThemeAdd : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
     }
 
     /// <summary>Recorded when a custom theme was overwritten.</summary>
-    public class CustomThemeOverwrite : AuditEvent
+    public class CustomThemeOverwrite : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
     }
 
     /// <summary>Recorded when the data maintenance settings of a business process were changed.</summary>
@@ -98,38 +180,64 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when access rights on a data source were granted.</summary>
-    public class DataSourceAccessRightsAdd : AuditEvent
+    public class DataSourceAccessRightsAdd : AuditEvent, IItemEvent, IAccessRightEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public string AccountName { get; set; }
+        public string AccountSid { get; set; }
+        public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when access rights on a data source were removed.</summary>
-    public class DataSourceAccessRightsRemove : AuditEvent
+    public class DataSourceAccessRightsRemove : AuditEvent, IItemEvent, IAccessRightEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public string AccountName { get; set; }
+        public string AccountSid { get; set; }
+        public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when a data source was changed.</summary>
-    public class DataSourceChange : AuditEvent
+    public class DataSourceChange : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public Change<object> DataSource { get; set; }
     }
 
     /// <summary>Recorded when a data source was created.</summary>
-    public class DataSourceCreate : AuditEvent
+    public class DataSourceCreate : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public object DataSource { get; set; }
     }
 
     /// <summary>Recorded when a data source was deleted.</summary>
-    public class DataSourceDelete : AuditEvent
+    public class DataSourceDelete : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
     }
 
     /// <summary>Recorded when business processes were added to or removed from a data source.</summary>
-    public class DataSourceProcessesAddOrRemove : AuditEvent
+    public class DataSourceProcessesAddOrRemove : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public string[] Added { get; set; }
+        public string[] Removed { get; set; }
     }
 
     /// <summary>Recorded when the details of a draft were viewed.</summary>
-    public class DraftViewDetail : AuditEvent
+    public class DraftViewDetail : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public int? SubmissionId { get; set; }
+        public string DraftName { get; set; }
     }
 
     /// <summary>Recorded when a form was created.</summary>
@@ -143,33 +251,47 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when the instances of an insights report were downloaded.</summary>
-    public class InsightsReportInstancesDownload : AuditEvent
+    public class InsightsReportInstancesDownload : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when the instances of an insights report were viewed.</summary>
-    public class InsightsReportInstancesView : AuditEvent
+    public class InsightsReportInstancesView : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when the tasks of an insights report were downloaded.</summary>
-    public class InsightsReportTasksDownload : AuditEvent
+    public class InsightsReportTasksDownload : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when the tasks of an insights report were viewed.</summary>
-    public class InsightsReportTasksView : AuditEvent
+    public class InsightsReportTasksView : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when an insights report was viewed.</summary>
-    public class InsightsReportView : AuditEvent
+    public class InsightsReportView : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public string ReportType { get; set; }
     }
 
     /// <summary>Recorded when a list of business process instances was downloaded.</summary>
-    public class InstanceDownloadList : AuditEvent
+    public class InstanceDownloadList : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public string Source { get; set; }
     }
 
     /// <summary>Recorded when a step of a business process instance was interrupted.</summary>
@@ -198,8 +320,12 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when a list of business process instances was viewed.</summary>
-    public class InstanceViewList : AuditEvent
+    public class InstanceViewList : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public string Source { get; set; }
+        public string Listing { get; set; }
     }
 
     /// <summary>Recorded when the LDAP server profile was configured.</summary>
@@ -213,64 +339,83 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when a landing page filter was copied.</summary>
-    public class LandingFilterCopy : AuditEvent
+    public class LandingFilterCopy : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public int? CopyId { get; set; }
+        public string CopyName { get; set; }
     }
 
     /// <summary>Recorded when a landing page filter was created.</summary>
-    public class LandingFilterCreate : AuditEvent
+    public class LandingFilterCreate : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public object Landing { get; set; }
     }
 
     /// <summary>Recorded when a landing page filter was deleted.</summary>
-    public class LandingFilterDelete : AuditEvent
+    public class LandingFilterDelete : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
     }
 
     /// <summary>Recorded when a landing page filter was modified.</summary>
-    public class LandingFilterModify : AuditEvent
+    public class LandingFilterModify : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public Change<object> Landing { get; set; }
     }
 
     /// <summary>Recorded when a named user was deleted.</summary>
-    public class NamedUserDelete : AuditEvent
+    public class NamedUserDelete : AuditEvent, IAccountEvent
     {
+        public object Account { get; set; }
     }
 
     /// <summary>Recorded when offline lookup tables were added to or removed from a business process.</summary>
-    public class OfflineLookupTablesAddOrRemove : AuditEvent
+    public class OfflineLookupTablesAddOrRemove : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public string[] Added { get; set; }
+        public string[] Removed { get; set; }
     }
 
     /// <summary>Recorded when a participant was added.</summary>
-    public class ParticipantAdd : AuditEvent
+    public class ParticipantAdd : AuditEvent, IAccountEvent
     {
-        public string AccountName { get; set; }
-        public string AccountDisplayName { get; set; }
-        public string AccountEmail { get; set; }
-        public string AccountSid { get; set; }
-        /// <summary>Whether the participants were added from an uploaded CSV file.</summary>
+        public object Account { get; set; }
         public bool UploadCsvFile { get; set; }
     }
 
     /// <summary>Recorded when a participant was deleted.</summary>
-    public class ParticipantDelete : AuditEvent
+    public class ParticipantDelete : AuditEvent, IAccountEvent
     {
+        public object Account { get; set; }
     }
 
     /// <summary>Recorded when the licence of a participant was changed.</summary>
-    public class ParticipantLicenseChange : AuditEvent
+    public class ParticipantLicenseChange : AuditEvent, IAccountEvent
     {
+        public object Account { get; set; }
     }
 
     /// <summary>Recorded when the participant settings were changed.</summary>
-    public class ParticipantSettingsChange : AuditEvent
+    public class ParticipantSettingsChange : AuditEvent, IAccountEvent
     {
+        public object Account { get; set; }
+        public Change<object> Settings { get; set; }
     }
 
     /// <summary>Recorded when a process overview report was downloaded.</summary>
-    public class ProcessOverviewReportDownload : AuditEvent
+    public class ProcessOverviewReportDownload : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when access rights on a report were granted.</summary>
@@ -284,8 +429,12 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when a report schedule was deleted.</summary>
-    public class ReportScheduleDelete : AuditEvent
+    public class ReportScheduleDelete : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when access rights on the snapshots of a report schedule were granted.</summary>
@@ -299,48 +448,75 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when access rights on a repository profile were granted.</summary>
-    public class RepositoryProfileAccessRightsAdd : AuditEvent
+    public class RepositoryProfileAccessRightsAdd : AuditEvent, IItemEvent, IAccessRightEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public string AccountName { get; set; }
+        public string AccountSid { get; set; }
+        public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when access rights on a repository profile were removed.</summary>
-    public class RepositoryProfileAccessRightsRemove : AuditEvent
+    public class RepositoryProfileAccessRightsRemove : AuditEvent, IItemEvent, IAccessRightEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public string AccountName { get; set; }
+        public string AccountSid { get; set; }
+        public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when a repository profile was changed.</summary>
-    public class RepositoryProfileChange : AuditEvent
+    public class RepositoryProfileChange : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public Change<object> Profile { get; set; }
     }
 
     /// <summary>Recorded when a repository profile was created.</summary>
-    public class RepositoryProfileCreate : AuditEvent
+    public class RepositoryProfileCreate : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public object Profile { get; set; }
+        public bool IsGlobal { get; set; }
     }
 
     /// <summary>Recorded when a repository profile was deleted.</summary>
-    public class RepositoryProfileDelete : AuditEvent
+    public class RepositoryProfileDelete : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
     }
 
     /// <summary>Recorded when business processes were added to or removed from a repository profile.</summary>
-    public class RepositoryProfileProcessesAddOrRemove : AuditEvent
+    public class RepositoryProfileProcessesAddOrRemove : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public Dictionary<int, string> AddedProcesses { get; set; }
+        public Dictionary<int, string> RemovedProcesses { get; set; }
     }
 
     /// <summary>Recorded when the roles of a user or group were changed.</summary>
-    public class RoleChange : AuditEvent
+    public class RoleChange : AuditEvent, IAccountEvent
     {
+        public object Account { get; set; }
     }
 
     /// <summary>Recorded when a user signed in.</summary>
     public class SessionLogin : AuditEvent
     {
+        public string UserSid { get; set; }
+        public string IpAddress { get; set; }
     }
 
     /// <summary>Recorded when a user signed out.</summary>
     public class SessionLogout : AuditEvent
     {
+        public string UserSid { get; set; }
     }
 
     /// <summary>Recorded when access rights on a report snapshot were granted.</summary>
@@ -354,18 +530,32 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when a report snapshot was created.</summary>
-    public class SnapshotCreate : AuditEvent
+    public class SnapshotCreate : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
+        public int? CustomReportId { get; set; }
+        public string CustomReportName { get; set; }
     }
 
     /// <summary>Recorded when a report snapshot was deleted.</summary>
-    public class SnapshotDelete : AuditEvent
+    public class SnapshotDelete : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a report snapshot was downloaded.</summary>
-    public class SnapshotDownload : AuditEvent
+    public class SnapshotDownload : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a report snapshot was renamed.</summary>
@@ -374,23 +564,33 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when a report snapshot was viewed.</summary>
-    public class SnapshotView : AuditEvent
+    public class SnapshotView : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a synchronization of a group's members was started.</summary>
     public class SynchronizeGroupMembersTrigger : AuditEvent
     {
+        public string GroupType { get; set; }
+        public string GroupName { get; set; }
     }
 
     /// <summary>Recorded when a task was completed.</summary>
     public class TaskComplete : AuditEvent
     {
+        public object Task { get; set; }
     }
 
     /// <summary>Recorded when a list of tasks was downloaded.</summary>
-    public class TaskDownloadList : AuditEvent
+    public class TaskDownloadList : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public string Source { get; set; }
     }
 
     /// <summary>Recorded when the due date of a task was changed.</summary>
@@ -411,11 +611,15 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     /// <summary>Recorded when the details of a task were viewed.</summary>
     public class TaskViewDetail : AuditEvent
     {
+        public object Task { get; set; }
     }
 
     /// <summary>Recorded when a list of tasks was viewed.</summary>
-    public class TaskViewList : AuditEvent
+    public class TaskViewList : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public string Listing { get; set; }
     }
 
     /// <summary>Recorded when a team was created.</summary>
@@ -474,13 +678,17 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when an image was added to a theme.</summary>
-    public class ThemeImageAdd : AuditEvent
+    public class ThemeImageAdd : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
     }
 
     /// <summary>Recorded when an image of a theme was deleted.</summary>
-    public class ThemeImageDelete : AuditEvent
+    public class ThemeImageDelete : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
     }
 
     /// <summary>Recorded when a synchronization of the users was started by hand.</summary>
