@@ -1,5 +1,4 @@
 using Forms.Auditing.Event;
-using Forms.Auditing.Event.Result;
 using Forms.Auditing.Model;
 using Forms.Auditing.Service;
 using QuaraZo.CommonUtils;

@@ -29,7 +29,6 @@ using System.Web;
 using System.Web.Mvc;
 using System.Web.Script.Serialization;
 using System.Web.Security;
-using TaskDataObj = Forms.Auditing.Model.TaskDataObj;
 
 namespace E_Forms.Controllers
 {

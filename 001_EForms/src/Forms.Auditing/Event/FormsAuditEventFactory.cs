@@ -467,5 +467,138 @@ namespace Forms.Auditing.Event
                 return e;
             }).ToList();
         }
+
+        /// <summary>A new event of the team.</summary>
+        private static T Team<T>(string userAgent, IIdentity identity, AuditTeamModel team, Guid? actionId = null) where T : AuditEvent, ITeamEvent, new()
+        {
+            T e = New<T>(userAgent, identity);
+            e.TeamId = team?.Id;
+            e.TeamName = team?.Name;
+            e.ActionId = actionId;
+            return e;
+        }
+
+        /// <summary>A new event of the team and one of its members.</summary>
+        private static T Member<T>(string userAgent, IIdentity identity, AuditTeamModel team, AuditTeamMemberModel member, Guid? actionId = null) where T : AuditEvent, ITeamEvent, ITeamMemberEvent, new()
+        {
+            T e = Team<T>(userAgent, identity, team, actionId);
+            e.Member = member;
+            return e;
+        }
+
+        /// <summary>A new event of the team and one of its roles.</summary>
+        private static T Role<T>(string userAgent, IIdentity identity, AuditTeamModel team, AuditTeamRoleModel role, Guid? actionId = null) where T : AuditEvent, ITeamEvent, ITeamRoleEvent, new()
+        {
+            T e = Team<T>(userAgent, identity, team, actionId);
+            e.Role = role;
+            return e;
+        }
+
+        public static TeamCreate TeamCreate(string userAgent, IIdentity identity, AuditTeamModel team, Guid? actionId = null)
+        {
+            TeamCreate e = Team<TeamCreate>(userAgent, identity, team, actionId);
+            e.Team = team;
+            return e;
+        }
+
+        public static TeamDelete TeamDelete(string userAgent, IIdentity identity, AuditTeamModel team)
+        {
+            TeamDelete e = Team<TeamDelete>(userAgent, identity, team);
+            e.Team = team;
+            return e;
+        }
+
+        public static TeamExport TeamExport(string userAgent, IIdentity identity, AuditTeamModel team)
+        {
+            TeamExport e = Team<TeamExport>(userAgent, identity, team);
+            e.Team = team;
+            return e;
+        }
+
+        /// <summary>A team was imported (a failure before the file was read: no team).</summary>
+        public static TeamImport TeamImport(string userAgent, IIdentity identity, AuditTeamModel team = null, Guid? actionId = null)
+        {
+            TeamImport e = Team<TeamImport>(userAgent, identity, team, actionId);
+            e.Team = team;
+            return e;
+        }
+
+        public static TeamOptionsChange TeamOptionsChange(string userAgent, IIdentity identity, AuditTeamModel oldTeam, AuditTeamModel newTeam, Guid? actionId = null)
+        {
+            TeamOptionsChange e = Team<TeamOptionsChange>(userAgent, identity, newTeam, actionId);
+            e.Options = new Change<object>(oldTeam, newTeam);
+            return e;
+        }
+
+        public static IEnumerable<TeamMemberAdd> TeamMemberAddBulk(string userAgent, IIdentity identity, AuditTeamModel team, IEnumerable<AuditTeamMemberModel> members, Guid? actionId = null)
+        {
+            return members.Select(m => Member<TeamMemberAdd>(userAgent, identity, team, m, actionId)).ToList();
+        }
+
+        public static TeamMemberRemove TeamMemberRemove(string userAgent, IIdentity identity, AuditTeamModel team, AuditTeamMemberModel member, Guid? actionId = null)
+        {
+            return Member<TeamMemberRemove>(userAgent, identity, team, member, actionId);
+        }
+
+        public static IEnumerable<TeamMemberRemove> TeamMemberRemoveBulk(string userAgent, IIdentity identity, AuditTeamModel team, IEnumerable<AuditTeamMemberModel> members, Guid? actionId = null)
+        {
+            return members.Select(m => TeamMemberRemove(userAgent, identity, team, m, actionId)).ToList();
+        }
+
+        /// <summary>A team member's roles were changed (the change from the old to the new member).</summary>
+        public static TeamMemberRolesModify TeamMemberRolesModify(string userAgent, IIdentity identity, AuditTeamModel team, AuditTeamMemberModel oldMember, AuditTeamMemberModel newMember, Guid? actionId = null)
+        {
+            TeamMemberRolesModify e = Member<TeamMemberRolesModify>(userAgent, identity, team, newMember, actionId);
+            e.Roles = new Change<object>(oldMember, newMember);
+            return e;
+        }
+
+        /// <summary>The roles of team members were changed (each member carrying its TeamMemberChanges).</summary>
+        public static IEnumerable<TeamMemberRolesModify> TeamMemberRolesModifyBulk(string userAgent, IIdentity identity, AuditTeamModel team, IEnumerable<AuditTeamMemberModel> members, Guid? actionId = null)
+        {
+            return members.Select(m =>
+            {
+                TeamMemberRolesModify e = Member<TeamMemberRolesModify>(userAgent, identity, team, m, actionId);
+                e.Roles = m.TeamMemberChanges;
+                return e;
+            }).ToList();
+        }
+
+        public static TeamRoleAdd TeamRoleAdd(string userAgent, IIdentity identity, AuditTeamModel team, AuditTeamRoleModel role, Guid? actionId = null)
+        {
+            return Role<TeamRoleAdd>(userAgent, identity, team, role, actionId);
+        }
+
+        public static IEnumerable<TeamRoleAdd> TeamRoleAddBulk(string userAgent, IIdentity identity, AuditTeamModel team, IEnumerable<AuditTeamRoleModel> roles, Guid? actionId = null)
+        {
+            return roles.Select(r => TeamRoleAdd(userAgent, identity, team, r, actionId)).ToList();
+        }
+
+        public static TeamRoleDelete TeamRoleDelete(string userAgent, IIdentity identity, AuditTeamModel team, AuditTeamRoleModel role, Guid? actionId = null)
+        {
+            return Role<TeamRoleDelete>(userAgent, identity, team, role, actionId);
+        }
+
+        public static IEnumerable<TeamRoleDelete> TeamRoleDeleteBulk(string userAgent, IIdentity identity, AuditTeamModel team, IEnumerable<AuditTeamRoleModel> roles, Guid? actionId = null)
+        {
+            return roles.Select(r => TeamRoleDelete(userAgent, identity, team, r, actionId)).ToList();
+        }
+
+        public static TeamRoleChange TeamRoleChange(string userAgent, IIdentity identity, AuditTeamModel team, AuditTeamRoleModel oldRole, AuditTeamRoleModel newRole, Guid? actionId = null)
+        {
+            TeamRoleChange e = Role<TeamRoleChange>(userAgent, identity, team, newRole, actionId);
+            e.Changes = new AuditTeamRoleChanges(new Change<string>(oldRole?.RoleName, newRole?.RoleName), new Change<string>(oldRole?.Description, newRole?.Description));
+            return e;
+        }
+
+        public static IEnumerable<TeamRoleChange> TeamRoleChangeBulk(string userAgent, IIdentity identity, AuditTeamModel team, IEnumerable<AuditTeamRoleChanges> changes, Guid? actionId = null)
+        {
+            return changes.Select(c =>
+            {
+                TeamRoleChange e = Team<TeamRoleChange>(userAgent, identity, team, actionId);
+                e.Changes = c;
+                return e;
+            }).ToList();
+        }
     }
 }

@@ -8,6 +8,25 @@ using Obnevio.AuditTrail.Models;
 
 namespace Obnevio.AuditTrail.Models.V1.Forms
 {
+    /// <summary>The members that the team events share.</summary>
+    public interface ITeamEvent
+    {
+        int? TeamId { get; set; }
+        string TeamName { get; set; }
+    }
+
+    /// <summary>The members that the team member events share.</summary>
+    public interface ITeamMemberEvent
+    {
+        object Member { get; set; }
+    }
+
+    /// <summary>The members that the team role events share.</summary>
+    public interface ITeamRoleEvent
+    {
+        object Role { get; set; }
+    }
+
     /// <summary>The members that the process events share.</summary>
     public interface IProcessEvent
     {
@@ -623,58 +642,93 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when a team was created.</summary>
-    public class TeamCreate : AuditEvent
+    public class TeamCreate : AuditEvent, ITeamEvent
     {
+        public int? TeamId { get; set; }
+        public string TeamName { get; set; }
+        public object Team { get; set; }
     }
 
     /// <summary>Recorded when a team was deleted.</summary>
-    public class TeamDelete : AuditEvent
+    public class TeamDelete : AuditEvent, ITeamEvent
     {
+        public int? TeamId { get; set; }
+        public string TeamName { get; set; }
+        public object Team { get; set; }
     }
 
     /// <summary>Recorded when a team was exported.</summary>
-    public class TeamExport : AuditEvent
+    public class TeamExport : AuditEvent, ITeamEvent
     {
+        public int? TeamId { get; set; }
+        public string TeamName { get; set; }
+        public object Team { get; set; }
     }
 
     /// <summary>Recorded when a team was imported.</summary>
-    public class TeamImport : AuditEvent
+    public class TeamImport : AuditEvent, ITeamEvent
     {
+        public int? TeamId { get; set; }
+        public string TeamName { get; set; }
+        public object Team { get; set; }
     }
 
     /// <summary>Recorded when a member was added to a team.</summary>
-    public class TeamMemberAdd : AuditEvent
+    public class TeamMemberAdd : AuditEvent, ITeamEvent, ITeamMemberEvent
     {
+        public int? TeamId { get; set; }
+        public string TeamName { get; set; }
+        public object Member { get; set; }
     }
 
     /// <summary>Recorded when a member was removed from a team.</summary>
-    public class TeamMemberRemove : AuditEvent
+    public class TeamMemberRemove : AuditEvent, ITeamEvent, ITeamMemberEvent
     {
+        public int? TeamId { get; set; }
+        public string TeamName { get; set; }
+        public object Member { get; set; }
     }
 
     /// <summary>Recorded when the roles of a team member were modified.</summary>
-    public class TeamMemberRolesModify : AuditEvent
+    public class TeamMemberRolesModify : AuditEvent, ITeamEvent, ITeamMemberEvent
     {
+        public int? TeamId { get; set; }
+        public string TeamName { get; set; }
+        public object Member { get; set; }
+        public object Roles { get; set; }
     }
 
     /// <summary>Recorded when the options of a team were changed.</summary>
-    public class TeamOptionsChange : AuditEvent
+    public class TeamOptionsChange : AuditEvent, ITeamEvent
     {
+        public int? TeamId { get; set; }
+        public string TeamName { get; set; }
+        public Change<object> Options { get; set; }
     }
 
     /// <summary>Recorded when a team role was added.</summary>
-    public class TeamRoleAdd : AuditEvent
+    public class TeamRoleAdd : AuditEvent, ITeamEvent, ITeamRoleEvent
     {
+        public int? TeamId { get; set; }
+        public string TeamName { get; set; }
+        public object Role { get; set; }
     }
 
     /// <summary>Recorded when a team role was changed.</summary>
-    public class TeamRoleChange : AuditEvent
+    public class TeamRoleChange : AuditEvent, ITeamEvent, ITeamRoleEvent
     {
+        public int? TeamId { get; set; }
+        public string TeamName { get; set; }
+        public object Role { get; set; }
+        public object Changes { get; set; }
     }
 
     /// <summary>Recorded when a team role was deleted.</summary>
-    public class TeamRoleDelete : AuditEvent
+    public class TeamRoleDelete : AuditEvent, ITeamEvent, ITeamRoleEvent
     {
+        public int? TeamId { get; set; }
+        public string TeamName { get; set; }
+        public object Role { get; set; }
     }
 
     /// <summary>Recorded when an image was added to a theme.</summary>

@@ -8,9 +8,7 @@ using E_Forms.WebApi.Version1;
 using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels.Exceptions;
 using QuaraZo.DataContracts;
-using Forms.Auditing.DataContracts;
 using QuaraZo.EntityModels;
-using Forms.Auditing.Entities;
 
 namespace E_Forms.WebApi.Version1.Controllers
 {

@@ -13,7 +13,6 @@ using Newtonsoft.Json;
 using Forms.Auditing.Model;
 using Forms.Auditing.Service;
 using Forms.Auditing.Event;
-using Forms.Auditing.Utility;
 using Obnevio.AuditTrail.Models.V1.Forms;
 using QuaraZo.Api.DataContract;
 
