@@ -600,5 +600,48 @@ namespace Forms.Auditing.Event
                 return e;
             }).ToList();
         }
+
+        public static LDAPServerProfileConfigure LDAPServerProfileConfigure(string userAgent, IIdentity identity, AuditLdapServerProfileModel profile)
+        {
+            LDAPServerProfileConfigure e = New<LDAPServerProfileConfigure>(userAgent, identity);
+            e.Profile = profile;
+            return e;
+        }
+
+        public static LDAPServerProfileDelete LDAPServerProfileDelete(string userAgent, IIdentity identity, AuditLdapServerProfileModel profile)
+        {
+            LDAPServerProfileDelete e = New<LDAPServerProfileDelete>(userAgent, identity);
+            e.Profile = profile;
+            return e;
+        }
+
+        /// <summary>One event for each task (by resume id) of a bulk task action, with the task's change.</summary>
+        private static IEnumerable<T> TaskAction<T>(string userAgent, IIdentity identity, IReadOnlyDictionary<Guid, AuditTaskActionChangesModel> tasks, Guid? actionId) where T : AuditEvent, ITaskActionEvent, new()
+        {
+            return tasks.Values.Select(t =>
+            {
+                T e = New<T>(userAgent, identity);
+                e.Task = t;
+                e.ActionId = actionId;
+                return e;
+            }).ToList();
+        }
+
+        public static IEnumerable<TaskEditDueDate> TaskEditDueDateBulk(string userAgent, IIdentity identity, IReadOnlyDictionary<Guid, AuditTaskActionChangesModel> tasks, Guid? actionId = null)
+        {
+            return TaskAction<TaskEditDueDate>(userAgent, identity, tasks, actionId);
+        }
+
+        public static IEnumerable<TaskEditPriority> TaskEditPriorityBulk(string userAgent, IIdentity identity, IReadOnlyDictionary<Guid, AuditTaskActionChangesModel> tasks, Guid? actionId = null)
+        {
+            return TaskAction<TaskEditPriority>(userAgent, identity, tasks, actionId);
+        }
+
+        public static IEnumerable<TaskReassign> TaskReassignBulk(string userAgent, IIdentity identity, IReadOnlyDictionary<Guid, AuditTaskActionChangesModel> tasks, string comment, Guid? actionId = null)
+        {
+            List<TaskReassign> events = TaskAction<TaskReassign>(userAgent, identity, tasks, actionId).ToList();
+            events.ForEach(e => e.Comment = comment);
+            return events;
+        }
     }
 }

@@ -27,6 +27,12 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
         object Role { get; set; }
     }
 
+    /// <summary>The member that the bulk task action events share.</summary>
+    public interface ITaskActionEvent
+    {
+        object Task { get; set; }
+    }
+
     /// <summary>The members that the process events share.</summary>
     public interface IProcessEvent
     {
@@ -350,11 +356,13 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     /// <summary>Recorded when the LDAP server profile was configured.</summary>
     public class LDAPServerProfileConfigure : AuditEvent
     {
+        public object Profile { get; set; }
     }
 
     /// <summary>Recorded when the LDAP server profile was deleted.</summary>
     public class LDAPServerProfileDelete : AuditEvent
     {
+        public object Profile { get; set; }
     }
 
     /// <summary>Recorded when a landing page filter was copied.</summary>
@@ -613,18 +621,22 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when the due date of a task was changed.</summary>
-    public class TaskEditDueDate : AuditEvent
+    public class TaskEditDueDate : AuditEvent, ITaskActionEvent
     {
+        public object Task { get; set; }
     }
 
     /// <summary>Recorded when the priority of a task was changed.</summary>
-    public class TaskEditPriority : AuditEvent
+    public class TaskEditPriority : AuditEvent, ITaskActionEvent
     {
+        public object Task { get; set; }
     }
 
     /// <summary>Recorded when a task was reassigned.</summary>
-    public class TaskReassign : AuditEvent
+    public class TaskReassign : AuditEvent, ITaskActionEvent
     {
+        public object Task { get; set; }
+        public string Comment { get; set; }
     }
 
     /// <summary>Recorded when the details of a task were viewed.</summary>
