@@ -1,5 +1,4 @@
 using QuaraZo.Api.InternalObject;
-using QuaraZo.Api.Models.InternalObject;
 using QuaraZo.Api.Models.ParameterOptions;
 using QuaraZo.EntityModels;
 using System;

@@ -1,4 +1,3 @@
-using QuaraZo.Api.Annotations;
 using QuaraZo.Api.DataContract.Status;
 using QuaraZo.Api.InternalObject;
 using QuaraZo.Api.Models;

@@ -1,9 +1,6 @@
-using QuaraZo.Api.CustomAttributes;
 using QuaraZo.Api.DataContract;
 using QuaraZo.Api.InternalObject;
-using QuaraZo.Api.Validation;
 using QuaraZo.EntityModels;
-using QuaraZo.Resource;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
