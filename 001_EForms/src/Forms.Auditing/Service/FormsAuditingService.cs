@@ -1,14 +1,13 @@
 using System;
-using System.Linq;
 using System.Net;
 using System.Text;
 using E_Forms.Infrastructure;
+using Forms.Persistence.EntityFramework.Repositories;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Obnevio.AuditTrail.Models;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
-using QuaraZo.EntityModels;
 
 namespace Forms.Auditing.Service
 {
@@ -20,8 +19,6 @@ namespace Forms.Auditing.Service
     /// </summary>
     public class FormsAuditingService
     {
-        private const int SERVER_TENANT = 0;
-
         private static readonly FormsAuditingService _Current = new FormsAuditingService();
 
         /// <summary>The service.</summary>
@@ -30,16 +27,16 @@ namespace Forms.Auditing.Service
             get { return _Current; }
         }
 
-        /// <summary>The address of the audit trail (the option AuditTrailURL), read at each call; null when none is set.</summary>
+        /// <summary>The address of the audit trail (OptionRepository.GetAuditTrailURL), read at each call; null when none is set.</summary>
         public string AuditTrailUrl
         {
             get
             {
-                string name = OptionKeys.AuditTrailURL.ToString();
-                string url = FormsAppContext.Current.GetPersistenceContext().cf_options
-                    .Where(o => o.option_name == name && o.tenant_id == SERVER_TENANT)
-                    .Select(o => o.option_value).FirstOrDefault();
-                return string.IsNullOrWhiteSpace(url) ? null : url.Trim();
+                using (OptionRepository options = new OptionRepository(FormsAppContext.Current))
+                {
+                    string url = options.GetAuditTrailURL();
+                    return string.IsNullOrWhiteSpace(url) ? null : url.Trim();
+                }
             }
         }
 
