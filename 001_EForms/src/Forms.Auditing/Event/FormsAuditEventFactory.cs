@@ -643,5 +643,106 @@ namespace Forms.Auditing.Event
             events.ForEach(e => e.Comment = comment);
             return events;
         }
+
+        /// <summary>One event for each instance (or instance step) an administrator acted on, with the comment given.</summary>
+        private static IEnumerable<T> InstanceAction<T>(string userAgent, IIdentity identity, IEnumerable<object> instances, string comment) where T : AuditEvent, IInstanceActionEvent, new()
+        {
+            return instances.Select(i =>
+            {
+                T e = New<T>(userAgent, identity);
+                e.Instance = i;
+                e.Comment = comment;
+                return e;
+            }).ToList();
+        }
+
+        public static IEnumerable<InstanceStop> InstanceStopBulk(string userAgent, IIdentity identity, IEnumerable<AuditInstanceModel> instances, string comment)
+        {
+            return InstanceAction<InstanceStop>(userAgent, identity, instances, comment);
+        }
+
+        public static IEnumerable<InstanceRetryStep> InstanceRetryStepBulk(string userAgent, IIdentity identity, IEnumerable<AuditInstanceStepModel> steps, string comment)
+        {
+            return InstanceAction<InstanceRetryStep>(userAgent, identity, steps, comment);
+        }
+
+        public static IEnumerable<InstanceSkipStep> InstanceSkipStepBulk(string userAgent, IIdentity identity, IEnumerable<AuditInstanceStepModel> steps, string comment)
+        {
+            return InstanceAction<InstanceSkipStep>(userAgent, identity, steps, comment);
+        }
+
+        public static IEnumerable<InstanceInterruptStep> InstanceInterruptStepBulk(string userAgent, IIdentity identity, IEnumerable<AuditInstanceStepModel> steps, string comment)
+        {
+            return InstanceAction<InstanceInterruptStep>(userAgent, identity, steps, comment);
+        }
+
+        public static IEnumerable<InstanceRestartStep> InstanceRestartStepBulk(string userAgent, IIdentity identity, IEnumerable<AuditInstanceStepModel> steps, string comment)
+        {
+            return InstanceAction<InstanceRestartStep>(userAgent, identity, steps, comment);
+        }
+
+        /// <summary>A snapshot was renamed; when the rename failed its name stays the old one.</summary>
+        public static SnapshotRename SnapshotRename(string userAgent, IIdentity identity, int? snapshotId, string newName, string oldName, IEnumerable<int> processIds, IEnumerable<string> processNames, bool renameFailed)
+        {
+            SnapshotRename e = Report<SnapshotRename>(userAgent, identity, snapshotId, renameFailed ? oldName : newName, processIds, processNames);
+            e.Name = new Change<string>(oldName, renameFailed ? oldName : newName);
+            return e;
+        }
+
+        /// <summary>A variable of the process was renamed (a failure: no names).</summary>
+        public static VariableRename VariableRename(string userAgent, IIdentity identity, int? processId, string processName, int? variableId, string oldName = null, string newName = null)
+        {
+            VariableRename e = Process<VariableRename>(userAgent, identity, processId, processName);
+            e.VariableId = variableId;
+            e.Name = new Change<string>(oldName, newName);
+            return e;
+        }
+
+        /// <summary>Variables of the process (id, name) were deleted.</summary>
+        public static IEnumerable<VariableDelete> VariableDeleteBulk(string userAgent, IIdentity identity, int? processId, string processName, IEnumerable<Tuple<int, string>> variables)
+        {
+            return variables.Select(v =>
+            {
+                VariableDelete e = Process<VariableDelete>(userAgent, identity, processId, processName);
+                e.VariableId = v.Item1;
+                e.VariableName = v.Item2;
+                return e;
+            }).ToList();
+        }
+
+        public static VariableDataMaintenanceSettingsChange VariableDataMaintenanceSettingsChange(string userAgent, IIdentity identity, int? processId, string processName, int? variableId, string variableName, string oldDataMaintenance, string newDataMaintenance)
+        {
+            VariableDataMaintenanceSettingsChange e = Process<VariableDataMaintenanceSettingsChange>(userAgent, identity, processId, processName);
+            e.VariableId = variableId;
+            e.VariableName = variableName;
+            e.DataMaintenance = new Change<string>(oldDataMaintenance, newDataMaintenance);
+            return e;
+        }
+
+        /// <summary>Forms (id, name) were created in the process.</summary>
+        public static IEnumerable<FormCreate> FormCreateBulk(string userAgent, IIdentity identity, int? processId, string processName, IEnumerable<Tuple<int, string>> forms, Guid? actionId = null)
+        {
+            return forms.Select(f =>
+            {
+                FormCreate e = Process<FormCreate>(userAgent, identity, processId, processName);
+                e.FormId = f.Item1;
+                e.FormName = f.Item2;
+                e.ActionId = actionId;
+                return e;
+            }).ToList();
+        }
+
+        /// <summary>Forms (by id, with their names in the same order) were deleted from the process.</summary>
+        public static IEnumerable<FormDelete> FormDeleteBulk(string userAgent, IIdentity identity, int? processId, string processName, IEnumerable<int> formIds, IEnumerable<string> formNames, Guid? actionId = null)
+        {
+            return formIds.Zip(formNames, (id, name) =>
+            {
+                FormDelete e = Process<FormDelete>(userAgent, identity, processId, processName);
+                e.FormId = id;
+                e.FormName = name;
+                e.ActionId = actionId;
+                return e;
+            }).ToList();
+        }
     }
 }

@@ -150,6 +150,23 @@ namespace Forms.Auditing.Model
         public string Action { get; set; }
     }
 
+    /// <summary>An instance of a business process that an administrator acted on (stop).</summary>
+    public class AuditInstanceModel
+    {
+        public AuditInstanceModel(int? instanceId, string instanceName, int? processId, string processName)
+        {
+            InstanceId = instanceId;
+            InstanceName = instanceName;
+            ProcessId = processId;
+            ProcessName = processName;
+        }
+
+        public int? InstanceId { get; set; }
+        public string InstanceName { get; set; }
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+    }
+
     /// <summary>A step of an instance that an administrator acted on (stop, retry, skip, interrupt, restart).</summary>
     public class AuditInstanceStepModel
     {

@@ -33,6 +33,13 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
         object Task { get; set; }
     }
 
+    /// <summary>The members that the events of an administrator's action on instances share.</summary>
+    public interface IInstanceActionEvent
+    {
+        object Instance { get; set; }
+        string Comment { get; set; }
+    }
+
     /// <summary>The members that the process events share.</summary>
     public interface IProcessEvent
     {
@@ -266,13 +273,21 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when a form was created.</summary>
-    public class FormCreate : AuditEvent
+    public class FormCreate : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public int? FormId { get; set; }
+        public string FormName { get; set; }
     }
 
     /// <summary>Recorded when a form was deleted.</summary>
-    public class FormDelete : AuditEvent
+    public class FormDelete : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public int? FormId { get; set; }
+        public string FormName { get; set; }
     }
 
     /// <summary>Recorded when the instances of an insights report were downloaded.</summary>
@@ -320,28 +335,38 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when a step of a business process instance was interrupted.</summary>
-    public class InstanceInterruptStep : AuditEvent
+    public class InstanceInterruptStep : AuditEvent, IInstanceActionEvent
     {
+        public object Instance { get; set; }
+        public string Comment { get; set; }
     }
 
     /// <summary>Recorded when a step of a business process instance was restarted.</summary>
-    public class InstanceRestartStep : AuditEvent
+    public class InstanceRestartStep : AuditEvent, IInstanceActionEvent
     {
+        public object Instance { get; set; }
+        public string Comment { get; set; }
     }
 
     /// <summary>Recorded when a step of a business process instance was retried.</summary>
-    public class InstanceRetryStep : AuditEvent
+    public class InstanceRetryStep : AuditEvent, IInstanceActionEvent
     {
+        public object Instance { get; set; }
+        public string Comment { get; set; }
     }
 
     /// <summary>Recorded when a step of a business process instance was skipped.</summary>
-    public class InstanceSkipStep : AuditEvent
+    public class InstanceSkipStep : AuditEvent, IInstanceActionEvent
     {
+        public object Instance { get; set; }
+        public string Comment { get; set; }
     }
 
     /// <summary>Recorded when a business process instance was stopped.</summary>
-    public class InstanceStop : AuditEvent
+    public class InstanceStop : AuditEvent, IInstanceActionEvent
     {
+        public object Instance { get; set; }
+        public string Comment { get; set; }
     }
 
     /// <summary>Recorded when a list of business process instances was viewed.</summary>
@@ -586,8 +611,13 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when a report snapshot was renamed.</summary>
-    public class SnapshotRename : AuditEvent
+    public class SnapshotRename : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
+        public Change<string> Name { get; set; }
     }
 
     /// <summary>Recorded when a report snapshot was viewed.</summary>
@@ -763,17 +793,30 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when the data maintenance settings of a variable were changed.</summary>
-    public class VariableDataMaintenanceSettingsChange : AuditEvent
+    public class VariableDataMaintenanceSettingsChange : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public int? VariableId { get; set; }
+        public string VariableName { get; set; }
+        public Change<string> DataMaintenance { get; set; }
     }
 
     /// <summary>Recorded when a variable was deleted.</summary>
-    public class VariableDelete : AuditEvent
+    public class VariableDelete : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public int? VariableId { get; set; }
+        public string VariableName { get; set; }
     }
 
     /// <summary>Recorded when a variable was renamed.</summary>
-    public class VariableRename : AuditEvent
+    public class VariableRename : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public int? VariableId { get; set; }
+        public Change<string> Name { get; set; }
     }
 }
