@@ -1,10 +1,82 @@
 // Stand-in for the forms events of the maker's audit trail client library (Obnevio.AuditTrail.Models.V1.Forms),
 // which cannot be had here: the events that part 001 names or records (the values of the product's
 // FormsAuditEventFactory calls, one event or, for the *Bulk calls, several), as plain data (see AuditEvent).
+// The members of each event are those the factory sets; the product's own audit models (Forms.Auditing.Model,
+// part 001) go in as values of type object, the interfaces name the members several events share.
+using System.Collections.Generic;
 using Obnevio.AuditTrail.Models;
 
 namespace Obnevio.AuditTrail.Models.V1.Forms
 {
+    /// <summary>The members that the team events share.</summary>
+    public interface ITeamEvent
+    {
+        int? TeamId { get; set; }
+        string TeamName { get; set; }
+    }
+
+    /// <summary>The members that the team member events share.</summary>
+    public interface ITeamMemberEvent
+    {
+        object Member { get; set; }
+    }
+
+    /// <summary>The members that the team role events share.</summary>
+    public interface ITeamRoleEvent
+    {
+        object Role { get; set; }
+    }
+
+    /// <summary>The member that the bulk task action events share.</summary>
+    public interface ITaskActionEvent
+    {
+        object Task { get; set; }
+    }
+
+    /// <summary>The members that the events of an administrator's action on instances share.</summary>
+    public interface IInstanceActionEvent
+    {
+        object Instance { get; set; }
+        string Comment { get; set; }
+    }
+
+    /// <summary>The members that the process events share.</summary>
+    public interface IProcessEvent
+    {
+        int? ProcessId { get; set; }
+        string ProcessName { get; set; }
+    }
+
+    /// <summary>The members that the report events share.</summary>
+    public interface IReportEvent
+    {
+        int? ReportId { get; set; }
+        string ReportName { get; set; }
+        List<int> ProcessIds { get; set; }
+        List<string> ProcessNames { get; set; }
+    }
+
+    /// <summary>The members that the item events share.</summary>
+    public interface IItemEvent
+    {
+        int? ItemId { get; set; }
+        string ItemName { get; set; }
+    }
+
+    /// <summary>The members that the account events share.</summary>
+    public interface IAccountEvent
+    {
+        object Account { get; set; }
+    }
+
+    /// <summary>The members that the accessright events share.</summary>
+    public interface IAccessRightEvent
+    {
+        string AccountName { get; set; }
+        string AccountSid { get; set; }
+        string AccountType { get; set; }
+    }
+
     /// <summary>Recorded when access rights on a business process were granted.</summary>
     public class BusinessProcessAccessRightsAdd : AuditEvent
     {
@@ -26,70 +98,112 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when the custom error messages of a business process were changed.</summary>
-    public class BusinessProcessChangeErrorMessages : AuditEvent
+    public class BusinessProcessChangeErrorMessages : AuditEvent, IProcessEvent
     {
         public int? ProcessId { get; set; }
         public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when a business process was downloaded.</summary>
-    public class BusinessProcessDownload : AuditEvent
+    public class BusinessProcessDownload : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when the custom error messages of a business process were downloaded.</summary>
-    public class BusinessProcessDownloadErrorMessages : AuditEvent
+    public class BusinessProcessDownloadErrorMessages : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when a custom report was changed.</summary>
-    public class CustomReportChange : AuditEvent
+    public class CustomReportChange : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a custom report was copied.</summary>
-    public class CustomReportCopy : AuditEvent
+    public class CustomReportCopy : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
+        public int? CopyId { get; set; }
+        public string CopyName { get; set; }
     }
 
     /// <summary>Recorded when a custom report was created.</summary>
-    public class CustomReportCreate : AuditEvent
+    public class CustomReportCreate : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a custom report was deleted.</summary>
-    public class CustomReportDelete : AuditEvent
+    public class CustomReportDelete : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a custom report was downloaded.</summary>
-    public class CustomReportDownload : AuditEvent
+    public class CustomReportDownload : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a drill-down of a custom report was downloaded.</summary>
-    public class CustomReportDrilldownDownload : AuditEvent
+    public class CustomReportDrilldownDownload : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a drill-down of a custom report was viewed.</summary>
-    public class CustomReportDrilldownView : AuditEvent
+    public class CustomReportDrilldownView : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a custom report was viewed.</summary>
-    public class CustomReportView : AuditEvent
+    public class CustomReportView : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a custom theme was added.</summary>
-    public class CustomThemeAdd : AuditEvent
+    public class CustomThemeAdd : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
     }
 
     /// <summary>Recorded when a custom theme was overwritten.</summary>
-    public class CustomThemeOverwrite : AuditEvent
+    public class CustomThemeOverwrite : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
     }
 
     /// <summary>Recorded when the data maintenance settings of a business process were changed.</summary>
@@ -98,179 +212,262 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when access rights on a data source were granted.</summary>
-    public class DataSourceAccessRightsAdd : AuditEvent
+    public class DataSourceAccessRightsAdd : AuditEvent, IItemEvent, IAccessRightEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public string AccountName { get; set; }
+        public string AccountSid { get; set; }
+        public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when access rights on a data source were removed.</summary>
-    public class DataSourceAccessRightsRemove : AuditEvent
+    public class DataSourceAccessRightsRemove : AuditEvent, IItemEvent, IAccessRightEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public string AccountName { get; set; }
+        public string AccountSid { get; set; }
+        public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when a data source was changed.</summary>
-    public class DataSourceChange : AuditEvent
+    public class DataSourceChange : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public Change<object> DataSource { get; set; }
     }
 
     /// <summary>Recorded when a data source was created.</summary>
-    public class DataSourceCreate : AuditEvent
+    public class DataSourceCreate : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public object DataSource { get; set; }
     }
 
     /// <summary>Recorded when a data source was deleted.</summary>
-    public class DataSourceDelete : AuditEvent
+    public class DataSourceDelete : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
     }
 
     /// <summary>Recorded when business processes were added to or removed from a data source.</summary>
-    public class DataSourceProcessesAddOrRemove : AuditEvent
+    public class DataSourceProcessesAddOrRemove : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public string[] Added { get; set; }
+        public string[] Removed { get; set; }
     }
 
     /// <summary>Recorded when the details of a draft were viewed.</summary>
-    public class DraftViewDetail : AuditEvent
+    public class DraftViewDetail : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public int? SubmissionId { get; set; }
+        public string DraftName { get; set; }
     }
 
     /// <summary>Recorded when a form was created.</summary>
-    public class FormCreate : AuditEvent
+    public class FormCreate : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public int? FormId { get; set; }
+        public string FormName { get; set; }
     }
 
     /// <summary>Recorded when a form was deleted.</summary>
-    public class FormDelete : AuditEvent
+    public class FormDelete : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public int? FormId { get; set; }
+        public string FormName { get; set; }
     }
 
     /// <summary>Recorded when the instances of an insights report were downloaded.</summary>
-    public class InsightsReportInstancesDownload : AuditEvent
+    public class InsightsReportInstancesDownload : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when the instances of an insights report were viewed.</summary>
-    public class InsightsReportInstancesView : AuditEvent
+    public class InsightsReportInstancesView : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when the tasks of an insights report were downloaded.</summary>
-    public class InsightsReportTasksDownload : AuditEvent
+    public class InsightsReportTasksDownload : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when the tasks of an insights report were viewed.</summary>
-    public class InsightsReportTasksView : AuditEvent
+    public class InsightsReportTasksView : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when an insights report was viewed.</summary>
-    public class InsightsReportView : AuditEvent
+    public class InsightsReportView : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public string ReportType { get; set; }
     }
 
     /// <summary>Recorded when a list of business process instances was downloaded.</summary>
-    public class InstanceDownloadList : AuditEvent
+    public class InstanceDownloadList : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public string Source { get; set; }
     }
 
     /// <summary>Recorded when a step of a business process instance was interrupted.</summary>
-    public class InstanceInterruptStep : AuditEvent
+    public class InstanceInterruptStep : AuditEvent, IInstanceActionEvent
     {
+        public object Instance { get; set; }
+        public string Comment { get; set; }
     }
 
     /// <summary>Recorded when a step of a business process instance was restarted.</summary>
-    public class InstanceRestartStep : AuditEvent
+    public class InstanceRestartStep : AuditEvent, IInstanceActionEvent
     {
+        public object Instance { get; set; }
+        public string Comment { get; set; }
     }
 
     /// <summary>Recorded when a step of a business process instance was retried.</summary>
-    public class InstanceRetryStep : AuditEvent
+    public class InstanceRetryStep : AuditEvent, IInstanceActionEvent
     {
+        public object Instance { get; set; }
+        public string Comment { get; set; }
     }
 
     /// <summary>Recorded when a step of a business process instance was skipped.</summary>
-    public class InstanceSkipStep : AuditEvent
+    public class InstanceSkipStep : AuditEvent, IInstanceActionEvent
     {
+        public object Instance { get; set; }
+        public string Comment { get; set; }
     }
 
     /// <summary>Recorded when a business process instance was stopped.</summary>
-    public class InstanceStop : AuditEvent
+    public class InstanceStop : AuditEvent, IInstanceActionEvent
     {
+        public object Instance { get; set; }
+        public string Comment { get; set; }
     }
 
     /// <summary>Recorded when a list of business process instances was viewed.</summary>
-    public class InstanceViewList : AuditEvent
+    public class InstanceViewList : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public string Source { get; set; }
+        public string Listing { get; set; }
     }
 
     /// <summary>Recorded when the LDAP server profile was configured.</summary>
     public class LDAPServerProfileConfigure : AuditEvent
     {
+        public object Profile { get; set; }
     }
 
     /// <summary>Recorded when the LDAP server profile was deleted.</summary>
     public class LDAPServerProfileDelete : AuditEvent
     {
+        public object Profile { get; set; }
     }
 
     /// <summary>Recorded when a landing page filter was copied.</summary>
-    public class LandingFilterCopy : AuditEvent
+    public class LandingFilterCopy : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public int? CopyId { get; set; }
+        public string CopyName { get; set; }
     }
 
     /// <summary>Recorded when a landing page filter was created.</summary>
-    public class LandingFilterCreate : AuditEvent
+    public class LandingFilterCreate : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public object Landing { get; set; }
     }
 
     /// <summary>Recorded when a landing page filter was deleted.</summary>
-    public class LandingFilterDelete : AuditEvent
+    public class LandingFilterDelete : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
     }
 
     /// <summary>Recorded when a landing page filter was modified.</summary>
-    public class LandingFilterModify : AuditEvent
+    public class LandingFilterModify : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public Change<object> Landing { get; set; }
     }
 
     /// <summary>Recorded when a named user was deleted.</summary>
-    public class NamedUserDelete : AuditEvent
+    public class NamedUserDelete : AuditEvent, IAccountEvent
     {
+        public object Account { get; set; }
     }
 
     /// <summary>Recorded when offline lookup tables were added to or removed from a business process.</summary>
-    public class OfflineLookupTablesAddOrRemove : AuditEvent
+    public class OfflineLookupTablesAddOrRemove : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public string[] Added { get; set; }
+        public string[] Removed { get; set; }
     }
 
     /// <summary>Recorded when a participant was added.</summary>
-    public class ParticipantAdd : AuditEvent
+    public class ParticipantAdd : AuditEvent, IAccountEvent
     {
-        public string AccountName { get; set; }
-        public string AccountDisplayName { get; set; }
-        public string AccountEmail { get; set; }
-        public string AccountSid { get; set; }
-        /// <summary>Whether the participants were added from an uploaded CSV file.</summary>
+        public object Account { get; set; }
         public bool UploadCsvFile { get; set; }
     }
 
     /// <summary>Recorded when a participant was deleted.</summary>
-    public class ParticipantDelete : AuditEvent
+    public class ParticipantDelete : AuditEvent, IAccountEvent
     {
+        public object Account { get; set; }
     }
 
     /// <summary>Recorded when the licence of a participant was changed.</summary>
-    public class ParticipantLicenseChange : AuditEvent
+    public class ParticipantLicenseChange : AuditEvent, IAccountEvent
     {
+        public object Account { get; set; }
     }
 
     /// <summary>Recorded when the participant settings were changed.</summary>
-    public class ParticipantSettingsChange : AuditEvent
+    public class ParticipantSettingsChange : AuditEvent, IAccountEvent
     {
+        public object Account { get; set; }
+        public Change<object> Settings { get; set; }
     }
 
     /// <summary>Recorded when a process overview report was downloaded.</summary>
-    public class ProcessOverviewReportDownload : AuditEvent
+    public class ProcessOverviewReportDownload : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when access rights on a report were granted.</summary>
@@ -284,8 +481,12 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when a report schedule was deleted.</summary>
-    public class ReportScheduleDelete : AuditEvent
+    public class ReportScheduleDelete : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when access rights on the snapshots of a report schedule were granted.</summary>
@@ -299,48 +500,75 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when access rights on a repository profile were granted.</summary>
-    public class RepositoryProfileAccessRightsAdd : AuditEvent
+    public class RepositoryProfileAccessRightsAdd : AuditEvent, IItemEvent, IAccessRightEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public string AccountName { get; set; }
+        public string AccountSid { get; set; }
+        public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when access rights on a repository profile were removed.</summary>
-    public class RepositoryProfileAccessRightsRemove : AuditEvent
+    public class RepositoryProfileAccessRightsRemove : AuditEvent, IItemEvent, IAccessRightEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public string AccountName { get; set; }
+        public string AccountSid { get; set; }
+        public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when a repository profile was changed.</summary>
-    public class RepositoryProfileChange : AuditEvent
+    public class RepositoryProfileChange : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public Change<object> Profile { get; set; }
     }
 
     /// <summary>Recorded when a repository profile was created.</summary>
-    public class RepositoryProfileCreate : AuditEvent
+    public class RepositoryProfileCreate : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public object Profile { get; set; }
+        public bool IsGlobal { get; set; }
     }
 
     /// <summary>Recorded when a repository profile was deleted.</summary>
-    public class RepositoryProfileDelete : AuditEvent
+    public class RepositoryProfileDelete : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
     }
 
     /// <summary>Recorded when business processes were added to or removed from a repository profile.</summary>
-    public class RepositoryProfileProcessesAddOrRemove : AuditEvent
+    public class RepositoryProfileProcessesAddOrRemove : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public Dictionary<int, string> AddedProcesses { get; set; }
+        public Dictionary<int, string> RemovedProcesses { get; set; }
     }
 
     /// <summary>Recorded when the roles of a user or group were changed.</summary>
-    public class RoleChange : AuditEvent
+    public class RoleChange : AuditEvent, IAccountEvent
     {
+        public object Account { get; set; }
     }
 
     /// <summary>Recorded when a user signed in.</summary>
     public class SessionLogin : AuditEvent
     {
+        public string UserSid { get; set; }
+        public string IpAddress { get; set; }
     }
 
     /// <summary>Recorded when a user signed out.</summary>
     public class SessionLogout : AuditEvent
     {
+        public string UserSid { get; set; }
     }
 
     /// <summary>Recorded when access rights on a report snapshot were granted.</summary>
@@ -354,133 +582,209 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when a report snapshot was created.</summary>
-    public class SnapshotCreate : AuditEvent
+    public class SnapshotCreate : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
+        public int? CustomReportId { get; set; }
+        public string CustomReportName { get; set; }
     }
 
     /// <summary>Recorded when a report snapshot was deleted.</summary>
-    public class SnapshotDelete : AuditEvent
+    public class SnapshotDelete : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a report snapshot was downloaded.</summary>
-    public class SnapshotDownload : AuditEvent
+    public class SnapshotDownload : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a report snapshot was renamed.</summary>
-    public class SnapshotRename : AuditEvent
+    public class SnapshotRename : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
+        public Change<string> Name { get; set; }
     }
 
     /// <summary>Recorded when a report snapshot was viewed.</summary>
-    public class SnapshotView : AuditEvent
+    public class SnapshotView : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a synchronization of a group's members was started.</summary>
     public class SynchronizeGroupMembersTrigger : AuditEvent
     {
+        public string GroupType { get; set; }
+        public string GroupName { get; set; }
     }
 
     /// <summary>Recorded when a task was completed.</summary>
     public class TaskComplete : AuditEvent
     {
+        public object Task { get; set; }
     }
 
     /// <summary>Recorded when a list of tasks was downloaded.</summary>
-    public class TaskDownloadList : AuditEvent
+    public class TaskDownloadList : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public string Source { get; set; }
     }
 
     /// <summary>Recorded when the due date of a task was changed.</summary>
-    public class TaskEditDueDate : AuditEvent
+    public class TaskEditDueDate : AuditEvent, ITaskActionEvent
     {
+        public object Task { get; set; }
     }
 
     /// <summary>Recorded when the priority of a task was changed.</summary>
-    public class TaskEditPriority : AuditEvent
+    public class TaskEditPriority : AuditEvent, ITaskActionEvent
     {
+        public object Task { get; set; }
     }
 
     /// <summary>Recorded when a task was reassigned.</summary>
-    public class TaskReassign : AuditEvent
+    public class TaskReassign : AuditEvent, ITaskActionEvent
     {
+        public object Task { get; set; }
+        public string Comment { get; set; }
     }
 
     /// <summary>Recorded when the details of a task were viewed.</summary>
     public class TaskViewDetail : AuditEvent
     {
+        public object Task { get; set; }
     }
 
     /// <summary>Recorded when a list of tasks was viewed.</summary>
-    public class TaskViewList : AuditEvent
+    public class TaskViewList : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public string Listing { get; set; }
     }
 
     /// <summary>Recorded when a team was created.</summary>
-    public class TeamCreate : AuditEvent
+    public class TeamCreate : AuditEvent, ITeamEvent
     {
+        public int? TeamId { get; set; }
+        public string TeamName { get; set; }
+        public object Team { get; set; }
     }
 
     /// <summary>Recorded when a team was deleted.</summary>
-    public class TeamDelete : AuditEvent
+    public class TeamDelete : AuditEvent, ITeamEvent
     {
+        public int? TeamId { get; set; }
+        public string TeamName { get; set; }
+        public object Team { get; set; }
     }
 
     /// <summary>Recorded when a team was exported.</summary>
-    public class TeamExport : AuditEvent
+    public class TeamExport : AuditEvent, ITeamEvent
     {
+        public int? TeamId { get; set; }
+        public string TeamName { get; set; }
+        public object Team { get; set; }
     }
 
     /// <summary>Recorded when a team was imported.</summary>
-    public class TeamImport : AuditEvent
+    public class TeamImport : AuditEvent, ITeamEvent
     {
+        public int? TeamId { get; set; }
+        public string TeamName { get; set; }
+        public object Team { get; set; }
     }
 
     /// <summary>Recorded when a member was added to a team.</summary>
-    public class TeamMemberAdd : AuditEvent
+    public class TeamMemberAdd : AuditEvent, ITeamEvent, ITeamMemberEvent
     {
+        public int? TeamId { get; set; }
+        public string TeamName { get; set; }
+        public object Member { get; set; }
     }
 
     /// <summary>Recorded when a member was removed from a team.</summary>
-    public class TeamMemberRemove : AuditEvent
+    public class TeamMemberRemove : AuditEvent, ITeamEvent, ITeamMemberEvent
     {
+        public int? TeamId { get; set; }
+        public string TeamName { get; set; }
+        public object Member { get; set; }
     }
 
     /// <summary>Recorded when the roles of a team member were modified.</summary>
-    public class TeamMemberRolesModify : AuditEvent
+    public class TeamMemberRolesModify : AuditEvent, ITeamEvent, ITeamMemberEvent
     {
+        public int? TeamId { get; set; }
+        public string TeamName { get; set; }
+        public object Member { get; set; }
+        public object Roles { get; set; }
     }
 
     /// <summary>Recorded when the options of a team were changed.</summary>
-    public class TeamOptionsChange : AuditEvent
+    public class TeamOptionsChange : AuditEvent, ITeamEvent
     {
+        public int? TeamId { get; set; }
+        public string TeamName { get; set; }
+        public Change<object> Options { get; set; }
     }
 
     /// <summary>Recorded when a team role was added.</summary>
-    public class TeamRoleAdd : AuditEvent
+    public class TeamRoleAdd : AuditEvent, ITeamEvent, ITeamRoleEvent
     {
+        public int? TeamId { get; set; }
+        public string TeamName { get; set; }
+        public object Role { get; set; }
     }
 
     /// <summary>Recorded when a team role was changed.</summary>
-    public class TeamRoleChange : AuditEvent
+    public class TeamRoleChange : AuditEvent, ITeamEvent, ITeamRoleEvent
     {
+        public int? TeamId { get; set; }
+        public string TeamName { get; set; }
+        public object Role { get; set; }
+        public object Changes { get; set; }
     }
 
     /// <summary>Recorded when a team role was deleted.</summary>
-    public class TeamRoleDelete : AuditEvent
+    public class TeamRoleDelete : AuditEvent, ITeamEvent, ITeamRoleEvent
     {
+        public int? TeamId { get; set; }
+        public string TeamName { get; set; }
+        public object Role { get; set; }
     }
 
     /// <summary>Recorded when an image was added to a theme.</summary>
-    public class ThemeImageAdd : AuditEvent
+    public class ThemeImageAdd : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
     }
 
     /// <summary>Recorded when an image of a theme was deleted.</summary>
-    public class ThemeImageDelete : AuditEvent
+    public class ThemeImageDelete : AuditEvent, IItemEvent
     {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
     }
 
     /// <summary>Recorded when a synchronization of the users was started by hand.</summary>
@@ -489,17 +793,30 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when the data maintenance settings of a variable were changed.</summary>
-    public class VariableDataMaintenanceSettingsChange : AuditEvent
+    public class VariableDataMaintenanceSettingsChange : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public int? VariableId { get; set; }
+        public string VariableName { get; set; }
+        public Change<string> DataMaintenance { get; set; }
     }
 
     /// <summary>Recorded when a variable was deleted.</summary>
-    public class VariableDelete : AuditEvent
+    public class VariableDelete : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public int? VariableId { get; set; }
+        public string VariableName { get; set; }
     }
 
     /// <summary>Recorded when a variable was renamed.</summary>
-    public class VariableRename : AuditEvent
+    public class VariableRename : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public int? VariableId { get; set; }
+        public Change<string> Name { get; set; }
     }
 }
