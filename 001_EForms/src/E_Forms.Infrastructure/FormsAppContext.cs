@@ -37,7 +37,8 @@ namespace E_Forms.Infrastructure
                 HttpContext http = HttpContext.Current;
                 if (http == null)
                 {
-                    return _ThreadContext ?? (_ThreadContext = new FormsAppContext());
+                    return QuaraZo.CommonUtils.FormsTaskFactory.threadStaticFormsAppContext as FormsAppContext
+                        ?? _ThreadContext ?? (_ThreadContext = new FormsAppContext());
                 }
                 var context = http.Items[ItemKey] as FormsAppContext;
                 if (context == null)
