@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 
@@ -28,6 +29,25 @@ namespace QuaraZo.EntityModels
         public static string GetBusinessProcessNameByBpId(IEntityContext appContext, int bpId)
         {
             return _GetBusinessProcessByBpId(appContext.GetPersistenceContext(), bpId).Select(bp => bp.name).FirstOrDefault();
+        }
+
+        /// <summary>The business process that holds the form, or null.</summary>
+        public static cf_business_processes GetBusinessProcessByFormId(IEntityContext appContext, int formId)
+        {
+            return appContext.BusinessProcessRepository.GetBusinessProcessByFormId(formId);
+        }
+
+        /// <summary>The business process that holds the process and meets the condition (when one is given), or null.</summary>
+        public static cf_business_processes GetBusinessProcessByProcessId(IEntityContext appContext, int processId,
+            Expression<Func<cf_business_processes, bool>> condition = null)
+        {
+            return appContext.BusinessProcessRepository.GetBusinessProcessByProcessId(processId, condition);
+        }
+
+        /// <summary>The groups that have a role on the business process (<paramref name="option"/> as the repository reads it).</summary>
+        public static List<cf_v_user_group_in_role> GetAuthorizedGroups(IEntityContext appContext, int bpId, int option = 0)
+        {
+            return appContext.BusinessProcessRepository.GetAuthorizedGroups(bpId, option);
         }
     }
 }

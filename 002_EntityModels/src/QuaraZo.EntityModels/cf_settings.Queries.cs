@@ -9,5 +9,11 @@ namespace QuaraZo.EntityModels
         {
             return appContext.GetPersistenceContext().cf_settings.FirstOrDefault(s => s.id == 0);
         }
+
+        /// <summary>The row that holds the server's mail settings, or null.</summary>
+        public static cf_settings GetEmailConfig(IEntityContext appContext)
+        {
+            return GetSettingsConfig(appContext);
+        }
     }
 }

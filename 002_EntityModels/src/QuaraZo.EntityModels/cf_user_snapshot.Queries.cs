@@ -1,3 +1,5 @@
+using System.Linq;
+
 namespace QuaraZo.EntityModels
 {
     public partial class cf_user_snapshot
@@ -12,6 +14,12 @@ namespace QuaraZo.EntityModels
         public string GetRawDisplayName()
         {
             return this.displayname;
+        }
+
+        /// <summary>The snapshot with the given id, or null.</summary>
+        public static cf_user_snapshot GetSnapshot(IEntityContext appContext, int snapshotId)
+        {
+            return appContext.GetPersistenceContext().cf_user_snapshot.FirstOrDefault(s => s.id == snapshotId);
         }
     }
 }

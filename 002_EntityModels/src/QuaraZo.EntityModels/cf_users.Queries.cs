@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Linq.Expressions;
 
 namespace QuaraZo.EntityModels
 {
@@ -64,6 +66,111 @@ namespace QuaraZo.EntityModels
                 latest = CreateNewSnapshot();
             }
             return latest;
+        }
+
+        private static readonly int[] ParticipantAccountTypes = { 3, 4, 7, 8 };
+
+        /// <summary>Whether this account is a participant (its account type is one of the participant kinds).</summary>
+        public bool IsParticipantUser()
+        {
+            return ParticipantAccountTypes.Contains(this.is_domainaccount);
+        }
+
+        /// <summary>Whether the account with the given security identifier is a participant.</summary>
+        public static bool IsParticipantUser(IEntityContext appContext, string sid)
+        {
+            return appContext.UserRepository.IsParticipantUser(sid);
+        }
+
+        /// <summary>The active user of that name, or null.</summary>
+        public static cf_users GetActiveUserByName(IEntityContext appContext, string fullUsername)
+        {
+            return appContext.UserRepository.GetActiveUserByName(fullUsername);
+        }
+
+        /// <summary>Whether any user meets the condition.</summary>
+        public static bool ExistSingleUser(IEntityContext appContext, Expression<Func<cf_users, bool>> condition)
+        {
+            return appContext.UserRepository.ExistSingleUser(condition);
+        }
+
+        /// <summary>The built-in Forms Agent account, or null.</summary>
+        public static cf_users GetFormsAgent(IEntityContext appContext)
+        {
+            return appContext.UserRepository.GetSingleFormsAgent();
+        }
+
+        /// <summary>The hosted account with that e-mail address, or null.</summary>
+        public static cf_users GetHostedUser(IEntityContext appContext, string email)
+        {
+            return appContext.UserRepository.GetHostedUser(email);
+        }
+
+        /// <summary>Whether a hosted account has that e-mail address.</summary>
+        public static bool ExistHostedUser(IEntityContext appContext, string email)
+        {
+            return appContext.UserRepository.ExistHostedUser(email);
+        }
+
+        /// <summary>The type of the active account of that name (a normal user when there is none).</summary>
+        public static UserType GetUserType(IEntityContext appContext, string name)
+        {
+            return appContext.UserRepository.GetUserType(name);
+        }
+
+        /// <summary>The e-mail address of the user with the given id, or null.</summary>
+        public static string GetEmailByUID(IEntityContext appContext, int userId)
+        {
+            return appContext.UserRepository.GetEmailByUID(userId);
+        }
+
+        /// <summary>The e-mail address of the user with the given security identifier, or null.</summary>
+        public static string GetEmailBySID(IEntityContext appContext, string sid)
+        {
+            return appContext.GetPersistenceContext().cf_users.Where(u => u.sid == sid).Select(u => u.email).FirstOrDefault();
+        }
+
+        /// <summary>The e-mail address of the user of that name, or null.</summary>
+        public static string GetEmailByUserName(IEntityContext appContext, string name)
+        {
+            return appContext.UserRepository.GetEmailByUserName(name);
+        }
+
+        /// <summary>How many participants are active.</summary>
+        public static int GetActiveParticipantsCount(IEntityContext appContext)
+        {
+            return appContext.UserRepository.GetActiveParticipantsCount();
+        }
+
+        /// <summary>Whether an active participant has that name.</summary>
+        public static bool ActiveParticipantIsExisted(IEntityContext appContext, string userName)
+        {
+            return appContext.UserRepository.ActiveParticipantIsExisted(userName);
+        }
+
+        /// <summary>Whether an active participant other than the given user has that name.</summary>
+        public static bool ActiveParticipantIsExisted(IEntityContext appContext, string userName, int userId)
+        {
+            return appContext.UserRepository.ActiveParticipantIsExisted(userName, userId);
+        }
+
+        /// <summary>Whether a participant other than the one with the given security identifier has that name.</summary>
+        public static bool ExistParticipantUser(IEntityContext appContext, string sid, string name)
+        {
+            return appContext.UserRepository.ExistParticipantUser(sid, name);
+        }
+
+        /// <summary>Updates the editable names and e-mail address of the user with the given security identifier.</summary>
+        public static void UpdateUserBySid(IEntityContext appContext, string sid, string fullName, bool fullNameEditable, string friendlyName,
+            bool friendlyNameEditable, string emailAddr, bool emailAddrEditable)
+        {
+            appContext.UserRepository.UpdateUserBySid(sid, fullName, fullNameEditable, friendlyName, friendlyNameEditable, emailAddr, emailAddrEditable);
+        }
+
+        /// <summary>Sets the (encrypted) password and its salt of the user with the given security identifier.</summary>
+        public static void ResetPassword(IEntityContext appContext, string sid, string password, string salt)
+        {
+            appContext.UserRepository.ResetPassword(sid, password, salt);
         }
     }
 }

@@ -13,6 +13,8 @@ namespace QuaraZo.EntityModels
         public string auth_code { get; set; }
         public DateTime last_active { get; set; }
         public string machine { get; set; }
+        public int tenant_id { get; set; }
+        public int user_id { get; set; }
         public virtual cf_users cf_users { get; set; }
     }
 }

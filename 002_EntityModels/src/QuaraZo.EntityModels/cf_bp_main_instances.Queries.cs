@@ -1,0 +1,27 @@
+using System.Linq;
+
+namespace QuaraZo.EntityModels
+{
+    public partial class cf_bp_main_instances
+    {
+        /// <summary>The instance's newest submission, or null when it has none.</summary>
+        public cf_submissions GetLastSubmission()
+        {
+            return this.cf_submissions.OrderByDescending(s => s.submission_id).FirstOrDefault();
+        }
+
+        /// <summary>The id of the business process the instance runs (0 when there is no such instance).</summary>
+        public static int GetBPIdByMainInstanceId(IEntityContext appContext, int bpInstanceId)
+        {
+            return appContext.GetPersistenceContext().cf_bp_main_instances.Where(m => m.bp_instance_id == bpInstanceId)
+                .Select(m => m.cf_bp_processes.bp_id).FirstOrDefault() ?? 0;
+        }
+
+        /// <summary>The instance that the worker instance belongs to, or null.</summary>
+        public static cf_bp_main_instances GetMainProcessInstanceByProcessWorkerInstanceId(IEntityContext appContext, int workerInstanceId)
+        {
+            return appContext.GetPersistenceContext().cf_bp_worker_instances.Where(w => w.instance_id == workerInstanceId)
+                .Select(w => w.cf_bp_main_instances).FirstOrDefault();
+        }
+    }
+}

@@ -1,0 +1,27 @@
+using System.Linq;
+using QuaraZo.EntityModels.Repositories;
+
+namespace QuaraZo.EntityModels
+{
+    public partial class cf_bp_processes
+    {
+        /// <summary>The process with the given id, with the related rows the mode names, or null.</summary>
+        public static cf_bp_processes GetProcessByProcessId(IEntityContext appContext, int processId,
+            ProcessPreLoading preLoadingMode = ProcessPreLoading.None)
+        {
+            return appContext.BusinessProcessRepository.GetProcessById(processId, preLoadingMode);
+        }
+
+        /// <summary>The main (top-level) process of the business process, or null.</summary>
+        public static cf_bp_processes GetMainProcessOfBp(IEntityContext appContext, int bpId)
+        {
+            return appContext.BusinessProcessRepository.GetMainProcessOfBp(bpId);
+        }
+
+        /// <summary>The process that holds the attribute, with the related rows the mode names, or null.</summary>
+        public static cf_bp_processes GetProcessByAttributeId(IEntityContext appContext, int attributeId, ProcessPreLoading preLoadingMode)
+        {
+            return appContext.BusinessProcessRepository.GetProcessByAttributeId(attributeId, preLoadingMode);
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using System.Linq;
+
+namespace QuaraZo.EntityModels
+{
+    public partial class cf_forms
+    {
+        /// <summary>The form with the given id, or null.</summary>
+        public static cf_forms GetFormById(IEntityContext appContext, int formId)
+        {
+            return appContext.GetPersistenceContext().cf_forms.FirstOrDefault(f => f.form_id == formId);
+        }
+
+        /// <summary>The form with the given id (remembered for the rest of the request), or null.</summary>
+        public static cf_forms GetFormByIdMemoize(IEntityContext appContext, int formId)
+        {
+            return appContext.FormRepository.FindMemoize(formId);
+        }
+    }
+}

@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace QuaraZo.EntityModels
+{
+    public partial class cf_user_profile
+    {
+        /// <summary>The time zone the user chose, or null.</summary>
+        public static string TryGetTimeZoneBySID(IEntityContext appContext, string sid)
+        {
+            return appContext.UserRepository.TryGetTimeZoneBySID(sid);
+        }
+
+        /// <summary>Records the time zone the user chose.</summary>
+        public static void AddTimeZoneBySID(IEntityContext appContext, string sid, string timeZone)
+        {
+            appContext.UserRepository.AddTimeZoneBySID(sid, timeZone);
+        }
+
+        /// <summary>The ids of the user's favorite views.</summary>
+        public static List<int> GetFavViewList(IEntityContext appContext, string sid)
+        {
+            return appContext.UserRepository.GetFavViewList(sid);
+        }
+
+        /// <summary>Where a user's favorite views hold <paramref name="oldViewId"/>, puts <paramref name="viewId"/> in its place.</summary>
+        public static void UpdateFavViewList(IEntityContext appContext, int viewId, int oldViewId)
+        {
+            string oldId = oldViewId.ToString();
+            foreach (var profile in appContext.GetPersistenceContext().cf_user_profile.Where(p => p.fav_view_list.Contains(oldId)).ToList())
+            {
+                var ids = profile.fav_view_list.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                if (ids.Contains(oldId))
+                {
+                    profile.fav_view_list = string.Join(",", ids.Select(id => id == oldId ? viewId.ToString() : id));
+                }
+            }
+        }
+
+        /// <summary>Records how the user sorts the manage page.</summary>
+        public static void SetManageSortBy(IEntityContext appContext, string sid, string sortBy)
+        {
+            appContext.UserRepository.SetManageSortBy(sid, sortBy);
+        }
+
+        /// <summary>The hash (the state in the address) the user last had on the page, or null.</summary>
+        public static string GetHash(IEntityContext appContext, string sid, string pageName)
+        {
+            return appContext.UserRepository.GetHash(sid, pageName);
+        }
+
+        /// <summary>Records the hash (the state in the address) the user has on the page.</summary>
+        public static void SetHash(IEntityContext appContext, string sid, string pageName, string hash)
+        {
+            appContext.UserRepository.SetHash(sid, pageName, hash);
+        }
+    }
+}
