@@ -10,7 +10,7 @@ namespace QuaraZo.EntityModels
     {
         [Key]
         public int id { get; set; }
-        public int cycleTime { get; set; }
+        public double cycleTime { get; set; }
         public string name { get; set; }
         public int? total { get; set; }
     }

@@ -53,6 +53,25 @@ namespace QuaraZo.EntityModels.QueryObjects
             }
             return query.ToList();
         }
+
+        /// <summary>
+        /// Rows already read, sorted by the key and then by the second key (when one is given), the given page of
+        /// them; for listings whose sort keys are worked out per user after reading (e.g. favorites).
+        /// </summary>
+        protected static IEnumerable<T> PageInMemory<T, TSort, TThenSort>(IEnumerable<T> rows,
+            Expression<Func<T, TSort>> sortExpression, SortDirection sortDirection,
+            Expression<Func<T, TThenSort>> thenExpression, SortDirection thenDirection, int maximumRows, int startRowIndex)
+        {
+            var sortKey = sortExpression.Compile();
+            IOrderedEnumerable<T> sorted = sortDirection == SortDirection.ASC ? rows.OrderBy(sortKey) : rows.OrderByDescending(sortKey);
+            if (thenExpression != null)
+            {
+                var thenKey = thenExpression.Compile();
+                sorted = thenDirection == SortDirection.ASC ? sorted.ThenBy(thenKey) : sorted.ThenByDescending(thenKey);
+            }
+            IEnumerable<T> page = sorted.Skip(startRowIndex);
+            return (maximumRows >= 0 ? page.Take(maximumRows) : page).ToList();
+        }
     }
 
     /// <summary>Queries the main instances of business processes.</summary>
@@ -102,6 +121,72 @@ namespace QuaraZo.EntityModels.QueryObjects
             int maximumRows, int startRowIndex, InstancePreLoadingComponents eagerLoadingMode, IEntityContext entityContext = null)
         {
             return Page(where, sortExpression, sortDirection, thenExpression, thenDirection, maximumRows, startRowIndex, null, entityContext);
+        }
+
+        /// <summary>
+        /// Per task owner, the owned tasks that meet the filter: how many are on time, due within 24 hours and overdue;
+        /// sorted by <paramref name="sortBy"/> ("overdue", "ontime", "duewithin24hours", else all tasks), most first.
+        /// </summary>
+        public IEnumerable<cf_v_operational_approver_totals> DoQueryForUserTotals(Expression<Func<cf_bp_worker_instnc_to_resume, bool>> where,
+            string sortBy, IEntityContext entityContext)
+        {
+            var rows = Filtered(where, entityContext).Where(r => r.owner_snapshot_id != null)
+                .Select(r => new { r.task_owner_snapshot, r.status, r.due_date }).ToList();
+            return SortTotals(rows.GroupBy(r => r.task_owner_snapshot.sid).Select(g =>
+            {
+                var owner = g.Select(r => r.task_owner_snapshot).OrderByDescending(s => s.id).First();
+                return Totals(owner.user_id ?? owner.id, owner.GetDisplayName(), false, owner, g.Select(r => Tuple.Create(r.status, r.due_date)));
+            }), sortBy);
+        }
+
+        /// <summary>
+        /// Per team, the team's tasks that meet the filter: how many are on time, due within 24 hours and overdue;
+        /// sorted by <paramref name="sortBy"/> ("overdue", "ontime", "duewithin24hours", else all tasks), most first.
+        /// </summary>
+        public IEnumerable<cf_v_operational_approver_totals> DoQueryForTeamTotals(Expression<Func<cf_bp_worker_instnc_to_resume, bool>> where,
+            string sortBy, IEntityContext entityContext)
+        {
+            var rows = Filtered(where, entityContext).Where(r => r.team_id != null)
+                .Select(r => new { team_id = r.team_id.Value, r.team.name, r.team.is_deleted, r.status, r.due_date }).ToList();
+            return SortTotals(rows.GroupBy(r => new { r.team_id, r.name, r.is_deleted })
+                .Select(g => Totals(g.Key.team_id, g.Key.name, g.Key.is_deleted, null, g.Select(r => Tuple.Create(r.status, r.due_date)))), sortBy);
+        }
+
+        /// <summary>The totals of one owner or team: a task is overdue when past due (by status or date), else due within 24 hours, else on time.</summary>
+        private static cf_v_operational_approver_totals Totals(int id, string name, bool isDeleted, cf_user_snapshot snapshot,
+            IEnumerable<Tuple<WorkerInstanceToResumeStatus, DateTime?>> tasks)
+        {
+            var now = DateTime.UtcNow;
+            int overdue = 0, dueSoon = 0, onTime = 0;
+            foreach (var task in tasks)
+            {
+                if (task.Item1 == WorkerInstanceToResumeStatus.PAST_DUE || (task.Item2.HasValue && task.Item2.Value < now))
+                {
+                    overdue++;
+                }
+                else if (task.Item2.HasValue && task.Item2.Value <= now.AddHours(24))
+                {
+                    dueSoon++;
+                }
+                else
+                {
+                    onTime++;
+                }
+            }
+            return new cf_v_operational_approver_totals { id = id, name = name, isDeleted = isDeleted, userSnapshot = snapshot, overdue = overdue, dueWithin24Hours = dueSoon, onTime = onTime };
+        }
+
+        private static List<cf_v_operational_approver_totals> SortTotals(IEnumerable<cf_v_operational_approver_totals> totals, string sortBy)
+        {
+            Func<cf_v_operational_approver_totals, int> key;
+            switch ((sortBy ?? "").ToLowerInvariant())
+            {
+                case "overdue": key = t => t.overdue ?? 0; break;
+                case "ontime": key = t => t.onTime ?? 0; break;
+                case "duewithin24hours": key = t => t.dueWithin24Hours ?? 0; break;
+                default: key = t => (t.overdue ?? 0) + (t.onTime ?? 0) + (t.dueWithin24Hours ?? 0); break;
+            }
+            return totals.OrderByDescending(key).ThenBy(t => t.name).ToList();
         }
     }
 
