@@ -1,3 +1,4 @@
+using System.Data.Entity;
 using QuaraZo.EntityModels;
 
 namespace QuaraZo.CommonUtils
@@ -22,6 +23,12 @@ namespace QuaraZo.CommonUtils
         /// <summary>A context over the database context of another application context.</summary>
         public GeneralEntityContext(IEntityContext appContext) : base(appContext.GetPersistenceContext())
         {
+        }
+
+        /// <summary>The user snapshots of this context's database.</summary>
+        public DbSet<cf_user_snapshot> cf_user_snapshot
+        {
+            get { return GetPersistenceContext().cf_user_snapshot; }
         }
     }
 }
