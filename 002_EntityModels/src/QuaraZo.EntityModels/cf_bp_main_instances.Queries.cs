@@ -23,5 +23,11 @@ namespace QuaraZo.EntityModels
             return appContext.GetPersistenceContext().cf_bp_worker_instances.Where(w => w.instance_id == workerInstanceId)
                 .Select(w => w.cf_bp_main_instances).FirstOrDefault();
         }
+
+        /// <summary>The instance's first worker instance (the one it started with), or null.</summary>
+        public cf_bp_worker_instances GetFirstWorkerInstance()
+        {
+            return this.cf_bp_worker_instances.OrderBy(w => w.instance_id).FirstOrDefault();
+        }
     }
 }

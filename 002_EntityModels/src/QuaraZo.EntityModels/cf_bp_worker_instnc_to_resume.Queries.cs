@@ -18,5 +18,19 @@ namespace QuaraZo.EntityModels
                 resume.form_name = formName;
             }
         }
+
+        /// <summary>
+        /// The form the task shows: the one recorded on the task, else the one mapped to the step where its worker
+        /// instance is (0 when there is none).
+        /// </summary>
+        public int GetActualFormId()
+        {
+            if (this.form_id.HasValue)
+            {
+                return this.form_id.Value;
+            }
+            var mapping = this.cf_bp_worker_instances?.cf_bp_steps?.cf_bp_step_form_mapping;
+            return mapping?.form_id ?? 0;
+        }
     }
 }

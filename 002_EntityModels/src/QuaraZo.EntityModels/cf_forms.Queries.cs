@@ -15,5 +15,11 @@ namespace QuaraZo.EntityModels
         {
             return appContext.FormRepository.FindMemoize(formId);
         }
+
+        /// <summary>The business process the form belongs to (through its process), or null.</summary>
+        public cf_business_processes GetBusinessProcess()
+        {
+            return this.cf_bp_processes.Select(p => p.cf_business_processes).FirstOrDefault(bp => bp != null);
+        }
     }
 }

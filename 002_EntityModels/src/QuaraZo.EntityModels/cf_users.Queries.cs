@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq;
 using System.Linq.Expressions;
 
@@ -171,6 +172,20 @@ namespace QuaraZo.EntityModels
         public static void ResetPassword(IEntityContext appContext, string sid, string password, string salt)
         {
             appContext.UserRepository.ResetPassword(sid, password, salt);
+        }
+
+        /// <summary>The kind of the account (column user_type).</summary>
+        [NotMapped]
+        public UserType UserType
+        {
+            get { return this.user_type; }
+            set { this.user_type = value; }
+        }
+
+        /// <summary>Records a new snapshot when the user's name, display name, e-mail or identifier changed since the newest one.</summary>
+        public void UpdateSnapshot()
+        {
+            GetLatestSnapshot();
         }
     }
 }
