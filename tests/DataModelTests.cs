@@ -1,5 +1,9 @@
 using System;
+using System.Data.Entity;
+using System.IO;
 using System.Linq;
+using System.Security.Principal;
+using System.Web;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Factories;
 using QuaraZo.EntityModels.QueryObjects;
@@ -97,6 +101,47 @@ namespace Tests
                     .Select(m => m.cf_users.username)
                     .ToArray();
                 Assert.Equal(new[] { "user2" + tag, "user1" + tag }, page);
+            }
+        }
+
+        [Fact]
+        public void APageHashIsKeptInTheSignedInUsersProfileThroughTheController()
+        {
+            string sid = "S-hash-" + tag;
+            E_Forms.WebApi.Version1.Controllers.UserProfile.UserProfileHashController Signed()
+            {
+                var http = new HttpContext(new HttpRequest("", "http://localhost/webapi/userprofile/hash", ""), new HttpResponse(new StringWriter()))
+                {
+                    User = new GenericPrincipal(new QuaraZo.CommonUtils.ObnevioIdentity("user" + tag, "auth" + tag, sid), new string[0])
+                };
+                // The request's context opens its database while no request is current: outside a hosted application
+                // Mono's web configuration cannot answer the settings Entity Framework reads when a context opens.
+                HttpContext.Current = http;
+                var app = E_Forms.Infrastructure.FormsAppContext.Current;
+                HttpContext.Current = null;
+                app.GetPersistenceContext().cf_user_profile.Load();
+                HttpContext.Current = http;
+                return new E_Forms.WebApi.Version1.Controllers.UserProfile.UserProfileHashController();
+            }
+            var page = new E_Forms.WebApi.Version1.Controllers.UserProfile.HashParams { PageName = "inbox", Hash = "#sort=date" };
+            try
+            {
+                Assert.Null(Signed().GetHash(page));
+                Assert.Equal(0, Signed().PostHash(page));
+                E_Forms.Infrastructure.FormsAppContext.FreeRequestContext();
+
+                Assert.Equal("#sort=date", Signed().GetHash(page));
+                Assert.Null(Signed().GetHash(new E_Forms.WebApi.Version1.Controllers.UserProfile.HashParams { PageName = "manage" }));
+                HttpContext.Current = null;
+                using (var db = new LFFormsEntities())
+                {
+                    Assert.Equal(1, db.cf_user_profile.Count(p => p.sid == sid));
+                }
+            }
+            finally
+            {
+                E_Forms.Infrastructure.FormsAppContext.FreeRequestContext();
+                HttpContext.Current = null;
             }
         }
     }
