@@ -23,5 +23,12 @@ namespace QuaraZo.EntityModels
         {
             return appContext.BusinessProcessRepository.GetProcessByAttributeId(attributeId, preLoadingMode);
         }
+
+        /// <summary>The first (by id) message start event of the process that the form triggers, or null.</summary>
+        public cf_bp_steps GetFirstMessageStartEventByTriggerForm(cf_forms form)
+        {
+            return this.cf_bp_steps.Where(s => s.is_deleted == 0 && s.step_type == "startEvent" && s.step_sub_type == "message"
+                && s.cf_bp_step_form_mapping != null && s.cf_bp_step_form_mapping.form_id == form.form_id).OrderBy(s => s.step_id).FirstOrDefault();
+        }
     }
 }

@@ -28,5 +28,12 @@ namespace QuaraZo.EntityModels
         {
             return appContext.GetPersistenceContext().cf_bp_worker_instances.Find(instanceId);
         }
+
+        /// <summary>The id of the newest submission of the worker instance's instance (0 when it has none).</summary>
+        public int GetLastSubmimissionId()
+        {
+            var last = this.cf_bp_main_instances?.GetLastSubmission();
+            return last == null ? 0 : last.submission_id;
+        }
     }
 }

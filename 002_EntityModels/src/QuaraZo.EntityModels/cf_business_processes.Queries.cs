@@ -49,5 +49,14 @@ namespace QuaraZo.EntityModels
         {
             return appContext.BusinessProcessRepository.GetAuthorizedGroups(bpId, option);
         }
+
+        /// <summary>Records that the user updated the business process now, and what the update changed.</summary>
+        public void UpdateBpMetaData(cf_users user, UpdateOption opt)
+        {
+            this.date_updated = DateTime.UtcNow;
+            this.updated_by = user.username;
+            this.updater_snapshot = user.GetLatestSnapshot();
+            this.update_option = (short)opt;
+        }
     }
 }
