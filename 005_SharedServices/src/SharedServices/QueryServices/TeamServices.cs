@@ -132,7 +132,7 @@ namespace QuaraZo.SharedServices.QueryServices
         public TeamDCList Get(cf_users user, TeamListingMode listingMode)
         {
             var list = new TeamDCList();
-            IEnumerable<team> favteams = _WebApiContext.TeamRepository.AllTeamsBelong(user, listingMode).OrderBy(s => s.name.ToUpper());
+            IEnumerable<team> favteams = _WebApiContext.TeamRepository.AllTeamsBelong(user.user_id, 0, listingMode).OrderBy(s => s.name.ToUpper());
 
             foreach (team t in favteams)
             {
@@ -820,7 +820,7 @@ namespace QuaraZo.SharedServices.QueryServices
             }
             if (_FieldSelector.IsSelected<UserDC>(() => t.CreatedBy))
             {
-                t.CreatedBy = UserServices.ConvertToDataContract(team.creator_snapshot);
+                t.CreatedBy = UserServices.ConvertToDataContract(team.creator_snapshot, null);
             }
             if (_FieldSelector.IsSelected<TeamMemberDCList>(() => t.Members))
             {
@@ -1001,7 +1001,7 @@ namespace QuaraZo.SharedServices.QueryServices
 
             if (tmqp.IsSelected<UserDC>(() => tdc.User))
             {
-                tdc.User = this.UserServices.ConvertToDataContract(mem.cf_users);
+                tdc.User = this.UserServices.ConvertToDataContract(mem.cf_users, null);
             }
 
             return tdc;
@@ -1065,7 +1065,7 @@ namespace QuaraZo.SharedServices.QueryServices
             Expression<Func<team, bool>> filterExpression = (t => t.name.Contains(filter));
             if (idList.Count > 0)
             {
-                Utility.And(filterExpression, t => idList.Contains(t.id.ToString()));
+                filterExpression = Utility.And(filterExpression, t => idList.Contains(t.id.ToString()));
             }
             
             return this._TeamQueryObject.DoViewQuery(filterExpression, sortingMode.SortKey, sortingMode.SortDirection, recordQueriedCount, recordSkippedCount, this._TeamPreLoadingMode, this._WebApiContext.AppContext);
