@@ -31,21 +31,6 @@ namespace QuaraZo.EntityModels
             return string.IsNullOrEmpty(this.displayname) ? this.username : this.displayname;
         }
 
-        /// <summary>The kind of account, as the name of its <see cref="user_type"/>.</summary>
-        public string UserType
-        {
-            get { return this.user_type.ToString(); }
-        }
-
-        /// <summary>
-        /// Whether the account is a participant: its is_domainaccount code is 3 (a Forms participant), 4 (a participant
-        /// from the repository), 7 (an LDAP participant) or 8 (a participant from another directory).
-        /// </summary>
-        public bool IsParticipantUser()
-        {
-            return this.is_domainaccount == 3 || this.is_domainaccount == 4 || this.is_domainaccount == 7 || this.is_domainaccount == 8;
-        }
-
         /// <summary>The display name as stored (null where there is none).</summary>
         public string GetRawDisplayName()
         {

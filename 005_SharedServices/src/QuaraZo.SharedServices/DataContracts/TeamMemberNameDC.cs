@@ -1,3 +1,4 @@
+using QuaraZo.EntityModels;
 using System.Runtime.Serialization;
 
 namespace QuaraZo.SharedServices.DataContracts
@@ -15,7 +16,7 @@ namespace QuaraZo.SharedServices.DataContracts
         public string DisplayName { get; set; }
 
         [DataMember(Name = "userType")]
-        public string UserType { get; set; }
+        public UserType UserType { get; set; }
 
         [DataMember(Name = "isActivated")]
         public bool IsActivated { get; set; }
