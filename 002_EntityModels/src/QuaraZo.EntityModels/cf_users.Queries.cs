@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq;
 using System.Linq.Expressions;
 
@@ -82,14 +81,6 @@ namespace QuaraZo.EntityModels
                 latest = CreateNewSnapshot();
             }
             return latest;
-        }
-
-        private static readonly int[] ParticipantAccountTypes = { 3, 4, 7, 8 };
-
-        /// <summary>Whether this account is a participant (its account type is one of the participant kinds).</summary>
-        public bool IsParticipantUser()
-        {
-            return ParticipantAccountTypes.Contains(this.is_domainaccount);
         }
 
         /// <summary>Whether the account with the given security identifier is a participant.</summary>
@@ -187,14 +178,6 @@ namespace QuaraZo.EntityModels
         public static void ResetPassword(IEntityContext appContext, string sid, string password, string salt)
         {
             appContext.UserRepository.ResetPassword(sid, password, salt);
-        }
-
-        /// <summary>The kind of the account (column user_type).</summary>
-        [NotMapped]
-        public UserType UserType
-        {
-            get { return this.user_type; }
-            set { this.user_type = value; }
         }
 
         /// <summary>Records a new snapshot when the user's name, display name, e-mail or identifier changed since the newest one.</summary>
