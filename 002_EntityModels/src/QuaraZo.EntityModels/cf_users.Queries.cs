@@ -68,6 +68,22 @@ namespace QuaraZo.EntityModels
             return latest;
         }
 
+        private static readonly int[] ParticipantAccountTypes = { 3, 4, 7, 8 };
+
+        /// <summary>Whether this account is a participant (its account type is one of the participant kinds).</summary>
+        public bool IsParticipantUser()
+        {
+            return ParticipantAccountTypes.Contains(this.is_domainaccount);
+        }
+
+        /// <summary>The kind of the account (column user_type).</summary>
+        [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+        public UserType UserType
+        {
+            get { return this.user_type; }
+            set { this.user_type = value; }
+        }
+
         /// <summary>Whether the account with the given security identifier is a participant.</summary>
         public static bool IsParticipantUser(IEntityContext appContext, string sid)
         {
