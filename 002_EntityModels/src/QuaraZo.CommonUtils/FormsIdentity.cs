@@ -2,8 +2,10 @@ namespace QuaraZo.CommonUtils
 {
     using FormsResource;
     using Newtonsoft.Json;
+    using QuaraZo.EntityModels;
     using System;
     using System.Collections.Generic;
+    using System.Linq;
     using System.Runtime.Serialization;
     using System.Security.Claims;
     using System.Security.Principal;
@@ -71,6 +73,22 @@ namespace QuaraZo.CommonUtils
         public IEnumerable<Claim> Claims { get; private set; }
 
         public IEnumerable<string> GroupSidList { get; private set; }
+
+        /// <summary>
+        /// Whether the sign-in that this identity (its cookie) carries has ended, so the cookie must go and the
+        /// user sign in again: its session (<see cref="AuthenticationCode"/>) is no longer in the database (signed
+        /// out, or ended by the session limit or an administrator), or the account has been deactivated.
+        /// </summary>
+        public bool cookiesbgonplz(IEntityContext appContext)
+        {
+            FormsEntities db = appContext.GetPersistenceContext();
+            if (!string.IsNullOrEmpty(this.AuthenticationCode) && !db.cf_sessions.Any(s => s.auth_code == this.AuthenticationCode))
+            {
+                return true;
+            }
+            cf_users user = db.cf_users.FirstOrDefault(u => u.user_id == this.UserId);
+            return user != null && !user.IsActivated;
+        }
 
         public void GetObjectData(SerializationInfo info, StreamingContext context)
         {
