@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Web;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
-using QuaraZo.CommonUtils.Logging;
 using QuaraZo.EntityModels;
 
 namespace E_Forms.Infrastructure
