@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Xml;
+using QuaraZo.CommonUtils.Exceptions;
 using WebCommonCtrls;
 
 namespace QuaraZo.CommonUtils
@@ -77,6 +79,42 @@ namespace QuaraZo.CommonUtils
                 Number(root, "MaxParticipants"),
                 Number(root, "DemoSubmissionsAllowed"),
                 features);
+        }
+
+        /// <summary>
+        /// Lets a repository user in only with a full (read-write) named-user licence: the repository's server
+        /// lists the signed-in user of <paramref name="session"/> among its named users (repository or domain
+        /// accounts). Otherwise throws the error that the account is no read-write named user.
+        /// </summary>
+        public static void CheckFullNamedUser(Obnevio.RepositoryAccess.Session session)
+        {
+            if (session == null || session.IsLoggedOut || session.UserIdentity == null)
+            {
+                throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.LFRA_ACCOUNT_NOT_READWRITE_NAMED_USER);
+            }
+            LFSO83Lib.LFServer server = new LFSO83Lib.LFServer(session.Repository.ServerName);
+            string sid = session.UserIdentity.Value;
+            bool named = server.GetAllObnevioNamedUsers().Cast<LFSO83Lib.ILFSecurableTrustee>()
+                .Concat(server.GetAllNamedUsers().Cast<LFSO83Lib.ILFSecurableTrustee>())
+                .Any(t => string.Equals(t.SID, sid, StringComparison.OrdinalIgnoreCase));
+            if (!named)
+            {
+                throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.LFRA_ACCOUNT_NOT_READWRITE_NAMED_USER);
+            }
+        }
+
+        /// <summary>
+        /// Lets a repository user in only with a full (read-write) named-user licence: the open connection
+        /// <paramref name="connection"/> holds a full user's licence. Otherwise throws the error that the account
+        /// is no read-write named user.
+        /// </summary>
+        public static void CheckFullNamedUser(LFSO83Lib.LFConnection connection)
+        {
+            // compared by value: the application's own interop declarations (src/LFSO83Lib.cs) declare License_Type again
+            if (connection == null || connection.IsTerminated || (int)connection.LicenseType != (int)LFSO83Lib.License_Type.LICENSE_TYPE_FULL_USER)
+            {
+                throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.LFRA_ACCOUNT_NOT_READWRITE_NAMED_USER);
+            }
         }
 
         private static bool IsSignedBy(XmlDocument doc, RSA makerKey)
