@@ -159,6 +159,42 @@ namespace QuaraZo.CommonUtils
             Write(LogLevel.Error, EventLogEntryType.Error, message, sourceLocation);
         }
 
+        private const string RepositoryAccessTraceName = "RepositoryAccessTracing";
+
+        /// <summary>
+        /// Starts or stops the tracing of repository access calls as the options say (RATracing on, into the
+        /// folder RATracingPath): on, a trace listener writes to a file of its own in that folder (the routing
+        /// service's or the web application's); off, or when stopping, the listener is closed and removed.
+        /// </summary>
+        /// <param name="context">The application context the options are read through.</param>
+        /// <param name="isRoutingService">True: the routing engine service traces (its own file).</param>
+        /// <param name="stopTrace">True: stop tracing whatever the options say.</param>
+        public void InitializeRepositoryAccessTracing(IEntityContext context, bool isRoutingService, bool stopTrace = false)
+        {
+            TraceListener listener = Trace.Listeners[RepositoryAccessTraceName];
+            if (listener != null)
+            {
+                Trace.Listeners.Remove(listener);
+                listener.Close();
+            }
+            if (stopTrace)
+            {
+                return;
+            }
+            using (var options = new Forms.Persistence.EntityFramework.Repositories.OptionRepository(context))
+            {
+                string path = options.GetRATracingPath();
+                if (options.GetRATracing() && !string.IsNullOrEmpty(path))
+                {
+                    System.IO.Directory.CreateDirectory(path);
+                    string file = System.IO.Path.Combine(path, isRoutingService ? "RoutingEngineService_RATrace.log" : "Forms_RATrace.log");
+                    Trace.Listeners.Add(new TextWriterTraceListener(file, RepositoryAccessTraceName));
+                    Trace.AutoFlush = true;
+                    LogInfo("Repository access tracing to " + file, "InitializeRepositoryAccessTracing");
+                }
+            }
+        }
+
         private static void Write(LogLevel level, EventLogEntryType entryType, string message, string shortMessage)
         {
             if (CheckLogLevel(level))

@@ -9,7 +9,7 @@ using WebCommonCtrls;
 namespace QuaraZo.Routing
 {
     /// <summary>
-    /// The routing engine service's start: starts the routing throttler and the background jobs (timers, threads) that this part holds, opens
+    /// The routing engine service's start: starts the routing throttler, the repository access tracing and the background jobs (timers, threads) that this part holds, opens
     /// the WCF service hosts that it defines (their endpoints are on localhost in App.config) and runs until Enter,
     /// Ctrl+C or the end of its input; then it closes the hosts and stops the jobs in reverse order.
     /// </summary>
@@ -28,6 +28,7 @@ namespace QuaraZo.Routing
         {
             Logger.Initialize("Routing Engine Service", ConfigurationManager.AppSettings["LogLevel"]);
             RoutingEngineThrottler.StartDynamicThrottlingService();
+            RepositoryTracingService.StartTrace();
             object[] serviceArgs = args;
             var started = new List<ISelfManagedService>();
             foreach (ISelfManagedService job in SelfManagedServices())
@@ -75,6 +76,7 @@ namespace QuaraZo.Routing
                     Console.WriteLine("{0} did not stop cleanly: {1}", job.GetType().Name, ex.Message);
                 }
             }
+            RepositoryTracingService.StopTrace();
             RoutingEngineThrottler.StopDynamicThrottlingService();
             Console.WriteLine("Routing engine service stopped.");
             return 0;
