@@ -1,12 +1,11 @@
-using E_Forms.WebApi.Version1.DataContracts;
 using QuaraZo.EntityModels;
 using System;
 using System.ComponentModel;
 using System.Runtime.Serialization;
-namespace E_Forms.WebApi.Version1.DataContract
+namespace QuaraZo.SharedServices.DataContracts
 {
     [CollectionDataContract(Name = "submissions", ItemName = "submission", Namespace = "")]
-    public class SubmissionDCList : QuaraZo.Api.DataContract.BaseModelList<SubmissionDC>
+    public class SubmissionDCList : BaseModelList<SubmissionDC>
     {
     }
 

@@ -1,9 +1,9 @@
 using System.Runtime.Serialization;
 using WebCommonCtrls;
-namespace E_Forms.WebApi.Version1.DataContract
+namespace QuaraZo.SharedServices.DataContracts
 {
     [CollectionDataContract(Name = "stepExecutions", ItemName = "stepExecution", Namespace = "")]
-    public class WorkerInstanceHistoryDCList : QuaraZo.Api.DataContract.BaseModelList<WorkerInstanceHistoryDC>
+    public class WorkerInstanceHistoryDCList : BaseModelList<WorkerInstanceHistoryDC>
     {
     }
 

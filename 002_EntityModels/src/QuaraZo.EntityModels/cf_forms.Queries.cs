@@ -1,0 +1,25 @@
+using System.Linq;
+
+namespace QuaraZo.EntityModels
+{
+    public partial class cf_forms
+    {
+        /// <summary>The form with the given id, or null.</summary>
+        public static cf_forms GetFormById(IEntityContext appContext, int formId)
+        {
+            return appContext.GetPersistenceContext().cf_forms.FirstOrDefault(f => f.form_id == formId);
+        }
+
+        /// <summary>The form with the given id (remembered for the rest of the request), or null.</summary>
+        public static cf_forms GetFormByIdMemoize(IEntityContext appContext, int formId)
+        {
+            return appContext.FormRepository.FindMemoize(formId);
+        }
+
+        /// <summary>The business process the form belongs to (through its process), or null.</summary>
+        public cf_business_processes GetBusinessProcess()
+        {
+            return this.cf_bp_processes.Select(p => p.cf_business_processes).FirstOrDefault(bp => bp != null);
+        }
+    }
+}
