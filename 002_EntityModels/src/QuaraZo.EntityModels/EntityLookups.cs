@@ -101,6 +101,12 @@ namespace QuaraZo.EntityModels
         {
             return appContext.GetPersistenceContext().cf_bp_attachment_data.FirstOrDefault(a => a.attachment_id == attachmentId);
         }
+
+        /// <summary>The attachments with the given ids.</summary>
+        public static System.Collections.Generic.List<cf_bp_attachment_data> GetAttachmentsByIdList(IEntityContext appContext, int[] attachmentIds)
+        {
+            return appContext.GetPersistenceContext().cf_bp_attachment_data.Where(a => attachmentIds.Contains(a.attachment_id)).ToList();
+        }
     }
 
     public partial class cf_bp_dataset

@@ -16,7 +16,7 @@ namespace QuaraZo.Routing
     public static class Program
     {
         /// <summary>The WCF services the routing engine hosts.</summary>
-        private static readonly Type[] WcfServices = { };
+        private static readonly Type[] WcfServices = { typeof(AttachmentTransferService) };
 
         /// <summary>The jobs that start and stop themselves, in the order they start.</summary>
         private static IEnumerable<ISelfManagedService> SelfManagedServices()
