@@ -47,7 +47,7 @@ namespace QuaraZo.CommonUtils
         /// licence is valid). The licence element holds <c>SerialNumber</c>, <c>IsDemo</c>,
         /// <c>MaxParticipants</c>, <c>DemoSubmissionsAllowed</c> and <c>Feature</c> elements.
         /// </summary>
-        public static LicenseFeatures Read(string path, RSA makerKey)
+        private static LicenseFeatures Read(string path, RSA makerKey)
         {
             XmlDocument doc = new XmlDocument { PreserveWhitespace = true, XmlResolver = null };
             try
