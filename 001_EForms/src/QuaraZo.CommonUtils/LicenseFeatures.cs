@@ -34,7 +34,7 @@ namespace QuaraZo.CommonUtils
         /// <summary>
         /// A licence's features; an invalid licence has none.
         /// </summary>
-        public LicenseFeatures(bool isValid, string serialNumber, bool isDemo, int maxParticipants, int demoSubmissionsAllowed, IEnumerable<FeatureList> features)
+        internal LicenseFeatures(bool isValid, string serialNumber, bool isDemo, int maxParticipants, int demoSubmissionsAllowed, IEnumerable<FeatureList> features)
         {
             IsValid = isValid;
             SerialNumber = serialNumber;
