@@ -2,16 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using E_Forms.WebApi.Version1.DataContract;
+using QuaraZo.SharedServices.DataContracts;
 using QuaraZo.CommonUtils;
-using QuaraZo.DomainObjects;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.QueryObjects;
-using E_Forms.Infrastructure.Security;
-using E_Forms.WebApi.Version1.QueryServices.QueryParameters;
+using QuaraZo.SharedServices.QueryServices.QueryParameters;
 
 
-namespace E_Forms.WebApi.Version1.QueryServices
+namespace QuaraZo.SharedServices.QueryServices
 {
     /// <summary>
     /// WorkerInstanceServices

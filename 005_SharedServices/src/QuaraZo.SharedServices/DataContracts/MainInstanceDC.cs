@@ -1,11 +1,9 @@
-using QuaraZo.Api.DataContract;
-using QuaraZo.Api.InternalObject;
 using QuaraZo.EntityModels;
 using System;
 using System.ComponentModel;
 using System.Runtime.Serialization;
 
-namespace E_Forms.WebApi.Version1.DataContract
+namespace QuaraZo.SharedServices.DataContracts
 {
     [DataContract(Name = "instance", Namespace = "")]
     public class MainInstanceDC

@@ -1,6 +1,5 @@
-using E_Forms.Infrastructure.Security;
-using E_Forms.WebApi.Version1.DataContract;
-using E_Forms.WebApi.Version1.QueryServices.QueryParameters;
+using QuaraZo.SharedServices.DataContracts;
+using QuaraZo.SharedServices.QueryServices.QueryParameters;
 using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.QueryObjects;
@@ -12,7 +11,7 @@ using System.Linq.Expressions;
 using System.Web.Http.Routing;
 using QuaraZo.CommonUtils.Exceptions;
 
-namespace E_Forms.WebApi.Version1.QueryServices
+namespace QuaraZo.SharedServices.QueryServices
 {
     public class InstanceServices : IApiQueryServices
     {

@@ -1,8 +1,7 @@
-using QuaraZo.Api.DataContract;
 using System;
 using System.Runtime.Serialization;
 
-namespace E_Forms.WebApi.Version1.DataContract
+namespace QuaraZo.SharedServices.DataContracts
 {
   [CollectionDataContract(Name = "workerinstances", Namespace = "", ItemName = "workerinstance")]
   public class WorkerInstanceDCList : BaseModelList<WorkerInstanceDC>
