@@ -1,8 +1,6 @@
-using E_Forms.WebApi.Version1.DataContract;
-using QuaraZo.Api.DataContract;
 using System.Runtime.Serialization;
 
-namespace E_Forms.WebApi.Version1.DataContract
+namespace QuaraZo.SharedServices.DataContracts
 {
     [DataContract(Name = "mainInstanceResponse", Namespace="")]
     public class MainInstanceDCListResponse

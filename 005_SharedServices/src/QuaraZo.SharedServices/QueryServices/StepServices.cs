@@ -7,11 +7,10 @@ using System.Data.Entity;
 using System.Linq;
 using System.Linq.Expressions;
 using WebCommonCtrls;
-using E_Forms.Infrastructure.Security;
-using E_Forms.WebApi.Version1.DataContract;
-using E_Forms.WebApi.Version1.QueryServices.QueryParameters;
+using QuaraZo.SharedServices.DataContracts;
+using QuaraZo.SharedServices.QueryServices.QueryParameters;
 
-namespace E_Forms.WebApi.Version1.QueryServices
+namespace QuaraZo.SharedServices.QueryServices
 {
     public class StepServices:IApiQueryServices
     {

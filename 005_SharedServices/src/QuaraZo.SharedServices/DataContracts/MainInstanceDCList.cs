@@ -1,10 +1,8 @@
-using QuaraZo.Api.DataContract;
 using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
 using System.Runtime.Serialization;
-using QuaraZo.Api.InternalObject;
 
-namespace E_Forms.WebApi.Version1.DataContract
+namespace QuaraZo.SharedServices.DataContracts
 {
     [CollectionDataContract(Name = "maininstances", ItemName = "maininstance", Namespace = "")]
     public class MainInstanceDCList : BaseModelList<MainInstanceDC>

@@ -4,11 +4,10 @@ using System;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Web.Http.Routing;
-using E_Forms.WebApi.Version1.DataContract;
-using E_Forms.Infrastructure.Security;
-using E_Forms.WebApi.Version1.QueryServices.QueryParameters;
+using QuaraZo.SharedServices.DataContracts;
+using QuaraZo.SharedServices.QueryServices.QueryParameters;
 
-namespace E_Forms.WebApi.Version1.QueryServices
+namespace QuaraZo.SharedServices.QueryServices
 {
     public class WorkerInstanceHistoryServices : IApiQueryServices
     {
