@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.Serialization;
-namespace E_Forms.WebApi.Version1.DataContract
+namespace QuaraZo.SharedServices.DataContracts
 {
     [CollectionDataContract(Name = "transitions", ItemName = "transition", Namespace = "")]
     public class TransitionDCList : BaseModelList<TransitionDC>
