@@ -769,13 +769,3 @@ namespace QuaraZo.Api.DataContract
         }
     }
 }
-
-namespace QuaraZo.Api.DataContract
-{ 
-    [CollectionDataContract(Name = "Processes", ItemName = "Process", Namespace = "")]
-    [KnownType(typeof(Field))]
-    public class ProcessList : BaseModelList<Process>
-    {
-
-    }
-}
