@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using QuaraZo.BPObjs;
 using QuaraZo.EntityModels;
 using QuaraZo.Api.Models.ParameterOptions;
 
