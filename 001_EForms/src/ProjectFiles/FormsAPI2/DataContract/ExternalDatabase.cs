@@ -1,8 +1,6 @@
 using System.Linq;
 using System.Runtime.Serialization;
 using QuaraZo.EntityModels;
-using E_Forms.Infrastructure.Common.Exceptions;
-using QuaraZo.EntityModels.Common;
 
 namespace QuaraZo.Api.DataContract
 {

@@ -6,7 +6,7 @@ using System.Web;
 namespace QuaraZo.Api.DataContract.Status
 {
     [DataContract(Name = "exception", Namespace = "")]
-    public class ApiException
+    public partial class ApiException
     {
         [DataMember(Order = 0, Name = "status")]
         public int Status { get; set; }
