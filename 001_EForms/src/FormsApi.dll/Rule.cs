@@ -141,7 +141,7 @@ namespace QuaraZo.Api.DataContract
 			{
 				AddFirstRuleCriterion(cf_r);
 				if (form == null)
-					this._DB.cf_rules.AddObject(cf_r);
+					this._DB.cf_rules.Add(cf_r);
 				else
 					form.cf_rules.Add(cf_r);
 				for (int i = 1; i < RuleCriteria.Count; i++)
@@ -149,7 +149,7 @@ namespace QuaraZo.Api.DataContract
 					cf_r = CreateRuleAndSetKey();
 					AddOtherRuleCriterion(cf_r, i);
 					if (form == null)
-						this._DB.cf_rules.AddObject(cf_r);
+						this._DB.cf_rules.Add(cf_r);
 					else
 						form.cf_rules.Add(cf_r);
 				}

@@ -105,7 +105,7 @@ namespace QuaraZo.Api.DataContract
 								 where r.form_id == this.FormId && r.category == (int)1
 								 select r).ToList();
 			foreach (var toDeleteRule in toDeleteRules)
-				this._DB.DeleteObject(toDeleteRule);
+				this._DB.cf_rules.Remove(toDeleteRule);
 		}
 
 

@@ -192,7 +192,7 @@ namespace QuaraZo.Api.DataContract
                         newField.form_id = FormId;
 
                         field.WriteDataToDb(newField, null);
-                        _DB.cf_fields.AddObject(newField);
+                        _DB.cf_fields.Add(newField);
 
                     });
 
@@ -268,7 +268,7 @@ namespace QuaraZo.Api.DataContract
 
                 fields.ForEach(oldField =>
                 {
-                    _DB.DeleteObject(oldField);
+                    _DB.cf_fields.Remove(oldField);
                 });
 
                 _DB.SaveChanges();
