@@ -1,5 +1,4 @@
 using QuaraZo.Api.InternalObject;
-using QuaraZo.Api.Models.Utils;
 using QuaraZo.EntityModels;
 using System.ComponentModel;
 using System.Runtime.Serialization;
