@@ -11,18 +11,21 @@ namespace QuaraZo.Routing
     /// Builds the data document of a business process instance from its submissions' cf_bp_data rows: the root
     /// "dataset", one element per variable named after it and carrying its attribute id (a_id) and type, one element per
     /// row (repeat_id) for a variable that repeats; a file variable lists its attachments (attachment_id), a checkbox its
-    /// checked choices; "_initiator_sid" holds the instance's initiator.
+    /// choices, each "checked" or "unchecked"; "_initiator_sid" holds the instance's initiator.
     /// </summary>
     public static class XMLGenerator
     {
         private const string XML_ROOT = "dataset";
         private const string INITIATOR_SID = "_initiator_sid";
+        private const string CHECKED = "<checked>";
+        private const string UNCHECKED = "<unchecked>";
+        private const string OTHER = "<other>";
 
         /// <summary>
         /// The latest value of each variable of process <paramref name="processId"/> (only those bound to the fields of form
         /// <paramref name="formId"/> when it is not 0) as the instance <paramref name="routingInstanceId"/> held it when
-        /// submission <paramref name="submissionId"/> was made: a variable takes its rows from the last submission up to it
-        /// that wrote the variable. With <paramref name="onlySubmission"/> (or no instance), only what that submission wrote.
+        /// submission <paramref name="submissionId"/> was made: each value (a variable's row) as the last submission up to it
+        /// that wrote it has it. With <paramref name="onlySubmission"/> (or no instance), only what that submission wrote.
         /// </summary>
         public static XDocument GetLatestDataBySubmission(int routingInstanceId, int processId, int formId, int submissionId, string initiator, bool onlySubmission)
         {
@@ -53,8 +56,8 @@ namespace QuaraZo.Routing
                     {
                         continue;
                     }
-                    int lastSubmissionId = rows.Max(d => d.submission_id);
-                    rows = rows.Where(d => d.submission_id == lastSubmissionId).OrderBy(d => d.repeat_id).ToList();
+                    // a submission keeps only the values it changed: each row as the last submission that wrote it has it
+                    rows = rows.GroupBy(d => d.repeat_id).Select(g => g.OrderByDescending(d => d.submission_id).First()).OrderBy(d => d.repeat_id).ToList();
                     bool repeating = rows.Count > 1 || rows[0].repeat_id > 0 || (dataset.member_path ?? "").Split('.').Any(p => p.EndsWith("_"));
                     foreach (cf_bp_data row in rows)
                     {
@@ -70,10 +73,13 @@ namespace QuaraZo.Routing
             }
         }
 
-        // One row of a variable: a file lists its attachments, a checkbox its checked choices, any other type its value.
+        // One row of a variable: a file lists its attachments; a checkbox, whose value is stored as
+        // "<checked>a,b<unchecked>c<other>text", one child per choice ("checked"/"unchecked", "_other" and "_other_data");
+        // any other variable its value.
         private static XElement VariableElement(cf_bp_dataset dataset, cf_bp_data row)
         {
             XElement element = new XElement(XmlConvert.EncodeLocalName(dataset.attribute_name), new XAttribute("a_id", dataset.attribute_id), new XAttribute("type", dataset.attribute_type ?? ""));
+            string value = row.value ?? "";
             if (dataset.attribute_type == "file")
             {
                 foreach (cf_bp_attachment_data attachment in row.cf_bp_attachment_data.Where(a => !a.is_deleted))
@@ -81,18 +87,32 @@ namespace QuaraZo.Routing
                     element.Add(new XElement("file", new XAttribute("attachment_id", attachment.attachment_id), attachment.file_name));
                 }
             }
-            else if (dataset.attribute_type == "checkbox")
+            else if (value.StartsWith(CHECKED))
             {
-                foreach (string choice in (row.value ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                int uncheckedAt = value.IndexOf(UNCHECKED);
+                int otherAt = value.IndexOf(OTHER);
+                int checkedEnd = uncheckedAt >= 0 ? uncheckedAt : (otherAt >= 0 ? otherAt : value.Length);
+                int uncheckedEnd = otherAt >= 0 ? otherAt : value.Length;
+                AddChoices(element, value.Substring(CHECKED.Length, checkedEnd - CHECKED.Length), "checked");
+                AddChoices(element, uncheckedAt < 0 ? "" : value.Substring(uncheckedAt + UNCHECKED.Length, uncheckedEnd - uncheckedAt - UNCHECKED.Length), "unchecked");
+                if (otherAt >= 0)
                 {
-                    element.Add(new XElement(XmlConvert.EncodeLocalName(choice.Trim()), "checked"));
+                    element.Add(new XElement("_other", "checked"), new XElement("_other_data", value.Substring(otherAt + OTHER.Length)));
                 }
             }
             else
             {
-                element.Value = row.value ?? "";
+                element.Value = value;
             }
             return element;
+        }
+
+        private static void AddChoices(XElement element, string choices, string state)
+        {
+            foreach (string choice in choices.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                element.Add(new XElement(XmlConvert.EncodeLocalName(choice), state));
+            }
         }
     }
 }
