@@ -694,7 +694,7 @@ namespace QuaraZo.Api.DataContract
     }
 
     [DataContract(Name = "BPData", Namespace = "")]
-    public class BPData : BaseModel
+    public partial class BPData : BaseModel
     {
         public const string SubmissionDataKey_Initiator = "Initiator";
         public const string SubmissionDataKey_Action = "Action";
