@@ -677,7 +677,7 @@ namespace QuaraZo.Api.InternalObject
 namespace QuaraZo.Api.DataContract
 {
     [DataContract(Namespace = "")]
-    public class BaseModel
+    public partial class BaseModel
     {
         public FormsEntities _DB { get; set;}
         public IEntityContext _AppContext { get; set; }
