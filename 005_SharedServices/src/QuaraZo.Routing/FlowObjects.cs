@@ -11,15 +11,11 @@ namespace QuaraZo.Routing
     [DataContract(Namespace = "")]
     [KnownType(typeof(StartEvent)), KnownType(typeof(IntermediateCatchEvent)), KnownType(typeof(BoundaryEvent)), KnownType(typeof(IntermediateThrowEvent))]
     [KnownType(typeof(EndEvent)), KnownType(typeof(UserTask)), KnownType(typeof(ServiceTask)), KnownType(typeof(Gateway))]
-    public abstract class FlowObject
+    public abstract class FlowObject : RoutingObject
     {
         /// <summary>The step's id (cf_bp_steps.step_id).</summary>
         [DataMember(Name = "stepId", EmitDefaultValue = false)]
         public int StepId { get; set; }
-
-        /// <summary>The step's name as the designer shows it.</summary>
-        [DataMember(Name = "name", EmitDefaultValue = false)]
-        public string Name { get; set; }
 
         /// <summary>The application context the step works in (not part of its definition).</summary>
         [IgnoreDataMember]
