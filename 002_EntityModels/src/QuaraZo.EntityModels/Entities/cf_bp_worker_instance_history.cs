@@ -20,7 +20,7 @@ namespace QuaraZo.EntityModels
         public int instance_id { get; set; }
         public int? process_id { get; set; }
         public DateTime? start_date { get; set; }
-        public int status { get; set; }
+        public string status { get; set; }
         public int? step_id { get; set; }
         public virtual cf_form_submissions submission { get; set; }
         public int? submission_id { get; set; }

@@ -1,4 +1,5 @@
 using QuaraZo.EntityModels;
+using WebApi = E_Forms.WebApi;
 using System;
 using System.ComponentModel;
 using System.Runtime.Serialization;

@@ -242,10 +242,10 @@ namespace QuaraZo.SharedServices.QueryServices
                 appContext);
 
             cf_business_processes bp = bp_mi.cf_bp_processes.cf_business_processes;
-            bool isDataAdmin = LfFormsRolesServices.Current.IsUserInRole(
-                FormsBusinessProcessRole.DataAdmin,
+            bool isDataAdmin = LfFormsRolesServices.Current.IsUserInRole(appContext,
+                FormsBusinessProcessRole.MONITOR_INSTANCES_ROLE,
                 bp.bp_id,
-                TenantScope.All);
+                TenantScope.TENANT);
 
             // Check whether the current user has sufficient right to view IMain
             bool allowOriginatorOrApprover = false;
@@ -358,7 +358,7 @@ namespace QuaraZo.SharedServices.QueryServices
                 string[] approvers = _InstanceQueryParameters.AssignedToList;
                 whereInner = whereInner.And(mi =>
                     mi.cf_bp_worker_instances.Any(r => r.cf_bp_worker_instnc_to_resume.Any(
-                        wir => wir.status == 1 && approvers.Any(n => wir.cf_bp_instance_approvers.Any(
+                        wir => (int)wir.status == 1 && approvers.Any(n => wir.cf_bp_instance_approvers.Any(
                             bi => bi.cf_user_snapshot.sid == n)))));
             }
 

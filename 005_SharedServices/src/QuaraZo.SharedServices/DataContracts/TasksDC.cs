@@ -2,13 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using E_Forms.WebApi.Version1.QueryServices;
-using QuaraZo.Api.DataContract;
 using QuaraZo.Api.InternalObject;
 using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
+using QuaraZo.SharedServices.QueryServices;
 
-namespace E_Forms.WebApi.Version1.DataContract
+namespace QuaraZo.SharedServices.DataContracts
 {
     [CollectionDataContract(Name = "tasks", ItemName = "runningtask", Namespace = "")]
     public class TaskDCList : BaseModelList<TaskDC>
@@ -49,31 +48,6 @@ namespace E_Forms.WebApi.Version1.DataContract
         }
     }
 
-    [DataContract(Namespace = "")]
-    public class BaseModel
-    {
-        public QuaraZo.EntityModels.FormsEntities _DB { get; set; }
-        public QuaraZo.EntityModels.IEntityContext _AppContext { get; set; }
-        // store the ParameterOption object for this data contract/ model
-        public QuaraZo.Api.Models.ParameterOptions.IParameterOptions parameterOptions { get; set; }
-        public bool HasParameterOptions { get; set; }
-
-        public void HandleQueryParameterCollection(System.Collections.Specialized.NameValueCollection queryParameterCollection)
-        {
-            if (queryParameterCollection != null && queryParameterCollection.HasKeys() && queryParameterCollection.Keys.Count > 1)
-            {
-                // process custom querystring options
-                this.parameterOptions.ProcessOptions(queryParameterCollection);
-                HasParameterOptions = true;
-            }
-        }
-
-        public string GenerateJsonData()
-        {
-            WebCommonCtrls.DataContractJsonSerialization processor = new WebCommonCtrls.DataContractJsonSerialization();
-            return processor.SerializeObject(this.GetType(), this);
-        }
-    }
     [DataContract(Name = "task", Namespace = "")]
     public class TaskDC : BaseModel
     {
@@ -204,7 +178,7 @@ namespace E_Forms.WebApi.Version1.DataContract
 
                 if (selectElements == null || this.IsSelected(f => f.Submission, selectElements))
                 {
-                    SubmissionServices submissionServices = new SubmissionServices("all", "all");
+                    SubmissionServices submissionServices = new SubmissionServices(_WebApiContext, "all", "all", "none", "");
                     Submission = submissionServices.Get(_WebApiContext, cf_s.submission_id);
                 }
 
