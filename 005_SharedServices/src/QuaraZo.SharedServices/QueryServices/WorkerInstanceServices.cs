@@ -98,7 +98,7 @@ namespace QuaraZo.SharedServices.QueryServices
         {
             _StepServices = new StepServices(_InstanceQueryParameters.StepQueryParameters);
             _WorkerHistoryInstanceServices = new WorkerInstanceHistoryServices(_InstanceQueryParameters.WorkerInstanceHistoryQueryParameters);
-            _WorkerResumeServices = new WorkerResumeServices(null, _InstanceQueryParameters.WorkerResumeQueryParameters);
+            _WorkerResumeServices = new WorkerResumeServices(_InstanceQueryParameters.WorkerResumeQueryParameters);
         }
 
         /// <summary>
