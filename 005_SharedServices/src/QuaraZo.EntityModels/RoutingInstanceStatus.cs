@@ -11,6 +11,7 @@ namespace QuaraZo.EntityModels
         /// <summary>At a step that is to run or runs (the state a new worker instance starts in).</summary>
         public const int Active = 1;
         public const int RUNNING = Active;
+        public const int IN_PROGRESS = Active;
         /// <summary>Running (compared with the main instance's status: <see cref="MainInstanceStatus.Active"/>).</summary>
         public const int Executing = Active;
 
@@ -23,10 +24,12 @@ namespace QuaraZo.EntityModels
 
         /// <summary>Ended before its process's end (another branch or an event ended it).</summary>
         public const int TERMINATED = 4;
+        public const int ENDED_EARLY = TERMINATED;
 
         /// <summary>Waits to be resumed: a user's task, a service's answer or a retry.</summary>
         public const int Waiting = 5;
         public const int WAITING = Waiting;
+        public const int WAITING_ON_SERVICE = Waiting;
 
         /// <summary>Stopped by an administrator or a callback that it waits for.</summary>
         public const int Suspended = 6;
@@ -58,6 +61,7 @@ namespace QuaraZo.EntityModels
 
         /// <summary>Waits for an event (a message or a signal).</summary>
         public const int PendingOnEvent = 15;
+        public const int WAITING_FOR_EVENT = PendingOnEvent;
 
         /// <summary>A user task that nobody is assigned to.</summary>
         public const int NotAssigned = 16;
