@@ -59,6 +59,8 @@ namespace QuaraZo.EntityModels
     {
         None = 0,
         AdminHideTasks = 1,
-        HideUninvolvedTasks = 2
+        HideUninvolvedTasks = 2,
+        /// <summary>The team's tasks are open to all its members, and its administrators are approvers of them.</summary>
+        SelfRemoval = 4
     }
 }

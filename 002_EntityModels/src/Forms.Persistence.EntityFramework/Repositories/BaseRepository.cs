@@ -44,6 +44,17 @@ namespace Forms.Persistence.EntityFramework.Repositories
             get { return Set; }
         }
 
+        /// <summary>All the entities, with the given navigations loaded along.</summary>
+        public virtual IQueryable<T> AllIncluding(params Expression<Func<T, object>>[] includeProperties)
+        {
+            IQueryable<T> query = Set;
+            foreach (var include in includeProperties)
+            {
+                query = query.Include(include);
+            }
+            return query;
+        }
+
         public virtual T Find(object id)
         {
             return Set.Find(id);

@@ -67,6 +67,7 @@ namespace Forms.Persistence.EntityFramework.Repositories
                 current_priority = resume.current_priority,
                 draft_id = resume.draft_id,
                 owner_snapshot_id = resume.owner_snapshot_id,
+                team_id = resume.team_id,
                 archive_reason = (int)archiveReason,
                 archived_by = archivedBy,
                 archive_date = DateTime.UtcNow,

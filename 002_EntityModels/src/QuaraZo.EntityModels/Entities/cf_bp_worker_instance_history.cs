@@ -22,7 +22,7 @@ namespace QuaraZo.EntityModels
         public DateTime? start_date { get; set; }
         public int status { get; set; }
         public int? step_id { get; set; }
-        public virtual cf_form_submissions submission { get; set; }
+        public virtual cf_submissions submission { get; set; }
         public int? submission_id { get; set; }
         public int team_id { get; set; }
         public DateTime task_first_assigned_date { get; set; }

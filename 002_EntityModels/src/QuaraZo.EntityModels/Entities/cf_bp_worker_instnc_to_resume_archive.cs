@@ -23,5 +23,7 @@ namespace QuaraZo.EntityModels
         public DateTime? due_date { get; set; }
         public int? owner_snapshot_id { get; set; }
         public WorkerInstanceToResumeStatus status { get; set; }
+        public virtual team team { get; set; }
+        public int? team_id { get; set; }
     }
 }

@@ -123,6 +123,15 @@ namespace QuaraZo.EntityModels.QueryObjects
             return Page(where, sortExpression, sortDirection, thenExpression, thenDirection, maximumRows, startRowIndex, null, entityContext);
         }
 
+        /// <summary>The tasks that meet the filter, sorted, the given page of them, with the named navigations loaded.</summary>
+        public IEnumerable<cf_bp_worker_instnc_to_resume> DoViewQuery<TSort, TThenSort>(Expression<Func<cf_bp_worker_instnc_to_resume, bool>> where,
+            Expression<Func<cf_bp_worker_instnc_to_resume, TSort>> sortExpression, SortDirection sortDirection,
+            Expression<Func<cf_bp_worker_instnc_to_resume, TThenSort>> thenExpression, SortDirection thenDirection,
+            int maximumRows, int startRowIndex, IEnumerable<string> eagerLoadingEntities, IEntityContext entityContext = null)
+        {
+            return Page(where, sortExpression, sortDirection, thenExpression, thenDirection, maximumRows, startRowIndex, eagerLoadingEntities, entityContext);
+        }
+
         /// <summary>
         /// Per task owner, the owned tasks that meet the filter: how many are on time, due within 24 hours and overdue;
         /// sorted by <paramref name="sortBy"/> ("overdue", "ontime", "duewithin24hours", else all tasks), most first.

@@ -97,6 +97,30 @@ namespace QuaraZo.CommonUtils
             return (bpHeld & (int)role) == (int)role;
         }
 
+        /// <summary>
+        /// Whether the signed-in user may view the dashboard of the business process: a data administrator of it, or a viewer
+        /// the dashboard's security list names (the user, or one of its groups).
+        /// </summary>
+        public bool HasDashboardViewAccess(IEntityContext appContext, int businessProcessId, DashboardType type)
+        {
+            var identity = GetObnevioIdentity();
+            if (identity == null)
+            {
+                return false;
+            }
+            if (IsUserInRole(appContext, FormsBusinessProcessRole.MONITOR_INSTANCES_ROLE, businessProcessId))
+            {
+                return true;
+            }
+            var viewers = new Forms.Persistence.EntityFramework.Repositories.DashboardRepository(appContext).GetSecurityViewerListByBpid(businessProcessId, type).ToList();
+            var userIds = viewers.Where(v => v.type != 1).Select(v => v.user_group_id).ToList();
+            var groupIds = viewers.Where(v => v.type == 1).Select(v => v.user_group_id).ToList();
+            var db = appContext.GetPersistenceContext();
+            var groupSids = (identity.GroupSidList ?? Enumerable.Empty<string>()).ToList();
+            return (userIds.Count > 0 && db.cf_users.Any(u => u.sid == identity.SID && userIds.Contains(u.user_id)))
+                || (groupIds.Count > 0 && db.cf_usergroups.Any(g => groupSids.Contains(g.sid) && groupIds.Contains(g.group_id)));
+        }
+
         private static int SystemTier(cf_roles role)
         {
             if (role.role_type != "s" && role.role_type != "u")

@@ -9,6 +9,9 @@ namespace QuaraZo.SharedServices.QueryServices
     /// </summary>
     public abstract class ApiQueryServices : IApiQueryServices
     {
+        /// <summary>The filter value that asks for the entries with nobody in the filtered role (e.g. tasks nobody owns).</summary>
+        protected const string NONE = "none";
+
         protected IWebApiContext _WebApiContext;
 
         protected ApiQueryServices()

@@ -15,6 +15,22 @@ namespace QuaraZo.SharedServices.QueryServices
         public IEntityContext AppContext { get; set; }
 
         private TimeZoneInfo _TimeZone;
+        private string _DisplayName;
+
+        /// <summary>The user's display name (from the user record when not set), as the listings sort the user's own entries first by it.</summary>
+        public string DisplayName
+        {
+            get
+            {
+                if (_DisplayName == null)
+                {
+                    var user = GetUserObject();
+                    _DisplayName = user == null ? null : user.displayname;
+                }
+                return _DisplayName;
+            }
+            set { _DisplayName = value; }
+        }
 
         public LfFormsUser()
         {

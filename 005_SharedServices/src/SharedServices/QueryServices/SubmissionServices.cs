@@ -647,11 +647,11 @@ namespace QuaraZo.SharedServices.QueryServices
         {
             return (s => s.cf_bp_worker_instances.cf_bp_main_instances.cf_user_snapshot != null ? " " +
                     ((s.cf_bp_worker_instances.cf_bp_main_instances.cf_user_snapshot.user_id == currentLogonUser.UserId) ? " " + (s.cf_bp_worker_instances.cf_bp_main_instances.cf_user_snapshot.displayname == currentLogonUser.DisplayName ? " " : "!") : "!!")
-                    + (string.IsNullOrEmpty(s.cf_bp_worker_instances.cf_bp_main_instances.cf_user_snapshot.displayname) ? (string.IsNullOrEmpty(s.cf_bp_worker_instances.cf_bp_main_instances.cf_user_snapshot.username) ? "" : " " + s.cf_bp_worker_instances.cf_bp_main_instances.cf_user_snapshot.username) : s.cf_bp_worker_instances.cf_bp_main_instances.cf_user_snapshot.user_id == Forms.EntityModels.BuiltInUsers.ANONYMOUS ? "!1" + Resources.STR_ANONYMOUS :
-                                s.cf_bp_worker_instances.cf_bp_main_instances.cf_user_snapshot.user_id == Forms.EntityModels.BuiltInUsers.SCHEDULED ? "!2" + Resources.STR_SCHEDULED :
-                                s.cf_bp_worker_instances.cf_bp_main_instances.cf_user_snapshot.user_id == Forms.EntityModels.BuiltInUsers.WORKFLOW ? "!3" + Resources.STR_LF_WORKFLOW_DISPLAY_NAME :
-                                s.cf_bp_worker_instances.cf_bp_main_instances.cf_user_snapshot.user_id == Forms.EntityModels.BuiltInUsers.EVERYONE ? Resources.STR_EVERYONE :
-                                s.cf_bp_worker_instances.cf_bp_main_instances.cf_user_snapshot.user_id == Forms.EntityModels.BuiltInUsers.SYSTEM ? Resources.STR_SYSTEM :
+                    + (string.IsNullOrEmpty(s.cf_bp_worker_instances.cf_bp_main_instances.cf_user_snapshot.displayname) ? (string.IsNullOrEmpty(s.cf_bp_worker_instances.cf_bp_main_instances.cf_user_snapshot.username) ? "" : " " + s.cf_bp_worker_instances.cf_bp_main_instances.cf_user_snapshot.username) : s.cf_bp_worker_instances.cf_bp_main_instances.cf_user_snapshot.user_id == BuiltInUsers.ANONYMOUS ? "!1" + Resources.STR_ANONYMOUS :
+                                s.cf_bp_worker_instances.cf_bp_main_instances.cf_user_snapshot.user_id == BuiltInUsers.SCHEDULED ? "!2" + Resources.STR_SCHEDULED :
+                                s.cf_bp_worker_instances.cf_bp_main_instances.cf_user_snapshot.user_id == BuiltInUsers.WORKFLOW ? "!3" + Resources.STR_LF_WORKFLOW_DISPLAY_NAME :
+                                s.cf_bp_worker_instances.cf_bp_main_instances.cf_user_snapshot.user_id == BuiltInUsers.EVERYONE ? Resources.STR_EVERYONE :
+                                s.cf_bp_worker_instances.cf_bp_main_instances.cf_user_snapshot.user_id == BuiltInUsers.SYSTEM ? Resources.STR_SYSTEM :
                                     " " + s.cf_bp_worker_instances.cf_bp_main_instances.cf_user_snapshot.displayname)
                     : "!"
             );
@@ -661,11 +661,11 @@ namespace QuaraZo.SharedServices.QueryServices
         {
             return (s => s.submission.cf_user_snapshot != null ? " " +
                     ((s.submission.cf_user_snapshot.user_id == currentLogonUser.UserId) ? " " + (s.submission.cf_user_snapshot.displayname == currentLogonUser.DisplayName ? " " : "!") : "!!")
-                    + (string.IsNullOrEmpty(s.submission.cf_user_snapshot.displayname) ? (string.IsNullOrEmpty(s.submission.cf_user_snapshot.username) ? "" : " " + s.submission.cf_user_snapshot.username) : s.submission.cf_user_snapshot.user_id == Forms.EntityModels.BuiltInUsers.ANONYMOUS ? "!1" + Resources.STR_ANONYMOUS :
-                                s.submission.cf_user_snapshot.user_id == Forms.EntityModels.BuiltInUsers.SCHEDULED ? "!2" + Resources.STR_SCHEDULED :
-                                s.submission.cf_user_snapshot.user_id == Forms.EntityModels.BuiltInUsers.WORKFLOW ? "!3" + Resources.STR_LF_WORKFLOW_DISPLAY_NAME :
-                                s.submission.cf_user_snapshot.user_id == Forms.EntityModels.BuiltInUsers.EVERYONE ? Resources.STR_EVERYONE :
-                                s.submission.cf_user_snapshot.user_id == Forms.EntityModels.BuiltInUsers.SYSTEM ? Resources.STR_SYSTEM :
+                    + (string.IsNullOrEmpty(s.submission.cf_user_snapshot.displayname) ? (string.IsNullOrEmpty(s.submission.cf_user_snapshot.username) ? "" : " " + s.submission.cf_user_snapshot.username) : s.submission.cf_user_snapshot.user_id == BuiltInUsers.ANONYMOUS ? "!1" + Resources.STR_ANONYMOUS :
+                                s.submission.cf_user_snapshot.user_id == BuiltInUsers.SCHEDULED ? "!2" + Resources.STR_SCHEDULED :
+                                s.submission.cf_user_snapshot.user_id == BuiltInUsers.WORKFLOW ? "!3" + Resources.STR_LF_WORKFLOW_DISPLAY_NAME :
+                                s.submission.cf_user_snapshot.user_id == BuiltInUsers.EVERYONE ? Resources.STR_EVERYONE :
+                                s.submission.cf_user_snapshot.user_id == BuiltInUsers.SYSTEM ? Resources.STR_SYSTEM :
                                     " " + s.submission.cf_user_snapshot.displayname)
                     : "!"
             );
@@ -738,7 +738,7 @@ namespace QuaraZo.SharedServices.QueryServices
             }
             if (_FieldSelector.IsSelected(() => sDC.Status))
             {
-                actionBuilder += (cf_s, submission) => submission.Status = cf_s.status;
+                actionBuilder += (cf_s, submission) => submission.Status = (SubmissionStatus)cf_s.status;
             }
             if (_FieldSelector.IsSelected(() => sDC.Action))
             {

@@ -24,7 +24,8 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
     public enum InstanceListingMode
     {
         ALL = -1,
-        NONE = 0
+        NONE = 0,
+        QUICK = 0x01        // the instance's own columns only (QuickConvertToDataContract)
     }
 
     public enum InstanceSummaryListingMode
@@ -163,11 +164,14 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
         TRANSITION = 0x02
     }
 
+    [Flags]
     public enum SubmissionListingMode
     {
         ALL = -1,
         NONE = 0,
-        UNASSIGNED = 0x01
+        UNASSIGNED = 0x01,
+        START = 0x02,       // the submissions of start events
+        USERTASK = 0x04     // the submissions of user tasks
     }
 
     public enum TotalCountListingMode

@@ -3,7 +3,7 @@ using QuaraZo.EntityModels;
 
 namespace QuaraZo.SharedServices.QueryServices.QueryParameters
 {
-    public class SubmissionQueryParameters : DCFieldsSelectorBase, ISubmissionQueryParameters, IApiQueryParameters
+    public partial class SubmissionQueryParameters : DCFieldsSelectorBase, ISubmissionQueryParameters, IApiQueryParameters
     {
         private string[] _Empty = new string[] { };
 

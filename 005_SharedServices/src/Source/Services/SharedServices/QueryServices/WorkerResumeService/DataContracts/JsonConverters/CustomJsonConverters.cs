@@ -10,6 +10,7 @@ using Newtonsoft.Json;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.EntityModels.QueryObjects;
 using Forms.Persistence.EntityFramework.Repositories;
+using TeamSetting = QuaraZo.EntityModels.TeamSettings;
 
 namespace QuaraZo.SharedServices.QueryServices
 {

@@ -1,0 +1,16 @@
+namespace QuaraZo.EntityModels
+{
+    using System;
+    using System.Collections.Generic;
+    using System.ComponentModel.DataAnnotations;
+    using System.ComponentModel.DataAnnotations.Schema;
+
+    /// <summary>A submission of data without a form (a step that took the data another way), at its step of its process.</summary>
+    [Table("cf_data_submissions")]
+    public partial class cf_data_submissions : cf_submissions
+    {
+        public virtual cf_bp_steps cf_bp_steps { get; set; }
+        public int? process_id { get; set; }
+        public int? step_id { get; set; }
+    }
+}

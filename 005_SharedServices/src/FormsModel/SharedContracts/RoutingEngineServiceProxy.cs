@@ -1,0 +1,54 @@
+using System;
+using System.ServiceModel;
+using QuaraZo.DataObjects;
+using QuaraZo.Routing;
+
+namespace FormsModel.SharedContracts
+{
+    /// <summary>The routing engine service as its callers in the shared services and the web application see it.</summary>
+    public interface IRoutingEngineServiceProxy
+    {
+        /// <summary>
+        /// Starts routing of the request: with <paramref name="isSync"/> waits for the engine's answer, else hands it over and
+        /// returns null. <paramref name="timeoutMinutes"/> bounds the call (0: the default of 20 minutes).
+        /// </summary>
+        RoutingResponseParameters TriggerRouting(RoutingRequestParameters requestParameters, bool isSync, int timeoutMinutes);
+    }
+
+    /// <summary>
+    /// A client of the routing engine service's WCF endpoint (the client endpoint "RoutingEngineServiceProxy" of the
+    /// configuration), one channel per call.
+    /// </summary>
+    public class RoutingEngineServiceProxy : IRoutingEngineServiceProxy
+    {
+        private const int DEFAULT_TIMEOUT_MINUTES = 20;
+
+        public RoutingResponseParameters TriggerRouting(RoutingRequestParameters requestParameters, bool isSync, int timeoutMinutes)
+        {
+            var factory = new ChannelFactory<IRoutingEngineService>("RoutingEngineServiceProxy");
+            IRoutingEngineService proxy = factory.CreateChannel();
+            ((IContextChannel)proxy).OperationTimeout = TimeSpan.FromMinutes(timeoutMinutes > 0 ? timeoutMinutes : DEFAULT_TIMEOUT_MINUTES);
+            try
+            {
+                if (isSync)
+                {
+                    return proxy.StartRouting_Sync(requestParameters);
+                }
+                proxy.StartRouting_Async(requestParameters);
+                return null;
+            }
+            finally
+            {
+                if (((IClientChannel)proxy).State == CommunicationState.Faulted)
+                {
+                    ((IClientChannel)proxy).Abort();
+                }
+                else
+                {
+                    ((IClientChannel)proxy).Close();
+                }
+                factory.Close();
+            }
+        }
+    }
+}
