@@ -122,7 +122,7 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_field_column_mapping>().HasRequired(x => x.cf_lookup_rules).WithMany(t => t.cf_field_column_mapping).HasForeignKey(x => x.lookup_rule_id);
             modelBuilder.Entity<cf_fields>().HasOptional(x => x.cf_bp_dataset).WithMany(t => t.cf_fields).HasForeignKey(x => x.attribute_id);
             modelBuilder.Entity<cf_fields>().HasRequired(x => x.cf_forms).WithMany(t => t.cf_fields).HasForeignKey(x => x.form_id);
-            modelBuilder.Entity<cf_data_submissions>().HasOptional(x => x.cf_bp_steps).WithMany().HasForeignKey(x => x.step_id);
+            modelBuilder.Entity<cf_data_submissions>().HasRequired(x => x.cf_bp_steps).WithMany().HasForeignKey(x => x.step_id);
             modelBuilder.Entity<cf_form_submissions>().HasOptional(x => x.cf_bp_step_form_mapping).WithMany().HasForeignKey(x => x.step_id);
             modelBuilder.Entity<cf_lookup_tokens>().HasRequired(x => x.cf_lookup_rules).WithMany(t => t.cf_lookup_tokens).HasForeignKey(x => x.lookup_rule_id);
             modelBuilder.Entity<cf_rules>().HasRequired(x => x.cf_forms).WithMany(t => t.cf_rules).HasForeignKey(x => x.form_id);
@@ -188,7 +188,6 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_external_datasources> cf_external_datasources { get; set; }
         public virtual DbSet<cf_field_column_mapping> cf_field_column_mapping { get; set; }
         public virtual DbSet<cf_fields> cf_fields { get; set; }
-        public virtual DbSet<cf_data_submissions> cf_data_submissions { get; set; }
         public virtual DbSet<cf_form_submissions> cf_form_submissions { get; set; }
         public virtual DbSet<cf_forms> cf_forms { get; set; }
         public virtual DbSet<cf_lookup_parent_fields> cf_lookup_parent_fields { get; set; }

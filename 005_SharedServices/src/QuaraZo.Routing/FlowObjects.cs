@@ -152,6 +152,18 @@ namespace QuaraZo.Routing
         /// <summary>The gateway type of processes designed before gateway accounts ("0": Braintree, else Authorize.Net).</summary>
         [DataMember(Name = "paymentAccount", EmitDefaultValue = false)]
         public string PaymentAccount { get; set; }
+
+        /// <summary>The text of the task's submit button (the action a submission of the task names).</summary>
+        [DataMember(Name = "submitBtn", EmitDefaultValue = false)]
+        public string SubmitButtonText { get; set; }
+
+        /// <summary>The text of the task's approve button.</summary>
+        [DataMember(Name = "approveBtn", EmitDefaultValue = false)]
+        public string ApproveButtonText { get; set; }
+
+        /// <summary>The text of the task's reject button.</summary>
+        [DataMember(Name = "rejectBtn", EmitDefaultValue = false)]
+        public string RejectButtonText { get; set; }
     }
 
     /// <summary>A task the engine does itself (mail, saving to the repository, a web request, a workflow).</summary>

@@ -10,7 +10,7 @@ namespace QuaraZo.SharedServices.DataContracts
     }
 
     [DataContract(Name = "submissionsResponse", Namespace = "")]
-    public class SubmissionDCListResponse
+    public partial class SubmissionDCListResponse
     {
         [DataMember(Name = "totalCount")]
         public int? TotalCount { get; set; }
@@ -19,7 +19,7 @@ namespace QuaraZo.SharedServices.DataContracts
     }
 
     [DataContract(Name = "submission", Namespace = "")]
-    public class SubmissionDC
+    public partial class SubmissionDC
     {
         /// <summary>
         /// Submission Id

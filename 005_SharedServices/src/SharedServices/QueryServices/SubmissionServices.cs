@@ -20,7 +20,7 @@ using FormsResource.Properties;
 
 namespace QuaraZo.SharedServices.QueryServices
 {
-    public class SubmissionServices : ApiQueryServices
+    public partial class SubmissionServices : ApiQueryServices
     {
         const int INSTANCE_QUERY_LIMIT = 5000;
         private EntityModels.QueryObjects.SubmissionQueryObject _SubmissionQueryObject;

@@ -14,7 +14,7 @@ using TeamSetting = QuaraZo.EntityModels.TeamSettings;
 
 namespace QuaraZo.SharedServices.QueryServices
 {
-    public class WorkerResumeServices : ApiQueryServices
+    public partial class WorkerResumeServices : ApiQueryServices
     {
         #region Fields
 
