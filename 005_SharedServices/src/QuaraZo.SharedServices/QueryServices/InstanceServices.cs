@@ -13,7 +13,7 @@ using QuaraZo.CommonUtils.Exceptions;
 
 namespace QuaraZo.SharedServices.QueryServices
 {
-    public class InstanceServices : IApiQueryServices
+    public partial class InstanceServices : IApiQueryServices
     {
         private InstanceQueryObject _InstanceQueryObject;
         private InstancePreLoadingComponents _InstancePreLoadingMode;

@@ -12,7 +12,7 @@ using QuaraZo.SharedServices.QueryServices.QueryParameters;
 
 namespace QuaraZo.SharedServices.QueryServices
 {
-    public class StepServices:IApiQueryServices
+    public partial class StepServices:IApiQueryServices
     {
         InstanceQueryObject _InstanceQueryObject;
         InstancePreLoadingComponents _InstancePreLoadingMode;

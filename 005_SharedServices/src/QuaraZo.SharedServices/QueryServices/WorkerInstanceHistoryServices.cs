@@ -9,7 +9,7 @@ using QuaraZo.SharedServices.QueryServices.QueryParameters;
 
 namespace QuaraZo.SharedServices.QueryServices
 {
-    public class WorkerInstanceHistoryServices : IApiQueryServices
+    public partial class WorkerInstanceHistoryServices : IApiQueryServices
     {
 
 

@@ -16,7 +16,7 @@ namespace QuaraZo.SharedServices.QueryServices
     /// This service takes care of recursive calls going on while populating a workerinstance. So even if DCToModel() is not there for sub-services like stepservices etc; but
     /// they can still be included in WorkerInstanceDC and get populated during DCToModel operation. 
     /// </summary>
-    public class WorkerInstanceServices : IApiQueryServices
+    public partial class WorkerInstanceServices : IApiQueryServices
     {
         InstanceQueryObject _InstanceQueryObject;
         InstancePreLoadingComponents _InstancePreLoadingMode;

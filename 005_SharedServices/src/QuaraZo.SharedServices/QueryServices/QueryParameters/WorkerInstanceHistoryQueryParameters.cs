@@ -3,7 +3,7 @@ using QuaraZo.EntityModels;
 
 namespace QuaraZo.SharedServices.QueryServices.QueryParameters
 {
-    public class WorkerInstanceHistoryQueryParameters : DCFieldsSelectorBase, IWorkerInstanceHistoryQueryParameters, IApiQueryParameters
+    public partial class WorkerInstanceHistoryQueryParameters : DCFieldsSelectorBase, IWorkerInstanceHistoryQueryParameters, IApiQueryParameters
     {
         private WorkerInstanceHistoryListingMode _WorkerInstanceHistoryMode;
 
