@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
 using System.Linq.Expressions;
+using QuaraZo.CommonUtils;
 
 namespace QuaraZo.EntityModels.QueryObjects
 {
@@ -150,6 +151,85 @@ namespace QuaraZo.EntityModels.QueryObjects
                 .Select(r => new { team_id = r.team_id.Value, r.team.name, r.team.is_deleted, r.status, r.due_date }).ToList();
             return SortTotals(rows.GroupBy(r => new { r.team_id, r.name, r.is_deleted })
                 .Select(g => Totals(g.Key.team_id, g.Key.name, g.Key.is_deleted, null, g.Select(r => Tuple.Create(r.status, r.due_date)))), sortBy);
+        }
+
+        /// <summary>The tasks that meet the filter with their worker instance, its step and its main instance, for the running-task totals.</summary>
+        public IQueryable<cf_bp_worker_instnc_to_resume> DoQueryForRunningTask(Expression<Func<cf_bp_worker_instnc_to_resume, bool>> where, IEntityContext entityContext)
+        {
+            return Include(Filtered(where, entityContext), new[] { "cf_bp_worker_instances.cf_bp_steps" });
+        }
+
+        /// <summary>
+        /// Per step, the tasks that meet the filter: how many there are, how many are on time, due within 24 hours,
+        /// overdue and likely overdue (the overdue ones included), with the step's name and milestone (stage);
+        /// ordered by the step's name. With <paramref name="excludeWeekends"/> the time a task has used is counted on weekdays only.
+        /// </summary>
+        public IEnumerable<cf_v_operational_tasks> DoQueryForTasksTotals(Expression<Func<cf_bp_worker_instnc_to_resume, bool>> where,
+            bool excludeWeekends, IEntityContext entityContext)
+        {
+            var now = DateTime.UtcNow;
+            var rows = Filtered(where, entityContext)
+                .Select(r => new { r.step_id, r.cf_bp_worker_instances.cf_bp_steps.name, stage = r.cf_bp_worker_instances.cf_bp_steps.cf_bp_milestones.name, r.status, r.date_created, r.due_date })
+                .ToList();
+            return rows.GroupBy(r => new { r.step_id, r.name, r.stage }).OrderBy(g => g.Key.name).ThenBy(g => g.Key.step_id)
+                .Select(g =>
+                {
+                    var tasks = g.Select(r => Tuple.Create(r.status, r.due_date)).ToList();
+                    var totals = Totals(g.Key.step_id, g.Key.name, false, null, tasks);
+                    return new cf_v_operational_tasks
+                    {
+                        id = g.Key.step_id,
+                        stepId = g.Key.step_id,
+                        taskName = g.Key.name,
+                        stage = g.Key.stage,
+                        total = tasks.Count,
+                        onTime = totals.onTime ?? 0,
+                        dueIn24Hrs = totals.dueWithin24Hours ?? 0,
+                        overdue = totals.overdue ?? 0,
+                        likelyOverdue = g.Count(r => LikelyOverdueShare(r.status, r.date_created, r.due_date, now, excludeWeekends) >= 50)
+                    };
+                }).ToList();
+        }
+
+        /// <summary>
+        /// The tasks that meet the filter and are likely to be overdue: more than half of the time between their creation
+        /// and their due date is used (the overdue ones included). Each row is one task (total 1) with the share of its
+        /// time used, in percent, as likelyOverdue. With <paramref name="excludeWeekends"/> the time is counted on weekdays only.
+        /// </summary>
+        public IQueryable<TaskOverdueStatus> DoQueryForTaskLikelyOverdueTotals(Expression<Func<cf_bp_worker_instnc_to_resume, bool>> where,
+            bool excludeWeekends, IEntityContext entityContext)
+        {
+            var now = DateTime.UtcNow;
+            return Include(Filtered(where, entityContext), new[] { "cf_bp_worker_instances.cf_bp_main_instances", "cf_bp_instance_approvers" })
+                .Where(r => r.due_date != null).ToList()
+                .Select(r => new TaskOverdueStatus
+                {
+                    resume = r,
+                    taskName = r.step_name,
+                    instanceName = r.cf_bp_worker_instances.cf_bp_main_instances.title,
+                    instanceId = r.cf_bp_worker_instances.bp_instance_id,
+                    stepId = r.step_id,
+                    total = 1,
+                    likelyOverdue = LikelyOverdueShare(r.status, r.date_created, r.due_date, now, excludeWeekends)
+                })
+                .Where(t => t.likelyOverdue >= 50)
+                .ToList().AsQueryable();
+        }
+
+        /// <summary>The share, in percent, of the time between the task's creation and its due date that is used by now (100 when past due).</summary>
+        private static int LikelyOverdueShare(WorkerInstanceToResumeStatus status, DateTime? created, DateTime? due, DateTime now, bool excludeWeekends)
+        {
+            if (status == WorkerInstanceToResumeStatus.PAST_DUE || (due.HasValue && due.Value < now))
+            {
+                return 100;
+            }
+            if (!created.HasValue || !due.HasValue || due.Value <= created.Value)
+            {
+                return 0;
+            }
+            double allowed = excludeWeekends ? DateTimeHelper.DateDiffExcludingWeekends(created.Value, due.Value) : (due.Value - created.Value).TotalMinutes;
+            double used = excludeWeekends ? DateTimeHelper.DateDiffExcludingWeekends(created.Value, now) : (now - created.Value).TotalMinutes;
+            return allowed <= 0 ? 100 : (int)Math.Min(100, used * 100 / allowed);
         }
 
         /// <summary>The totals of one owner or team: a task is overdue when past due (by status or date), else due within 24 hours, else on time.</summary>

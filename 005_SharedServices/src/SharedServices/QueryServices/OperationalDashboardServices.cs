@@ -528,7 +528,7 @@ namespace QuaraZo.SharedServices.QueryServices
             }
 
             return coreFilter
-                .And(statuses.FastContains("status"))
+                .And(statuses.FastContains<cf_bp_worker_instnc_to_resume, WorkerInstanceToResumeStatus>("status"))
                 .And(GetDateFilterCriteria());
         }
 
@@ -553,8 +553,8 @@ namespace QuaraZo.SharedServices.QueryServices
                     wFilter = wFilter.And(wi => wi.cf_bp_worker_instance_history.Select(h => h.task_first_assigned_date).FirstOrDefault() <= _Filter.StartDateTo);
                 }
             }
-            return coreFilter.And(stepTypes.FastContains("cf_bp_steps.step_type"))
-                              .And(statuses.FastContains("status"))
+            return coreFilter.And(stepTypes.FastContains<cf_bp_worker_instances, string>("cf_bp_steps.step_type"))
+                              .And(statuses.FastContains<cf_bp_worker_instances, RoutingInstanceStatus>("status"))
                               .And(wFilter);
         }
 

@@ -1,0 +1,9 @@
+namespace QuaraZo.SharedServices.DataContracts
+{
+    /// <summary>What a user may do with a dashboard or report; the levels are ordered, a right includes those below it.</summary>
+    public enum AccessType
+    {
+        None = 0,
+        ViewAccess = 2
+    }
+}

@@ -1,0 +1,56 @@
+using System.Linq;
+using QuaraZo.CommonUtils;
+using QuaraZo.CommonUtils.Exceptions;
+using QuaraZo.EntityModels;
+using QuaraZo.SharedServices.DataContracts;
+
+namespace QuaraZo.SharedServices.QueryServices
+{
+    /// <summary>
+    /// What the signed-in user may do with dashboards and reports, and the checks that stop a request the user has no right to.
+    /// </summary>
+    public class AuthorizationServices : ApiQueryServices
+    {
+        public AuthorizationServices(IWebApiContext webApiContext) : base(webApiContext)
+        {
+        }
+
+        /// <summary>
+        /// The user's right on the business process's dashboard of <paramref name="dashboardType"/>: viewing for an
+        /// administrator of the process and for the users and groups in the dashboard's security list, none else.
+        /// </summary>
+        public AuthorizationDC GetDashboardAuthorization(DashboardType dashboardType, int bpid)
+        {
+            var authorization = new AuthorizationDC { AccessType = AccessType.None, DeniedError = FormsErrorCode.N_AccessDashboardDenied };
+            var dashboard = _WebApiContext.DashboardRepository.GetDashboardByBpid(bpid, dashboardType);
+            if (dashboard == null)
+            {
+                return authorization;
+            }
+            if (LfFormsRoles.Current.IsUserInRole(_WebApiContext.AppContext, FormsBusinessProcessRole.VIEW_PROCESS_ADMIN_ROLE, bpid))
+            {
+                authorization.AccessType = AccessType.ViewAccess;
+                return authorization;
+            }
+            var identity = LfFormsRoles.Current.GetObnevioIdentity();
+            var groupSids = (identity?.GroupSidList ?? Enumerable.Empty<string>()).ToList();
+            int userId = _WebApiContext.CurrentLogonUserStub.UserId;
+            var db = _WebApiContext.AppContext.GetPersistenceContext();
+            var groupIds = db.cf_usergroups.Where(g => g.is_activated != 0 && groupSids.Contains(g.sid)).Select(g => g.group_id).ToList();
+            if (db.dashboard_security.Any(s => s.dash_id == dashboard.id && ((s.type == 0 && s.user_group_id == userId) || (s.type == 1 && groupIds.Contains(s.user_group_id)))))
+            {
+                authorization.AccessType = AccessType.ViewAccess;
+            }
+            return authorization;
+        }
+
+        /// <summary>Stops the request (with the authorization's error) unless the right is at least <paramref name="required"/>.</summary>
+        public void CheckAuthorization(AuthorizationDC authorization, AccessType required)
+        {
+            if (authorization == null || authorization.AccessType < required)
+            {
+                throw LFFormsExceptionFactory.Current.NewException(authorization == null ? FormsErrorCode.AccessDenied : authorization.DeniedError);
+            }
+        }
+    }
+}
