@@ -11,7 +11,7 @@ namespace QuaraZo.CommonUtils
     using System.Security.Principal;
 
     [Serializable]
-    public class ObnevioIdentity : IIdentity, ISerializable
+    public partial class ObnevioIdentity : IIdentity, ISerializable
     {
         public ObnevioIdentity(string userName, string authenticationCode, string sid)
         {

@@ -12,6 +12,14 @@ namespace QuaraZo.EntityModels
         public int attribute_id { get; set; }
         public string attribute_grouping_name { get; set; }
         public Guid attribute_grouping_id { get; set; }
+        public string attribute_name { get; set; }
+        /// <summary>The attribute_type of the variable (<see cref="AttributeType"/>'s description).</summary>
+        public string attribute_type { get; set; }
+        /// <summary>The kind of value the variable holds (<see cref="PrimitiveType"/>).</summary>
+        public string primitive_type { get; set; }
+        /// <summary>The collection (group) the variable repeats in, and its id; none outside a collection.</summary>
+        public string collection_name { get; set; }
+        public int? parent_id { get; set; }
     }
 
     /// <summary>
@@ -31,6 +39,27 @@ namespace QuaraZo.EntityModels
 
         /// <summary>The part of the filter applied to the instances after the database query.</summary>
         public Expression<Func<cf_bp_main_instances, bool>> postProcessingExpression { get; set; }
+
+        /// <summary>Which instances the list drills down to: all, those at a step, or those at a milestone.</summary>
+        public InstanceRetrievalMode RetrievalMode { get; set; }
+
+        /// <summary>Whether the list keeps only the instances now at step <see cref="StepId"/>.</summary>
+        public bool FilterOnStep { get; set; }
+
+        public int StepId { get; set; }
+
+        /// <summary>Whether the list keeps only the instances now at milestone <see cref="MilestoneId"/>.</summary>
+        public bool FilterOnMilestone { get; set; }
+
+        public int? MilestoneId { get; set; }
+    }
+
+    /// <summary>Which instances an instance list drills down to.</summary>
+    public enum InstanceRetrievalMode
+    {
+        ALL,
+        STEP,
+        MILESTONE
     }
 
     /// <summary>

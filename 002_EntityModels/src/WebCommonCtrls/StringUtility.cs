@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
@@ -113,5 +115,39 @@ namespace WebCommonCtrls
             }
             return disposition + "; filename=\"" + ascii + "\"; filename*=UTF-8''" + Uri.EscapeDataString(fileName);
         }
-    }
+    
+
+        /// <summary>
+        /// The checked choices of a checkbox value (its choices as elements holding "checked", the other choice's text in
+        /// _other_data, <paramref name="otherBlank"/> when that is empty); a plain value is its comma-separated parts.
+        /// </summary>
+        public static List<string> GetCheckboxValuesAsList(string value, string otherBlank)
+        {
+            if (string.IsNullOrEmpty(value))
+            {
+                return new List<string>();
+            }
+            try
+            {
+                var root = System.Xml.Linq.XElement.Parse("<v>" + value + "</v>");
+                if (root.HasElements)
+                {
+                    return root.Elements().Where(e => e.Name.LocalName != "_other_data" && e.Value == "checked")
+                        .Select(e => e.Name.LocalName != "_other" ? e.Name.LocalName
+                            : string.IsNullOrEmpty((string)root.Element("_other_data")) ? otherBlank : (string)root.Element("_other_data"))
+                        .ToList();
+                }
+            }
+            catch (System.Xml.XmlException)
+            {
+            }
+            return value.Split(new[] { ", " }, StringSplitOptions.None).ToList();
+        }
+
+        /// <summary>The file names of an attachment value ("&lt;id&gt;1&lt;/id&gt;&lt;name&gt;a.pdf&lt;/name&gt;...").</summary>
+        public static List<string> GetFileNames(string value)
+        {
+            return Regex.Matches(value ?? "", "<name>(.*?)</name>", RegexOptions.Singleline).Cast<Match>().Select(m => m.Groups[1].Value).ToList();
+        }
+}
 }

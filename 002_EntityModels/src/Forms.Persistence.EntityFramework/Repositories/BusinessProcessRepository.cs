@@ -659,10 +659,23 @@ namespace Forms.Persistence.EntityFramework.Repositories
             return filter == null || filter.postProcessingExpression == null ? criteria : criteria.And(filter.postProcessingExpression);
         }
 
-        /// <summary>The attribute as an instance list column (none for a deleted attribute).</summary>
+        /// <summary>The attribute as an instance list column, with its type and the collection it repeats in (none for a deleted attribute).</summary>
         public BPInstanceAttrItem ConvertToBPInstanceAttrItem(cf_bp_dataset d)
         {
-            return d == null || d.is_deleted == 1 ? null : new BPInstanceAttrItem { attribute_id = d.attribute_id };
+            if (d == null || d.is_deleted == 1)
+            {
+                return null;
+            }
+            var collection = d.member?.parent_entity != null && d.member.parent_entity.type == entity_type.group ? d.member.parent_entity : null;
+            return new BPInstanceAttrItem
+            {
+                attribute_id = d.attribute_id,
+                attribute_name = d.attribute_name,
+                attribute_type = d.attribute_type,
+                primitive_type = d.member?.GetPrimitiveType().ToString(),
+                collection_name = collection?.name,
+                parent_id = collection?.id
+            };
         }
 
         public void SetActionHistoryAccessRightForInitiator(int bpId, bool hide) { Find(bpId).hide_history_from_initiator = hide; }

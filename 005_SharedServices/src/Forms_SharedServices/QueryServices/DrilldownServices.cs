@@ -1,7 +1,6 @@
 using Forms.Persistence.EntityFramework.Repositories;
 using Forms.Persistence.EntityFramework.Repositories.Variables;
 using FormsResource.Properties;
-using QuaraZo.Api.DataContract;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.DataFilter;
 using QuaraZo.EntityModels;

@@ -28,7 +28,8 @@ namespace QuaraZo.CommonUtils
     public enum TenantScope
     {
         TENANT,            // the tenant of the signed-in user; a business process must belong to it
-        ParticipantTenant  // the built-in tenant (0), where the participants are
+        ParticipantTenant, // the built-in tenant (0), where the participants are
+        DefaultBpId        // the tenant the business process itself belongs to
     }
 
     /// <summary>Role checks of the signed-in user (the ObnevioIdentity of the request, or of the thread outside a request).</summary>
@@ -65,7 +66,9 @@ namespace QuaraZo.CommonUtils
                 return false;
             }
             var db = appContext.GetPersistenceContext();
-            int tenantId = scope == TenantScope.ParticipantTenant ? 0 : identity.TenantId;
+            int tenantId = scope == TenantScope.ParticipantTenant ? 0
+                : scope == TenantScope.DefaultBpId ? db.cf_business_processes.Where(b => b.bp_id == businessProcessId).Select(b => b.tenant_id).FirstOrDefault() ?? identity.TenantId
+                : identity.TenantId;
             string sid = identity.SID;
             var groupSids = (identity.GroupSidList ?? Enumerable.Empty<string>()).ToList();
 
@@ -97,6 +100,51 @@ namespace QuaraZo.CommonUtils
             return (bpHeld & (int)role) == (int)role;
         }
 
+        /// <summary>
+        /// The signed-in user's rights in the user's tenant: the system tiers (through the user's or a group's tenant mapping)
+        /// and, per business process, the tiers held on it (all of them for a system administrator); none for nobody signed in.
+        /// </summary>
+        public FormsRoleObject GetRoles(IEntityContext appContext)
+        {
+            var roles = new FormsRoleObject();
+            var identity = GetObnevioIdentity();
+            if (identity == null)
+            {
+                return roles;
+            }
+            var db = appContext.GetPersistenceContext();
+            int tenantId = identity.TenantId;
+            string sid = identity.SID;
+            var groupSids = (identity.GroupSidList ?? Enumerable.Empty<string>()).ToList();
+            var systemRoles = db.cf_tenant_user_mapping.Where(m => m.tenant_id == tenantId && m.cf_users.sid == sid && m.cf_roles != null).Select(m => m.cf_roles)
+                .Concat(db.cf_tenant_group_mapping.Where(m => m.tenant_id == tenantId && m.cf_usergroups.is_activated != 0 && groupSids.Contains(m.cf_usergroups.sid) && m.cf_roles != null).Select(m => m.cf_roles))
+                .ToList();
+            bool participant = systemRoles.Any(r => r.role_type == "p");
+            roles.SystemTiers = participant ? 0 : systemRoles.Aggregate(0, (tiers, r) => tiers | SystemTier(r));
+            var bpIds = db.cf_business_processes.Where(b => b.tenant_id == tenantId).Select(b => b.bp_id).ToList();
+            if ((roles.SystemTiers & SYSTEM_TIERS) == SYSTEM_TIERS)
+            {
+                bpIds.ForEach(id => roles.BusinessProcessRoles[id] = FormsBusinessProcessRole.VIEW_PROCESS_ADMIN_ROLE);
+                return roles;
+            }
+            var bpRoles = db.cf_users_in_role.Where(ur => ur.cf_users.sid == sid && ur.cf_roles != null).Select(ur => new { bp = (int?)ur.bizprocess_applied, role = ur.cf_roles })
+                .Concat(db.cf_usergroups_in_role.Where(gr => gr.cf_usergroups.is_activated != 0 && groupSids.Contains(gr.cf_usergroups.sid) && gr.cf_roles != null).Select(gr => new { bp = gr.bizprocess_applied, role = gr.cf_roles }))
+                .ToList();
+            foreach (var held in bpRoles.Where(r => r.bp != null && bpIds.Contains(r.bp.Value)).GroupBy(r => r.bp.Value))
+            {
+                int tiers = held.Aggregate(0, (t, r) => t | BusinessProcessTier(r.role));
+                if (participant)
+                {
+                    tiers &= (int)FormsBusinessProcessRole.ViewSubmissions;
+                }
+                if (tiers != 0)
+                {
+                    roles.BusinessProcessRoles[held.Key] = (FormsBusinessProcessRole)tiers;
+                }
+            }
+            return roles;
+        }
+
         private static int SystemTier(cf_roles role)
         {
             if (role.role_type != "s" && role.role_type != "u")
@@ -124,6 +172,25 @@ namespace QuaraZo.CommonUtils
                 case "submitter": return (int)FormsBusinessProcessRole.ViewSubmissions;
                 default: return 0;
             }
+        }
+    }
+
+    /// <summary>The rights a user holds across the system, named apart from the business process rights.</summary>
+    public enum FormsSystemRole
+    {
+        MONITOR_INSTANCES_ROLE = 0x70      // monitor every instance: a system administrator's
+    }
+
+    /// <summary>The rights a user holds: the system tiers and the tiers on each business process.</summary>
+    public class FormsRoleObject
+    {
+        public int SystemTiers { get; set; }
+
+        public Dictionary<int, FormsBusinessProcessRole> BusinessProcessRoles { get; } = new Dictionary<int, FormsBusinessProcessRole>();
+
+        public bool DoesHasRole(FormsSystemRole role)
+        {
+            return (SystemTiers & (int)role) == (int)role;
         }
     }
 

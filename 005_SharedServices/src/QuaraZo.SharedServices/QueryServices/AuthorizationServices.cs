@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Data.Entity;
 using System.Linq;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
@@ -32,16 +34,51 @@ namespace QuaraZo.SharedServices.QueryServices
                 authorization.AccessType = AccessType.ViewAccess;
                 return authorization;
             }
-            var identity = LfFormsRoles.Current.GetObnevioIdentity();
-            var groupSids = (identity?.GroupSidList ?? Enumerable.Empty<string>()).ToList();
             int userId = _WebApiContext.CurrentLogonUserStub.UserId;
             var db = _WebApiContext.AppContext.GetPersistenceContext();
-            var groupIds = db.cf_usergroups.Where(g => g.is_activated != 0 && groupSids.Contains(g.sid)).Select(g => g.group_id).ToList();
+            var groupIds = GetGroupIds();
             if (db.dashboard_security.Any(s => s.dash_id == dashboard.id && ((s.type == 0 && s.user_group_id == userId) || (s.type == 1 && groupIds.Contains(s.user_group_id)))))
             {
                 authorization.AccessType = AccessType.ViewAccess;
             }
             return authorization;
+        }
+
+        /// <summary>
+        /// The user's right on the saved report <paramref name="viewId"/>: viewing for a user who may monitor the instances
+        /// of every process the report covers and for the users and groups in the report's security list, none else (nor
+        /// for a report that is gone).
+        /// </summary>
+        public AuthorizationDC GetReportAuthorization(int viewId)
+        {
+            var authorization = new AuthorizationDC { AccessType = AccessType.None, DeniedError = FormsErrorCode.AccessDenied };
+            var db = _WebApiContext.AppContext.GetPersistenceContext();
+            var view = db.cf_view_profile_by_bp.Include("cf_business_processes").Include("cf_view_security").FirstOrDefault(v => v.view_id == viewId && !v.is_deleted);
+            if (view == null)
+            {
+                return authorization;
+            }
+            var bpIds = view.cf_business_processes.Where(b => b.is_deleted != 1).Select(b => b.bp_id).ToList();
+            if (bpIds.Any() && bpIds.All(bpid => LfFormsRoles.Current.IsUserInRole(_WebApiContext.AppContext, FormsBusinessProcessRole.MONITOR_INSTANCES_ROLE, bpid)))
+            {
+                authorization.AccessType = AccessType.ViewAccess;
+                return authorization;
+            }
+            var groupIds = GetGroupIds();
+            int userId = _WebApiContext.CurrentLogonUserStub.UserId;
+            if (view.cf_view_security.Any(s => (s.type == 0 && s.user_group_id == userId) || (s.type == 1 && groupIds.Contains(s.user_group_id))))
+            {
+                authorization.AccessType = AccessType.ViewAccess;
+            }
+            return authorization;
+        }
+
+        /// <summary>The ids of the signed-in user's active groups.</summary>
+        private List<int> GetGroupIds()
+        {
+            var identity = LfFormsRoles.Current.GetObnevioIdentity();
+            var groupSids = (identity?.GroupSidList ?? Enumerable.Empty<string>()).ToList();
+            return _WebApiContext.AppContext.GetPersistenceContext().cf_usergroups.Where(g => g.is_activated != 0 && groupSids.Contains(g.sid)).Select(g => g.group_id).ToList();
         }
 
         /// <summary>Stops the request (with the authorization's error) unless the right is at least <paramref name="required"/>.</summary>

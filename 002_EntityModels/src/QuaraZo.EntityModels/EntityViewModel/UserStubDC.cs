@@ -1,0 +1,22 @@
+namespace QuaraZo.EntityModels.EntityViewModel
+{
+    /// <summary>A user as a list shows it, from the user's snapshot.</summary>
+    public class UserStubDC
+    {
+        public UserStubDC(cf_user_snapshot snapshot)
+        {
+            if (snapshot != null)
+            {
+                UserId = snapshot.user_id;
+                Username = snapshot.username;
+                DisplayName = snapshot.GetDisplayName();
+                Email = snapshot.email;
+            }
+        }
+
+        public int? UserId { get; set; }
+        public string Username { get; set; }
+        public string DisplayName { get; set; }
+        public string Email { get; set; }
+    }
+}
