@@ -1,54 +1,62 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Web;
+using System.Web.Caching;
 
 namespace QuaraZo.CommonUtils
 {
     /// <summary>
-    /// What a signed-in user's web session keeps between requests: the attachments the pages listed, which the user may
-    /// then download by the handle the list gave them.
+    /// What a web session keeps between requests for a page (or user) id: the attachments the pages listed, which the
+    /// user may then download by the id the list gave them.
     /// </summary>
     public class SessionVariables
     {
-        private const string SessionKeyPrefix = "QuaraZo.SessionVariables:";
+        public ImportedAttachment Attachments { get; private set; }
 
-        public ImportedAttachment Attachments { get; } = new ImportedAttachment();
-
-        /// <summary>The session variables of the user <paramref name="sid"/> in the current web session (new ones outside a session).</summary>
-        public static SessionVariables Get(string sid, ObnevioIdentity identity)
+        private SessionVariables(string uqId)
         {
-            var session = HttpContext.Current?.Session;
-            string key = SessionKeyPrefix + (sid ?? identity?.Name);
-            var variables = session?[key] as SessionVariables;
-            if (variables == null)
-            {
-                variables = new SessionVariables();
-                if (session != null)
-                {
-                    session[key] = variables;
-                }
-            }
-            return variables;
+            Attachments = new ImportedAttachment(uqId);
         }
 
-        /// <summary>The attachments listed to the user, by the handle each was given.</summary>
+        /// <summary>The session variables of <paramref name="uqId"/> in the current web session.</summary>
+        public static SessionVariables Get(string uqId, ObnevioIdentity identity)
+        {
+            return new SessionVariables(uqId ?? identity?.SID);
+        }
+
+        /// <summary>The attachments listed in the session ("ImportedAttachments"): the attachment id (text) by the id the list gave it.</summary>
         public class ImportedAttachment
         {
-            private readonly Dictionary<int, string> _Attachments = new Dictionary<int, string>();
-            private readonly Dictionary<string, int> _Handles = new Dictionary<string, int>();
+            private readonly string _Name;
 
-            /// <summary>Lists the attachment <paramref name="attachmentId"/> to the user; the handle it is downloaded by (the same one when listed before).</summary>
-            public int AddAttach(string attachmentId)
+            public ImportedAttachment(string uqId)
             {
-                lock (_Attachments)
+                _Name = "ImportedAttachments" + uqId;
+            }
+
+            /// <summary>
+            /// Lists the attachment <paramref name="value"/>; the id it is downloaded by (the same one when it was listed
+            /// before). Kept in the web session, or for a request without one (Web API), in the application cache for 20 minutes.
+            /// </summary>
+            public int AddAttach(string value)
+            {
+                var session = HttpContext.Current.Session;
+                lock (session?.SyncRoot ?? HttpRuntime.Cache)
                 {
-                    int handle;
-                    if (!_Handles.TryGetValue(attachmentId, out handle))
+                    var attach = (session != null ? session[_Name] : HttpRuntime.Cache[_Name]) as Dictionary<long, string> ?? new Dictionary<long, string>();
+                    var listed = attach.Where(a => a.Value == value).Select(a => (long?)a.Key).FirstOrDefault();
+                    long id = listed ?? (attach.Count == 0 ? 1 : attach.Keys.Max() + 1);
+                    attach[id] = value;
+                    if (session != null)
                     {
-                        handle = _Attachments.Count + 1;
-                        _Attachments[handle] = attachmentId;
-                        _Handles[attachmentId] = handle;
+                        session[_Name] = attach;
                     }
-                    return handle;
+                    else
+                    {
+                        HttpRuntime.Cache.Insert(_Name, attach, null, Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes(20));
+                    }
+                    return (int)id;
                 }
             }
         }
