@@ -107,6 +107,38 @@ namespace QuaraZo.EntityModels
         {
             return appContext.GetPersistenceContext().cf_bp_attachment_data.Where(a => attachmentIds.Contains(a.attachment_id)).ToList();
         }
+
+        /// <summary>
+        /// The ids of the attachments that the migration still has to move: those of its business process's submissions
+        /// that are not deleted and not yet stored in the destination volume's file system, in id order.
+        /// </summary>
+        public static System.Collections.Generic.List<int> GetAttachmentIdListByMigrationId(IEntityContext appContext, int migrationId, int? destVolumeId)
+        {
+            IFormsEntities context = appContext.GetPersistenceContext();
+            int bpId = context.cf_volume_migration.Where(m => m.migration_id == migrationId).Select(m => m.bp_id).FirstOrDefault();
+            byte fileSystem = (byte)QuaraZo.CommonUtils.Attachments.StorageType.FileSystem;
+            return context.cf_bp_attachment_data
+                .Where(a => !a.is_deleted && (a.storage_type != fileSystem || a.volume_id != destVolumeId)
+                    && a.cf_bp_data.Any(d => d.cf_submissions.cf_bp_main_instances.cf_bp_processes.bp_id == bpId))
+                .OrderBy(a => a.attachment_id).Select(a => a.attachment_id).ToList();
+        }
+
+        /// <summary>A detached copy of the attachment's row (its content copied too), which keeps where it was stored.</summary>
+        public cf_bp_attachment_data DeepClone()
+        {
+            return new cf_bp_attachment_data
+            {
+                attachment_id = attachment_id,
+                attachment = attachment == null ? null : (byte[])attachment.Clone(),
+                deleted_on = deleted_on,
+                file_name = file_name,
+                file_unique_id = file_unique_id,
+                is_deleted = is_deleted,
+                length = length,
+                storage_type = storage_type,
+                volume_id = volume_id
+            };
+        }
     }
 
     public partial class cf_bp_dataset

@@ -222,6 +222,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_v_user_performance> cf_v_user_performance { get; set; }
         public virtual DbSet<cf_view_profile_by_bp> cf_view_profile_by_bp { get; set; }
         public virtual DbSet<cf_view_security> cf_view_security { get; set; }
+        public virtual DbSet<cf_volume_migration> cf_volume_migration { get; set; }
         public virtual DbSet<cf_volumes> cf_volumes { get; set; }
         public virtual DbSet<dashboard> dashboard { get; set; }
         public virtual DbSet<dashboard_favorite> dashboard_favorite { get; set; }

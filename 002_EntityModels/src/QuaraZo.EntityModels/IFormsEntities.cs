@@ -93,6 +93,7 @@ namespace QuaraZo.EntityModels
         DbSet<cf_v_user_performance> cf_v_user_performance { get; set; }
         DbSet<cf_view_profile_by_bp> cf_view_profile_by_bp { get; set; }
         DbSet<cf_view_security> cf_view_security { get; set; }
+        DbSet<cf_volume_migration> cf_volume_migration { get; set; }
         DbSet<cf_volumes> cf_volumes { get; set; }
         DbSet<dashboard> dashboard { get; set; }
         DbSet<dashboard_favorite> dashboard_favorite { get; set; }

@@ -21,7 +21,7 @@ namespace QuaraZo.Routing
         /// <summary>The jobs that start and stop themselves, in the order they start.</summary>
         private static IEnumerable<ISelfManagedService> SelfManagedServices()
         {
-            yield break;
+            yield return AttachmentMigration.Current;
         }
 
         public static int Main(string[] args)
