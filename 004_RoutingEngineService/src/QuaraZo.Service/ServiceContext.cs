@@ -1,4 +1,7 @@
 using System;
+using System.Data.Entity;
+using System.Data.Entity.Core.Objects;
+using System.Linq;
 using QuaraZo.EntityModels;
 
 namespace QuaraZo.Service
@@ -25,6 +28,22 @@ namespace QuaraZo.Service
         public static ServiceContext Current
         {
             get { return _Current ?? (_Current = new ServiceContext()); }
+        }
+
+        /// <summary>
+        /// Reloads the entities this context holds from the database, whose values win (after work done through other
+        /// contexts, as the data maintenance's purges are).
+        /// </summary>
+        public void RefreshUsingStoreData()
+        {
+            if (_dbContext == null)
+            {
+                return;
+            }
+            ObjectContext objectContext = _dbContext.ConvertToObjectContext();
+            var entities = objectContext.ObjectStateManager.GetObjectStateEntries(EntityState.Modified | EntityState.Unchanged)
+                .Where(e => !e.IsRelationship && e.Entity != null).Select(e => e.Entity).ToList();
+            objectContext.Refresh(RefreshMode.StoreWins, entities);
         }
     }
 }

@@ -1,5 +1,6 @@
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Repositories;
+using System.Data.Entity;
 using System.Linq;
 
 namespace Forms.Persistence.EntityFramework.Repositories
@@ -11,6 +12,12 @@ namespace Forms.Persistence.EntityFramework.Repositories
 
         public MainInstanceRepository(IEntityContext appContext) : base(appContext)
         {
+        }
+
+        /// <summary>Every main instance, read with its process version.</summary>
+        public IQueryable<cf_bp_main_instances> AllIncludingProcess
+        {
+            get { return All.Include(i => i.cf_bp_processes); }
         }
 
         /// <summary>

@@ -428,6 +428,53 @@ namespace Forms.Persistence.EntityFramework.Repositories
 
         public int GetAuthenticatedDraftsRetentionDays() { return GetInt(OptionKeys.AuthenticatedDraftsRetentionDays, 0); }
 
+        /// <summary>The time of day (UTC) the data maintenance starts (the option holds a TimeSpan, as the retention page saves it).</summary>
+        public TimeSpan GetDataRetentionScheduledTime() { return GetTimeOfDay(OptionKeys.DataRetentionScheduledTime); }
+
+        /// <summary>The time of day (UTC) the data maintenance stops when <see cref="GetDataRetentionScheduledEndTimeEnabled"/>.</summary>
+        public TimeSpan GetDataRetentionScheduledEndTime() { return GetTimeOfDay(OptionKeys.DataRetentionScheduledEndTime); }
+
+        public bool GetDataRetentionScheduledEndTimeEnabled() { return GetBool(OptionKeys.DataRetentionScheduledEndTimeEnabled, false); }
+
+        /// <summary>Whether the attachments of ended instances are removed after <see cref="GetAttachmentRetentionDays"/> days.</summary>
+        public bool GetAttachmentRetentionEnabled() { return GetBool(OptionKeys.FileRetentionEnabled, false); }
+
+        public int GetAttachmentRetentionDays() { return GetInt(OptionKeys.FileRetentionDays, 0); }
+
+        /// <summary>How many data rows' attachments the data maintenance removes in one batch.</summary>
+        public int GetAttachmentRetentionLimits() { return GetInt(OptionKeys.AttachmentRetentionLimits, DefaultRetentionBatch); }
+
+        /// <summary>Whether the global attachment setting applies to every variable (the variables' own settings are not used).</summary>
+        public bool GetGlobalFileRetentionLocked() { return GetBool(OptionKeys.LockFileUploads, false); }
+
+        /// <summary>Whether the submission data of ended instances is removed after <see cref="GetInstanceDataRetentionDays"/> days.</summary>
+        public bool GetInstanceDataRetentionEnabled() { return GetBool(OptionKeys.DataRetentionEnabled, false); }
+
+        public int GetInstanceDataRetentionDays() { return GetInt(OptionKeys.DataRetentionDays, 0); }
+
+        /// <summary>Whether ended instances with their statistics are removed after <see cref="GetInstanceStatsRetentionDays"/> days.</summary>
+        public bool GetInstanceStatsRetentionEnabled() { return GetBool(OptionKeys.DataRetentionIncludeStatsEnabled, false); }
+
+        public int GetInstanceStatsRetentionDays() { return GetInt(OptionKeys.DataRetentionIncludeStatsDays, 0); }
+
+        /// <summary>Whether the global instance data setting applies to every process (the processes' own settings are not used).</summary>
+        public bool GetGlobalInstanceDataRetentionLocked() { return GetBool(OptionKeys.LockInstanceData, false); }
+
+        /// <summary>Whether the global instance statistics setting applies to every process.</summary>
+        public bool GetGlobalInstanceStatsRetentionLocked() { return GetBool(OptionKeys.LockInstanceStats, false); }
+
+        /// <summary>How many instances the data maintenance removes in one batch.</summary>
+        public int GetInstanceRetentionLimits() { return GetInt(OptionKeys.InstanceRetentionLimits, DefaultRetentionBatch); }
+
+        /// <summary>The batch size of the data maintenance when none is set.</summary>
+        private const int DefaultRetentionBatch = 1000;
+
+        private TimeSpan GetTimeOfDay(OptionKeys option)
+        {
+            TimeSpan result;
+            return TimeSpan.TryParse(GetFormsOptions(option), CultureInfo.InvariantCulture, out result) ? result : TimeSpan.Zero;
+        }
+
         public int GetFileMaxSize() { return GetInt(OptionKeys.FileMaxSize, 0); }
 
         public void SetFileMaxSize(int value) { SetOption(OptionKeys.FileMaxSize, value); }

@@ -2,11 +2,9 @@ using Forms.Persistence.EntityFramework.Repositories;
 using Forms.Persistence.EntityFramework.Repositories.Variables;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Attachments;
-using QuaraZo.CommonUtils.FormsQueryExtensions;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.QueryObjects;
 using QuaraZo.SharedServices.DataContracts;
-using QuaraZo.SharedServices.ServiceCommunication;
 using FormsModel.SharedContracts;
 using FormsModel.SharedContracts.Base;
 using FormsResource.Properties;
@@ -123,7 +121,7 @@ namespace QuaraZo.Routing
 
         private Expression<Func<cf_bp_data, bool>> GetAttachmentNeedToClean(DateTime limitDate)
         {
-            return Utility.And(Utility.And((d => true), 
+            return Utility.And(Utility.And(((cf_bp_data d) => true), 
                 (d => d.cf_submissions.date_created.CompareTo(limitDate) < 0)), 
                 (d => d.cf_submissions.cf_bp_main_instances.status == (int)MainInstanceStatus.Term || 
                     d.cf_submissions.cf_bp_main_instances.status == (int)MainInstanceStatus.TermCancel ||
