@@ -22,6 +22,7 @@ namespace QuaraZo.Routing
         private static IEnumerable<ISelfManagedService> SelfManagedServices()
         {
             yield return AttachmentMigration.Current;
+            yield return LFDSParticipantSyncer.Current;
         }
 
         public static int Main(string[] args)
