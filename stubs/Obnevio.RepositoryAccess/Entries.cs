@@ -1,9 +1,11 @@
 // Stand-in for the entry types of the maker's document repository client (Obnevio.RepositoryAccess: folders,
 // shortcuts and folder listings), which cannot be had here. Reading entries asks the repository server through
-// the session, which fails here (see Session). Written from the callers in part 001 (the folder data contract).
+// the session, which fails here (see Session). Written from the callers in part 001 (the folder data contract) and
+// part 004 (saving a scheduled report's file).
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 
 namespace Obnevio.RepositoryAccess
 {
@@ -74,6 +76,12 @@ namespace Obnevio.RepositoryAccess
         public IEnumerable<EntryListingRow> OpenFolderListing(EntryListingSettings settings)
         {
             return Session.Request<IEnumerable<EntryListingRow>>("list the entries of folder " + Id);
+        }
+
+        /// <summary>Adds a document of the given name holding <paramref name="content"/> to the folder (asks the server); its id.</summary>
+        public int ImportDocument(string name, Stream content)
+        {
+            return Session.Request<int>("import the document " + name + " into folder " + Id);
         }
     }
 

@@ -230,6 +230,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<dataset_typed_formula> dataset_typed_formula { get; set; }
         public virtual DbSet<draft_lockout_data> draft_lockout_data { get; set; }
         public virtual DbSet<email_approval_to_resume> email_approval_to_resume { get; set; }
+        public virtual DbSet<email_report_timer> email_report_timer { get; set; }
         public virtual DbSet<entity> entity { get; set; }
         public virtual DbSet<field_typed_formula> field_typed_formula { get; set; }
         public virtual DbSet<file_table> file_table { get; set; }

@@ -101,6 +101,7 @@ namespace QuaraZo.EntityModels
         DbSet<dataset_typed_formula> dataset_typed_formula { get; set; }
         DbSet<draft_lockout_data> draft_lockout_data { get; set; }
         DbSet<email_approval_to_resume> email_approval_to_resume { get; set; }
+        DbSet<email_report_timer> email_report_timer { get; set; }
         DbSet<entity> entity { get; set; }
         DbSet<field_typed_formula> field_typed_formula { get; set; }
         DbSet<file_table> file_table { get; set; }

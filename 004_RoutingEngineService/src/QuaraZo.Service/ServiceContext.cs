@@ -3,6 +3,7 @@ using System.Data.Entity;
 using System.Data.Entity.Core.Objects;
 using System.Linq;
 using QuaraZo.EntityModels;
+using QuaraZo.Routing;
 
 namespace QuaraZo.Service
 {
@@ -10,7 +11,7 @@ namespace QuaraZo.Service
     /// The application context of an operation of the routing engine service: the database context it works
     /// over and the repositories, as <see cref="EntityContext"/> gives them.
     /// </summary>
-    public class ServiceContext : EntityContext
+    public class ServiceContext : EntityContext, IRoutingHttpContext
     {
         [ThreadStatic]
         private static ServiceContext _Current;

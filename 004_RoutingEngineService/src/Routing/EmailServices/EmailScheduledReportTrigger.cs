@@ -6,7 +6,6 @@ using QuaraZo.EntityModels;
 using QuaraZo.SharedServices.QueryServices;
 using FormsModel.SharedContracts;
 using Newtonsoft.Json;
-using SharedServices.QueryServices;
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
