@@ -224,6 +224,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_v_user_performance> cf_v_user_performance { get; set; }
         public virtual DbSet<cf_view_profile_by_bp> cf_view_profile_by_bp { get; set; }
         public virtual DbSet<cf_view_security> cf_view_security { get; set; }
+        public virtual DbSet<cf_volume_migration> cf_volume_migration { get; set; }
         public virtual DbSet<cf_volumes> cf_volumes { get; set; }
         public virtual DbSet<dashboard> dashboard { get; set; }
         public virtual DbSet<dashboard_favorite> dashboard_favorite { get; set; }
@@ -231,6 +232,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<dataset_typed_formula> dataset_typed_formula { get; set; }
         public virtual DbSet<draft_lockout_data> draft_lockout_data { get; set; }
         public virtual DbSet<email_approval_to_resume> email_approval_to_resume { get; set; }
+        public virtual DbSet<email_report_timer> email_report_timer { get; set; }
         public virtual DbSet<entity> entity { get; set; }
         public virtual DbSet<field_typed_formula> field_typed_formula { get; set; }
         public virtual DbSet<file_table> file_table { get; set; }

@@ -21,7 +21,8 @@ namespace QuaraZo.Routing
         /// <summary>The jobs that start and stop themselves, in the order they start.</summary>
         private static IEnumerable<ISelfManagedService> SelfManagedServices()
         {
-            yield break;
+            yield return AttachmentMigration.Current;
+            yield return LFDSParticipantSyncer.Current;
         }
 
         public static int Main(string[] args)
