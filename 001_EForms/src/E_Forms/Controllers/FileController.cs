@@ -5,7 +5,6 @@ using System.Web.Mvc;
 using E_Forms.Classes;
 using QuaraZo.EntityModels;
 using WebCommonCtrls;
-using WebCommonCtrls.HtmlTraffic;
 
 namespace E_Forms.Controllers
 {

@@ -36,6 +36,15 @@ namespace Forms.Persistence.EntityFramework.Repositories
             }
         }
 
+        /// <summary>Drops from the formula's operands the variables it no longer references (after it was parsed again).</summary>
+        public void DeleteFormulaOperands(field_typed_formula formula, HashSet<int> referencedMemberIds)
+        {
+            foreach (var operand in formula.operands.Where(m => !referencedMemberIds.Contains(m.id)).ToList())
+            {
+                formula.operands.Remove(operand);
+            }
+        }
+
         /// <summary>
         /// Parses again the field formulas that have no parsed form (their variables changed), against the variables
         /// of their form's process, and saves them.

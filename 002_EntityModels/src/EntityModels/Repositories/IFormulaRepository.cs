@@ -8,5 +8,6 @@ namespace QuaraZo.EntityModels.Repositories
         List<int> ObtainFieldFormulaIds(int formId);
         void DeleteFieldFormulas(List<int> formulaIdList);
         void UpdateDBFormulas();
+        void DeleteFormulaOperands(field_typed_formula formula, HashSet<int> referencedMemberIds);
     }
 }

@@ -12,7 +12,6 @@ using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
 using WebCommonCtrls;
 using QuaraZo.CommonUtils.Exceptions;
-using QuaraZo.CommonUtils.Reporting;
 
 namespace QuaraZo.Api.Requests
 {

@@ -3,9 +3,9 @@ using System.Linq;
 using System.Net.Http;
 using System.Web;
 
-namespace E_Forms.Classes
+namespace QuaraZo.CommonUtils
 {
-    public class GetHostHelper
+    public partial class GetHostHelper
     {
         public static string GetHost(HttpRequestBase request)
         {

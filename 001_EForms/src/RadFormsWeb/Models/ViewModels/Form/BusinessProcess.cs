@@ -3,6 +3,7 @@ using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
 using E_Forms.Classes;
+using QuaraZo.CommonUtils;
 
 namespace E_Forms.Models.ViewModels.Form
 {
