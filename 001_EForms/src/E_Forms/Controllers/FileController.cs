@@ -5,6 +5,7 @@ using System.Web.Mvc;
 using E_Forms.Classes;
 using QuaraZo.EntityModels;
 using WebCommonCtrls;
+using WebCommonCtrls.HtmlTraffic;
 
 namespace E_Forms.Controllers
 {

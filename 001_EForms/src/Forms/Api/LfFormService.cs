@@ -14,6 +14,7 @@ using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.SharedDataContract;
 using QuaraZo.DataObjects;
 using E_Forms.Infrastructure;
+using QuaraZo.CommonUtils.Reporting;
 using System.ServiceModel.Dispatcher;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;

@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Web;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
+using QuaraZo.CommonUtils.IdentityClient;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Factories;
 using QuaraZo.EntityModels.Repositories;

@@ -12,6 +12,7 @@ using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
 using WebCommonCtrls;
 using QuaraZo.CommonUtils.Exceptions;
+using QuaraZo.CommonUtils.Reporting;
 
 namespace QuaraZo.Api.Requests
 {
