@@ -6,7 +6,6 @@ using Forms.Persistence.EntityFramework.Repositories;
 using WebCommonCtrls;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
-using QuaraZo.CommonUtils.Security;
 using QuaraZo.EntityModels;
 using E_Forms.Infrastructure;
 

@@ -19,6 +19,7 @@ namespace QuaraZo.CommonUtils
         ViewSubmissions = 0x1,              // "submitter"
         MONITOR_INSTANCES_ROLE = 0x3,       // "data admin"
         VIEW_PROCESS_ADMIN_ROLE = 0x7,      // "admin"
+        Author = 0x7,                       // "admin": may change the business process (its design, its custom error messages)
         FILL_FORMS_NECESSARY_INFO_RO = 0x10, // any named (not participant) user
         TeamAdministrator = 0x70,           // "system administrator"
         SYSTEM_ADMIN = 0x70                 // "system administrator"
