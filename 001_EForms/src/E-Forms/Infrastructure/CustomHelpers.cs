@@ -1,6 +1,7 @@
 using System;
 using System.Web;
 using System.Web.Mvc.Ajax;
+using System.Web.Mvc.Html;
 using System.Web.Mvc;
 using System.Text;
 using System.Web.Routing;

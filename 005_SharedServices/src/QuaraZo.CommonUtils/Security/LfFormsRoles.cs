@@ -21,6 +21,7 @@ namespace QuaraZo.CommonUtils
         VIEW_PROCESS_ADMIN_ROLE = 0x7,      // "admin"
         Author = 0x7,                       // "admin": may change the business process (its design, its custom error messages)
         FILL_FORMS_NECESSARY_INFO_RO = 0x10, // any named (not participant) user
+        CREATOR = 0x30,                     // "creator": may make new business processes
         TeamAdministrator = 0x70,           // "system administrator"
         SYSTEM_ADMIN = 0x70                 // "system administrator"
     }
@@ -98,6 +99,31 @@ namespace QuaraZo.CommonUtils
             return (bpHeld & (int)role) == (int)role;
         }
 
+        /// <summary>
+        /// Whether the signed-in user administers at least one business process of the tenant (or is a system
+        /// administrator); with <paramref name="allowCreator"/> a creator, who may make new processes, passes too.
+        /// </summary>
+        public bool IsProcessAdminForAnyProcess(IEntityContext appContext, bool allowCreator = false)
+        {
+            var identity = GetObnevioIdentity();
+            if (identity == null)
+            {
+                return false;
+            }
+            if (IsUserInRole(appContext, FormsBusinessProcessRole.SYSTEM_ADMIN)
+                || (allowCreator && IsUserInRole(appContext, FormsBusinessProcessRole.CREATOR)))
+            {
+                return true;
+            }
+            var db = appContext.GetPersistenceContext();
+            string sid = identity.SID;
+            var groupSids = (identity.GroupSidList ?? Enumerable.Empty<string>()).ToList();
+            var adminOf = db.cf_users_in_role.Where(ur => ur.cf_users.sid == sid && ur.cf_roles.role_type == "b" && ur.cf_roles.lowered_role_name == "admin").Select(ur => ur.bizprocess_applied)
+                .Concat(db.cf_usergroups_in_role.Where(gr => gr.bizprocess_applied != null && groupSids.Contains(gr.cf_usergroups.sid) && gr.cf_roles.role_type == "b" && gr.cf_roles.lowered_role_name == "admin").Select(gr => gr.bizprocess_applied.Value))
+                .Distinct().ToList();
+            return adminOf.Any(bpId => IsUserInRole(appContext, FormsBusinessProcessRole.VIEW_PROCESS_ADMIN_ROLE, bpId));
+        }
+
         private static int SystemTier(cf_roles role)
         {
             if (role.role_type != "s" && role.role_type != "u")
@@ -107,7 +133,7 @@ namespace QuaraZo.CommonUtils
             switch (role.lowered_role_name)
             {
                 case "system administrator": return (int)FormsBusinessProcessRole.SYSTEM_ADMIN;
-                case "creator": return 0x30;
+                case "creator": return (int)FormsBusinessProcessRole.CREATOR;
                 default: return (int)FormsBusinessProcessRole.FILL_FORMS_NECESSARY_INFO_RO;
             }
         }
