@@ -90,7 +90,7 @@ namespace QuaraZo.CommonUtils
                 return;
             }
             var db = _AppContext.GetPersistenceContext();
-            var userIds = db.cf_users.Where(u => u.sid == sid).Select(u => u.user_id).ToList();
+            var userIds = db.cf_users.Where(u => u.sid == sid || u.lfds_sid == sid).Select(u => u.user_id).ToList();
             var sessions = db.cf_sessions.Where(s => userIds.Contains(s.user_id)).ToList();
             if (sessions.Count > 0)
             {

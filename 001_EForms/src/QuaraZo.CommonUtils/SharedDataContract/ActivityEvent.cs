@@ -20,7 +20,7 @@ namespace QuaraZo.CommonUtils.SharedDataContract
         /// <summary>What happened: one of the constants of this class (or another activity, which the web application ignores).</summary>
         public string EventType { get; set; }
 
-        /// <summary>The SID of the account it happened to.</summary>
+        /// <summary>The SID of the account it happened to (its directory server SID, or its own for a Windows account).</summary>
         public string Sid { get; set; }
 
         /// <summary>The account's name, for the log.</summary>
