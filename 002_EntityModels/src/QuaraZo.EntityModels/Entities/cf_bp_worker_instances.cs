@@ -34,7 +34,7 @@ namespace QuaraZo.EntityModels
         public int instance_type { get; set; }
         public int? parent_instance_id { get; set; }
         public int? ref_instance_id { get; set; }
-        public int status { get; set; }
+        public RoutingInstanceStatus status { get; set; }
         public DateTime? update_date { get; set; }
         public virtual cf_user_snapshot updated_by_snapshot { get; set; }
     }

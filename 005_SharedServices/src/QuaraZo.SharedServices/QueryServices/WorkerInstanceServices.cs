@@ -182,7 +182,7 @@ namespace QuaraZo.SharedServices.QueryServices
 
             if (_FieldSelector.IsSelected(() => workerInstance.Status))
             {
-                workerInstance.Status = cf_w.status;
+                workerInstance.Status = (int)cf_w.status;
             }
 
             if (_FieldSelector.IsSelected(() => workerInstance.UpdateDate))
