@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 namespace QuaraZo.SharedServices.DataContracts
 {
     [DataContract(Name = "user", Namespace = "")]
-    public class UserDC : BaseModel
+    public partial class UserDC : BaseModel
     {
         [DataMember(Name = "id")]
         public int ID { get; set; }
