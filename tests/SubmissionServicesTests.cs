@@ -71,6 +71,41 @@ namespace Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task TheWebApiAnswersWithTheSubmission()
+        {
+            var submitter = User("submitter", "user", "u");
+            var worker = Instance(submitter);
+            var submission = new cf_form_submissions
+            {
+                cf_user_snapshot = Snapshot(submitter), cf_bp_main_instances = worker.cf_bp_main_instances, action = "Submit", comment = "via api", status = 1, form_id = 7,
+                date_created = DateTime.UtcNow, unique_id = Guid.NewGuid()
+            };
+            var db = app.GetPersistenceContext();
+            db.cf_bp_worker_instance_history.Add(new cf_bp_worker_instance_history
+            {
+                cf_bp_worker_instances = worker, cf_bp_steps = worker.cf_bp_steps, submission = submission, team = Team("crew", Tuple.Create(submitter, TeamAdminRights.None)),
+                start_date = DateTime.UtcNow, finish_date = DateTime.UtcNow, task_first_assigned_date = DateTime.UtcNow
+            });
+            app.UserRepository.AddTimeZoneBySID(submitter.sid, "UTC");
+            db.SaveChanges();
+            SignIn(submitter);
+
+            var config = new System.Web.Http.HttpConfiguration();
+            E_Forms.MvcApplication.RegisterWebApi(config);
+            config.EnsureInitialized();
+            using (var client = new System.Net.Http.HttpClient(new System.Web.Http.HttpServer(config)))
+            {
+                var response = await client.GetAsync("http://localhost/webapi/v2/submission/" + submission.submission_id);
+                string body = await response.Content.ReadAsStringAsync();
+                Assert.True(response.IsSuccessStatusCode, body);
+                Assert.Contains("\"id\":" + submission.submission_id, body);
+                Assert.Contains("\"comment\":\"via api\"", body);
+                Assert.Contains("\"instance\":{\"id\":" + worker.cf_bp_main_instances.bp_instance_id, body);
+                Assert.Contains("\"title\":\"order " + tag + "\"", body);
+            }
+        }
+
+        [Fact]
         public void UnknownSubmissionAndAnotherTeamsSubmissionAreRefused()
         {
             var submitter = User("submitter", "user", "u");
