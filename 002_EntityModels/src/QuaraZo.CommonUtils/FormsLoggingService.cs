@@ -63,9 +63,9 @@ namespace QuaraZo.CommonUtils
         /// <summary>
         /// Logs an error as information (it was handled, e.g. retried).
         /// </summary>
-        public void HandleInfoError(IEntityContext context, Exception ex)
+        public void HandleInfoError(IEntityContext context, Exception ex, params object[] details)
         {
-            Write(LogLevel.INFORMATION, EventLogEntryType.Information, Describe(ex, null), ex.Message);
+            Write(LogLevel.INFORMATION, EventLogEntryType.Information, Describe(ex, details), ex.Message);
         }
 
         /// <summary>
@@ -223,7 +223,7 @@ namespace QuaraZo.CommonUtils
                 }
                 foreach (DictionaryEntry entry in exception.Data)
                 {
-                    if (!(entry.Key is string && ((string)entry.Key == LogKey.ErrorCode || (string)entry.Key == LogKey.BpId || (string)entry.Key == LogKey.InstanceId || (string)entry.Key == LogKey.ToLog)))
+                    if (!(lfException != null && entry.Key is string && ((string)entry.Key == LogKey.ErrorCode || (string)entry.Key == LogKey.BpId || (string)entry.Key == LogKey.InstanceId || (string)entry.Key == LogKey.ToLog)))
                     {
                         sb.AppendLine(entry.Key + ": " + entry.Value);
                     }

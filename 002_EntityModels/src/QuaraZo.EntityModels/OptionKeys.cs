@@ -92,6 +92,7 @@ namespace QuaraZo.EntityModels
         RedirectAllToSSL,
         ReferencedFileRetentionTotalLimit,
         RetainADSids,
+        RoutingThreads,
         SMTPClientMaxAttachmentSizePerMail,
         STR_DEFAULT_PUBLIC_ERROR,
         SameSiteCookie,

@@ -54,6 +54,7 @@ namespace QuaraZo.EntityModels.Repositories
         cf_templates GetTerminationNotificationTemplate();
         cf_templates GetSuspendNotificationTemplate();
         int GetProcessLoopThreshold();
+        int GetRoutingThreads();
         bool GetAsyncSessionStorageCache();
         string GetFormsServerTimeZone(string formsServDefTz);
         string GetFormsServerForEmail();

@@ -288,6 +288,15 @@ namespace Forms.Persistence.EntityFramework.Repositories
 
         public int GetProcessLoopThreshold() { return GetInt(OptionKeys.ProcessLoopThreshold, 0); }
 
+        /// <summary>
+        /// How many locks the routing engine spreads the process instances over (instances sharing a lock are routed one
+        /// at a time); at least one.
+        /// </summary>
+        public int GetRoutingThreads() { return Math.Max(1, GetInt(OptionKeys.RoutingThreads, DefaultRoutingThreads)); }
+
+        /// <summary>The routing engine's locks when none are set.</summary>
+        private const int DefaultRoutingThreads = 10;
+
         public bool GetAsyncSessionStorageCache() { return GetBool(OptionKeys.AsyncSessionStorageCache, false); }
 
         /// <summary>The server's time zone, or the one given when none is set.</summary>

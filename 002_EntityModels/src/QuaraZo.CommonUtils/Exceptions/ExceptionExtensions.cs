@@ -38,6 +38,20 @@ namespace QuaraZo.CommonUtils.Exceptions
             return exception;
         }
 
+        /// <summary>Records the process instance the error happened in (logged with it; a forms exception reads it back).</summary>
+        public static T SetInstanceId<T>(this T exception, int instanceId) where T : Exception
+        {
+            exception.Data[LogKey.InstanceId] = instanceId;
+            return exception;
+        }
+
+        /// <summary>Records the business process the error happened in (logged with it; a forms exception reads it back).</summary>
+        public static T SetBpId<T>(this T exception, int bpId) where T : Exception
+        {
+            exception.Data[LogKey.BpId] = bpId;
+            return exception;
+        }
+
         /// <summary>
         /// The HTTP status code set with <see cref="SetHttpStatusCode{T}"/>, or null.
         /// </summary>
