@@ -11,15 +11,11 @@ namespace QuaraZo.Routing
     [DataContract(Namespace = "")]
     [KnownType(typeof(StartEvent)), KnownType(typeof(IntermediateCatchEvent)), KnownType(typeof(BoundaryEvent)), KnownType(typeof(IntermediateThrowEvent))]
     [KnownType(typeof(EndEvent)), KnownType(typeof(UserTask)), KnownType(typeof(ServiceTask)), KnownType(typeof(Gateway))]
-    public abstract class FlowObject
+    public abstract class FlowObject : RoutingObject
     {
         /// <summary>The step's id (cf_bp_steps.step_id).</summary>
         [DataMember(Name = "stepId", EmitDefaultValue = false)]
         public int StepId { get; set; }
-
-        /// <summary>The step's name as the designer shows it.</summary>
-        [DataMember(Name = "name", EmitDefaultValue = false)]
-        public string Name { get; set; }
 
         /// <summary>The application context the step works in (not part of its definition).</summary>
         [IgnoreDataMember]
@@ -152,6 +148,18 @@ namespace QuaraZo.Routing
         /// <summary>The gateway type of processes designed before gateway accounts ("0": Braintree, else Authorize.Net).</summary>
         [DataMember(Name = "paymentAccount", EmitDefaultValue = false)]
         public string PaymentAccount { get; set; }
+
+        /// <summary>The text of the task's submit button (the action a submission of the task names).</summary>
+        [DataMember(Name = "submitBtn", EmitDefaultValue = false)]
+        public string SubmitButtonText { get; set; }
+
+        /// <summary>The text of the task's approve button.</summary>
+        [DataMember(Name = "approveBtn", EmitDefaultValue = false)]
+        public string ApproveButtonText { get; set; }
+
+        /// <summary>The text of the task's reject button.</summary>
+        [DataMember(Name = "rejectBtn", EmitDefaultValue = false)]
+        public string RejectButtonText { get; set; }
     }
 
     /// <summary>A task the engine does itself (mail, saving to the repository, a web request, a workflow).</summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using QuaraZo.BPObjs;
 using QuaraZo.EntityModels;
 using QuaraZo.Api.Models.ParameterOptions;
 
@@ -193,7 +192,7 @@ namespace QuaraZo.Api.DataContract
                         newField.form_id = FormId;
 
                         field.WriteDataToDb(newField, null);
-                        _DB.cf_fields.AddObject(newField);
+                        _DB.cf_fields.Add(newField);
 
                     });
 
@@ -269,7 +268,7 @@ namespace QuaraZo.Api.DataContract
 
                 fields.ForEach(oldField =>
                 {
-                    _DB.DeleteObject(oldField);
+                    _DB.cf_fields.Remove(oldField);
                 });
 
                 _DB.SaveChanges();

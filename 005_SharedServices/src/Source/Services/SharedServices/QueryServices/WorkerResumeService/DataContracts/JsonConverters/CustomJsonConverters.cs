@@ -10,10 +10,11 @@ using Newtonsoft.Json;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.EntityModels.QueryObjects;
 using Forms.Persistence.EntityFramework.Repositories;
+using TeamSetting = QuaraZo.EntityModels.TeamSettings;
 
 namespace QuaraZo.SharedServices.QueryServices
 {
-    public class WorkerResumeServices : ApiQueryServices
+    public partial class WorkerResumeServices : ApiQueryServices
     {
         #region Fields
 

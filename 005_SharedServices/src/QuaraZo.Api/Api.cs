@@ -677,7 +677,7 @@ namespace QuaraZo.Api.InternalObject
 namespace QuaraZo.Api.DataContract
 {
     [DataContract(Namespace = "")]
-    public class BaseModel
+    public partial class BaseModel
     {
         public FormsEntities _DB { get; set;}
         public IEntityContext _AppContext { get; set; }
@@ -694,7 +694,7 @@ namespace QuaraZo.Api.DataContract
     }
 
     [DataContract(Name = "BPData", Namespace = "")]
-    public class BPData : BaseModel
+    public partial class BPData : BaseModel
     {
         public const string SubmissionDataKey_Initiator = "Initiator";
         public const string SubmissionDataKey_Action = "Action";
@@ -767,15 +767,5 @@ namespace QuaraZo.Api.DataContract
                 return XMLGenerator.GetLatestDataBySubmission(this.MainInstanceId, this.ProcessId, 0, this.SubmissionId, this.Initiator, false).ToXmlDocument();
             }
         }
-    }
-}
-
-namespace QuaraZo.Api.DataContract
-{ 
-    [CollectionDataContract(Name = "Processes", ItemName = "Process", Namespace = "")]
-    [KnownType(typeof(Field))]
-    public class ProcessList : BaseModelList<Process>
-    {
-
     }
 }

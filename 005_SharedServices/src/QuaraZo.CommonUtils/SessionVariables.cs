@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web;
+using System.Web.Caching;
+
+namespace QuaraZo.CommonUtils
+{
+    /// <summary>
+    /// What a web session keeps between requests for a page (or user) id: the attachments the pages listed, which the
+    /// user may then download by the id the list gave them.
+    /// </summary>
+    public class SessionVariables
+    {
+        public ImportedAttachment Attachments { get; private set; }
+
+        private SessionVariables(string uqId)
+        {
+            Attachments = new ImportedAttachment(uqId);
+        }
+
+        /// <summary>The session variables of <paramref name="uqId"/> in the current web session.</summary>
+        public static SessionVariables Get(string uqId, ObnevioIdentity identity)
+        {
+            return new SessionVariables(uqId ?? identity?.SID);
+        }
+
+        /// <summary>The attachments listed in the session ("ImportedAttachments"): the attachment id (text) by the id the list gave it.</summary>
+        public class ImportedAttachment
+        {
+            private readonly string _Name;
+
+            public ImportedAttachment(string uqId)
+            {
+                _Name = "ImportedAttachments" + uqId;
+            }
+
+            /// <summary>
+            /// Lists the attachment <paramref name="value"/>; the id it is downloaded by (the same one when it was listed
+            /// before). Kept in the web session, or for a request without one (Web API), in the application cache for 20 minutes.
+            /// </summary>
+            public int AddAttach(string value)
+            {
+                var session = HttpContext.Current.Session;
+                lock (session?.SyncRoot ?? HttpRuntime.Cache)
+                {
+                    var attach = (session != null ? session[_Name] : HttpRuntime.Cache[_Name]) as Dictionary<long, string> ?? new Dictionary<long, string>();
+                    var listed = attach.Where(a => a.Value == value).Select(a => (long?)a.Key).FirstOrDefault();
+                    long id = listed ?? (attach.Count == 0 ? 1 : attach.Keys.Max() + 1);
+                    attach[id] = value;
+                    if (session != null)
+                    {
+                        session[_Name] = attach;
+                    }
+                    else
+                    {
+                        HttpRuntime.Cache.Insert(_Name, attach, null, Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes(20));
+                    }
+                    return (int)id;
+                }
+            }
+        }
+    }
+}
