@@ -23,6 +23,7 @@ namespace QuaraZo.Routing
         {
             yield return AttachmentMigration.Current;
             yield return LFDSParticipantSyncer.Current;
+            yield return DataRetentionService.Current;
         }
 
         public static int Main(string[] args)
@@ -46,6 +47,9 @@ namespace QuaraZo.Routing
                 }
             }
 
+            EmailScheduledReportGenerator.StartEmailScheduledReportGenerator();
+            EmailScheduledReportTrigger.StartEmailScheduledReportTrigger();
+
             var hosts = new List<ServiceHost>();
             foreach (Type service in WcfServices)
             {
@@ -65,6 +69,8 @@ namespace QuaraZo.Routing
             stop.WaitOne();
 
             hosts.ForEach(host => host.Close());
+            EmailScheduledReportTrigger.StopEmailScheduledReportTrigger();
+            EmailScheduledReportGenerator.StopEmailScheduledReportGenerator();
             started.Reverse();
             foreach (ISelfManagedService job in started)
             {
