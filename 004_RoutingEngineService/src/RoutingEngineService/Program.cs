@@ -24,6 +24,7 @@ namespace QuaraZo.Routing
             yield return AttachmentMigration.Current;
             yield return LFDSParticipantSyncer.Current;
             yield return DataRetentionService.Current;
+            yield return EmailApproval.Current;
         }
 
         public static int Main(string[] args)

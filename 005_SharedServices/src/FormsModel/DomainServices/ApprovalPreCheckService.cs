@@ -1,0 +1,128 @@
+using System;
+using System.Linq;
+using Forms.Persistence.EntityFramework.Repositories;
+using FormsModel.SharedContracts;
+using FormsResource.Properties;
+using Newtonsoft.Json;
+using QuaraZo.CommonUtils;
+using QuaraZo.CommonUtils.Exceptions;
+using QuaraZo.DataObjects;
+using QuaraZo.EntityModels;
+using QuaraZo.Routing;
+
+namespace FormsModel.DomainServices
+{
+    /// <summary>
+    /// Checks an answer given to a task outside its form (a reply to the task's approval e-mail) and completes the task
+    /// with it: the answer's action is one of the task's buttons, the one who answers may act on the task, and the task
+    /// was not answered so already; the task is then submitted to the routing engine with that action and comment.
+    /// </summary>
+    public class ApprovalPreCheckService
+    {
+        private readonly IEntityContext _AppContext;
+        private readonly EmailApprovalItem _EmailApprovalItem;
+
+        public ApprovalPreCheckService(IEntityContext appContext, EmailApprovalItem emailApprovalItem)
+        {
+            _AppContext = appContext;
+            _EmailApprovalItem = emailApprovalItem;
+        }
+
+        /// <summary>
+        /// Completes the task the approval e-mail answers, as its sender (one of the task's approvers, found by the e-mail
+        /// address), with the action the reply's first line names (the text of one of the task's approve, reject or submit
+        /// buttons, in any case) and its comment. The answer is recorded (email_approval_to_resume) and the task submitted
+        /// to the routing engine, which is waited for when <paramref name="sync"/>. Throws why the answer is refused.
+        /// </summary>
+        public void CompleteEmailApproval(string ipAddress, bool sync)
+        {
+            EmailApprovalItem item = _EmailApprovalItem;
+            cf_user_snapshot sender = new UserRepository(_AppContext).GetNormalUserByEmailAndResumeId(item.SubmitterEmail, item.ResumeId);
+            if (sender == null || !sender.user_id.HasValue)
+            {
+                throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.NO_USER_CLAIM_RIGHT_ON_TASK_TEAM);
+            }
+            int userId = sender.user_id.Value;
+
+            LFFormsException refusal;
+            cf_bp_worker_instnc_to_resume task = new WorkerInstanceToResumeRepository(_AppContext).GetandVerifyWorkerInstanceToResume(item.ResumeId, userId, out refusal);
+            if (refusal != null)
+            {
+                throw refusal;
+            }
+
+            var approvals = new EmailApprovalRepository(_AppContext);
+            email_approval_to_resume answered = approvals.Find(item.ResumeId);
+            if (answered != null && answered.action_name != null)
+            {
+                throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.E_LFRL_STEP_ALREADY_COMPLETED);
+            }
+
+            string action = GetTaskAction(task, item.Action);
+            if (action == null)
+            {
+                throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.DIRECT_APPROVAL_INVALID_ACTION);
+            }
+
+            approvals.UpdateAction(item.ResumeId, userId, action);
+            _AppContext.Commit();
+
+            var request = new RoutingRequestParameters
+            {
+                ProcessWorkerInstanceId = task.worker_instance_id,
+                MainProcessInstanceId = task.cf_bp_worker_instances.bp_instance_id,
+                CurrentStepId = task.step_id,
+                LastSubmissionId = task.last_submission_id ?? 0,
+                CurrentLogonUser = userId,
+                ActionComment = item.Comment,
+                ProcessDataSet = new SubmissionDataSet
+                {
+                    HeaderData = new SubmissionHeaderData
+                    {
+                        UserId = userId,
+                        Action = action,
+                        Comment = item.Comment,
+                        IpAddress = ipAddress,
+                        PrevSubmissionId = task.last_submission_id ?? 0,
+                        SubmissionUniqueId = Guid.NewGuid().ToString(),
+                        CreationDate = DateTime.UtcNow
+                    },
+                    AttributeDataSet = new SubmissionAttributeData[0]
+                }
+            };
+            ((IRoutingEngineServiceProxy)new RoutingEngineServiceProxy()).TriggerRouting(request, sync, 0);
+        }
+
+        /// <summary>The button of the task's step whose text the answer names (in any case, spaces around ignored), or null.</summary>
+        private string GetTaskAction(cf_bp_worker_instnc_to_resume task, string answer)
+        {
+            cf_bp_steps step = task.cf_bp_worker_instances?.cf_bp_steps
+                ?? _AppContext.GetPersistenceContext().cf_bp_steps.FirstOrDefault(s => s.step_id == task.step_id);
+            if (step == null || string.IsNullOrWhiteSpace(answer))
+            {
+                return null;
+            }
+            UserTask userTask = JsonConvert.DeserializeObject<UserTask>(step.definition_json);
+            return new[] { userTask.ApproveButtonText, userTask.RejectButtonText, userTask.SubmitButtonText }
+                .FirstOrDefault(text => !string.IsNullOrEmpty(text) && string.Equals(text.Trim(), answer.Trim(), StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// Tells the sender of an approval e-mail that the answer could not be carried out, and why: a mail from the
+        /// approval notification address (the approval mailbox when there is none), through the server's mail settings.
+        /// </summary>
+        public void EmailErrorBack(string submitterEmail, string approvalEmailAddress, string notificationEmailAddress, Exception ex)
+        {
+            if (string.IsNullOrEmpty(submitterEmail))
+            {
+                return;
+            }
+            EmailMessage message = EmailParam.GetEmailMessage(cf_settings.GetSettingsConfig(_AppContext).setting);
+            message.EmailSender = string.IsNullOrEmpty(notificationEmailAddress) ? approvalEmailAddress : notificationEmailAddress;
+            message.EmailRecipients = new[] { submitterEmail };
+            message.EmailTitle = Resources.STR_DIRECT_APPROVAL_HEADER_ERROR;
+            message.EmailContent = Resources.ERR_DIRECT_APPROVAL_GENERAL_ERROR + Environment.NewLine + ex.Message;
+            EmailDeliverFactory.Current.DeliverEmailAsync(_AppContext, message);
+        }
+    }
+}
