@@ -33,7 +33,7 @@ namespace Tests
             Assert.Equal(new[] { 2, 1, 1 }, new[] { report.Total, report.Added, report.Updated });
             using (var context = new TestAppContext())
             {
-                var users = context.GetPersistenceContext().cf_users.Where(u => u.lfds_sid != null).OrderBy(u => u.sid).ToList();
+                var users = context.GetPersistenceContext().cf_users.Where(u => u.lfds_sid.StartsWith("S-LFDS-")).OrderBy(u => u.sid).ToList();
                 Assert.Equal(new[] { "ann", "bob" }, users.Select(u => u.username));
                 Assert.Equal("bob.new@example.test", users[1].email);
                 Assert.True(users.All(u => u.IsParticipantUser() && u.is_activated == 1));
