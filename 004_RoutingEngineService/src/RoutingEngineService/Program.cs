@@ -25,6 +25,7 @@ namespace QuaraZo.Routing
             yield return LFDSParticipantSyncer.Current;
             yield return DataRetentionService.Current;
             yield return EmailApproval.Current;
+            yield return AutoTriggerSyncer.Current;
         }
 
         public static int Main(string[] args)
