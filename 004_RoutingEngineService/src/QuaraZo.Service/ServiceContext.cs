@@ -31,6 +31,12 @@ namespace QuaraZo.Service
             get { return _Current ?? (_Current = new ServiceContext()); }
         }
 
+        /// <summary>Ends the context's work (the background routing it served): it is disposed with what it holds.</summary>
+        public void Detach()
+        {
+            Dispose();
+        }
+
         /// <summary>
         /// Reloads the entities this context holds from the database, whose values win (after work done through other
         /// contexts, as the data maintenance's purges are).

@@ -107,7 +107,7 @@ namespace QuaraZo.Routing
         /// <param name="paymentParams">used to verify the selling item should be sold, which should be stored to the WI.</param>
         /// <param name="action">The action that the coming routing will take.</param>
         public void RunProcess(int currentStepId, int processWorkerInstanceId, int boundaryEventStepId, SubmissionDataSet inputData, int mainProcessInstanceId, int lastSubmissionId,
-            bool autoRetrying, PaymentParams paymentParams, RoutingContinuationEvent continuationEvent = null, ActionType action = ActionType.Normal, string comment = null)
+            bool autoRetrying, PaymentParams paymentParams = null, RoutingContinuationEvent continuationEvent = null, ActionType action = ActionType.Normal, string comment = null)
         {
             lock (GetLock(mainProcessInstanceId))
             {
