@@ -28,5 +28,11 @@ namespace QuaraZo.CommonUtils
             var attribute = field == null ? null : (DescriptionAttribute)Attribute.GetCustomAttribute(field, typeof(DescriptionAttribute));
             return attribute?.Description ?? value.ToString();
         }
+
+        /// <summary>The text of the value's Description attribute (the value's name when it has none), as the value is written in filters and definitions.</summary>
+        public static string GetDescriptionFromEnumValue(this Enum value)
+        {
+            return GetDisplayStringForSorting(value);
+        }
     }
 }
