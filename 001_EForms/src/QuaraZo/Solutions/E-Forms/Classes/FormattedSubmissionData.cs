@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Web;
 using QuaraZo.DataObjects;
-using QuaraZo.Persistence.EntityFramework;
 
 namespace E_Forms.Classes
 {
