@@ -1,16 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using E_Forms.Login;
 using System.Data.Entity.Infrastructure;
 using System.Web;
 using System.Dynamic;
 using QuaraZo.EntityModels;
 using QuaraZo.CommonUtils.Exceptions;
 using FormsResource.Properties;
-using WebCommonCtrlOverrides;
 using System.Net;
-using E_Forms.Infrastructure.Utils;
 
 namespace E_Forms.Infrastructure.Security
 {
