@@ -3,7 +3,6 @@ using System.Linq;
 using QuaraZo.EntityModels;
 using System.Web;
 using QuaraZo.EntityModels.Repositories;
-using QuaraZo.Persistence.EntityFramework.Repositories;
 using E_Forms.Infrastructure;
 
 namespace E_Forms
@@ -14,9 +13,9 @@ namespace E_Forms
 
         protected SecurityContext()
         {
-            if (HttpContext.Current.User.Identity is Infrastructure.Security.ObnevioIdentity)
+            if (HttpContext.Current.User.Identity is QuaraZo.CommonUtils.ObnevioIdentity)
             {
-                CurrentTenant = ((Infrastructure.Security.ObnevioIdentity)HttpContext.Current.User.Identity).TenantId;
+                CurrentTenant = ((QuaraZo.CommonUtils.ObnevioIdentity)HttpContext.Current.User.Identity).TenantId;
             }
         }
 
