@@ -108,7 +108,7 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_bp_steps>().HasRequired(x => x.cf_bp_processes).WithMany().HasForeignKey(x => x.process_id);
             modelBuilder.Entity<cf_bp_worker_instance_history>().HasOptional(x => x.cf_bp_steps).WithMany().HasForeignKey(x => x.step_id);
             modelBuilder.Entity<cf_bp_worker_instance_history>().HasRequired(x => x.cf_bp_worker_instances).WithMany(t => t.cf_bp_worker_instance_history).HasForeignKey(x => x.instance_id);
-            modelBuilder.Entity<cf_bp_worker_instance_history>().HasOptional(x => x.submission).WithMany().HasForeignKey(x => x.submission_id);
+            modelBuilder.Entity<cf_bp_worker_instance_history>().HasOptional(x => x.submission).WithMany(t => t.worker_instance_history).HasForeignKey(x => x.submission_id);
             modelBuilder.Entity<cf_bp_worker_instance_history>().HasRequired(x => x.team).WithMany().HasForeignKey(x => x.team_id);
             modelBuilder.Entity<cf_bp_worker_instances>().HasRequired(x => x.cf_bp_main_instances).WithMany(t => t.cf_bp_worker_instances).HasForeignKey(x => x.bp_instance_id);
             modelBuilder.Entity<cf_bp_worker_instances>().HasRequired(x => x.cf_bp_steps).WithMany().HasForeignKey(x => x.current_step_id);
@@ -116,11 +116,13 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_bp_worker_instnc_to_resume>().HasOptional(x => x.cf_submissions).WithMany(t => t.cf_bp_worker_instnc_to_resume).HasForeignKey(x => x.last_submission_id);
             modelBuilder.Entity<cf_bp_worker_instnc_to_resume>().HasOptional(x => x.task_owner_snapshot).WithMany().HasForeignKey(x => x.owner_snapshot_id);
             modelBuilder.Entity<cf_bp_worker_instnc_to_resume>().HasOptional(x => x.team).WithMany().HasForeignKey(x => x.team_id);
+            modelBuilder.Entity<cf_bp_worker_instnc_to_resume_archive>().HasOptional(x => x.team).WithMany().HasForeignKey(x => x.team_id);
             modelBuilder.Entity<cf_business_processes>().HasOptional(x => x.cf_volumes).WithMany(t => t.cf_business_processes).HasForeignKey(x => x.volume_id);
             modelBuilder.Entity<cf_field_column_mapping>().HasRequired(x => x.cf_fields).WithMany(t => t.cf_field_column_mapping).HasForeignKey(x => x.field_id);
             modelBuilder.Entity<cf_field_column_mapping>().HasRequired(x => x.cf_lookup_rules).WithMany(t => t.cf_field_column_mapping).HasForeignKey(x => x.lookup_rule_id);
             modelBuilder.Entity<cf_fields>().HasOptional(x => x.cf_bp_dataset).WithMany(t => t.cf_fields).HasForeignKey(x => x.attribute_id);
             modelBuilder.Entity<cf_fields>().HasRequired(x => x.cf_forms).WithMany(t => t.cf_fields).HasForeignKey(x => x.form_id);
+            modelBuilder.Entity<cf_data_submissions>().HasRequired(x => x.cf_bp_steps).WithMany().HasForeignKey(x => x.step_id);
             modelBuilder.Entity<cf_form_submissions>().HasOptional(x => x.cf_bp_step_form_mapping).WithMany().HasForeignKey(x => x.step_id);
             modelBuilder.Entity<cf_lookup_tokens>().HasRequired(x => x.cf_lookup_rules).WithMany(t => t.cf_lookup_tokens).HasForeignKey(x => x.lookup_rule_id);
             modelBuilder.Entity<cf_rules>().HasRequired(x => x.cf_forms).WithMany(t => t.cf_rules).HasForeignKey(x => x.form_id);
@@ -222,6 +224,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_v_user_performance> cf_v_user_performance { get; set; }
         public virtual DbSet<cf_view_profile_by_bp> cf_view_profile_by_bp { get; set; }
         public virtual DbSet<cf_view_security> cf_view_security { get; set; }
+        public virtual DbSet<cf_volume_migration> cf_volume_migration { get; set; }
         public virtual DbSet<cf_volumes> cf_volumes { get; set; }
         public virtual DbSet<dashboard> dashboard { get; set; }
         public virtual DbSet<dashboard_favorite> dashboard_favorite { get; set; }
@@ -229,6 +232,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<dataset_typed_formula> dataset_typed_formula { get; set; }
         public virtual DbSet<draft_lockout_data> draft_lockout_data { get; set; }
         public virtual DbSet<email_approval_to_resume> email_approval_to_resume { get; set; }
+        public virtual DbSet<email_report_timer> email_report_timer { get; set; }
         public virtual DbSet<entity> entity { get; set; }
         public virtual DbSet<field_typed_formula> field_typed_formula { get; set; }
         public virtual DbSet<file_table> file_table { get; set; }

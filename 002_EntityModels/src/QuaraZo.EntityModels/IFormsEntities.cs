@@ -93,6 +93,7 @@ namespace QuaraZo.EntityModels
         DbSet<cf_v_user_performance> cf_v_user_performance { get; set; }
         DbSet<cf_view_profile_by_bp> cf_view_profile_by_bp { get; set; }
         DbSet<cf_view_security> cf_view_security { get; set; }
+        DbSet<cf_volume_migration> cf_volume_migration { get; set; }
         DbSet<cf_volumes> cf_volumes { get; set; }
         DbSet<dashboard> dashboard { get; set; }
         DbSet<dashboard_favorite> dashboard_favorite { get; set; }
@@ -100,6 +101,7 @@ namespace QuaraZo.EntityModels
         DbSet<dataset_typed_formula> dataset_typed_formula { get; set; }
         DbSet<draft_lockout_data> draft_lockout_data { get; set; }
         DbSet<email_approval_to_resume> email_approval_to_resume { get; set; }
+        DbSet<email_report_timer> email_report_timer { get; set; }
         DbSet<entity> entity { get; set; }
         DbSet<field_typed_formula> field_typed_formula { get; set; }
         DbSet<file_table> file_table { get; set; }
