@@ -267,5 +267,6 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<v_dashboard> v_dashboard { get; set; }
         public virtual DbSet<v_total_cycle_by_milestone> v_total_cycle_by_milestone { get; set; }
         public virtual DbSet<wfcallback_recovery> wfcallback_recovery { get; set; }
+        public virtual DbSet<workflow_server> workflow_server { get; set; }
     }
 }

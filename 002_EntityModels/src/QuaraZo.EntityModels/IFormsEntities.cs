@@ -136,5 +136,6 @@ namespace QuaraZo.EntityModels
         DbSet<v_dashboard> v_dashboard { get; set; }
         DbSet<v_total_cycle_by_milestone> v_total_cycle_by_milestone { get; set; }
         DbSet<wfcallback_recovery> wfcallback_recovery { get; set; }
+        DbSet<workflow_server> workflow_server { get; set; }
     }
 }
