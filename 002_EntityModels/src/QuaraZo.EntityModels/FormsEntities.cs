@@ -118,6 +118,7 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_bp_worker_instnc_to_resume>().HasOptional(x => x.team).WithMany().HasForeignKey(x => x.team_id);
             modelBuilder.Entity<cf_bp_worker_instnc_to_resume_archive>().HasOptional(x => x.team).WithMany().HasForeignKey(x => x.team_id);
             modelBuilder.Entity<cf_business_processes>().HasOptional(x => x.cf_volumes).WithMany(t => t.cf_business_processes).HasForeignKey(x => x.volume_id);
+            modelBuilder.Entity<cf_external_dbtables>().HasRequired(x => x.cf_external_databases).WithMany().HasForeignKey(x => x.database_id);
             modelBuilder.Entity<cf_field_column_mapping>().HasRequired(x => x.cf_fields).WithMany(t => t.cf_field_column_mapping).HasForeignKey(x => x.field_id);
             modelBuilder.Entity<cf_field_column_mapping>().HasRequired(x => x.cf_lookup_rules).WithMany(t => t.cf_field_column_mapping).HasForeignKey(x => x.lookup_rule_id);
             modelBuilder.Entity<cf_fields>().HasOptional(x => x.cf_bp_dataset).WithMany(t => t.cf_fields).HasForeignKey(x => x.attribute_id);
@@ -185,6 +186,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_bp_worker_instnc_to_resume> cf_bp_worker_instnc_to_resume { get; set; }
         public virtual DbSet<cf_bp_worker_instnc_to_resume_archive> cf_bp_worker_instnc_to_resume_archive { get; set; }
         public virtual DbSet<cf_business_processes> cf_business_processes { get; set; }
+        public virtual DbSet<cf_external_databases> cf_external_databases { get; set; }
         public virtual DbSet<cf_external_datasources> cf_external_datasources { get; set; }
         public virtual DbSet<cf_field_column_mapping> cf_field_column_mapping { get; set; }
         public virtual DbSet<cf_fields> cf_fields { get; set; }
