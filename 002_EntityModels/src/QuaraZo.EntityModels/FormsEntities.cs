@@ -94,6 +94,7 @@ namespace QuaraZo.EntityModels
             modelBuilder.Conventions.Remove<PluralizingTableNameConvention>();
             modelBuilder.Conventions.Remove<OneToManyCascadeDeleteConvention>();
             // Navigations over the foreign keys the code sets.
+            modelBuilder.Entity<cf_bp_collection_attributes>().HasRequired(x => x.cf_bp_dataset_collections).WithMany().HasForeignKey(x => x.collection_id);
             modelBuilder.Entity<cf_bp_data>().HasRequired(x => x.cf_bp_dataset).WithMany(t => t.cf_bp_data).HasForeignKey(x => x.attribute_id);
             modelBuilder.Entity<cf_bp_data>().HasRequired(x => x.cf_submissions).WithMany(t => t.cf_bp_data).HasForeignKey(x => x.submission_id);
             modelBuilder.Entity<cf_bp_instance_approvers>().HasOptional(x => x.cf_user_snapshot).WithMany().HasForeignKey(x => x.user_snapshot_id);
