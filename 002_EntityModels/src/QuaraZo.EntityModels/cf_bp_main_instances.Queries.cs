@@ -4,6 +4,14 @@ namespace QuaraZo.EntityModels
 {
     public partial class cf_bp_main_instances
     {
+        /// <summary>Adds this new process instance to the context, started now (saved with the context's next commit).</summary>
+        public void Create(IEntityContext appContext)
+        {
+            start_date = System.DateTime.UtcNow;
+            lastacted_date = start_date;
+            appContext.GetPersistenceContext().cf_bp_main_instances.Add(this);
+        }
+
         /// <summary>The instance's newest submission, or null when it has none.</summary>
         public cf_submissions GetLastSubmission()
         {

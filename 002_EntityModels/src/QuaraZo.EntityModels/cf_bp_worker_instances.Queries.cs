@@ -4,6 +4,35 @@ namespace QuaraZo.EntityModels
 {
     public partial class cf_bp_worker_instances
     {
+        /// <summary>Adds this worker instance to the context (saved with the context's next commit).</summary>
+        public void Add(IEntityContext appContext)
+        {
+            appContext.GetPersistenceContext().cf_bp_worker_instances.Add(this);
+        }
+
+        /// <summary>
+        /// Sets the new worker instance at the start of the process version <paramref name="processId"/>: its first step
+        /// (the one marked first and not deleted). Throws when the process has none.
+        /// </summary>
+        public void Create(IEntityContext appContext, int processId)
+        {
+            cf_bp_steps firstStep = appContext.GetPersistenceContext().cf_bp_steps.FirstOrDefault(s => s.process_id == processId && s.is_firststep == 1 && s.is_deleted == 0);
+            if (firstStep == null)
+            {
+                throw QuaraZo.CommonUtils.Exceptions.LFFormsExceptionFactory.Current.NewExceptionToLog(QuaraZo.CommonUtils.Exceptions.FormsErrorCode.STEPNOTEXIST_MSGID);
+            }
+            current_process_id = processId;
+            cf_bp_steps = firstStep;
+            current_step_id = firstStep.step_id;
+            update_date = System.DateTime.UtcNow;
+        }
+
+        /// <summary>The step the worker instance is at (read by its id), or null.</summary>
+        public cf_bp_steps GetSteps(IEntityContext appContext)
+        {
+            return appContext.GetPersistenceContext().cf_bp_steps.FirstOrDefault(s => s.step_id == current_step_id);
+        }
+
         /// <summary>The worker instance with the given id, or null.</summary>
         public static cf_bp_worker_instances GetProcessWorkerInstanceById(IEntityContext appContext, int instanceId)
         {

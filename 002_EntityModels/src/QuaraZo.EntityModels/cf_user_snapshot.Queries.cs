@@ -4,6 +4,12 @@ namespace QuaraZo.EntityModels
 {
     public partial class cf_user_snapshot
     {
+        /// <summary>Adds this snapshot to the context (saved with the context's next commit).</summary>
+        public void Add(IEntityContext appContext)
+        {
+            appContext.GetPersistenceContext().cf_user_snapshot.Add(this);
+        }
+
         /// <summary>The name to show: the display name, or the user name where there is none.</summary>
         public string GetDisplayName()
         {
