@@ -14,6 +14,9 @@ namespace QuaraZo.SharedServices.QueryServices
         public int TenantId { get; set; }
         public IEntityContext AppContext { get; set; }
 
+        /// <summary>The user's account name (cf_users.username).</summary>
+        public string FullUserName { get; set; }
+
         private TimeZoneInfo _TimeZone;
         private string _DisplayName;
 
