@@ -106,6 +106,12 @@ namespace Obnevio.RepositoryAccess
             IsLoggedOut = true;
         }
 
+        /// <summary>Ends the session (the same as <see cref="LogOut"/>).</summary>
+        public void Close()
+        {
+            LogOut();
+        }
+
         public void Dispose()
         {
             LogOut();

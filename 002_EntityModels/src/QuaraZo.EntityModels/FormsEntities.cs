@@ -241,6 +241,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<file_table> file_table { get; set; }
         public virtual DbSet<formula> formula { get; set; }
         public virtual DbSet<global_lfrepo_profiles> global_lfrepo_profiles { get; set; }
+        public virtual DbSet<global_lfrepo_profile_security> global_lfrepo_profile_security { get; set; }
         public virtual DbSet<landing> landing { get; set; }
         public virtual DbSet<list> list { get; set; }
         public virtual DbSet<list_option> list_option { get; set; }

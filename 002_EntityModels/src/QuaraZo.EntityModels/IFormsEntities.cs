@@ -108,6 +108,7 @@ namespace QuaraZo.EntityModels
         DbSet<file_table> file_table { get; set; }
         DbSet<formula> formula { get; set; }
         DbSet<global_lfrepo_profiles> global_lfrepo_profiles { get; set; }
+        DbSet<global_lfrepo_profile_security> global_lfrepo_profile_security { get; set; }
         DbSet<landing> landing { get; set; }
         DbSet<list> list { get; set; }
         DbSet<list_option> list_option { get; set; }

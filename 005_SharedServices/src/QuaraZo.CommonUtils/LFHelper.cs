@@ -1,3 +1,8 @@
+using System.Globalization;
+using Newtonsoft.Json;
+using System.Collections.Generic;
+using Obnevio.RepositoryAccess;
+using QuaraZo.CommonUtils.Exceptions;
 using WebCommonCtrls;
 
 namespace QuaraZo.CommonUtils
@@ -7,6 +12,8 @@ namespace QuaraZo.CommonUtils
     /// </summary>
     public class LFHelper
     {
+        public static LFHelper Current { get; } = new LFHelper();
+
         /// <summary>
         /// Replaces each item of <paramref name="items"/> equal to <paramref name="oldValue"/> (e.g. "self" in a list of
         /// user SIDs) by <paramref name="newValue"/>, in place.
@@ -14,6 +21,47 @@ namespace QuaraZo.CommonUtils
         public static void ReplaceInArray(string[] items, string oldValue, string newValue)
         {
             StringUtility.ReplaceInArray(items, oldValue, newValue);
+        }
+
+        /// <summary>
+        /// Signs in to the repository <paramref name="repository"/> on <paramref name="server"/> (over SSL when
+        /// <paramref name="ssl"/>) as the given user: what a repository profile names. With <paramref name="validateLicense"/>
+        /// the repository's licence for forms must be confirmed too, which no licence server here does: the session is
+        /// closed and the sign-in refused.
+        /// </summary>
+        /// <exception cref="RepositoryAccessException">The repository refused the sign-in or could not be reached.</exception>
+        public Session CreateSession(string server, string repository, string userName, string password, bool ssl, bool validateLicense = true)
+        {
+            Session session = Session.Create(new RepositoryRegistration(server, repository), userName, password, ssl);
+            if (validateLicense)
+            {
+                session.Close();
+                throw LFFormsExceptionFactory.Current.NewExceptionToLog(FormsErrorCode.FailToValidateRepositoryConnection);
+            }
+            return session;
+        }
+
+        /// <summary>
+        /// The translated name of a field or template for the current UI culture, read from its serialized properties
+        /// (a JSON object from culture name to name, e.g. {"en-US":"Invoice","fr":"Facture"}): the culture's own, else its
+        /// language's; null when the properties hold neither.
+        /// </summary>
+        public string DeserializeLangFromString(string serializedProperties)
+        {
+            if (string.IsNullOrWhiteSpace(serializedProperties))
+            {
+                return null;
+            }
+            var names = JsonConvert.DeserializeObject<Dictionary<string, string>>(serializedProperties);
+            string name;
+            for (var culture = CultureInfo.CurrentUICulture; !string.IsNullOrEmpty(culture.Name); culture = culture.Parent)
+            {
+                if (names != null && names.TryGetValue(culture.Name, out name))
+                {
+                    return name;
+                }
+            }
+            return null;
         }
     }
 }

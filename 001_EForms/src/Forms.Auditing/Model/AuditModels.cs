@@ -71,6 +71,11 @@ namespace Forms.Auditing.Model
     /// <summary>A repository profile's settings.</summary>
     public class AuditRepoProfileModel
     {
+        /// <summary>An empty model: the settings are not recorded (auditing is off).</summary>
+        public AuditRepoProfileModel()
+        {
+        }
+
         public AuditRepoProfileModel(int? profileId, string profileName, string server, string repository, string userName, bool? ssl)
             : this(profileId, profileName, server, repository, userName, ssl?.ToString())
         {

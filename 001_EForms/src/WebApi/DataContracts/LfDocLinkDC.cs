@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 using QuaraZo.Api.InternalObject;
 using Obnevio.RepositoryAccess;
 
-namespace E_Forms.WebApi.Version1.DataContracts {
+namespace QuaraZo.Api.DataContract.Repository {
     /// <summary>
     /// Base class for Document Links
     /// </summary>
@@ -44,7 +44,7 @@ namespace E_Forms.WebApi.Version1.DataContracts {
     /// Wrapper class of List for Document Link
     /// </summary>
     [CollectionDataContract(Name = "lfdocrels", ItemName = "lfdoclink", Namespace = "")]
-    public class LfDocLinkDCList : System.Collections.Generic.List<LfDocLinkDC> {
+    public partial class LfDocLinkDCList : System.Collections.Generic.List<LfDocLinkDC> {
         /// <summary>
         /// Gets all the data from the object model and sets the corresponding variables in this class.
         /// </summary>

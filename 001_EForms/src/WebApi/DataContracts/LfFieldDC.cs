@@ -8,7 +8,7 @@ using Obnevio.RepositoryAccess;
 using QuaraZo.CommonUtils;
 using FormsResource.Properties;
 
-namespace E_Forms.WebApi.Version1.DataContracts {
+namespace QuaraZo.Api.DataContract.Repository {
     /// <summary>
     /// Base class for Fields.
     /// </summary>
@@ -74,7 +74,7 @@ namespace E_Forms.WebApi.Version1.DataContracts {
     /// Wrapper class of List for Fields.
     /// </summary>
     [CollectionDataContract(Name = "lffields", ItemName = "lffield", Namespace = "")]
-    public class LfFieldDCList : List<LfFieldDC> {
+    public partial class LfFieldDCList : List<LfFieldDC> {
         /// <summary>
         /// Gets all the data from the object model and sets the corresponding variables in this class a wrapped in a list.
         /// </summary>

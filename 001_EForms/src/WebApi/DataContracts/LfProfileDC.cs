@@ -3,12 +3,12 @@ using System.Runtime.Serialization;
 
 using QuaraZo.Api.InternalObject;
 
-namespace E_Forms.WebApi.Version1.DataContracts {
+namespace QuaraZo.Api.DataContract.Repository {
     /// <summary>
     /// Base class for Obnevio Profiles
     /// </summary>
     [DataContract(Name = "lfprofile", Namespace = "")]
-    public class LfProfileDC {
+    public partial class LfProfileDC {
         /// <summary>
         /// The ID of the Obnevio Profile
         /// </summary>

@@ -4,9 +4,8 @@ using System.Runtime.Serialization;
 using QuaraZo.SharedServices.DataContracts;
 using QuaraZo.Api.InternalObject;
 
-using EDocForms = QuaraZo.SharedServices.Constants;
 
-namespace E_Forms.WebApi.Version1.DataContracts {
+namespace QuaraZo.Api.DataContract.Repository {
     /// <summary>
     /// Wrapper class for volumes, templates, document relations, and fields.
     /// </summary>

@@ -8,7 +8,7 @@ using QuaraZo.CommonUtils;
 using FormsResource.Properties;
 
 
-namespace E_Forms.WebApi.Version1.DataContracts {
+namespace QuaraZo.Api.DataContract.Repository {
     /// <summary>
     /// Base class for Templates.
     /// </summary>
@@ -93,7 +93,7 @@ namespace E_Forms.WebApi.Version1.DataContracts {
     /// Wrapper class of List for Templates.
     /// </summary>
     [CollectionDataContract(Name = "lftemplates", ItemName = "lftemplate", Namespace = "")]
-    public class LfTemplateDCList : List<LfTemplateDC> {
+    public partial class LfTemplateDCList : List<LfTemplateDC> {
         /// <summary>
         /// Gets all the data from the object model and sets the corresponding variables in this class a wrapped in a list.
         /// </summary>

@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 using QuaraZo.Api.InternalObject;
 using Obnevio.RepositoryAccess;
 
-namespace E_Forms.WebApi.Version1.DataContracts {
+namespace QuaraZo.Api.DataContract.Repository {
     /// <summary>
     /// Base class for Volumes.
     /// </summary>
@@ -37,7 +37,7 @@ namespace E_Forms.WebApi.Version1.DataContracts {
     /// Wrapper class of List for Volume.
     /// </summary>
     [CollectionDataContract(Name = "lfvolumes", ItemName = "lfvolume", Namespace = "")]
-    public class LfVolumeDCList : List<LfVolumeDC> {
+    public partial class LfVolumeDCList : List<LfVolumeDC> {
         /// <summary>
         /// Gets all the data from the object model and sets the corresponding variables in this class a wrapped in a list.
         /// </summary>

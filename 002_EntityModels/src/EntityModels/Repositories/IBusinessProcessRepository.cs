@@ -72,6 +72,7 @@ namespace QuaraZo.EntityModels.Repositories
         List<cf_v_user_group_in_role> GetAllNamedUsers(int tid);
         List<cf_business_processes> GetAllBPList();
         int CountOfFormsUsingDataSource(int bpId, HashSet<int> tableSpIdListInDataSource);
+        int CountOfStepsUsingGlobalProfile(int bpId, int profileId);
         cf_business_processes Create(string Name, string Description, cf_users CreatedBy, bool IsPublic, int tenantId=0);
         string GetNextValidName(string HintName, int tenantId);
         bool isValidNewName(int ID, string NewName);

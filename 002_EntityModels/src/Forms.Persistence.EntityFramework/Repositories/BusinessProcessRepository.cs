@@ -268,6 +268,12 @@ namespace Forms.Persistence.EntityFramework.Repositories
                 || f.cf_fields.Any(fd => fd.cf_field_column_mapping.Any(m => sources.Contains(m.cf_lookup_rules.cf_external_datasources.datasource_id))));
         }
 
+        /// <summary>How many (not deleted) steps of the business process sign in with the global repository profile.</summary>
+        public int CountOfStepsUsingGlobalProfile(int bpId, int profileId)
+        {
+            return Context.cf_bp_steps.Count(s => s.global_profile_id == profileId && s.is_deleted == 0 && s.cf_bp_processes.bp_id == bpId);
+        }
+
         /// <summary>A new business process (not published yet) of the tenant, made by the user.</summary>
         public cf_business_processes Create(string Name, string Description, cf_users CreatedBy, bool IsPublic, int tenantId = 0)
         {

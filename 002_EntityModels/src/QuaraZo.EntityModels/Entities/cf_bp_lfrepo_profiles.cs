@@ -14,9 +14,9 @@ namespace QuaraZo.EntityModels
         public string password { get; set; }
         public int process_id { get; set; }
         public string repository { get; set; }
-        public int scheduling_id { get; set; }
+        public int? scheduling_id { get; set; }
         public string server { get; set; }
-        public string ssl { get; set; }
+        public bool ssl { get; set; }
         public string username { get; set; }
     }
 }

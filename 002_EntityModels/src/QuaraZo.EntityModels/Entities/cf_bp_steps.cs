@@ -16,6 +16,10 @@ namespace QuaraZo.EntityModels
         public virtual cf_bp_step_form_mapping cf_bp_step_form_mapping { get; set; }
         public virtual cf_bp_processes cf_bp_subprocesses_called { get; set; }
         public string definition_json { get; set; }
+        /// <summary>The global repository profile a save-to-repository step signs in with (null: none, or a profile of the process).</summary>
+        public int? global_profile_id { get; set; }
+        [ForeignKey("global_profile_id")]
+        public virtual global_lfrepo_profiles global_lfrepo_profiles { get; set; }
         public int is_deleted { get; set; }
         public int? is_firststep { get; set; }
         public int is_inactive { get; set; }

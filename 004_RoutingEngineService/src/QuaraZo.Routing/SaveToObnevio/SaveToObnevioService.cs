@@ -35,7 +35,7 @@ namespace QuaraZo.Routing
             {
                 throw new InvalidOperationException(string.Format("The repository profile {0} does not exist.", STLRepositoryId));
             }
-            bool secure = string.Equals(profile.ssl, "true", StringComparison.OrdinalIgnoreCase) || profile.ssl == "1";
+            bool secure = profile.ssl;
             using (Session session = Session.Create(new RepositoryRegistration(profile.server, profile.repository), profile.username,
                 LFEncryptionProvider.Decrypt(profile.password), secure))
             using (FileStream content = File.OpenRead(filePath))

@@ -31,11 +31,12 @@ namespace QuaraZo.CommonUtils
     {
         TENANT,            // the tenant of the signed-in user; a business process must belong to it
         ParticipantTenant, // the built-in tenant (0), where the participants are
-        DefaultBpId        // the tenant the business process itself belongs to
+        DefaultBpId,       // the tenant the business process itself belongs to
+        All                // any tenant: a system right held in any tenant's mapping
     }
 
     /// <summary>Role checks of the signed-in user (the ObnevioIdentity of the request, or of the thread outside a request).</summary>
-    public class LfFormsRoles
+    public class LfFormsRoles : ILfFormsRoles
     {
         private const int SYSTEM_TIERS = 0x70;
 
@@ -100,6 +101,48 @@ namespace QuaraZo.CommonUtils
                 return false;
             }
             return (bpHeld & (int)role) == (int)role;
+        }
+
+        /// <summary>
+        /// Whether the signed-in user holds the system <paramref name="role"/> through the user's (or a group's) tenant
+        /// mapping: in the user's tenant, or with <see cref="TenantScope.All"/> in any tenant. A participant holds none.
+        /// </summary>
+        public bool IsUserInRole(IEntityContext appContext, FormsSystemRole role, TenantScope scope = TenantScope.TENANT)
+        {
+            var identity = GetObnevioIdentity();
+            if (identity == null)
+            {
+                return false;
+            }
+            var db = appContext.GetPersistenceContext();
+            bool anyTenant = scope == TenantScope.All;
+            int tenantId = scope == TenantScope.ParticipantTenant ? 0 : identity.TenantId;
+            string sid = identity.SID;
+            var groupSids = (identity.GroupSidList ?? Enumerable.Empty<string>()).ToList();
+            var systemRoles = db.cf_tenant_user_mapping.Where(m => (anyTenant || m.tenant_id == tenantId) && m.cf_users.sid == sid && m.cf_roles != null).Select(m => m.cf_roles)
+                .Concat(db.cf_tenant_group_mapping.Where(m => (anyTenant || m.tenant_id == tenantId) && m.cf_usergroups.is_activated != 0 && groupSids.Contains(m.cf_usergroups.sid) && m.cf_roles != null).Select(m => m.cf_roles))
+                .ToList();
+            if (systemRoles.Any(r => r.role_type == "p"))
+            {
+                return false;
+            }
+            int held = systemRoles.Aggregate(0, (tiers, r) => tiers | SystemTier(r));
+            return (held & (int)role) == (int)role;
+        }
+
+        /// <summary>
+        /// The ids of the (activated) groups of the signed-in user, the Everyone group (-1) among them; none for nobody signed in.
+        /// </summary>
+        public List<int> GetAllGroupIds(IEntityContext appContext)
+        {
+            var identity = GetObnevioIdentity();
+            if (identity == null)
+            {
+                return new List<int>();
+            }
+            var groupSids = (identity.GroupSidList ?? Enumerable.Empty<string>()).ToList();
+            return appContext.GetPersistenceContext().cf_usergroups
+                .Where(g => g.is_activated != 0 && (g.group_id == -1 || groupSids.Contains(g.sid))).Select(g => g.group_id).ToList();
         }
 
         /// <summary>
@@ -228,7 +271,9 @@ namespace QuaraZo.CommonUtils
     /// <summary>The rights a user holds across the system, named apart from the business process rights.</summary>
     public enum FormsSystemRole
     {
-        MONITOR_INSTANCES_ROLE = 0x70      // monitor every instance: a system administrator's
+        MONITOR_INSTANCES_ROLE = 0x70,     // monitor every instance: a system administrator's
+        SystemAdmin = 0x70,                // "system administrator"
+        Administrators = 0x70              // the system administrators
     }
 
     /// <summary>The rights a user holds: the system tiers and the tiers on each business process.</summary>
