@@ -2,7 +2,7 @@ using WebCommonCtrls;
 
 namespace QuaraZo.EntityModels
 {
-    public class LFFormsEntities : FormsEntities
+    public partial class LFFormsEntities : FormsEntities
     {
         private static string ConnectionString;
 
