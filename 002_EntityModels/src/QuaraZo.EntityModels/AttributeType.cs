@@ -18,6 +18,8 @@ namespace QuaraZo.EntityModels
         [Description("select")] SELECT,
         [Description("doc")] ATTACHMENT,
         [Description("signature")] SIGNATURE,
+        [Description("table")] TABLE,
+        [Description("collection")] COLLECTION,
         [Description("unknown")] UNKNOWN
     }
 }
