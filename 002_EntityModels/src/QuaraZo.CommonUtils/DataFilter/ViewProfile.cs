@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using FormsResource.Properties;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.EntityModels;
 
@@ -11,7 +10,6 @@ namespace QuaraZo.CommonUtils.DataFilter
     public class ViewBusinessProcess
     {
         public int Id { get; set; }
-        public string Name { get; set; }
     }
 
     /// <summary>A part of a report (its list or a summary) with the columns it shows.</summary>
@@ -28,7 +26,6 @@ namespace QuaraZo.CommonUtils.DataFilter
     public class ViewProfile
     {
         public int ViewId { get; set; }
-        public string Name { get; set; }
         public bool IncludeArchivedInst { get; set; }
         public List<ViewBusinessProcess> BpList { get; set; } = new List<ViewBusinessProcess>();
         public List<cf_business_processes> ReportBps { get; set; }
@@ -49,10 +46,9 @@ namespace QuaraZo.CommonUtils.DataFilter
                 {
                     throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.NoMetricFound);
                 }
-                Name = Resources.STR_DEFAULT;
                 IncludeArchivedInst = true;
                 ReportBps = new List<cf_business_processes> { bp };
-                BpList = new List<ViewBusinessProcess> { new ViewBusinessProcess { Id = bp.bp_id, Name = bp.name } };
+                BpList = new List<ViewBusinessProcess> { new ViewBusinessProcess { Id = bp.bp_id } };
                 SubViews = new List<SubViewProfile>();
                 return;
             }
@@ -61,10 +57,9 @@ namespace QuaraZo.CommonUtils.DataFilter
             {
                 throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.NoMetricFound);
             }
-            Name = view.view_name;
             IncludeArchivedInst = view.include_archived_inst;
             ReportBps = view.cf_business_processes.ToList();
-            BpList = ReportBps.Where(b => b.is_deleted != 1).Select(b => new ViewBusinessProcess { Id = b.bp_id, Name = b.name }).ToList();
+            BpList = ReportBps.Where(b => b.is_deleted != 1).Select(b => new ViewBusinessProcess { Id = b.bp_id }).ToList();
             SubViews = view.report_subview.Select(s => new SubViewProfile { SubViewId = s.subview_id, Columns = new List<ColumnParameter>() }).ToList();
         }
 

@@ -7,15 +7,11 @@ namespace QuaraZo.EntityModels.EntityViewModel
         {
             if (snapshot != null)
             {
-                UserId = snapshot.user_id;
-                Username = snapshot.username;
                 DisplayName = snapshot.GetDisplayName();
                 Email = snapshot.email;
             }
         }
 
-        public int? UserId { get; set; }
-        public string Username { get; set; }
         public string DisplayName { get; set; }
         public string Email { get; set; }
     }
