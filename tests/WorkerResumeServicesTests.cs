@@ -32,14 +32,16 @@ namespace Tests
             Task(worker, "check", owner, 1);
             Task(worker, "other", colleague, 2);
             app.GetPersistenceContext().SaveChanges();
+            app.UserRepository.AddTimeZoneBySID(owner.sid, "UTC");
             var ctx = SignIn(owner);
 
-            var dc = new WorkerResumeServices(ctx, "all", "resumeId,stepName,priority,owner", "", "none", "", "none", "").Get(ctx, "approve" + tag);
+            var dc = new WorkerResumeServices(ctx, "all", "resumeId,stepName,priority,owner,workerInstance", "", "all", "instanceId", "none", "").Get(ctx, "approve" + tag);
             Assert.Equal("approve" + tag, dc.ResumeId);
             Assert.Equal("approve", dc.StepName);
             Assert.Equal(3, dc.Priority);
             Assert.Equal(owner.sid, dc.Owner.Sid);
             Assert.Null(dc.DueDate);
+            Assert.Equal(worker.cf_bp_main_instances.bp_instance_id, dc.workerInstance.InstanceId);
 
             var mine = new WorkerResumeServices(ctx, "all", "resumeId,stepName", "", "none", "", "none", "", filterByTaskOwner: "self")
                 .Get(ctx, 10, 0, "stepname_asc", "", "", "", "order " + tag, "", "", "", "", "", false, "");

@@ -47,7 +47,7 @@ namespace QuaraZo.SharedServices.QueryServices
         public SubmissionServices(QueryParameters.ISubmissionQueryParameters param)
         {
             _SubmissionQueryParameters = param;
-            _PaymentHistoryServices = new PaymentHistoryServices(param.PaymentHistoryParameters);
+            _PaymentHistoryServices = new PaymentHistoryServices(param?.PaymentHistoryParameters);
         }
         public SubmissionServices(string submissionMode, string submission_fields, string submissionfilterBy, string submissionfilterValue,
                                     string paymentHistoryMode, string paymentHistory_fields)
