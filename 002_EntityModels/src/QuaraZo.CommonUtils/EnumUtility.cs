@@ -8,7 +8,7 @@ namespace QuaraZo.CommonUtils
     public static class EnumUtility
     {
         /// <summary>The value of <typeparamref name="T"/> whose description (or name) is <paramref name="description"/>.</summary>
-        public static T GetValueFromDescription<T>(string description) where T : struct
+        public static T GetValueFromDescription<T>(this string description) where T : struct
         {
             foreach (var field in typeof(T).GetFields().Where(f => f.IsLiteral))
             {
