@@ -57,7 +57,8 @@ namespace QuaraZo.EntityModels
             return new XDocument(root);
         }
 
-        private static IEnumerable<XElement> CheckboxChoices(string value)
+        /// <summary>The choices of a checkbox value, one element each.</summary>
+        internal static IEnumerable<XElement> CheckboxChoices(string value)
         {
             int uncheckedAt = value.IndexOf(UNCHECKED);
             int otherAt = value.IndexOf(OTHER);

@@ -18,8 +18,6 @@ namespace QuaraZo.Routing
         private const string XML_ROOT = "dataset";
         private const string INITIATOR_SID = "_initiator_sid";
         private const string CHECKED = "<checked>";
-        private const string UNCHECKED = "<unchecked>";
-        private const string OTHER = "<other>";
 
         /// <summary>
         /// The latest value of each variable of process <paramref name="processId"/> (only those bound to the fields of form
@@ -89,30 +87,13 @@ namespace QuaraZo.Routing
             }
             else if (value.StartsWith(CHECKED))
             {
-                int uncheckedAt = value.IndexOf(UNCHECKED);
-                int otherAt = value.IndexOf(OTHER);
-                int checkedEnd = uncheckedAt >= 0 ? uncheckedAt : (otherAt >= 0 ? otherAt : value.Length);
-                int uncheckedEnd = otherAt >= 0 ? otherAt : value.Length;
-                AddChoices(element, value.Substring(CHECKED.Length, checkedEnd - CHECKED.Length), "checked");
-                AddChoices(element, uncheckedAt < 0 ? "" : value.Substring(uncheckedAt + UNCHECKED.Length, uncheckedEnd - uncheckedAt - UNCHECKED.Length), "unchecked");
-                if (otherAt >= 0)
-                {
-                    element.Add(new XElement("_other", "checked"), new XElement("_other_data", value.Substring(otherAt + OTHER.Length)));
-                }
+                element.Add(VariableXMLGenerator.CheckboxChoices(value));
             }
             else
             {
                 element.Value = value;
             }
             return element;
-        }
-
-        private static void AddChoices(XElement element, string choices, string state)
-        {
-            foreach (string choice in choices.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                element.Add(new XElement(XmlConvert.EncodeLocalName(choice), state));
-            }
         }
     }
 }
