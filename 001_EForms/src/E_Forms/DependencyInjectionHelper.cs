@@ -66,6 +66,7 @@ namespace E_Forms
             container.Register<IWorkerInstanceToResumeArchiveRepository>(() => new WorkerInstanceToResumeArchiveRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
             container.Register<IWorkflowRecoveryRepository>(() => new WorkflowRecoveryRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
             container.Register<IDatasetRepository>(() => new DatasetRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
+            container.Register<IGlobalLfProfileRepository>(() => new GlobalLfProfileRepository(container.GetInstance<IEntityContext>()), Lifestyle.Scoped);
         }
     }
 }

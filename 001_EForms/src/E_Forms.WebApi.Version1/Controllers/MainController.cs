@@ -74,7 +74,8 @@ namespace E_Forms.WebApi.Version1.Controllers
             _WebApiContext = new WebApiContext(FormsAppContext.Current)
             {
                 CurrentLogonUserStub = GetCurrentLogonUser(authkey != null),
-                UrlHelper = Url
+                UrlHelper = Url,
+                Authkey = authkey
             };
         }
 

@@ -15,7 +15,7 @@ namespace E_Forms.WebApi.Version1.QueryServices
         /// <param name="appContext">The application context</param>
         /// <param name="parentId">The parent identifier.</param>
         /// <param name="parentType">Type of the parent.</param>
-        LfProfileDCList GetProfile(IEntityContext appContext, int parentId, LfProfileParentType parentType);
+        LfProfileDCList GetProfile(IEntityContext appContext, int parentId, LfProfileParentType parentType = LfProfileParentType.Process);
 
         /// <summary>
         /// Creates the profile.

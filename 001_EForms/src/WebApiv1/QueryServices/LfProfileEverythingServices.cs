@@ -3,7 +3,6 @@ using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Repositories;
-using QuaraZo.EntityModels.SyncLfRepoModels;
 using Obnevio.RepositoryAccess;
 using System;
 using System.Collections.Concurrent;

@@ -17,5 +17,8 @@ namespace QuaraZo.SharedServices.QueryServices
         IFormRepository FormRepository { get; }
         IWorkerInstanceToResumeRepository WorkerInstanceToResumeRepository { get; }
         IWorkerInstanceToResumeArchiveRepository WorkerInstanceToResumeArchiveRepository { get; }
+
+        /// <summary>The auth key the call carries (a page calling without a session), null when none.</summary>
+        string Authkey { get; set; }
     }
 }

@@ -15,6 +15,9 @@ namespace QuaraZo.SharedServices.QueryServices
             AppContext = appContext;
         }
 
+        /// <summary>The auth key the call carries (a page calling without a session), null when none.</summary>
+        public string Authkey { get; set; }
+
         // The repositories the application context holds are its own; each other one is made on first use over the
         // application context, so that they all share its unit of work.
         private ITeamRepository _TeamRepository;

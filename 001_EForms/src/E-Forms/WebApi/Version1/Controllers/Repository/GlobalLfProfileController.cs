@@ -13,7 +13,6 @@ using QuaraZo.CommonUtils.Exceptions;
 using Forms.Auditing.Service;
 using Forms.Auditing.Model;
 using Forms.Auditing.Event;
-using QuaraZo.EntityModels.Models;
 
 namespace E_Forms.WebApi.Version1.Controllers.Repository
 {
