@@ -56,5 +56,9 @@ namespace QuaraZo.DataObjects
         /// <summary>The person outside the forms users who submitted (e.g. through the API), if any.</summary>
         [DataMember]
         public ExternalSubmitter ExternalSubmitter { get; set; }
+
+        /// <summary>The payment made with the submission, if its step collects one.</summary>
+        [DataMember]
+        public PaymentParams paymentParams { get; set; }
     }
 }

@@ -110,7 +110,7 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_bp_worker_instance_history>().HasOptional(x => x.cf_bp_steps).WithMany().HasForeignKey(x => x.step_id);
             modelBuilder.Entity<cf_bp_worker_instance_history>().HasRequired(x => x.cf_bp_worker_instances).WithMany(t => t.cf_bp_worker_instance_history).HasForeignKey(x => x.instance_id);
             modelBuilder.Entity<cf_bp_worker_instance_history>().HasOptional(x => x.submission).WithMany(t => t.worker_instance_history).HasForeignKey(x => x.submission_id);
-            modelBuilder.Entity<cf_bp_worker_instance_history>().HasRequired(x => x.team).WithMany().HasForeignKey(x => x.team_id);
+            modelBuilder.Entity<cf_bp_worker_instance_history>().HasOptional(x => x.team).WithMany().HasForeignKey(x => x.team_id);
             modelBuilder.Entity<cf_bp_worker_instances>().HasRequired(x => x.cf_bp_main_instances).WithMany(t => t.cf_bp_worker_instances).HasForeignKey(x => x.bp_instance_id);
             modelBuilder.Entity<cf_bp_worker_instances>().HasRequired(x => x.cf_bp_steps).WithMany().HasForeignKey(x => x.current_step_id);
             modelBuilder.Entity<cf_bp_worker_instnc_to_resume>().HasRequired(x => x.cf_bp_worker_instances).WithMany(t => t.cf_bp_worker_instnc_to_resume).HasForeignKey(x => x.worker_instance_id);

@@ -11,7 +11,7 @@ namespace QuaraZo.EntityModels
     /// ("&lt;checked&gt;a,b&lt;unchecked&gt;c&lt;other&gt;text") becomes one child per choice ("checked"/"unchecked", "_other"
     /// and "_other_data"), a file value one "file" child per attachment with its "attachment_id".
     /// </summary>
-    public class VariableXMLGenerator
+    public partial class VariableXMLGenerator
     {
         private const string CHECKED = "<checked>";
         private const string UNCHECKED = "<unchecked>";
@@ -53,6 +53,10 @@ namespace QuaraZo.EntityModels
                     element.Value = latest.value ?? "";
                 }
                 root.Add(element);
+            }
+            if (FillInUndefinedNumberData)
+            {
+                AddUndefinedNumbers(root, bpInstanceId);
             }
             return new XDocument(root);
         }

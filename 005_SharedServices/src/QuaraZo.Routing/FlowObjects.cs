@@ -11,7 +11,7 @@ namespace QuaraZo.Routing
     [DataContract(Namespace = "")]
     [KnownType(typeof(StartEvent)), KnownType(typeof(IntermediateCatchEvent)), KnownType(typeof(BoundaryEvent)), KnownType(typeof(IntermediateThrowEvent))]
     [KnownType(typeof(EndEvent)), KnownType(typeof(UserTask)), KnownType(typeof(ServiceTask)), KnownType(typeof(Gateway))]
-    public abstract class FlowObject : RoutingObject
+    public abstract partial class FlowObject : RoutingObject
     {
         /// <summary>The step's id (cf_bp_steps.step_id).</summary>
         [DataMember(Name = "stepId", EmitDefaultValue = false)]
@@ -30,7 +30,7 @@ namespace QuaraZo.Routing
 
     /// <summary>The step a process starts with: the trigger form's submission, and what the submitter sees after it.</summary>
     [DataContract(Name = "startEvent", Namespace = "")]
-    public class StartEvent : CatchEvent
+    public partial class StartEvent : CatchEvent
     {
         /// <summary>What follows the submission: "url" (go to <see cref="UrlContent"/>) or a message (<see cref="MsgContent"/>).</summary>
         [DataMember(Name = "confirmationOpt", EmitDefaultValue = false)]
@@ -113,13 +113,13 @@ namespace QuaraZo.Routing
 
     /// <summary>The step a path of a process ends with.</summary>
     [DataContract(Name = "endEvent", Namespace = "")]
-    public class EndEvent : FlowObject
+    public partial class EndEvent : FlowObject
     {
     }
 
     /// <summary>A task a participant does with a form.</summary>
     [DataContract(Name = "userTask", Namespace = "")]
-    public class UserTask : FlowObject
+    public partial class UserTask : FlowObject
     {
         /// <summary>Whether the participant's next task opens after this one is submitted.</summary>
         [DataMember(Name = "autoLoadNextForm", EmitDefaultValue = false)]
@@ -164,13 +164,13 @@ namespace QuaraZo.Routing
 
     /// <summary>A task the engine does itself (mail, saving to the repository, a web request, a workflow).</summary>
     [DataContract(Name = "serviceTask", Namespace = "")]
-    public class ServiceTask : FlowObject
+    public partial class ServiceTask : FlowObject
     {
     }
 
     /// <summary>A step where the paths of a process split or join.</summary>
     [DataContract(Name = "gateway", Namespace = "")]
-    public class Gateway : FlowObject
+    public partial class Gateway : FlowObject
     {
     }
 }

@@ -24,7 +24,7 @@ namespace QuaraZo.EntityModels
         public int? step_id { get; set; }
         public virtual cf_submissions submission { get; set; }
         public int? submission_id { get; set; }
-        public int team_id { get; set; }
+        public int? team_id { get; set; }
         public DateTime task_first_assigned_date { get; set; }
         public virtual team team { get; set; }
         public byte current_priority { get; set; }

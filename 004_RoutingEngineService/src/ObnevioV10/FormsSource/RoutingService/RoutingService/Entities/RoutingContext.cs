@@ -3,7 +3,6 @@ using System.Linq;
 using System.Xml;
 using System.Collections.Generic;
 using QuaraZo.EntityModels;
-using QuaraZo.CommonUtils.Diagnostics;
 using QuaraZo.DataObjects;
 using FormsResource.Properties;
 using WebCommonCtrls.XML_Extensions;

@@ -11,7 +11,7 @@ namespace QuaraZo.Routing
     /// routed and their current steps, the submitted data and the caller's settings, with the operations that move
     /// the run on and write it back.
     /// </summary>
-    internal interface IRoutingContext
+    public interface IRoutingContext
     {
         int BPId { get; set; }
         string BPName { get; set; }
