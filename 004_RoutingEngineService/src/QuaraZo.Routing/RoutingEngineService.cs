@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
 using System.ServiceModel;
 using QuaraZo.CommonUtils;
 using QuaraZo.DataObjects;
@@ -47,6 +50,11 @@ namespace QuaraZo.Routing
                 try
                 {
                     Route(RoutingEngineAppContext.Current, requestParameters);
+                    if (routingMode == RoutingMode.OverflowRouting && requestParameters.ProcessDataSet?.HeaderData?.SubmissionUniqueId != null)
+                    {
+                        OverflowSubmissions.AddToRoutingProcessedSubmissions(requestParameters.ProcessDataSet.HeaderData.SubmissionUniqueId,
+                            RoutingEngineAppContext.Current.RoutingResponse?.WaitForLater ?? false);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -82,6 +90,43 @@ namespace QuaraZo.Routing
         }
 
         /// <summary>
+        /// Of the overflow submissions handed to the routing (<paramref name="processedSubmissions"/>, by their unique ids),
+        /// those not known to be done yet. A routed one's request file is deleted (it is done), one the engine put off
+        /// (wait for later) is queued again; one the routing has not reported on is done when its submission belongs to a
+        /// process instance, else it stays.
+        /// </summary>
+        public static HashSet<string> CheckSubmissionsGetNonProcessed(HashSet<string> processedSubmissions, RoutingEngineAppContext context,
+            ConcurrentDictionary<string, byte> routingProcessedSubmissions)
+        {
+            var nonProcessed = new HashSet<string>();
+            foreach (string uniqueId in processedSubmissions)
+            {
+                byte outcome;
+                if (routingProcessedSubmissions.TryRemove(uniqueId, out outcome))
+                {
+                    if (outcome == 2)
+                    {
+                        OverflowSubmissions.AddToDoSubmissions(uniqueId);
+                        continue;
+                    }
+                }
+                else
+                {
+                    Guid submissionGuid;
+                    bool routed = Guid.TryParse(uniqueId, out submissionGuid) && context.GetPersistenceContext().cf_submissions
+                        .Any(s => s.unique_id == submissionGuid && s.bp_instance_id != null);
+                    if (!routed)
+                    {
+                        nonProcessed.Add(uniqueId);
+                        continue;
+                    }
+                }
+                RoutingRequestToFile.DeleteFile(uniqueId, false);
+            }
+            return nonProcessed;
+        }
+
+        /// <summary>
         /// Whether the engine can take routing requests: its database answers and the throttler has not stopped it.
         /// </summary>
         public bool IsInGoodCondition(bool isDemo)
@@ -104,12 +149,12 @@ namespace QuaraZo.Routing
             if (request.ProcessWorkerInstanceId == 0)
             {
                 dispatcher.RunProcess(request.CurrentStepId, 0, request.ProcessId, 0, request.ProcessDataSet,
-                    request.MainProcessInstanceId, 0, request.LastSubmissionId);
+                    request.MainProcessInstanceId, 0, request.LastSubmissionId, request.paymentParams);
             }
             else
             {
                 dispatcher.RunProcess(request.CurrentStepId, request.ProcessWorkerInstanceId, 0, request.ProcessDataSet,
-                    request.MainProcessInstanceId, request.LastSubmissionId, false, null, null,
+                    request.MainProcessInstanceId, request.LastSubmissionId, false, request.paymentParams, null,
                     request.ActionType == ActionType.None ? ActionType.Normal : request.ActionType, request.ActionComment);
             }
         }

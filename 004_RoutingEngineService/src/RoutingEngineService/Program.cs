@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.IO;
 using System.ServiceModel;
 using System.Threading;
 using FormsModel.SharedContracts.Base;
@@ -9,14 +10,14 @@ using WebCommonCtrls;
 namespace QuaraZo.Routing
 {
     /// <summary>
-    /// The routing engine service's start: starts the routing throttler, the repository access tracing and the background jobs (timers, threads) that this part holds, opens
+    /// The routing engine service's start: starts the routing throttler, the repository access tracing, the background jobs (timers, threads) that this part holds and the routing of the overflow submissions, opens
     /// the WCF service hosts that it defines (their endpoints are on localhost in App.config) and runs until Enter,
     /// Ctrl+C or the end of its input; then it closes the hosts and stops the jobs in reverse order.
     /// </summary>
     public static class Program
     {
         /// <summary>The WCF services the routing engine hosts.</summary>
-        private static readonly Type[] WcfServices = { typeof(AttachmentTransferService) };
+        private static readonly Type[] WcfServices = { typeof(RoutingEngineService), typeof(AttachmentTransferService) };
 
         /// <summary>The jobs that start and stop themselves, in the order they start.</summary>
         private static IEnumerable<ISelfManagedService> SelfManagedServices()
@@ -26,6 +27,7 @@ namespace QuaraZo.Routing
             yield return DataRetentionService.Current;
             yield return EmailApproval.Current;
             yield return AutoTriggerSyncer.Current;
+            yield return RoutingAutoRetry.Current;
         }
 
         public static int Main(string[] args)
@@ -33,6 +35,8 @@ namespace QuaraZo.Routing
             Logger.Initialize("Routing Engine Service", ConfigurationManager.AppSettings["LogLevel"]);
             RoutingEngineThrottler.StartDynamicThrottlingService();
             RepositoryTracingService.StartTrace();
+            // the service tasks' services that the engine holds, by their definition's "__type"
+            ServiceTask.ServiceTypes["saveToLF"] = typeof(SaveToObnevioService);
             object[] serviceArgs = args;
             var started = new List<ISelfManagedService>();
             foreach (ISelfManagedService job in SelfManagedServices())
@@ -51,6 +55,13 @@ namespace QuaraZo.Routing
 
             EmailScheduledReportGenerator.StartEmailScheduledReportGenerator();
             EmailScheduledReportTrigger.StartEmailScheduledReportTrigger();
+            // the routing requests the web application left on disk (overflow submissions) are routed again
+            OverflowSubmissions.StartRoutingEngineOverflowService();
+            string requestFolder = Path.GetDirectoryName(RoutingRequestToFile.GetRoutingErrorFilePath("_", true));
+            foreach (string requestFile in Directory.GetFiles(requestFolder, "*.xml"))
+            {
+                OverflowSubmissions.AddToDoSubmissions(Path.GetFileNameWithoutExtension(requestFile));
+            }
 
             var hosts = new List<ServiceHost>();
             foreach (Type service in WcfServices)
@@ -71,6 +82,7 @@ namespace QuaraZo.Routing
             stop.WaitOne();
 
             hosts.ForEach(host => host.Close());
+            OverflowSubmissions.StopRoutingEngineOverflowService();
             EmailScheduledReportTrigger.StopEmailScheduledReportTrigger();
             EmailScheduledReportGenerator.StopEmailScheduledReportGenerator();
             started.Reverse();
