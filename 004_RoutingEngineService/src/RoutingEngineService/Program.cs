@@ -28,6 +28,7 @@ namespace QuaraZo.Routing
             yield return EmailApproval.Current;
             yield return AutoTriggerSyncer.Current;
             yield return RoutingAutoRetry.Current;
+            yield return AggregatedEmailNotificationService.Current;
         }
 
         public static int Main(string[] args)
