@@ -62,7 +62,8 @@ namespace QuaraZo.Routing
 
         /// <summary>
         /// Ends the step's execution in the worker instance with <paramref name="status"/> ("complete", "waiting" ...):
-        /// its open execution, or a new one when there is none. Nothing when there is no worker instance.
+        /// its open execution, else its last one (e.g. one that a terminate ended), else a new one. Nothing when there is
+        /// no worker instance.
         /// </summary>
         public virtual void UpdateEndStatus(cf_bp_worker_instances procInst, IRoutingContext routingContext, string status)
         {
@@ -70,7 +71,9 @@ namespace QuaraZo.Routing
             {
                 return;
             }
-            cf_bp_worker_instance_history history = GetOpenHistory(procInst) ?? StartHistory(procInst, routingContext, status);
+            cf_bp_worker_instance_history history = GetOpenHistory(procInst)
+                ?? procInst.cf_bp_worker_instance_history.Where(h => h.step_id == StepId).OrderByDescending(h => h.start_date).FirstOrDefault()
+                ?? StartHistory(procInst, routingContext, status);
             history.status = status;
             if (status != "waiting" && status != "running")
             {
