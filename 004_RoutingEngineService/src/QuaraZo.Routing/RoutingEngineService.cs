@@ -131,7 +131,9 @@ namespace QuaraZo.Routing
         /// </summary>
         public bool IsInGoodCondition(bool isDemo)
         {
-            return RoutingEngineAppContext.Current.CheckDbConnection() && !RoutingEngineThrottler.IsRoutingEngineDisabled;
+            RoutingEngineAppContext context = RoutingEngineAppContext.Current;
+            context.GetPersistenceContext(); // the call's context opens its database context on first use
+            return context.CheckDbConnection() && !RoutingEngineThrottler.IsRoutingEngineDisabled;
         }
 
         /// <summary>

@@ -68,6 +68,13 @@ namespace QuaraZo.Routing
             foreach (Type service in WcfServices)
             {
                 var host = new ServiceHost(service);
+                if (service.IsDefined(typeof(RoutingEngineAppContextBehaviorAttribute), false))
+                {
+                    foreach (var endpoint in host.Description.Endpoints)
+                    {
+                        endpoint.Behaviors.Add(new RoutingEngineAppContextEndpointBehavior());
+                    }
+                }
                 host.Open();
                 hosts.Add(host);
                 foreach (var endpoint in host.Description.Endpoints)
