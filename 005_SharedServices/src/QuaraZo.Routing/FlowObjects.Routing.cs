@@ -102,6 +102,7 @@ namespace QuaraZo.Routing
                     current_step_id = nextStep.step_id,
                     cf_bp_steps = nextStep,
                     cf_bp_worker_instances_prev = procInst,
+                    ref_instance_id = procInst.instance_id, // a join reads the step each path came from through it
                     cf_bp_worker_instances_parent = procInst.cf_bp_worker_instances_parent,
                     parent_instance_id = procInst.parent_instance_id,
                     current_priority = procInst.current_priority,
