@@ -1,7 +1,8 @@
 // Stand-in for SQL Server: no SQL Server can be had on these machines, and no Entity Framework 6 provider
 // exists for a database that loads on both x86 and Arm here, so EF's command trees are evaluated over
 // in-memory tables. This file holds the functions a tree may call: EF's canonical functions (Edm.*), the
-// SQL Server built-ins that SqlFunctions and the provider manifest expose (SqlServer.*), and aggregates,
+// SQL Server built-ins that SqlFunctions and the provider manifest expose (SqlServer.*), the database's own
+// functions (user-defined, called by their schema and name, e.g. dbo.DiffSecondsSkipExcluded), and aggregates,
 // each with SQL Server's semantics (1-based positions, DATEDIFF counting boundaries, NULL in, NULL out).
 using System;
 using System.Collections.Generic;
@@ -23,7 +24,8 @@ namespace SqlServerStandIn
 
         public static object Call(EdmFunction function, object[] args, TypeUsage resultType)
         {
-            var name = function.NamespaceName + "." + function.Name;
+            // A built-in by its namespace (Edm, SqlServer); the database's own function by its schema, as SQL Server names it.
+            var name = (function.BuiltInAttribute ? function.NamespaceName : function.Schema ?? "dbo") + "." + function.Name;
             if (!Scalars.TryGetValue(name, out var body))
                 throw new NotSupportedException($"SQL Server stand-in: function {function.FullName} is not evaluated.");
             if (!NullTaking.Contains(name) && args.Any(a => a == null)) return null;
@@ -101,6 +103,18 @@ namespace SqlServerStandIn
                 case "nanosecond": return d.AddTicks(n / 100);
                 default: throw new NotSupportedException($"SQL Server stand-in: date part '{unit}' is not evaluated.");
             }
+        }
+
+        /// <summary>dbo.DiffSecondsSkipExcluded: the seconds from start to end, the excluded days (Saturdays and Sundays) left out; 0 when end is not later.</summary>
+        private static long DiffSecondsSkipExcluded(DateTime start, DateTime end)
+        {
+            long seconds = 0;
+            for (var from = start; from < end; from = from.Date.AddDays(1))
+            {
+                var until = from.Date.AddDays(1) < end ? from.Date.AddDays(1) : end;
+                if (from.DayOfWeek != DayOfWeek.Saturday && from.DayOfWeek != DayOfWeek.Sunday) seconds += (long)(until - from).TotalSeconds;
+            }
+            return seconds;
         }
 
         /// <summary>DATEDIFF: the number of unit boundaries crossed between two dates.</summary>
@@ -289,6 +303,9 @@ namespace SqlServerStandIn
             Define("Edm.BitwiseXor", a => Convert.ToInt64(a[0]) ^ Convert.ToInt64(a[1]));
             Define("Edm.BitwiseNot", a => ~Convert.ToInt64(a[0]));
             Define("Edm.NewGuid SqlServer.NEWID", a => Guid.NewGuid());
+
+            // The database's own functions.
+            Define("dbo.DiffSecondsSkipExcluded", a => DiffSecondsSkipExcluded(Date(a[0]), Date(a[1])));
         }
     }
 }

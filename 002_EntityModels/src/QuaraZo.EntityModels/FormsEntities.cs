@@ -93,6 +93,8 @@ namespace QuaraZo.EntityModels
         {
             modelBuilder.Conventions.Remove<PluralizingTableNameConvention>();
             modelBuilder.Conventions.Remove<OneToManyCascadeDeleteConvention>();
+            // The database's own functions that queries call (CustomDbFunctions).
+            modelBuilder.Conventions.Add(new CustomDbFunctions.StoreFunctionsConvention());
             // Navigations over the foreign keys the code sets.
             modelBuilder.Entity<cf_bp_collection_attributes>().HasRequired(x => x.cf_bp_dataset_collections).WithMany().HasForeignKey(x => x.collection_id);
             modelBuilder.Entity<cf_bp_data>().HasRequired(x => x.cf_bp_dataset).WithMany(t => t.cf_bp_data).HasForeignKey(x => x.attribute_id);
