@@ -51,13 +51,14 @@ namespace Tests
             Assert.Equal(1, crew.Overdue);
 
             // Weekends left out: the task lengths through the database's function dbo.DiffSecondsSkipExcluded; the instance counts.
-            var weekdays = new OperationalDashboardServices(SignIn(viewer), "all", "{\"includeWeekends\":false}").Get(bp.bp_id, "taskRunningTotals,totalInProgress,totalSuspended", "overdue", "overdue", -1);
+            var weekdays = new OperationalDashboardServices(SignIn(viewer), "all", "{\"includeWeekends\":false}").Get(bp.bp_id, "taskRunningTotals,instanceSummary,totalInProgress,totalSuspended", "overdue", "overdue", -1);
             var running = weekdays.taskRunningDCList.Single();
             Assert.Equal(3, running.TotalCount);
             long weekdayMinutes = 3 * CustomDbFunctions.DiffSecondsSkipExcluded(assigned, DateTime.UtcNow).Value / 60;
             Assert.InRange(running.CycleTime.Value, weekdayMinutes - 2, weekdayMinutes);
             Assert.Equal(3, weekdays.TotalInProgress);
             Assert.Equal(3, weekdays.TotalSuspended);
+            Assert.Equal(3, weekdays.instanceDurationSummary.Total);
         }
 
         [Fact]
