@@ -41,7 +41,7 @@ namespace Tests
             Assert.Equal(3, dc.Priority);
             Assert.Equal(owner.sid, dc.Owner.Sid);
             Assert.Null(dc.DueDate);
-            Assert.Equal(worker.cf_bp_main_instances.bp_instance_id, dc.workerInstance.InstanceId);
+            Assert.Equal(worker.instance_id, dc.workerInstance.InstanceId);
 
             var mine = new WorkerResumeServices(ctx, "all", "resumeId,stepName", "", "none", "", "none", "", filterByTaskOwner: "self")
                 .Get(ctx, 10, 0, "stepname_asc", "", "", "", "order " + tag, "", "", "", "", "", false, "");
