@@ -46,6 +46,7 @@ namespace Tests
                 cf_bp_worker_instances = worker, cf_bp_steps = worker.cf_bp_steps, submission = submission, team = crew,
                 start_date = DateTime.UtcNow.AddHours(-1), finish_date = DateTime.UtcNow, task_first_assigned_date = DateTime.UtcNow
             });
+            app.UserRepository.AddTimeZoneBySID(submitter.sid, "UTC");
             db.SaveChanges();
             var ctx = SignIn(submitter);
 
@@ -68,6 +69,7 @@ namespace Tests
             var listed = new SubmissionServices(ctx, "all", "id,action", "none", "").Get(ctx, 10, 0, "date_completed_des", "", "", "", "", "", "", "", "", false, "");
             Assert.Equal(new[] { submission.submission_id }, listed.SubmissionsDCList.Select(s => s.Id).ToArray());
             Assert.Equal(1, listed.TotalCount);
+            Assert.Equal(submission.worker_instance_history.Single().history_id, new SubmissionServices(ctx, "all", "id,stepExecution", "none", "").Get(ctx, submission.submission_id).WorkerInstanceHistory.HistoryId);
         }
 
         [Fact]

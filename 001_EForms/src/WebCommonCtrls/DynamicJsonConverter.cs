@@ -60,6 +60,17 @@ namespace WebCommonCtrls
                 return true;
             }
 
+            /// <summary><c>GetDictionary()</c>: the object's properties by name (objects and arrays in them read as above).</summary>
+            public override bool TryInvokeMember(InvokeMemberBinder binder, object[] args, out object result)
+            {
+                if (binder.Name == "GetDictionary" && args.Length == 0)
+                {
+                    result = _Dictionary.ToDictionary(p => p.Key, p => Wrap(p.Value));
+                    return true;
+                }
+                return base.TryInvokeMember(binder, args, out result);
+            }
+
             public override IEnumerable<string> GetDynamicMemberNames()
             {
                 return _Dictionary.Keys;

@@ -169,6 +169,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_bp_data> cf_bp_data { get; set; }
         public virtual DbSet<cf_bp_dataset> cf_bp_dataset { get; set; }
         public virtual DbSet<cf_bp_dataset_collections> cf_bp_dataset_collections { get; set; }
+        public virtual DbSet<cf_bp_section_attributes> cf_bp_section_attributes { get; set; }
         public virtual DbSet<cf_bp_instance_approvers> cf_bp_instance_approvers { get; set; }
         public virtual DbSet<cf_bp_lfrepo_profiles> cf_bp_lfrepo_profiles { get; set; }
         public virtual DbSet<cf_bp_main_instances> cf_bp_main_instances { get; set; }

@@ -36,6 +36,7 @@ namespace QuaraZo.EntityModels
         DbSet<cf_bp_data> cf_bp_data { get; set; }
         DbSet<cf_bp_dataset> cf_bp_dataset { get; set; }
         DbSet<cf_bp_dataset_collections> cf_bp_dataset_collections { get; set; }
+        DbSet<cf_bp_section_attributes> cf_bp_section_attributes { get; set; }
         DbSet<cf_bp_instance_approvers> cf_bp_instance_approvers { get; set; }
         DbSet<cf_bp_lfrepo_profiles> cf_bp_lfrepo_profiles { get; set; }
         DbSet<cf_bp_main_instances> cf_bp_main_instances { get; set; }

@@ -205,7 +205,7 @@ namespace QuaraZo.Api.DataContract
             CurrencyFormat = selectedArr != null ? (this.IsSelected(f => f.CurrencyFormat, selectedArr) ? cfField.currency_format : (int?)0) : cfField.currency_format;
 
             //get attribute info if any
-            cf_bp_dataset searchDataset = cfField.cf_bp_dataset.FirstOrDefault();
+            cf_bp_dataset searchDataset = cfField.cf_bp_dataset;
 
             if (searchDataset != null)
             {
@@ -213,7 +213,7 @@ namespace QuaraZo.Api.DataContract
                 {
                     String attachedLabel = DatasetGroup.DatasetItems(_TYPE)[0];
                     String sectionName = searchDataset.attribute_name.Substring(0, searchDataset.attribute_name.LastIndexOf("_"));
-                    searchDataset = cfField.cf_bp_dataset.Where(i => (i.attribute_name == (sectionName + "_" + attachedLabel))).FirstOrDefault();
+                    searchDataset = new[] { cfField.cf_bp_dataset }.Where(i => (i.attribute_name == (sectionName + "_" + attachedLabel))).FirstOrDefault();
                 }
 
                 attributeID = selectedArr != null ? (this.IsSelected(f => f.attributeID, selectedArr) ? searchDataset.attribute_id : 0) : searchDataset.attribute_id;
@@ -226,9 +226,9 @@ namespace QuaraZo.Api.DataContract
             var attrName = "";
             isRepeatable = "No";
 
-            if (cfField.cf_bp_dataset != null && cfField.cf_bp_dataset.Count >= 1)
+            if (cfField.cf_bp_dataset != null)
             {
-                var tempDataSet = cfField.cf_bp_dataset.First();
+                var tempDataSet = cfField.cf_bp_dataset;
                 AttributeIdMapped = tempDataSet.attribute_id;
                 var datasetAttributeName = tempDataSet.attribute_name;
 

@@ -3,7 +3,6 @@ using E_Forms.Designer;
 using E_Forms.Handlers;
 using QuaraZo.EntityModels;
 using QuaraZo.Api.Models;
-using QuaraZo.Api.Models.Config;
 using QuaraZo.Api.Models.ParameterOptions;
 using QuaraZo.Routing;
 using System;
@@ -224,7 +223,7 @@ namespace QuaraZo.Api.DataContract
             }
 
             FormId = formId;
-            XmlDocument latestProcessData = XMLGenerator.GetLatestProcessData(routingInstanceId, true, null).ToXmlDocument();
+            XmlDocument latestProcessData = new VariableXMLGenerator(E_Forms.Infrastructure.FormsAppContext.Current).GetLatestProcessData(routingInstanceId).ToXmlDocument();
             GetSubmissionData(latestProcessData);
         }
 
@@ -370,7 +369,7 @@ namespace QuaraZo.Api.DataContract
             this.FormId = formsub.cf_bp_step_form_mapping.form_id;
             this.DateCreated = formsub.date_created;
             this.CreatedBy = formsub.created_by;
-            this.Status = formsub.status;
+            this.Status = formsub.status.ToString();
             this.DraftEmail = formsub.draft_email;
             this.IsDraft = formsub.IsDraft;
             this.Action = formsub.action;

@@ -2,6 +2,7 @@ namespace QuaraZo.EntityModels
 {
     using System;
     using System.Collections.Generic;
+    using System.Linq;
     using System.ComponentModel.DataAnnotations;
     using System.ComponentModel.DataAnnotations.Schema;
 
@@ -33,7 +34,14 @@ namespace QuaraZo.EntityModels
         public int status { get; set; }
         public DateTime? step_start_date { get; set; }
         public virtual submission_extended_data submission_extended_data { get; set; }
-        public virtual cf_bp_worker_instance_history submission_worker_instance_history { get; set; }
+        /// <summary>The step execution that made this submission: the worker instance history row whose submission_id is this
+        /// submission's (the relation of <see cref="worker_instance_history"/> and cf_bp_worker_instance_history.submission;
+        /// EF6 maps no second navigation over that one foreign key).</summary>
+        [NotMapped]
+        public cf_bp_worker_instance_history submission_worker_instance_history
+        {
+            get { return this.worker_instance_history.FirstOrDefault(); }
+        }
         public int user_snapshot_id { get; set; }
         public virtual ICollection<cf_bp_worker_instance_history> worker_instance_history { get; set; }
         public string ip_address_internal { get; set; }

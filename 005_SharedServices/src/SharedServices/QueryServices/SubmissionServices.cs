@@ -420,7 +420,7 @@ namespace QuaraZo.SharedServices.QueryServices
                 {
                     userSnapshotList = dbContext.cf_user_snapshot.Where(s => s.sid == webApiContext.CurrentLogonUserStub.SID).Select(s => s.id).ToList();
                 }
-                where = where.And(s => userSnapshotList.Contains(s.user_snapshot_id) && s.submission_worker_instance_history != null);//Check users's authorized submissions
+                where = where.And(s => userSnapshotList.Contains(s.user_snapshot_id) && s.worker_instance_history.FirstOrDefault() != null);//Check users's authorized submissions
             }
             else
             {
@@ -441,7 +441,7 @@ namespace QuaraZo.SharedServices.QueryServices
                     where = where.And(s => userSnapshotList.Contains(s.user_snapshot_id));//Check users's authorized submissions
                 }
 
-                where = where.And(s => s.submission_worker_instance_history != null && s.submission_worker_instance_history.team_id == teamId);//Check team assignments
+                where = where.And(s => s.worker_instance_history.FirstOrDefault() != null && s.worker_instance_history.FirstOrDefault().team_id == teamId);//Check team assignments
             }
 
             if (_SubmissionQueryParameters.SubmissionPopulationMode != SubmissionListingMode.ALL)
@@ -698,9 +698,9 @@ namespace QuaraZo.SharedServices.QueryServices
                 case "team_asc":
                     return new QuerySortParameter<cf_bp_worker_instance_history, string> {
                         SortKey = mi => mi.submission == null ? "!"
-                            : mi.submission.submission_worker_instance_history == null ? "!"
-                            : mi.submission.submission_worker_instance_history.team == null ? "!"
-                            : " " + mi.submission.submission_worker_instance_history.team.name,
+                            : mi.submission.worker_instance_history.FirstOrDefault() == null ? "!"
+                            : mi.submission.worker_instance_history.FirstOrDefault().team == null ? "!"
+                            : " " + mi.submission.worker_instance_history.FirstOrDefault().team.name,
                         SortDirection = SortDirection.ASCENDING
                     };
                 case "priority_des":

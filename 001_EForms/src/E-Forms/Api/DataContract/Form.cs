@@ -165,7 +165,7 @@ namespace QuaraZo.Api.DataContract
             {
                 bool LookupRuleDropped = false;
                 Dictionary<int, cf_lookup_rules> LkupRuleMapping = null;
-                if (LookupRequireSysAdmin && !LfFormsRoles.IsUserInRole("system administrator", null, -1))
+                if (LookupRequireSysAdmin && !LfFormsRoles.Current.IsUserInRole(FormsAppContext.Current, QuaraZo.CommonUtils.FormsBusinessProcessRole.SYSTEM_ADMIN, -1))
                 {
                     if (LookupRuleList.Count > 0)
                         LookupRuleDropped = true;
@@ -220,7 +220,7 @@ namespace QuaraZo.Api.DataContract
                             foreach (string datasetName in DatasetGroup.DatasetItems(f.Type))
                             {
                                 if (ListDatasets.ContainsKey(f.attributeID.ToString() + "_" + datasetName)){
-                                    cf_field.cf_bp_dataset.Add(ListDatasets[f.attributeID.ToString() + "_" + datasetName]);
+                                    cf_field.cf_bp_dataset = cf_field.cf_bp_dataset ?? ListDatasets[f.attributeID.ToString() + "_" + datasetName];
                                 }
                             }
                         }
@@ -228,7 +228,7 @@ namespace QuaraZo.Api.DataContract
                         {
                             if (ListDatasets.ContainsKey(f.attributeID.ToString()))
                             {
-                                cf_field.cf_bp_dataset.Add(ListDatasets[f.attributeID.ToString()]);
+                                cf_field.cf_bp_dataset = ListDatasets[f.attributeID.ToString()];
                             }
                         }
                     }
@@ -256,7 +256,7 @@ namespace QuaraZo.Api.DataContract
                     false
                 );
     
-                db.cf_forms.AddObject(form);
+                db.cf_forms.Add(form);
                 db.SaveChanges();
                 this.FormId = form.form_id;
             }

@@ -234,7 +234,7 @@ namespace QuaraZo.Api.DataContract
 
                 //external database if admin
 
-                if (E_Forms.Infrastructure.Security.LfFormsRoles.IsUserInRole("system administrator"))
+                if (QuaraZo.CommonUtils.LfFormsRoles.Current.IsUserInRole(E_Forms.Infrastructure.FormsAppContext.Current, QuaraZo.CommonUtils.FormsBusinessProcessRole.SYSTEM_ADMIN))
                 {
                     foreach (var ds in ExternalDatabaseList)
                     {

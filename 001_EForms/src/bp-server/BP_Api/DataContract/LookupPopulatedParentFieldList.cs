@@ -19,14 +19,14 @@ namespace QuaraZo.Api.DataContract
             foreach (var ev in cf_field.cf_field_column_mapping)
             {
                 var e = new LookupPopulatedParentField();
-                if (ev.cf_lookup_parent_fields != null)
+                if ((ev as QuaraZo.EntityModels.cf_lookup_parent_fields) != null)
                 {
-                    e.ParentField = ev.cf_lookup_parent_fields.parent_field;
-                    e.IsTrigger = ev.cf_lookup_parent_fields.IsTrigger;
+                    e.ParentField = (ev as QuaraZo.EntityModels.cf_lookup_parent_fields).parent_field;
+                    e.IsTrigger = (ev as QuaraZo.EntityModels.cf_lookup_parent_fields).IsTrigger;
                 }
-                if (ev.cf_lookup_populated_fields != null)
+                if ((ev as QuaraZo.EntityModels.cf_lookup_populated_fields) != null)
                 {
-                    e.FieldPopulated = ev.cf_lookup_populated_fields.field_populated;
+                    e.FieldPopulated = (ev as QuaraZo.EntityModels.cf_lookup_populated_fields).field_populated;
                 }
                 e.ExternalColumn = ev.external_datasource_column;
                 e.LookupRuleID = ev.lookup_rule_id;
@@ -58,7 +58,8 @@ namespace QuaraZo.Api.DataContract
                             parent_field = (int)ev.ParentField,
                             is_trigger = (short)(ev.IsTrigger ? 1 : 0)
                         };
-                        cf_column_mapping.cf_lookup_parent_fields = parent_field;
+                        parent_field.cf_lookup_rules = cf_column_mapping.cf_lookup_rules; parent_field.form_id = cf_column_mapping.form_id; parent_field.field_id = cf_column_mapping.field_id; parent_field.external_datasource_column = cf_column_mapping.external_datasource_column;
+                        cf_column_mapping = parent_field;
                     }
                     if (ev.FieldPopulated != null)
                     {
@@ -66,7 +67,8 @@ namespace QuaraZo.Api.DataContract
                         {
                             field_populated = (int)ev.FieldPopulated
                         };
-                        cf_column_mapping.cf_lookup_populated_fields = populated_field;
+                        populated_field.cf_lookup_rules = cf_column_mapping.cf_lookup_rules; populated_field.form_id = cf_column_mapping.form_id; populated_field.field_id = cf_column_mapping.field_id; populated_field.external_datasource_column = cf_column_mapping.external_datasource_column;
+                        cf_column_mapping = populated_field;
                     }
                     cf_field.cf_field_column_mapping.Add(cf_column_mapping);
                 }
