@@ -31,6 +31,5 @@ namespace QuaraZo.EntityModels
         public string member_path { get; set; }
         public int process_id { get; set; }
         public string x_path { get; set; }
-        public int Count { get; set; }
     }
 }
