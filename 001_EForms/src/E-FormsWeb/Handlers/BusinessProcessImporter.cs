@@ -3,7 +3,6 @@ using E_Forms.Infrastructure.Security;
 using QuaraZo.Api.DataContract;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
-using QuaraZo.CommonUtils.Exceptions.PresentationExceptions;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Repositories;
 using System;

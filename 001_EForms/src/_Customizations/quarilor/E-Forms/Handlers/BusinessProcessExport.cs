@@ -2,7 +2,6 @@ using Forms.Auditing.Event;
 using QuaraZo.Api.DataContract;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
-using QuaraZo.CommonUtils.Exceptions.PresentationExceptions;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Repositories;
 using System;
