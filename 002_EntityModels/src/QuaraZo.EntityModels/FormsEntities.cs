@@ -93,6 +93,8 @@ namespace QuaraZo.EntityModels
         {
             modelBuilder.Conventions.Remove<PluralizingTableNameConvention>();
             modelBuilder.Conventions.Remove<OneToManyCascadeDeleteConvention>();
+            // The database's own functions that queries call (CustomDbFunctions).
+            modelBuilder.Conventions.Add(new CustomDbFunctions.StoreFunctionsConvention());
             // Navigations over the foreign keys the code sets.
             modelBuilder.Entity<cf_bp_collection_attributes>().HasRequired(x => x.cf_bp_dataset_collections).WithMany().HasForeignKey(x => x.collection_id);
             modelBuilder.Entity<cf_bp_data>().HasRequired(x => x.cf_bp_dataset).WithMany(t => t.cf_bp_data).HasForeignKey(x => x.attribute_id);
@@ -110,7 +112,7 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_bp_worker_instance_history>().HasOptional(x => x.cf_bp_steps).WithMany().HasForeignKey(x => x.step_id);
             modelBuilder.Entity<cf_bp_worker_instance_history>().HasRequired(x => x.cf_bp_worker_instances).WithMany(t => t.cf_bp_worker_instance_history).HasForeignKey(x => x.instance_id);
             modelBuilder.Entity<cf_bp_worker_instance_history>().HasOptional(x => x.submission).WithMany(t => t.worker_instance_history).HasForeignKey(x => x.submission_id);
-            modelBuilder.Entity<cf_bp_worker_instance_history>().HasRequired(x => x.team).WithMany().HasForeignKey(x => x.team_id);
+            modelBuilder.Entity<cf_bp_worker_instance_history>().HasOptional(x => x.team).WithMany().HasForeignKey(x => x.team_id);
             modelBuilder.Entity<cf_bp_worker_instances>().HasRequired(x => x.cf_bp_main_instances).WithMany(t => t.cf_bp_worker_instances).HasForeignKey(x => x.bp_instance_id);
             modelBuilder.Entity<cf_bp_worker_instances>().HasRequired(x => x.cf_bp_steps).WithMany().HasForeignKey(x => x.current_step_id);
             modelBuilder.Entity<cf_bp_worker_instnc_to_resume>().HasRequired(x => x.cf_bp_worker_instances).WithMany(t => t.cf_bp_worker_instnc_to_resume).HasForeignKey(x => x.worker_instance_id);
@@ -169,6 +171,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_bp_data> cf_bp_data { get; set; }
         public virtual DbSet<cf_bp_dataset> cf_bp_dataset { get; set; }
         public virtual DbSet<cf_bp_dataset_collections> cf_bp_dataset_collections { get; set; }
+        public virtual DbSet<cf_bp_section_attributes> cf_bp_section_attributes { get; set; }
         public virtual DbSet<cf_bp_instance_approvers> cf_bp_instance_approvers { get; set; }
         public virtual DbSet<cf_bp_lfrepo_profiles> cf_bp_lfrepo_profiles { get; set; }
         public virtual DbSet<cf_bp_main_instances> cf_bp_main_instances { get; set; }
