@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using E_Forms.WebApi.Version1.DataContracts;
 using Obnevio.RepositoryAccess;
 
 namespace QuaraZo.Api.DataContract.Repository

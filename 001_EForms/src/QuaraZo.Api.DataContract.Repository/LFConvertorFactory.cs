@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
+using E_Forms.WebApi.Version1.DataContracts;
 using Obnevio.RepositoryAccess;
 using QuaraZo.Api.InternalObject;
 

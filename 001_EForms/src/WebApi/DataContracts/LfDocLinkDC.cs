@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 using QuaraZo.Api.InternalObject;
 using Obnevio.RepositoryAccess;
 
-namespace QuaraZo.Api.DataContract.Repository {
+namespace E_Forms.WebApi.Version1.DataContracts {
     /// <summary>
     /// Base class for Document Links
     /// </summary>

@@ -3,6 +3,7 @@ using System.Runtime.Serialization;
 
 using QuaraZo.SharedServices.DataContracts;
 using QuaraZo.Api.InternalObject;
+using E_Forms.WebApi.Version1.DataContracts;
 
 
 namespace QuaraZo.Api.DataContract.Repository {

@@ -8,7 +8,7 @@ using QuaraZo.CommonUtils;
 using FormsResource.Properties;
 
 
-namespace QuaraZo.Api.DataContract.Repository {
+namespace E_Forms.WebApi.Version1.DataContracts {
     /// <summary>
     /// Base class for Templates.
     /// </summary>

@@ -1,7 +1,8 @@
 using System.Collections.Generic;
 using Obnevio.RepositoryAccess;
+using QuaraZo.Api.DataContract.Repository;
 
-namespace QuaraZo.Api.DataContract.Repository
+namespace E_Forms.WebApi.Version1.DataContracts
 {
     // The lists as the everything API fills them: through a convertor factory, the display names looked up beforehand.
 
