@@ -136,6 +136,11 @@ namespace QuaraZo.Routing
             return context.CheckDbConnection() && !RoutingEngineThrottler.IsRoutingEngineDisabled;
         }
 
+        public void ResetGlobalProfile(int profileId)
+        {
+            RoutingAutoRetry.Current.ResetFailedAuthentication(profileId);
+        }
+
         /// <summary>
         /// Starts a new instance of the request's process (no worker instance given) or resumes the worker instance
         /// with the request's action.

@@ -24,7 +24,7 @@ namespace QuaraZo.Routing
         public DateTime LastWorkerInstanceAttemptDate { get; set; }
     }
 
-    public sealed class RoutingAutoRetry : ISelfManagedService
+    public sealed partial class RoutingAutoRetry : ISelfManagedService
     {
         private static readonly Lazy<RoutingAutoRetry> Instance = new Lazy<RoutingAutoRetry>(() => { return new RoutingAutoRetry(); });
         public static ConcurrentDictionary<int, RoutingAutoRetryItem> RoutingAutoRetryItem = new ConcurrentDictionary<int, RoutingAutoRetryItem>();

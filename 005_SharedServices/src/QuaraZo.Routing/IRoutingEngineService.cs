@@ -21,5 +21,11 @@ namespace QuaraZo.Routing
 
         [OperationContract]
         bool IsInGoodCondition(bool isDemo);
+
+        /// <summary>
+        /// The repository profile's credentials changed: its sign-in is tried again at the next automatic retry.
+        /// </summary>
+        [OperationContract(IsOneWay = true)]
+        void ResetGlobalProfile(int profileId);
     }
 }

@@ -13,6 +13,12 @@ namespace FormsModel.SharedContracts
         /// returns null. <paramref name="timeoutMinutes"/> bounds the call (0: the default of 20 minutes).
         /// </summary>
         RoutingResponseParameters TriggerRouting(RoutingRequestParameters requestParameters, bool isSync, int timeoutMinutes);
+
+        /// <summary>
+        /// Tells the routing engine that the global repository profile changed, so that the steps that save with it, put
+        /// off because its sign-in failed, are retried with it.
+        /// </summary>
+        void ResetGlobalProfile(int profileId);
     }
 
     /// <summary>
@@ -36,6 +42,28 @@ namespace FormsModel.SharedContracts
                 }
                 proxy.StartRouting_Async(requestParameters);
                 return null;
+            }
+            finally
+            {
+                if (((IClientChannel)proxy).State == CommunicationState.Faulted)
+                {
+                    ((IClientChannel)proxy).Abort();
+                }
+                else
+                {
+                    ((IClientChannel)proxy).Close();
+                }
+                factory.Close();
+            }
+        }
+
+        public void ResetGlobalProfile(int profileId)
+        {
+            var factory = new ChannelFactory<IRoutingEngineService>("RoutingEngineServiceProxy");
+            IRoutingEngineService proxy = factory.CreateChannel();
+            try
+            {
+                proxy.ResetGlobalProfile(profileId);
             }
             finally
             {
