@@ -286,7 +286,8 @@ namespace Forms.Persistence.EntityFramework.Repositories
             return Context.cf_templates.FirstOrDefault(t => t.templates_type == (int)EmailTemplateType.SuspendNotification);
         }
 
-        public int GetProcessLoopThreshold() { return GetInt(OptionKeys.ProcessLoopThreshold, 0); }
+        /// <summary>How many times one step may run in a process instance before the routing engine takes it for a loop (100 when not set).</summary>
+        public int GetProcessLoopThreshold() { return GetInt(OptionKeys.ProcessLoopThreshold, 100); }
 
         /// <summary>
         /// How many locks the routing engine spreads the process instances over (instances sharing a lock are routed one
