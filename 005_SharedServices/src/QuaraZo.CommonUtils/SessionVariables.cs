@@ -59,6 +59,14 @@ namespace QuaraZo.CommonUtils
                     return (int)id;
                 }
             }
+
+            /// <summary>The attachments listed so far: the attachment id (text) by the id the list gave it; empty when none were.</summary>
+            public Dictionary<long, string> GetCache()
+            {
+                var session = HttpContext.Current.Session;
+                var attach = (session != null ? session[_Name] : HttpRuntime.Cache[_Name]) as Dictionary<long, string>;
+                return attach ?? new Dictionary<long, string>();
+            }
         }
     }
 }
