@@ -47,6 +47,7 @@ namespace FormsModel.SharedContracts
             PublicProcessLinkMode,
             StagingView,
             Versioning,
+            SubmissionValidation,
             Lock = 0x100,
             UnpublishedProcess = 0x200
         }

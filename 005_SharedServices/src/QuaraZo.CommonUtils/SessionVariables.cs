@@ -3,20 +3,24 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Web.Caching;
+using E_Forms.Classes;
 
 namespace QuaraZo.CommonUtils
 {
     /// <summary>
     /// What a web session keeps between requests for a page (or user) id: the attachments the pages listed, which the
-    /// user may then download by the id the list gave them.
+    /// user may then download by the id the list gave them, and the values lookup rules gave the page's fields.
     /// </summary>
     public class SessionVariables
     {
         public ImportedAttachment Attachments { get; private set; }
 
+        public LookupValueCacheManager LookupValues { get; private set; }
+
         private SessionVariables(string uqId)
         {
             Attachments = new ImportedAttachment(uqId);
+            LookupValues = new LookupValueCacheManager(uqId);
         }
 
         /// <summary>The session variables of <paramref name="uqId"/> in the current web session.</summary>
@@ -66,6 +70,29 @@ namespace QuaraZo.CommonUtils
                 var session = HttpContext.Current.Session;
                 var attach = (session != null ? session[_Name] : HttpRuntime.Cache[_Name]) as Dictionary<long, string>;
                 return attach ?? new Dictionary<long, string>();
+            }
+        }
+
+        /// <summary>
+        /// The values lookup rules gave the fields of the pages ("LookupValues"): by page id, the field's population by field
+        /// key (the field id, with "(column)" for a column of a table). Kept like the attachments.
+        /// </summary>
+        public class LookupValueCacheManager
+        {
+            private readonly string _Name;
+
+            public LookupValueCacheManager(string uqId)
+            {
+                _Name = "LookupValues" + uqId;
+            }
+
+            /// <summary>The populations kept for the page <paramref name="id"/>; empty when none are.</summary>
+            public Dictionary<string, FieldPopulation> GetValue(string id)
+            {
+                var session = HttpContext.Current.Session;
+                var cache = (session != null ? session[_Name] : HttpRuntime.Cache[_Name]) as Dictionary<string, Dictionary<string, FieldPopulation>>;
+                Dictionary<string, FieldPopulation> values;
+                return cache != null && id != null && cache.TryGetValue(id, out values) ? values : new Dictionary<string, FieldPopulation>();
             }
         }
     }

@@ -112,7 +112,7 @@ namespace E_Forms.Classes
 
     [Serializable]
     [DataContract(Name = "fieldPopulation", Namespace = "")]
-    public class FieldPopulation
+    public partial class FieldPopulation
     {
         public FieldPopulation()
         {
