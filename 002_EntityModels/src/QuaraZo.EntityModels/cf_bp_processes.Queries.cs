@@ -30,5 +30,11 @@ namespace QuaraZo.EntityModels
             return this.cf_bp_steps.Where(s => s.is_deleted == 0 && s.step_type == "startEvent" && s.step_sub_type == "message"
                 && s.cf_bp_step_form_mapping != null && s.cf_bp_step_form_mapping.form_id == form.form_id).OrderBy(s => s.step_id).FirstOrDefault();
         }
+
+        /// <summary>The process's step <paramref name="stepId"/> (not deleted) when it is a user task, else null.</summary>
+        public cf_bp_steps CheckIfCurrentStepIsUserTask(int stepId)
+        {
+            return this.cf_bp_steps.FirstOrDefault(s => s.step_id == stepId && s.is_deleted == 0 && s.step_type == "userTask");
+        }
     }
 }
