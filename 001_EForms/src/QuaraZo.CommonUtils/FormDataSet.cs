@@ -7,7 +7,7 @@ namespace QuaraZo.CommonUtils
     /// comes back: which form, process, step and instance it belongs to, how it was shown, and the submission state.
     /// </summary>
     [Serializable]
-    public class FormDataSet
+    public partial class FormDataSet
     {
         public int? formid { get; set; }
         public int? processId { get; set; }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace E_Forms.Classes
 {
     [Serializable()]
-    public class FieldValue
+    public partial class FieldValue
     {
         public FieldValue()
         {
