@@ -11,14 +11,20 @@ namespace QuaraZo.CommonUtils
     /// cf_users_in_role / cf_usergroups_in_role rows of role type "b"), the high bits the tiers of the system role that
     /// the tenant mapping of the user or of one of the user's groups gives (role types "u" and "s"). A higher tier holds
     /// every right of the lower ones; a participant (role type "p") holds no system tier and on a business process
-    /// only the submitter's.
+    /// only the submitter's. The first commit's callers name the same tiers in more than one way (E_Forms.Infrastructure.Security's
+    /// older enum: None, Submitter, DataAdmin, Admin); both names stand for one value.
     /// </summary>
     public enum FormsBusinessProcessRole
     {
         NONE = 0x0,
+        None = 0x0,
         ViewSubmissions = 0x1,              // "submitter"
+        Submitter = 0x1,                    // "submitter"
         MONITOR_INSTANCES_ROLE = 0x3,       // "data admin"
+        DataAdmin = 0x3,                    // "data admin"
         VIEW_PROCESS_ADMIN_ROLE = 0x7,      // "admin"
+        Admin = 0x7,                        // "admin"
+        FormsBusinessProcessAdmin = 0x7,    // "admin"
         Author = 0x7,                       // "admin": may change the business process (its design, its custom error messages)
         FILL_FORMS_NECESSARY_INFO_RO = 0x10, // any named (not participant) user
         CREATOR = 0x30,                     // "creator": may make new business processes
@@ -102,6 +108,12 @@ namespace QuaraZo.CommonUtils
             return (bpHeld & (int)role) == (int)role;
         }
 
+        /// <summary>Whether the signed-in user holds the system right <paramref name="role"/> in the user's tenant.</summary>
+        public bool IsUserInRole(IEntityContext appContext, FormsSystemRole role)
+        {
+            return IsUserInRole(appContext, (FormsBusinessProcessRole)(int)role);
+        }
+
         /// <summary>
         /// Whether the signed-in user may view the dashboard of the business process: a data administrator of it, or a viewer
         /// the dashboard's security list names (the user, or one of its groups).
@@ -171,6 +183,7 @@ namespace QuaraZo.CommonUtils
             return roles;
         }
 
+        /// <summary>
         /// Whether the signed-in user administers at least one business process of the tenant (or is a system
         /// administrator); with <paramref name="allowCreator"/> a creator, who may make new processes, passes too.
         /// </summary>
@@ -225,9 +238,19 @@ namespace QuaraZo.CommonUtils
         }
     }
 
-    /// <summary>The rights a user holds across the system, named apart from the business process rights.</summary>
+    /// <summary>
+    /// The rights a user holds across the system (the system tiers of <see cref="FormsBusinessProcessRole"/>), named apart from
+    /// the business process rights. A higher tier holds every right of the lower ones. Both names the callers use stand for one value.
+    /// </summary>
     public enum FormsSystemRole
     {
+        None = 0x0,                        // no access
+        BasicUser = 0x10,                  // "user": any named (not participant) user
+        Creator = 0x30,                    // "creator": may create processes and forms
+        ProcessCreator = 0x30,             // "creator"
+        SystemAdmin = 0x70,                // "system administrator": may create and change anything
+        FormsAdmins = 0x70,                // "system administrator"
+        Administrator = 0x70,              // "system administrator"
         MONITOR_INSTANCES_ROLE = 0x70      // monitor every instance: a system administrator's
     }
 

@@ -17,6 +17,24 @@ namespace QuaraZo.SharedServices.QueryServices
         {
         }
 
+        public AuthorizationServices(IEntityContext appContext, ObnevioIdentity currentUser) : base(appContext, currentUser)
+        {
+        }
+
+        /// <summary>
+        /// The user's rights on the metrics: an administrator of them is a data administrator of the whole system or of
+        /// at least one business process of the tenant.
+        /// </summary>
+        public MetricsAuthorizationsDC GetMetricsAuthorizations()
+        {
+            var roles = LfFormsRoles.Current.GetRoles(_WebApiContext.AppContext);
+            return new MetricsAuthorizationsDC
+            {
+                isAdmin = roles.DoesHasRole(FormsSystemRole.MONITOR_INSTANCES_ROLE)
+                    || roles.BusinessProcessRoles.Values.Any(r => (r & FormsBusinessProcessRole.MONITOR_INSTANCES_ROLE) == FormsBusinessProcessRole.MONITOR_INSTANCES_ROLE)
+            };
+        }
+
         /// <summary>
         /// The user's right on the business process's dashboard of <paramref name="dashboardType"/>: viewing for an
         /// administrator of the process and for the users and groups in the dashboard's security list, none else.

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
+using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
 
 namespace E_Forms.Infrastructure.Security
