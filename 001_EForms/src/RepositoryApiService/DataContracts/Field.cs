@@ -14,7 +14,7 @@ using WebCommonCtrls;
 namespace QuaraZo.Api.DataContract
 {
     [DataContract(Name = "field", Namespace = "")]
-    public class Field: BaseModel
+    public partial class Field: BaseModel
     {
         [DataMember(Order = 0, Name = "formId", EmitDefaultValue = false)]
         public int FormId { get; set; }

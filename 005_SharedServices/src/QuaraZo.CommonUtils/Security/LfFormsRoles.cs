@@ -20,8 +20,10 @@ namespace QuaraZo.CommonUtils
         None = 0x0,
         ViewSubmissions = 0x1,              // "submitter"
         Submitter = 0x1,                    // "submitter"
+        FormsInitiator = 0x1,               // "submitter": may start the process (fill its trigger form)
         MONITOR_INSTANCES_ROLE = 0x3,       // "data admin"
         DataAdmin = 0x3,                    // "data admin"
+        FormsApprover = 0x3,                // "data admin": may see and act on the others' submissions and tasks
         VIEW_PROCESS_ADMIN_ROLE = 0x7,      // "admin"
         Admin = 0x7,                        // "admin"
         FormsBusinessProcessAdmin = 0x7,    // "admin"
@@ -36,6 +38,7 @@ namespace QuaraZo.CommonUtils
     public enum TenantScope
     {
         TENANT,            // the tenant of the signed-in user; a business process must belong to it
+        Department = TENANT, // the same: the signed-in user's tenant (department)
         ParticipantTenant, // the built-in tenant (0), where the participants are
         DefaultBpId        // the tenant the business process itself belongs to
     }
@@ -106,6 +109,25 @@ namespace QuaraZo.CommonUtils
                 return false;
             }
             return (bpHeld & (int)role) == (int)role;
+        }
+
+        /// <summary>
+        /// Whether the signed-in user is within <paramref name="scope"/>: a participant scope needs a user of the built-in
+        /// tenant; a business process (when given) must belong to the tenant of the scope.
+        /// </summary>
+        public bool WithInScope(IEntityContext appContext, TenantScope scope, int businessProcessId)
+        {
+            var identity = GetObnevioIdentity();
+            if (identity == null || (scope == TenantScope.ParticipantTenant && identity.TenantId != 0))
+            {
+                return false;
+            }
+            if (businessProcessId <= 0)
+            {
+                return true;
+            }
+            int tenantId = scope == TenantScope.ParticipantTenant ? 0 : identity.TenantId;
+            return appContext.GetPersistenceContext().cf_business_processes.Any(b => b.bp_id == businessProcessId && (scope == TenantScope.DefaultBpId || b.tenant_id == tenantId));
         }
 
         /// <summary>Whether the signed-in user holds the system right <paramref name="role"/> in the user's tenant.</summary>

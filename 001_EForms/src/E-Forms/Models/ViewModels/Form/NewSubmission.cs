@@ -199,6 +199,6 @@ namespace E_Forms.Models.ViewModels.Form
     public class RetrievedFormData
     {
         public SubmissionDataSet RetrievedData { get; set; }
-        public Form FormDataStructure { get; set; }
+        public QuaraZo.Api.DataContract.Form FormDataStructure { get; set; }
     }
 }
