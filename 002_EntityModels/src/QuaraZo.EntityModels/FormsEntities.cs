@@ -135,7 +135,7 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_tenant_group_mapping>().HasRequired(x => x.cf_usergroups).WithMany(t => t.cf_tenant_group_mapping).HasForeignKey(x => x.group_id);
             modelBuilder.Entity<cf_tenant_user_mapping>().HasRequired(x => x.cf_tenants).WithMany(t => t.cf_tenant_user_mapping).HasForeignKey(x => x.tenant_id);
             modelBuilder.Entity<cf_tenant_user_mapping>().HasOptional(x => x.cf_users).WithMany(t => t.cf_tenant_user_mapping).HasForeignKey(x => x.user_id);
-            modelBuilder.Entity<cf_theme>().HasOptional(x => x.logo).WithMany().HasForeignKey(x => x.logo_id);
+            modelBuilder.Entity<cf_theme>().HasOptional(x => x.logo).WithMany(l => l.cf_theme).HasForeignKey(x => x.logo_id);
             modelBuilder.Entity<cf_user_snapshot>().HasOptional(x => x.cf_users).WithMany(t => t.cf_user_snapshot).HasForeignKey(x => x.user_id);
             modelBuilder.Entity<cf_usergroups_in_role>().HasOptional(x => x.cf_roles).WithMany().HasForeignKey(x => x.role_id);
             modelBuilder.Entity<cf_usergroups_in_role>().HasRequired(x => x.cf_usergroups).WithMany(t => t.cf_usergroups_in_role).HasForeignKey(x => x.group_id);

@@ -15,5 +15,6 @@ namespace QuaraZo.EntityModels
         public int id { get; set; }
         public bool is_deleted { get; set; }
         public string workflow_host { get; set; }
+        public bool useSSL { get; set; }
     }
 }

@@ -1,5 +1,6 @@
 using QuaraZo.EntityModels;
 using QuaraZo.SharedServices.DataContracts;
+using E_Forms.WebApi.Version1.DataContracts;
 using QuaraZo.SharedServices.QueryServices;
 using System.Collections.Generic;
 

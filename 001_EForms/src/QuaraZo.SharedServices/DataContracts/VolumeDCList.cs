@@ -1,0 +1,9 @@
+using System.Runtime.Serialization;
+
+namespace QuaraZo.SharedServices.DataContracts
+{
+    [CollectionDataContract(Name = "volumes", Namespace = "", ItemName = "volume")]
+    public class VolumeDCList : BaseModelList<VolumeDC>
+    {
+    }
+}

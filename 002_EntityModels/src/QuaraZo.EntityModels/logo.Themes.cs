@@ -1,0 +1,28 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace QuaraZo.EntityModels
+{
+    public partial class logo
+    {
+        /// <summary>The themes that show this logo.</summary>
+        public virtual ICollection<cf_theme> cf_theme { get; set; }
+
+        /// <summary>Whether a theme shows this logo.</summary>
+        public bool IsUsedInTheme()
+        {
+            return cf_theme.Any();
+        }
+    }
+
+    public partial class file_table
+    {
+        /// <summary>The file's type: the extension of its name, without the dot (as SQL Server's file tables give it).</summary>
+        [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+        public string file_type
+        {
+            get { return string.IsNullOrEmpty(file_name) ? null : Path.GetExtension(file_name).TrimStart('.'); }
+        }
+    }
+}
