@@ -1,0 +1,9 @@
+using System.Runtime.Serialization;
+
+namespace QuaraZo.SharedServices.DataContracts
+{
+    [CollectionDataContract(Name = "swimmingLanes", Namespace = "", ItemName = "swimmingLane")]
+    public class SwimmingLaneDCList : BaseModelList<SwimmingLaneDC>
+    {
+    }
+}

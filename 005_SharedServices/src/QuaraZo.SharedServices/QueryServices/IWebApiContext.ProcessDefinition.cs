@@ -1,0 +1,10 @@
+using QuaraZo.EntityModels.Repositories;
+
+namespace QuaraZo.SharedServices.QueryServices
+{
+    public partial interface IWebApiContext
+    {
+        ISignalRepository SignalRepository { get; }
+        ICustomErrorEventRepository CustomErrorEventRepository { get; }
+    }
+}
