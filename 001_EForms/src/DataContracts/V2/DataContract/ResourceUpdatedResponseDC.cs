@@ -5,7 +5,7 @@ using System.Runtime.Serialization;
 using System.Net.Http;
 using QuaraZo.EntityModels;
 
-namespace E_Forms.WebApi.Version1.DataContracts
+namespace QuaraZo.SharedServices.DataContracts
 {
     [DataContract(Name = "response", Namespace = "")]
     public class ResourceUpdatedResponseDC
@@ -20,7 +20,7 @@ namespace E_Forms.WebApi.Version1.DataContracts
         public virtual string UpdateOption { get; set; }
 
         [DataMember(Name = "updatedBy")]
-        public virtual WebApi.Version1.DataContract.UserDC UpdatedBy { get; set; }
+        public virtual UserDC UpdatedBy { get; set; }
     }
 
     [DataContract(Name = "response", Namespace = "")]

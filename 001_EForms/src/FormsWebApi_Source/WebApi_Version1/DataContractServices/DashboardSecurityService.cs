@@ -6,7 +6,6 @@ using QuaraZo.Api;
 using QuaraZo.CommonUtils;
 using System;
 using System.Data.SqlClient;
-using QuaraZo.Auditing;
 using QuaraZo.EntityModels;
 
 using FormSharedDataContracts = QuaraZo.Api.DataContract;

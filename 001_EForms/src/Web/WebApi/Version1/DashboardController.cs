@@ -16,7 +16,6 @@ using E_Forms.WebApi.Version1.QueryServices;
 using Forms.Auditing.Event;
 using Forms.Auditing.Model;
 using Forms.Auditing.Service;
-using QuaraZo.Persistence.EntityFramework;
 using E_Forms.Infrastructure;
 
 namespace E_Forms.WebApi.Version1.Controllers

@@ -1,0 +1,9 @@
+using System.Runtime.Serialization;
+
+namespace QuaraZo.SharedServices.DataContracts
+{
+    [CollectionDataContract(Name = "viewers", Namespace = "", ItemName = "viewer")]
+    public class SecurityDCList : BaseModelList<SecurityDC>
+    {
+    }
+}
