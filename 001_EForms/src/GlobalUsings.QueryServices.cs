@@ -6,3 +6,6 @@ global using QuaraZo.SharedServices.QueryServices;
 global using QuaraZo.SharedServices.QueryServices.QueryParameters;
 // The data contracts moved down from 001 (BaseModelList, StepDC, ...) are reached the same way.
 global using QuaraZo.SharedServices.DataContracts;
+// The Web API's own data contracts (E_Forms.WebApi.Version1.DataContracts: BasicAuthenDC, OAuthDC, ...), which its query
+// services and controllers name unqualified beside the shared ones.
+global using E_Forms.WebApi.Version1.DataContracts;

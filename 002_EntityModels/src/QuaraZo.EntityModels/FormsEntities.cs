@@ -153,6 +153,8 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<team_role>().HasOptional(x => x.team).WithMany(t => t.team_role).HasForeignKey(x => x.team_id);
             // A step's form mapping shares the step's key.
             modelBuilder.Entity<cf_bp_steps>().HasOptional(s => s.cf_bp_step_form_mapping).WithRequired(m => m.cf_bp_steps);
+            // An API session shares the key of the web session it was signed in with (sess_id is the session's id).
+            modelBuilder.Entity<cf_api_session>().HasRequired(a => a.cf_sessions).WithOptional();
             // A worker instance points at its parent and at the instance it came from.
             modelBuilder.Entity<cf_bp_worker_instances>().HasOptional(w => w.cf_bp_worker_instances_prev).WithMany().Map(m => m.MapKey("prev_instance_id"));
         }
@@ -162,6 +164,9 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<bp_instance_error> bp_instance_error { get; set; }
         public virtual DbSet<business_rule> business_rule { get; set; }
         public virtual DbSet<cf_api_session> cf_api_session { get; set; }
+        public virtual DbSet<cf_api_basic_auth> cf_api_basic_auth { get; set; }
+        public virtual DbSet<cf_api_oauth> cf_api_oauth { get; set; }
+        public virtual DbSet<cf_api_query_string_auth> cf_api_query_string_auth { get; set; }
         public virtual DbSet<cf_authorization_objects> cf_authorization_objects { get; set; }
         public virtual DbSet<cf_blobcache> cf_blobcache { get; set; }
         public virtual DbSet<cf_bp_attachment_data> cf_bp_attachment_data { get; set; }

@@ -27,6 +27,9 @@ namespace QuaraZo.EntityModels
         DbSet<bp_instance_error> bp_instance_error { get; set; }
         DbSet<business_rule> business_rule { get; set; }
         DbSet<cf_api_session> cf_api_session { get; set; }
+        DbSet<cf_api_basic_auth> cf_api_basic_auth { get; set; }
+        DbSet<cf_api_oauth> cf_api_oauth { get; set; }
+        DbSet<cf_api_query_string_auth> cf_api_query_string_auth { get; set; }
         DbSet<cf_authorization_objects> cf_authorization_objects { get; set; }
         DbSet<cf_blobcache> cf_blobcache { get; set; }
         DbSet<cf_bp_attachment_data> cf_bp_attachment_data { get; set; }

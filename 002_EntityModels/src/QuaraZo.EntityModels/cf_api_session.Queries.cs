@@ -15,5 +15,11 @@ namespace QuaraZo.EntityModels
             }
             return sessions.FirstOrDefault(s => s.oauth_token == accessToken);
         }
+
+        /// <summary>Adds this API session to the context (saved with the context's next commit).</summary>
+        public void Add(IEntityContext appContext)
+        {
+            appContext.GetPersistenceContext().cf_api_session.Add(this);
+        }
     }
 }
