@@ -11,6 +11,12 @@ namespace QuaraZo.EntityModels
             return appContext.GetPersistenceContext().cf_sessions.FirstOrDefault(s => s.auth_code == authCode);
         }
 
+        /// <summary>The session with the id, or null.</summary>
+        public static cf_sessions GetBySessionId(IEntityContext appContext, int sessionId)
+        {
+            return appContext.GetPersistenceContext().cf_sessions.FirstOrDefault(s => s.id == sessionId);
+        }
+
         /// <summary>The most recently active session with the authentication code, or null.</summary>
         public static cf_sessions GetByAuthCodeLatest(IEntityContext appContext, string authCode)
         {

@@ -1,4 +1,5 @@
 using E_Forms.Infrastructure;
+using E_Forms.WebApi.InternalObjects.Authentication;
 using E_Forms.WebApi.InternalObjects.ErrorHandling;
 using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels.Repositories;
@@ -45,13 +46,15 @@ namespace E_Forms.WebApi.Version1.Controllers
         private static readonly IApiAuthKeyManager _AuthKeyManager = new ApiAuthKeyManager();
 
         /// <summary>
-        /// Sets up the HTTP part of the controller, then the Web API context of the request. An auth key the call
+        /// Sets up the HTTP part of the controller, signs in an API client by the credentials of its Authorization header
+        /// (<see cref="ApiAuthenticationAttribute"/>: before the user is read), then the Web API context of the request. An auth key the call
         /// carries must be a by-pass key handed out (and not used yet), else the call is refused (401): the actions
         /// skip some authority checks for a call with an auth key.
         /// </summary>
         protected override void Initialize(HttpControllerContext controllerContext)
         {
             base.Initialize(controllerContext);
+            ApiAuthenticationAttribute.Authenticate(controllerContext.Request);
             string authkey = controllerContext.Request.GetQueryNameValuePairs()
                 .Where(q => string.Equals(q.Key, AuthKeyParameter, StringComparison.OrdinalIgnoreCase))
                 .Select(q => q.Value).FirstOrDefault();
