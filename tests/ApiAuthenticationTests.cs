@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Web.Http;
 using E_Forms;
+using E_Forms.WebApi.InternalObjects;
 using E_Forms.WebApi.Version1.DataContracts;
 using E_Forms.WebApi.Version1.QueryServices;
 using QuaraZo.EntityModels;
@@ -15,7 +16,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>An API client signing in to the Web API with a basic-auth access id and key that its user generated.</summary>
+    /// <summary>An API client signing in to the Web API with a basic-auth access id and key that its user generated, or an OAuth token.</summary>
     public class ApiAuthenticationTests
     {
         [Fact]
@@ -47,6 +48,16 @@ namespace Tests
                 Assert.Equal(HttpStatusCode.OK, (await Submissions(generated.Key)).StatusCode);
                 Assert.Contains(new TestAppContext().GetPersistenceContext().cf_api_session.Include("cf_sessions").ToList(),
                     s => s.api_type == ApiType.Basic && s.cf_sessions.user_id == user.user_id);
+
+                // An OAuth sign-in's token (the API session that the sign-in page makes, as FormsSessionManager.CreateApiSession does)
+                var session = cf_sessions.CreateNewSession(app);
+                session.auth_code = Guid.NewGuid().ToString();
+                session.user_id = user.user_id;
+                app.Commit();
+                new OauthAuthentication(session.auth_code).AssignApiSession(session);
+                E_Forms.Infrastructure.FormsAppContext.Current.Commit();
+                var oauthCall = new HttpRequestMessage(HttpMethod.Get, "http://localhost/webapi/v1/submission") { Headers = { Authorization = new AuthenticationHeaderValue("Oauth", session.auth_code) } };
+                Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(oauthCall)).StatusCode);
             }
         }
     }
