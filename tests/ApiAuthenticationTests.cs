@@ -45,9 +45,12 @@ namespace Tests
                 Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
                 Assert.Equal("Basic", refused.Headers.GetValues("WWW-Authorization").Single());
 
-                Assert.Equal(HttpStatusCode.OK, (await Submissions(generated.Key)).StatusCode);
-                Assert.Contains(new TestAppContext().GetPersistenceContext().cf_api_session.Include("cf_sessions").ToList(),
-                    s => s.api_type == ApiType.Basic && s.cf_sessions.user_id == user.user_id);
+                for (int call = 0; call < 4; call++)
+                {
+                    Assert.Equal(HttpStatusCode.OK, (await Submissions(generated.Key)).StatusCode);
+                }
+                Assert.Equal(3, new TestAppContext().GetPersistenceContext().cf_api_session.Include("cf_sessions").ToList()
+                    .Count(s => s.api_type == ApiType.Basic && s.cf_sessions.user_id == user.user_id)); // the oldest ended
 
                 // An OAuth sign-in's token (the API session that the sign-in page makes, as FormsSessionManager.CreateApiSession does)
                 var session = cf_sessions.CreateNewSession(app);

@@ -28,6 +28,9 @@ namespace E_Forms.WebApi.InternalObjects.Authentication
         /// <summary>The request property that marks a call already signed in by its API credentials.</summary>
         private const string SignedInProperty = "E_Forms.WebApi.ApiAuthentication";
 
+        /// <summary>API sessions a user keeps at most (as FormsSessionManager's OAUTH_SESSION_LIMIT_PER_USER); the oldest end first.</summary>
+        private const int API_SESSION_LIMIT_PER_USER = 3;
+
         public override void OnAuthorization(HttpActionContext actionContext)
         {
             Authenticate(actionContext.Request);
@@ -79,9 +82,16 @@ namespace E_Forms.WebApi.InternalObjects.Authentication
             request.Properties[SignedInProperty] = true;
         }
 
-        /// <summary>A new web session of the user (saved), for an API session.</summary>
+        /// <summary>A new web session of the user (saved), for an API session; the user's oldest API sessions end beyond the limit.</summary>
         private static cf_sessions CreateSession(cf_users user)
         {
+            var db = FormsAppContext.Current.GetPersistenceContext();
+            var apiSessions = db.cf_api_session.Include("cf_sessions").Where(a => a.cf_sessions.user_id == user.user_id).OrderBy(a => a.cf_sessions.last_active).ToList();
+            foreach (var old in apiSessions.Take(apiSessions.Count - (API_SESSION_LIMIT_PER_USER - 1)))
+            {
+                db.cf_sessions.Remove(old.cf_sessions);
+                db.cf_api_session.Remove(old);
+            }
             var session = cf_sessions.CreateNewSession(FormsAppContext.Current);
             session.auth_code = Guid.NewGuid().ToString();
             session.user_id = user.user_id;
