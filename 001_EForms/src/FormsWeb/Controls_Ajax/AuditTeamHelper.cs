@@ -747,7 +747,7 @@ namespace E_Forms.Classes
                 return;
             }
 
-            AuditTeamModel auditTeamModel = new AuditTeamModel(role.team_id, role.team.name);
+            AuditTeamModel auditTeamModel = new AuditTeamModel(role.team.id, role.team.name);
             AuditTeamRoleModel auditTeamRoleModel = new AuditTeamRoleModel(role.id, role.name, role.description);
             var identity = HttpContext.Current.User.Identity;
             var userAgent = HttpContext.Current.Request.UserAgent;

@@ -30,6 +30,7 @@ namespace QuaraZo.CommonUtils
         Author = 0x7,                       // "admin": may change the business process (its design, its custom error messages)
         FILL_FORMS_NECESSARY_INFO_RO = 0x10, // any named (not participant) user
         CREATOR = 0x30,                     // "creator": may make new business processes
+        FormsAdmin = 0x70,                  // "system administrator": may import and export teams
         TeamAdministrator = 0x70,           // "system administrator"
         SYSTEM_ADMIN = 0x70                 // "system administrator"
     }

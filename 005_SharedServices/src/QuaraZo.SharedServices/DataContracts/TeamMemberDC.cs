@@ -29,5 +29,9 @@ namespace QuaraZo.SharedServices.DataContracts
 
         [DataMember(Name = "user")]
         public UserDC User { get; set; }
+
+        /// <summary>The member as an account: a user or a group.</summary>
+        [DataMember(Name = "account")]
+        public AccountDC Account { get; set; }
     }
 }
