@@ -127,6 +127,7 @@ namespace FormsModel.Api.DataContract
                 team_member m = db.GetActiveTeamMembers().FirstOrDefault(x => x.type == member.Type && x.user_group_id == userGroupId);
                 if (m == null)
                 {
+                    // the data model requires a user on every membership; a group membership records the importing user there
                     m = new team_member { type = member.Type, user_group_id = userGroupId, cf_users = user ?? currentUser, join_date = now };
                     db.team_member.Add(m);
                 }
