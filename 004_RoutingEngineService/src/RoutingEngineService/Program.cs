@@ -29,6 +29,8 @@ namespace QuaraZo.Routing
             yield return AutoTriggerSyncer.Current;
             yield return RoutingAutoRetry.Current;
             yield return AggregatedEmailNotificationService.Current;
+            yield return CachingService.Current;
+            yield return Prediction.Current;
         }
 
         public static int Main(string[] args)

@@ -16,6 +16,10 @@ namespace QuaraZo.EntityModels.Repositories
         long GetAttachmentCounter();
         string GetFormsOptionsFromCache(OptionKeys option);
         bool IsDashboardCacheEnabled();
+        int GetCacheRefreshInterval();
+        int GetMinInstancesToCacheDashboard();
+        bool ArePredictionsEnabled();
+        int GetPredictionRefreshInterval();
         System.DateTime GetLastSyncAccountTimeUTC();
         void SetAttachmentCounterAndCommit(long counterValue);
         void SetLastSyncAccountTime();

@@ -27,5 +27,11 @@ namespace QuaraZo.EntityModels.QueryObjects
         {
             return first.Compose(second, Expression.Or);
         }
+
+        /// <summary>The predicate that holds where <paramref name="predicate"/> does not.</summary>
+        public static Expression<Func<T, bool>> Not<T>(this Expression<Func<T, bool>> predicate)
+        {
+            return Expression.Lambda<Func<T, bool>>(Expression.Not(predicate.Body), predicate.Parameters);
+        }
     }
 }

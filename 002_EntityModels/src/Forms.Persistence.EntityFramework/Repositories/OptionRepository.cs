@@ -135,6 +135,18 @@ namespace Forms.Persistence.EntityFramework.Repositories
 
         public bool IsDashboardCacheEnabled() { return GetBool(OptionKeys.DashboardCacheEnabled, false); }
 
+        /// <summary>How long (milliseconds) the caching service waits between two refreshes of the dashboard caches; 15 minutes when not set.</summary>
+        public int GetCacheRefreshInterval() { return GetInt(OptionKeys.CacheRefreshInterval, 15 * 60 * 1000); }
+
+        /// <summary>How many instances a business process needs before the caching service keeps its dashboards cached; 1000 when not set.</summary>
+        public int GetMinInstancesToCacheDashboard() { return GetInt(OptionKeys.MinInstancesToCacheDashboard, 1000); }
+
+        /// <summary>Whether the routing engine service predicts the processes' cycle times; off when not set.</summary>
+        public bool ArePredictionsEnabled() { return GetBool(OptionKeys.PredictionsEnabled, false); }
+
+        /// <summary>How long (milliseconds) the prediction job waits between two runs; a day when not set.</summary>
+        public int GetPredictionRefreshInterval() { return GetInt(OptionKeys.PredictionRefreshInterval, 24 * 60 * 60 * 1000); }
+
         /// <summary>When the accounts were last synchronized with the directory (UTC; the earliest time when never).</summary>
         public DateTime GetLastSyncAccountTimeUTC()
         {

@@ -1,6 +1,6 @@
 using System;
 
-namespace QuaraZo.SharedServices.QueryServices.QueryParameters
+namespace QuaraZo.SharedServices.QueryServices
 {
     /// <summary>How the dashboards show a length of time (stage and task lengths).</summary>
     public enum LengthMetric
@@ -22,18 +22,43 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
         ALL
     }
 
+    /// <summary>Whether the performance summary's trend counts instances or tasks.</summary>
+    public enum SummaryType
+    {
+        InstanceLevel,
+        TaskLevel
+    }
+
     /// <summary>
     /// The filter of the performance and operational dashboards as the page sends it (JSON): the dates the instances
     /// and tasks started and ended between (in UTC once parsed), the named date range, the stages, whether weekends count
     /// and how lengths are shown.
     /// </summary>
-    public class PerformanceDashboardFilter
+    public class PerformanceDashboardFilter : DateFilter
     {
+        public PerformanceDashboardFilter()
+        {
+        }
+
+        /// <summary>The filter the caching service computes a dashboard for: a named date range in the server's time zone, as an administrator or not, over one tenant or all.</summary>
+        public PerformanceDashboardFilter(string timeZone, string dateRange, bool isAdmin, bool showTenant)
+        {
+            TimeZone = timeZone;
+            DateRangeStr = dateRange;
+            IsAdmin = isAdmin;
+            ShowTenant = showTenant;
+        }
+
+        /// <summary>The time zone (id) that <see cref="DateFilter.DateRangeStr"/> is counted in; the user's when not set.</summary>
+        public string TimeZone { get; set; }
+        public bool? IsAdmin { get; set; }
+        public bool? ShowTenant { get; set; }
+        /// <summary>Whether the summary's trend follows the instances or the tasks.</summary>
+        public SummaryType? SummaryType { get; set; }
         public DateTime? StartDateFrom { get; set; }
         public DateTime? StartDateTo { get; set; }
         public DateTime? EndDateFrom { get; set; }
         public DateTime? EndDateTo { get; set; }
-        public string DateRangeStr { get; set; }
         public string Stages { get; set; }
         public bool? IncludeWeekends { get; set; }
         public LengthMetric? StageLength { get; set; }
