@@ -4,6 +4,8 @@ namespace QuaraZo.SharedServices.DataContracts
     public enum AccessType
     {
         None = 0,
+        /// <summary>Keeping one's own settings (filter) of the dashboard.</summary>
+        SetUserDashboardSetting = 1,
         ViewAccess = 2
     }
 }

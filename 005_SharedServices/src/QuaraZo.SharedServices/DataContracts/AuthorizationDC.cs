@@ -10,6 +10,10 @@ namespace QuaraZo.SharedServices.DataContracts
         [DataMember(Name = "accessType")]
         public AccessType AccessType { get; set; }
 
+        /// <summary>Whether the user may see the performance dashboard's every item (the flattened view): an administrator of the process.</summary>
+        [DataMember(Name = "perfDashboardAccess")]
+        public bool PerfDashboardAccess { get; set; }
+
         /// <summary>The error a check raises when this right falls short.</summary>
         [IgnoreDataMember]
         public FormsErrorCode DeniedError { get; set; } = FormsErrorCode.AccessDenied;

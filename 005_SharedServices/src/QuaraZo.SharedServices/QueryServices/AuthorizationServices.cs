@@ -32,6 +32,7 @@ namespace QuaraZo.SharedServices.QueryServices
             if (LfFormsRoles.Current.IsUserInRole(_WebApiContext.AppContext, FormsBusinessProcessRole.VIEW_PROCESS_ADMIN_ROLE, bpid))
             {
                 authorization.AccessType = AccessType.ViewAccess;
+                authorization.PerfDashboardAccess = dashboardType == DashboardType.PerformanceDashboard;
                 return authorization;
             }
             int userId = _WebApiContext.CurrentLogonUserStub.UserId;

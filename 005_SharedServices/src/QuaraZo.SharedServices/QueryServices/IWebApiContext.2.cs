@@ -17,5 +17,6 @@ namespace QuaraZo.SharedServices.QueryServices
         IFormRepository FormRepository { get; }
         IWorkerInstanceToResumeRepository WorkerInstanceToResumeRepository { get; }
         IWorkerInstanceToResumeArchiveRepository WorkerInstanceToResumeArchiveRepository { get; }
+        IMainInstanceRepository MainInstanceRepository { get; }
     }
 }

@@ -123,6 +123,7 @@ namespace QuaraZo.SharedServices.QueryServices
             var end = EndRange();
             Expression<Func<cf_bp_main_instances, bool>> where = i => i.cf_bp_processes.bp_id == bpid && i.cf_bp_processes.cf_business_processes.is_deleted != 1
                 && i.start_date != null && i.end_date != null && !i.stats_removed && i.status != (int)MainInstanceStatus.Active;
+            if (_Filter.ItemStatus == MetricStatus.Completed) where = where.And(i => i.status == (int)MainInstanceStatus.Completed);
             if (_Filter.StartDateFrom != null) where = where.And(i => i.start_date >= _Filter.StartDateFrom);
             if (_Filter.StartDateTo != null) where = where.And(i => i.start_date <= _Filter.StartDateTo);
             if (end.Item1 != null) where = where.And(i => i.end_date >= end.Item1);

@@ -31,6 +31,7 @@ namespace QuaraZo.SharedServices.QueryServices
                 .Select(h => new { step_id = h.step_id.Value, h.cf_bp_steps.name, h.status, start = h.task_first_assigned_date, end = h.finish_date.Value, h.due_date })
                 .ToList()
                 .Select(t => new { t.step_id, t.name, ended = TaskEnd(t.status), t.end, minutes = Minutes(t.start, t.end), late = t.due_date != null && t.end > t.due_date })
+                .Where(t => _Filter.ItemStatus != MetricStatus.Completed || t.ended == "complete")
                 .ToList();
             var completed = tasks.Where(t => t.ended == "complete").ToList();
 

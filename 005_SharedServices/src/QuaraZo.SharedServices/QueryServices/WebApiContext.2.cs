@@ -43,6 +43,9 @@ namespace QuaraZo.SharedServices.QueryServices
         public IWorkerInstanceToResumeRepository WorkerInstanceToResumeRepository { get { return _WorkerInstanceToResumeRepository ?? (_WorkerInstanceToResumeRepository = new WorkerInstanceToResumeRepository(AppContext)); } }
 
         private IWorkerInstanceToResumeArchiveRepository _WorkerInstanceToResumeArchiveRepository;
+        private IMainInstanceRepository _MainInstanceRepository;
+        public IMainInstanceRepository MainInstanceRepository { get { return _MainInstanceRepository ?? (_MainInstanceRepository = new MainInstanceRepository(AppContext)); } }
+
         public IWorkerInstanceToResumeArchiveRepository WorkerInstanceToResumeArchiveRepository { get { return _WorkerInstanceToResumeArchiveRepository ?? (_WorkerInstanceToResumeArchiveRepository = new WorkerInstanceToResumeArchiveRepository(AppContext)); } }
     }
 }

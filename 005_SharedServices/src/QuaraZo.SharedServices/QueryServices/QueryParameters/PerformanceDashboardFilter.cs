@@ -13,13 +13,31 @@ namespace QuaraZo.SharedServices.QueryServices
     public enum LikelyOverdueType
     {
         CREATION_DATE,
-        PREDICTED_COMPLETION
+        PREDICTED_COMPLETION,
+        /// <summary>The page's risk graph of the likely overdue tasks.</summary>
+        RiskGraph
     }
 
     /// <summary>Which items (instances, tasks) a dashboard metric counts.</summary>
     public enum MetricStatus
     {
-        ALL
+        ALL,
+        /// <summary>The completed items only.</summary>
+        Completed,
+        /// <summary>Every item, the subprocesses' too (an administrator's view).</summary>
+        Flattened
+    }
+
+    /// <summary>Which graph the performance dashboard shows the items' lengths in.</summary>
+    public enum DistributionType
+    {
+        CompletionTimeGraph
+    }
+
+    /// <summary>Which tab of the combined dashboard the page opens.</summary>
+    public enum CombinedDashboardType
+    {
+        AgingReport
     }
 
     /// <summary>Whether the performance summary's trend counts instances or tasks.</summary>
@@ -64,5 +82,11 @@ namespace QuaraZo.SharedServices.QueryServices
         public LengthMetric? StageLength { get; set; }
         public LengthMetric? TaskLength { get; set; }
         public LikelyOverdueType? likelyOverdueType { get; set; }
+        /// <summary>Which items the metrics count (all when not set; the completed ones only).</summary>
+        public MetricStatus? ItemStatus { get; set; }
+        public DistributionType? distributionType { get; set; }
+        public CombinedDashboardType? newTabId { get; set; }
+        /// <summary>When the process's first instance started (the page's earliest date to pick).</summary>
+        public DateTime? FirstInstanceStart { get; set; }
     }
 }

@@ -39,7 +39,7 @@ namespace E_Forms.WebApi.Version1.Controllers
             
                 if (!IsSettingValid(setting))
                 {
-                    throw CymeTixExceptionFactory.Current.NewExceptionToLog(FormsErrorCode.X_FilterInvalid);
+                    throw LFFormsExceptionFactory.Current.NewExceptionToLog(FormsErrorCode.X_FilterInvalid);
                 }
                 
                 var authorizationService = new AuthorizationServices(_WebApiContext);
@@ -106,7 +106,7 @@ namespace E_Forms.WebApi.Version1.Controllers
                 var bpDC = cf_business_processes.GetBusinessProcessByBpId(_WebApiContext.AppContext, bpId);
                 if (bpDC.IsDeleted)
                 {
-                    throw CymeTixExceptionFactory.Current.NewExceptionToLog(FormsErrorCode.X_CannotChangeBpDashboardSettingBecauseBpIsDeleted);
+                    throw LFFormsExceptionFactory.Current.NewExceptionToLog(FormsErrorCode.X_CannotChangeBpDashboardSettingBecauseBpIsDeleted);
                 }
 
                 var authorizationService = new AuthorizationServices(_WebApiContext);
@@ -116,7 +116,7 @@ namespace E_Forms.WebApi.Version1.Controllers
                 {
                     authorizationService.CheckAuthorization(authorization, AccessType.SetUserDashboardSetting);
                 }
-                catch (CymeTixException e)
+                catch (LFFormsException e)
                 {
                     if (e.GetErrorCode() == FormsErrorCode.N_AccessDashboardDenied)
                     {
@@ -181,7 +181,7 @@ namespace E_Forms.WebApi.Version1.Controllers
             {
                 authorizationService.CheckAuthorization(authorizationDC, AccessType.SetUserDashboardSetting);
             }
-            catch (CymeTixException e)
+            catch (LFFormsException e)
             {
                 if (e.GetErrorCode() == FormsErrorCode.N_AccessDashboardDenied)
                 {
