@@ -18,5 +18,8 @@ namespace QuaraZo.SharedServices.QueryServices
         IWorkerInstanceToResumeRepository WorkerInstanceToResumeRepository { get; }
         IWorkerInstanceToResumeArchiveRepository WorkerInstanceToResumeArchiveRepository { get; }
         IMainInstanceRepository MainInstanceRepository { get; }
+
+        /// <summary>The auth key the call carries (a page calling without a session), null when none.</summary>
+        string Authkey { get; set; }
     }
 }
