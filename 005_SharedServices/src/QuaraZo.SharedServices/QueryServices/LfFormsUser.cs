@@ -74,7 +74,8 @@ namespace QuaraZo.SharedServices.QueryServices
                 {
                     throw new ArgumentNullException("appContext");
                 }
-                _TimeZone = TimeZoneInfo.FindSystemTimeZoneById(AppContext.UserRepository.TryGetTimeZoneBySID(SID));
+                // a user without a time zone of its own (e.g. the routing engine's jobs) sees the server's
+                _TimeZone = TimeZoneInfo.FindSystemTimeZoneById(AppContext.UserRepository.TryGetTimeZoneBySID(SID) ?? AppContext.UserRepository.GetServerTimeZone());
             }
             return _TimeZone;
         }
