@@ -11,14 +11,22 @@ namespace QuaraZo.CommonUtils
     /// cf_users_in_role / cf_usergroups_in_role rows of role type "b"), the high bits the tiers of the system role that
     /// the tenant mapping of the user or of one of the user's groups gives (role types "u" and "s"). A higher tier holds
     /// every right of the lower ones; a participant (role type "p") holds no system tier and on a business process
-    /// only the submitter's.
+    /// only the submitter's. The first commit's callers name the same tiers in more than one way (E_Forms.Infrastructure.Security's
+    /// older enum: None, Submitter, DataAdmin, Admin); both names stand for one value.
     /// </summary>
     public enum FormsBusinessProcessRole
     {
         NONE = 0x0,
+        None = 0x0,
         ViewSubmissions = 0x1,              // "submitter"
+        Submitter = 0x1,                    // "submitter"
+        FormsInitiator = 0x1,               // "submitter": may start the process (fill its trigger form)
         MONITOR_INSTANCES_ROLE = 0x3,       // "data admin"
+        DataAdmin = 0x3,                    // "data admin"
+        FormsApprover = 0x3,                // "data admin": may see and act on the others' submissions and tasks
         VIEW_PROCESS_ADMIN_ROLE = 0x7,      // "admin"
+        Admin = 0x7,                        // "admin"
+        FormsBusinessProcessAdmin = 0x7,    // "admin"
         Author = 0x7,                       // "admin": may change the business process (its design, its custom error messages)
         FILL_FORMS_NECESSARY_INFO_RO = 0x10, // any named (not participant) user
         CREATOR = 0x30,                     // "creator": may make new business processes
@@ -30,6 +38,7 @@ namespace QuaraZo.CommonUtils
     public enum TenantScope
     {
         TENANT,            // the tenant of the signed-in user; a business process must belong to it
+        Department = TENANT, // the same: the signed-in user's tenant (department)
         ParticipantTenant, // the built-in tenant (0), where the participants are
         DefaultBpId,       // the tenant the business process itself belongs to
         All                // any tenant: a system right held in any tenant's mapping
@@ -101,6 +110,25 @@ namespace QuaraZo.CommonUtils
                 return false;
             }
             return (bpHeld & (int)role) == (int)role;
+        }
+
+        /// <summary>
+        /// Whether the signed-in user is within <paramref name="scope"/>: a participant scope needs a user of the built-in
+        /// tenant; a business process (when given) must belong to the tenant of the scope (to any with TenantScope.All).
+        /// </summary>
+        public bool WithInScope(IEntityContext appContext, TenantScope scope, int businessProcessId)
+        {
+            var identity = GetObnevioIdentity();
+            if (identity == null || (scope == TenantScope.ParticipantTenant && identity.TenantId != 0))
+            {
+                return false;
+            }
+            if (businessProcessId <= 0)
+            {
+                return true;
+            }
+            int tenantId = scope == TenantScope.ParticipantTenant ? 0 : identity.TenantId;
+            return appContext.GetPersistenceContext().cf_business_processes.Any(b => b.bp_id == businessProcessId && (scope == TenantScope.DefaultBpId || scope == TenantScope.All || b.tenant_id == tenantId));
         }
 
         /// <summary>
@@ -214,6 +242,7 @@ namespace QuaraZo.CommonUtils
             return roles;
         }
 
+        /// <summary>
         /// Whether the signed-in user administers at least one business process of the tenant (or is a system
         /// administrator); with <paramref name="allowCreator"/> a creator, who may make new processes, passes too.
         /// </summary>
@@ -268,12 +297,21 @@ namespace QuaraZo.CommonUtils
         }
     }
 
-    /// <summary>The rights a user holds across the system, named apart from the business process rights.</summary>
+    /// <summary>
+    /// The rights a user holds across the system (the system tiers of <see cref="FormsBusinessProcessRole"/>), named apart from
+    /// the business process rights. A higher tier holds every right of the lower ones. Both names the callers use stand for one value.
+    /// </summary>
     public enum FormsSystemRole
     {
-        MONITOR_INSTANCES_ROLE = 0x70,     // monitor every instance: a system administrator's
-        SystemAdmin = 0x70,                // "system administrator"
-        Administrators = 0x70              // the system administrators
+        None = 0x0,                        // no access
+        BasicUser = 0x10,                  // "user": any named (not participant) user
+        Creator = 0x30,                    // "creator": may create processes and forms
+        ProcessCreator = 0x30,             // "creator"
+        SystemAdmin = 0x70,                // "system administrator": may create and change anything
+        FormsAdmins = 0x70,                // "system administrator"
+        Administrator = 0x70,              // "system administrator"
+        Administrators = 0x70,             // the system administrators
+        MONITOR_INSTANCES_ROLE = 0x70      // monitor every instance: a system administrator's
     }
 
     /// <summary>The rights a user holds: the system tiers and the tiers on each business process.</summary>
