@@ -24,7 +24,7 @@ namespace QuaraZo.SharedServices.QueryServices
         ALL,
         /// <summary>The completed items only.</summary>
         Completed,
-        /// <summary>Every item, the subprocesses' too (an administrator's view).</summary>
+        /// <summary>Every item, as the process administrators see them (the flattened view).</summary>
         Flattened
     }
 
