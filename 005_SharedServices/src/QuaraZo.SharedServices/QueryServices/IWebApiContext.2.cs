@@ -17,6 +17,7 @@ namespace QuaraZo.SharedServices.QueryServices
         IFormRepository FormRepository { get; }
         IWorkerInstanceToResumeRepository WorkerInstanceToResumeRepository { get; }
         IWorkerInstanceToResumeArchiveRepository WorkerInstanceToResumeArchiveRepository { get; }
+        IMainInstanceRepository MainInstanceRepository { get; }
 
         /// <summary>The auth key the call carries (a page calling without a session), null when none.</summary>
         string Authkey { get; set; }
