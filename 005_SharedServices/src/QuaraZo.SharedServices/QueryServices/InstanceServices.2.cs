@@ -95,10 +95,11 @@ namespace QuaraZo.SharedServices.QueryServices
             if (bypassSecurity || dashId > 0)
             {
                 int[] categories = _InstanceQueryParameters.Categories;
-                where = mi => mi.cf_bp_processes.cf_business_processes.tenant_id == currentLogonUser.TenantId
-                    && mi.cf_bp_processes.cf_business_processes.is_deleted != 1 && categories.Contains(mi.status);
+                where = mi => mi.cf_bp_processes.cf_business_processes.is_deleted != 1 && categories.Contains(mi.status);
                 if (!bypassSecurity)
                 {
+                    int tenantId = currentLogonUser.TenantId;
+                    where = where.And(mi => mi.cf_bp_processes.cf_business_processes.tenant_id == tenantId);
                     var dashboard = _WebApiContext.DashboardRepository.GetDashboardById(dashId);
                     var authorization = new AuthorizationServices(_WebApiContext);
                     authorization.CheckAuthorization(dashboard == null ? null : authorization.GetDashboardAuthorization(dashboard.type, dashboard.bp_id), AccessType.ViewAccess);
