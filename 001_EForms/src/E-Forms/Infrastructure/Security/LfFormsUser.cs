@@ -268,7 +268,7 @@ namespace E_Forms.Infrastructure.Security
         }
     }
 
-    public class LfFormsAccount
+    public partial class LfFormsAccount
     {
         // Name of user
         public String Name { get; set; }

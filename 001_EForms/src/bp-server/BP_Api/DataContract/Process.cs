@@ -18,7 +18,7 @@ using QuaraZo.Api.Models.ParameterOptions;
 namespace QuaraZo.Api.DataContract
 {
     [DataContract(Name = "process", Namespace = "")]
-    public class Process : BaseModel
+    public partial class Process : BaseModel
     {
         /// <summary>
         /// gets or sets the process id
