@@ -12,5 +12,11 @@ namespace QuaraZo.EntityModels
         {
             return UserFactory.Current.CreateUser(context, sid, name, null, null, UserType.Normal, true);
         }
+
+        /// <summary>Adds this account to the context (saved with the context's next commit).</summary>
+        public void Add(IEntityContext appContext)
+        {
+            appContext.GetPersistenceContext().cf_users.Add(this);
+        }
     }
 }

@@ -18,6 +18,12 @@ namespace QuaraZo.EntityModels
             return appContext.GetPersistenceContext().cf_users.FirstOrDefault(u => u.sid == sid);
         }
 
+        /// <summary>The user with the given security identifier, or null, with the related rows <paramref name="preLoading"/> names.</summary>
+        public static cf_users GetSingleUserBySid(IEntityContext appContext, string sid, Repositories.UserPreLoading preLoading)
+        {
+            return appContext.UserRepository.GetSingleUserBySid(sid, preLoading);
+        }
+
         /// <summary>The user with the given security identifier, or null.</summary>
         public static cf_users GetUserBySID(IEntityContext appContext, string sid)
         {

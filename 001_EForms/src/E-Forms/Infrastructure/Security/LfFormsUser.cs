@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
 using QuaraZo.EntityModels;
+using QuaraZo.EntityModels.Repositories;
 using E_Forms.Models.ViewModels;
 
 namespace E_Forms.Infrastructure.Security
@@ -54,7 +55,7 @@ namespace E_Forms.Infrastructure.Security
                 if (this.IsSSOAccount)
                 {
 
-                    user.is_domainaccount = this.Type;
+                    user.is_domainaccount = (int)this.Type;
                     user.password = null;
                     user.email = this.Email;
                     user.displayname = this.DisplayName;
@@ -111,7 +112,7 @@ namespace E_Forms.Infrastructure.Security
             };
             if (this.IsSSOAccount)
             {
-                newUser.is_domainaccount = this.Type;
+                newUser.is_domainaccount = (int)this.Type;
                 newUser.email = this.Email;
                 newUser.displayname = this.DisplayName;
             }
