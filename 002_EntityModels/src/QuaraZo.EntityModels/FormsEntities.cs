@@ -121,7 +121,8 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_bp_worker_instnc_to_resume>().HasOptional(x => x.team).WithMany().HasForeignKey(x => x.team_id);
             modelBuilder.Entity<cf_bp_worker_instnc_to_resume_archive>().HasOptional(x => x.team).WithMany().HasForeignKey(x => x.team_id);
             modelBuilder.Entity<cf_business_processes>().HasOptional(x => x.cf_volumes).WithMany(t => t.cf_business_processes).HasForeignKey(x => x.volume_id);
-            modelBuilder.Entity<cf_external_dbtables>().HasRequired(x => x.cf_external_databases).WithMany().HasForeignKey(x => x.database_id);
+            modelBuilder.Entity<cf_external_dbtables>().HasRequired(x => x.cf_external_databases).WithMany(t => t.cf_external_dbtables).HasForeignKey(x => x.database_id);
+            modelBuilder.Entity<cf_external_stored_procedures>().HasRequired(x => x.cf_external_databases).WithMany(t => t.cf_external_stored_procedures).HasForeignKey(x => x.database_id);
             modelBuilder.Entity<cf_field_column_mapping>().HasRequired(x => x.cf_fields).WithMany(t => t.cf_field_column_mapping).HasForeignKey(x => x.field_id);
             modelBuilder.Entity<cf_field_column_mapping>().HasRequired(x => x.cf_lookup_rules).WithMany(t => t.cf_field_column_mapping).HasForeignKey(x => x.lookup_rule_id);
             modelBuilder.Entity<cf_fields>().HasOptional(x => x.cf_bp_dataset).WithMany(t => t.cf_fields).HasForeignKey(x => x.attribute_id);

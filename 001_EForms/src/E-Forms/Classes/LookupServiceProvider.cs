@@ -23,7 +23,7 @@ using WebCommonCtrls;
 namespace E_Forms.Classes
 {
     [DataContract(Name = "lookup", Namespace = "")]
-    public class LookupServiceProvider : BaseModel
+    public partial class LookupServiceProvider : BaseModel
     {
         [DataMember(Order = 0, Name = "formId", EmitDefaultValue = false)]
         public int FormId { get; set; }
@@ -63,7 +63,7 @@ namespace E_Forms.Classes
 
                             var databaseType = (OdbcConnector.DataBaseType)DbEntity.database_type;
 
-                            OdbcConnector odbcConnect = E_Forms.Models.ViewModels.DataSource.GetODBCConnection(out ImpersonateUser, out phToken, databaseType,
+                            OdbcConnector odbcConnect = OdbcConnector.GetODBCConnection(out ImpersonateUser, out phToken, databaseType,
                                                                             DbEntity.sql_server, DbEntity.sql_database,
                                                                             DbEntity.user_account, LFEncryptionProvider.Decrypt(DbEntity.password));
 
@@ -132,7 +132,7 @@ namespace E_Forms.Classes
             int Bpid = cf_business_processes.GetBusinessProcessByFormId(Infrastructure.FormsAppContext.Current, FormId).bp_id;
 
             List<FieldPopulation> result = InternalGetLookupResult(lup => lup.cf_lookup_tokens.Any(t => t.form_id == this.FormId && t.is_trigger == 1 && lup.cf_external_datasources.cf_business_processes.Any(bp => bp.bp_id == Bpid)), lookups);
-            result.AddRange(InternalGetLookupResult(r => r.cf_field_column_mapping.Any() && r.cf_external_datasources.cf_business_processes.Any(bp => bp.bp_id == Bpid) && r.cf_field_column_mapping.All(t => t.form_id == FormId && t.cf_lookup_parent_fields == null), lookups));
+            result.AddRange(InternalGetLookupResult(r => r.cf_field_column_mapping.Any() && r.cf_external_datasources.cf_business_processes.Any(bp => bp.bp_id == Bpid) && r.cf_field_column_mapping.All(t => t.form_id == FormId && !(t is cf_lookup_parent_fields)), lookups));
             return result;
         }
 
@@ -249,10 +249,10 @@ namespace E_Forms.Classes
                     {
                         return i.position;
                     }).ToList();
-                    r.FieldPassed = fcmEntities.Select(fcm => fcm.cf_lookup_parent_fields).Where(pf => pf != null).Select(pf => pf.parent_field).ToList();
-                    r.FieldPopulated = fcmEntities.Select(fcm => fcm.cf_lookup_populated_fields).Where(cf => cf != null).Select(cf => cf.field_populated).ToList();
+                    r.FieldPassed = fcmEntities.OfType<cf_lookup_parent_fields>().Select(pf => pf.parent_field).ToList();
+                    r.FieldPopulated = fcmEntities.OfType<cf_lookup_populated_fields>().Select(cf => cf.field_populated).ToList();
 
-                    foreach (cf_field_column_mapping fcmEntity in fcmEntities.Where(fcm => fcm.cf_lookup_parent_fields != null))
+                    foreach (cf_field_column_mapping fcmEntity in fcmEntities.OfType<cf_lookup_parent_fields>())
                     {
                         r.ColumnMatches.Add(new LookupColumnMatches() { Column = fcmEntity.external_datasource_column, FieldId = fcmEntity.field_id, Pos = fcmEntity.position });
                     }
@@ -316,9 +316,9 @@ namespace E_Forms.Classes
                     foreach (var fieldEntity in fieldEntities.ToList())
                     {
                         LookupServiceProvider.Field field = new LookupServiceProvider.Field() { FieldId = fieldEntity.field_id, Label = fieldEntity.label, Type = fieldEntity.type };
-                        if (string.IsNullOrEmpty(field.Label) && fieldEntity.cf_bp_dataset != null && fieldEntity.cf_bp_dataset.Count >= 1)
+                        if (string.IsNullOrEmpty(field.Label) && fieldEntity.cf_bp_dataset != null)
                         {
-                            string attributeName = fieldEntity.cf_bp_dataset.First().attribute_name;
+                            string attributeName = fieldEntity.cf_bp_dataset.attribute_name;
                             if (!string.IsNullOrEmpty(attributeName))
                             {
                                 field.Label = "(" + attributeName + ")";
@@ -523,11 +523,11 @@ namespace E_Forms.Classes
                             var DbEntity = dataTableEntity.cf_external_databases;
 
                             var databaseType = (OdbcConnector.DataBaseType)DbEntity.database_type;
-                            OdbcConnector odbcConnect = E_Forms.Models.ViewModels.DataSource.GetODBCConnection(out ImpersonateUser, out phToken, databaseType,
+                            OdbcConnector odbcConnect = OdbcConnector.GetODBCConnection(out ImpersonateUser, out phToken, databaseType,
                                                                             DbEntity.sql_server, DbEntity.sql_database,
                                                                             DbEntity.user_account, LFEncryptionProvider.Decrypt(DbEntity.password));
 
-                            List<cf_field_column_mapping> fieldToPopulateList = lookupRuleEntity.cf_field_column_mapping.Where(i => i.cf_lookup_populated_fields != null).ToList();
+                            List<cf_field_column_mapping> fieldToPopulateList = lookupRuleEntity.cf_field_column_mapping.Where(i => i is cf_lookup_populated_fields).ToList();
 
                             bool noDistinctType = false;
                             if (fieldToPopulateList.Count == 1)
@@ -623,7 +623,7 @@ namespace E_Forms.Classes
                                     }
 
                                     // Populate parent fields
-                                    foreach (var fieldColumnMap in lookupRuleEntity.cf_field_column_mapping.Where(fcm => fcm.cf_lookup_parent_fields != null))
+                                    foreach (var fieldColumnMap in lookupRuleEntity.cf_field_column_mapping.Where(fcm => fcm is cf_lookup_parent_fields))
                                     {
                                         var fieldId = Convert.ToString(fieldColumnMap.field_id);
                                         string fieldValue = "";
@@ -723,7 +723,7 @@ namespace E_Forms.Classes
                                     }
 
                                     // Populate parent fields
-                                    foreach (var fieldColumnMap in lookupRuleEntity.cf_field_column_mapping.Where(fcm => fcm.cf_lookup_parent_fields != null))
+                                    foreach (var fieldColumnMap in lookupRuleEntity.cf_field_column_mapping.Where(fcm => fcm is cf_lookup_parent_fields))
                                     {
                                         var fieldId = Convert.ToString(fieldColumnMap.field_id);
                                         string parameterValue = "";
@@ -779,14 +779,14 @@ namespace E_Forms.Classes
                             var DbEntity = storedProcedureEntity.cf_external_databases;
 
                             var databaseType = (OdbcConnector.DataBaseType)DbEntity.database_type;
-                            OdbcConnector odbcConnect = E_Forms.Models.ViewModels.DataSource.GetODBCConnection(out ImpersonateUser, out phToken, databaseType,
+                            OdbcConnector odbcConnect = OdbcConnector.GetODBCConnection(out ImpersonateUser, out phToken, databaseType,
                                                                             DbEntity.sql_server, DbEntity.sql_database,
                                                                             DbEntity.user_account, LFEncryptionProvider.Decrypt(DbEntity.password));
 
                             bool cannotCompareToEmptyString = false;
                             List<StoredProcData> parameters = new List<StoredProcData>();
 
-                            foreach (var fieldColumnMap in lookupRuleEntity.cf_field_column_mapping.Where(fcm => fcm.cf_lookup_parent_fields != null))
+                            foreach (var fieldColumnMap in lookupRuleEntity.cf_field_column_mapping.Where(fcm => fcm is cf_lookup_parent_fields))
                             {
                                 var fieldId = Convert.ToString(fieldColumnMap.field_id);
                                 string parameterValue = "";
@@ -896,7 +896,7 @@ namespace E_Forms.Classes
                             {
                                 foreach (var fieldColumnMap in lookupRuleEntity.cf_field_column_mapping)
                                 {
-                                    if (fieldColumnMap.cf_lookup_populated_fields != null && row.Table.Columns.Contains(fieldColumnMap.external_datasource_column))
+                                    if (fieldColumnMap is cf_lookup_populated_fields && row.Table.Columns.Contains(fieldColumnMap.external_datasource_column))
                                     {
                                         string sValue = GetFieldValueInString(row[fieldColumnMap.external_datasource_column], fieldColumnMap.cf_fields.type, fieldColumnMap.cf_fields.format);
                                         if (!tmpResult.ContainsKey(fieldColumnMap.field_id))
@@ -916,7 +916,7 @@ namespace E_Forms.Classes
                         // Convert hash table to list
                         foreach (var fieldColumnMap in lookupRuleEntity.cf_field_column_mapping)
                         {
-                            if (fieldColumnMap.cf_lookup_populated_fields != null)
+                            if (fieldColumnMap is cf_lookup_populated_fields)
                             {
                                 FieldPopulation fieldPopulation = new FieldPopulation()
                                 {
@@ -948,18 +948,18 @@ namespace E_Forms.Classes
             // Delete data from cf_lookup_rules which is associated with the form.
             foreach (cf_lookup_rules lookupRule in _DB.cf_field_column_mapping.Where(fcm => fcm.form_id == FormId).Select(fcm => fcm.cf_lookup_rules).Distinct().ToList())
             {
-                _DB.cf_lookup_rules.DeleteObject(lookupRule);
+                _DB.cf_lookup_rules.Remove(lookupRule);
             }
 
             foreach (cf_lookup_rules lookupRule in _DB.cf_lookup_tokens.Where(lut => lut.form_id == FormId).Select(lut => lut.cf_lookup_rules).ToList())
             {
-                _DB.cf_lookup_rules.DeleteObject(lookupRule);
+                _DB.cf_lookup_rules.Remove(lookupRule);
             }
 
             // Delete data from cf_lookup_tokens.
             foreach (cf_lookup_tokens token in _DB.cf_lookup_tokens.Where(lut => lut.form_id == FormId).ToList())
             {
-                _DB.cf_lookup_tokens.DeleteObject(token);
+                _DB.cf_lookup_tokens.Remove(token);
             }
         }
 
@@ -986,7 +986,7 @@ namespace E_Forms.Classes
                             external_datasource_id = rule.DataSourceId,
                             position = position
                         };
-                _DB.cf_lookup_rules.AddObject(lookupRule);
+                _DB.cf_lookup_rules.Add(lookupRule);
 
                 int i = 0;
                 foreach (LookupColumnMatches columnMatch in rule.ColumnMatches)
@@ -995,17 +995,14 @@ namespace E_Forms.Classes
                     {
                         var externalField = GetColumnMappedToFormField(rule, columnMatch.FieldId);
 
-                        var fcmEntity = CreateNewFieldColumnMappingEntity(lookupRule, columnMatch.FieldId, externalField, i);
+                        var fcmEntity = CreateNewFieldColumnMappingEntity<cf_lookup_parent_fields>(lookupRule, columnMatch.FieldId, externalField, i);
                         fcmEntity.position = columnMatch.Pos;
-                        cf_lookup_parent_fields lookupParentField = new cf_lookup_parent_fields()
-                        {
-                            cf_field_column_mapping = fcmEntity,
-                        };
+                        cf_lookup_parent_fields lookupParentField = fcmEntity; lookupParentField.parent_field = columnMatch.FieldId;
                         if (rule.TriggerField.Contains(columnMatch.FieldId))
                         {
                             lookupParentField.IsTrigger = true;
                         }
-                        _DB.cf_lookup_parent_fields.AddObject(lookupParentField);
+                        _DB.cf_lookup_parent_fields.Add(lookupParentField);
                     }
                     else if (!string.IsNullOrEmpty(columnMatch.Token))
                     {
@@ -1018,7 +1015,7 @@ namespace E_Forms.Classes
                             is_trigger = Convert.ToInt16(columnMatch.AutoTrigger),
                             position = columnMatch.Pos
                         };
-                        _DB.cf_lookup_tokens.AddObject(tokenEntity);
+                        _DB.cf_lookup_tokens.Add(tokenEntity);
                     }
                     i++;
                 }
@@ -1028,12 +1025,9 @@ namespace E_Forms.Classes
                 {
                     var externalField = GetColumnMappedToFormField(rule, fieldId);
 
-                    var fcmEntity = CreateNewFieldColumnMappingEntity(lookupRule, fieldId, externalField, i);
-                    cf_lookup_populated_fields lookupPopulatedField = new cf_lookup_populated_fields()
-                    {
-                        cf_field_column_mapping = fcmEntity,
-                    };
-                    _DB.cf_lookup_populated_fields.AddObject(lookupPopulatedField);
+                    var fcmEntity = CreateNewFieldColumnMappingEntity<cf_lookup_populated_fields>(lookupRule, fieldId, externalField, i);
+                    cf_lookup_populated_fields lookupPopulatedField = fcmEntity; lookupPopulatedField.field_populated = fieldId;
+                    _DB.cf_lookup_populated_fields.Add(lookupPopulatedField);
                     i++;
                 }
 
@@ -1048,7 +1042,7 @@ namespace E_Forms.Classes
                             is_trigger = 1,
                             position = position
                         };
-                    _DB.cf_lookup_tokens.AddObject(tokenEntity);
+                    _DB.cf_lookup_tokens.Add(tokenEntity);
                 }
 
                 position++;
@@ -1110,9 +1104,9 @@ namespace E_Forms.Classes
             }
         }
 
-        private cf_field_column_mapping CreateNewFieldColumnMappingEntity(cf_lookup_rules lookupRule, int fieldId, string externalColumn, int position)
+        private T CreateNewFieldColumnMappingEntity<T>(cf_lookup_rules lookupRule, int fieldId, string externalColumn, int position) where T : cf_field_column_mapping, new()
         {
-            cf_field_column_mapping fcmEntity = new cf_field_column_mapping()
+            T fcmEntity = new T()
             {
                 cf_lookup_rules = lookupRule,
                 form_id = this.FormId,
@@ -1120,7 +1114,7 @@ namespace E_Forms.Classes
                 external_datasource_column = externalColumn,
                 position = position
             };
-            this._DB.cf_field_column_mapping.AddObject(fcmEntity);
+            this._DB.cf_field_column_mapping.Add(fcmEntity);
             return fcmEntity;
         }
 

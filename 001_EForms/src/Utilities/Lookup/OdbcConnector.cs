@@ -7,7 +7,7 @@ namespace E_Forms.Classes
     /// <summary>
     /// Wraps the <see cref="QuaraZo.EntityModels.IDBConnector"/> so that it supports the OdbcDBConnector type functionality.
     /// </summary>
-    public class OdbcConnector
+    public partial class OdbcConnector
     {
         public enum DataBaseType
         {

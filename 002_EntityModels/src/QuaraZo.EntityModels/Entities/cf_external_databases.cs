@@ -16,5 +16,11 @@ namespace QuaraZo.EntityModels
         public string sql_database { get; set; }
         public string sql_server { get; set; }
         public string user_account { get; set; }
+        /// <summary>The kind of database (1 SQL Server, 2 Oracle ...: E_Forms.Classes.OdbcConnector.DataBaseType).</summary>
+        public int database_type { get; set; }
+        /// <summary>The account's password, encrypted (LFEncryptionProvider).</summary>
+        public string password { get; set; }
+        public virtual ICollection<cf_external_dbtables> cf_external_dbtables { get; set; } = new HashSet<cf_external_dbtables>();
+        public virtual ICollection<cf_external_stored_procedures> cf_external_stored_procedures { get; set; } = new HashSet<cf_external_stored_procedures>();
     }
 }

@@ -14,5 +14,6 @@ namespace QuaraZo.EntityModels
         public virtual cf_external_databases cf_external_databases { get; set; }
         public int database_id { get; set; }
         public string table_name { get; set; }
+        public int datasource_type { get; set; }
     }
 }
