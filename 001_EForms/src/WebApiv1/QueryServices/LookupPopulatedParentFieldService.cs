@@ -1,4 +1,3 @@
-using E_Forms.WebApi.Version1.Utils.ApiInput;
 using QuaraZo.EntityModels;
 using SharedServices.DataContracts;
 using QuaraZo.SharedServices.QueryServices;
