@@ -2,7 +2,6 @@ using Forms.Auditing.Event;
 using Forms.Auditing.Model;
 using Forms.Auditing.Service;
 using QuaraZo.CommonUtils;
-using QuaraZo.CommonUtils.CustomAttributes;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.EntityModels;
 using E_Forms.Classes;
