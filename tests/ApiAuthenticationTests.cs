@@ -54,12 +54,12 @@ namespace Tests
 
                 // An OAuth sign-in's token (the API session that the sign-in page makes, as FormsSessionManager.CreateApiSession does)
                 var session = cf_sessions.CreateNewSession(app);
-                session.auth_code = Guid.NewGuid().ToString();
+                session.auth_code = Guid.NewGuid();
                 session.user_id = user.user_id;
                 app.Commit();
-                new OauthAuthentication(session.auth_code).AssignApiSession(session);
+                new OauthAuthentication(session.auth_code.ToString()).AssignApiSession(session);
                 E_Forms.Infrastructure.FormsAppContext.Current.Commit();
-                var oauthCall = new HttpRequestMessage(HttpMethod.Get, "http://localhost/webapi/v1/submission") { Headers = { Authorization = new AuthenticationHeaderValue("Oauth", session.auth_code) } };
+                var oauthCall = new HttpRequestMessage(HttpMethod.Get, "http://localhost/webapi/v1/submission") { Headers = { Authorization = new AuthenticationHeaderValue("Oauth", session.auth_code.ToString()) } };
                 Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(oauthCall)).StatusCode);
             }
         }

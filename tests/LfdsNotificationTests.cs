@@ -25,7 +25,8 @@ namespace Tests
             var user = new cf_users { username = "lfds" + tag, sid = "S-1-5-" + tag, lfds_sid = "LFDS-" + tag, is_activated = 1 };
             db.cf_users.Add(user);
             db.SaveChanges();
-            db.cf_sessions.Add(new cf_sessions { auth_code = "auth" + tag, user_id = user.user_id, last_active = DateTime.UtcNow, machine = "m" });
+            var authCode = Guid.NewGuid();
+            db.cf_sessions.Add(new cf_sessions { auth_code = authCode, user_id = user.user_id, last_active = DateTime.UtcNow, machine = "m" });
             db.SaveChanges();
             new OptionRepository(app).SetFormsOptions(OptionKeys.LFDSServer, "127.0.0.1");
 
@@ -41,10 +42,10 @@ namespace Tests
                 });
 
                 Assert.Equal(HttpStatusCode.Forbidden, (await Notify("10.1.2.3")).StatusCode);
-                Assert.True(new TestAppContext().GetPersistenceContext().cf_sessions.Any(s => s.auth_code == "auth" + tag));
+                Assert.True(new TestAppContext().GetPersistenceContext().cf_sessions.Any(s => s.auth_code == authCode));
 
                 Assert.True((await Notify("127.0.0.1")).IsSuccessStatusCode);
-                Assert.False(new TestAppContext().GetPersistenceContext().cf_sessions.Any(s => s.auth_code == "auth" + tag));
+                Assert.False(new TestAppContext().GetPersistenceContext().cf_sessions.Any(s => s.auth_code == authCode));
             }
         }
     }

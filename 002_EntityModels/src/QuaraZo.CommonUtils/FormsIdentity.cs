@@ -82,7 +82,7 @@ namespace QuaraZo.CommonUtils
         public bool cookiesbgonplz(IEntityContext appContext)
         {
             FormsEntities db = appContext.GetPersistenceContext();
-            if (!string.IsNullOrEmpty(this.AuthenticationCode) && !db.cf_sessions.Any(s => s.auth_code == this.AuthenticationCode))
+            if (!string.IsNullOrEmpty(this.AuthenticationCode) && cf_sessions.GetByAuthCode(appContext, this.AuthenticationCode) == null)
             {
                 return true;
             }

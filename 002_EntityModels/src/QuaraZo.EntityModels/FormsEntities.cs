@@ -210,7 +210,9 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_rule_criterion> cf_rule_criterion { get; set; }
         public virtual DbSet<cf_rule_target> cf_rule_target { get; set; }
         public virtual DbSet<cf_rules> cf_rules { get; set; }
+        public virtual DbSet<cf_ldap_server_profiles> cf_ldap_server_profiles { get; set; }
         public virtual DbSet<cf_sessions> cf_sessions { get; set; }
+        public virtual DbSet<cf_session_variables> cf_session_variables { get; set; }
         public virtual DbSet<cf_settings> cf_settings { get; set; }
         public virtual DbSet<cf_stl_access_tokens> cf_stl_access_tokens { get; set; }
         public virtual DbSet<cf_submissions> cf_submissions { get; set; }

@@ -72,7 +72,7 @@ namespace E_Forms.WebApi.InternalObjects.Authentication
             FormsAppContext.Current.Commit();
             cf_sessions session = apiSession.cf_sessions ?? cf_sessions.GetBySessionId(FormsAppContext.Current, apiSession.sess_id);
 
-            var principal = new GenericPrincipal(new ObnevioIdentity(user.username, session.auth_code, user.sid, session.tenant_id, user.user_id), new string[0]);
+            var principal = new GenericPrincipal(new ObnevioIdentity(user.username, session.auth_code.ToString(), user.sid, session.tenant_id, user.user_id), new string[0]);
             request.GetRequestContext().Principal = principal;
             Thread.CurrentPrincipal = principal;
             if (HttpContext.Current != null)
@@ -93,7 +93,8 @@ namespace E_Forms.WebApi.InternalObjects.Authentication
                 db.cf_api_session.Remove(old);
             }
             var session = cf_sessions.CreateNewSession(FormsAppContext.Current);
-            session.auth_code = Guid.NewGuid().ToString();
+            session.auth_code = Guid.NewGuid();
+            session.session_type = SessionType.Api;
             session.user_id = user.user_id;
             session.tenant_id = user.cf_tenant_user_mapping.Select(m => m.tenant_id).FirstOrDefault();
             session.machine = HttpContext.Current != null ? HttpContext.Current.Request.UserHostAddress : string.Empty;

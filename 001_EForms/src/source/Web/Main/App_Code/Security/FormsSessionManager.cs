@@ -1,5 +1,6 @@
 using E_Forms.WebApi.InternalObjects;
 using E_Forms.WebCommonCtrlOverrides;
+using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
 using System;
 using System.Collections.Generic;
@@ -265,7 +266,7 @@ namespace E_Forms.Infrastructure.Security
         /// <returns>Session of the user</returns>
         public LfFormsSession GetSession(cf_users authUser, int tenantId, string authCode = "")
         {
-            var userType = authUser.is_domainaccount;
+            var userType = authUser.user_type;
             LfFormsSession newSession = null;
             if (authUser.user_id == (int)UserAccountId.Anonymous)
             {
