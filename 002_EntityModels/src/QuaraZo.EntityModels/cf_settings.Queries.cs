@@ -15,5 +15,17 @@ namespace QuaraZo.EntityModels
         {
             return GetSettingsConfig(appContext);
         }
+
+        /// <summary>The row (id 1) that holds the LDAP path of the Active Directory domain whose users sign in, or null.</summary>
+        public static cf_settings GetActiveDirDomain(IEntityContext appContext)
+        {
+            return appContext.GetPersistenceContext().cf_settings.FirstOrDefault(s => s.id == 1);
+        }
+
+        /// <summary>The row (id 2) that holds the default Windows domain put before a user name given without one, or null.</summary>
+        public static cf_settings GetWindowsDomain(IEntityContext appContext)
+        {
+            return appContext.GetPersistenceContext().cf_settings.FirstOrDefault(s => s.id == 2);
+        }
     }
 }
