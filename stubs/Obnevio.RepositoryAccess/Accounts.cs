@@ -1,7 +1,7 @@
 // Stand-in for the account types of the maker's document repository client (Obnevio.RepositoryAccess: users,
 // groups and the accounts linked to them), which cannot be had here. Resolving accounts asks the repository
 // server through the session, which fails here (see Session). Written from the callers in part 001
-// (the named-user session's sign-in and group expansion).
+// (the named-user session's sign-in, group expansion and account attributes).
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Security.Principal;
@@ -88,6 +88,18 @@ namespace Obnevio.RepositoryAccess
         public static AccountInfo GetInfo(string accountName, Session session)
         {
             return session.Request<AccountInfo>("read account '" + accountName + "'");
+        }
+
+        /// <summary>The value of the named attribute of the account (an empty string when it has none).</summary>
+        public static string GetAttribute(string accountName, string attributeName, Session session)
+        {
+            return session.Request<string>("read attribute '" + attributeName + "' of account '" + accountName + "'");
+        }
+
+        /// <summary>Sets the named attribute of the account.</summary>
+        public static void SetAttribute(string accountName, string attributeName, string value, Session session)
+        {
+            session.Request<object>("set attribute '" + attributeName + "' of account '" + accountName + "'");
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Web;
 using QuaraZo.EntityModels;
 
@@ -23,6 +24,9 @@ namespace E_Forms.Infrastructure
         public FormsAppContext()
         {
         }
+
+        /// <summary>The SIDs of the groups of the user who signed in during this request (read from the repository at sign-in).</summary>
+        public List<string> GroupSidList { get; set; }
 
         /// <summary>A context over a database context that the caller opened and disposes.</summary>
         public FormsAppContext(IFormsEntities dbContext) : base(dbContext)

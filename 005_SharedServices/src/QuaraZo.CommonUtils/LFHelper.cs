@@ -42,6 +42,16 @@ namespace QuaraZo.CommonUtils
         }
 
         /// <summary>
+        /// Signs in to the repository as the given user (a named user signing in to forms with the repository's
+        /// account); the caller checks the licence the account holds.
+        /// </summary>
+        /// <exception cref="RepositoryAccessException">The repository refused the sign-in or could not be reached.</exception>
+        public static Session CreateSession(string userName, string password, RepositoryRegistration repository)
+        {
+            return Session.Create(repository, userName, password);
+        }
+
+        /// <summary>
         /// The translated name of a field or template for the current UI culture, read from its serialized properties
         /// (a JSON object from culture name to name, e.g. {"en-US":"Invoice","fr":"Facture"}): the culture's own, else its
         /// language's; null when the properties hold neither.
