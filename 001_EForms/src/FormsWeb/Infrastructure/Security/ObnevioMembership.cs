@@ -1,6 +1,7 @@
 namespace E_Forms.Infrastructure.Security
 {
     using E_Forms.Models;
+    using QuaraZo.CommonUtils;
     using System;
     using System.Collections.Generic;
     using System.Linq;
