@@ -28,6 +28,8 @@ namespace QuaraZo.CommonUtils
         Admin = 0x7,                        // "admin"
         FormsBusinessProcessAdmin = 0x7,    // "admin"
         Author = 0x7,                       // "admin": may change the business process (its design, its custom error messages)
+        B_DESIGNER = 0x7,                   // "admin": may design the process (its signals)
+        FormDesigner = 0x7,                 // "admin": may design the process's forms (custom error messages, data sources)
         FILL_FORMS_NECESSARY_INFO_RO = 0x10, // any named (not participant) user
         CREATOR = 0x30,                     // "creator": may make new business processes
         TeamAdministrator = 0x70,           // "system administrator"
@@ -39,6 +41,7 @@ namespace QuaraZo.CommonUtils
     {
         TENANT,            // the tenant of the signed-in user; a business process must belong to it
         Department = TENANT, // the same: the signed-in user's tenant (department)
+        Tenant = TENANT,     // the same: the signed-in user's tenant
         ParticipantTenant, // the built-in tenant (0), where the participants are
         DefaultBpId,       // the tenant the business process itself belongs to
         All                // any tenant: a system right held in any tenant's mapping
@@ -110,6 +113,16 @@ namespace QuaraZo.CommonUtils
                 return false;
             }
             return (bpHeld & (int)role) == (int)role;
+        }
+
+        /// <summary>
+        /// <see cref="IsUserInRole(IEntityContext, FormsBusinessProcessRole, int, TenantScope)"/> on the business process that
+        /// the process (version) <paramref name="processId"/> belongs to; false for a process that belongs to none.
+        /// </summary>
+        public bool IsUserInRoleByPid(IEntityContext appContext, FormsBusinessProcessRole role, int processId, TenantScope scope = TenantScope.TENANT)
+        {
+            int? bpId = appContext.GetPersistenceContext().cf_bp_processes.Where(p => p.process_id == processId).Select(p => p.bp_id).FirstOrDefault();
+            return bpId != null && IsUserInRole(appContext, role, bpId.Value, scope);
         }
 
         /// <summary>
