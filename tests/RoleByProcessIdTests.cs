@@ -32,6 +32,8 @@ namespace Tests
             SignIn(dataAdmin);
             Assert.True(LfFormsRoles.Current.IsUserInRoleByPid(app, FormsBusinessProcessRole.FormsApprover, process.process_id));
             Assert.False(LfFormsRoles.Current.IsUserInRoleByPid(app, FormsBusinessProcessRole.FormDesigner, process.process_id));
+            Assert.Equal(new[] { process.bp_id.Value }, LfFormsRolesServices.Current.BusinessProcessesThatHasRole(app, FormsBusinessProcessRole.BUSINESS_PROCESS_ROLE_VIEWER, false));
+            Assert.Empty(LfFormsRolesServices.Current.BusinessProcessesThatHasRole(app, FormsBusinessProcessRole.B_DESIGNER));
         }
     }
 }

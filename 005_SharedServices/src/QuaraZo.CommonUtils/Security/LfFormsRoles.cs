@@ -24,6 +24,7 @@ namespace QuaraZo.CommonUtils
         MONITOR_INSTANCES_ROLE = 0x3,       // "data admin"
         DataAdmin = 0x3,                    // "data admin"
         FormsApprover = 0x3,                // "data admin": may see and act on the others' submissions and tasks
+        BUSINESS_PROCESS_ROLE_VIEWER = 0x3, // "data admin": may view every dashboard of the process
         VIEW_PROCESS_ADMIN_ROLE = 0x7,      // "admin"
         Admin = 0x7,                        // "admin"
         FormsBusinessProcessAdmin = 0x7,    // "admin"
@@ -256,6 +257,25 @@ namespace QuaraZo.CommonUtils
         }
 
         /// <summary>
+        /// The ids of the business processes of the tenant on which the signed-in user holds <paramref name="role"/>; null for
+        /// a system administrator, who holds it on every one. Without <paramref name="includeParticipantsGroup"/> the submitter
+        /// right that a participant account holds does not count.
+        /// </summary>
+        public List<int> BusinessProcessesThatHasRole(IEntityContext appContext, FormsBusinessProcessRole role, bool includeParticipantsGroup = true)
+        {
+            var roles = GetRoles(appContext);
+            if ((roles.SystemTiers & SYSTEM_TIERS) == SYSTEM_TIERS)
+            {
+                return null;
+            }
+            if (!includeParticipantsGroup && IsParticipant(appContext))
+            {
+                return new List<int>();
+            }
+            return roles.BusinessProcessRoles.Where(r => ((int)r.Value & (int)role) == (int)role).Select(r => r.Key).ToList();
+        }
+
+        /// <summary>
         /// Whether the signed-in user administers at least one business process of the tenant (or is a system
         /// administrator); with <paramref name="allowCreator"/> a creator, who may make new processes, passes too.
         /// </summary>
@@ -348,6 +368,11 @@ namespace QuaraZo.CommonUtils
         public virtual bool IsUserInRole(IEntityContext appContext, FormsBusinessProcessRole role, int businessProcessId = -1, TenantScope scope = TenantScope.TENANT)
         {
             return LfFormsRoles.Current.IsUserInRole(appContext, role, businessProcessId, scope);
+        }
+
+        public virtual List<int> BusinessProcessesThatHasRole(IEntityContext appContext, FormsBusinessProcessRole role, bool includeParticipantsGroup = true)
+        {
+            return LfFormsRoles.Current.BusinessProcessesThatHasRole(appContext, role, includeParticipantsGroup);
         }
     }
 }
