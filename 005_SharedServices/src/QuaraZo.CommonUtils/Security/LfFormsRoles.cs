@@ -24,10 +24,13 @@ namespace QuaraZo.CommonUtils
         MONITOR_INSTANCES_ROLE = 0x3,       // "data admin"
         DataAdmin = 0x3,                    // "data admin"
         FormsApprover = 0x3,                // "data admin": may see and act on the others' submissions and tasks
+        BUSINESS_PROCESS_ROLE_VIEWER = 0x3, // "data admin": may view every dashboard of the process
         VIEW_PROCESS_ADMIN_ROLE = 0x7,      // "admin"
         Admin = 0x7,                        // "admin"
         FormsBusinessProcessAdmin = 0x7,    // "admin"
         Author = 0x7,                       // "admin": may change the business process (its design, its custom error messages)
+        B_DESIGNER = 0x7,                   // "admin": may design the process (its signals)
+        FormDesigner = 0x7,                 // "admin": may design the process's forms (custom error messages, data sources)
         FILL_FORMS_NECESSARY_INFO_RO = 0x10, // any named (not participant) user
         CREATOR = 0x30,                     // "creator": may make new business processes
         FormsAdmin = 0x70,                  // "system administrator": may import and export teams
@@ -40,6 +43,7 @@ namespace QuaraZo.CommonUtils
     {
         TENANT,            // the tenant of the signed-in user; a business process must belong to it
         Department = TENANT, // the same: the signed-in user's tenant (department)
+        Tenant = TENANT,     // the same: the signed-in user's tenant
         ParticipantTenant, // the built-in tenant (0), where the participants are
         DefaultBpId,       // the tenant the business process itself belongs to
         All                // any tenant: a system right held in any tenant's mapping
@@ -111,6 +115,16 @@ namespace QuaraZo.CommonUtils
                 return false;
             }
             return (bpHeld & (int)role) == (int)role;
+        }
+
+        /// <summary>
+        /// <see cref="IsUserInRole(IEntityContext, FormsBusinessProcessRole, int, TenantScope)"/> on the business process that
+        /// the process (version) <paramref name="processId"/> belongs to; false for a process that belongs to none.
+        /// </summary>
+        public bool IsUserInRoleByPid(IEntityContext appContext, FormsBusinessProcessRole role, int processId, TenantScope scope = TenantScope.TENANT)
+        {
+            int? bpId = appContext.GetPersistenceContext().cf_bp_processes.Where(p => p.process_id == processId).Select(p => p.bp_id).FirstOrDefault();
+            return bpId != null && IsUserInRole(appContext, role, bpId.Value, scope);
         }
 
         /// <summary>
@@ -244,6 +258,25 @@ namespace QuaraZo.CommonUtils
         }
 
         /// <summary>
+        /// The ids of the business processes of the tenant on which the signed-in user holds <paramref name="role"/>; null for
+        /// a system administrator, who holds it on every one. Without <paramref name="includeParticipantsGroup"/> the submitter
+        /// right that a participant account holds does not count.
+        /// </summary>
+        public List<int> BusinessProcessesThatHasRole(IEntityContext appContext, FormsBusinessProcessRole role, bool includeParticipantsGroup = true)
+        {
+            var roles = GetRoles(appContext);
+            if ((roles.SystemTiers & SYSTEM_TIERS) == SYSTEM_TIERS)
+            {
+                return null;
+            }
+            if (!includeParticipantsGroup && IsParticipant(appContext))
+            {
+                return new List<int>();
+            }
+            return roles.BusinessProcessRoles.Where(r => ((int)r.Value & (int)role) == (int)role).Select(r => r.Key).ToList();
+        }
+
+        /// <summary>
         /// Whether the signed-in user administers at least one business process of the tenant (or is a system
         /// administrator); with <paramref name="allowCreator"/> a creator, who may make new processes, passes too.
         /// </summary>
@@ -336,6 +369,11 @@ namespace QuaraZo.CommonUtils
         public virtual bool IsUserInRole(IEntityContext appContext, FormsBusinessProcessRole role, int businessProcessId = -1, TenantScope scope = TenantScope.TENANT)
         {
             return LfFormsRoles.Current.IsUserInRole(appContext, role, businessProcessId, scope);
+        }
+
+        public virtual List<int> BusinessProcessesThatHasRole(IEntityContext appContext, FormsBusinessProcessRole role, bool includeParticipantsGroup = true)
+        {
+            return LfFormsRoles.Current.BusinessProcessesThatHasRole(appContext, role, includeParticipantsGroup);
         }
     }
 }
