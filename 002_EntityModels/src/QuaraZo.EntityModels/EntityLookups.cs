@@ -45,6 +45,13 @@ namespace QuaraZo.EntityModels
         {
             return appContext.GetPersistenceContext().cf_bp_processes.FirstOrDefault(p => p.cf_forms.Any(f => f.form_id == formId));
         }
+
+        /// <summary>The process the form with the given id belongs to, with its forms, fields, rules and tokens when <paramref name="preLoadForms"/>, or null.</summary>
+        public static cf_bp_processes GetProcessByFormId(IEntityContext appContext, int formId, bool preLoadForms)
+        {
+            return appContext.BusinessProcessRepository.GetProcessByFormId(formId,
+                preLoadForms ? Repositories.ProcessPreLoading.FormsAndFieldRulesAndTokens : Repositories.ProcessPreLoading.None);
+        }
     }
 
     public partial class cf_business_processes

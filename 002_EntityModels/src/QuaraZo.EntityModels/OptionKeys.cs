@@ -46,6 +46,7 @@ namespace QuaraZo.EntityModels
         EmailPriorityFollowingUsertaskPriority,
         EnableAntiForgery,
         EventTypeSettings,
+        FORMS_MIGRATE_STEP,
         FORMS_UPGRADE_STEP,
         FileExtensionAllowingValue,
         FileExtensionBlockingEnabled,
