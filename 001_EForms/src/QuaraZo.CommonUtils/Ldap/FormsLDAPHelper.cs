@@ -126,6 +126,21 @@ namespace QuaraZo.CommonUtils
             return sids;
         }
 
+        /// <summary>The SIDs of the group's members, directly or through nested groups.</summary>
+        public List<string> GetMemeberSidsWithNesting(string groupDn)
+        {
+            var sids = new List<string>();
+            foreach (SearchResultEntry entry in Search(String.Format("(memberOf:{0}:={1})", MatchingRuleInChain, Escape(groupDn)), "objectSid"))
+            {
+                string sid = Sid(entry);
+                if (sid != null)
+                {
+                    sids.Add(sid);
+                }
+            }
+            return sids;
+        }
+
         /// <summary>The e-mail addresses of the group's members, directly or through nested groups.</summary>
         public List<string> GetMemberEmailsWithNesting(string groupDn)
         {

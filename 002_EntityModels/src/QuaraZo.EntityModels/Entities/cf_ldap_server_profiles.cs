@@ -12,6 +12,8 @@ namespace QuaraZo.EntityModels
         [Key]
         public int profile_id { get; set; }
         public int tenant_id { get; set; }
+        /// <summary>The name the profile was saved under.</summary>
+        public string profile_name { get; set; }
         public string server_name { get; set; }
         public int port { get; set; }
         /// <summary>The base distinguished name searched under.</summary>
@@ -35,6 +37,47 @@ namespace QuaraZo.EntityModels
         public static IEnumerable<cf_ldap_server_profiles> GetAllLdapSettingsConfig(IEntityContext appContext)
         {
             return appContext.GetPersistenceContext().cf_ldap_server_profiles.OrderBy(p => p.profile_id).ToList();
+        }
+
+        /// <summary>
+        /// Replaces the LDAP server profiles with one per base DN on the server. When the account was not changed
+        /// (<paramref name="authChanged"/> false) the stored account and password are kept.
+        /// </summary>
+        public static void SetLdapSettingsConfig(IEntityContext appContext, string profileName, string server, string[] distNameList, int type, int authType,
+            bool isSSL, string account, string encryptedPassword, bool authChanged)
+        {
+            FormsEntities context = appContext.GetPersistenceContext();
+            List<cf_ldap_server_profiles> old = context.cf_ldap_server_profiles.Where(p => p.tenant_id == 0).OrderBy(p => p.profile_id).ToList();
+            if (!authChanged && old.Count > 0)
+            {
+                account = old[0].username;
+                encryptedPassword = old[0].auth_data;
+            }
+            context.cf_ldap_server_profiles.RemoveRange(old);
+            foreach (string dn in distNameList)
+            {
+                context.cf_ldap_server_profiles.Add(new cf_ldap_server_profiles()
+                {
+                    tenant_id = 0,
+                    profile_name = profileName,
+                    server_name = server,
+                    dn_base = (dn ?? "").Trim(),
+                    schema_type = (short)type,
+                    auth_type = (short)authType,
+                    is_ssl = isSSL,
+                    username = account,
+                    auth_data = encryptedPassword
+                });
+            }
+            context.SaveChanges();
+        }
+
+        /// <summary>Deletes every LDAP server profile.</summary>
+        public static void DeleteLdapSettingsConfig(IEntityContext appContext)
+        {
+            FormsEntities context = appContext.GetPersistenceContext();
+            context.cf_ldap_server_profiles.RemoveRange(context.cf_ldap_server_profiles.ToList());
+            context.SaveChanges();
         }
     }
 }

@@ -1,4 +1,5 @@
 using QuaraZo.Api.DataContract;
+using E_Forms.Classes;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.EntityModels;

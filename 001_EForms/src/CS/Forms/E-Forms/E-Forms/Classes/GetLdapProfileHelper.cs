@@ -6,7 +6,7 @@ using E_Forms.Infrastructure;
 
 namespace E_Forms.Classes
 {
-    class GetLdapProfileHelper
+    partial class GetLdapProfileHelper
     {
         public static FormsLDAPHelper GetFirst()
         {
