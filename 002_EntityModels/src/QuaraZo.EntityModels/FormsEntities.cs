@@ -202,6 +202,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_form_submissions> cf_form_submissions { get; set; }
         public virtual DbSet<cf_forms> cf_forms { get; set; }
         public virtual DbSet<cf_lfdb> cf_lfdb { get; set; }
+        public virtual DbSet<cf_download_authkey> cf_download_authkey { get; set; }
         public virtual DbSet<cf_ldap_server_profiles> cf_ldap_server_profiles { get; set; }
         public virtual DbSet<cf_lookup_parent_fields> cf_lookup_parent_fields { get; set; }
         public virtual DbSet<cf_lookup_populated_fields> cf_lookup_populated_fields { get; set; }

@@ -65,6 +65,7 @@ namespace QuaraZo.EntityModels
         DbSet<cf_form_submissions> cf_form_submissions { get; set; }
         DbSet<cf_forms> cf_forms { get; set; }
         DbSet<cf_lfdb> cf_lfdb { get; set; }
+        DbSet<cf_download_authkey> cf_download_authkey { get; set; }
         DbSet<cf_ldap_server_profiles> cf_ldap_server_profiles { get; set; }
         DbSet<cf_lookup_parent_fields> cf_lookup_parent_fields { get; set; }
         DbSet<cf_lookup_populated_fields> cf_lookup_populated_fields { get; set; }
