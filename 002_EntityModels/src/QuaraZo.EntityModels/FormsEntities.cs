@@ -203,6 +203,8 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_form_submissions> cf_form_submissions { get; set; }
         public virtual DbSet<cf_forms> cf_forms { get; set; }
         public virtual DbSet<cf_lfdb> cf_lfdb { get; set; }
+        public virtual DbSet<cf_download_authkey> cf_download_authkey { get; set; }
+        public virtual DbSet<cf_ldap_server_profiles> cf_ldap_server_profiles { get; set; }
         public virtual DbSet<cf_lookup_parent_fields> cf_lookup_parent_fields { get; set; }
         public virtual DbSet<cf_lookup_populated_fields> cf_lookup_populated_fields { get; set; }
         public virtual DbSet<cf_lookup_rules> cf_lookup_rules { get; set; }
@@ -212,7 +214,6 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_rule_criterion> cf_rule_criterion { get; set; }
         public virtual DbSet<cf_rule_target> cf_rule_target { get; set; }
         public virtual DbSet<cf_rules> cf_rules { get; set; }
-        public virtual DbSet<cf_ldap_server_profiles> cf_ldap_server_profiles { get; set; }
         public virtual DbSet<cf_sessions> cf_sessions { get; set; }
         public virtual DbSet<cf_session_variables> cf_session_variables { get; set; }
         public virtual DbSet<cf_settings> cf_settings { get; set; }

@@ -1,177 +1,180 @@
 using System;
 using System.Collections.Generic;
 using System.DirectoryServices.Protocols;
-using System.Linq;
 using System.Net;
 using System.Security.Principal;
-using System.Text;
 
 namespace QuaraZo.CommonUtils
 {
-    /// <summary>
-    /// Where an LDAP server profile (cf_ldap_server_profiles) reaches its directory, and how its service account binds.
-    /// </summary>
+    /// <summary>Where a directory (LDAP) server is and how Forms binds to it.</summary>
     public class FormsLDAPProfileInfo
     {
         public string LdapServer { get; set; }
+        /// <summary>The port; 0 for the default (636 over SSL, else 389).</summary>
         public int Port { get; set; }
+        /// <summary>The base distinguished name that searches run under.</summary>
         public string BaseDN { get; set; }
-        public bool IsSSL { get; set; }
-        public bool IsAnonymous { get; set; }
         public string User { get; set; }
         public string Password { get; set; }
+        public bool IsSSL { get; set; }
+        public bool IsAnonymous { get; set; }
     }
 
     /// <summary>
-    /// Talks to one LDAP directory: checks a user's password, finds users by e-mail, and walks group memberships (nested groups too).
+    /// Reads users and groups from a directory (LDAP) server over System.DirectoryServices.Protocols: binds with the
+    /// profile's account (or anonymously), finds distinguished names, nested group SIDs and member e-mail addresses,
+    /// and checks a user's password by binding as that user.
     /// </summary>
     public class FormsLDAPHelper : IDisposable
     {
-        private const int LDAP_INVALID_CREDENTIALS = 49;
-        private readonly FormsLDAPProfileInfo info;
-        private LdapConnection connection;
+        private const string MatchingRuleInChain = "1.2.840.113556.1.4.1941";
+        private readonly FormsLDAPProfileInfo _info;
+        private LdapConnection _connection;
 
         public FormsLDAPHelper(FormsLDAPProfileInfo info)
         {
-            this.info = info;
+            _info = info;
         }
 
-        /// <summary>The service account's connection, bound on first use.</summary>
-        private LdapConnection Connection
+        private LdapConnection NewConnection(NetworkCredential credential, bool anonymous)
         {
-            get { return connection ?? (connection = Connect(info.User, info.Password, info.IsAnonymous)); }
+            int port = _info.Port != 0 ? _info.Port : (_info.IsSSL ? 636 : 389);
+            var connection = new LdapConnection(new LdapDirectoryIdentifier(_info.LdapServer, port));
+            connection.SessionOptions.ProtocolVersion = 3;
+            connection.SessionOptions.SecureSocketLayer = _info.IsSSL;
+            connection.AuthType = anonymous ? AuthType.Anonymous : AuthType.Basic;
+            if (anonymous)
+            {
+                connection.Bind();
+            }
+            else
+            {
+                connection.Bind(credential);
+            }
+            return connection;
         }
 
-        private LdapConnection Connect(string dn, string password, bool anonymous)
+        /// <summary>Binds to the server with the profile's account and checks that the base DN exists there.</summary>
+        public void Connect()
         {
-            var conn = new LdapConnection(new LdapDirectoryIdentifier(info.LdapServer, info.Port));
-            conn.SessionOptions.ProtocolVersion = 3;
-            conn.SessionOptions.SecureSocketLayer = info.IsSSL;
-            conn.AuthType = anonymous ? AuthType.Anonymous : AuthType.Basic;
+            if (_connection != null)
+            {
+                return;
+            }
+            _connection = NewConnection(new NetworkCredential(_info.User, _info.Password), _info.IsAnonymous);
             try
             {
-                if (anonymous)
-                {
-                    conn.Bind();
-                }
-                else
-                {
-                    conn.Bind(new NetworkCredential(dn, password));
-                }
-                return conn;
+                _connection.SendRequest(new SearchRequest(_info.BaseDN, "(objectClass=*)", SearchScope.Base, "distinguishedName"));
             }
-            catch
+            catch (DirectoryOperationException e)
             {
-                conn.Dispose();
+                e.Data["InvalidBaseDN"] = _info.BaseDN;
                 throw;
             }
         }
 
-        /// <summary>Whether the directory accepts the password of the user with that distinguished name.</summary>
-        public bool Authenticate(string dn, string password)
+        private SearchResultEntryCollection Search(string filter, params string[] attributes)
         {
-            if (string.IsNullOrEmpty(password))
+            Connect();
+            var response = (SearchResponse)_connection.SendRequest(new SearchRequest(_info.BaseDN, filter, SearchScope.Subtree, attributes));
+            return response.Entries;
+        }
+
+        /// <summary>Whether the password is the user's: a bind as the user succeeds.</summary>
+        public bool Authenticate(string userDn, string password)
+        {
+            if (String.IsNullOrEmpty(password))
             {
-                return false; // a bind without a password is an anonymous one: it proves nothing
+                return false;
             }
             try
             {
-                using (Connect(dn, password, false))
+                using (NewConnection(new NetworkCredential(userDn, password), false))
                 {
                     return true;
                 }
             }
-            catch (LdapException e) when (e.ErrorCode == LDAP_INVALID_CREDENTIALS)
+            catch (LdapException e)
             {
-                return false;
+                if (e.ErrorCode == 49) // invalid credentials
+                {
+                    return false;
+                }
+                throw;
             }
         }
 
-        /// <summary>The distinguished name of the entry whose <paramref name="mailAttribute"/> is <paramref name="email"/>, or an empty string.</summary>
-        public string GetDistinguishedNameByEmail(string mailAttribute, string email)
+        /// <summary>The DN of the entry whose <paramref name="emailAttribute"/> is <paramref name="email"/>, or "" when none is.</summary>
+        public string GetDistinguishedNameByEmail(string emailAttribute, string email)
         {
-            var entry = Search(info.BaseDN, "(" + mailAttribute + "=" + Escape(email) + ")", SearchScope.Subtree).FirstOrDefault();
-            return entry == null ? "" : entry.DistinguishedName;
+            var entries = Search(String.Format("({0}={1})", emailAttribute, Escape(email)), "distinguishedName");
+            return entries.Count > 0 ? entries[0].DistinguishedName : "";
         }
 
-        /// <summary>The security identifiers (objectSid, else the distinguished name) of the groups the entry belongs to, directly or through other groups.</summary>
-        public List<string> GetGroupSidsWithNesting(string dn)
+        /// <summary>The SIDs of every group the user belongs to, directly or through nested groups.</summary>
+        public List<string> GetGroupSidsWithNesting(string userDn)
         {
             var sids = new List<string>();
-            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var pending = new Queue<string>(new[] { dn });
-            while (pending.Count > 0)
+            foreach (SearchResultEntry entry in Search(String.Format("(&(objectClass=group)(member:{0}:={1}))", MatchingRuleInChain, Escape(userDn)), "objectSid"))
             {
-                foreach (var group in Search(info.BaseDN, "(member=" + Escape(pending.Dequeue()) + ")", SearchScope.Subtree, "objectSid"))
+                string sid = Sid(entry);
+                if (sid != null)
                 {
-                    if (seen.Add(group.DistinguishedName))
-                    {
-                        var sid = group.Attributes["objectSid"];
-                        sids.Add(sid != null && sid.Count > 0 ? new SecurityIdentifier((byte[])sid.GetValues(typeof(byte[]))[0], 0).Value : group.DistinguishedName);
-                        pending.Enqueue(group.DistinguishedName);
-                    }
+                    sids.Add(sid);
                 }
             }
             return sids;
         }
 
-        /// <summary>The e-mail addresses (mail) of the users in the group with that distinguished name, through nested groups too.</summary>
+        /// <summary>The SIDs of the group's members, directly or through nested groups.</summary>
+        public List<string> GetMemeberSidsWithNesting(string groupDn)
+        {
+            var sids = new List<string>();
+            foreach (SearchResultEntry entry in Search(String.Format("(memberOf:{0}:={1})", MatchingRuleInChain, Escape(groupDn)), "objectSid"))
+            {
+                string sid = Sid(entry);
+                if (sid != null)
+                {
+                    sids.Add(sid);
+                }
+            }
+            return sids;
+        }
+
+        /// <summary>The e-mail addresses of the group's members, directly or through nested groups.</summary>
         public List<string> GetMemberEmailsWithNesting(string groupDn)
         {
             var emails = new List<string>();
-            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { groupDn };
-            var pending = new Queue<string>(new[] { groupDn });
-            while (pending.Count > 0)
+            foreach (SearchResultEntry entry in Search(String.Format("(&(mail=*)(memberOf:{0}:={1}))", MatchingRuleInChain, Escape(groupDn)), "mail"))
             {
-                var group = Search(pending.Dequeue(), "(objectClass=*)", SearchScope.Base, "member").FirstOrDefault();
-                var members = group == null ? null : group.Attributes["member"];
-                if (members == null)
-                {
-                    continue;
-                }
-                foreach (string memberDn in members.GetValues(typeof(string)))
-                {
-                    var member = seen.Add(memberDn) ? Search(memberDn, "(objectClass=*)", SearchScope.Base, "member", "mail").FirstOrDefault() : null;
-                    if (member == null)
-                    {
-                        continue;
-                    }
-                    if (member.Attributes["member"] != null)
-                    {
-                        pending.Enqueue(memberDn);
-                    }
-                    else if (member.Attributes["mail"] != null)
-                    {
-                        emails.Add((string)member.Attributes["mail"].GetValues(typeof(string))[0]);
-                    }
-                }
+                emails.Add((string)entry.Attributes["mail"][0]);
             }
             return emails;
         }
 
-        private IEnumerable<SearchResultEntry> Search(string baseDn, string filter, SearchScope scope, params string[] attributes)
+        private static string Sid(SearchResultEntry entry)
         {
-            var response = (SearchResponse)Connection.SendRequest(new SearchRequest(baseDn, filter, scope, attributes));
-            return response.Entries.Cast<SearchResultEntry>();
+            var values = entry.Attributes["objectSid"];
+            if (values == null || values.Count == 0)
+            {
+                return null;
+            }
+            var bytes = values[0] as byte[];
+            return bytes != null ? new SecurityIdentifier(bytes, 0).Value : values[0].ToString();
         }
 
-        /// <summary>A value escaped for an LDAP search filter (RFC 4515).</summary>
+        /// <summary>Escapes a value for an LDAP search filter (RFC 4515).</summary>
         private static string Escape(string value)
         {
-            var escaped = new StringBuilder();
-            foreach (char c in value ?? string.Empty)
-            {
-                escaped.Append("\\*()\0".IndexOf(c) >= 0 ? "\\" + ((int)c).ToString("x2") : c.ToString());
-            }
-            return escaped.ToString();
+            return (value ?? "").Replace("\\", "\\5c").Replace("*", "\\2a").Replace("(", "\\28").Replace(")", "\\29").Replace("\0", "\\00");
         }
 
         public void Dispose()
         {
-            if (connection != null)
+            if (_connection != null)
             {
-                connection.Dispose();
-                connection = null;
+                _connection.Dispose();
+                _connection = null;
             }
         }
     }
