@@ -2,7 +2,7 @@ using System.Security.Principal;
 
 namespace QuaraZo.CommonUtils
 {
-    public partial class ObnevioIdentity
+    public partial class ObnevioIdentity : CommonIdentity
     {
         /// <summary>The principal's identity as an ObnevioIdentity: its own when it is one, else one named after it (no SID); none without a principal.</summary>
         public static ObnevioIdentity CreateCommonIdentity(IPrincipal principal)

@@ -24,7 +24,7 @@ namespace QuaraZo.CommonUtils
         }
 
         /// <summary>The session variables of <paramref name="uqId"/> in the current web session.</summary>
-        public static SessionVariables Get(string uqId, ObnevioIdentity identity)
+        public static SessionVariables Get(string uqId, CommonIdentity identity)
         {
             return new SessionVariables(uqId ?? identity?.SID);
         }

@@ -224,6 +224,17 @@ namespace QuaraZo.CommonUtils
             {
                 return roles;
             }
+            var cache = RequestRoleCache(true);
+            string cacheKey = identity.SID + System.Convert.ToString(identity.TenantId);
+            FormsRoleObject cached;
+            if (cache != null && cache.TryGetValue(cacheKey, out cached))
+            {
+                return cached;
+            }
+            if (cache != null)
+            {
+                cache[cacheKey] = roles;
+            }
             var db = appContext.GetPersistenceContext();
             int tenantId = identity.TenantId;
             string sid = identity.SID;
@@ -255,6 +266,46 @@ namespace QuaraZo.CommonUtils
                 }
             }
             return roles;
+        }
+
+        /// <summary>
+        /// Marks cached roles stale after a security change: drops the role object <see cref="GetRoles"/> keeps for the
+        /// user <paramref name="userId"/> (its SID followed by its tenant id), or every one with null. The roles are kept
+        /// for one request only (outside a request nothing is kept), so the next check reads the tables again.
+        /// </summary>
+        public void SetDirty(string userId = null)
+        {
+            var cache = RequestRoleCache(false);
+            if (cache == null)
+            {
+                return;
+            }
+            if (userId == null)
+            {
+                cache.Clear();
+            }
+            else
+            {
+                cache.Remove(userId);
+            }
+        }
+
+        private const string ROLE_CACHE_ITEM = "LfFormsRoles.Roles";
+
+        private static Dictionary<string, FormsRoleObject> RequestRoleCache(bool create)
+        {
+            var context = HttpContext.Current;
+            if (context == null)
+            {
+                return null;
+            }
+            var cache = context.Items[ROLE_CACHE_ITEM] as Dictionary<string, FormsRoleObject>;
+            if (cache == null && create)
+            {
+                cache = new Dictionary<string, FormsRoleObject>();
+                context.Items[ROLE_CACHE_ITEM] = cache;
+            }
+            return cache;
         }
 
         /// <summary>
