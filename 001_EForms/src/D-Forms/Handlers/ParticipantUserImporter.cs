@@ -17,6 +17,7 @@ using E_Forms.Infrastructure.Security;
 using E_Forms.Models.ViewModels;
 using Newtonsoft.Json;
 using Forms.Persistence.EntityFramework.Repositories;
+using WebCommonCtrls;
 
 namespace E_Forms.Handlers
 {
