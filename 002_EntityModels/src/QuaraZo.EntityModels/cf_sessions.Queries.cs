@@ -57,6 +57,15 @@ namespace QuaraZo.EntityModels
             appContext.Commit();
         }
 
+        /// <summary>
+        /// Keeps the group SIDs of the sessions with the authentication code (the encrypted JSON list the sign-in found)
+        /// as their session variable GroupSidList, and saves it.
+        /// </summary>
+        public static void SetGroupSidByAuthCode(IEntityContext appContext, string authCode, string groupSids)
+        {
+            SetSessionVariables(appContext, authCode, "GroupSidList", groupSids == null ? null : System.Text.Encoding.UTF8.GetBytes(groupSids));
+        }
+
         /// <summary>A new session, added to the context (saved with the next commit).</summary>
         public static cf_sessions CreateNewSession(IEntityContext appContext)
         {

@@ -6,7 +6,7 @@ namespace E_Forms.Infrastructure.Security
     using System.Collections.Generic;
     using System.Linq;
     using System.Web.Mvc;
-    public static class ObnevioMembership
+    public static partial class ObnevioMembership
     {
         public static bool ValidateUser(LogOnModel account, out String authenticationCode)
         {

@@ -13,6 +13,8 @@ using System.Runtime.Serialization;
 using QuaraZo.EntityModels;
 using System.Net.Http;
 using QuaraZo.SharedServices.CommonServices;
+using E_Forms.Infrastructure.Security;
+using E_Forms.Models;
 
 namespace E_Forms.WebApi.Version1.Controllers
 {
