@@ -92,7 +92,7 @@ namespace E_Forms.Controllers
             model.GetLDAPAndParticipantUsers(filter, sort, offset, limit, include);
 
             var data = ReturnedUsersData(model, true);
-            if (model.Status == ActionStatus.Success || !model.HasError && model.AccountsJustChanged.Count > 0)
+            if (model.Status == ModelStatus.Succeeded || !model.HasError && model.AccountsJustChanged.Count > 0)
             {
                 ExecuteAuditingAfterEnableParticipants(accountInfoModels, model.AccountsJustChanged);
             }
