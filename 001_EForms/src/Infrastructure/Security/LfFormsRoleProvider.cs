@@ -310,7 +310,7 @@ namespace E_Forms.Infrastructure.Security
             {
                 if (groupRole.cf_roles != null)
                 {
-                    roleEntries.Add(new FormsRoleEntry(groupRole.cf_usergroups.sid, groupRole.bizprocess_applied, groupRole.cf_roles.lowered_role_name, groupRole.cf_roles.role_type));
+                    roleEntries.Add(new FormsRoleEntry(groupRole.cf_usergroups.sid, groupRole.bizprocess_applied.Value, groupRole.cf_roles.lowered_role_name, groupRole.cf_roles.role_type));
                 }
             }
             return roleEntries;

@@ -389,6 +389,7 @@ namespace QuaraZo.CommonUtils
     public enum FormsSystemRole
     {
         None = 0x0,                        // no access
+        NoSystemRole = 0x0,                // no access: no system role
         BasicUser = 0x10,                  // "user": any named (not participant) user
         Creator = 0x30,                    // "creator": may create processes and forms
         ProcessCreator = 0x30,             // "creator"
