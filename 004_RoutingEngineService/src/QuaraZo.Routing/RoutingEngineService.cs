@@ -136,6 +136,23 @@ namespace QuaraZo.Routing
             return context.CheckDbConnection() && !RoutingEngineThrottler.IsRoutingEngineDisabled;
         }
 
+        /// <summary>
+        /// Goes on with the step that waited for the outside workflow, with the workflow's data and outcome; put off
+        /// (WaitForLater) while the engine is throttled.
+        /// </summary>
+        public RoutingResponseParameters ProcessNotification(RoutingCallbackNotification notification)
+        {
+            if (RoutingEngineThrottler.IsRoutingEngineDisabled)
+            {
+                return new RoutingResponseParameters { WaitForLater = true };
+            }
+            RoutingEngineAppContext context = RoutingEngineAppContext.Current;
+            context.Initiate(notification);
+            new RoutingDispatcher().RunProcess(notification.StepId, notification.ProcessWorkerInstanceId, 0, notification.ProcessDataSet,
+                notification.MainProcessInstanceId, notification.LastSubmissionId, false, null, notification.Event);
+            return context.RoutingResponse ?? new RoutingResponseParameters { ActionSuccess = true };
+        }
+
         public void ResetGlobalProfile(int profileId)
         {
             RoutingAutoRetry.Current.ResetFailedAuthentication(profileId);

@@ -5,7 +5,7 @@ namespace QuaraZo.Routing
 {
     /// <summary>
     /// The routing engine service's WCF contract: the web application starts routing of a submission through it
-    /// (waiting for the answer or not), cancels process instances and asks whether the engine can work.
+    /// (waiting for the answer or not), goes on with a step an outside workflow finished, cancels process instances and asks whether the engine can work.
     /// </summary>
     [ServiceContract]
     public interface IRoutingEngineService
@@ -21,6 +21,12 @@ namespace QuaraZo.Routing
 
         [OperationContract]
         bool IsInGoodCondition(bool isDemo);
+
+        /// <summary>
+        /// An outside workflow a step waited on has finished: the waiting step goes on with the workflow's data and outcome.
+        /// </summary>
+        [OperationContract]
+        RoutingResponseParameters ProcessNotification(RoutingCallbackNotification notification);
 
         /// <summary>
         /// The repository profile's credentials changed: its sign-in is tried again at the next automatic retry.

@@ -19,6 +19,15 @@ namespace FormsModel.SharedContracts
         /// off because its sign-in failed, are retried with it.
         /// </summary>
         void ResetGlobalProfile(int profileId);
+
+        /// <summary>Whether the routing engine service answers and can take routing requests (its database answers, it is not throttled).</summary>
+        bool IsRoutingEngineRunning();
+
+        /// <summary>
+        /// Hands the routing engine the notice that an outside workflow a step waited on has finished; waits for its answer
+        /// (WaitForLater when the engine is throttled and the notice must be kept and sent again).
+        /// </summary>
+        RoutingResponseParameters ProcessNotification(RoutingCallbackNotification notification);
     }
 
     /// <summary>
@@ -64,6 +73,51 @@ namespace FormsModel.SharedContracts
             try
             {
                 proxy.ResetGlobalProfile(profileId);
+            }
+            finally
+            {
+                if (((IClientChannel)proxy).State == CommunicationState.Faulted)
+                {
+                    ((IClientChannel)proxy).Abort();
+                }
+                else
+                {
+                    ((IClientChannel)proxy).Close();
+                }
+                factory.Close();
+            }
+        }
+
+        public bool IsRoutingEngineRunning()
+        {
+            var factory = new ChannelFactory<IRoutingEngineService>("RoutingEngineServiceProxy");
+            IRoutingEngineService proxy = factory.CreateChannel();
+            try
+            {
+                return proxy.IsInGoodCondition(false);
+            }
+            finally
+            {
+                if (((IClientChannel)proxy).State == CommunicationState.Faulted)
+                {
+                    ((IClientChannel)proxy).Abort();
+                }
+                else
+                {
+                    ((IClientChannel)proxy).Close();
+                }
+                factory.Close();
+            }
+        }
+
+        public RoutingResponseParameters ProcessNotification(RoutingCallbackNotification notification)
+        {
+            var factory = new ChannelFactory<IRoutingEngineService>("RoutingEngineServiceProxy");
+            IRoutingEngineService proxy = factory.CreateChannel();
+            ((IContextChannel)proxy).OperationTimeout = TimeSpan.FromMinutes(DEFAULT_TIMEOUT_MINUTES);
+            try
+            {
+                return proxy.ProcessNotification(notification);
             }
             finally
             {
