@@ -215,26 +215,32 @@ namespace QuaraZo.CommonUtils
         /// <summary>
         /// The signed-in user's rights in the user's tenant: the system tiers (through the user's or a group's tenant mapping)
         /// and, per business process, the tiers held on it (all of them for a system administrator); none for nobody signed in.
+        /// Within a request they are read once and kept for the rest of it (<see cref="SetDirty"/> drops them).
         /// </summary>
         public FormsRoleObject GetRoles(IEntityContext appContext)
         {
-            var roles = new FormsRoleObject();
             var identity = GetObnevioIdentity();
             if (identity == null)
             {
-                return roles;
+                return new FormsRoleObject();
             }
             var cache = RequestRoleCache(true);
             string cacheKey = identity.SID + System.Convert.ToString(identity.TenantId);
-            FormsRoleObject cached;
-            if (cache != null && cache.TryGetValue(cacheKey, out cached))
+            FormsRoleObject roles;
+            if (cache == null || !cache.TryGetValue(cacheKey, out roles))
             {
-                return cached;
+                roles = ReadRoles(appContext, identity);
+                if (cache != null)
+                {
+                    cache[cacheKey] = roles;
+                }
             }
-            if (cache != null)
-            {
-                cache[cacheKey] = roles;
-            }
+            return roles;
+        }
+
+        private static FormsRoleObject ReadRoles(IEntityContext appContext, ObnevioIdentity identity)
+        {
+            var roles = new FormsRoleObject();
             var db = appContext.GetPersistenceContext();
             int tenantId = identity.TenantId;
             string sid = identity.SID;
