@@ -5,7 +5,6 @@ using E_Forms.Infrastructure;
 using E_Forms.Models;
 using E_Forms.Models.ViewModels.Form;
 using E_Forms.Models.ViewModels.ModernForm;
-using FormsCommonUtils;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.Routing;
