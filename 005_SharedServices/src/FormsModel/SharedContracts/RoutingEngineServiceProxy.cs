@@ -40,10 +40,7 @@ namespace FormsModel.SharedContracts
 
         public RoutingResponseParameters TriggerRouting(RoutingRequestParameters requestParameters, bool isSync, int timeoutMinutes)
         {
-            var factory = new ChannelFactory<IRoutingEngineService>("RoutingEngineServiceProxy");
-            IRoutingEngineService proxy = factory.CreateChannel();
-            ((IContextChannel)proxy).OperationTimeout = TimeSpan.FromMinutes(timeoutMinutes > 0 ? timeoutMinutes : DEFAULT_TIMEOUT_MINUTES);
-            try
+            return Call(proxy =>
             {
                 if (isSync)
                 {
@@ -51,73 +48,37 @@ namespace FormsModel.SharedContracts
                 }
                 proxy.StartRouting_Async(requestParameters);
                 return null;
-            }
-            finally
-            {
-                if (((IClientChannel)proxy).State == CommunicationState.Faulted)
-                {
-                    ((IClientChannel)proxy).Abort();
-                }
-                else
-                {
-                    ((IClientChannel)proxy).Close();
-                }
-                factory.Close();
-            }
+            }, timeoutMinutes > 0 ? timeoutMinutes : DEFAULT_TIMEOUT_MINUTES);
         }
 
         public void ResetGlobalProfile(int profileId)
         {
-            var factory = new ChannelFactory<IRoutingEngineService>("RoutingEngineServiceProxy");
-            IRoutingEngineService proxy = factory.CreateChannel();
-            try
-            {
-                proxy.ResetGlobalProfile(profileId);
-            }
-            finally
-            {
-                if (((IClientChannel)proxy).State == CommunicationState.Faulted)
-                {
-                    ((IClientChannel)proxy).Abort();
-                }
-                else
-                {
-                    ((IClientChannel)proxy).Close();
-                }
-                factory.Close();
-            }
+            Call(proxy => { proxy.ResetGlobalProfile(profileId); return true; });
         }
 
         public bool IsRoutingEngineRunning()
         {
-            var factory = new ChannelFactory<IRoutingEngineService>("RoutingEngineServiceProxy");
-            IRoutingEngineService proxy = factory.CreateChannel();
-            try
-            {
-                return proxy.IsInGoodCondition(false);
-            }
-            finally
-            {
-                if (((IClientChannel)proxy).State == CommunicationState.Faulted)
-                {
-                    ((IClientChannel)proxy).Abort();
-                }
-                else
-                {
-                    ((IClientChannel)proxy).Close();
-                }
-                factory.Close();
-            }
+            return Call(proxy => proxy.IsInGoodCondition(false));
         }
 
         public RoutingResponseParameters ProcessNotification(RoutingCallbackNotification notification)
         {
+            return Call(proxy => proxy.ProcessNotification(notification), DEFAULT_TIMEOUT_MINUTES);
+        }
+
+        // One channel for the call (bounded by timeoutMinutes when given, else the binding's own timeout), aborted when
+        // it faulted, else closed.
+        private static T Call<T>(Func<IRoutingEngineService, T> call, int timeoutMinutes = 0)
+        {
             var factory = new ChannelFactory<IRoutingEngineService>("RoutingEngineServiceProxy");
             IRoutingEngineService proxy = factory.CreateChannel();
-            ((IContextChannel)proxy).OperationTimeout = TimeSpan.FromMinutes(DEFAULT_TIMEOUT_MINUTES);
+            if (timeoutMinutes > 0)
+            {
+                ((IContextChannel)proxy).OperationTimeout = TimeSpan.FromMinutes(timeoutMinutes);
+            }
             try
             {
-                return proxy.ProcessNotification(notification);
+                return call(proxy);
             }
             finally
             {
