@@ -8,13 +8,10 @@ using System.Web;
 using System.Web.Script.Serialization;
 using System.Configuration;
 using System.Web.Services;
-using QuaraZo.EntityModels.Seeding;
-using QuaraZo.EntityModels.Migrations;
 using System.Data.Entity;
 using E_Forms.Classes;
 using E_Forms.Infrastructure;
 using System.Security.Cryptography;
-using QuaraZo.CommonUtils.Authentication;
 
 namespace E_Forms
 {

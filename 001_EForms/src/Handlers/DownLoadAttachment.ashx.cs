@@ -1,4 +1,5 @@
 using E_Forms.Infrastructure;
+using E_Forms.Infrastructure.Security;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Attachments;
 using QuaraZo.CommonUtils.Exceptions;
@@ -213,7 +214,7 @@ namespace E_Forms.Handlers
                 return sessionData.last_active < downloadLimitMark;
             }
 
-            var laseActiveTimeFromImgContainer = FormsSessionManager.Sessions.GetLastActiveTime(uqid, "ImportedAttachments");
+            var laseActiveTimeFromImgContainer = FormsSessionManager.Sessions.GetLastActiveTime(uqid);
             if (laseActiveTimeFromImgContainer != null)
             {
                 return laseActiveTimeFromImgContainer < downloadLimitMark;

@@ -21,5 +21,11 @@ namespace QuaraZo.EntityModels
         {
             return this.cf_bp_processes.Select(p => p.cf_business_processes).FirstOrDefault(bp => bp != null);
         }
+
+        /// <summary>The form's field with the given id, or null.</summary>
+        public cf_fields FindField(int fieldId)
+        {
+            return this.cf_fields.FirstOrDefault(f => f.field_id == fieldId);
+        }
     }
 }

@@ -102,6 +102,16 @@ namespace QuaraZo.CommonUtils.Exceptions
         }
 
         /// <summary>
+        /// An exception for the error code caused by <paramref name="inner"/> in the business process
+        /// <paramref name="bpId"/>, to be logged; with <paramref name="useInnerMessage"/> it says the inner exception's message
+        /// (what went wrong, for the user) rather than the error code's.
+        /// </summary>
+        public LFFormsException NewExceptionToLog(int bpId, Exception inner, FormsErrorCode errorCode, bool useInnerMessage)
+        {
+            return useInnerMessage ? NewExceptionWithInnerToLog(bpId, inner.Message, inner, errorCode) : NewExceptionToLog(bpId, inner, errorCode);
+        }
+
+        /// <summary>
         /// An exception for the error code caused by <paramref name="inner"/> in a process instance, to be logged.
         /// </summary>
         public LFFormsException NewExceptionToLog(int instanceId, int bpId, Exception inner, FormsErrorCode errorCode)

@@ -31,6 +31,8 @@ namespace QuaraZo.CommonUtils
         Author = 0x7,                       // "admin": may change the business process (its design, its custom error messages)
         B_DESIGNER = 0x7,                   // "admin": may design the process (its signals)
         FormDesigner = 0x7,                 // "admin": may design the process's forms (custom error messages, data sources)
+        BusinessProcessTemplateAdmin = 0x7, // "admin": may open the process's forms in the (modern) designer
+        Manager = 0x7,                      // "admin": may see the process's start form (its thumbnail) while it is not public
         FILL_FORMS_NECESSARY_INFO_RO = 0x10, // any named (not participant) user
         CREATOR = 0x30,                     // "creator": may make new business processes
         FormsAdmin = 0x70,                  // "system administrator": may import and export teams
@@ -46,6 +48,8 @@ namespace QuaraZo.CommonUtils
         Tenant = TENANT,     // the same: the signed-in user's tenant
         ParticipantTenant, // the built-in tenant (0), where the participants are
         DefaultBpId,       // the tenant the business process itself belongs to
+        BusinessProcess = DefaultBpId, // the same: the business process's own tenant
+        Process = DefaultBpId,         // the same
         All                // any tenant: a system right held in any tenant's mapping
     }
 

@@ -1,5 +1,6 @@
 using E_Forms.Infrastructure;
 using QuaraZo.SharedServices.DataContracts;
+using AttributeDC = E_Forms.WebApi.Version1.DataContracts.AttributeDC;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;

@@ -1,5 +1,4 @@
 using E_Forms.Infrastructure;
-using E_Forms.Infrastructure.Extensions;
 using E_Forms.Models.ViewModels.ModernDesigner;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;

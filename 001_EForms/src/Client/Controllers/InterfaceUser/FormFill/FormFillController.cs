@@ -9,18 +9,11 @@ using System.Security.Principal;
 using System.Web.Security;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
-using QuaraZo.DocumentService;
 using System.Transactions;
-using QuaraZo.Objects.LfRepository;
 using E_Forms.Models;
-using QuaraZo.Objects.BusinessProcess;
-using QuaraZo.Objects.FormData;
 using QuaraZo.EntityModels;
-using QuaraZo.CommonUtils.TenantResources;
 using E_Forms.Models.ViewModels.BusinessProcess;
-using QuaraZo.DocumentService.PropertyBags;
 using System.Security.Authentication;
-using QuaraZo.FormServerClient;
 
 namespace E_Forms.Models.ViewModels.Form
 {

@@ -1,8 +1,6 @@
 using System;
 using E_Forms.Classes;
 using E_Forms.Infrastructure;
-using E_Forms.Utilities;
-using E_Forms.Utilities.XsltExtensions;
 using FormsModel.SharedContracts;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;

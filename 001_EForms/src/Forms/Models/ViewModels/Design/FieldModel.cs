@@ -13,7 +13,6 @@ using System.Web;
 using System.Web.Mvc;
 using System.Web.Script.Serialization;
 using static QuaraZo.EntityModels.cf_settings;
-using static QuaraZo.Api.Client.Constants;
 using QuaraZo.CommonUtils;
 using Forms.Persistence.EntityFramework.Repositories;
 using QuaraZo.Api.DataContract;

@@ -3,7 +3,6 @@ using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.SharedDataContract;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Repositories;
-using QuaraZo.Persistence.EntityFramework.Repositories;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;

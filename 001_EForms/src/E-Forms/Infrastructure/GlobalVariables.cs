@@ -1,0 +1,27 @@
+using System;
+using System.Configuration;
+
+namespace E_Forms.Infrastructure
+{
+    /// <summary>
+    /// The web application's switches read from its configuration (appSettings).
+    /// </summary>
+    public static class GlobalVariables
+    {
+        /// <summary>
+        /// Whether the attachments' content goes through the routing engine service (AttachmentTransferProxy, for a web
+        /// server that cannot reach the attachment volumes itself) rather than being read and written here.
+        /// appSettings "EnableAttachmentTransfer" (read once); off when not set.
+        /// </summary>
+        public static bool EnableAttachmentTransfer
+        {
+            get { return _EnableAttachmentTransfer.Value; }
+        }
+
+        private static readonly Lazy<bool> _EnableAttachmentTransfer = new Lazy<bool>(() =>
+        {
+            bool enabled;
+            return bool.TryParse(ConfigurationManager.AppSettings["EnableAttachmentTransfer"], out enabled) && enabled;
+        });
+    }
+}

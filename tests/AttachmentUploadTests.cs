@@ -1,0 +1,119 @@
+using System;
+using System.IO;
+using System.Security.Principal;
+using System.Text;
+using System.Web;
+using System.Web.Hosting;
+using E_Forms.Handlers;
+using E_Forms.Infrastructure;
+using Newtonsoft.Json.Linq;
+using QuaraZo.CommonUtils;
+using QuaraZo.EntityModels;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// A file posted to an upload field through FileUploadHandler.ashx (FileUploadService) is stored as an attachment of the
+    /// form's business process, and the link it answers downloads it through DownLoadAttachment.ashx.
+    /// </summary>
+    public class AttachmentUploadTests
+    {
+        /// <summary>A request as the host hands one to ASP.NET: its page, query and (posted) body; the response goes to <c>output</c>.</summary>
+        private class Request : SimpleWorkerRequest
+        {
+            private readonly byte[] _Body;
+            private readonly string _ContentType;
+
+            public Request(string page, string query, TextWriter output, string contentType, byte[] body)
+                : base("/", AppDomain.CurrentDomain.BaseDirectory, page, query, output)
+            {
+                _ContentType = contentType;
+                _Body = body;
+            }
+
+            public override string GetHttpVerbName() { return _Body == null ? "GET" : "POST"; }
+            public override byte[] GetPreloadedEntityBody() { return _Body; }
+            public override bool IsEntireEntityBodyIsPreloaded() { return true; }
+            public override string MapPath(string path) { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path.TrimStart('/')); }
+
+            public override string GetKnownRequestHeader(int index)
+            {
+                if (index == HeaderContentType) return _ContentType;
+                if (index == HeaderContentLength) return _Body == null ? null : _Body.Length.ToString();
+                return base.GetKnownRequestHeader(index);
+            }
+        }
+
+        /// <summary>The current request of the signed-in user "uploader" to the page, as ASP.NET makes it for the handler.</summary>
+        private static HttpContext Current(string page, string query, TextWriter output, string contentType = null, byte[] body = null)
+        {
+            var context = new HttpContext(new Request(page, query, output, contentType, body));
+            context.User = new GenericPrincipal(new GenericIdentity("uploader"), new string[0]);
+            context.ApplicationInstance = new HttpApplication();
+            return HttpContext.Current = context;
+        }
+
+        private static JToken Upload(int formId, string uqid, int fieldId, string fileName, string content)
+        {
+            const string boundary = "----upload";
+            string body = "--" + boundary + "\r\nContent-Disposition: form-data; name=\"file\"; filename=\"" + fileName + "\"\r\n"
+                + "Content-Type: application/octet-stream\r\n\r\n" + content + "\r\n--" + boundary + "--\r\n";
+            var output = new StringWriter();
+            HttpContext post = Current("Handlers/FileUploadHandler.ashx", "formId=" + formId + "&uqid=" + uqid + "&fieldId=" + fieldId,
+                output, "multipart/form-data; boundary=" + boundary, Encoding.UTF8.GetBytes(body));
+            new FileUploadHandler().ProcessRequest(post);
+            post.Response.Flush();
+            return JObject.Parse(output.ToString())["uploadedFiles"][0];
+        }
+
+        [Fact]
+        public void AnUploadedFileIsDownloadedByItsLinkAndAFileOfAnExtensionTheFieldRefusesIsNotStored()
+        {
+            // The settings, read as the application starts (before any request).
+            Assert.NotNull(FormsLoggingService.Current);
+            Assert.False(GlobalVariables.EnableAttachmentTransfer);
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            int formId, fieldId;
+            using (var db = new LFFormsEntities())
+            {
+                var process = new cf_bp_processes { process_name = "p" + tag, is_global = 1, cf_business_processes = new cf_business_processes { name = "bp" + tag, pm_date_updated = DateTime.UtcNow } };
+                var form = new cf_forms { name = "upload " + tag, date_created = DateTime.UtcNow, cf_forms_updated_info = DateTime.UtcNow };
+                form.cf_bp_processes.Add(process);
+                var field = new cf_fields { cf_forms = form, label = "Receipt", type = "doc", file_extensions = "txt,pdf", range_datetime_min = DateTime.UtcNow, range_datetime_max = DateTime.UtcNow };
+                db.cf_fields.Add(field);
+                db.SaveChanges();
+                formId = form.form_id;
+                fieldId = field.field_id;
+            }
+            string uqid = "page" + tag;
+            // ASP.NET maps the requests' paths from the application's ("/", the tests' folder).
+            object vpath = AppDomain.CurrentDomain.GetData(".appVPath"), ppath = AppDomain.CurrentDomain.GetData(".appPath");
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+            try
+            {
+                JToken refused = Upload(formId, uqid, fieldId, "tool.exe", "MZ");
+                Assert.False((bool)refused["uploadSuccess"]);
+
+                JToken uploaded = Upload(formId, uqid, fieldId, "receipt.txt", "paid in full");
+                Assert.True((bool)uploaded["uploadSuccess"], (string)uploaded["errorMessage"]);
+                Assert.Equal("receipt.txt", (string)uploaded["fileName"]);
+                string link = (string)uploaded["downloadLink"];
+                Assert.Contains("DownLoadAttachment.ashx?req=DownLoad&aid=", link);
+
+                var received = new StringWriter();
+                HttpContext download = Current("Handlers/DownLoadAttachment.ashx", link.Substring(link.IndexOf('?') + 1), received);
+                new DownLoadAttachment().ProcessRequest(download);
+                download.Response.Flush();
+                Assert.Equal("paid in full", received.ToString());
+            }
+            finally
+            {
+                HttpContext.Current = null;
+                AppDomain.CurrentDomain.SetData(".appVPath", vpath);
+                AppDomain.CurrentDomain.SetData(".appPath", ppath);
+            }
+        }
+    }
+}
