@@ -9,6 +9,10 @@ namespace QuaraZo.SharedServices.DataContracts
         public List<StepDC> StepList { get; set; }
         [DataMember(Name = "transitions", EmitDefaultValue = false)]
         public List<TransitionDC> TransitionList { get; set; }
+        [DataMember(Name = "nonExecutables", EmitDefaultValue = false)]
+        public NonExecutableDCList NonExecutableList { get; set; }
+        [DataMember(Name = "taskReminders", EmitDefaultValue = false)]
+        public TaskReminderDCList TaskReminderList { get; set; }
     }
 
     [CollectionDataContract(Name = "steps", ItemName = "step", Namespace = "")]

@@ -64,6 +64,11 @@ namespace QuaraZo.SharedServices.DataContracts
         public AttributeDCList Attributes { get; set; }
     }
 
+    [CollectionDataContract(Name = "forms", Namespace = "", ItemName = "form")]
+    public class FormDCList : BaseModelList<FormDC>
+    {
+    }
+
     /// <summary>An attribute (variable of the process dataset) of a form: where its value goes in the dataset.</summary>
     [DataContract(Name = "attribute", Namespace = "")]
     public class AttributeDC

@@ -70,5 +70,11 @@ namespace QuaraZo.SharedServices.DataContracts
         public string CreatedBy { get; set; }
 
         public DateTime? DateCreated { get; set; }
+
+        /// <summary>
+        /// Order in which the routing engine tries the transitions of a step
+        /// </summary>
+        [DataMember(Name = "priority")]
+        public int Priority { get; set; }
     }
 }

@@ -37,6 +37,8 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
     {
         ALL = 0,
         ONLYAUTOOFFLINE = 1,
-        NOTAUTOOFFLINE = 2
+        NOTAUTOOFFLINE = 2,
+        Online = ONLYAUTOOFFLINE,   // the names BusinessProcessServices filters by
+        Offline = NOTAUTOOFFLINE
     }
 }

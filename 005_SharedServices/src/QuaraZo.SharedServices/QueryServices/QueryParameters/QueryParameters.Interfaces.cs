@@ -21,6 +21,7 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
 
         BPAccessRight BPSecurityLevel { get; }
         BPIsActivatedFilter BPIsActivatedFilter { get; }
+        BPOfflineFilter BPOfflineFilter { get; }
 
         IProcessQueryParameters ProcessQueryParameters { get; set; }
 
@@ -90,6 +91,9 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
         IAttributeQueryParameters AttributeQueryParameters { get; set; }
         IRoutingObjectQueryParameters RoutingObjectQueryParameters { get; set; }
         IFormQueryParameters FormQueryParameters { get; set; }
+        IMilestoneQueryParameters MilestoneQueryParameters { get; set; }
+        ISwimmingLaneQueryParameters SwimmingLaneQueryParameters { get; set; }
+        INonExecutableQueryParameters NonExecutableQueryParameters { get; set; }
         ProcessPreLoadingComponents PreLoadingComponents { get; }
     }
 

@@ -71,7 +71,9 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
     {
         NONE = 0,
         ALL = 1,
-        UNASSIGNED = 2
+        UNASSIGNED = 2,
+        None = NONE,
+        All = ALL
     }
 
     public enum VariableListingMode
@@ -93,13 +95,18 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
     public enum FieldListingMode
     {
         ALL = -1,
-        NONE = 0
+        NONE = 0,
+        // the names the newer services use
+        None = NONE,
+        All = ALL
     }
 
     public enum FormListingMode
     {
         ALL = -1,
-        NONE = 0
+        NONE = 0,
+        None = NONE,
+        All = ALL
     }
 
     public enum AttributeListingMode
@@ -107,7 +114,11 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
         ALL = -1,
         NONE = 0,
         UNASSIGNED = 0x01,
-        ASSIGNED = 0x02
+        ASSIGNED = 0x02,
+        None = NONE,
+        All = ALL,
+        Global = UNASSIGNED,  // the attributes no field is assigned to
+        Local = ASSIGNED      // the attributes fields are assigned to
     }
 
     public enum BPAccessRight
@@ -115,14 +126,19 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
         ALL = 0,
         ADMIN = 1,
         DATA_ADMIN = 2,
-        SUBMITTER = 3
+        SUBMITTER = 3,
+        Submitter = SUBMITTER,
+        Viewer = 4,
+        ReportingAccess = 5
     }
 
     public enum BPIsActivatedFilter
     {
         BOTH = 0,
         TRUE = 1,
-        FALSE = 2
+        FALSE = 2,
+        OnlyActivated = TRUE,
+        OnlyInActivated = FALSE
     }
 
     [Flags]
@@ -146,14 +162,18 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
     public enum FieldRuleListingMode
     {
         All = -1,
-        NONE = 0
+        NONE = 0,
+        None = NONE
     }
 
     public enum ProcessListingMode
     {
         ALL = -1,
         NONE = 0,
-        TOPLEVEL = 0x01
+        TOPLEVEL = 0x01,
+        None = NONE,
+        All = ALL,
+        TopLevel = TOPLEVEL
     }
 
     public enum RoutingObjectListingMode
@@ -161,7 +181,11 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
         ALL = -1,
         NONE = 0,
         STEP = 0x01,
-        TRANSITION = 0x02
+        TRANSITION = 0x02,
+        None = NONE,
+        All = ALL,
+        Stage1 = STEP,
+        Stage2 = TRANSITION
     }
 
     [Flags]

@@ -33,7 +33,7 @@ namespace E_Forms.WebApi.Version1.DataContracts
         }
 
         [DataMember(Name = "routingObjects", EmitDefaultValue = false)]
-        public WebApi.Version1.DataContract.RoutingObjectDC RoutingObject
+        public QuaraZo.SharedServices.DataContracts.RoutingObjectDC RoutingObject
         {
             get;
             set;
@@ -47,7 +47,7 @@ namespace E_Forms.WebApi.Version1.DataContracts
         }
 
         [DataMember(Name = "forms", EmitDefaultValue = false)]
-        public FormDCList FormDCList { get; set; }
+        public QuaraZo.SharedServices.DataContracts.FormDCList FormDCList { get; set; }
 
         [DataMember(Name = "attributes", EmitDefaultValue = false)]
         public AttributeDCList AttributeDCList
@@ -72,5 +72,17 @@ namespace E_Forms.WebApi.Version1.DataContracts
 
         [DataMember(Name = "starting_entity_id", EmitDefaultValue = false)]
         public int? StartingEntityId { get; set; }
+
+        [DataMember(Name = "processStyle", EmitDefaultValue = false)]
+        public string ProcessStyle { get; set; }
+
+        [DataMember(Name = "uniqueId", EmitDefaultValue = false)]
+        public string UniqueId { get; set; }
+
+        [DataMember(Name = "milestones", EmitDefaultValue = false)]
+        public QuaraZo.SharedServices.DataContracts.MilestoneDCList MilestoneDCList { get; set; }
+
+        [DataMember(Name = "swimmingLanes", EmitDefaultValue = false)]
+        public QuaraZo.SharedServices.DataContracts.SwimmingLaneDCList SwimmingLaneDCList { get; set; }
     }
 }

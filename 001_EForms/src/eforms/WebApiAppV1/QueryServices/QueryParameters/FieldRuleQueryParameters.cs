@@ -3,7 +3,7 @@ using QuaraZo.EntityModels;
 
 namespace E_Forms.WebApi.Version1.QueryServices.QueryParameters
 {
-    public class FieldRuleQueryParameters : IFieldRuleQueryParameters, IApiQueryParameters
+    public class FieldRuleQueryParameters : DCFieldsSelectorBase, IFieldRuleQueryParameters, IApiQueryParameters
     {
         FieldRuleListingMode _FieldRulePopulationMode;
 

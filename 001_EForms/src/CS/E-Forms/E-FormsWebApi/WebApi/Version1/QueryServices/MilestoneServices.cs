@@ -1,7 +1,6 @@
 using QuaraZo.EntityModels;
 using QuaraZo.SharedServices.DataContracts;
 using QuaraZo.SharedServices.QueryServices;
-using QuaraZo.SharedServices.QueryServices.CUDServices;
 using QuaraZo.SharedServices.QueryServices.QueryParameters;
 using System.Collections.Generic;
 using System.Linq.Expressions;

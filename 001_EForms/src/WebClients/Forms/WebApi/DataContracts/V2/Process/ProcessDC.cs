@@ -1,6 +1,5 @@
 using QuaraZo.Api.InternalObject;
 using QuaraZo.Api.Models.ParameterOptions;
-using QuaraZo.Api.Models.Utils;
 using QuaraZo.EntityModels;
 using System.ComponentModel;
 using System.Linq.Expressions;
@@ -26,6 +25,18 @@ namespace E_Forms.WebApi.Version1.DataContracts
         public string Type { get; set; }
 
         [DataMember(Name = "routingObject", EmitDefaultValue = false)]
-        public WebApi.Version1.DataContract.RoutingObjectDC RoutingObject { get; set; }
+        public QuaraZo.SharedServices.DataContracts.RoutingObjectDC RoutingObject { get; set; }
+
+        [DataMember(Name = "processStyle", EmitDefaultValue = false)]
+        public string ProcessStyle { get; set; }
+
+        [DataMember(Name = "uniqueId", EmitDefaultValue = false)]
+        public string UniqueId { get; set; }
+
+        [DataMember(Name = "isDeleted")]
+        public bool IsDeleted { get; set; }
+
+        [DataMember(Name = "isActivated")]
+        public bool IsActivated { get; set; }
     }
 }

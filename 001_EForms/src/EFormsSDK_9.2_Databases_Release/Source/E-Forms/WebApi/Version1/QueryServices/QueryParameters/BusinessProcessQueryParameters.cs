@@ -11,11 +11,13 @@ namespace E_Forms.WebApi.Version1.QueryServices.QueryParameters {
         private TotalCountListingMode _TotalCountPopulationMode;
         private BPAccessRight _BPAccessRight;
         private BPIsActivatedFilter _BPIsActivated;
+        private BPOfflineFilter _BPOffline;
 
         public InstanceSummaryListingMode InstanceSummaryPopulationMode   { get { return _InstanceSummaryPopulationMode; }  }
         public TotalCountListingMode TotalCountPopulationMode { get { return _TotalCountPopulationMode; } }
         public BPIsActivatedFilter BPIsActivatedFilter { get { return _BPIsActivated; } }
         public BPAccessRight BPSecurityLevel { get { return _BPAccessRight; } }
+        public BPOfflineFilter BPOfflineFilter { get { return _BPOffline; } }
 
         public  IProcessQueryParameters ProcessQueryParameters { get; set; }
         public IProcessQueryParameters ProcessQueryParametersOfLeastVisibility { get; set; }
@@ -30,7 +32,7 @@ namespace E_Forms.WebApi.Version1.QueryServices.QueryParameters {
                     if (this.ProcessQueryParameters.ProcessPopulationMode != ProcessListingMode.NONE)
                     {
                         _PreLoadingComponents.Components = new List<BusinessProcessComponents>();
-                        _PreLoadingComponents.Components.Add(BusinessProcessComponents.Process);
+                        _PreLoadingComponents.Components.Add(BusinessProcessComponents.Processes);
                         _PreLoadingComponents.ProcessPreLoading = this.ProcessQueryParameters.PreLoadingComponents;
                     }
                 }
@@ -46,17 +48,18 @@ namespace E_Forms.WebApi.Version1.QueryServices.QueryParameters {
             Enum.TryParse<BPAccessRight>(accessRight, true, out _BPAccessRight);
         }
 
-        public BusinessProcessQueryParameters(string bp_fields, string processMode, string process_fields, string subProcess_fields, string routingObjectMode, string step_fields, string transition_fields, string attributeMode, string attribute_fields, string formMode, string form_fields, string fieldMode, string field_fields, string fieldRuleMode, string instanceSummaryMode, string totalCountMode, string accessRight, string isActivated, string variableMode, string variable_fields ) :this() {
-            this.Initialize(bp_fields, processMode, process_fields, subProcess_fields, routingObjectMode, step_fields, transition_fields, attributeMode, attribute_fields, formMode, form_fields, fieldMode, field_fields, fieldRuleMode, instanceSummaryMode, totalCountMode, accessRight, isActivated, variableMode, variable_fields) ;
+        public BusinessProcessQueryParameters(string bp_fields, string processMode, string process_fields, string subProcess_fields, string routingObjectMode, string step_fields, string transition_fields, string attributeMode, string attribute_fields, string formMode, string form_fields, string fieldMode, string field_fields, string fieldRuleMode, string instanceSummaryMode, string totalCountMode, string accessRight, string isActivated, string variableMode, string variable_fields, string stageMode, string stage_fields, string laneMode, string lane_fields, string nonExecutableMode, string non_executable_fields, string offline) :this() {
+            this.Initialize(bp_fields, processMode, process_fields, subProcess_fields, routingObjectMode, step_fields, transition_fields, attributeMode, attribute_fields, formMode, form_fields, fieldMode, field_fields, fieldRuleMode, instanceSummaryMode, totalCountMode, accessRight, isActivated, variableMode, variable_fields, stageMode, stage_fields, laneMode, lane_fields, nonExecutableMode, non_executable_fields, offline) ;
         }
 
-        public void Initialize(string bp_fields, string processMode, string process_fields, string subProcess_fields, string routingObjectMode, string step_fields, string transition_fields, string attributeMode, string attribute_fields, string formMode, string form_fields, string fieldMode, string field_fields, string fieldRuleMode, string instanceSummaryMode, string totalCountMode , string accessRight, string isActivated, string variableMode, string variable_fields) {
+        public void Initialize(string bp_fields, string processMode, string process_fields, string subProcess_fields, string routingObjectMode, string step_fields, string transition_fields, string attributeMode, string attribute_fields, string formMode, string form_fields, string fieldMode, string field_fields, string fieldRuleMode, string instanceSummaryMode, string totalCountMode , string accessRight, string isActivated, string variableMode, string variable_fields, string stageMode, string stage_fields, string laneMode, string lane_fields, string nonExecutableMode, string non_executable_fields, string offline) {
             _FieldArrayStr= bp_fields;
             Enum.TryParse<InstanceSummaryListingMode>(instanceSummaryMode, true , out _InstanceSummaryPopulationMode);
             Enum.TryParse<TotalCountListingMode>(totalCountMode, true, out _TotalCountPopulationMode);
             Enum.TryParse<BPAccessRight>(accessRight, true, out _BPAccessRight);
             Enum.TryParse<BPIsActivatedFilter >(isActivated, true, out _BPIsActivated);
-            this.ProcessQueryParameters = new ProcessQueryParameters(  processMode,    process_fields,  subProcess_fields,  routingObjectMode,  step_fields, transition_fields,  attributeMode,  attribute_fields,  formMode,  form_fields,  fieldMode, field_fields,  fieldRuleMode, variableMode, variable_fields);
+            Enum.TryParse<BPOfflineFilter>(offline, true, out _BPOffline);
+            this.ProcessQueryParameters = new ProcessQueryParameters(  processMode,    process_fields,  subProcess_fields,  routingObjectMode,  step_fields, transition_fields,  attributeMode,  attribute_fields,  formMode,  form_fields,  fieldMode, field_fields,  fieldRuleMode, variableMode, variable_fields, stageMode, stage_fields, laneMode, lane_fields, nonExecutableMode, non_executable_fields);
 
             if (_BPAccessRight != BPAccessRight.DATA_ADMIN && _BPAccessRight != BPAccessRight.ADMIN)
             {
@@ -84,7 +87,7 @@ namespace E_Forms.WebApi.Version1.QueryServices.QueryParameters {
                 field_fields = null;
 
                 //construct a process query parameter
-                this.ProcessQueryParametersOfLeastVisibility  = new ProcessQueryParameters( processMode, process_fields, subProcess_fields, routingObjectMode, step_fields, transition_fields, attributeMode, attribute_fields, formMode, form_fields, fieldMode, field_fields, fieldRuleMode, variableMode, variable_fields);
+                this.ProcessQueryParametersOfLeastVisibility  = new ProcessQueryParameters( processMode, process_fields, subProcess_fields, routingObjectMode, step_fields, transition_fields, attributeMode, attribute_fields, formMode, form_fields, fieldMode, field_fields, fieldRuleMode, variableMode, variable_fields, stageMode, stage_fields, laneMode, lane_fields, nonExecutableMode, non_executable_fields);
             }
 
         }

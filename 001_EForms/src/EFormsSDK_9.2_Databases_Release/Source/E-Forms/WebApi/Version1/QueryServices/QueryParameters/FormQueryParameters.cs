@@ -27,7 +27,7 @@ namespace E_Forms.WebApi.Version1.QueryServices.QueryParameters
                     }
                     if (this.FieldRuleQueryParameters.FieldRulePopulationMode != FieldRuleListingMode.NONE)
                     {
-                        _PreLoadingComponents.Components.Add(FormComponents.FieldRules);
+                        _PreLoadingComponents.Components.Add(FormComponents.Rules);
                     }
                 }
                 return _PreLoadingComponents;

@@ -3,6 +3,7 @@ using QuaraZo.EntityModels.QueryObjects;
 using QuaraZo.SharedServices.DataContracts;
 using QuaraZo.SharedServices.QueryServices;
 using QuaraZo.SharedServices.QueryServices.QueryParameters;
+using E_Forms.WebApi.Version1.QueryServices.QueryParameters;
 using System.Linq.Expressions;
 
 namespace E_Forms.WebApi.Version1.QueryServices
@@ -88,7 +89,7 @@ namespace E_Forms.WebApi.Version1.QueryServices
 
             if (_FieldSelector.IsSelected<int>(() => transition.Priority))
             {
-                transition.Priority = cf_t.priority;
+                transition.Priority = System.Convert.ToInt32(cf_t.priority); // the data model keeps it as the text the routing engine orders by
             }
 
             return transition;
