@@ -14,7 +14,7 @@ namespace E_Forms.Controllers
             String xmlStr = formModel.GetRules(formId);
             if (format.Equals("xml"))
             {
-                return View(xmlStr);
+                return View((object)xmlStr); // the rules are the model; a string alone would name the view
             }
             else if (format.Equals("js"))
             {

@@ -63,6 +63,30 @@ namespace E_Forms.Models.ViewModels.Design
             return sb.ToString();
         }
 
+        /// <summary>
+        /// The rules of the form, as the API's rule list serializes them to XML.
+        /// </summary>
+        public string GetRules(string formId)
+        {
+            int id = int.Parse(formId);
+            var rules = new QuaraZo.Api.DataContract.RuleList();
+            foreach (cf_rules cf_rule in _formsEntities.cf_rules.Where(r => r.form_id == id).OrderBy(r => r.position).ToList())
+            {
+                var rule = new QuaraZo.Api.DataContract.Rule(id, cf_rule.num);
+                rule.GetDataFromDb(_formsEntities, cf_rule);
+                rules.Add(rule);
+            }
+            var serializer = new System.Runtime.Serialization.DataContractSerializer(typeof(QuaraZo.Api.DataContract.RuleList));
+            using (var writer = new System.IO.StringWriter())
+            {
+                using (var xml = System.Xml.XmlWriter.Create(writer, new System.Xml.XmlWriterSettings { OmitXmlDeclaration = true }))
+                {
+                    serializer.WriteObject(xml, rules);
+                }
+                return writer.ToString();
+            }
+        }
+
         public string GetName()
         {
             return FindForm().name;
