@@ -39,7 +39,7 @@ namespace E_Forms.Classes
             Dictionary<string, CurrentFieldData> fieldData = formattedSubmissionData.FieldData;
             Dictionary<string, FieldPopulation> lookUpValues = SessionVariables.Get(retainCollection["uqid"], ObnevioIdentity.CreateCommonIdentity(HttpContext.Current.User)).LookupValues.GetValue(retainCollection["uqid"]);
 
-            ReadOnlyDataProcessor.InsertReadOnlyItemsIntoData(retainCollection, fieldListOfForm, fieldData, displayStarts, dataSeenByUser.Element("dataset"), timeZone, latestProcessDataXml.Element("dataset"), formSetting.FormMode, formSetting.FormId, false, lookUpValues, fillEmptyValueWithPlaceholder: true);
+            ReadOnlyDataProcessor.InsertReadOnlyItemsIntoData(retainCollection, fieldListOfForm, fieldData, displayStarts, dataSeenByUser.Element("dataset"), timeZone, latestProcessDataXml.Element("dataset"), formSetting.FormMode, formSetting.FormId, false, lookUpValues, null, new HashSet<string>(), isRetainForm: true);
 
             List<SubmissionAttributeData> dataList = new List<SubmissionAttributeData>();
             foreach (KeyValuePair<string, CurrentFieldData> item in fieldData)
@@ -97,7 +97,7 @@ namespace E_Forms.Classes
                                     //IMPORTANT: do not supply form here since the form may contain old values. We can only use the values coming from workflow.
                                     if (!keepData)
                                     {
-                                        dv = ReadOnlyDataProcessor.ParseDefaultValue(retainCollection, timeZone, item, fieldObject, fieldType, dv);
+                                        dv = ReadOnlyDataProcessor.ParseDefaultValue(retainCollection, timeZone, item, fieldObject, fieldType, dv, false, false, formSetting.ProcessId);
                                         newValue = ReadOnlyDataProcessor.GetNewValueFromDefaultValue(null, item, fieldObject, fieldType, val, dv);
                                     }
                                     else

@@ -16,12 +16,9 @@ using QuaraZo.CommonUtils;
 using FormsModel.SharedContracts;
 using E_Forms.Infrastructure;
 using WebCommonCtrls;
-using FormsServices.Persistence;
 using FormsResource.Properties;
-using QuaraZo.FileService.Models;
 using QuaraZo.FormsModel.AttributeTokens;
 using QuaraZo.CommonUtils.Exceptions;
-using FormsModel.AttributeTokens;
 
 namespace E_Forms.Classes
 {
@@ -215,7 +212,7 @@ namespace E_Forms.Classes
                     {
                         if(_token.Type == "radio" || _token.Type == "select")
                         {
-                            fieldValue.AddValues(new string[] { ConvertOptionDefaultToFieldValue(defaultVal, _token.Choices) }, true);
+                            fieldValue.AddValues(new string[] { ConvertOptionDefaultToFieldValue(defaultVal, _token.Choices, false) }, true);
                         }
                         else
                         {

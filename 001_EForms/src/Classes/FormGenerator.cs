@@ -32,7 +32,7 @@ namespace E_Forms.Classes
         /// <param name="repeatableRowsType">repeatable rows type</param>
         /// <param name="extendedProps">used to determine the number of populated rows when resuming a draft</param>
         /// <returns>repeatable rows sub config object</returns>
-        protected object GetTableCollectionProperties(Field field, XmlNodeList colItems, XmlNodeList previousColItems, out Nullable<int> maxrows, out Nullable<int> minrows, out int rows, out RepeatableRowsType repeatableRowsType, string extendedProps)
+        protected dynamic GetTableCollectionProperties(Field field, XmlNodeList colItems, XmlNodeList previousColItems, out Nullable<int> maxrows, out Nullable<int> minrows, out int rows, out RepeatableRowsType repeatableRowsType, string extendedProps)
         {
             JavaScriptSerializer serializer = new JavaScriptSerializer();
             serializer.MaxJsonLength = int.MaxValue;
@@ -171,7 +171,7 @@ namespace E_Forms.Classes
         /// </summary>
         /// <param name="field">A field that could contain an object with the key of "subText"</param>
         /// <returns></returns>
-        private object GetSubText(Field field)
+        private string GetSubText(Field field)
         {
             JavaScriptSerializer serializer = new JavaScriptSerializer();
             serializer.MaxJsonLength = int.MaxValue;

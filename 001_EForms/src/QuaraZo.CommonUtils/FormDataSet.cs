@@ -17,7 +17,7 @@ namespace QuaraZo.CommonUtils
         public int? routingInstanceId { get; set; }
         public int? workerInstanceId { get; set; }
         /// <summary>The task resume the submission continues.</summary>
-        public int? routingResumeId { get; set; }
+        public string routingResumeId { get; set; }
         public int? submitid { get; set; }
         public int? prev_submission_id { get; set; }
 

@@ -16,6 +16,12 @@ namespace QuaraZo.EntityModels
             return appContext.FormRepository.FindMemoize(formId);
         }
 
+        /// <summary>The form's field with the given id, or null when the form has none.</summary>
+        public cf_fields FindField(int fieldId)
+        {
+            return cf_fields.FirstOrDefault(f => f.field_id == fieldId);
+        }
+
         /// <summary>The business process the form belongs to (through its process), or null.</summary>
         public cf_business_processes GetBusinessProcess()
         {

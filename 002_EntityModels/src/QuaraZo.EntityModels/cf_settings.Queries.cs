@@ -27,5 +27,17 @@ namespace QuaraZo.EntityModels
         {
             return appContext.GetPersistenceContext().cf_settings.FirstOrDefault(s => s.id == 2);
         }
+
+        /// <summary>The row (id 3) that holds the site key of the reCAPTCHA the public forms show, or null when none is set.</summary>
+        public static cf_settings GetRecaptchaSiteKey(IEntityContext appContext)
+        {
+            return appContext.GetPersistenceContext().cf_settings.FirstOrDefault(s => s.id == 3);
+        }
+
+        /// <summary>The row (id 4) that holds the secret key the reCAPTCHA answers are checked with, or null when none is set.</summary>
+        public static cf_settings GetRecaptchaSecretKey(IEntityContext appContext)
+        {
+            return appContext.GetPersistenceContext().cf_settings.FirstOrDefault(s => s.id == 4);
+        }
     }
 }

@@ -9,5 +9,11 @@ namespace QuaraZo.EntityModels
         {
             return members.FirstOrDefault(m => !m.is_deleted && m.name == name);
         }
+
+        /// <summary>Whether this is the system's built-in Address entity (an address field's six variables).</summary>
+        public bool IsSystemDefaultAddressEntity()
+        {
+            return type == entity_type.System && name == "Address";
+        }
     }
 }

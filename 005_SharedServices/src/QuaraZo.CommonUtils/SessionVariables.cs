@@ -17,10 +17,152 @@ namespace QuaraZo.CommonUtils
 
         public LookupValueCacheManager LookupValues { get; private set; }
 
+        /// <summary>What the server keeps of each form it handed out (a FormDataSet, by the form's unique id).</summary>
+        public FormDataCacheManager FormDataValues { get; private set; }
+
+        /// <summary>How many attachments each file field of a form holds, so an upload beyond the field's limit is refused.</summary>
+        public FieldAttachmentCountManager FieldAttCount { get; private set; }
+
         private SessionVariables(string uqId)
         {
             Attachments = new ImportedAttachment(uqId);
             LookupValues = new LookupValueCacheManager(uqId);
+            FormDataValues = new FormDataCacheManager(uqId);
+            FieldAttCount = new FieldAttachmentCountManager(uqId);
+        }
+
+        /// <summary>The value kept under <paramref name="name"/> in the web session, or for a request without one, in the application cache.</summary>
+        private static T Load<T>(string name) where T : class
+        {
+            var session = HttpContext.Current.Session;
+            return (session != null ? session[name] : HttpRuntime.Cache[name]) as T;
+        }
+
+        /// <summary>Keeps <paramref name="value"/> as <see cref="Load{T}"/> reads it (20 minutes in the application cache).</summary>
+        private static void Store(string name, object value)
+        {
+            var session = HttpContext.Current.Session;
+            if (session != null)
+            {
+                session[name] = value;
+            }
+            else
+            {
+                HttpRuntime.Cache.Insert(name, value, null, Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes(20));
+            }
+        }
+
+        /// <summary>
+        /// The form data kept by form unique id ("FormDataValues"). The web application's FormDataSet is kept as it is given;
+        /// its typed AddFormDataValues/GetValue are extensions beside it.
+        /// </summary>
+        public class FormDataCacheManager
+        {
+            private readonly string _Name;
+
+            public FormDataCacheManager(string uqId)
+            {
+                _Name = "FormDataValues" + uqId;
+            }
+
+            /// <summary>Keeps <paramref name="value"/> for the form <paramref name="id"/>.</summary>
+            public void Set(string id, object value)
+            {
+                lock (HttpRuntime.Cache)
+                {
+                    var cache = Load<Dictionary<string, object>>(_Name) ?? new Dictionary<string, object>();
+                    cache[id] = value;
+                    Store(_Name, cache);
+                }
+            }
+
+            /// <summary>What is kept for the form <paramref name="id"/>; null when nothing is.</summary>
+            public object Get(string id)
+            {
+                var cache = Load<Dictionary<string, object>>(_Name);
+                object value;
+                return cache != null && id != null && cache.TryGetValue(id, out value) ? value : null;
+            }
+        }
+
+        /// <summary>The number of attachments of each file field ("FieldAttCount"), by form unique id and field id ("12" or "12(3)" in a repeated row).</summary>
+        public class FieldAttachmentCountManager
+        {
+            private readonly string _Name;
+
+            public FieldAttachmentCountManager(string uqId)
+            {
+                _Name = "FieldAttCount" + uqId;
+            }
+
+            private Dictionary<string, int> Counts(string uqid, bool create)
+            {
+                var cache = Load<Dictionary<string, Dictionary<string, int>>>(_Name);
+                if (cache == null && create)
+                {
+                    cache = new Dictionary<string, Dictionary<string, int>>();
+                    Store(_Name, cache);
+                }
+                Dictionary<string, int> counts = null;
+                if (cache != null && !cache.TryGetValue(uqid ?? "", out counts) && create)
+                {
+                    counts = cache[uqid ?? ""] = new Dictionary<string, int>();
+                }
+                return counts;
+            }
+
+            public int GetValue(string uqid, string fieldId)
+            {
+                var counts = Counts(uqid, false);
+                int count;
+                return counts != null && counts.TryGetValue(fieldId, out count) ? count : 0;
+            }
+
+            public void AddAttachmentCount(string uqid, string fieldId)
+            {
+                lock (HttpRuntime.Cache)
+                {
+                    var counts = Counts(uqid, true);
+                    counts[fieldId] = GetValue(uqid, fieldId) + 1;
+                }
+            }
+
+            public void RemoveAttachmentCount(string uqid, string fieldId)
+            {
+                lock (HttpRuntime.Cache)
+                {
+                    var counts = Counts(uqid, false);
+                    if (counts != null && counts.ContainsKey(fieldId) && --counts[fieldId] <= 0)
+                    {
+                        counts.Remove(fieldId);
+                    }
+                }
+            }
+
+            /// <summary>A row <paramref name="repeatId"/> of the field was deleted: its count goes, and the rows after it move up one.</summary>
+            public void RemoveFieldWithRepeatId(string uqid, string fieldId, int repeatId)
+            {
+                lock (HttpRuntime.Cache)
+                {
+                    var counts = Counts(uqid, false);
+                    if (counts == null)
+                    {
+                        return;
+                    }
+                    counts.Remove(fieldId + "(" + repeatId + ")");
+                    foreach (int row in counts.Keys.Select(k => RowOf(k, fieldId)).Where(r => r > repeatId).OrderBy(r => r).ToList())
+                    {
+                        counts[fieldId + "(" + (row - 1) + ")"] = counts[fieldId + "(" + row + ")"];
+                        counts.Remove(fieldId + "(" + row + ")");
+                    }
+                }
+            }
+
+            private static int RowOf(string key, string fieldId)
+            {
+                int row;
+                return key.StartsWith(fieldId + "(") && key.EndsWith(")") && int.TryParse(key.Substring(fieldId.Length + 1, key.Length - fieldId.Length - 2), out row) ? row : -1;
+            }
         }
 
         /// <summary>The session variables of <paramref name="uqId"/> in the current web session.</summary>

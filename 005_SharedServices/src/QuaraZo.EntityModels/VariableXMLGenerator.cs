@@ -58,7 +58,7 @@ namespace QuaraZo.EntityModels
             {
                 AddUndefinedNumbers(root, bpInstanceId);
             }
-            return new XDocument(root);
+            return WithAddedSubmissions(new XDocument(root));
         }
 
         /// <summary>The choices of a checkbox value, one element each.</summary>

@@ -146,7 +146,7 @@ namespace E_Forms.Classes
             return _fieldCache.FirstOrDefault(i => i.Value.attribute_id == attr_id).Value;
         }
 
-        private DataSet _resultSet;
+        private System.Data.DataSet _resultSet;
 
         protected Dictionary<string, object> _defaultFormSettings;
         protected XmlDocument _routingXml
@@ -304,7 +304,7 @@ namespace E_Forms.Classes
                 disableCompletionButton = flowObj.IsLocked;
                 _wfStepNum = flowObj.StepId;
                 _showRoutingButtons = !((formSetting.FormMode == FormSetting.Mode.PerformanceDashboard) || (formSetting.FormMode == FormSetting.Mode.UnpublishedProcess)) && workerInstanceToResume.task_owner_snapshot != null;
-                _commentSection = _showRoutingButtons ? HideShowDisabled.Show : HideShowDisabled.Hidden;
+                _commentSection = _showRoutingButtons ? HideShowDisabled.Show : HideShowDisabled.Hide;
             }
 
             _isLockMode = ((formSetting.FormMode == FormSetting.Mode.PerformanceDashboard

@@ -1096,7 +1096,7 @@ namespace E_Forms.Classes
             string newVal;
             if (fieldType == "checkbox")
             {
-                newVal = FormDataProcessor.ConvertFormCheckboxToDatabaseFormat(defaultVal, currentFieldDataCache, item.Key, fieldObject);
+                newVal = FormDataProcessor.ConvertFormCheckboxToDatabaseFormat(defaultVal, currentFieldDataCache, item.Key, fieldObject, null, null);
             }
             else if (fieldType == "number" || fieldType == "currency")
             {

@@ -97,7 +97,7 @@ namespace E_Forms.Classes
 		/// </summary>
 		protected void ConvertTokensInternal()
 		{
-			TokenUserToUse tokenUser = IsFirstSubmissionPage() || _submission == null ? TokenUserToUse.RetainUserToken : TokenUserToUse.SubmitterUserToken;
+			TokenUserToUse tokenUser = IsFirstSubmissionPage() || _submission == null ? TokenUserToUse.RetainUserToken : TokenUserToUse.SubmissionUser;
 			//Convert tokens using existing submission or last current routing xml
 			//Get instance data's user defined variable to save to db if it is not editing mode
 			if (!_isEditingMode)

@@ -137,7 +137,7 @@ namespace QuaraZo.Api.DataContract
         public int? FileMaxSize { get; set; }
 
         [DataMember(Order = 40, Name = "currencyFormat", EmitDefaultValue = false)]
-        public int? CurrencyFormat { get; set; }
+        public string CurrencyFormat { get; set; }
 
         public int AttributeIdMapped { get; set; }
 
@@ -202,7 +202,7 @@ namespace QuaraZo.Api.DataContract
             ValidationPattern = selectedArr != null ? (this.IsSelected(f => f.ValidationPattern, selectedArr) ? cfField.validation_pattern : null) : cfField.validation_pattern;
             FileExtension = selectedArr != null ? (this.IsSelected(f => f.FileExtension, selectedArr) ? cfField.file_extensions : null) : cfField.file_extensions;
             FileMaxSize = selectedArr != null ? (this.IsSelected(f => f.FileMaxSize, selectedArr) ? cfField.file_max_size : (int?)0) : cfField.file_max_size;
-            CurrencyFormat = selectedArr != null ? (this.IsSelected(f => f.CurrencyFormat, selectedArr) ? cfField.currency_format : (int?)0) : cfField.currency_format;
+            CurrencyFormat = selectedArr != null ? (this.IsSelected(f => f.CurrencyFormat, selectedArr) ? cfField.currency_format : null) : cfField.currency_format;
 
             //get attribute info if any
             cf_bp_dataset searchDataset = cfField.cf_bp_dataset;
@@ -259,6 +259,7 @@ namespace QuaraZo.Api.DataContract
 
             LookupPopulatedParentList = new LookupPopulatedParentFieldList();
             LookupPopulatedParentList.GetDataFromDb(cfField);
+            GetFormGeneratorDataFromDb(cfField);
         }
 
         public static OptionLabelDictionary GetAndProcessFieldChoices(cf_fields cfField)

@@ -33,7 +33,7 @@ namespace QuaraZo.EntityModels
         public string class_names { get; set; }
         public int? cols { get; set; }
         public string component { get; set; }
-        public int? currency_format { get; set; }
+        public string currency_format { get; set; }
         public string custom_field_name { get; set; }
         public string default_value { get; set; }
         public virtual field_typed_formula field_typed_formula { get; set; }

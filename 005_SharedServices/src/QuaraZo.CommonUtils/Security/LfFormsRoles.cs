@@ -25,6 +25,7 @@ namespace QuaraZo.CommonUtils
         DataAdmin = 0x3,                    // "data admin"
         FormsApprover = 0x3,                // "data admin": may see and act on the others' submissions and tasks
         BUSINESS_PROCESS_ROLE_VIEWER = 0x3, // "data admin": may view every dashboard of the process
+        ActivityHistoryViewer = 0x3,        // "data admin": may view the instances' activity (their tasks' forms) of an unpublished process
         VIEW_PROCESS_ADMIN_ROLE = 0x7,      // "admin"
         Admin = 0x7,                        // "admin"
         FormsBusinessProcessAdmin = 0x7,    // "admin"
@@ -46,6 +47,7 @@ namespace QuaraZo.CommonUtils
         Tenant = TENANT,     // the same: the signed-in user's tenant
         ParticipantTenant, // the built-in tenant (0), where the participants are
         DefaultBpId,       // the tenant the business process itself belongs to
+        Process = DefaultBpId, // the same: the business process's own tenant
         All                // any tenant: a system right held in any tenant's mapping
     }
 

@@ -1,7 +1,6 @@
 using AngleSharp.Common;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
-using QuaraZo.CommonUtils.LfVariable;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Services;
 using QuaraZo.Routing;
@@ -12,7 +11,6 @@ using System.Runtime;
 using System.Text;
 using System.Threading;
 using System.Web;
-using WebCommonCtrls.CommonControllers;
 using WebCommonCtrls.XML_Extensions;
 using E_Forms.Controllers;
 using LF.Encryption;
@@ -20,21 +18,16 @@ using Newtonsoft.Json;
 using static QuaraZo.CommonUtils.LicenseFeatures;
 using E_Forms.Infrastructure;
 using QuaraZo.DataObjects;
-using QuaraZo.Api.DataObjects;
-using static QuaraZo.Routing.XMLGeneratorBaseMemoize;
 using QuaraZo.Api.DataContract;
-using WebCommonCtrls.Utilities;
 using System.Xml;
 using Newtonsoft.Json.Linq;
 using FormsResource.Properties;
 using System.Web.Security;
 using System.Net.Http.Formatting;
-using static QuaraZo.CommonUtils.CommonEnums;
 using FormsModel.SharedContracts;
 using System.Collections.Specialized;
 using System.Security;
 using System.Web.Http;
-using QuaraZo.WebApi.DataContracts;
 using System.Web.UI.WebControls;
 
 namespace E_Forms.Classes
@@ -204,11 +197,11 @@ namespace E_Forms.Classes
                 if (!string.IsNullOrEmpty(_routingResumeId))
                 {
                     formData.userConnectedSid = LogonUser.sid;
-                    CymeTixException wrongTokenException;
+                    LFFormsException wrongTokenException;
                     bpWorkerItrInstnctoResume = FormsAppContext.Current.WorkerInstanceToResumeRepository.GetandVerifyWorkerInstanceToResume(_routingResumeId, LogonUser.user_id, out wrongTokenException);
-                    if (wrongTokenException != null && wrongTokenException.GetErrorCode() == LF.Encryption.ErrorCode.BPAnotherUserBeingWorked && formSetting.FormMode != FormsModel.SharedContracts.FormSetting.Mode.ViewTaskStatus)
+                    if (wrongTokenException != null && wrongTokenException.GetErrorCode() == FormsErrorCode.USER_AUTHORIZATION_MANAGE_TASKS_PERMISSION && formSetting.FormMode != FormsModel.SharedContracts.FormSetting.Mode.ViewTaskStatus)
                     {
-                        if (!CymeTixRoles.Current.HasDashboardViewAccess(FormsAppContext.Current, bpWorkerItrInstnctoResume.cf_bp_worker_instances.cf_bp_main_instances.cf_bp_processes.bp_id.Value, DashboardType.PerformanceDashboard))
+                        if (!LfFormsRoles.Current.HasDashboardViewAccess(FormsAppContext.Current, bpWorkerItrInstnctoResume.cf_bp_worker_instances.cf_bp_main_instances.cf_bp_processes.bp_id.Value, DashboardType.PerformanceDashboard))
                         {
                             throw wrongTokenException;
                         }

@@ -23,7 +23,7 @@ namespace QuaraZo.Api.DataContract
     using E_Forms.Infrastructure;
 
     [DataContract(Name = "form", Namespace = "")]
-    public class Form : BaseModel
+    public partial class Form : BaseModel
     {
         public Form()
         {

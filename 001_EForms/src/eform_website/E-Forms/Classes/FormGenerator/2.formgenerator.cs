@@ -1,13 +1,8 @@
 using QuaraZo.Api.DataContract;
 using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
-using FormsCommonUtils.Serialization;
-using FormsModel.AppSetting.Serializable;
 using FormsModel.SharedContracts;
-using FormsModel.SharedContracts.Serializable;
-using FormsModel.SharedContracts.Serializable.WorkflowManagement;
 using FormsResource.Properties;
-using FormsServices.UserInterface;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -15,7 +10,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Xml;
-using QuaraZo.CommonUtils.Serialization;
 using WebCommonCtrls;
 
 namespace E_Forms.Classes

@@ -4,7 +4,7 @@ using System.Web;
 
 namespace E_Forms.Classes
 {
-    class Tag
+    partial class Tag
     {
         public Tag(string tag)
         {
@@ -67,7 +67,7 @@ namespace E_Forms.Classes
             return this;
         }
 
-        public Tag Class(string[] arr)
+        public Tag Class(params string[] arr)
         {
             _buffer += " class=\"" + string.Join(" ", arr.Where(s => !string.IsNullOrEmpty(s))) + "\"";
             return this;
