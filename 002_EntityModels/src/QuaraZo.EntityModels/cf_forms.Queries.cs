@@ -16,16 +16,16 @@ namespace QuaraZo.EntityModels
             return appContext.FormRepository.FindMemoize(formId);
         }
 
+        /// <summary>The form's field with the given id, or null when the form has none.</summary>
+        public cf_fields FindField(int fieldId)
+        {
+            return cf_fields.FirstOrDefault(f => f.field_id == fieldId);
+        }
+
         /// <summary>The business process the form belongs to (through its process), or null.</summary>
         public cf_business_processes GetBusinessProcess()
         {
             return this.cf_bp_processes.Select(p => p.cf_business_processes).FirstOrDefault(bp => bp != null);
-        }
-
-        /// <summary>The form's field with the given id, or null.</summary>
-        public cf_fields FindField(int fieldId)
-        {
-            return this.cf_fields.FirstOrDefault(f => f.field_id == fieldId);
         }
     }
 }

@@ -17,24 +17,29 @@ namespace QuaraZo.CommonUtils
 
         public LookupValueCacheManager LookupValues { get; private set; }
 
-        public AttachmentCounter FieldAttCount { get; private set; }
+        /// <summary>What the server keeps of each form it handed out (a FormDataSet, by the form's unique id).</summary>
+        public FormDataCacheManager FormDataValues { get; private set; }
+
+        /// <summary>How many attachments each file field of a form holds, so an upload beyond the field's limit is refused.</summary>
+        public FieldAttachmentCountManager FieldAttCount { get; private set; }
 
         private SessionVariables(string uqId)
         {
             Attachments = new ImportedAttachment(uqId);
             LookupValues = new LookupValueCacheManager(uqId);
-            FieldAttCount = new AttachmentCounter(uqId);
+            FormDataValues = new FormDataCacheManager(uqId);
+            FieldAttCount = new FieldAttachmentCountManager(uqId);
         }
 
-        /// <summary>The value kept in the web session under <paramref name="name"/>, or for a request without one, in the application cache.</summary>
-        private static T Read<T>(string name) where T : class
+        /// <summary>The value kept under <paramref name="name"/> in the web session, or for a request without one, in the application cache.</summary>
+        private static T Load<T>(string name) where T : class
         {
             var session = HttpContext.Current.Session;
             return (session != null ? session[name] : HttpRuntime.Cache[name]) as T;
         }
 
-        /// <summary>Keeps <paramref name="value"/> as <see cref="Read"/> finds it (in the cache for 20 minutes).</summary>
-        private static void Keep(string name, object value)
+        /// <summary>Keeps <paramref name="value"/> as <see cref="Load{T}"/> reads it (20 minutes in the application cache).</summary>
+        private static void Store(string name, object value)
         {
             var session = HttpContext.Current.Session;
             if (session != null)
@@ -44,6 +49,119 @@ namespace QuaraZo.CommonUtils
             else
             {
                 HttpRuntime.Cache.Insert(name, value, null, Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes(20));
+            }
+        }
+
+        /// <summary>
+        /// The form data kept by form unique id ("FormDataValues"). The web application's FormDataSet is kept as it is given;
+        /// its typed AddFormDataValues/GetValue are extensions beside it.
+        /// </summary>
+        public class FormDataCacheManager
+        {
+            private readonly string _Name;
+
+            public FormDataCacheManager(string uqId)
+            {
+                _Name = "FormDataValues" + uqId;
+            }
+
+            /// <summary>Keeps <paramref name="value"/> for the form <paramref name="id"/>.</summary>
+            public void Set(string id, object value)
+            {
+                lock (HttpRuntime.Cache)
+                {
+                    var cache = Load<Dictionary<string, object>>(_Name) ?? new Dictionary<string, object>();
+                    cache[id] = value;
+                    Store(_Name, cache);
+                }
+            }
+
+            /// <summary>What is kept for the form <paramref name="id"/>; null when nothing is.</summary>
+            public object Get(string id)
+            {
+                var cache = Load<Dictionary<string, object>>(_Name);
+                object value;
+                return cache != null && id != null && cache.TryGetValue(id, out value) ? value : null;
+            }
+        }
+
+        /// <summary>The number of attachments of each file field ("FieldAttCount"), by form unique id and field id ("12" or "12(3)" in a repeated row).</summary>
+        public class FieldAttachmentCountManager
+        {
+            private readonly string _Name;
+
+            public FieldAttachmentCountManager(string uqId)
+            {
+                _Name = "FieldAttCount" + uqId;
+            }
+
+            private Dictionary<string, int> Counts(string uqid, bool create)
+            {
+                var cache = Load<Dictionary<string, Dictionary<string, int>>>(_Name);
+                if (cache == null && create)
+                {
+                    cache = new Dictionary<string, Dictionary<string, int>>();
+                    Store(_Name, cache);
+                }
+                Dictionary<string, int> counts = null;
+                if (cache != null && !cache.TryGetValue(uqid ?? "", out counts) && create)
+                {
+                    counts = cache[uqid ?? ""] = new Dictionary<string, int>();
+                }
+                return counts;
+            }
+
+            public int GetValue(string uqid, string fieldId)
+            {
+                var counts = Counts(uqid, false);
+                int count;
+                return counts != null && counts.TryGetValue(fieldId, out count) ? count : 0;
+            }
+
+            public void AddAttachmentCount(string uqid, string fieldId)
+            {
+                lock (HttpRuntime.Cache)
+                {
+                    var counts = Counts(uqid, true);
+                    counts[fieldId] = GetValue(uqid, fieldId) + 1;
+                }
+            }
+
+            public void RemoveAttachmentCount(string uqid, string fieldId)
+            {
+                lock (HttpRuntime.Cache)
+                {
+                    var counts = Counts(uqid, false);
+                    if (counts != null && counts.ContainsKey(fieldId) && --counts[fieldId] <= 0)
+                    {
+                        counts.Remove(fieldId);
+                    }
+                }
+            }
+
+            /// <summary>A row <paramref name="repeatId"/> of the field was deleted: its count goes, and the rows after it move up one.</summary>
+            public void RemoveFieldWithRepeatId(string uqid, string fieldId, int repeatId)
+            {
+                lock (HttpRuntime.Cache)
+                {
+                    var counts = Counts(uqid, false);
+                    if (counts == null)
+                    {
+                        return;
+                    }
+                    counts.Remove(fieldId + "(" + repeatId + ")");
+                    foreach (int row in counts.Keys.Select(k => RowOf(k, fieldId)).Where(r => r > repeatId).OrderBy(r => r).ToList())
+                    {
+                        counts[fieldId + "(" + (row - 1) + ")"] = counts[fieldId + "(" + row + ")"];
+                        counts.Remove(fieldId + "(" + row + ")");
+                    }
+                }
+            }
+
+            private static int RowOf(string key, string fieldId)
+            {
+                int row;
+                return key.StartsWith(fieldId + "(") && key.EndsWith(")") && int.TryParse(key.Substring(fieldId.Length + 1, key.Length - fieldId.Length - 2), out row) ? row : -1;
             }
         }
 
@@ -124,52 +242,6 @@ namespace QuaraZo.CommonUtils
                 var cache = (session != null ? session[_Name] : HttpRuntime.Cache[_Name]) as Dictionary<string, Dictionary<string, FieldPopulation>>;
                 Dictionary<string, FieldPopulation> values;
                 return cache != null && id != null && cache.TryGetValue(id, out values) ? values : new Dictionary<string, FieldPopulation>();
-            }
-        }
-    
-        /// <summary>
-        /// How many files each upload field of the page holds ("FieldAttCount"), by field key (the field's DOM id), so that
-        /// an upload past the field's limit is refused. Kept like the attachments.
-        /// </summary>
-        public class AttachmentCounter
-        {
-            private readonly string _Name;
-
-            public AttachmentCounter(string uqId)
-            {
-                _Name = "FieldAttCount" + uqId;
-            }
-
-            /// <summary>The number of files the field <paramref name="fieldId"/> of the page <paramref name="uqId"/> holds.</summary>
-            public int GetValue(string uqId, string fieldId)
-            {
-                int count;
-                var counts = Read<Dictionary<string, int>>(_Name);
-                return counts != null && counts.TryGetValue(fieldId, out count) ? count : 0;
-            }
-
-            /// <summary>Counts one more file in the field.</summary>
-            public void AddAttachmentCount(string uqId, string fieldId)
-            {
-                Change(fieldId, 1);
-            }
-
-            /// <summary>Counts one file less in the field (never below none).</summary>
-            public void RemoveAttachmentCount(string uqId, string fieldId)
-            {
-                Change(fieldId, -1);
-            }
-
-            private void Change(string fieldId, int by)
-            {
-                lock (HttpContext.Current.Session?.SyncRoot ?? HttpRuntime.Cache)
-                {
-                    var counts = Read<Dictionary<string, int>>(_Name) ?? new Dictionary<string, int>();
-                    int count;
-                    counts.TryGetValue(fieldId, out count);
-                    counts[fieldId] = Math.Max(0, count + by);
-                    Keep(_Name, counts);
-                }
             }
         }
     }
