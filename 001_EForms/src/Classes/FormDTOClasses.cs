@@ -288,7 +288,7 @@ namespace E_Forms.Classes
 					}
                     if (usrGeneralmatch.Success || usrEmailmatch.Success)
                     {
-						var activedirInfo = FormsCustomConfigManager.GetActiveDirString(FormsAppContext.Current);
+						var activedirInfo = FormsCustomConfigManager.GetActiveDirString();
 						string username = string.Empty;
 						string userEmail = string.Empty;
 						foreach (string activedirString in activedirInfo.Split(';'))

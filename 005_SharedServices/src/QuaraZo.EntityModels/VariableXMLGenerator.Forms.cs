@@ -15,7 +15,9 @@ namespace QuaraZo.EntityModels
         /// <summary>Also the variables no submission wrote yet (empty).</summary>
         IncludeAllData = 0x1,
         /// <summary>Only what the last submission wrote.</summary>
-        LastSubmission = 0x2
+        LastSubmission = 0x2,
+        /// <summary>Each value with its variable's attributes (attribute id, row).</summary>
+        Attributes = 0x4
     }
 
     public partial class VariableXMLGenerator
@@ -54,6 +56,26 @@ namespace QuaraZo.EntityModels
         public XDocument GetLatestDataBySubmission(int routingInstanceId, int formId, int? submissionId)
         {
             return WithAddedSubmissions(GetLatestDataBySubmission(routingInstanceId, formId, submissionId ?? -1, null, null));
+        }
+
+        /// <summary>
+        /// The data a submission shows: the instance's data as its previous submission <paramref name="prevSubmissionId"/>
+        /// left it (none: nothing before it) with the values of submission <paramref name="submissionId"/> laid over it.
+        /// </summary>
+        public XDocument GetViewDataBySubmission(int routingInstanceId, int formId, int? prevSubmissionId, int submissionId)
+        {
+            var added = AddedSubmissions;
+            try
+            {
+                AddedSubmissions = _AppContext.GetPersistenceContext().cf_submissions.Where(s => s.submission_id == submissionId).ToList();
+                return prevSubmissionId.HasValue
+                    ? GetLatestDataBySubmission(routingInstanceId, formId, prevSubmissionId)
+                    : WithAddedSubmissions(GenerateEmptyXml(formId));
+            }
+            finally
+            {
+                AddedSubmissions = added;
+            }
         }
 
         /// <summary><paramref name="data"/> with the values of <see cref="AddedSubmissions"/> laid over it (a value that is not there is added).</summary>

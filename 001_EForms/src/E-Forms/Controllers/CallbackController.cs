@@ -304,7 +304,7 @@ namespace E_Forms.Controllers
 
             List<SubmissionAttributeData> missingRepeatedAttributeDatas = new List<SubmissionAttributeData>();
             //get all repeated headers
-            XmlDocument instanceVarsXml = XML_Extensions.DocumentExtensions.ToXmlDocument(new RoutingXMLGenerator(FormsAppContext.Current).PrepareRoutingXMLString(mainInstance, XMLListingMode.Attributes));
+            XmlDocument instanceVarsXml = WebCommonCtrls.XML_Extensions.DocumentExtensions.ToXmlDocument(new RoutingXMLGenerator(FormsAppContext.Current).PrepareRoutingXMLString(mainInstance, XMLListingMode.Attributes));
             if (changeData.ContainsKey("$deltavars"))
             {
                 foreach (var pair in changeData["$deltavars"])

@@ -26,6 +26,9 @@ namespace E_Forms.Models.ViewModels.Form
         protected UrlHelper Url { get; private set; }
 
         public string FormUniqueId { get; set; }
+
+        /// <summary>Whether the page asks the user to sign in (a printed submission opened with its key does not).</summary>
+        public bool ReqAuth { get; set; } = true;
         /// <summary>The form's width as a style ("width: 850px;"), empty when the form has none.</summary>
         public string FormWidth { get; set; }
         /// <summary>The form's width in pixels, if it has one.</summary>

@@ -26,6 +26,8 @@ namespace QuaraZo.CommonUtils
         FormsApprover = 0x3,                // "data admin": may see and act on the others' submissions and tasks
         BUSINESS_PROCESS_ROLE_VIEWER = 0x3, // "data admin": may view every dashboard of the process
         ActivityHistoryViewer = 0x3,        // "data admin": may view the instances' activity (their tasks' forms) of an unpublished process
+        FormsDataAdminExceptParticipants = 0x3, // "data admin" (a participant holds no such tier)
+        FormsProcessAdmin = 0x7,            // "admin"
         VIEW_PROCESS_ADMIN_ROLE = 0x7,      // "admin"
         Admin = 0x7,                        // "admin"
         FormsBusinessProcessAdmin = 0x7,    // "admin"

@@ -205,7 +205,7 @@ namespace E_Forms.Models.ViewModels.Form
                     Sid = SidUserPrinting
                 };
                 var formControl = new FormGenerator();
-                return MvcHtmlString.Create(formControl.PopulateForm(formSettings, regenFrmControlId: true));
+                return MvcHtmlString.Create(formControl.PopulateForm(formSettings));
             }
         }
 

@@ -60,7 +60,7 @@ namespace E_Forms.Models.ViewModels.Form
                 + "on a.step_id = cs.step_id and a.process_id = cs.process_id "
                 + "order by a.date_created DESC ";
 
-                var temList = entity.ExecuteStoreQuery<UserSubmission>(sql, user ?? string.Empty).ToList();
+                var temList = entity.ConvertToObjectContext().ExecuteStoreQuery<UserSubmission>(sql, user ?? string.Empty).ToList();
                 TotalItemCount = temList.Count();
                 TotalPageCount = (int)Math.Ceiling(TotalItemCount / (double)PageSize);
                 string newFilter = filter.ToUpper();

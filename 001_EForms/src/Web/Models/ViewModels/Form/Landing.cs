@@ -135,18 +135,18 @@ namespace E_Forms.Models.ViewModels.Form
         /// </summary>
         public Boolean ContainsNoPublicProcess()
         {
-            if (this.landingObj.type == (int)LandingType.Public)
+            if (this.landingObj.type == (int)LandingType.PUBLIC)
             {
                 return false;
             }
 
-            if (this.landingObj.type == (int)LandingType.NoPublic)
+            if (this.landingObj.type == (int)LandingType.INTERNAL)
             {
                 return true;
             }
 
             // see if there is any internal process on the landing page;
-            if (this.landingObj.type == (int)LandingType.InternalOnly)
+            if (this.landingObj.type == (int)LandingType.ALL)
             {
                 var exists = FormsAppContext.Current.BusinessProcessRepository.DoesInternalExist();
                 if (exists)
@@ -168,7 +168,7 @@ namespace E_Forms.Models.ViewModels.Form
         {
             List<Int32> allPublicIdList = new List<Int32>();
             
-            if (this.landingObj.type == (int)LandingType.Selected)
+            if (this.landingObj.type == (int)LandingType.SELECTED)
             {
                 allPublicIdList = ConvertToIntListFromLandingObjBpList(this.landingObj.bpList);
             }
@@ -207,24 +207,24 @@ namespace E_Forms.Models.ViewModels.Form
             var authAndPublicProcesses = authorizedBPList.Union(allPublicBusinessProcessWithSavedProperty).ToList();
 
             var bpList = new List<Int32>();
-            if (this.landingObj.type == (int)LandingType.InternalOnly)
+            if (this.landingObj.type == (int)LandingType.ALL)
             {
-                this.Type = LandingType.InternalOnly;
+                this.Type = LandingType.ALL;
                 bpList = FormsAppContext.Current.BusinessProcessRepository.GetAllNoDeleteBPIdListForLanding();
             }
-            else if (this.landingObj.type == (int)LandingType.Public)
+            else if (this.landingObj.type == (int)LandingType.PUBLIC)
             {
-                this.Type = LandingType.Public;
+                this.Type = LandingType.PUBLIC;
                 bpList = FormsAppContext.Current.BusinessProcessRepository.GetAllPublicBPIdListForLanding();
             }
-            else if (this.landingObj.type == (int)LandingType.NoPublic)
+            else if (this.landingObj.type == (int)LandingType.INTERNAL)
             {
-                this.Type = LandingType.NoPublic;
+                this.Type = LandingType.INTERNAL;
                 bpList = FormsAppContext.Current.BusinessProcessRepository.GetAllNoPublicBPIdListForLanding();
             }
-            else if (this.landingObj.type == (int)LandingType.Selected)
+            else if (this.landingObj.type == (int)LandingType.SELECTED)
             {
-                this.Type = LandingType.Selected;
+                this.Type = LandingType.SELECTED;
                 var validBpInDBIdList = FormsAppContext.Current.BusinessProcessRepository.GetAllBPActiveList().Select(item => item.bp_id);
                 bpList = ConvertToIntListFromLandingObjBpList(this.landingObj.bpList).Intersect(validBpInDBIdList).ToList();
             }
