@@ -14,6 +14,7 @@ using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.SharedDataContract;
 using QuaraZo.DataObjects;
 using E_Forms.Infrastructure;
+using E_Forms.Infrastructure.Security;
 using QuaraZo.CommonUtils.Reporting;
 using System.ServiceModel.Dispatcher;
 using System.ServiceModel.Channels;
@@ -53,7 +54,7 @@ namespace QuaraZo.Api
                 };
                 string[] userNames = serializer.Deserialize<string[]>(userName);
 
-                string[] emailOfUsers = LfFormsAccountHelper.Current.GetEmailByName(FormsAppContext.Current, userNames);
+                string[] emailOfUsers = LfFormsAccountHelper.Current.GetEmailByName(userNames);
 
                 var responseStream = new WcfMessageWriter(format).WriteObject(emailOfUsers, true);
                 responseStream.Position = 0;
@@ -90,7 +91,7 @@ namespace QuaraZo.Api
                 };
                 string[] userNames = serializer.Deserialize<string[]>(userName);
 
-                UserEmailDetails userEmailDetails = LfFormsAccountHelper.Current.GetEmailDetailsByName(FormsAppContext.Current, userNames);
+                UserEmailDetails userEmailDetails = LfFormsAccountHelper.Current.GetEmailDetailsByName(userNames);
 
                 var responseStream = new WcfMessageWriter(format).WriteObject(userEmailDetails, true);
                 responseStream.Position = 0;
