@@ -46,5 +46,26 @@ namespace Tests
             Assert.Empty(stepsOnly.TransitionList);
             Assert.Empty(stepsOnly.NonExecutableList);
         }
+
+        [Fact]
+        public void ListsTheRulesOfAFormWithTheirTargetsCriteriaAndValidationRequirement()
+        {
+            var rule = new cf_rules { rule_id = 4, num = 2, @operator = "all", criteria_expression = "1 and 2", is_disabled = true };
+            rule.cf_rule_target.Add(new cf_rule_target { field_id = 8, action = "validate", position = 1, validation_type = "range", validation_requirement = "{\"min\":1,\"max\":9}" });
+            rule.cf_rule_target.Add(new cf_rule_target { field_id = 9, action = "show", position = 2, validation_requirement = "not json" });
+            rule.cf_rule_criterion.Add(new cf_rule_criterion { field_id = 7, @operator = "is", answer = "yes", position = 1, type = "field" });
+
+            var listed = new FieldRuleServices("all").Get(new[] { rule }).Single();
+
+            Assert.Equal(4, listed.Id);
+            Assert.Equal(2, listed.Position);
+            Assert.Equal("1 and 2", listed.CriteriaExpression);
+            Assert.True(listed.IsDisabled);
+            var validated = listed.RuleTargets.Single(t => t.TargetFieldId == 8);
+            Assert.Equal(9L, validated.ValidationRequirement["max"]);
+            Assert.Null(listed.RuleTargets.Single(t => t.TargetFieldId == 9).ValidationRequirement);
+            Assert.Equal("yes", listed.RuleCriteria.Single().Condition);
+            Assert.Null(new FieldRuleServices("none").Get(new[] { rule }));
+        }
     }
 }

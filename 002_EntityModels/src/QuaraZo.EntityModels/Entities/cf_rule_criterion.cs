@@ -13,7 +13,7 @@ namespace QuaraZo.EntityModels
         public int field_id { get; set; }
         public string @operator { get; set; }
         public string answer { get; set; }
-        public string position { get; set; }
+        public int position { get; set; }
         public string type { get; set; }
     }
 }

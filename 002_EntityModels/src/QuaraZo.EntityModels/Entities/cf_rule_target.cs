@@ -15,7 +15,7 @@ namespace QuaraZo.EntityModels
         public string button_name { get; set; }
         public string css_classes { get; set; }
         public string hidden_behavior { get; set; }
-        public string position { get; set; }
+        public int position { get; set; }
         public string type { get; set; }
         public string validation_requirement { get; set; }
         public string validation_type { get; set; }

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using QuaraZo.SharedServices.DataContracts;
 using System.Linq;
+using E_Forms.WebApi.Version1.QueryServices.QueryParameters;
 
 namespace E_Forms.WebApi.Version1.QueryServices
 {

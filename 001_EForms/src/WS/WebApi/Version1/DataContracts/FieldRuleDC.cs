@@ -21,6 +21,12 @@ namespace E_Forms.WebApi.Version1.DataContracts
 
     [DataMember(Name = "position", EmitDefaultValue = false)]
     public int? Position { get; set; }
+
+    [DataMember(Name = "criteriaExpression", EmitDefaultValue = false)]
+    public string CriteriaExpression { get; set; }
+
+    [DataMember(Name = "isDisabled", EmitDefaultValue = false)]
+    public bool? IsDisabled { get; set; }
   }
 
   [CollectionDataContract(Name = "fieldRules", Namespace = "", ItemName = "fieldRule")]
@@ -47,6 +53,9 @@ namespace E_Forms.WebApi.Version1.DataContracts
 
     [DataMember(Name = "position", EmitDefaultValue = false)]
     public int? Position { get; set; }
+
+    [DataMember(Name = "type", EmitDefaultValue = false)]
+    public string Type { get; set; }
   }
 
   [CollectionDataContract(Name = "criteria", Namespace = "", ItemName = "criterion")]
@@ -69,6 +78,32 @@ namespace E_Forms.WebApi.Version1.DataContracts
 
     [DataMember(Name = "position", EmitDefaultValue = false)]
     public int? Position { get; set; }
+
+    [DataMember(Name = "type", EmitDefaultValue = false)]
+    public string Type { get; set; }
+
+    [DataMember(Name = "buttonName", EmitDefaultValue = false)]
+    public string ButtonName { get; set; }
+
+    [DataMember(Name = "cssClasses", EmitDefaultValue = false)]
+    public string CssClasses { get; set; }
+
+    [DataMember(Name = "hiddenBehavior", EmitDefaultValue = false)]
+    public string HiddenBehavior { get; set; }
+
+    [DataMember(Name = "validationType", EmitDefaultValue = false)]
+    public string ValidationType { get; set; }
+
+    [DataMember(Name = "validationRequirement", EmitDefaultValue = false)]
+    public RuleTargetValidationRequirementDC ValidationRequirement { get; set; }
+  }
+
+  /// <summary>
+  /// What a validation target of a rule requires, as the designer saved it (cf_rule_target.validation_requirement, JSON):
+  /// its settings by name.
+  /// </summary>
+  public class RuleTargetValidationRequirementDC : System.Collections.Generic.Dictionary<string, object>
+  {
   }
 
   [CollectionDataContract(Name = "targets", Namespace = "", ItemName = "target")]
