@@ -67,5 +67,26 @@ namespace Tests
             Assert.Equal("yes", listed.RuleCriteria.Single().Condition);
             Assert.Null(new FieldRuleServices("none").Get(new[] { rule }));
         }
+
+        [Fact]
+        public void ListsTheLookupRulesOfAFormWithTheirDataSourceAndTokens()
+        {
+            var table = new cf_external_dbtables { datasource_id = 3, table_name = "Customers", allow_offline = 1,
+                cf_external_databases = new cf_external_databases { sql_server = "db.example", sql_database = "crm", user_account = "reader" } };
+            var rule = new cf_lookup_rules { lookup_rule_id = 5, position = 1, sort_by = "Name", IsSortAscending = true, cf_external_datasources = table };
+            rule.cf_lookup_tokens.Add(new cf_lookup_tokens { token_type = "F", external_datasource_column = "Name", position = 1 });
+            rule.cf_lookup_tokens.Add(new cf_lookup_tokens { token_type = "S", external_datasource_column = "Id", position = 2 });
+
+            var listed = new LookupRuleServices("all", "id,sortBy", "tableName,database", "externalColumn", "all").Get(new[] { rule }).Single();
+
+            Assert.Equal(5, listed.LookupRuleID);
+            Assert.Equal("Name", listed.SortBy);
+            Assert.Null(listed.IsSortAscending);
+            Assert.Equal("Customers", listed.ExternalDatabase.TableName);
+            Assert.Equal("crm", listed.ExternalDatabase.Database);
+            Assert.Null(listed.ExternalDatabase.Server);
+            Assert.Equal("Name", listed.TokenMatches.Single().ExternalColumn);
+            Assert.Null(new LookupRuleServices("none", "all", "all", "all", "all").Get(new[] { rule }));
+        }
     }
 }
