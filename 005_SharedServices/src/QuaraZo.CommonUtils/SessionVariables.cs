@@ -206,6 +206,13 @@ namespace QuaraZo.CommonUtils
                 }
             }
 
+            /// <summary>The attachment id (text) listed as <paramref name="id"/>; empty when none was.</summary>
+            public string GetValue(long id)
+            {
+                string value;
+                return GetCache().TryGetValue(id, out value) ? value : string.Empty;
+            }
+
             /// <summary>The attachments listed so far: the attachment id (text) by the id the list gave it; empty when none were.</summary>
             public Dictionary<long, string> GetCache()
             {
