@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Security.Claims;
 using System.Configuration;
 using System.Linq;
 using System.Net;
@@ -78,24 +80,40 @@ namespace QuaraZo.CommonUtils
                 case ActivityEvent.AccountDisabled:
                 case ActivityEvent.AccountDeleted:
                 case ActivityEvent.PasswordChanged:
-                    EndSignIns(activityEvent.Sid);
+                    EndSignIns(_AppContext, activityEvent.Sid);
                     break;
             }
         }
 
-        private static void EndSignIns(string sid)
+        /// <summary>
+        /// At a sign-out through the directory server (WS-Federation), ends the web application's open sign-ins of the
+        /// account the identity's claims name (its SID claims), as the directory server's sign-out notification does.
+        /// </summary>
+        public void RemoveFromOpenedSessions(IEnumerable<Claim> claims)
+        {
+            if (claims == null)
+            {
+                return;
+            }
+            foreach (var claim in claims.Where(c => c.Type == ClaimTypes.PrimarySid || c.Type == ClaimTypes.Sid).ToList())
+            {
+                EndSignIns(E_Forms.Infrastructure.FormsAppContext.Current, claim.Value);
+            }
+        }
+
+        private static void EndSignIns(IEntityContext appContext, string sid)
         {
             if (string.IsNullOrEmpty(sid))
             {
                 return;
             }
-            var db = _AppContext.GetPersistenceContext();
+            var db = appContext.GetPersistenceContext();
             var userIds = db.cf_users.Where(u => u.sid == sid || u.lfds_sid == sid).Select(u => u.user_id).ToList();
             var sessions = db.cf_sessions.Where(s => userIds.Contains(s.user_id)).ToList();
             if (sessions.Count > 0)
             {
                 db.cf_sessions.RemoveRange(sessions);
-                _AppContext.Commit();
+                appContext.Commit();
             }
         }
     }

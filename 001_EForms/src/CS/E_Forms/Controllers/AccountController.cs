@@ -13,6 +13,8 @@ using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
 using Newtonsoft.Json;
 using E_Forms.Infrastructure;
+using E_Forms.Infrastructure.Security;
+using E_Forms.Models;
 using E_Forms.Models.ViewModels;
 using Forms.Auditing.Service;
 using Forms.Auditing.Event;

@@ -13,7 +13,7 @@ using System.Web;
 
 namespace E_Forms.Infrastructure.Security
 {
-    public class FormsSessionManager
+    public partial class FormsSessionManager
     {
         const int OAUTH_SESSION_LIMIT_PER_USER = 3;
         const int SESSION_LIMIT_PER_USER = 4;
