@@ -1,4 +1,5 @@
 using DevTrends.MvcDonutCaching;
+using E_Forms.Infrastructure.Security;
 using E_Forms.WebApi.InternalObjects;
 using E_Forms.WebApi.InternalObjects.Authentication;
 using FormsModel.SharedContracts;

@@ -23,6 +23,7 @@ namespace QuaraZo.EntityModels
         Text = text,
         paragraph = 2,
         @int = 3,
+        int32 = @int,
         single = 4,
         Float = single,
         money = 5,

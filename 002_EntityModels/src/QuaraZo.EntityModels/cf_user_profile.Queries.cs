@@ -44,6 +44,12 @@ namespace QuaraZo.EntityModels
             appContext.UserRepository.SetManageSortBy(sid, sortBy);
         }
 
+        /// <summary>Records how the user groups the tasks of the My Tasks page.</summary>
+        public static void SetMyTaskGroupBy(IEntityContext appContext, string sid, string groupBy)
+        {
+            appContext.UserRepository.SetMyTaskGroupBy(sid, groupBy);
+        }
+
         /// <summary>The hash (the state in the address) the user last had on the page, or null.</summary>
         public static string GetHash(IEntityContext appContext, string sid, string pageName)
         {

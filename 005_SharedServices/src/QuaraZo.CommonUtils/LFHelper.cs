@@ -51,6 +51,12 @@ namespace QuaraZo.CommonUtils
             return Session.Create(repository, userName, password);
         }
 
+        /// <summary>The repository <paramref name="repositoryName"/> on the server <paramref name="serverName"/>, in the repository's COM library; nothing is asked of the server yet.</summary>
+        public static LFSO83Lib.LFDatabase GetLfRepoByServerAndDbName(string serverName, string repositoryName)
+        {
+            return new LFSO83Lib.LFDatabase(new LFSO83Lib.LFServer(serverName), repositoryName);
+        }
+
         /// <summary>
         /// The translated name of a field or template for the current UI culture, read from its serialized properties
         /// (a JSON object from culture name to name, e.g. {"en-US":"Invoice","fr":"Facture"}): the culture's own, else its

@@ -41,7 +41,7 @@ namespace E_Forms.WebApi.Version1.Controllers.UserProfile
             {
                  UserName = user.username, 
                  Email =  user.email, 
-                 IsDomainAccount = (user.is_domainaccount == UserType.Domain) || (user.is_domainaccount == UserType.DomainAdmin), 
+                 IsDomainAccount = ((UserType)user.is_domainaccount == UserType.Domain) || ((UserType)user.is_domainaccount == UserType.DomainAdmin), 
                  IsLfAdmin = (user.is_lfadmin == 1), 
                  DisplayName = user.displayname
             };

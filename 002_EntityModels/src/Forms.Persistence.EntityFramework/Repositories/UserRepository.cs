@@ -17,7 +17,7 @@ namespace Forms.Persistence.EntityFramework.Repositories
     /// 4 a participant from the repository (the original supervisor when it has no distinguished name),
     /// 7 an LDAP participant, 8 a participant from another directory; 2 a hosted (signed-up) user.
     /// </summary>
-    public class UserRepository : BaseRepository<cf_users>, IUserRepository
+    public class UserRepository : BaseRepository<cf_users>, IUserRepository, IAvatarRepository
     {
         private static readonly int[] NamedTypes = { 0, 1, 5, 6 };
         private static readonly int[] ParticipantTypes = { 3, 4, 7, 8 };
@@ -318,9 +318,42 @@ namespace Forms.Persistence.EntityFramework.Repositories
 
         public int GetShowPaletteOfProcessModeler(string sid) { var p = Profile(sid, false); return p == null ? 1 : p.show_palette; }
 
+        /// <summary>Records whether the process modeler shows its palette to the user (1) or not (0).</summary>
+        public void SetShowPaletteOfProcessModeler(string sid, int showPalette) { Profile(sid, true).show_palette = showPalette; }
+
+        /// <summary>Adds the view (report) to the user's favorite views or takes it off.</summary>
+        public void UpdateFavViewStatus(string sid, string viewId, ActionForFavoriteStatus action)
+        {
+            int id;
+            if (!int.TryParse(viewId, out id))
+            {
+                return;
+            }
+            var favorites = GetFavViewList(sid);
+            favorites.Remove(id);
+            if (action == ActionForFavoriteStatus.ADD || action == ActionForFavoriteStatus.SetStatus)
+            {
+                favorites.Add(id);
+            }
+            Profile(sid, true).fav_view_list = string.Join(",", favorites);
+        }
+
+        /// <summary>Records the widths of the grid's columns as the user left them (the client's own text), one entry per grid.</summary>
+        public void SetColumnWidthOfGrid(string sid, string widths, ColumnWidthType gridType)
+        {
+            var profile = Profile(sid, true);
+            var all = string.IsNullOrEmpty(profile.grid_column_widths) ? new Dictionary<string, string>()
+                : JsonConvert.DeserializeObject<Dictionary<string, string>>(profile.grid_column_widths);
+            all[((int)gridType).ToString()] = widths;
+            profile.grid_column_widths = JsonConvert.SerializeObject(all);
+        }
+
         public string GetManageSortBy(string sid) { var p = Profile(sid, false); return p == null ? null : p.manage_sortby; }
 
         public void SetManageSortBy(string sid, string sortby) { Profile(sid, true).manage_sortby = sortby; }
+
+        /// <summary>Records how the user groups the tasks of the My Tasks page.</summary>
+        public void SetMyTaskGroupBy(string sid, string groupBy) { Profile(sid, true).mytask_groupby = groupBy; }
 
         private Dictionary<string, string> Hashes(cf_user_profile profile)
         {

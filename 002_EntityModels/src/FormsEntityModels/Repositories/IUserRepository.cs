@@ -166,9 +166,17 @@ namespace QuaraZo.EntityModels.Repositories
 
         int GetShowPaletteOfProcessModeler(string sid);
 
+        void SetShowPaletteOfProcessModeler(string sid, int showPalette);
+
+        void UpdateFavViewStatus(string sid, string viewId, ActionForFavoriteStatus action);
+
+        void SetColumnWidthOfGrid(string sid, string widths, ColumnWidthType gridType);
+
         string GetManageSortBy(string sid);
 
         void SetManageSortBy(string sid, string sortby);
+
+        void SetMyTaskGroupBy(string sid, string groupBy);
 
         string GetHash(string sid, string pagename);
 

@@ -13,12 +13,14 @@ namespace QuaraZo.EntityModels
         public string inbox_settings_json { get; set; }
         public string manage_sortby { get; set; }
         public string mobile_inbox_settings { get; set; }
+        public string mytask_groupby { get; set; }
         public string process_metrics_info { get; set; }
         public string approval_settings_json { get; set; }
         public string avatar { get; set; }
         public string dashboard_settings { get; set; }
         public string fav_list { get; set; }
         public string fav_view_list { get; set; }
+        public string grid_column_widths { get; set; }
         public string hash_json { get; set; }
         public int show_palette { get; set; }
         public bool? show_split_report_notification { get; set; }

@@ -17,6 +17,9 @@ namespace QuaraZo.SharedServices.QueryServices
         /// <summary>The user's account name (cf_users.username).</summary>
         public string FullUserName { get; set; }
 
+        /// <summary>The name the user signed in with (the identity's name).</summary>
+        public string UserName { get; set; }
+
         private TimeZoneInfo _TimeZone;
         private string _DisplayName;
 
@@ -50,6 +53,7 @@ namespace QuaraZo.SharedServices.QueryServices
             SID = identity.SID;
             UserId = identity.UserId;
             TenantId = identity.TenantId;
+            UserName = identity.Name;
         }
 
         public virtual cf_users GetUserObject()

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
 
@@ -20,6 +22,38 @@ namespace E_Forms.Infrastructure.Security
         /// knows no such trustee.</exception>
         public static LFSO83Lib.ILFSecurableTrustee GetTrusteeBySID(string sid)
         {
+            return WithFormsAgentConnection(connection => (LFSO83Lib.ILFSecurableTrustee)connection.Database.GetTrusteeBySID(sid));
+        }
+
+        /// <summary>
+        /// The accounts the configured repository trusts: its trusted domain (Windows) accounts and its own
+        /// (repository) named users, each once.
+        /// </summary>
+        public static List<LfFormsAccount> GetAllTrustedAccounts()
+        {
+            return WithFormsAgentConnection(connection => ToAccounts(connection.Database.TrustedDomainAccounts, true)
+                .Concat(ToAccounts(connection.Database.Server.GetAllObnevioNamedUsers(), false))
+                .Distinct(new LfFormsAccountComparer()).ToList());
+        }
+
+        /// <summary>
+        /// The named users of the configured repository's server: its domain (Windows) named users and its own
+        /// (repository) named users, each once.
+        /// </summary>
+        public static List<LfFormsAccount> GetNamedUserAccounts()
+        {
+            return WithFormsAgentConnection(connection => ToAccounts(connection.Database.Server.GetAllNamedUsers(), true)
+                .Concat(ToAccounts(connection.Database.Server.GetAllObnevioNamedUsers(), false))
+                .Distinct(new LfFormsAccountComparer()).ToList());
+        }
+
+        private static IEnumerable<LfFormsAccount> ToAccounts(System.Collections.IEnumerable trustees, bool windows)
+        {
+            return trustees.Cast<LFSO83Lib.ILFSecurableTrustee>().Select(t => new LfFormsAccount { Name = t.Name, Type = "user", IsWindowsAccount = windows });
+        }
+
+        private static T WithFormsAgentConnection<T>(Func<LFSO83Lib.LFConnection, T> call)
+        {
             cf_lfdb lfdb = cf_lfdb.GetFirstLfDb(FormsAppContext.Current);
             if (lfdb == null)
             {
@@ -34,7 +68,7 @@ namespace E_Forms.Infrastructure.Security
             connection.Create(new LFSO83Lib.LFDatabase(new LFSO83Lib.LFServer(lfdb.lf_server), lfdb.lf_repo));
             try
             {
-                return (LFSO83Lib.ILFSecurableTrustee)connection.Database.GetTrusteeBySID(sid);
+                return call(connection);
             }
             finally
             {
