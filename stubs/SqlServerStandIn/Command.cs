@@ -73,7 +73,19 @@ namespace SqlServerStandIn
             }
             var values = _parameters.Parameters.ToDictionary(p => p.ParameterName.TrimStart('@'), p => p.Value is DBNull ? null : p.Value, StringComparer.OrdinalIgnoreCase);
             var db = connection.Db;
-            lock (db.Sync) return new Evaluator(db, values, connection.Undo).Execute(Tree);
+            var writes = Tree is DbModificationCommandTree;
+            lock (db.Sync)
+            {
+                db.Starting(writes, connection.Undo);
+                try
+                {
+                    return new Evaluator(db, values, connection.Undo).Execute(Tree);
+                }
+                finally
+                {
+                    if (writes) db.Written(connection.Undo);
+                }
+            }
         }
     }
 

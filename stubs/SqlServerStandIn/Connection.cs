@@ -1,8 +1,9 @@
 // Stand-in for SQL Server: no SQL Server can be had on these machines, and no Entity Framework 6 provider
 // exists for a database that loads on both x86 and Arm here, so EF's command trees are evaluated over
 // in-memory tables. This file holds the ADO.NET factory, connection and transactions: a connection opens
-// the in-memory database named by its Data Source (and Initial Catalog, when given); a transaction, local
-// or System.Transactions, undoes its changes on rollback.
+// the in-memory database named by its Data Source (and Initial Catalog, when given), kept in the file that
+// the Data Source names when it is a path (with the Initial Data File a new one is made from); a transaction,
+// local or System.Transactions, undoes its changes on rollback.
 using System;
 using System.Data;
 using System.Data.Common;
@@ -42,25 +43,26 @@ namespace SqlServerStandIn
             }
         }
 
+        private string Value(params string[] keys)
+        {
+            var builder = new DbConnectionStringBuilder { ConnectionString = _connectionString };
+            foreach (var key in keys)
+                if (builder.TryGetValue(key, out var v) && !string.IsNullOrWhiteSpace(v?.ToString())) return v.ToString().Trim();
+            return null;
+        }
+
         /// <summary>The database's name: Data Source (or Server), then "/" and the Initial Catalog when one is given.</summary>
         internal string DatabaseKey
         {
             get
             {
-                var builder = new DbConnectionStringBuilder { ConnectionString = _connectionString };
-                string Value(params string[] keys)
-                {
-                    foreach (var key in keys)
-                        if (builder.TryGetValue(key, out var v) && !string.IsNullOrWhiteSpace(v?.ToString())) return v.ToString().Trim();
-                    return null;
-                }
                 var source = Value("Data Source", "Server", "Address", "Addr");
                 var catalog = Value("Initial Catalog", "Database");
                 return source == null ? catalog ?? _connectionString : catalog == null ? source : source + "/" + catalog;
             }
         }
 
-        internal InMemoryDatabase Db => InMemoryDatabase.Get(DatabaseKey);
+        internal InMemoryDatabase Db => InMemoryDatabase.Get(DatabaseKey, Value("Initial Data File"));
 
         public override string DataSource => DatabaseKey;
         public override string Database => DatabaseKey;
@@ -137,17 +139,21 @@ namespace SqlServerStandIn
 
             public void Commit(System.Transactions.Enlistment enlistment)
             {
-                Undo.Clear();
+                lock (_db.Sync) _db.Ended(Undo, false);
                 Done(enlistment);
             }
 
             public void Rollback(System.Transactions.Enlistment enlistment)
             {
-                lock (_db.Sync) Undo.Rollback();
+                lock (_db.Sync) _db.Ended(Undo, true);
                 Done(enlistment);
             }
 
-            public void InDoubt(System.Transactions.Enlistment enlistment) => Done(enlistment);
+            public void InDoubt(System.Transactions.Enlistment enlistment)
+            {
+                lock (_db.Sync) _db.Ended(Undo, true);
+                Done(enlistment);
+            }
 
             private void Done(System.Transactions.Enlistment enlistment)
             {
@@ -178,8 +184,7 @@ namespace SqlServerStandIn
         private void End(bool rollback)
         {
             var connection = _connection ?? throw new InvalidOperationException("This transaction has completed; it is no longer usable.");
-            if (rollback) lock (connection.Db.Sync) Undo.Rollback();
-            else Undo.Clear();
+            lock (connection.Db.Sync) connection.Db.Ended(Undo, rollback);
             _connection = null;
             connection.Ended(this);
         }

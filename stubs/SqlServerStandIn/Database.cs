@@ -1,12 +1,15 @@
 // Stand-in for SQL Server: no SQL Server can be had on these machines, and no Entity Framework 6 provider
 // exists for a database that loads on both x86 and Arm here, so EF's command trees are evaluated over
-// in-memory tables. This file holds the databases (one per Data Source, shared by the whole process),
-// their tables laid out from EF's store model, and the undo log that transactions roll back.
+// in-memory tables. This file holds the databases (one per Data Source, shared by the whole process; one
+// whose Data Source is a file's path is kept in that file, see DatabaseFile), their tables laid out from EF's
+// store model, and the undo log that transactions roll back.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.Entity.Core.Metadata.Edm;
+using System.IO;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 
 namespace SqlServerStandIn
 {
@@ -98,6 +101,22 @@ namespace SqlServerStandIn
             Key = type.KeyMembers.Select(m => Shape.Ordinal(m.Name)).ToArray();
         }
 
+        /// <summary>Fills the table with the rows read from a database file, as they were kept (no check
+        /// runs again); identities go on from the largest one kept.</summary>
+        public void Load(JArray rows, Action<byte[]> rowVersion)
+        {
+            foreach (JObject row in rows)
+            {
+                var values = Columns.Select(c => DatabaseFile.ReadValue(row[c.Name], c)).ToArray();
+                var loaded = new Row(Shape, values);
+                if (Key.Length > 0) _byKey[KeyOf(loaded)] = loaded;
+                Rows.Add(loaded);
+                for (var i = 0; i < values.Length; i++)
+                    if (Columns[i].Identity && Values.IsNumeric(values[i])) _lastIdentity = Math.Max(_lastIdentity, System.Convert.ToInt64(values[i]));
+                    else if (Columns[i].IsRowVersion && values[i] is byte[] version) rowVersion(version);
+            }
+        }
+
         public object NextIdentity(Column column) =>
             column.ClrType == typeof(Guid) ? Guid.NewGuid() : Values.Convert(++_lastIdentity, column.ClrType);
 
@@ -186,20 +205,39 @@ namespace SqlServerStandIn
         /// only used; EF's DatabaseExists asks this.</summary>
         public bool Created;
 
-        public static InMemoryDatabase Get(string name)
+        /// <summary>Where the database is kept between starts: its Data Source names a file; null where the
+        /// database is kept in memory only.</summary>
+        public readonly DatabaseFile File;
+
+        private InMemoryDatabase(DatabaseFile file) { File = file; }
+
+        public static InMemoryDatabase Get(string name, string initialData = null)
         {
-            lock (All) return All.TryGetValue(name, out var db) ? db : All[name] = new InMemoryDatabase();
+            lock (All)
+                return All.TryGetValue(name, out var db) ? db
+                    : All[name] = new InMemoryDatabase(Path.IsPathRooted(name) ? new DatabaseFile(name, initialData) : null);
         }
 
-        public static bool Exists(string name)
+        public bool Exists()
         {
-            lock (All) return All.TryGetValue(name, out var db) && db.Created;
+            lock (Sync)
+            {
+                File?.Refresh(this);
+                return File?.Exists ?? Created;
+            }
         }
 
-        public static void Delete(string name)
+        public static void Delete(InMemoryDatabase db)
         {
-            lock (All) All.Remove(name);
+            lock (db.Sync) db.File?.Delete(db);
+            lock (All) All.Remove(All.First(d => d.Value == db).Key);
         }
+
+        /// <summary>The tables laid out so far.</summary>
+        public IEnumerable<Table> Tables => _tables.Values;
+
+        /// <summary>After the database file was read again: the tables are laid out again from its rows.</summary>
+        public void Reloaded() => _tables.Clear();
 
         /// <summary>The table behind a store entity set, laid out from its element type on first use.</summary>
         public Table TableFor(EntitySetBase set)
@@ -210,6 +248,8 @@ namespace SqlServerStandIn
                 if (set.DefiningQuery != null)
                     throw new NotSupportedException($"SQL Server stand-in: the defining query of entity set '{set.Name}' is raw SQL text, which is not evaluated.");
                 _tables[name] = table = new Table(name, (EntityType)set.ElementType);
+                if (File != null && File.Pending.TryGetValue(name, out var rows))
+                    table.Load(rows, version => _rowVersion = Math.Max(_rowVersion, ToRowVersion(version)));
             }
             return table;
         }
@@ -219,6 +259,42 @@ namespace SqlServerStandIn
             foreach (var set in model.GetItems<EntityContainer>().SelectMany(c => c.BaseEntitySets).OfType<EntitySet>())
                 if (set.DefiningQuery == null) TableFor(set);
             Created = true;
+        }
+
+        /// <summary>Before a command: a write takes the database file's lock (for the transaction, until it
+        /// ends); a read sees what another process wrote since.</summary>
+        public void Starting(bool writes, UndoLog undo)
+        {
+            if (File == null) return;
+            if (!writes) File.Refresh(this);
+            else if (undo == null) File.BeginWrite(this);
+            else if (!undo.Writing)
+            {
+                File.BeginWrite(this);
+                undo.Writing = true;
+            }
+        }
+
+        /// <summary>After a write outside a transaction: it is kept at once.</summary>
+        public void Written(UndoLog undo)
+        {
+            if (File != null && undo == null) File.EndWrite(this, true);
+        }
+
+        /// <summary>A transaction ends: its changes are undone or kept.</summary>
+        public void Ended(UndoLog undo, bool rollback)
+        {
+            if (rollback) undo.Rollback();
+            else undo.Clear();
+            if (File != null && undo.Writing) File.EndWrite(this, !rollback);
+            undo.Writing = false;
+        }
+
+        private static long ToRowVersion(byte[] bytes)
+        {
+            bytes = (byte[])bytes.Clone();
+            if (BitConverter.IsLittleEndian) Array.Reverse(bytes);
+            return bytes.Length == 8 ? BitConverter.ToInt64(bytes, 0) : 0;
         }
 
         public byte[] NextRowVersion()
@@ -255,6 +331,9 @@ namespace SqlServerStandIn
     internal sealed class UndoLog
     {
         private readonly List<Action> _undo = new List<Action>();
+
+        /// <summary>True once the transaction wrote: it holds the database file's lock until it ends.</summary>
+        public bool Writing;
 
         public void Inserted(Table table, Row row) => _undo.Add(() => table.Remove(row));
         public void Deleted(Table table, Row row) => _undo.Add(() => table.Add(row));

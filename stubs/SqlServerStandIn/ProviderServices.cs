@@ -2,7 +2,7 @@
 // exists for a database that loads on both x86 and Arm here, so EF's command trees are evaluated over
 // in-memory tables. This file is the provider's entry for Entity Framework: it reuses SQL Server's own
 // provider manifest (so store types are SQL Server's), hands EF command definitions that keep the tree,
-// and creates, checks and deletes the in-memory databases.
+// and creates, checks and deletes the in-memory databases (and the files that keep them).
 using System.Data.Common;
 using System.Data.Entity.Core.Common;
 using System.Data.Entity.Core.Common.CommandTrees;
@@ -29,19 +29,30 @@ namespace SqlServerStandIn
         protected override DbProviderManifest GetDbProviderManifest(string manifestToken) =>
             SqlProviderServices.Instance.GetProviderManifest(manifestToken);
 
-        private static string Key(DbConnection connection) => ((StandInConnection)connection).DatabaseKey;
+        private static InMemoryDatabase Db(DbConnection connection) => ((StandInConnection)connection).Db;
 
         protected override bool DbDatabaseExists(DbConnection connection, int? commandTimeout, StoreItemCollection storeItemCollection) =>
-            InMemoryDatabase.Exists(Key(connection));
+            Db(connection).Exists();
 
         protected override void DbCreateDatabase(DbConnection connection, int? commandTimeout, StoreItemCollection storeItemCollection)
         {
-            var db = InMemoryDatabase.Get(Key(connection));
-            lock (db.Sync) db.Create(storeItemCollection);
+            var db = Db(connection);
+            lock (db.Sync)
+            {
+                db.Starting(true, null);
+                try
+                {
+                    db.Create(storeItemCollection);
+                }
+                finally
+                {
+                    db.Written(null);
+                }
+            }
         }
 
         protected override void DbDeleteDatabase(DbConnection connection, int? commandTimeout, StoreItemCollection storeItemCollection) =>
-            InMemoryDatabase.Delete(Key(connection));
+            InMemoryDatabase.Delete(Db(connection));
 
         /// <summary>A script of comments only: the stand-in lays tables out from the store model when they are
         /// first used, so running this script (as EF's initializer does) does nothing.</summary>
