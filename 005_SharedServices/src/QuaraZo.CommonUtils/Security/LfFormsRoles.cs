@@ -25,12 +25,17 @@ namespace QuaraZo.CommonUtils
         DataAdmin = 0x3,                    // "data admin"
         FormsApprover = 0x3,                // "data admin": may see and act on the others' submissions and tasks
         BUSINESS_PROCESS_ROLE_VIEWER = 0x3, // "data admin": may view every dashboard of the process
+        ActivityHistoryViewer = 0x3,        // "data admin": may view the instances' activity (their tasks' forms) of an unpublished process
+        FormsDataAdminExceptParticipants = 0x3, // "data admin" (a participant holds no such tier)
+        FormsProcessAdmin = 0x7,            // "admin"
         VIEW_PROCESS_ADMIN_ROLE = 0x7,      // "admin"
         Admin = 0x7,                        // "admin"
         FormsBusinessProcessAdmin = 0x7,    // "admin"
         Author = 0x7,                       // "admin": may change the business process (its design, its custom error messages)
         B_DESIGNER = 0x7,                   // "admin": may design the process (its signals)
         FormDesigner = 0x7,                 // "admin": may design the process's forms (custom error messages, data sources)
+        BusinessProcessTemplateAdmin = 0x7, // "admin": may open the process's forms in the (modern) designer
+        Manager = 0x7,                      // "admin": may see the process's start form (its thumbnail) while it is not public
         FILL_FORMS_NECESSARY_INFO_RO = 0x10, // any named (not participant) user
         CREATOR = 0x30,                     // "creator": may make new business processes
         FormsAdmin = 0x70,                  // "system administrator": may import and export teams
@@ -46,6 +51,8 @@ namespace QuaraZo.CommonUtils
         Tenant = TENANT,     // the same: the signed-in user's tenant
         ParticipantTenant, // the built-in tenant (0), where the participants are
         DefaultBpId,       // the tenant the business process itself belongs to
+        BusinessProcess = DefaultBpId, // the same: the business process's own tenant
+        Process = DefaultBpId, // the same: the business process's own tenant
         All                // any tenant: a system right held in any tenant's mapping
     }
 
