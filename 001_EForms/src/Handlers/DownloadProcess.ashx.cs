@@ -2,6 +2,7 @@ using E_Forms.Infrastructure;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.EntityModels;
+using QuaraZo.EntityModels.Repositories;
 using System;
 using System.IO;
 using System.Linq;

@@ -74,6 +74,9 @@ namespace QuaraZo.CommonUtils
 
         public IEnumerable<string> GroupSidList { get; private set; }
 
+        /// <summary>The ids of the user's groups, once a caller has read them for the request (LfFormsRoles.GetAllGroupIds).</summary>
+        public List<int> GroupCachedIdList { get; set; }
+
         /// <summary>
         /// Whether the sign-in that this identity (its cookie) carries has ended, so the cookie must go and the
         /// user sign in again: its session (<see cref="AuthenticationCode"/>) is no longer in the database (signed

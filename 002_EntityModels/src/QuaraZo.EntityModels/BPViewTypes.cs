@@ -2,6 +2,7 @@ namespace QuaraZo.EntityModels
 {
     using System;
     using System.Collections.Generic;
+    using System.Linq;
     using System.Linq.Expressions;
 
     /// <summary>
@@ -52,6 +53,35 @@ namespace QuaraZo.EntityModels
         public bool FilterOnMilestone { get; set; }
 
         public int? MilestoneId { get; set; }
+
+        /// <summary>The states the list keeps (the filter's "status" condition); null when the filter does not say.</summary>
+        public List<RoutingMainInstanceStatus> Status { get; set; }
+
+        /// <summary>The filter's conditions by column, as the lists' filters give them (column name to condition).</summary>
+        public Dictionary<string, string> Conditions { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// Adds the conditions of <paramref name="filter"/>, a JSON object of column names and conditions ({"status":"1,2"}); a
+        /// "status" condition lists the states kept, by number or name, separated by commas. An empty filter adds nothing.
+        /// </summary>
+        public void AppendFilter(string filter)
+        {
+            if (string.IsNullOrWhiteSpace(filter))
+            {
+                return;
+            }
+            foreach (var condition in Newtonsoft.Json.Linq.JObject.Parse(filter).Properties())
+            {
+                string value = condition.Value.Type == Newtonsoft.Json.Linq.JTokenType.Array
+                    ? string.Join(",", condition.Value.Select(v => v.ToString())) : condition.Value.ToString();
+                Conditions[condition.Name] = value;
+                if (string.Equals(condition.Name, "status", StringComparison.OrdinalIgnoreCase))
+                {
+                    Status = value.Split(new[] { ',', '|', ';' }, StringSplitOptions.RemoveEmptyEntries)
+                        .Select(s => (RoutingMainInstanceStatus)Enum.Parse(typeof(RoutingMainInstanceStatus), s.Trim(), true)).ToList();
+                }
+            }
+        }
     }
 
     /// <summary>Which instances an instance list drills down to.</summary>

@@ -27,6 +27,15 @@ namespace QuaraZo.EntityModels
         {
             return appContext.GetPersistenceContext().cf_view_profile_by_bp.FirstOrDefault(v => v.view_id == viewId);
         }
+
+        /// <summary>Throws BPMonitorNotExist when no report (view profile) has the id, or it is deleted.</summary>
+        public static void CheckViewProfileExists(IEntityContext appContext, int viewId)
+        {
+            if (!appContext.GetPersistenceContext().cf_view_profile_by_bp.Any(v => v.view_id == viewId && !v.is_deleted))
+            {
+                throw QuaraZo.CommonUtils.Exceptions.LFFormsExceptionFactory.Current.NewException(QuaraZo.CommonUtils.Exceptions.FormsErrorCode.BPMonitorNotExist);
+            }
+        }
     }
 
     public partial class report_subview

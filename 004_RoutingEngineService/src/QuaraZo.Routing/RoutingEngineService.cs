@@ -158,6 +158,23 @@ namespace QuaraZo.Routing
             RoutingAutoRetry.Current.ResetFailedAuthentication(profileId);
         }
 
+        public string ExportProcessInstance_Sync(FormsModel.SharedContracts.ReportingExportParameters para)
+        {
+            return new ProcessInstanceExport(RoutingEngineAppContext.Current).Export(para);
+        }
+
+        public void ExportProcessInstance_Async(FormsModel.SharedContracts.ReportingExportParameters para)
+        {
+            try
+            {
+                ExportProcessInstance_Sync(para);
+            }
+            catch (Exception ex)
+            {
+                FormsLoggingService.Current.HandleError(RoutingEngineAppContext.Current, ex);
+            }
+        }
+
         /// <summary>
         /// Starts a new instance of the request's process (no worker instance given) or resumes the worker instance
         /// with the request's action.

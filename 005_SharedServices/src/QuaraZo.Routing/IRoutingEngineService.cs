@@ -33,5 +33,13 @@ namespace QuaraZo.Routing
         /// </summary>
         [OperationContract(IsOneWay = true)]
         void ResetGlobalProfile(int profileId);
+
+        /// <summary>Exports the process instances (or tasks) the parameters ask for to a file; returns the file's path.</summary>
+        [OperationContract]
+        string ExportProcessInstance_Sync(FormsModel.SharedContracts.ReportingExportParameters para);
+
+        /// <summary>The same export, without waiting for it.</summary>
+        [OperationContract(IsOneWay = true)]
+        void ExportProcessInstance_Async(FormsModel.SharedContracts.ReportingExportParameters para);
     }
 }

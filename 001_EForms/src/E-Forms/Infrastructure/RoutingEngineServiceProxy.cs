@@ -1,6 +1,8 @@
 using System;
 using System.ServiceModel;
+using QuaraZo.DataObjects;
 using QuaraZo.Routing;
+using BPExportParameter = FormsModel.SharedContracts.ReportingExportParameters;
 
 namespace E_Forms.Infrastructure
 {

@@ -56,6 +56,12 @@ namespace FormsModel.SharedContracts
             Call(proxy => { proxy.ResetGlobalProfile(profileId); return true; });
         }
 
+        /// <summary>Has the routing engine service export what <paramref name="parameters"/> ask for; returns the path of the file written.</summary>
+        public string ExportProcessInstance(ReportingExportParameters parameters)
+        {
+            return Call(proxy => proxy.ExportProcessInstance_Sync(parameters), DEFAULT_TIMEOUT_MINUTES);
+        }
+
         public bool IsRoutingEngineRunning()
         {
             return Call(proxy => proxy.IsInGoodCondition(false));

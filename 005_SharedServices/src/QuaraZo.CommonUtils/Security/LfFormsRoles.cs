@@ -20,7 +20,8 @@ namespace QuaraZo.CommonUtils
         None = 0x0,
         ViewSubmissions = 0x1,              // "submitter"
         Submitter = 0x1,                    // "submitter"
-        FormsInitiator = 0x1,               // "submitter": may start the process (fill its trigger form)
+        FormsInitiator = 0x1,
+        Responder = 0x1,                    // "submitter": may see the process's instances and answer its tasks               // "submitter": may start the process (fill its trigger form)
         MONITOR_INSTANCES_ROLE = 0x3,       // "data admin"
         DataAdmin = 0x3,                    // "data admin"
         FormsApprover = 0x3,                // "data admin": may see and act on the others' submissions and tasks
@@ -28,6 +29,7 @@ namespace QuaraZo.CommonUtils
         VIEW_PROCESS_ADMIN_ROLE = 0x7,      // "admin"
         Admin = 0x7,                        // "admin"
         FormsBusinessProcessAdmin = 0x7,    // "admin"
+        FormsAdministrator = 0x7,           // "admin": may export the business process, or overwrite it by an import
         Author = 0x7,                       // "admin": may change the business process (its design, its custom error messages)
         B_DESIGNER = 0x7,                   // "admin": may design the process (its signals)
         FormDesigner = 0x7,                 // "admin": may design the process's forms (custom error messages, data sources)
@@ -46,7 +48,8 @@ namespace QuaraZo.CommonUtils
         Tenant = TENANT,     // the same: the signed-in user's tenant
         ParticipantTenant, // the built-in tenant (0), where the participants are
         DefaultBpId,       // the tenant the business process itself belongs to
-        All                // any tenant: a system right held in any tenant's mapping
+        All,               // any tenant: a system right held in any tenant's mapping
+        AnySelectedGroup = TENANT // the signed-in user's tenant, through the user or any of its groups (as TENANT reads them)
     }
 
     /// <summary>Role checks of the signed-in user (the ObnevioIdentity of the request, or of the thread outside a request).</summary>
@@ -186,6 +189,48 @@ namespace QuaraZo.CommonUtils
             var groupSids = (identity.GroupSidList ?? Enumerable.Empty<string>()).ToList();
             return appContext.GetPersistenceContext().cf_usergroups
                 .Where(g => g.is_activated != 0 && (g.group_id == -1 || groupSids.Contains(g.sid))).Select(g => g.group_id).ToList();
+        }
+
+        /// <summary>
+        /// The custom reports (view profiles, not deleted) the signed-in user may open: those whose security list names the user
+        /// (type 0, by user id) or one of its groups (type 1, by group id). Null for a system administrator, who may open all.
+        /// </summary>
+        public List<cf_view_profile_by_bp> GetAvailableViewIdList(IEntityContext appContext)
+        {
+            if (IsUserInRole(appContext, FormsSystemRole.SystemAdmin))
+            {
+                return null;
+            }
+            var identity = GetObnevioIdentity();
+            if (identity == null)
+            {
+                return new List<cf_view_profile_by_bp>();
+            }
+            var db = appContext.GetPersistenceContext();
+            int userId = identity.UserId;
+            var groupIds = GetAllGroupIds(appContext);
+            return db.cf_view_profile_by_bp.Where(v => !v.is_deleted && v.cf_view_security.Any(s =>
+                (s.type != 1 && s.user_group_id == userId) || (s.type == 1 && groupIds.Contains(s.user_group_id)))).ToList();
+        }
+
+        /// <summary>
+        /// Whether the signed-in user may view the instances of the saved snapshot (static report): a system administrator, or
+        /// one its security list names (the user's SID, or one of its groups' SIDs).
+        /// </summary>
+        public bool HasSrInstanceViewAccess(IEntityContext appContext, int srId)
+        {
+            if (IsUserInRole(appContext, FormsSystemRole.SystemAdmin))
+            {
+                return true;
+            }
+            var identity = GetObnevioIdentity();
+            if (identity == null)
+            {
+                return false;
+            }
+            var sids = (identity.GroupSidList ?? Enumerable.Empty<string>()).Concat(new[] { identity.SID }).ToList();
+            return appContext.GetPersistenceContext().cf_bp_static_reports.Any(r => r.sr_id == srId
+                && r.static_report_security.Any(s => sids.Contains(s.user_group_sid)));
         }
 
         /// <summary>

@@ -8,7 +8,7 @@ using System.Runtime.Serialization;
 namespace QuaraZo.Api.DataContract
 {
     [DataContract(Name = "businessprocess", Namespace = "")]
-    public class BusinessProcess : BaseModel
+    public partial class BusinessProcess : BaseModel
     {
         [DataMember(Order = 0, Name = "id", EmitDefaultValue = false)]
         public int Id { get; set; }

@@ -28,6 +28,17 @@ namespace FormsModel.SharedContracts
         [DataMember] public int TenantId { get; set; }
         /// <summary>The name of the exported file in the temporary folder, once exported.</summary>
         [DataMember] public string Download { get; set; }
+        /// <summary>The business process whose instances or tasks are exported (0: none).</summary>
+        [DataMember] public int BpId { get; set; }
+        /// <summary>The custom report (view profile) exported (0: none).</summary>
+        [DataMember] public int ViewId { get; set; }
+        [DataMember] public ExportModeType ExportMode { get; set; }
+        /// <summary>The list's filter: a JSON object of column names and conditions (BPInstancesFilter.AppendFilter).</summary>
+        [DataMember] public string Filter { get; set; }
+        /// <summary>Where the export service mails the file when <see cref="SendEmail"/>.</summary>
+        [DataMember] public string EmailTo { get; set; }
+        /// <summary>Whether the exported durations leave out the weekends (the file's name says so).</summary>
+        [DataMember] public bool WithStar { get; set; }
         /// <summary>The user the export is made for (whose rights apply); the service reads <see cref="SID"/> and <see cref="TenantId"/>.</summary>
         [IgnoreDataMember] public ObnevioIdentity CurrentUser { get; set; }
     }
@@ -37,6 +48,18 @@ namespace FormsModel.SharedContracts
     public class FileExportResultMessage
     {
         [DataMember] public string FileName { get; set; }
+
+        /// <summary>Where the export service wrote the file (both programs run on one server).</summary>
+        [DataMember] public string FilePath { get; set; }
+
+        private System.IO.Stream fileStream;
+
+        /// <summary>The exported file, opened for reading on first use; the caller disposes it.</summary>
+        [IgnoreDataMember]
+        public System.IO.Stream FileStream
+        {
+            get { return fileStream ?? (fileStream = System.IO.File.OpenRead(FilePath)); }
+        }
     }
 
     /// <summary>The WCF contract of the form export service, which exports reports to files.</summary>
@@ -47,23 +70,16 @@ namespace FormsModel.SharedContracts
         FileExportResultMessage ExportProcessData(ReportingExportParameters parameters);
     }
 
-    /// <summary>A client of the form export service (the endpoint "FormExportServiceProxy" of the configuration).</summary>
+    /// <summary>
+    /// A client of the form export service. The export is the routing engine service's (its ExportProcessInstance_Sync, the
+    /// same job under another name), so this client goes through <see cref="RoutingEngineServiceProxy"/>.
+    /// </summary>
     public class FormExportServiceProxy
     {
         public FileExportResultMessage ExportProcessData(ReportingExportParameters parameters)
         {
-            using (var factory = new ChannelFactory<IFormExportService>("FormExportServiceProxy"))
-            {
-                IFormExportService channel = factory.CreateChannel();
-                try
-                {
-                    return channel.ExportProcessData(parameters);
-                }
-                finally
-                {
-                    ((IClientChannel)channel).Abort();
-                }
-            }
+            string filePath = new RoutingEngineServiceProxy().ExportProcessInstance(parameters);
+            return new FileExportResultMessage { FileName = System.IO.Path.GetFileName(filePath), FilePath = filePath };
         }
     }
 }

@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.Serialization;
+using QuaraZo.EntityModels;
+
+namespace QuaraZo.Api.DataContract
+{
+    /// <summary>
+    /// The rest of the business process as the process export (BusinessProcessExport) writes it to the file: who holds which
+    /// role on it and who may view its performance dashboard.
+    /// </summary>
+    public partial class BusinessProcess
+    {
+        [DataMember(Order = 20, Name = "userGroupsInRole", EmitDefaultValue = false)]
+        public UserGroupInRoleList UserGroupsInRoleList { get; set; }
+
+        [DataMember(Order = 21, Name = "dashboardViewAccess", EmitDefaultValue = false)]
+        public ViewAcessList DashboardViewAccessList { get; set; }
+
+        /// <summary>
+        /// Reads the business process <paramref name="bp_id"/> with its processes. <paramref name="selectedElementsOnly"/>: only the
+        /// elements the parameter options select (else all of them); <paramref name="useAppContext"/>: through the database context
+        /// of <see cref="BaseModel._AppContext"/> (which stays open, so the processes' related rows can still be read), else through
+        /// a context of its own.
+        /// </summary>
+        public void GetDataFromDb(int bp_id, bool IncludeProcesses, Dictionary<Int32, List<Int32>> CollectionofProcesses, bool selectedElementsOnly, bool useAppContext)
+        {
+            if (!useAppContext || _AppContext == null)
+            {
+                if (!selectedElementsOnly)
+                {
+                    HasParameterOptions = false;
+                }
+                GetDataFromDb(bp_id, IncludeProcesses, CollectionofProcesses);
+                return;
+            }
+
+            var cf_bp = _AppContext.GetPersistenceContext().cf_business_processes.FirstOrDefault(bp => bp.bp_id == bp_id);
+            if (cf_bp == null)
+            {
+                return;
+            }
+            if (selectedElementsOnly)
+            {
+                GetDataFromDb(cf_bp, IncludeProcesses, CollectionofProcesses);
+            }
+            else
+            {
+                GetAllDataFromDb(cf_bp, null, IncludeProcesses, CollectionofProcesses);
+            }
+        }
+    }
+
+    /// <summary>A user or group that holds a role on a business process, as the process export writes it.</summary>
+    [DataContract(Name = "userGroupInRole", Namespace = "")]
+    public class UserGroupInRole : BaseModel
+    {
+        [DataMember(Order = 0, Name = "sid", EmitDefaultValue = false)]
+        public string Sid { get; set; }
+
+        [DataMember(Order = 1, Name = "name", EmitDefaultValue = false)]
+        public string Name { get; set; }
+
+        [DataMember(Order = 2, Name = "roleId", EmitDefaultValue = false)]
+        public int RoleId { get; set; }
+
+        [DataMember(Order = 3, Name = "isGroup", EmitDefaultValue = false)]
+        public bool IsGroup { get; set; }
+
+        [DataMember(Order = 4, Name = "isWinAccount", EmitDefaultValue = false)]
+        public bool IsWinAccount { get; set; }
+
+        [DataMember(Order = 5, Name = "isParticipant", EmitDefaultValue = false)]
+        public bool IsParticipant { get; set; }
+
+        [DataMember(Order = 6, Name = "isLDAP", EmitDefaultValue = false)]
+        public bool IsLDAP { get; set; }
+
+        [DataMember(Order = 7, Name = "email", EmitDefaultValue = false)]
+        public string Email { get; set; }
+
+        /// <summary>Takes the account and its role from the access-rights row; returns this contract.</summary>
+        public UserGroupInRole WriteDataToDb(cf_v_user_group_in_role account)
+        {
+            Sid = account.Sid;
+            Name = account.Name;
+            RoleId = account.RoleId;
+            IsGroup = account.IsGroup;
+            IsWinAccount = account.IsWinAccount;
+            IsParticipant = account.IsParticipant;
+            IsLDAP = account.IsLDAP;
+            Email = account.Email;
+            return this;
+        }
+
+        /// <summary>Fills the access-rights row <paramref name="account"/> from this contract; returns the row.</summary>
+        public cf_v_user_group_in_role GetDataFromDb(cf_v_user_group_in_role account)
+        {
+            account.Sid = Sid;
+            account.Name = Name;
+            account.RoleId = RoleId;
+            account.IsGroup = IsGroup;
+            account.IsWinAccount = IsWinAccount;
+            account.IsParticipant = IsParticipant;
+            account.IsLDAP = IsLDAP;
+            account.Email = Email;
+            return account;
+        }
+    }
+
+    [CollectionDataContract(Name = "userGroupsInRole", ItemName = "userGroupInRole", Namespace = "")]
+    public class UserGroupInRoleList : List<UserGroupInRole>
+    {
+    }
+
+    /// <summary>A user (Type 0) or group (Type 1) that may view a business process's dashboard, by SID.</summary>
+    [DataContract(Name = "viewAccess", Namespace = "")]
+    public class ViewAccess
+    {
+        [DataMember(Order = 0, Name = "sid", EmitDefaultValue = false)]
+        public string Sid { get; set; }
+
+        [DataMember(Order = 1, Name = "name", EmitDefaultValue = false)]
+        public string Name { get; set; }
+
+        [DataMember(Order = 2, Name = "type")]
+        public int Type { get; set; }
+    }
+
+    [CollectionDataContract(Name = "viewAccessList", ItemName = "viewAccess", Namespace = "")]
+    public class ViewAcessList : List<ViewAccess>
+    {
+        /// <summary>The dashboard's viewers (users and groups by their ids) by SID and name; those no longer found are left out.</summary>
+        public static ViewAcessList GetViewerAccessList(IEnumerable<dashboard_security> viewers, IEntityContext appContext)
+        {
+            var db = appContext.GetPersistenceContext();
+            var list = new ViewAcessList();
+            foreach (var viewer in viewers)
+            {
+                if (viewer.type == 1)
+                {
+                    var group = db.cf_usergroups.FirstOrDefault(g => g.group_id == viewer.user_group_id);
+                    if (group != null)
+                    {
+                        list.Add(new ViewAccess { Sid = group.sid, Name = group.full_group_name, Type = 1 });
+                    }
+                }
+                else
+                {
+                    var user = db.cf_users.FirstOrDefault(u => u.user_id == viewer.user_group_id);
+                    if (user != null)
+                    {
+                        list.Add(new ViewAccess { Sid = user.sid, Name = user.username, Type = 0 });
+                    }
+                }
+            }
+            return list;
+        }
+    }
+}
