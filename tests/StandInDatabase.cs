@@ -34,6 +34,8 @@ namespace Tests
             {
                 db.Database.Initialize(false);
             }
+            // The memory cache reads its settings at its first use; under System.Web's configuration system that needs a web host.
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(QuaraZo.CommonUtils.CacheStorage).TypeHandle);
         }
 
         /// <summary>A new context over the forms database, as the program opens it.</summary>

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using Newtonsoft.Json;
+using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.EntityModels;
 
 namespace QuaraZo.Api.DataContract
@@ -35,14 +36,18 @@ namespace QuaraZo.Api.DataContract
         /// <summary>
         /// Reads the form with all it shows: its fields, rules and theme, its custom error messages and its formulas. The
         /// form generator asks for every part (the attachment counts of its file fields, all its sections and the navigation
-        /// buttons are written from the fields).
+        /// buttons are written from the fields). A form that does not exist is the forms' own error (not a WCF fault).
         /// </summary>
         public void GetDataFromDb(bool isRequiredInitAttachmentCount, bool isRequiredInitAllSections, bool isRequiredInitCommonNavigations)
         {
-            GetDataFromDb(GetFieldList: true);
             using (var db = _DB = new FormsEntities())
             {
-                cf_forms cf_form = db.cf_forms.Where(f => f.form_id == FormId).Single();
+                cf_forms cf_form = db.cf_forms.Where(f => f.form_id == FormId).SingleOrDefault();
+                if (cf_form == null)
+                {
+                    throw LFFormsExceptionFactory.Current.NewExceptionToLog(FormsErrorCode.ERROR_FORM_NOT_EXIST);
+                }
+                GetDataFromDb(cf_form, GetFieldList: true);
                 CustomErrorMsg = cf_form.custom_error_msg;
                 var fieldsByMember = cf_form.cf_fields.Where(f => f.cf_bp_dataset != null).ToList();
                 Formulas = cf_form.cf_fields.Where(f => f.field_typed_formula != null).Select(f => new Formula
