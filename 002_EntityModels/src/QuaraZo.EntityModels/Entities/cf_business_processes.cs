@@ -35,7 +35,7 @@ namespace QuaraZo.EntityModels
         public string description { get; set; }
         public int? faq_group_id { get; set; }
         public string faq_group_name { get; set; }
-        public string faq_options { get; set; }
+        public faq_options? faq_options { get; set; }
         public string friendly_bp_id_col { get; set; }
         public string friendly_name { get; set; }
         public virtual ICollection<global_lfrepo_profiles> global_lfrepo_profiles { get; set; }
