@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Linq;
+using System.Web;
+using System.Web.Mvc;
+using System.Web.Routing;
+using E_Forms;
+using E_Forms.Controllers;
+using E_Forms.Models.ViewModels.ModernDesigner;
+using QuaraZo.CommonUtils;
+using QuaraZo.CommonUtils.Exceptions;
+using QuaraZo.EntityModels;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The modern form designer's page, called as MVC routing calls it: for the process's administrator only.</summary>
+    public class ModernDesignerControllerTests : QueryServicesTestBase
+    {
+        private class Request : HttpRequestBase
+        {
+            private readonly string path;
+            public Request(string path) { this.path = path; }
+            public override string AppRelativeCurrentExecutionFilePath => "~/" + path;
+            public override string PathInfo => "";
+            public override string HttpMethod => "GET";
+            public override string ApplicationPath => "/";
+            public override NameValueCollection QueryString => new NameValueCollection();
+            public override NameValueCollection ServerVariables => new NameValueCollection();
+        }
+
+        private class Response : HttpResponseBase
+        {
+            public override string ApplyAppPathModifier(string virtualPath) => virtualPath;
+        }
+
+        private class Context : HttpContextBase
+        {
+            private readonly HttpRequestBase request;
+            private readonly HttpResponseBase response = new Response();
+            public Context(HttpRequestBase request) { this.request = request; }
+            public override HttpRequestBase Request => request;
+            public override HttpResponseBase Response => response;
+            public override object GetService(Type serviceType) => null;
+            public override System.Collections.IDictionary Items { get; } = new System.Collections.Hashtable();
+        }
+
+        private object Open(cf_users user, int formId)
+        {
+            var identity = new ObnevioIdentity(user.username, "code", user.sid, tenant.tenant_id, user.user_id);
+            WebRequest.Begin(identity);
+            var routes = new RouteCollection();
+            RouteConfig.RegisterRoutes(routes);
+            var httpContext = new Context(new Request("modernForm/design/" + formId + "/form"));
+            RouteData routeData = routes.GetRouteData(httpContext);
+            Assert.Equal("ModernDesigner", routeData.Values["controller"]);
+            var requestContext = new RequestContext(httpContext, routeData);
+            var controller = new ModernDesignerController { Url = new UrlHelper(requestContext, routes) };
+            controller.ControllerContext = new ControllerContext(requestContext, controller);
+            var action = new ReflectedControllerDescriptor(typeof(ModernDesignerController)).FindAction(controller.ControllerContext, (string)routeData.Values["action"]);
+            try
+            {
+                return action.Execute(controller.ControllerContext, new Dictionary<string, object> { { "formId", formId }, { "tab", routeData.Values["tab"] } });
+            }
+            catch (Exception ex)
+            {
+                return ex;
+            }
+            finally
+            {
+                HttpContext.Current = null;
+            }
+        }
+
+        [Fact]
+        public void TheAdministratorGetsTheDesignerOfTheFormAndAnotherUserIsRefused()
+        {
+            var db = app.GetPersistenceContext();
+            var bp = new cf_business_processes { name = "designed " + tag, tenant_id = tenant.tenant_id, pm_date_updated = DateTime.UtcNow };
+            var form = new cf_forms { name = "modern " + tag, form_type = FormType.RESPONSIVE_LAYOUT, date_created = DateTime.UtcNow, cf_forms_updated_info = DateTime.UtcNow };
+            form.cf_bp_processes.Add(new cf_bp_processes { process_name = "p" + tag, is_global = 1, cf_business_processes = bp });
+            db.cf_forms.Add(form);
+            db.SaveChanges();
+            cf_users admin = User("admin", "system administrator", "s"), user = User("user", "user", "u");
+            db.cf_user_profile.Add(new cf_user_profile { sid = admin.sid, time_zone = "UTC" });
+            db.SaveChanges();
+
+            var view = Assert.IsType<ViewResult>(Open(admin, form.form_id));
+            Assert.Equal("ModernFormDesigner", view.ViewName);
+            var model = Assert.IsType<ModernFormDesignerModel>(view.Model);
+            Assert.Equal(bp.bp_id, model.BusinessProcessId);
+            Assert.Equal(form.cf_bp_processes.Single().process_id, model.ProcessId);
+            Assert.Equal("+00:00:00", model.ProcessUtfOffset);
+
+            var refused = Assert.IsType<LFFormsException>(Open(user, form.form_id));
+            Assert.Equal(FormsErrorCode.DesignerAdminRequired, refused.GetErrorCode());
+        }
+    }
+}
