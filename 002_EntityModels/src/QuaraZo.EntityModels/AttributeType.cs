@@ -20,6 +20,10 @@ namespace QuaraZo.EntityModels
         [Description("signature")] SIGNATURE,
         [Description("table")] TABLE,
         [Description("collection")] COLLECTION,
-        [Description("unknown")] UNKNOWN
+        [Description("unknown")] UNKNOWN,
+        // the names AttributeServices reads the choice types by
+        Radio = RADIO,
+        CheckBox = LIST,
+        Dropdown = SELECT
     }
 }

@@ -7,6 +7,9 @@ using QuaraZo.SharedServices.DataContracts;
 using QuaraZo.SharedServices.QueryServices;
 using QuaraZo.SharedServices.QueryServices.QueryParameters;
 using WebCommonCtrls;
+using E_Forms.WebApi.Version1.QueryServices.QueryParameters;
+using AttributeDC = E_Forms.WebApi.Version1.DataContracts.AttributeDC;
+using AttributeDCList = E_Forms.WebApi.Version1.DataContracts.AttributeDCList;
 
 namespace E_Forms.WebApi.Version1.QueryServices
 {
@@ -121,6 +124,30 @@ namespace E_Forms.WebApi.Version1.QueryServices
             attributeDC.MemberPath = _FieldSelector.IsSelected<string>(() => attributeDC.MemberPath) ? attribute.member_path : "__NA";
 
             return attributeDC;
+        }
+
+        /// <summary>
+        /// Deletes an attribute (a variable of the process data) of the top-level process: it is marked deleted, and the
+        /// business process's update time moves on.
+        /// </summary>
+        public ResourceUpdatedResponseDC Delete(IWebApiContext webApiContext, QuaraZo.EntityModels.cf_bp_processes topLevelProcess, int id)
+        {
+            QuaraZo.EntityModels.cf_bp_dataset attribute = topLevelProcess.cf_bp_dataset.FirstOrDefault(a => a.attribute_id == id);
+            if (attribute == null)
+            {
+                throw QuaraZo.CommonUtils.Exceptions.LFFormsExceptionFactory.Current.NewException(QuaraZo.CommonUtils.Exceptions.FormsErrorCode.InvalidProcessOrFormId);
+            }
+            attribute.is_deleted = (int)QuaraZo.EntityModels.IsDeleted.Deleted;
+            DateTime now = DateTime.UtcNow;
+            topLevelProcess.cf_business_processes.date_updated = now;
+            webApiContext.AppContext.Commit();
+
+            var currentUser = webApiContext.CurrentLogonUserStub;
+            return new ResourceUpdatedResponseDC
+            {
+                UTCDateUpdated = DateTime.SpecifyKind(now, DateTimeKind.Utc),
+                LocalDateUpdated = DateTimeHelper.ConvertUTCToLocalTimeWithOffset(now, currentUser.GetTimeZone()) ?? DateTimeOffset.MaxValue
+            };
         }
 
         private List<string> GetChoicesList(QuaraZo.EntityModels.cf_fields field)

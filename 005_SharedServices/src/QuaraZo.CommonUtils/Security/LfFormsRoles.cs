@@ -19,6 +19,7 @@ namespace QuaraZo.CommonUtils
         NONE = 0x0,
         None = 0x0,
         ViewSubmissions = 0x1,              // "submitter"
+        View = 0x1,                         // "submitter": may view the process's definition (its attributes)
         Submitter = 0x1,                    // "submitter"
         FormsInitiator = 0x1,
         Responder = 0x1,                    // "submitter": may see the process's instances and answer its tasks               // "submitter": may start the process (fill its trigger form)

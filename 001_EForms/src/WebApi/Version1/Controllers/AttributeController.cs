@@ -1,10 +1,5 @@
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.EntityModels;
-using QuaraZo.Objects.ApplicationSettings;
-using QuaraZo.Objects.FormData;
-using QuaraZo.Objects.LfRepository;
-using QuaraZo.Objects.Serialization;
-using QuaraZo.ObjectTransform;
 using E_Forms.WebApi.InternalObjects;
 using E_Forms.WebApi.Version1.DataContracts;
 using E_Forms.WebApi.Version1.QueryServices;
@@ -13,9 +8,11 @@ using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Web.Http;
-using QuaraZo.Persistence.EntityFramework;
 using E_Forms.Infrastructure;
 using E_Forms.Infrastructure.Security;
+using QuaraZo.CommonUtils;
+using QuaraZo.EntityModels.Repositories;
+using AttributeDC = E_Forms.WebApi.Version1.DataContracts.AttributeDC;
 
 namespace E_Forms.WebApi.Version1.Controllers
 {
@@ -73,7 +70,7 @@ namespace E_Forms.WebApi.Version1.Controllers
             // Get the role object
             LfFormsRoles myRoles = LfFormsRoles.Current;
 
-            if (!myRoles.IsUserInRole(FormsBusinessProcessRole.View, topLevelProcess.bp_id ?? -1, TenantScope.All))
+            if (!myRoles.IsUserInRole(_WebApiContext.AppContext, FormsBusinessProcessRole.View, topLevelProcess.bp_id ?? -1, TenantScope.All))
             {
                 throw new FormsAppException(FormsErrorCode.AccessViolation, false);
             }

@@ -7,7 +7,7 @@ namespace E_Forms.WebApi.Version1.DataContracts
   public class AttributeDC
   {
     [DataMember(Name = "id", EmitDefaultValue = false)]
-    public int Id { get; set; }
+    public int? Id { get; set; }
 
     [DataMember(Name = "memberId", EmitDefaultValue = false)]
     public int? MemberId { get; set; }
@@ -20,6 +20,12 @@ namespace E_Forms.WebApi.Version1.DataContracts
 
     [DataMember(Name = "defaultFieldType", EmitDefaultValue = false)]
     public string DefaultFieldType { get; set; }
+
+    [DataMember(Name = "choices", EmitDefaultValue = false)]
+    public System.Collections.Generic.List<string> ChoicesList { get; set; }
+
+    [DataMember(Name = "hasOtherChoice", EmitDefaultValue = false)]
+    public bool? HasOtherChoice { get; set; }
 
   }
 
