@@ -112,7 +112,7 @@ namespace E_Forms.Classes
         /// </summary>
         private string GenerateHtmlForClassicForm()
         {
-            var form = new NewSubmission(_formId);
+            var form = new NewSubmission(_formId, 0, new UrlHelper(System.Web.HttpContext.Current.Request.RequestContext), null, null);
 
             string formHtml = form.PopulateForm(false).ToString();
 
@@ -211,7 +211,7 @@ namespace E_Forms.Classes
             string forwardHostUrl;
             using (var db = new LFFormsEntities())
             {
-                forwardHostUrl = new Forms.Persistence.EntityFramework.Repositories.OptionRepository(db).GetFormsOptions(
+                forwardHostUrl = new Forms.Persistence.EntityFramework.Repositories.OptionRepository(new FormsAppContext(db)).GetFormsOptions(
                     OptionKeys.ForwardHostUrl);
             }
             var thumbnailUrl = forwardHostUrl.TrimEnd('/') + $"/form/thumbnail/{_formId}";

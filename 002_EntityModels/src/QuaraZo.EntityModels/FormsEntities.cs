@@ -98,6 +98,7 @@ namespace QuaraZo.EntityModels
             // Navigations over the foreign keys the code sets.
             modelBuilder.Entity<cf_bp_collection_attributes>().HasRequired(x => x.cf_bp_dataset_collections).WithMany().HasForeignKey(x => x.collection_id);
             modelBuilder.Entity<cf_bp_data>().HasRequired(x => x.cf_bp_dataset).WithMany(t => t.cf_bp_data).HasForeignKey(x => x.attribute_id);
+            modelBuilder.Entity<cf_forms>().HasOptional(x => x.cf_thumbnails).WithRequired();
             modelBuilder.Entity<cf_bp_data>().HasRequired(x => x.cf_submissions).WithMany(t => t.cf_bp_data).HasForeignKey(x => x.submission_id);
             modelBuilder.Entity<cf_bp_instance_approvers>().HasOptional(x => x.cf_user_snapshot).WithMany().HasForeignKey(x => x.user_snapshot_id);
             modelBuilder.Entity<cf_bp_instance_approvers>().HasOptional(x => x.team).WithMany().HasForeignKey(x => x.team_id);
@@ -224,6 +225,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_tenant_user_mapping> cf_tenant_user_mapping { get; set; }
         public virtual DbSet<cf_tenants> cf_tenants { get; set; }
         public virtual DbSet<cf_theme> cf_theme { get; set; }
+        public virtual DbSet<cf_thumbnails> cf_thumbnails { get; set; }
         public virtual DbSet<cf_timers> cf_timers { get; set; }
         public virtual DbSet<cf_user_profile> cf_user_profile { get; set; }
         public virtual DbSet<cf_user_snapshot> cf_user_snapshot { get; set; }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -23,6 +24,18 @@ namespace QuaraZo.EntityModels
         public string file_type
         {
             get { return string.IsNullOrEmpty(file_name) ? null : Path.GetExtension(file_name).TrimStart('.'); }
+        }
+
+        /// <summary>Deletes the file with the unique id <paramref name="guid"/> (a logo's image, an uploaded file) and saves.</summary>
+        public void removeFileByGuid(IEntityContext appContext, string guid)
+        {
+            Guid uniqueId = Guid.Parse(guid);
+            var files = appContext.GetPersistenceContext().file_table;
+            foreach (file_table file in files.Where(f => f.unique_id == uniqueId).ToList())
+            {
+                files.Remove(file);
+            }
+            appContext.Commit();
         }
     }
 }

@@ -68,7 +68,7 @@ namespace E_Forms.Controllers
     /// <returns>Task</returns>
     private async Task ThumbnailGenerationOnFly(ThumbnailContextInfo thumConInfo)
     {
-      HttpContext.Current = thumConInfo.httpCtx;
+      System.Web.HttpContext.Current = thumConInfo.httpCtx;
       //No one is interested in result
       await CommonUtility.IgnoreExceptionsAsync(async () =>
       {

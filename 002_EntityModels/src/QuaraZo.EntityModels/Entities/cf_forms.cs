@@ -27,7 +27,7 @@ namespace QuaraZo.EntityModels
         public virtual ICollection<cf_lookup_tokens> cf_lookup_tokens { get; set; }
         public virtual ICollection<cf_rules> cf_rules { get; set; }
         public virtual cf_theme cf_theme { get; set; }
-        public string cf_thumbnails { get; set; }
+        public virtual cf_thumbnails cf_thumbnails { get; set; }
         public string component { get; set; }
         public string created_by { get; set; }
         public string custom_css { get; set; }
