@@ -88,5 +88,46 @@ namespace Tests
             Assert.Equal("Name", listed.TokenMatches.Single().ExternalColumn);
             Assert.Null(new LookupRuleServices("none", "all", "all", "all", "all").Get(new[] { rule }));
         }
+
+        [Fact]
+        public void ListsTheFieldsOfAFormWithTheSelectedFieldsAndTheirFormulas()
+        {
+            var form = new cf_forms { name = "order", date_created = System.DateTime.UtcNow, cf_forms_updated_info = System.DateTime.UtcNow };
+            var process = new cf_bp_processes { process_name = "order", is_global = 1, cf_business_processes = new cf_business_processes { name = "order", pm_date_updated = System.DateTime.UtcNow } };
+            process.cf_forms.Add(form);
+            var entity = new entity { name = "Order" };
+            member Variable(string name) => new member { name = name, parent_entity = entity };
+            cf_fields Field(string label, int position, member variable)
+            {
+                var dataset = new cf_bp_dataset { member = variable, member_path = variable.name };
+                process.cf_bp_dataset.Add(dataset);
+                return new cf_fields { label = label, position = position, type = "number", cf_forms = form, cf_bp_dataset = dataset };
+            }
+            member qty = Variable("Qty"), price = Variable("Price"), rate = Variable("Rate");
+            cf_fields qtyField = Field("Quantity", 2, qty), priceField = Field("Price", 1, price), totalField = Field("Total", 3, Variable("Total"));
+            var formula = new field_typed_formula { expression = "=Qty * Price * Rate", parsed_expression = "x", order = "0000" };
+            formula.operands.Add(qty); formula.operands.Add(price); formula.operands.Add(rate);
+            totalField.field_typed_formula = formula;
+            var app = E_Forms.Infrastructure.FormsAppContext.Current;
+            var db = app.GetPersistenceContext();
+            db.cf_bp_processes.Add(process);
+            db.cf_fields.Add(qtyField); db.cf_fields.Add(priceField); db.cf_fields.Add(totalField);
+            db.SaveChanges();
+            var fields = new[] { qtyField, priceField, totalField };
+
+            var listed = new FieldServices("all", "id,label,attributeMapped").Get(fields);
+
+            Assert.Equal(new[] { "Price", "Quantity", "Total" }, listed.Select(f => f.Label));
+            Assert.Equal("__NA", listed[0].Helptext);
+            Assert.Equal("Price", listed[0].MemberName);
+            Assert.Equal("Order", listed[0].MemberParentName);
+            Assert.Null(new FieldServices("none", "all").Get(fields));
+
+            var total = new FieldServices("all", "all").GetFormulas(fields).Single();
+            Assert.Equal(totalField.field_id, total.PopulatedField);
+            Assert.Equal(new[] { qtyField.field_id, priceField.field_id }.OrderBy(i => i), total.TriggerFields.OrderBy(i => i));
+            Assert.Equal(new[] { rate.id }, total.DatasetOperands);
+            Assert.Null(total.ErrorType);
+        }
     }
 }

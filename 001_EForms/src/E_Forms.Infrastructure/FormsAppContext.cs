@@ -33,6 +33,12 @@ namespace E_Forms.Infrastructure
         {
         }
 
+        /// <summary>The formulas of the forms, over this context.</summary>
+        public QuaraZo.EntityModels.Repositories.IFormulaRepository FormulaRepository
+        {
+            get { return new Forms.Persistence.EntityFramework.Repositories.FormulaRepository(this); }
+        }
+
         /// <summary>The context of the current request (or, outside a request, of the current thread).</summary>
         public static FormsAppContext Current
         {

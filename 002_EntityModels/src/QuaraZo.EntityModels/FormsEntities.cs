@@ -127,6 +127,8 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_field_column_mapping>().HasRequired(x => x.cf_lookup_rules).WithMany(t => t.cf_field_column_mapping).HasForeignKey(x => x.lookup_rule_id);
             modelBuilder.Entity<cf_fields>().HasOptional(x => x.cf_bp_dataset).WithMany(t => t.cf_fields).HasForeignKey(x => x.attribute_id);
             modelBuilder.Entity<cf_fields>().HasRequired(x => x.cf_forms).WithMany(t => t.cf_fields).HasForeignKey(x => x.form_id);
+            modelBuilder.Entity<cf_fields>().HasOptional(x => x.field_typed_formula).WithMany(t => t.populated_fields).HasForeignKey(x => x.field_typed_formula_id);
+            modelBuilder.Entity<cf_bp_dataset>().HasRequired(x => x.member).WithMany(t => t.cf_bp_dataset).HasForeignKey(x => x.member_id);
             modelBuilder.Entity<cf_data_submissions>().HasRequired(x => x.cf_bp_steps).WithMany().HasForeignKey(x => x.step_id);
             modelBuilder.Entity<cf_form_submissions>().HasOptional(x => x.cf_bp_step_form_mapping).WithMany().HasForeignKey(x => x.step_id);
             modelBuilder.Entity<cf_lookup_tokens>().HasRequired(x => x.cf_lookup_rules).WithMany(t => t.cf_lookup_tokens).HasForeignKey(x => x.lookup_rule_id);

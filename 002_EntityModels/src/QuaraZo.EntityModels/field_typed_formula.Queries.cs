@@ -9,5 +9,11 @@ namespace QuaraZo.EntityModels
         {
             return this.parsed_expression == null;
         }
+
+        /// <summary>What is wrong with the formula: a syntax error while it does not parse, else none.</summary>
+        public FormulaErrorType GetErrorType()
+        {
+            return HasError() ? FormulaErrorType.SyntaxError : FormulaErrorType.None;
+        }
     }
 }

@@ -21,6 +21,13 @@ namespace Forms.Persistence.EntityFramework.Repositories
             return Context.cf_fields.Where(f => f.form_id == formId && f.field_typed_formula_id != null).Select(f => f.field_typed_formula_id.Value).Distinct().ToList();
         }
 
+        /// <summary>The formulas that fill the fields, with the variables they read.</summary>
+        public List<field_typed_formula> ObtainFieldFormula(IEnumerable<cf_fields> fieldList)
+        {
+            List<int> ids = fieldList.Where(f => f.field_typed_formula_id != null).Select(f => f.field_typed_formula_id.Value).Distinct().ToList();
+            return Context.field_typed_formula.Include("operands").Where(f => ids.Contains(f.id)).ToList();
+        }
+
         /// <summary>Deletes the field formulas; the fields they filled keep no formula.</summary>
         public void DeleteFieldFormulas(List<int> formulaIdList)
         {

@@ -55,8 +55,8 @@ namespace QuaraZo.EntityModels
         public int? max_decimal_digits { get; set; }
         public string other_choice { get; set; }
         public int position { get; set; }
-        public DateTime range_datetime_max { get; set; }
-        public DateTime range_datetime_min { get; set; }
+        public DateTime? range_datetime_max { get; set; }
+        public DateTime? range_datetime_min { get; set; }
         public string range_decimal_max { get; set; }
         public string range_decimal_min { get; set; }
         public int? range_max { get; set; }

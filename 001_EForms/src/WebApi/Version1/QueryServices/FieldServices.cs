@@ -7,6 +7,7 @@ using QuaraZo.SharedServices.QueryServices.QueryParameters;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using E_Forms.WebApi.Version1.QueryServices.QueryParameters;
 
 namespace E_Forms.WebApi.Version1.QueryServices
 {
@@ -91,15 +92,17 @@ namespace E_Forms.WebApi.Version1.QueryServices
                     formulaDataContract.TriggerFields = new List<int>();
                     // remove duplicates (cases where there are multiple functions that have the same trigger;
                     // example: BEFORE(trigger1, trigger2) + YEAR(trigger2) - second trigger represented in two operands.
-                    foreach (var triggerId in formula.operands.OfType<field_typed_operand>().Distinct().ToList())
+                    // the data model keeps a formula's operands as the variables it reads: the fields of the form that hold them trigger it
+                    foreach (var trigger in fieldList.Where(f => f.cf_bp_dataset != null && formula.operands.Any(m => m.id == f.cf_bp_dataset.member_id)).Distinct().ToList())
                     {
-                        formulaDataContract.TriggerFields.Add(triggerId.trigger_field_id);
+                        formulaDataContract.TriggerFields.Add(trigger.field_id);
                     }
                     formulaDataContract.PopulatedField = field.field_id;
                     formulaDataContract.DatasetOperands = new List<int>();
-                    foreach (var datasetOperand in formula.operands.OfType<dataset_typed_operand>().Distinct().ToList())
+                    // and those no field of the form holds are read from the process data
+                    foreach (var datasetOperand in formula.operands.Where(m => !fieldList.Any(f => f.cf_bp_dataset != null && f.cf_bp_dataset.member_id == m.id)).Distinct().ToList())
                     {
-                        formulaDataContract.DatasetOperands.Add(datasetOperand.member_id);
+                        formulaDataContract.DatasetOperands.Add(datasetOperand.id);
                     }
                     formulaDataContract.ErrorType = formula.GetErrorType().GetTypeString();
                     if (formula.parsed_expression != null && formula.parsed_expression.Contains("FUNCPARAMCOUNT") && formula.parsed_expression.Contains("COUNTIF"))
@@ -296,7 +299,7 @@ namespace E_Forms.WebApi.Version1.QueryServices
             }
             if (cache.sLoadDefaultSignature)
             {
-                fieldDataContract.LoadDefaultSignature = field.SignatureOptionLoadDefaultSignature;
+                fieldDataContract.LoadDefaultSignature = field.SignatureOptionLoadDefaultSignature == "1" || string.Equals(field.SignatureOptionLoadDefaultSignature, "true", StringComparison.OrdinalIgnoreCase); // the data model keeps the flag as text
             }
             fieldDataContract.ClassNames = cache.sClassNames ? field.class_names : "__NA";
             if (cache.sAttributeMapped)

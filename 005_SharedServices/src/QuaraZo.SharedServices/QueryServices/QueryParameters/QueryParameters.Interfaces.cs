@@ -49,6 +49,7 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
     public interface IFieldQueryParameters : IApiQueryParameters
     {
         FieldListingMode FieldPopulationMode { get; }
+        ILookupPopulatedParentFieldQueryParameters LookupPopulatedParentFieldQueryParameters { get; }
     }
 
     public interface IFieldRuleQueryParameters : IApiQueryParameters

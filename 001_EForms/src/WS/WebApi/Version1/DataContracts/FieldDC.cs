@@ -105,7 +105,7 @@ namespace E_Forms.WebApi.Version1.DataContracts
     public bool? LoadDefaultSignature { get; set; }
 
     [DataMember(Name = "lookupPopulatedParentList")]
-    public LookupPopulatedParentFieldList LookupPopulatedParentList { get; set; }
+    public SharedServices.DataContracts.LookupPopulatedParentFieldDCList LookupPopulatedParentList { get; set; }
 
     [DataMember(Name = "classNames", EmitDefaultValue = false)]
     [System.ComponentModel.DefaultValue("__NA")]
@@ -119,6 +119,63 @@ namespace E_Forms.WebApi.Version1.DataContracts
 
     [DataMember(Name = "choices", EmitDefaultValue = false)]
     public string Choices { get; set; }
+
+    [DataMember(Name = "isPreviousDataPreserved", EmitDefaultValue = false)]
+    public bool? IsPreviousDataPreserved { get; set; }
+
+    [DataMember(Name = "allowQR", EmitDefaultValue = false)]
+    public bool? AllowQR { get; set; }
+
+    [DataMember(Name = "appendChoices", EmitDefaultValue = false)]
+    public bool? AppendChoices { get; set; }
+
+    [DataMember(Name = "hideSectionLabel", EmitDefaultValue = false)]
+    public bool? HideSectionLabel { get; set; }
+
+    [DataMember(Name = "showTime", EmitDefaultValue = false)]
+    public bool? ShowTime { get; set; }
+
+    [DataMember(Name = "rangeDateTimeMin", EmitDefaultValue = false)]
+    public System.DateTime? RangeDateTimeMin { get; set; }
+
+    [DataMember(Name = "rangeDateTimeMax", EmitDefaultValue = false)]
+    public System.DateTime? RangeDateTimeMax { get; set; }
+
+    [DataMember(Name = "rangeDecimalMin", EmitDefaultValue = false)]
+    public string RangeDecimalMin { get; set; }
+
+    [DataMember(Name = "rangeDecimalMax", EmitDefaultValue = false)]
+    public string RangeDecimalMax { get; set; }
+
+    [DataMember(Name = "rangeType", EmitDefaultValue = false)]
+    public string RangeType { get; set; }
+
+    [DataMember(Name = "maxDecimalPlaces", EmitDefaultValue = false)]
+    public int? MaxDecimalPlaces { get; set; }
+
+    [DataMember(Name = "isSeparatorEnabled", EmitDefaultValue = false)]
+    public bool? IsSeparatorEnabled { get; set; }
+
+    [DataMember(Name = "isNumberStringUsedAsText", EmitDefaultValue = false)]
+    public string IsNumberStringUsedAsText { get; set; }
+
+    [DataMember(Name = "component", EmitDefaultValue = false)]
+    public string Component { get; set; }
+
+    [DataMember(Name = "wrapper", EmitDefaultValue = false)]
+    public string Wrapper { get; set; }
+
+    [DataMember(Name = "memberId", EmitDefaultValue = false)]
+    public int? MemberId { get; set; }
+
+    [DataMember(Name = "memberName", EmitDefaultValue = false)]
+    public string MemberName { get; set; }
+
+    [DataMember(Name = "memberPath", EmitDefaultValue = false)]
+    public string MemberPath { get; set; }
+
+    [DataMember(Name = "memberParentName", EmitDefaultValue = false)]
+    public string MemberParentName { get; set; }
   }
 
   [CollectionDataContract(Name = "fields", Namespace = "", ItemName = "field")]

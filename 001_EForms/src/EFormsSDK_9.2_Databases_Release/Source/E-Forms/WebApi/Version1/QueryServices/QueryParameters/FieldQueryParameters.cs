@@ -8,6 +8,7 @@ namespace E_Forms.WebApi.Version1.QueryServices.QueryParameters
         private FieldListingMode _FieldPopulationMode;
 
         public FieldListingMode FieldPopulationMode { get { return _FieldPopulationMode; } }
+        public ILookupPopulatedParentFieldQueryParameters LookupPopulatedParentFieldQueryParameters { get; private set; }
 
         public FieldQueryParameters() { }
 
@@ -22,6 +23,8 @@ namespace E_Forms.WebApi.Version1.QueryServices.QueryParameters
             if (_FieldPopulationMode != FieldListingMode.NONE)
             {
                 _FieldArrayStr = field_fields;
+                // the parent and populated fields of a lookup field come whole when the field list selects them
+                this.LookupPopulatedParentFieldQueryParameters = new LookupPopulatedParentFieldQueryParameters("all");
             }
         }
     }
