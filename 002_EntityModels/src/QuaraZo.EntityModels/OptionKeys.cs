@@ -39,6 +39,7 @@ namespace QuaraZo.EntityModels
         DisableInboxExpensiveSearch,
         DisableMonitorExpensiveSearch,
         DraftLockedInSecond,
+        GridLoadLimit,
         DraftLockoutEnabled,
         DraftMaxFailureAttempt,
         EmailApprovalEnabled,

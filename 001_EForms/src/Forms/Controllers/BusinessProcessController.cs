@@ -4,7 +4,6 @@ using QuaraZo.EntityModels;
 using QuaraZo.SharedServices.QueryServices;
 using Newtonsoft.Json;
 using E_Forms.Infrastructure;
-using E_Forms.Infrastructure.CustomDecorators;
 using E_Forms.Models.ViewModels;
 using E_Forms.Models.ViewModels.BusinessProcess;
 using System;

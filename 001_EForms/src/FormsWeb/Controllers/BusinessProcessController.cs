@@ -1,13 +1,10 @@
 using E_Forms.Infrastructure;
 using E_Forms.Models;
-using E_Forms.Models.DesignerModels;
-using E_Forms.Models.DesignerModels.SubformDesigner;
 using E_Forms.Models.ViewModels.BusinessProcess;
 using Forms.Auditing.Event;
 using Forms.Auditing.Service;
 using FormsModel.SharedContracts;
 using QuaraZo.CommonUtils;
-using QuaraZo.CommonUtils.Cache;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.DataObjects;
 using QuaraZo.EntityModels;

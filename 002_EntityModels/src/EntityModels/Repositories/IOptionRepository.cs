@@ -84,6 +84,8 @@ namespace QuaraZo.EntityModels.Repositories
         int GetDraftMaxFailureAttempt();
         void SetDraftMaxFailureAttempt(int value);
         int GetDraftLockedInSecond();
+        /// <summary>How many rows the task list (inbox) grid loads at most (option GridLoadLimit, 1000 when unset).</summary>
+        int GetGridLoadLimit();
         void SetDraftLockedInSecond(int value);
         bool GetDisableInboxExpensiveSearch();
         void SetDisableInboxExpensiveSearch(bool value);

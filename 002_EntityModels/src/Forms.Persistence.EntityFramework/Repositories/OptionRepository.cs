@@ -384,6 +384,8 @@ namespace Forms.Persistence.EntityFramework.Repositories
 
         public int GetDraftLockedInSecond() { return GetInt(OptionKeys.DraftLockedInSecond, 300); }
 
+        public int GetGridLoadLimit() { return GetInt(OptionKeys.GridLoadLimit, 1000); }
+
         public void SetDraftLockedInSecond(int value) { SetOption(OptionKeys.DraftLockedInSecond, value); }
 
         public bool GetDisableInboxExpensiveSearch() { return GetBool(OptionKeys.DisableInboxExpensiveSearch, false); }

@@ -42,8 +42,27 @@ namespace FormsModel.DomainServices
             {
                 throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.NO_USER_CLAIM_RIGHT_ON_TASK_TEAM);
             }
-            int userId = sender.user_id.Value;
+            Complete(sender.user_id.Value, ipAddress, null, sync);
+        }
 
+        /// <summary>
+        /// Completes the task a direct-approval link answers, as the link's user (a <see cref="DirectApprovalItem"/>), with the
+        /// button the link presses; the task is handed to the routing engine without waiting (queued). <paramref name="serverName"/>
+        /// is the forms server the link was opened on. Throws why the answer is refused.
+        /// </summary>
+        public void CompleteEmailApprovalViaLink(string ipAddress, string serverName)
+        {
+            var item = (DirectApprovalItem)_EmailApprovalItem;
+            if (item.User == null || !item.User.user_id.HasValue)
+            {
+                throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.NO_USER_CLAIM_RIGHT_ON_TASK_TEAM);
+            }
+            Complete(item.User.user_id.Value, ipAddress, serverName, false);
+        }
+
+        private void Complete(int userId, string ipAddress, string formsHost, bool sync)
+        {
+            EmailApprovalItem item = _EmailApprovalItem;
             LFFormsException refusal;
             cf_bp_worker_instnc_to_resume task = new WorkerInstanceToResumeRepository(_AppContext).GetandVerifyWorkerInstanceToResume(item.ResumeId, userId, out refusal);
             if (refusal != null)
@@ -74,6 +93,7 @@ namespace FormsModel.DomainServices
                 CurrentStepId = task.step_id,
                 LastSubmissionId = task.last_submission_id ?? 0,
                 CurrentLogonUser = userId,
+                FormsHost = formsHost,
                 ActionComment = item.Comment,
                 ProcessDataSet = new SubmissionDataSet
                 {

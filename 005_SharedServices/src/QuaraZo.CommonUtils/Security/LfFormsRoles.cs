@@ -20,8 +20,8 @@ namespace QuaraZo.CommonUtils
         None = 0x0,
         ViewSubmissions = 0x1,              // "submitter"
         Submitter = 0x1,                    // "submitter"
-        FormsInitiator = 0x1,
-        Responder = 0x1,                    // "submitter": may see the process's instances and answer its tasks               // "submitter": may start the process (fill its trigger form)
+        FormsInitiator = 0x1,               // "submitter": may start the process (fill its trigger form)
+        Responder = 0x1,                    // "submitter": may see the process's instances and answer its tasks
         MONITOR_INSTANCES_ROLE = 0x3,       // "data admin"
         DataAdmin = 0x3,                    // "data admin"
         FormsApprover = 0x3,                // "data admin": may see and act on the others' submissions and tasks
@@ -42,7 +42,8 @@ namespace QuaraZo.CommonUtils
         CREATOR = 0x30,                     // "creator": may make new business processes
         FormsAdmin = 0x70,                  // "system administrator": may import and export teams
         TeamAdministrator = 0x70,           // "system administrator"
-        SYSTEM_ADMIN = 0x70                 // "system administrator"
+        SYSTEM_ADMIN = 0x70,                // "system administrator"
+        Administrator = 0x70                // "system administrator" (the tier FormsSystemRole.Administrator names)
     }
 
     /// <summary>Which tenant's role assignments a role check reads.</summary>
@@ -51,6 +52,7 @@ namespace QuaraZo.CommonUtils
         TENANT,            // the tenant of the signed-in user; a business process must belong to it
         Department = TENANT, // the same: the signed-in user's tenant (department)
         Tenant = TENANT,     // the same: the signed-in user's tenant
+        CurrentUser = TENANT, // the same: the signed-in user's tenant
         ParticipantTenant, // the built-in tenant (0), where the participants are
         DefaultBpId,       // the tenant the business process itself belongs to
         BusinessProcess = DefaultBpId, // the same: the business process's own tenant

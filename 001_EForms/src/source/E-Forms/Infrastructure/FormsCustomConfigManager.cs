@@ -47,9 +47,15 @@ namespace E_Forms.Infrastructure
 
         public static string GetEmailSender()
         {
+            return GetEmailSender(FormsAppContext.Current);
+        }
+
+        /// <summary>The default sender of the server's e-mails, from the mail settings read through <paramref name="appContext"/>.</summary>
+        public static string GetEmailSender(IEntityContext appContext)
+        {
             try
             {
-                var set = cf_settings.GetSettingsConfig(FormsAppContext.Current);
+                var set = cf_settings.GetSettingsConfig(appContext);
                 var param = EmailParam.Deserialize(set.setting);
                 return param.EmailSender;
             }

@@ -9,7 +9,6 @@ using QuaraZo.EntityModels;
 using System.Web;
 using E_Forms.Infrastructure.Security;
 using FormsResource.Properties;
-using FormsCommonUtils;
 
 namespace E_Forms.Models.ViewModels.BusinessProcess
 {
