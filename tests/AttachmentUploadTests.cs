@@ -20,7 +20,7 @@ namespace Tests
     public class AttachmentUploadTests
     {
         /// <summary>A request as the host hands one to ASP.NET: its page, query and (posted) body; the response goes to <c>output</c>.</summary>
-        private class Request : SimpleWorkerRequest
+        internal class Request : SimpleWorkerRequest
         {
             private readonly byte[] _Body;
             private readonly string _ContentType;

@@ -18,6 +18,25 @@ namespace QuaraZo.EntityModels
             appContext.UserRepository.AddTimeZoneBySID(sid, timeZone);
         }
 
+        /// <summary>The user's home page (the bookmark of the list the user starts on, as JSON), or null.</summary>
+        public static string GetHomePageBySID(IEntityContext appContext, string sid)
+        {
+            return appContext.GetPersistenceContext().cf_user_profile.Where(p => p.sid == sid).Select(p => p.home_page).FirstOrDefault();
+        }
+
+        /// <summary>Keeps the user's home page (the bookmark as JSON) and saves.</summary>
+        public static void UpdateHomePageBySID(IEntityContext appContext, string sid, string homePage)
+        {
+            var profiles = appContext.GetPersistenceContext().cf_user_profile;
+            cf_user_profile profile = profiles.FirstOrDefault(p => p.sid == sid);
+            if (profile == null)
+            {
+                profiles.Add(profile = new cf_user_profile { sid = sid });
+            }
+            profile.home_page = homePage;
+            appContext.Commit();
+        }
+
         /// <summary>The ids of the user's favorite views.</summary>
         public static List<int> GetFavViewList(IEntityContext appContext, string sid)
         {

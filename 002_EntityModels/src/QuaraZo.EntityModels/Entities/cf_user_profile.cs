@@ -22,6 +22,7 @@ namespace QuaraZo.EntityModels
         public string fav_view_list { get; set; }
         public string grid_column_widths { get; set; }
         public string hash_json { get; set; }
+        public string home_page { get; set; }
         public int show_palette { get; set; }
         public bool? show_split_report_notification { get; set; }
         public string task_shown_columns { get; set; }

@@ -1,5 +1,6 @@
 using E_Forms.Infrastructure;
 using E_Forms.Infrastructure.Security;
+using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
 using System;
 using System.Collections.Generic;
