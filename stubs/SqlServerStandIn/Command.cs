@@ -1,7 +1,7 @@
 // Stand-in for SQL Server: no SQL Server can be had on these machines, and no Entity Framework 6 provider
 // exists for a database that loads on both x86 and Arm here, so EF's command trees are evaluated over
 // in-memory tables. This file holds the ADO.NET command and its parameters: a command made from EF's
-// command definition keeps the command tree and evaluates it; raw SQL text is not evaluated.
+// command definition keeps the command tree and evaluates it; raw SQL text is parsed and evaluated (SqlText).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,8 +9,10 @@ using System.Data;
 using System.Data.Common;
 using System.Data.Entity.Core.Common;
 using System.Data.Entity.Core.Common.CommandTrees;
+using System.Data.Entity.Core.Metadata.Edm;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Microsoft.SqlServer.TransactSql.ScriptDom;
 
 namespace SqlServerStandIn
 {
@@ -64,22 +66,24 @@ namespace SqlServerStandIn
         {
             var connection = DbConnection as StandInConnection ?? throw new InvalidOperationException("SQL Server stand-in: the command has no stand-in connection.");
             if (connection.State != ConnectionState.Open) throw new InvalidOperationException("ExecuteReader requires an open and available Connection. The connection's current state is closed.");
+            var values = _parameters.Parameters.ToDictionary(p => p.ParameterName.TrimStart('@'), p => p.Value is DBNull ? null : p.Value, StringComparer.OrdinalIgnoreCase);
+            var db = connection.Db;
+            TSqlStatement statement = null;
             if (Tree == null)
             {
                 // Scripts of nothing but comments (such as the stand-in's own CreateDatabaseScript) do nothing.
                 if (CommentsOnly.IsMatch(CommandText ?? "")) return new Result(new string[0], new Type[0], new List<object[]>(), -1);
-                var text = CommandText.Length > 200 ? CommandText.Substring(0, 200) + "..." : CommandText;
-                throw new NotSupportedException($"SQL Server stand-in: raw SQL text is not evaluated ({CommandType}: {text}).");
+                if (CommandType != CommandType.Text) throw new NotSupportedException($"SQL Server stand-in: {CommandType} {CommandText} is not evaluated.");
+                statement = SqlText.Parse(CommandText);
             }
-            var values = _parameters.Parameters.ToDictionary(p => p.ParameterName.TrimStart('@'), p => p.Value is DBNull ? null : p.Value, StringComparer.OrdinalIgnoreCase);
-            var db = connection.Db;
-            var writes = Tree is DbModificationCommandTree;
+            var writes = Tree is DbModificationCommandTree || statement != null && SqlText.Writes(statement);
             lock (db.Sync)
             {
+                if (Tree != null && Tree.MetadataWorkspace.TryGetItemCollection(DataSpace.SSpace, out var model)) db.Know((StoreItemCollection)model);
                 db.Starting(writes, connection.Undo);
                 try
                 {
-                    return new Evaluator(db, values, connection.Undo).Execute(Tree);
+                    return Tree != null ? new Evaluator(db, values, connection.Undo).Execute(Tree) : new SqlText(db, values, connection.Undo).Execute(statement);
                 }
                 finally
                 {
@@ -136,14 +140,14 @@ namespace SqlServerStandIn
 
     public sealed class StandInParameterCollection : DbParameterCollection
     {
-        internal readonly List<StandInParameter> Parameters = new List<StandInParameter>();
+        internal readonly List<DbParameter> Parameters = new List<DbParameter>();
 
         public override int Count => Parameters.Count;
         public override object SyncRoot => Parameters;
 
         public override int Add(object value)
         {
-            Parameters.Add((StandInParameter)value);
+            Parameters.Add((DbParameter)value);
             return Parameters.Count - 1;
         }
 
@@ -157,19 +161,19 @@ namespace SqlServerStandIn
         public override bool Contains(string value) => IndexOf(value) >= 0;
         public override void CopyTo(Array array, int index) => ((ICollection)Parameters).CopyTo(array, index);
         public override IEnumerator GetEnumerator() => Parameters.GetEnumerator();
-        public override int IndexOf(object value) => Parameters.IndexOf((StandInParameter)value);
+        public override int IndexOf(object value) => Parameters.IndexOf((DbParameter)value);
 
         public override int IndexOf(string parameterName) =>
             Parameters.FindIndex(p => string.Equals(p.ParameterName.TrimStart('@'), parameterName?.TrimStart('@'), StringComparison.OrdinalIgnoreCase));
 
-        public override void Insert(int index, object value) => Parameters.Insert(index, (StandInParameter)value);
-        public override void Remove(object value) => Parameters.Remove((StandInParameter)value);
+        public override void Insert(int index, object value) => Parameters.Insert(index, (DbParameter)value);
+        public override void Remove(object value) => Parameters.Remove((DbParameter)value);
         public override void RemoveAt(int index) => Parameters.RemoveAt(index);
         public override void RemoveAt(string parameterName) => RemoveAt(Found(parameterName));
         protected override DbParameter GetParameter(int index) => Parameters[index];
         protected override DbParameter GetParameter(string parameterName) => Parameters[Found(parameterName)];
-        protected override void SetParameter(int index, DbParameter value) => Parameters[index] = (StandInParameter)value;
-        protected override void SetParameter(string parameterName, DbParameter value) => Parameters[Found(parameterName)] = (StandInParameter)value;
+        protected override void SetParameter(int index, DbParameter value) => Parameters[index] = value;
+        protected override void SetParameter(string parameterName, DbParameter value) => Parameters[Found(parameterName)] = value;
 
         private int Found(string parameterName) =>
             IndexOf(parameterName) is var i && i >= 0 ? i : throw new IndexOutOfRangeException($"An SqlParameter with ParameterName '{parameterName}' is not contained by this collection.");

@@ -239,10 +239,29 @@ namespace SqlServerStandIn
         /// <summary>After the database file was read again: the tables are laid out again from its rows.</summary>
         public void Reloaded() => _tables.Clear();
 
+        private readonly Dictionary<string, EntitySetBase> _sets = new Dictionary<string, EntitySetBase>(StringComparer.OrdinalIgnoreCase);
+        private readonly HashSet<StoreItemCollection> _models = new HashSet<StoreItemCollection>();
+
+        private static string NameOf(EntitySetBase set) => (set.Schema ?? "dbo") + "." + (set.Table ?? set.Name);
+
+        /// <summary>Learns the tables of a store model, so that raw SQL finds them by name.</summary>
+        public void Know(StoreItemCollection model)
+        {
+            if (model == null || !_models.Add(model)) return;
+            foreach (var set in model.GetItems<EntityContainer>().SelectMany(c => c.BaseEntitySets).OfType<EntitySet>())
+                if (set.DefiningQuery == null && !_sets.ContainsKey(NameOf(set))) _sets[NameOf(set)] = set;
+        }
+
+        /// <summary>The table of a name ("schema.table") that raw SQL gives.</summary>
+        public Table TableNamed(string name) =>
+            _tables.TryGetValue(name, out var table) ? table
+            : _sets.TryGetValue(name, out var set) ? TableFor(set)
+            : throw new StandInException($"Invalid object name '{name}'.");
+
         /// <summary>The table behind a store entity set, laid out from its element type on first use.</summary>
         public Table TableFor(EntitySetBase set)
         {
-            var name = (set.Schema ?? "dbo") + "." + (set.Table ?? set.Name);
+            var name = NameOf(set);
             if (!_tables.TryGetValue(name, out var table))
             {
                 if (set.DefiningQuery != null)

@@ -31,8 +31,12 @@ namespace SqlServerStandIn
 
         private static InMemoryDatabase Db(DbConnection connection) => ((StandInConnection)connection).Db;
 
-        protected override bool DbDatabaseExists(DbConnection connection, int? commandTimeout, StoreItemCollection storeItemCollection) =>
-            Db(connection).Exists();
+        protected override bool DbDatabaseExists(DbConnection connection, int? commandTimeout, StoreItemCollection storeItemCollection)
+        {
+            var db = Db(connection);
+            lock (db.Sync) db.Know(storeItemCollection);
+            return db.Exists();
+        }
 
         protected override void DbCreateDatabase(DbConnection connection, int? commandTimeout, StoreItemCollection storeItemCollection)
         {
@@ -42,6 +46,7 @@ namespace SqlServerStandIn
                 db.Starting(true, null);
                 try
                 {
+                    db.Know(storeItemCollection);
                     db.Create(storeItemCollection);
                 }
                 finally

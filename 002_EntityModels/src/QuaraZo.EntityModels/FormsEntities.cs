@@ -98,6 +98,9 @@ namespace QuaraZo.EntityModels
             // Navigations over the foreign keys the code sets.
             modelBuilder.Entity<cf_bp_collection_attributes>().HasRequired(x => x.cf_bp_dataset_collections).WithMany().HasForeignKey(x => x.collection_id);
             modelBuilder.Entity<cf_bp_data>().HasRequired(x => x.cf_bp_dataset).WithMany(t => t.cf_bp_data).HasForeignKey(x => x.attribute_id);
+            // The attachments of a value, through the mapping table the raw SQL joins (data retention, the attachment lists).
+            modelBuilder.Entity<cf_bp_data>().HasMany(x => x.cf_bp_attachment_data).WithMany(t => t.cf_bp_data)
+                .Map(m => m.ToTable("cf_bp_data_attachment_mapping").MapLeftKey("bp_data_id").MapRightKey("attachment_id"));
             modelBuilder.Entity<cf_bp_data>().HasRequired(x => x.cf_submissions).WithMany(t => t.cf_bp_data).HasForeignKey(x => x.submission_id);
             modelBuilder.Entity<cf_bp_instance_approvers>().HasOptional(x => x.cf_user_snapshot).WithMany().HasForeignKey(x => x.user_snapshot_id);
             modelBuilder.Entity<cf_bp_instance_approvers>().HasOptional(x => x.team).WithMany().HasForeignKey(x => x.team_id);

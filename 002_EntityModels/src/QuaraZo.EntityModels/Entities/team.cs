@@ -5,7 +5,7 @@ namespace QuaraZo.EntityModels
     using System.ComponentModel.DataAnnotations;
     using System.ComponentModel.DataAnnotations.Schema;
 
-    [Table("team")]
+    [Table("teams")]
     public partial class team : IAggregateRoot
     {
         public team()
