@@ -10,6 +10,8 @@ namespace QuaraZo.EntityModels
         AnonymousDraftsRetentionDays,
         AnonymousDraftsRetentionEnabled,
         AnonymousSessionTimeout,
+        AnswersSSL,
+        AnswersServerURL,
         AsyncSessionStorageCache,
         AttachmentCounter,
         AttachmentRetentionLimits,

@@ -332,6 +332,25 @@ namespace Forms.Auditing.Event
             return Grant(Item<RepositoryProfileAccessRightsRemove>(userAgent, identity, profileId, profileName, actionId), accountName, accountSid, isGroup);
         }
 
+        /// <summary>The accounts that were given access to the process overview (dashboard) of the business process, one event each.</summary>
+        public static IEnumerable<ProcessOverviewAccessRightsAdd> ProcessOverviewAccessRightsAddBulk(string userAgent, IIdentity identity, int? processId, string processName, IEnumerable<AuditAccessRightModel> accounts, Guid? actionId = null)
+        {
+            return accounts.Select(a => ProcessAccessRight<ProcessOverviewAccessRightsAdd>(userAgent, identity, processId, processName, a, actionId)).ToList();
+        }
+
+        /// <summary>The accounts that lost access to the process overview (dashboard) of the business process, one event each.</summary>
+        public static IEnumerable<ProcessOverviewAccessRightsRemove> ProcessOverviewAccessRightsRemoveBulk(string userAgent, IIdentity identity, int? processId, string processName, IEnumerable<AuditAccessRightModel> accounts, Guid? actionId = null)
+        {
+            return accounts.Select(a => ProcessAccessRight<ProcessOverviewAccessRightsRemove>(userAgent, identity, processId, processName, a, actionId)).ToList();
+        }
+
+        private static T ProcessAccessRight<T>(string userAgent, IIdentity identity, int? processId, string processName, AuditAccessRightModel account, Guid? actionId) where T : AuditEvent, IProcessEvent, IAccessRightEvent, new()
+        {
+            T e = Grant(Process<T>(userAgent, identity, processId, processName), account.Name, account.SID, account.AccountType == AuditAccountType.Group);
+            e.ActionId = actionId;
+            return e;
+        }
+
         /// <summary>The account that was given or lost the access right of the event.</summary>
         private static T Grant<T>(T e, string accountName, string accountSid, bool isGroup) where T : AuditEvent, IAccessRightEvent
         {

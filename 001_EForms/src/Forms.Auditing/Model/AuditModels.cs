@@ -30,6 +30,14 @@ namespace Forms.Auditing.Model
         Single = SpecificGroup
     }
 
+    /// <summary>An account (user or group) that was given or lost an access right.</summary>
+    public class AuditAccessRightModel
+    {
+        public string Name { get; set; }
+        public string SID { get; set; }
+        public AuditAccountType AccountType { get; set; }
+    }
+
     /// <summary>A custom report or snapshot: its id and name, and the business processes it reports on.</summary>
     public class AuditReportModel
     {

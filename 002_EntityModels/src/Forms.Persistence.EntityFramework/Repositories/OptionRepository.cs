@@ -119,6 +119,11 @@ namespace Forms.Persistence.EntityFramework.Repositories
 
         public bool GetFormsServerSSL() { return GetBool(OptionKeys.FormsServerSSL, false); }
 
+        /// <summary>The Answers server (host and path) whose group suggestions the forms embed; none when empty.</summary>
+        public string GetAnswersServerURL() { return GetFormsOptions(OptionKeys.AnswersServerURL); }
+
+        public bool GetAnswersSSL() { return GetBool(OptionKeys.AnswersSSL, false); }
+
         public bool GetRedirectAllToSSL() { return ToBool(GetFormsOptionsFromCache(OptionKeys.RedirectAllToSSL), false); }
 
         public bool GetNoCacheRedirectAllToSSL() { return GetBool(OptionKeys.RedirectAllToSSL, false); }

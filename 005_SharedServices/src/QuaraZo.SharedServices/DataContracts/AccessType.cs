@@ -6,6 +6,10 @@ namespace QuaraZo.SharedServices.DataContracts
         None = 0,
         /// <summary>Keeping one's own settings (filter) of the dashboard.</summary>
         SetUserDashboardSetting = 1,
-        ViewAccess = 2
+        ViewAccess = 2,
+        /// <summary>Keeping one's own marks on a dashboard (its favorite) besides viewing it.</summary>
+        Modify = 3,
+        /// <summary>Choosing who may view the dashboard, besides all the above.</summary>
+        SetSecurity = 4
     }
 }

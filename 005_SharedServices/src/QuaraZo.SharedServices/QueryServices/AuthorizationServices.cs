@@ -36,8 +36,9 @@ namespace QuaraZo.SharedServices.QueryServices
         }
 
         /// <summary>
-        /// The user's right on the business process's dashboard of <paramref name="dashboardType"/>: viewing for an
-        /// administrator of the process and for the users and groups in the dashboard's security list, none else.
+        /// The user's right on the business process's dashboard of <paramref name="dashboardType"/>: setting its security
+        /// for an administrator of the process, viewing it and keeping one's marks on it (Modify) for the users and groups
+        /// in the dashboard's security list, none else.
         /// </summary>
         public AuthorizationDC GetDashboardAuthorization(DashboardType dashboardType, int bpid)
         {
@@ -49,7 +50,7 @@ namespace QuaraZo.SharedServices.QueryServices
             }
             if (LfFormsRoles.Current.IsUserInRole(_WebApiContext.AppContext, FormsBusinessProcessRole.VIEW_PROCESS_ADMIN_ROLE, bpid))
             {
-                authorization.AccessType = AccessType.ViewAccess;
+                authorization.AccessType = AccessType.SetSecurity;
                 authorization.PerfDashboardAccess = dashboardType == DashboardType.PerformanceDashboard;
                 return authorization;
             }
@@ -58,7 +59,7 @@ namespace QuaraZo.SharedServices.QueryServices
             var groupIds = GetGroupIds();
             if (db.dashboard_security.Any(s => s.dash_id == dashboard.id && ((s.type == 0 && s.user_group_id == userId) || (s.type == 1 && groupIds.Contains(s.user_group_id)))))
             {
-                authorization.AccessType = AccessType.ViewAccess;
+                authorization.AccessType = AccessType.Modify;
             }
             return authorization;
         }

@@ -369,6 +369,17 @@ namespace QuaraZo.SharedServices.QueryServices
             return AddTeamMember(t, teamMemberDC);
         }
 
+        /// <summary>
+        /// Adds each member of the list to the team (ManageMembership needed) and returns them as data contracts.
+        /// </summary>
+        public TeamMemberDCList CreateManyMembers(int teamId, TeamMemberDCList teamMemberDCList)
+        {
+            team t = this.CheckTeamAuthority(teamId, TeamAdminRights.ManageMembership);
+            var result = new TeamMemberDCList();
+            result.AddRange(teamMemberDCList.Select(m => AddTeamMember(t, m)).ToList().Select(ConvertTeamMemberToDC));
+            return result;
+        }
+
         public team Create(TeamDC teamDC)
         {
             DateTime saveTime = DateTime.SpecifyKind(DateTime.UtcNow, DateTimeKind.Unspecified);
@@ -487,6 +498,16 @@ namespace QuaraZo.SharedServices.QueryServices
         }
         #endregion
 
+
+        /// <summary>
+        /// Returns the accounts that can be added to a team as members: the activated users of the tenant whose
+        /// name contains the filter, sorted (displayname_asc/_des, name_asc/_des) and paged as UserServices lists them.
+        /// </summary>
+        public TeamMemberAccountDCListResponse GetAvailableTeamMembers(string filter, string sort, int offset, int limit)
+        {
+            var userServices = new UserServices(this._WebApiContext, "all", "all", "none", "all", "none", "all");
+            return new TeamMemberAccountDCListResponse { AccountDCList = userServices.GetUserAccountDC(filter, "", "", "", limit, offset, sort) };
+        }
 
         public UserDCListResponse GetCommonTeamMember(List<int> teamIds, string filter)
         {
@@ -692,6 +713,15 @@ namespace QuaraZo.SharedServices.QueryServices
                 currentMember.cf_updated_by_usersnapshot = _WebApiContext.CurrentLogonUserStub.GetUserObject().GetLatestSnapshot();
                 currentMember.date_updated = DateTime.UtcNow;
             }
+        }
+
+        /// <summary>
+        /// Updates the team's membership that memberDC.Id names (team_member id).
+        /// </summary>
+        public void UpdateMember(int teamId, TeamMemberDC memberDC)
+        {
+            team_member member = CheckTeamAuthority(teamId, TeamAdminRights.ManageMembership).team_member.FirstOrDefault(m => m.id == memberDC.Id && m.leave_date == null);
+            UpdateMember(teamId, member == null ? 0 : member.user_id, memberDC);
         }
 
         public void DeleteMember(int teamToDelete, int userId)

@@ -33,7 +33,7 @@ namespace E_Forms.WebApi.Version1.Controllers
             {
                 offset = 0;
             }
-            DashboardServices dashboardService = new DashboardServices(_WebApiContext);
+            DashboardServices dashboardService = new DashboardServices(_WebApiContext, "all");
             return dashboardService.Get(filterByDashboard, filterByProcess, sortBy, thenSortBy, include, limit, offset);
         }
 
@@ -42,12 +42,12 @@ namespace E_Forms.WebApi.Version1.Controllers
         public void Post(int dashId)
         {
             var dash = _WebApiContext.DashboardRepository.GetDashboardById(dashId);
-            var dashboardType = DashboardType.GetDashboardType((int)dash.type);
+            var dashboardType = dash.type;
             var authorizationService = new AuthorizationServices(_WebApiContext);
             var authorization = authorizationService.GetDashboardAuthorization(dashboardType, dash.bp_id);
             authorizationService.CheckAuthorization(authorization, QuaraZo.SharedServices.DataContracts.AccessType.Modify);
 
-            DashboardServices dashboardService = new DashboardServices(_WebApiContext);
+            DashboardServices dashboardService = new DashboardServices(_WebApiContext, "all");
             dashboardService.ToggleFavorite(dashId);
             _WebApiContext.AppContext.Commit();
         }
@@ -57,7 +57,7 @@ namespace E_Forms.WebApi.Version1.Controllers
         public SecurityDCListResponse GetSecurity(int id)
         {
             var dash = _WebApiContext.DashboardRepository.GetDashboardById(id);
-            var dashboardType = DashboardType.GetDashboardType((int)dash.type);
+            var dashboardType = dash.type;
             var authorizationService = new AuthorizationServices(_WebApiContext);
             var authorization = authorizationService.GetDashboardAuthorization(dashboardType, dash.bp_id);
             authorizationService.CheckAuthorization(authorization, QuaraZo.SharedServices.DataContracts.AccessType.SetSecurity);
@@ -75,7 +75,7 @@ namespace E_Forms.WebApi.Version1.Controllers
         {
             // Check authorization.
             var dash = _WebApiContext.DashboardRepository.GetDashboardById(id);
-            var dashboardType = DashboardType.GetDashboardType((int)dash.type);
+            var dashboardType = dash.type;
             var authorizationService = new AuthorizationServices(_WebApiContext);
             var authorization = authorizationService.GetDashboardAuthorization(dashboardType, dash.bp_id);
 

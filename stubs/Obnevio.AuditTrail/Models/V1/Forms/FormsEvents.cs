@@ -211,6 +211,26 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     {
     }
 
+    /// <summary>Recorded when access to a business process's overview (its dashboard) was granted.</summary>
+    public class ProcessOverviewAccessRightsAdd : AuditEvent, IProcessEvent, IAccessRightEvent
+    {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public string AccountName { get; set; }
+        public string AccountSid { get; set; }
+        public string AccountType { get; set; }
+    }
+
+    /// <summary>Recorded when access to a business process's overview (its dashboard) was removed.</summary>
+    public class ProcessOverviewAccessRightsRemove : AuditEvent, IProcessEvent, IAccessRightEvent
+    {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public string AccountName { get; set; }
+        public string AccountSid { get; set; }
+        public string AccountType { get; set; }
+    }
+
     /// <summary>Recorded when access rights on a data source were granted.</summary>
     public class DataSourceAccessRightsAdd : AuditEvent, IItemEvent, IAccessRightEvent
     {

@@ -300,7 +300,7 @@ namespace E_Forms.WebApi.Version1.Controllers
         [ActionName("CommonMembers")]
         [HttpGet]
         [Route("webapi/v{version}/team/CommonMembers/")]
-        public AccountDCListResponse CommonMembers(
+        public UserDCListResponse CommonMembers(
             string ids,
             string filter = "")
         {

@@ -9,6 +9,7 @@ using System.Linq;
 using QuaraZo.EntityModels.QueryObjects;
 using QuaraZo.SharedServices.QueryServices.QueryParameters;
 using E_Forms.Infrastructure;
+using FormsSessionManager = E_Forms.Infrastructure.Security.FormsSessionManager;
 using System;
 using Newtonsoft.Json;
 
