@@ -36,17 +36,25 @@ namespace Forms.Persistence.EntityFramework.Repositories
             Context.dashboard_security.RemoveRange(dash.dashboard_security.ToList());
             foreach (var viewer in viewers)
             {
-                dash.dashboard_security.Add(new dashboard_security { dash_id = dash_id, user_group_id = viewer.Id, type = viewer.IsGroup ? 1 : 0 });
+                // a viewer from a data contract carries its sid only: its id is the user's or the group's of that sid
+                int id = viewer.Id != 0 ? viewer.Id : viewer.IsGroup
+                    ? Context.cf_usergroups.Where(g => g.sid == viewer.Sid).Select(g => g.group_id).FirstOrDefault()
+                    : Context.cf_users.Where(u => u.sid == viewer.Sid).Select(u => u.user_id).FirstOrDefault();
+                dash.dashboard_security.Add(new dashboard_security { dash_id = dash_id, user_group_id = id, type = viewer.IsGroup ? 1 : 0 });
             }
         }
 
-        /// <summary>The users and groups who may view the dashboard.</summary>
+        /// <summary>The users and groups who may view the dashboard (read from the users and groups themselves, as the view cf_v_user_group_in_role has them).</summary>
         public IEnumerable<cf_v_user_group_in_role> GetSecurity(int dash_id)
         {
-            var viewers = Context.dashboard_security.Where(s => s.dash_id == dash_id);
-            return Context.cf_v_user_group_in_role
-                .Where(v => viewers.Any(s => s.user_group_id == v.Id && (s.type == 1) == v.IsGroup))
-                .ToList();
+            var security = Context.dashboard_security.Where(s => s.dash_id == dash_id).ToList();
+            var userIds = security.Where(s => s.type == 0).Select(s => s.user_group_id).ToList();
+            var groupIds = security.Where(s => s.type == 1).Select(s => s.user_group_id).ToList();
+            var users = Context.cf_users.Where(u => userIds.Contains(u.user_id)).ToList()
+                .Select(u => new cf_v_user_group_in_role { Id = u.user_id, Sid = u.sid, Name = u.username, RDN = u.displayname, Email = u.email, IsActivated = u.is_activated != 0 });
+            var groups = Context.cf_usergroups.Where(g => groupIds.Contains(g.group_id)).ToList()
+                .Select(g => new cf_v_user_group_in_role { Id = g.group_id, Sid = g.sid, Name = g.full_group_name, RDN = g.friendly_name, IsGroup = true, IsActivated = g.is_activated != 0 });
+            return users.Concat(groups).ToList();
         }
 
         /// <summary>Marks the dashboard a favorite of the user, or no longer.</summary>

@@ -36,11 +36,11 @@ namespace QuaraZo.EntityModels.QueryObjects
             var db = entityContext.GetPersistenceContext();
             var dashIds = Dashboards(where, filterByDashboard, entityContext).Select(d => d.id);
             var favorites = new HashSet<int>(db.dashboard_favorite.Where(f => f.user_id == userId).Select(f => f.dash_id));
-            var rows = db.v_dashboard.AsNoTracking().Where(v => dashIds.Contains(v.dash_id)).ToList();
-            foreach (var row in rows)
-            {
-                row.is_favorite = favorites.Contains(row.dash_id);
-            }
+            // the rows of the view v_dashboard (a dashboard with its process's name), made from the dashboards themselves
+            var rows = db.dashboard.AsNoTracking().Where(d => dashIds.Contains(d.id))
+                .Select(d => new { d.id, d.bp_id, d.name, process_name = d.cf_business_processes.name, d.type }).ToList()
+                .Select(d => new v_dashboard { dash_id = d.id, bp_id = d.bp_id, name = d.name, process_name = d.process_name, type = ((int)d.type).ToString(), is_favorite = favorites.Contains(d.id) })
+                .ToList();
             return PageInMemory(rows, sortExpression, sortDirection, thenExpression, thenDirection, maximumRows, startRowIndex);
         }
     }
