@@ -237,17 +237,6 @@ namespace E_Forms.Infrastructure.Security
 
 
         /// <summary>
-        /// Ping indexer over the application context's database (the one FormsAppContext.Current names)
-        /// </summary>
-        public LfFormsSession this[IEntityContext appContext, string authCode]
-        {
-            get
-            {
-                return this[authCode];
-            }
-        }
-
-        /// <summary>
         /// Get the authorize code of the specified user
         /// </summary>
         /// <param name="userId">The user Id</param>
