@@ -41,6 +41,7 @@ namespace QuaraZo.EntityModels
         DisableInboxExpensiveSearch,
         DisableMonitorExpensiveSearch,
         DraftLockedInSecond,
+        GridLoadLimit,
         DraftLockoutEnabled,
         DraftMaxFailureAttempt,
         EmailApprovalEnabled,
