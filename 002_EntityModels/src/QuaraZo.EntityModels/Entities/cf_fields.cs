@@ -57,8 +57,8 @@ namespace QuaraZo.EntityModels
         public int position { get; set; }
         public DateTime? range_datetime_max { get; set; }
         public DateTime? range_datetime_min { get; set; }
-        public string range_decimal_max { get; set; }
-        public string range_decimal_min { get; set; }
+        public decimal? range_decimal_max { get; set; }
+        public decimal? range_decimal_min { get; set; }
         public int? range_max { get; set; }
         public int? range_min { get; set; }
         public string range_type { get; set; }

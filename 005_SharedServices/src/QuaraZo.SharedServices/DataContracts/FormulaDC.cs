@@ -17,7 +17,7 @@ namespace QuaraZo.SharedServices.DataContracts
         public string ParsedExpression { get; set; }
 
         [DataMember(Name = "order", EmitDefaultValue = false)]
-        public string Order { get; set; }
+        public int? Order { get; set; }
 
         [DataMember(Name = "populatedField")]
         public int PopulatedField { get; set; }

@@ -88,7 +88,7 @@ namespace E_Forms.WebApi.Version1.QueryServices
                     var formulaDataContract = new FormulaDC();
                     formulaDataContract.Expression = formula.expression;
                     formulaDataContract.ParsedExpression = formula.parsed_expression;
-                    formulaDataContract.Order = formula.order;
+                    formulaDataContract.Order = int.TryParse(formula.order, out int order) ? order : (int?)null; // the data model keeps the order as its text ("0001")
                     formulaDataContract.TriggerFields = new List<int>();
                     // remove duplicates (cases where there are multiple functions that have the same trigger;
                     // example: BEFORE(trigger1, trigger2) + YEAR(trigger2) - second trigger represented in two operands.

@@ -124,10 +124,10 @@ namespace E_Forms.WebApi.Version1.DataContracts
     public bool? IsPreviousDataPreserved { get; set; }
 
     [DataMember(Name = "allowQR", EmitDefaultValue = false)]
-    public bool? AllowQR { get; set; }
+    public bool AllowQR { get; set; }
 
     [DataMember(Name = "appendChoices", EmitDefaultValue = false)]
-    public bool? AppendChoices { get; set; }
+    public bool AppendChoices { get; set; }
 
     [DataMember(Name = "hideSectionLabel", EmitDefaultValue = false)]
     public bool? HideSectionLabel { get; set; }
@@ -142,10 +142,10 @@ namespace E_Forms.WebApi.Version1.DataContracts
     public System.DateTime? RangeDateTimeMax { get; set; }
 
     [DataMember(Name = "rangeDecimalMin", EmitDefaultValue = false)]
-    public string RangeDecimalMin { get; set; }
+    public decimal? RangeDecimalMin { get; set; }
 
     [DataMember(Name = "rangeDecimalMax", EmitDefaultValue = false)]
-    public string RangeDecimalMax { get; set; }
+    public decimal? RangeDecimalMax { get; set; }
 
     [DataMember(Name = "rangeType", EmitDefaultValue = false)]
     public string RangeType { get; set; }
@@ -154,7 +154,7 @@ namespace E_Forms.WebApi.Version1.DataContracts
     public int? MaxDecimalPlaces { get; set; }
 
     [DataMember(Name = "isSeparatorEnabled", EmitDefaultValue = false)]
-    public bool? IsSeparatorEnabled { get; set; }
+    public bool IsSeparatorEnabled { get; set; }
 
     [DataMember(Name = "isNumberStringUsedAsText", EmitDefaultValue = false)]
     public string IsNumberStringUsedAsText { get; set; }
