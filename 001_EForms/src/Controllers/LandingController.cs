@@ -74,7 +74,7 @@ namespace E_Forms.WebApi.Version1.Controllers
                 landingDC.FriendlyName = newFriendlyName;
 
                 // Generate a new name
-                landingDC.Name = NameHelper.Current.GetNextValidName(Infrastructure.FormsAppContext.Current.GetPersistenceContext().landings.Where(i => i.landing_id > 0), PropertyHelper<landing>.GetProperty(f => f.name), landingDC.Name + " " + FormsResource.Properties.Resources.STR_COPY_EXT, 200, false);
+                landingDC.Name = NameHelper.Current.GetNextValidName(Infrastructure.FormsAppContext.Current.GetPersistenceContext().landing.Where(i => i.landing_id > 0), PropertyHelper<landing>.GetProperty(f => f.name), landingDC.Name + " " + FormsResource.Properties.Resources.STR_COPY_EXT, 200, false);
             }
 
             LandingServices service = new LandingServices(_WebApiContext);

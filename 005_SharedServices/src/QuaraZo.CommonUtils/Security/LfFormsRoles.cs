@@ -456,7 +456,8 @@ namespace QuaraZo.CommonUtils
         FormsAdmins = 0x70,                // "system administrator"
         Administrator = 0x70,              // "system administrator"
         Administrators = 0x70,             // the system administrators
-        MONITOR_INSTANCES_ROLE = 0x70      // monitor every instance: a system administrator's
+        MONITOR_INSTANCES_ROLE = 0x70,     // monitor every instance: a system administrator's
+        LandingFilterManagement = 0x70     // manage the landing pages: a system administrator's
     }
 
     /// <summary>The rights a user holds: the system tiers and the tiers on each business process.</summary>
