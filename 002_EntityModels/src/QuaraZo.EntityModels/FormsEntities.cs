@@ -98,6 +98,10 @@ namespace QuaraZo.EntityModels
             // Navigations over the foreign keys the code sets.
             modelBuilder.Entity<cf_bp_collection_attributes>().HasRequired(x => x.cf_bp_dataset_collections).WithMany().HasForeignKey(x => x.collection_id);
             modelBuilder.Entity<cf_bp_data>().HasRequired(x => x.cf_bp_dataset).WithMany(t => t.cf_bp_data).HasForeignKey(x => x.attribute_id);
+            // The attachments of a value, through the mapping table the raw SQL joins (data retention, the attachment lists).
+            modelBuilder.Entity<cf_bp_data>().HasMany(x => x.cf_bp_attachment_data).WithMany(t => t.cf_bp_data)
+                .Map(m => m.ToTable("cf_bp_data_attachment_mapping").MapLeftKey("bp_data_id").MapRightKey("attachment_id"));
+            modelBuilder.Entity<cf_forms>().HasOptional(x => x.cf_thumbnails).WithRequired();
             modelBuilder.Entity<cf_bp_data>().HasRequired(x => x.cf_submissions).WithMany(t => t.cf_bp_data).HasForeignKey(x => x.submission_id);
             modelBuilder.Entity<cf_bp_instance_approvers>().HasOptional(x => x.cf_user_snapshot).WithMany().HasForeignKey(x => x.user_snapshot_id);
             modelBuilder.Entity<cf_bp_instance_approvers>().HasOptional(x => x.team).WithMany().HasForeignKey(x => x.team_id);
@@ -127,6 +131,8 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_field_column_mapping>().HasRequired(x => x.cf_lookup_rules).WithMany(t => t.cf_field_column_mapping).HasForeignKey(x => x.lookup_rule_id);
             modelBuilder.Entity<cf_fields>().HasOptional(x => x.cf_bp_dataset).WithMany(t => t.cf_fields).HasForeignKey(x => x.attribute_id);
             modelBuilder.Entity<cf_fields>().HasRequired(x => x.cf_forms).WithMany(t => t.cf_fields).HasForeignKey(x => x.form_id);
+            modelBuilder.Entity<cf_fields>().HasOptional(x => x.field_typed_formula).WithMany(t => t.populated_fields).HasForeignKey(x => x.field_typed_formula_id);
+            modelBuilder.Entity<cf_bp_dataset>().HasRequired(x => x.member).WithMany(t => t.cf_bp_dataset).HasForeignKey(x => x.member_id);
             modelBuilder.Entity<cf_data_submissions>().HasRequired(x => x.cf_bp_steps).WithMany().HasForeignKey(x => x.step_id);
             modelBuilder.Entity<cf_form_submissions>().HasOptional(x => x.cf_bp_step_form_mapping).WithMany().HasForeignKey(x => x.step_id);
             modelBuilder.Entity<cf_lookup_tokens>().HasRequired(x => x.cf_lookup_rules).WithMany(t => t.cf_lookup_tokens).HasForeignKey(x => x.lookup_rule_id);
@@ -224,6 +230,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_tenant_user_mapping> cf_tenant_user_mapping { get; set; }
         public virtual DbSet<cf_tenants> cf_tenants { get; set; }
         public virtual DbSet<cf_theme> cf_theme { get; set; }
+        public virtual DbSet<cf_thumbnails> cf_thumbnails { get; set; }
         public virtual DbSet<cf_timers> cf_timers { get; set; }
         public virtual DbSet<cf_user_profile> cf_user_profile { get; set; }
         public virtual DbSet<cf_user_snapshot> cf_user_snapshot { get; set; }
