@@ -19,6 +19,12 @@ namespace FormsModel.SharedContracts
 
         /// <summary>Throws FormRoutingServiceInactive when the routing engine service cannot take routing requests.</summary>
         void CheckRouting();
+
+        /// <summary>
+        /// Has the routing engine cancel the process instances on behalf of <paramref name="identity"/>, and records the
+        /// instances' stop in the audit trail with the user's comment.
+        /// </summary>
+        void CancelProcessInstance(QuaraZo.CommonUtils.ObnevioIdentity identity, int[] bpInstanceIds, string comment, string userAgent);
     }
 
     /// <summary>
@@ -49,6 +55,28 @@ namespace FormsModel.SharedContracts
         public RoutingResponseParameters ProcessNotification(RoutingCallbackNotification notification)
         {
             return routingEngine.ProcessNotification(notification);
+        }
+
+        public void CancelProcessInstance(QuaraZo.CommonUtils.ObnevioIdentity identity, int[] bpInstanceIds, string comment, string userAgent)
+        {
+            routingEngine.CancelProcessInstance(bpInstanceIds);
+            if (!Forms.Auditing.Service.FormsAuditingService.Current.AuditEventLoggerEnabled)
+            {
+                return;
+            }
+            var instances = new System.Collections.Generic.List<Forms.Auditing.Model.AuditInstanceModel>();
+            foreach (int instanceId in System.Linq.Enumerable.Distinct(bpInstanceIds))
+            {
+                var mainInstance = QuaraZo.EntityModels.cf_bp_main_instances.GetMainProcessInstanceByProcessMainInstanceId(E_Forms.Infrastructure.FormsAppContext.Current, instanceId, QuaraZo.EntityModels.MainInstancePreLoading.cf_bp_processes);
+                if (mainInstance != null)
+                {
+                    instances.Add(new Forms.Auditing.Model.AuditInstanceModel(instanceId, mainInstance.title, mainInstance.cf_bp_processes?.bp_id ?? 0, mainInstance.cf_bp_processes?.cf_business_processes?.name));
+                }
+            }
+            if (instances.Count > 0)
+            {
+                Forms.Auditing.Event.AuditEventExtension.Record(Forms.Auditing.Event.FormsAuditEventFactory.InstanceStopBulk(userAgent, identity, instances, comment));
+            }
         }
 
         public void CheckRouting()

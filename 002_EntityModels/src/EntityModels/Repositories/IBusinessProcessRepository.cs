@@ -118,6 +118,9 @@ namespace QuaraZo.EntityModels.Repositories
         IEnumerable<int> GetAllBPIdListByWorkerId(int[] workerIdList);
         IQueryable<int> GetAllBPIdsByBPInstanceIds(int[] bpInstanceIds);
 
+        /// <summary>The given worker instances grouped by the business process (bp_id) of their instance: bp_id to worker instance ids.</summary>
+        Dictionary<int, List<int>> GetAllBPInstanceIdListByWorkerId(int[] workerInstanceIds);
+
         cf_bp_main_instances FindInstanceByInstanceId(int instanceId, InstancePreloadingMode mode = InstancePreloadingMode.None);
 
         cf_submissions FindSubmissionBySubmissionId(int submissionId);

@@ -558,6 +558,14 @@ namespace Forms.Persistence.EntityFramework.Repositories
                 .Select(i => i.cf_bp_processes.bp_id).Where(id => id != null).Select(id => id.Value).Distinct();
         }
 
+        public Dictionary<int, List<int>> GetAllBPInstanceIdListByWorkerId(int[] workerInstanceIds)
+        {
+            return Context.cf_bp_worker_instances.Where(w => workerInstanceIds.Contains(w.instance_id))
+                .Select(w => new { w.instance_id, bp_id = w.cf_bp_main_instances.cf_bp_processes.bp_id })
+                .Where(w => w.bp_id != null).ToList()
+                .GroupBy(w => w.bp_id.Value).ToDictionary(g => g.Key, g => g.Select(w => w.instance_id).ToList());
+        }
+
         public cf_bp_main_instances FindInstanceByInstanceId(int instanceId, InstancePreloadingMode mode = InstancePreloadingMode.None)
         {
             IQueryable<cf_bp_main_instances> query = Context.cf_bp_main_instances;

@@ -23,6 +23,9 @@ namespace FormsModel.SharedContracts
         /// <summary>Whether the routing engine service answers and can take routing requests (its database answers, it is not throttled).</summary>
         bool IsRoutingEngineRunning();
 
+        /// <summary>Has the routing engine cancel (terminate) the process instances.</summary>
+        void CancelProcessInstance(int[] bpInstanceIdList);
+
         /// <summary>
         /// Hands the routing engine the notice that an outside workflow a step waited on has finished; waits for its answer
         /// (WaitForLater when the engine is throttled and the notice must be kept and sent again).
@@ -60,6 +63,11 @@ namespace FormsModel.SharedContracts
         public string ExportProcessInstance(ReportingExportParameters parameters)
         {
             return Call(proxy => proxy.ExportProcessInstance_Sync(parameters), DEFAULT_TIMEOUT_MINUTES);
+        }
+
+        public void CancelProcessInstance(int[] bpInstanceIdList)
+        {
+            Call(proxy => { proxy.CancelProcessInstance(bpInstanceIdList); return true; }, DEFAULT_TIMEOUT_MINUTES);
         }
 
         public bool IsRoutingEngineRunning()

@@ -25,7 +25,8 @@ namespace QuaraZo.CommonUtils
         Responder = 0x1,                    // "submitter": may see the process's instances and answer its tasks
         MONITOR_INSTANCES_ROLE = 0x3,       // "data admin"
         DataAdmin = 0x3,                    // "data admin"
-        FormsApprover = 0x3,                // "data admin": may see and act on the others' submissions and tasks
+        FormsApprover = 0x3,
+        CancelView = 0x3,                   // "data admin": may cancel the process's instances, retry, skip or interrupt their steps                // "data admin": may see and act on the others' submissions and tasks
         BUSINESS_PROCESS_ROLE_VIEWER = 0x3, // "data admin": may view every dashboard of the process
         ActivityHistoryViewer = 0x3,        // "data admin": may view the instances' activity (their tasks' forms) of an unpublished process
         FormsDataAdminExceptParticipants = 0x3, // "data admin" (a participant holds no such tier)
@@ -54,6 +55,7 @@ namespace QuaraZo.CommonUtils
         Department = TENANT, // the same: the signed-in user's tenant (department)
         Tenant = TENANT,     // the same: the signed-in user's tenant
         CurrentUser = TENANT, // the same: the signed-in user's tenant
+        PerOrg = TENANT,     // the same: the signed-in user's tenant (organisation)
         ParticipantTenant, // the built-in tenant (0), where the participants are
         DefaultBpId,       // the tenant the business process itself belongs to
         BusinessProcess = DefaultBpId, // the same: the business process's own tenant
