@@ -12,7 +12,7 @@ namespace E_Forms
             // Routes that interact with authentication, should stay above the default route
             routes.MapRoute("LogOnAuthenticated", "account/login", new { controller = "Account", action = "LogOnAuthenticated", direct = "false", id = UrlParameter.Optional }, new { authenticated = new AuthenticatedConstraint() });
 
-            routes.MapRoute("Login", "account/login", new { controller = "Account", action = "Login", direct = "false", id = UrlParameter.Optional });
+            routes.MapRoute("Login", "account/login", new { controller = "Account", action = "Login", direct = "false", ReqAuth = "false", id = UrlParameter.Optional });
             routes.MapRoute("LogOff", "account/logoff", new { controller = "Account", action = "LogOff", direct = "false", id = UrlParameter.Optional });
             routes.MapRoute("LfdsLogOff", "account/lfdslogoff", new { controller = "Account", action = "LfdsLogOff", direct = "false", id = UrlParameter.Optional });
 

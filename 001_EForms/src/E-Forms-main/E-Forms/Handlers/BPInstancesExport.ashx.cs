@@ -23,7 +23,6 @@ using Forms.Auditing.Event;
 using Forms.Auditing.Service;
 using System.IdentityModel.Services;
 using System.Configuration;
-using System.IdentityModel.Services.Configuration;
 using WebCommonCtrls;
 
 namespace E_Forms.Handlers
