@@ -20,7 +20,7 @@ namespace SharedServices.DataContracts
         public int? ParentField { get; set; }
 
         [DataMember(Name = "isTrigger", EmitDefaultValue = false)]
-        public bool? IsTrigger { get; set; }
+        public bool IsTrigger { get; set; }
 
         [DataMember(Name = "position", EmitDefaultValue = false)]
         public int? Position { get; set; }

@@ -31,7 +31,7 @@ namespace QuaraZo.SharedServices.DataContracts
 
         /// <summary>The form as the client had it (its attributes), when the server can read the client's form.</summary>
         [DataMember(Name = "form", EmitDefaultValue = false)]
-        public FormDC FormDC { get; set; }
+        public SubmissionFormDC FormDC { get; set; }
 
         [DataMember(Name = "submissions")]
         public List<SubmissionItemDC> Submissions { get; set; }
@@ -56,17 +56,12 @@ namespace QuaraZo.SharedServices.DataContracts
         public int? RepeatId { get; set; }
     }
 
-    /// <summary>A form as a posted submission names it: its attributes.</summary>
+    /// <summary>A form as a posted submission names it: its attributes (the designer's FormDC is the Web API's).</summary>
     [DataContract(Name = "form", Namespace = "")]
-    public class FormDC
+    public class SubmissionFormDC
     {
         [DataMember(Name = "attributes", EmitDefaultValue = false)]
         public AttributeDCList Attributes { get; set; }
-    }
-
-    [CollectionDataContract(Name = "forms", Namespace = "", ItemName = "form")]
-    public class FormDCList : BaseModelList<FormDC>
-    {
     }
 
     /// <summary>An attribute (variable of the process dataset) of a form: where its value goes in the dataset.</summary>
