@@ -133,7 +133,7 @@ namespace QuaraZo.Routing
         {
             using (var context = new LFFormsEntities())
             {
-                return context.ConvertToObjectContext().ExecuteStoreQuery<T>(query).AsQueryable();
+                return context.ConvertToObjectContext().ExecuteStoreQuery<T>(query).ToList().AsQueryable();
             }
         }
 
