@@ -173,4 +173,16 @@ namespace QuaraZo.CommonUtils
             return _Features.Value;
         }
     }
+
+    /// <summary>
+    /// The licence checks of the Web API's query services.
+    /// </summary>
+    public static class ApiQueryServicesLicense
+    {
+        /// <summary>Whether the application's licence holds the feature (without a valid licence: none).</summary>
+        public static bool HasFeature(this QuaraZo.SharedServices.QueryServices.ApiQueryServices services, LicenseFeatures.FeatureList feature)
+        {
+            return StaticLicenseFeatures.GetLicenseFeatures().HasFeature(feature);
+        }
+    }
 }

@@ -150,6 +150,8 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<member>().HasOptional(x => x.entity_associated).WithMany().HasForeignKey(x => x.entity_associated_id);
             modelBuilder.Entity<member>().HasRequired(x => x.parent_entity).WithMany(t => t.members).HasForeignKey(x => x.parent_entity_id);
             modelBuilder.Entity<report_email_scheduling>().HasRequired(x => x.report_subview).WithMany().HasForeignKey(x => x.subview_id);
+            // the view's subviews are the report's (report_subview.view_id names the view profile, not a row of the view)
+            modelBuilder.Entity<cf_v_reports_with_fav>().Ignore(x => x.subviews);
             modelBuilder.Entity<team>().HasRequired(x => x.cf_tenants).WithMany().HasForeignKey(x => x.tenant_id);
             modelBuilder.Entity<team>().HasOptional(x => x.cf_updated_by_usersnapshot).WithMany().HasForeignKey(x => x.updated_by_snapshotid);
             modelBuilder.Entity<team_member>().HasRequired(x => x.cf_users).WithMany(t => t.team_member).HasForeignKey(x => x.user_id);
@@ -248,6 +250,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_volumes> cf_volumes { get; set; }
         public virtual DbSet<dashboard> dashboard { get; set; }
         public virtual DbSet<dashboard_favorite> dashboard_favorite { get; set; }
+        public virtual DbSet<cf_user_profile_by_bp> cf_user_profile_by_bp { get; set; }
         public virtual DbSet<dashboard_security> dashboard_security { get; set; }
         public virtual DbSet<dataset_typed_formula> dataset_typed_formula { get; set; }
         public virtual DbSet<draft_lockout_data> draft_lockout_data { get; set; }

@@ -105,6 +105,7 @@ namespace QuaraZo.EntityModels
         DbSet<cf_volumes> cf_volumes { get; set; }
         DbSet<dashboard> dashboard { get; set; }
         DbSet<dashboard_favorite> dashboard_favorite { get; set; }
+        DbSet<cf_user_profile_by_bp> cf_user_profile_by_bp { get; set; }
         DbSet<dashboard_security> dashboard_security { get; set; }
         DbSet<dataset_typed_formula> dataset_typed_formula { get; set; }
         DbSet<draft_lockout_data> draft_lockout_data { get; set; }

@@ -28,14 +28,23 @@ namespace QuaraZo.EntityModels.QueryObjects
             Expression<Func<cf_v_reports_with_fav, TThenSort>> thenExpression, SortDirection thenDirection,
             int maximumRows, int startRowIndex, IEntityContext entityContext)
         {
-            var viewIds = Filtered(where, entityContext).Select(v => v.view_id);
-            var reports = entityContext.GetPersistenceContext().cf_v_reports_with_fav.AsNoTracking()
-                .Include(r => r.business_processes).Include(r => r.created_by).Include(r => r.subviews)
-                .Where(r => viewIds.Contains(r.view_id)).ToList();
-            foreach (var report in reports)
+            // the rows of the view cf_v_reports_with_fav, made from the view profiles themselves: the report's processes,
+            // creator and subviews, its type the type of its first subview, scheduled when one of its subviews has a schedule
+            var db = entityContext.GetPersistenceContext();
+            var views = Filtered(where, entityContext).Include(v => v.cf_business_processes).Include(v => v.cf_user_snapshot).Include(v => v.report_subview).ToList();
+            var viewIds = views.Select(v => v.view_id).ToList();
+            var scheduled = new HashSet<int>(db.report_email_scheduling.Where(s => viewIds.Contains(s.report_subview.view_id)).Select(s => s.report_subview.view_id));
+            var reports = views.Select(v => new cf_v_reports_with_fav
             {
-                report.is_favorite = favoriteViewIds != null && favoriteViewIds.Contains(report.view_id);
-            }
+                view_id = v.view_id,
+                view_name = v.view_name,
+                business_processes = v.cf_business_processes,
+                created_by = v.cf_user_snapshot,
+                subviews = v.report_subview,
+                type = (ReportType)(v.report_subview.OrderBy(r => r.subview_id).Select(r => r.type).FirstOrDefault()),
+                hasSchedule = scheduled.Contains(v.view_id) ? "true" : "false",
+                is_favorite = favoriteViewIds != null && favoriteViewIds.Contains(v.view_id)
+            }).ToList();
             return PageInMemory(reports, sortExpression, sortDirection, thenExpression, thenDirection, maximumRows, startRowIndex);
         }
     }

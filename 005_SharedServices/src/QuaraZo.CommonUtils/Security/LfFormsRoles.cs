@@ -23,10 +23,12 @@ namespace QuaraZo.CommonUtils
         Submitter = 0x1,                    // "submitter"
         FormsInitiator = 0x1,               // "submitter": may start the process (fill its trigger form)
         Responder = 0x1,                    // "submitter": may see the process's instances and answer its tasks
+        Instantiators = 0x1,                // "submitter": may start the process's instances (and change their variables' values)
         MONITOR_INSTANCES_ROLE = 0x3,       // "data admin"
         DataAdmin = 0x3,                    // "data admin"
         FormsApprover = 0x3,                // "data admin": may see and act on the others' submissions and tasks
         BUSINESS_PROCESS_ROLE_VIEWER = 0x3, // "data admin": may view every dashboard of the process
+        BusinessProcessViewer = 0x3,        // "data admin": may view the reports of the process
         ActivityHistoryViewer = 0x3,        // "data admin": may view the instances' activity (their tasks' forms) of an unpublished process
         FormsDataAdminExceptParticipants = 0x3, // "data admin" (a participant holds no such tier)
         FormsProcessAdmin = 0x7,            // "admin"
@@ -54,6 +56,7 @@ namespace QuaraZo.CommonUtils
         Department = TENANT, // the same: the signed-in user's tenant (department)
         Tenant = TENANT,     // the same: the signed-in user's tenant
         CurrentUser = TENANT, // the same: the signed-in user's tenant
+        CurrentTenant = TENANT, // the same: the signed-in user's tenant
         ParticipantTenant, // the built-in tenant (0), where the participants are
         DefaultBpId,       // the tenant the business process itself belongs to
         BusinessProcess = DefaultBpId, // the same: the business process's own tenant

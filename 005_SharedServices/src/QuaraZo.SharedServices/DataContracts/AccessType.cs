@@ -10,6 +10,8 @@ namespace QuaraZo.SharedServices.DataContracts
         /// <summary>Keeping one's own marks on a dashboard (its favorite) besides viewing it.</summary>
         Modify = 3,
         /// <summary>Choosing who may view the dashboard, besides all the above.</summary>
-        SetSecurity = 4
+        SetSecurity = 4,
+        /// <summary>Administering a report: a user who may monitor every process the report covers.</summary>
+        Admin = 5
     }
 }

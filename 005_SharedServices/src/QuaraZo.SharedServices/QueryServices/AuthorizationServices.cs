@@ -65,8 +65,8 @@ namespace QuaraZo.SharedServices.QueryServices
         }
 
         /// <summary>
-        /// The user's right on the saved report <paramref name="viewId"/>: viewing for a user who may monitor the instances
-        /// of every process the report covers and for the users and groups in the report's security list, none else (nor
+        /// The user's right on the saved report <paramref name="viewId"/>: administering it for a user who may monitor the
+        /// instances of every process the report covers, viewing it for the users and groups in the report's security list, none else (nor
         /// for a report that is gone).
         /// </summary>
         public AuthorizationDC GetReportAuthorization(int viewId)
@@ -81,7 +81,7 @@ namespace QuaraZo.SharedServices.QueryServices
             var bpIds = view.cf_business_processes.Where(b => b.is_deleted != 1).Select(b => b.bp_id).ToList();
             if (bpIds.Any() && bpIds.All(bpid => LfFormsRoles.Current.IsUserInRole(_WebApiContext.AppContext, FormsBusinessProcessRole.MONITOR_INSTANCES_ROLE, bpid)))
             {
-                authorization.AccessType = AccessType.ViewAccess;
+                authorization.AccessType = AccessType.Admin;
                 return authorization;
             }
             var groupIds = GetGroupIds();

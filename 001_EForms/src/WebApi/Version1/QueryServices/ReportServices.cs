@@ -11,6 +11,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using Newtonsoft.Json;
 using E_Forms.Infrastructure;
+using FormsSessionManager = E_Forms.Infrastructure.Security.FormsSessionManager;
 
 namespace E_Forms.WebApi.Version1.QueryServices
 {

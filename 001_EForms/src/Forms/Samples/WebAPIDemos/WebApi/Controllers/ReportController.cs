@@ -6,8 +6,6 @@ using System.Web;
 using System.Web.Http;
 using E_Forms.WebApi.Version1;
 using QuaraZo.CommonUtils;
-using QuaraZo.EntityModels.Exceptions;
-using QuaraZo.DataContracts;
 using QuaraZo.EntityModels;
 
 namespace E_Forms.WebApi.Version1.Controllers
