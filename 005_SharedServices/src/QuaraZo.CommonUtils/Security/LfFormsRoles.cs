@@ -26,7 +26,8 @@ namespace QuaraZo.CommonUtils
         Instantiators = 0x1,                // "submitter": may start the process's instances (and change their variables' values)
         MONITOR_INSTANCES_ROLE = 0x3,       // "data admin"
         DataAdmin = 0x3,                    // "data admin"
-        FormsApprover = 0x3,                // "data admin": may see and act on the others' submissions and tasks
+        FormsApprover = 0x3,
+        CancelView = 0x3,                   // "data admin": may cancel the process's instances, retry, skip or interrupt their steps                // "data admin": may see and act on the others' submissions and tasks
         BUSINESS_PROCESS_ROLE_VIEWER = 0x3, // "data admin": may view every dashboard of the process
         BusinessProcessViewer = 0x3,        // "data admin": may view the reports of the process
         ActivityHistoryViewer = 0x3,        // "data admin": may view the instances' activity (their tasks' forms) of an unpublished process
@@ -57,6 +58,7 @@ namespace QuaraZo.CommonUtils
         Tenant = TENANT,     // the same: the signed-in user's tenant
         CurrentUser = TENANT, // the same: the signed-in user's tenant
         CurrentTenant = TENANT, // the same: the signed-in user's tenant
+        PerOrg = TENANT,     // the same: the signed-in user's tenant (organisation)
         ParticipantTenant, // the built-in tenant (0), where the participants are
         DefaultBpId,       // the tenant the business process itself belongs to
         BusinessProcess = DefaultBpId, // the same: the business process's own tenant
@@ -461,7 +463,8 @@ namespace QuaraZo.CommonUtils
         FormsAdmins = 0x70,                // "system administrator"
         Administrator = 0x70,              // "system administrator"
         Administrators = 0x70,             // the system administrators
-        MONITOR_INSTANCES_ROLE = 0x70      // monitor every instance: a system administrator's
+        MONITOR_INSTANCES_ROLE = 0x70,     // monitor every instance: a system administrator's
+        LandingFilterManagement = 0x70     // manage the landing pages: a system administrator's
     }
 
     /// <summary>The rights a user holds: the system tiers and the tiers on each business process.</summary>
