@@ -61,6 +61,7 @@ namespace WebHost
                 {
                     if (header[0].Equals("Content-Length", StringComparison.OrdinalIgnoreCase)) continue;
                     if (header[0].Equals("Content-Type", StringComparison.OrdinalIgnoreCase)) context.Response.ContentType = header[1];
+                    else if (header[0].Equals("Set-Cookie", StringComparison.OrdinalIgnoreCase)) context.Response.AppendHeader(header[0], header[1]); // each cookie its own header
                     else context.Response.AddHeader(header[0], header[1]);
                 }
                 context.Response.ContentLength64 = reply.Body.Length;
