@@ -528,7 +528,7 @@ namespace E_Forms.WebApi.Version1.QueryServices
             List<FieldFormulaMapping> mappings = new List<FieldFormulaMapping>();
             if (formFormulaList != null)
             {
-                foreach (DataContract.Formula formula in formFormulaList)
+                foreach (QuaraZo.Api.DataContract.Formula formula in formFormulaList)
                 {
                     cf_fields field = form.FindField(formula.PopulatedField, false);
                     if (field != null && formula.Expression != null && formula.Expression != "")
@@ -710,12 +710,12 @@ namespace E_Forms.WebApi.Version1.QueryServices
             return sanitizedJson;
         }
 
-        private DataContract.Form DeserializeJsonDataWithRTFSanitize(string formDCJson)
+        private QuaraZo.Api.DataContract.Form DeserializeJsonDataWithRTFSanitize(string formDCJson)
         {
             if (!String.IsNullOrWhiteSpace(formDCJson))
             {
                 DataContractJsonSerialization serializationService = new DataContractJsonSerialization();
-                var deserializedForm = (serializationService.DeserializeObject(typeof(QuaraZo.Api.DataContract.Form), formDCJson) as DataContract.Form);
+                var deserializedForm = (serializationService.DeserializeObject(typeof(QuaraZo.Api.DataContract.Form), formDCJson) as QuaraZo.Api.DataContract.Form);
                 
                 if (deserializedForm == null)
                 {
@@ -859,7 +859,7 @@ namespace E_Forms.WebApi.Version1.QueryServices
             return dc;
         }
 
-        public ResourceUpdatedResponseDC SaveRuleList(IWebApiContext webContext, cf_business_processes bp, cf_forms form, DataContract.RuleList rulesList)
+        public ResourceUpdatedResponseDC SaveRuleList(IWebApiContext webContext, cf_business_processes bp, cf_forms form, QuaraZo.Api.DataContract.RuleList rulesList)
         {
             SaveRuleListAction(webContext, form, rulesList, true);
             cf_users user = GetUserFromContext(webContext);
@@ -867,10 +867,10 @@ namespace E_Forms.WebApi.Version1.QueryServices
             return GenerateResourceUpdatedResponse(bp, webContext);
         }
 
-        private void SaveRuleListAction(IWebApiContext webContext, cf_forms form, DataContract.RuleList rulesList, bool validate)
+        private void SaveRuleListAction(IWebApiContext webContext, cf_forms form, QuaraZo.Api.DataContract.RuleList rulesList, bool validate)
         {
             int tempSaveCount = 0;
-            foreach (DataContract.Rule rule in rulesList)
+            foreach (QuaraZo.Api.DataContract.Rule rule in rulesList)
             {
                 rule.Number = tempSaveCount++;
             }
@@ -882,14 +882,14 @@ namespace E_Forms.WebApi.Version1.QueryServices
             {
                 webContext.FormRepository.DeleteRuleFromForm(form, rule);
             }
-            foreach (DataContract.Rule rule in rulesList)
+            foreach (QuaraZo.Api.DataContract.Rule rule in rulesList)
             {
                 rule.FormId = form.form_id;
                 rule.CreateDataInDb(form);
             }
         }
 
-        private void ValidateFieldRuleFields(IWebApiContext webContext, cf_forms form, DataContract.RuleList rulesList)
+        private void ValidateFieldRuleFields(IWebApiContext webContext, cf_forms form, QuaraZo.Api.DataContract.RuleList rulesList)
         {
             var flagedRules = rulesList.Where(x => x.CriteriaBool != "always");
             List<Tuple<int, int>> conditionalFields = flagedRules.SelectMany(x => x.RuleCriteria.Select(r => new Tuple<int, int>(r.ConditionalFieldId, x.Number + 1))).ToList();
@@ -923,7 +923,7 @@ namespace E_Forms.WebApi.Version1.QueryServices
             return dc;
         }
 
-        public (SharedServices.DataContracts.LookupRuleDCList, List<int>) SaveLookupRuleList(IWebApiContext webContext, cf_business_processes bp, cf_forms form, DataContract.LookupRuleList lookupRuleList)
+        public (SharedServices.DataContracts.LookupRuleDCList, List<int>) SaveLookupRuleList(IWebApiContext webContext, cf_business_processes bp, cf_forms form, QuaraZo.Api.DataContract.LookupRuleList lookupRuleList)
         {
             ValidateLookupRuleFields(form, lookupRuleList);
             List<int> bpContentIds = SaveLookupDataSourceAction(webContext, bp, lookupRuleList);
@@ -934,7 +934,7 @@ namespace E_Forms.WebApi.Version1.QueryServices
             return (_LookupRuleServices.Get(resultRules), bpContentIds);
         }
 
-        private void ValidateLookupRuleFields(cf_forms form, DataContract.LookupRuleList lookupRuleList)
+        private void ValidateLookupRuleFields(cf_forms form, QuaraZo.Api.DataContract.LookupRuleList lookupRuleList)
         {
             List<Tuple<int, int>> savedPopulatedParents = lookupRuleList.SelectMany(l => l.PopulatedParentFieldList.Where(r => r.ParentField != null).Select(r => new Tuple<int, int>((int)r.ParentField, l.Position + 1))).ToList();
             List<Tuple<int, int>> savedPopulatedFields = lookupRuleList.SelectMany(l => l.PopulatedParentFieldList.Where(r => r.FieldPopulated != null).Select(r => new Tuple<int, int>((int)r.FieldPopulated, l.Position + 1))).ToList();
@@ -971,14 +971,14 @@ namespace E_Forms.WebApi.Version1.QueryServices
             return ret;
         }
 
-        private void SaveLookupRuleListAction(IEntityContext appContext, cf_forms form, DataContract.LookupRuleList lookupRuleList)
+        private void SaveLookupRuleListAction(IEntityContext appContext, cf_forms form, QuaraZo.Api.DataContract.LookupRuleList lookupRuleList)
         {
             string currentUser = HttpContext.Current?.User?.Identity?.Name ?? string.Empty;
             IFormsEntities db = appContext.GetPersistenceContext();
             List<cf_lookup_rules> oldLookupRules = cf_lookup_rules.GetLookUpRulesByFormId(appContext, form.form_id);
             HashSet<int> newLookupRules = new HashSet<int>();
 
-            foreach (DataContract.LookupRule lookupRule in lookupRuleList)
+            foreach (QuaraZo.Api.DataContract.LookupRule lookupRule in lookupRuleList)
             {
                 cf_lookup_rules updateLookupRule = oldLookupRules.FirstOrDefault(lr => lr.lookup_rule_id == lookupRule.LookupRuleID);
                 if (updateLookupRule == null)
@@ -1087,14 +1087,14 @@ namespace E_Forms.WebApi.Version1.QueryServices
 
         private void SaveModernFormRuleList(IWebApiContext webContext, cf_forms form, FormDC formDC)
         {
-            DataContract.RuleList ruleList = DataContractConverter.ConvertFieldRuleDCList(formDC.FieldRuleDCList);
+            QuaraZo.Api.DataContract.RuleList ruleList = DataContractConverter.ConvertFieldRuleDCList(formDC.FieldRuleDCList);
             SaveRuleListAction(webContext, form, ruleList, false);
             webContext.AppContext.Commit();
         }
 
         private List<int> SaveModernLookupRuleList(IWebApiContext webContext, cf_business_processes bp, cf_forms form, FormDC formDC)
         {
-            DataContract.LookupRuleList lookupRuleList = DataContractConverter.ConvertLookupRuleDCList(formDC.LookUpRulesList);
+            QuaraZo.Api.DataContract.LookupRuleList lookupRuleList = DataContractConverter.ConvertLookupRuleDCList(formDC.LookUpRulesList);
             List<int> bpContentIds = SaveLookupDataSourceAction(webContext, bp, lookupRuleList);
             SaveLookupRuleListAction(webContext.AppContext, form, lookupRuleList);
             return bpContentIds;
