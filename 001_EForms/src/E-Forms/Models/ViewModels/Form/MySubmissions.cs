@@ -53,7 +53,7 @@ namespace E_Forms.Models.ViewModels.Form
                 + "where s.created_by = {0}) as a "
                 + "join "
                 + "cf_bp_step_form_mapping as cbsfm "
-                + "on cbsfm.process_id = a.process_id and cbsfm.step_id = a.step_id "
+                + "on cbsfm.step_id = a.step_id "
                 + "join cf_forms as cf "
                 + "on cf.form_id = cbsfm.form_id "
                 + "join cf_bp_steps as cs "
