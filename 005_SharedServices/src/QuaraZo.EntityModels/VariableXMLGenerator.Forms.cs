@@ -41,13 +41,13 @@ namespace QuaraZo.EntityModels
         {
             var variables = _AppContext.GetPersistenceContext().cf_fields
                 .Where(f => f.form_id == formId && f.attribute_id != null)
-                .Select(f => new { f.cf_bp_dataset.attribute_id, f.cf_bp_dataset.attribute_name })
+                .Select(f => new { f.cf_bp_dataset.attribute_id, f.cf_bp_dataset.attribute_name, f.cf_bp_dataset.member_id })
                 .Distinct().ToList();
             var root = new XElement("dataset");
             foreach (var variable in variables.OrderBy(v => v.attribute_id))
             {
                 root.Add(new XElement(XmlConvert.EncodeLocalName(string.IsNullOrEmpty(variable.attribute_name) ? "a" + variable.attribute_id : variable.attribute_name),
-                    new XAttribute("a_id", variable.attribute_id), new XAttribute("repeat_id", 0), ""));
+                    new XAttribute("a_id", variable.attribute_id), new XAttribute("m_id", variable.member_id), new XAttribute("repeat_id", 0), ""));
             }
             return new XDocument(root);
         }
@@ -89,14 +89,14 @@ namespace QuaraZo.EntityModels
             {
                 int submissionId = submission.submission_id;
                 var rows = _AppContext.GetPersistenceContext().cf_bp_data.Where(d => d.submission_id == submissionId)
-                    .Select(d => new { d.attribute_id, d.repeat_id, d.value, d.cf_bp_dataset.attribute_name }).ToList();
+                    .Select(d => new { d.attribute_id, d.repeat_id, d.value, d.cf_bp_dataset.attribute_name, d.cf_bp_dataset.member_id }).ToList();
                 foreach (var row in rows)
                 {
                     XElement element = data.Root.Elements().FirstOrDefault(e => (string)e.Attribute("a_id") == row.attribute_id.ToString() && (string)e.Attribute("repeat_id") == row.repeat_id.ToString());
                     if (element == null)
                     {
                         element = new XElement(XmlConvert.EncodeLocalName(string.IsNullOrEmpty(row.attribute_name) ? "a" + row.attribute_id : row.attribute_name),
-                            new XAttribute("a_id", row.attribute_id), new XAttribute("repeat_id", row.repeat_id));
+                            new XAttribute("a_id", row.attribute_id), new XAttribute("m_id", row.member_id), new XAttribute("repeat_id", row.repeat_id));
                         data.Root.Add(element);
                     }
                     element.RemoveNodes();

@@ -7,7 +7,7 @@ namespace QuaraZo.EntityModels
 {
     /// <summary>
     /// Writes the data of a process instance as the XML the forms and the routing engine read: a "dataset" root with one
-    /// element per value (named after its variable, with the attribute id "a_id" and the row "repeat_id"); a checkbox value
+    /// element per value (named after its variable, with the attribute id "a_id", the member id "m_id" the forms find it by, and the row "repeat_id"); a checkbox value
     /// ("&lt;checked&gt;a,b&lt;unchecked&gt;c&lt;other&gt;text") becomes one child per choice ("checked"/"unchecked", "_other"
     /// and "_other_data"), a file value one "file" child per attachment with its "attachment_id".
     /// </summary>
@@ -32,14 +32,14 @@ namespace QuaraZo.EntityModels
         {
             var rows = _AppContext.GetPersistenceContext().cf_bp_data
                 .Where(d => d.cf_submissions.bp_instance_id == bpInstanceId)
-                .Select(d => new { d.submission_id, d.attribute_id, d.repeat_id, d.value, d.cf_bp_dataset.attribute_name, Files = d.cf_bp_attachment_data.Select(a => new { a.attachment_id, a.file_name }) })
+                .Select(d => new { d.submission_id, d.attribute_id, d.repeat_id, d.value, d.cf_bp_dataset.attribute_name, d.cf_bp_dataset.member_id, Files = d.cf_bp_attachment_data.Select(a => new { a.attachment_id, a.file_name }) })
                 .ToList();
             var root = new XElement("dataset");
             foreach (var latest in rows.GroupBy(r => new { r.attribute_id, r.repeat_id }).Select(g => g.OrderByDescending(r => r.submission_id).First())
                 .OrderBy(r => r.attribute_id).ThenBy(r => r.repeat_id))
             {
                 var element = new XElement(XmlConvert.EncodeLocalName(string.IsNullOrEmpty(latest.attribute_name) ? "a" + latest.attribute_id : latest.attribute_name),
-                    new XAttribute("a_id", latest.attribute_id), new XAttribute("repeat_id", latest.repeat_id));
+                    new XAttribute("a_id", latest.attribute_id), new XAttribute("m_id", latest.member_id), new XAttribute("repeat_id", latest.repeat_id));
                 if (latest.Files.Any())
                 {
                     element.Add(latest.Files.Select(f => new XElement("file", new XAttribute("attachment_id", f.attachment_id), f.file_name)));

@@ -9,7 +9,8 @@ namespace QuaraZo.Routing
 {
     /// <summary>
     /// Builds the data document of a business process instance from its submissions' cf_bp_data rows: the root
-    /// "dataset", one element per variable named after it and carrying its attribute id (a_id) and type, one element per
+    /// "dataset", one element per variable named after it and carrying its attribute id (a_id), its member id (m_id, which
+    /// the forms find a field's value by) and type, one element per
     /// row (repeat_id) for a variable that repeats; a file variable lists its attachments (attachment_id), a checkbox its
     /// choices, each "checked" or "unchecked"; "_initiator_sid" holds the instance's initiator.
     /// </summary>
@@ -76,7 +77,7 @@ namespace QuaraZo.Routing
         // any other variable its value.
         private static XElement VariableElement(cf_bp_dataset dataset, cf_bp_data row)
         {
-            XElement element = new XElement(XmlConvert.EncodeLocalName(dataset.attribute_name), new XAttribute("a_id", dataset.attribute_id), new XAttribute("type", dataset.attribute_type ?? ""));
+            XElement element = new XElement(XmlConvert.EncodeLocalName(dataset.attribute_name), new XAttribute("a_id", dataset.attribute_id), new XAttribute("m_id", dataset.member_id), new XAttribute("type", dataset.attribute_type ?? ""));
             string value = row.value ?? "";
             if (dataset.attribute_type == "file")
             {
