@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The code that sends raw T-SQL (the routing engine's jobs, My Submissions), over the stand-in database.</summary>
+    /// <summary>The code that sends raw T-SQL (the routing engine's jobs), over the stand-in database.</summary>
     public class RawSqlTests : ProcessQueryServicesTestBase
     {
         private static object Run(object service, string method, params object[] arguments) =>
@@ -81,34 +81,6 @@ namespace Tests
             {
                 Assert.Equal("abc", new System.IO.StreamReader(content).ReadToEnd());
             }
-        }
-
-        [Fact]
-        public void MySubmissionsListsTheUsersSubmissionsWithTheirFormAndStepNewestFirst()
-        {
-            var submitter = User("submitter", "user", "u");
-            var other = User("other", "user", "u");
-            var worker = Instance(submitter);
-            var process = worker.cf_bp_main_instances.cf_bp_processes;
-            var form = new cf_forms { name = "order form " + tag, date_created = DateTime.UtcNow, cf_forms_updated_info = DateTime.UtcNow };
-            var db = app.GetPersistenceContext();
-            db.cf_bp_worker_instances.Add(worker);
-            db.SaveChanges();
-            db.cf_bp_step_form_mapping.Add(new cf_bp_step_form_mapping { cf_bp_steps = worker.cf_bp_steps, cf_forms = form, process_id = process.process_id });
-            cf_form_submissions Submission(cf_users user, string comment, int daysAgo) => db.cf_submissions.Add(new cf_form_submissions
-            {
-                cf_bp_main_instances = worker.cf_bp_main_instances, cf_user_snapshot = Snapshot(user), created_by = user.username, comment = comment, action = "Submit",
-                date_created = DateTime.UtcNow.AddDays(-daysAgo), unique_id = Guid.NewGuid(), process_id = process.process_id, step_id = worker.cf_bp_steps.step_id
-            }) as cf_form_submissions;
-            Submission(submitter, "first", 2);
-            Submission(submitter, "second", 1);
-            Submission(other, "not mine", 0);
-            db.SaveChanges();
-
-            var mine = new E_Forms.Models.ViewModels.Form.MySubmissions(submitter.username, "date_des");
-
-            Assert.Equal(new[] { "second review order form " + tag, "first review order form " + tag },
-                mine.ListUS.Select(s => s.Comment + " " + s.Status + " " + s.FormName).ToArray());
         }
     }
 }

@@ -2,7 +2,8 @@
 // exists for a database that loads on both x86 and Arm here, so EF's command trees are evaluated over
 // in-memory tables. This file evaluates the raw T-SQL text that the code sends (ExecuteStoreQuery,
 // ExecuteStoreCommand) over the same tables, parsed with T-SQL's own parser (ScriptDom): the forms those
-// statements use: SELECT with a select list of columns (aliased by name or string), *, and literals; FROM
+// statements use: SELECT with a select list of columns (aliased by name or string), *, literals, CAST/CONVERT/
+// TRY_CONVERT, and aggregates over all the rows (no GROUP BY); FROM
 // tables, inner and left joins and subqueries; WHERE with comparisons, AND, OR, NOT, IS NULL, IN lists and
 // @name parameters; TOP, DISTINCT, ORDER BY, UNION [ALL]; and UPDATE ... SET ... WHERE. Columns are returned
 // by name, as EF's materializer reads them.
@@ -19,6 +20,9 @@ namespace SqlServerStandIn
         private readonly InMemoryDatabase _db;
         private readonly IDictionary<string, object> _parameters;
         private readonly UndoLog _undo;
+
+        /// <summary>The rows an aggregate of the select list being evaluated runs over.</summary>
+        private List<Frame[]> _group;
 
         public SqlText(InMemoryDatabase db, IDictionary<string, object> parameters, UndoLog undo)
         {
@@ -194,6 +198,14 @@ namespace SqlServerStandIn
                 }
             }
 
+            // A select list of aggregates (COUNT, SUM, MIN, MAX, AVG) without GROUP BY: one row over all the rows.
+            if (query.SelectElements.OfType<SelectScalarExpression>().Any(e => IsAggregate(e.Expression)))
+            {
+                _group = sources;
+                var values = columns.Select(c => c(sources.FirstOrDefault() ?? new Frame[0])).ToArray();
+                _group = null;
+                return new Relation { Names = names.ToArray(), Rows = new List<object[]> { values }, Types = TypesOf(names.ToArray(), new List<object[]> { values }) };
+            }
             var output = sources.Select(s => new[] { new Frame { Names = names.ToArray(), Values = columns.Select(c => c(s)).ToArray() } }).ToList();
             var pairs = sources.Zip(output, (s, o) => new { s, o }).ToList();
             if (query.UniqueRowFilter == UniqueRowFilter.Distinct)
@@ -311,10 +323,67 @@ namespace SqlServerStandIn
                 case UnaryExpression unary when unary.UnaryExpressionType == UnaryExpressionType.Negative:
                     var operand = Eval(unary.Expression, frames);
                     return operand == null ? null : (object)(-Convert.ToDecimal(operand));
+                case FunctionCall aggregate when IsAggregate(aggregate):
+                    if (_group == null) throw new StandInException($"An aggregate ({aggregate.FunctionName.Value}) is evaluated only in a select list.");
+                    var group = _group;
+                    _group = null;
+                    var counted = aggregate.Parameters.Count == 1 && aggregate.Parameters[0] is ColumnReferenceExpression star && star.ColumnType == ColumnType.Wildcard
+                        ? group.Select(_ => (object)1).ToList()
+                        : group.Select(f => Eval(aggregate.Parameters[0], f)).Where(v => v != null).ToList();
+                    _group = group;
+                    if (aggregate.UniqueRowFilter == UniqueRowFilter.Distinct) counted = counted.Distinct(Values.Comparer).ToList();
+                    switch (aggregate.FunctionName.Value.ToUpperInvariant())
+                    {
+                        case "COUNT": return counted.Count;
+                        case "MIN": return counted.OrderBy(v => v, Comparer<object>.Create(Values.Compare)).FirstOrDefault();
+                        case "MAX": return counted.OrderByDescending(v => v, Comparer<object>.Create(Values.Compare)).FirstOrDefault();
+                        default:
+                            if (counted.Count == 0) return null;
+                            var sum = counted.Sum(v => Convert.ToDecimal(v));
+                            var total = aggregate.FunctionName.Value.ToUpperInvariant() == "AVG" ? sum / counted.Count : sum;
+                            return Values.Convert(total, counted[0].GetType());
+                    }
+                case TryConvertCall tryConvert:
+                    try
+                    {
+                        return Values.Convert(Eval(tryConvert.Parameter, frames), ClrTypeOf(tryConvert.DataType));
+                    }
+                    catch (Exception e) when (e is FormatException || e is OverflowException || e is InvalidCastException)
+                    {
+                        return null;
+                    }
+                case ConvertCall convert: return Values.Convert(Eval(convert.Parameter, frames), ClrTypeOf(convert.DataType));
+                case CastCall cast: return Values.Convert(Eval(cast.Parameter, frames), ClrTypeOf(cast.DataType));
                 case ScalarSubquery subquery:
                     var result = Query(subquery.QueryExpression);
                     return result.Rows.Count == 0 ? null : result.Rows[0][0];
                 default: throw Unsupported(expression);
+            }
+        }
+
+        private static readonly string[] Aggregates = { "COUNT", "SUM", "MIN", "MAX", "AVG" };
+
+        private static bool IsAggregate(ScalarExpression expression) =>
+            expression is FunctionCall call ? Aggregates.Contains(call.FunctionName.Value.ToUpperInvariant())
+            : expression is ParenthesisExpression parenthesis && IsAggregate(parenthesis.Expression);
+
+        /// <summary>The CLR type of a T-SQL data type (CAST, CONVERT, TRY_CONVERT).</summary>
+        private static Type ClrTypeOf(DataTypeReference type)
+        {
+            switch ((type as SqlDataTypeReference)?.SqlDataTypeOption)
+            {
+                case SqlDataTypeOption.BigInt: return typeof(long);
+                case SqlDataTypeOption.Int: return typeof(int);
+                case SqlDataTypeOption.SmallInt: return typeof(short);
+                case SqlDataTypeOption.TinyInt: return typeof(byte);
+                case SqlDataTypeOption.Bit: return typeof(bool);
+                case SqlDataTypeOption.Decimal: case SqlDataTypeOption.Numeric: case SqlDataTypeOption.Money: return typeof(decimal);
+                case SqlDataTypeOption.Float: return typeof(double);
+                case SqlDataTypeOption.Real: return typeof(float);
+                case SqlDataTypeOption.Char: case SqlDataTypeOption.VarChar: case SqlDataTypeOption.NChar: case SqlDataTypeOption.NVarChar: return typeof(string);
+                case SqlDataTypeOption.Date: case SqlDataTypeOption.DateTime: case SqlDataTypeOption.DateTime2: case SqlDataTypeOption.SmallDateTime: return typeof(DateTime);
+                case SqlDataTypeOption.UniqueIdentifier: return typeof(Guid);
+                default: throw new NotSupportedException($"SQL Server stand-in: conversion to {type.Name.BaseIdentifier.Value} is not evaluated in raw SQL.");
             }
         }
 

@@ -13,6 +13,5 @@ namespace QuaraZo.EntityModels
         public virtual cf_bp_steps cf_bp_steps { get; set; }
         public virtual cf_forms cf_forms { get; set; }
         public int? form_id { get; set; }
-        public int? process_id { get; set; }
     }
 }
