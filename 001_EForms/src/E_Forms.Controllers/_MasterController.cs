@@ -24,6 +24,12 @@ namespace E_Forms.Controllers
             get { return StaticLicenseFeatures.GetLicenseFeatures(); }
         }
 
+        /// <summary>The signed-in user's time zone (the one of his settings).</summary>
+        protected TimeZoneInfo GetTimeZone()
+        {
+            return new E_Forms.Infrastructure.Security.LfFormsUser(E_Forms.Infrastructure.FormsAppContext.Current).GetTimeZone();
+        }
+
         /// <summary>Whether the installation holds a valid licence.</summary>
         public static bool ValidLic
         {

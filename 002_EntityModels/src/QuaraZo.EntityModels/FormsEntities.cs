@@ -240,6 +240,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_usergroups_in_role> cf_usergroups_in_role { get; set; }
         public virtual DbSet<cf_users> cf_users { get; set; }
         public virtual DbSet<cf_users_in_role> cf_users_in_role { get; set; }
+        public virtual DbSet<cf_users_sign_up> cf_users_sign_up { get; set; }
         public virtual DbSet<cf_v_milestone_totals> cf_v_milestone_totals { get; set; }
         public virtual DbSet<cf_v_operational_approver_totals> cf_v_operational_approver_totals { get; set; }
         public virtual DbSet<cf_v_operational_tasks> cf_v_operational_tasks { get; set; }

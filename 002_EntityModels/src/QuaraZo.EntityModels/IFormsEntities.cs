@@ -92,6 +92,7 @@ namespace QuaraZo.EntityModels
         DbSet<cf_usergroups_in_role> cf_usergroups_in_role { get; set; }
         DbSet<cf_users> cf_users { get; set; }
         DbSet<cf_users_in_role> cf_users_in_role { get; set; }
+        DbSet<cf_users_sign_up> cf_users_sign_up { get; set; }
         DbSet<cf_v_milestone_totals> cf_v_milestone_totals { get; set; }
         DbSet<cf_v_operational_approver_totals> cf_v_operational_approver_totals { get; set; }
         DbSet<cf_v_operational_tasks> cf_v_operational_tasks { get; set; }

@@ -158,6 +158,11 @@ namespace QuaraZo.Routing
             RoutingAutoRetry.Current.ResetFailedAuthentication(profileId);
         }
 
+        public void ResetDataRetentionTimer()
+        {
+            DataRetentionService.Current.ResetTimer();
+        }
+
         public string ExportProcessInstance_Sync(FormsModel.SharedContracts.ReportingExportParameters para)
         {
             return new ProcessInstanceExport(RoutingEngineAppContext.Current).Export(para);

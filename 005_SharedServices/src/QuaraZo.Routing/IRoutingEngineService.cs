@@ -34,6 +34,10 @@ namespace QuaraZo.Routing
         [OperationContract(IsOneWay = true)]
         void ResetGlobalProfile(int profileId);
 
+        /// <summary>The data retention settings changed: the retention timer is scheduled again from them.</summary>
+        [OperationContract(IsOneWay = true)]
+        void ResetDataRetentionTimer();
+
         /// <summary>Exports the process instances (or tasks) the parameters ask for to a file; returns the file's path.</summary>
         [OperationContract]
         string ExportProcessInstance_Sync(FormsModel.SharedContracts.ReportingExportParameters para);

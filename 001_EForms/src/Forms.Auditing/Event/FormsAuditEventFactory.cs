@@ -271,6 +271,15 @@ namespace Forms.Auditing.Event
             return e;
         }
 
+        /// <summary>The data maintenance (retention) settings were changed; the times are shown in <paramref name="timeZone"/>.</summary>
+        public static DataMaintenanceSettingsChange DataMaintenanceSettingsChange(string userAgent, IIdentity identity, AduitDataMaintenanceModel oldSettings, AduitDataMaintenanceModel newSettings, TimeZoneInfo timeZone)
+        {
+            DataMaintenanceSettingsChange e = New<DataMaintenanceSettingsChange>(userAgent, identity);
+            e.Settings = new Change<object>(oldSettings, newSettings);
+            e.TimeZone = timeZone?.Id;
+            return e;
+        }
+
         public static DataSourceDelete DataSourceDelete(string userAgent, IIdentity identity, int? dataSourceId, string dataSourceName)
         {
             return Item<DataSourceDelete>(userAgent, identity, dataSourceId, dataSourceName);

@@ -111,6 +111,10 @@ namespace Forms.Auditing.Model
     /// <summary>A data source's connection settings.</summary>
     public class AuditDataSourceInfo
     {
+        public AuditDataSourceInfo()
+        {
+        }
+
         public AuditDataSourceInfo(string displayName, string server, string database, string user)
         {
             DisplayName = displayName;
@@ -123,6 +127,12 @@ namespace Forms.Auditing.Model
         public string Server { get; set; }
         public string Database { get; set; }
         public string User { get; set; }
+
+        /// <summary>The names the data source pages use for the same settings.</summary>
+        public string DataSourceName { get { return DisplayName; } set { DisplayName = value; } }
+        public string DataSourceServer { get { return Server; } set { Server = value; } }
+        public string DataSourceDatabase { get { return Database; } set { Database = value; } }
+        public string DataSourceAccount { get { return User; } set { User = value; } }
     }
 
     /// <summary>A landing page filter: its names, template, business processes and forms.</summary>

@@ -11,7 +11,8 @@ namespace E_Forms.Classes
     {
         public enum DataBaseType
         {
-            Sql = 1, Oracle = 2, MySql = 3, Excel = 4, Access = 5
+            Sql = 1, Oracle = 2, MySql = 3, Excel = 4, Access = 5,
+            MSSQLSERVER = Sql, ORACLE = Oracle
         }
 
         private QuaraZo.EntityModels.IDBConnector connector;

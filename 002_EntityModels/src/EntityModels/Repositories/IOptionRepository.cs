@@ -105,6 +105,8 @@ namespace QuaraZo.EntityModels.Repositories
         string GetFileExtensionAllowingList();
         bool GetUnreferencedFileRetentionEnabled();
         int GetUnreferencedFileRetentionDays();
+        System.DateTime GetDataRetentionScheduledTimeDateTime();
+        System.DateTime GetDataRetentionScheduledEndTimeDateTime();
         int GetUnreferencedAttachmentRetentionLimits();
         int GetTimerThrottleMaxCount();
         int GetTimerThrottleDelayMin();

@@ -465,6 +465,12 @@ namespace Forms.Persistence.EntityFramework.Repositories
 
         public bool GetDataRetentionScheduledEndTimeEnabled() { return GetBool(OptionKeys.DataRetentionScheduledEndTimeEnabled, false); }
 
+        /// <summary><see cref="GetDataRetentionScheduledTime"/> as today's date at that time, for the retention page to show.</summary>
+        public DateTime GetDataRetentionScheduledTimeDateTime() { return DateTime.Today.Add(GetDataRetentionScheduledTime()); }
+
+        /// <summary><see cref="GetDataRetentionScheduledEndTime"/> as today's date at that time, for the retention page to show.</summary>
+        public DateTime GetDataRetentionScheduledEndTimeDateTime() { return DateTime.Today.Add(GetDataRetentionScheduledEndTime()); }
+
         /// <summary>Whether the attachments of ended instances are removed after <see cref="GetAttachmentRetentionDays"/> days.</summary>
         public bool GetAttachmentRetentionEnabled() { return GetBool(OptionKeys.FileRetentionEnabled, false); }
 

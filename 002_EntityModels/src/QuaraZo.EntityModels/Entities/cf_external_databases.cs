@@ -20,6 +20,12 @@ namespace QuaraZo.EntityModels
         public int database_type { get; set; }
         /// <summary>The account's password, encrypted (LFEncryptionProvider).</summary>
         public string password { get; set; }
+        /// <summary>The name the data source is shown under (empty: server, database and account).</summary>
+        public string database_display_name { get; set; }
+        /// <summary>The ODBC driver the data source is read through.</summary>
+        public string driver { get; set; }
+        /// <summary>When (UTC) the data source was registered or last changed.</summary>
+        public DateTime? register_time { get; set; }
         public virtual ICollection<cf_external_dbtables> cf_external_dbtables { get; set; } = new HashSet<cf_external_dbtables>();
         public virtual ICollection<cf_external_stored_procedures> cf_external_stored_procedures { get; set; } = new HashSet<cf_external_stored_procedures>();
     }

@@ -14,6 +14,8 @@ namespace QuaraZo.EntityModels
         public virtual cf_external_databases cf_external_databases { get; set; }
         public int database_id { get; set; }
         public string table_name { get; set; }
+        /// <summary>The table's schema (owner) in its database.</summary>
+        public string table_schema { get; set; }
         public int datasource_type { get; set; }
     }
 }

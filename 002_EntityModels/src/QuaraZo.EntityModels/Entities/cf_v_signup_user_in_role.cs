@@ -13,5 +13,8 @@ namespace QuaraZo.EntityModels
         public string Email { get; set; }
         public int is_activated { get; set; }
         public int tenant_id { get; set; }
+        /// <summary>The role the user holds (or is invited to) in the tenant.</summary>
+        public int role_id { get; set; }
+        public string role_name { get; set; }
     }
 }

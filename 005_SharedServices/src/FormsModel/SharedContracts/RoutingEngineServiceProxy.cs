@@ -70,6 +70,12 @@ namespace FormsModel.SharedContracts
             Call(proxy => { proxy.CancelProcessInstance(bpInstanceIdList); return true; }, DEFAULT_TIMEOUT_MINUTES);
         }
 
+        /// <summary>Has the routing engine service schedule its data retention timer again from the saved settings.</summary>
+        public void ResetDataRetentionTimer()
+        {
+            Call(proxy => { proxy.ResetDataRetentionTimer(); return true; });
+        }
+
         public bool IsRoutingEngineRunning()
         {
             return Call(proxy => proxy.IsInGoodCondition(false));

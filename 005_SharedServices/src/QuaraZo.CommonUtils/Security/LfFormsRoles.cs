@@ -47,7 +47,8 @@ namespace QuaraZo.CommonUtils
         FormsAdmin = 0x70,                  // "system administrator": may import and export teams
         TeamAdministrator = 0x70,           // "system administrator"
         SYSTEM_ADMIN = 0x70,                // "system administrator"
-        Administrator = 0x70                // "system administrator" (the tier FormsSystemRole.Administrator names)
+        Administrator = 0x70,               // "system administrator" (the tier FormsSystemRole.Administrator names)
+        AuthorizeBusinessProcess = 0x7      // "admin": may see and change who holds the process's roles
     }
 
     /// <summary>Which tenant's role assignments a role check reads.</summary>
@@ -64,6 +65,7 @@ namespace QuaraZo.CommonUtils
         BusinessProcess = DefaultBpId, // the same: the business process's own tenant
         Process = DefaultBpId, // the same: the business process's own tenant
         All,               // any tenant: a system right held in any tenant's mapping
+        Global = All,      // the same: the installation as a whole, any tenant's mapping
         AnySelectedGroup = TENANT // the signed-in user's tenant, through the user or any of its groups (as TENANT reads them)
     }
 
@@ -464,7 +466,8 @@ namespace QuaraZo.CommonUtils
         Administrator = 0x70,              // "system administrator"
         Administrators = 0x70,             // the system administrators
         MONITOR_INSTANCES_ROLE = 0x70,     // monitor every instance: a system administrator's
-        LandingFilterManagement = 0x70     // manage the landing pages: a system administrator's
+        LandingFilterManagement = 0x70,    // manage the landing pages: a system administrator's
+        ConfigurationTaskbarAdministrator = 0x70 // the configuration tabs (authorization, data sources, retention): a system administrator's
     }
 
     /// <summary>The rights a user holds: the system tiers and the tiers on each business process.</summary>

@@ -25,6 +25,9 @@ using Forms.Persistence.EntityFramework.Repositories;
 using QuaraZo.SharedServices.DataContracts;
 using System.Net.Http.Headers;
 using QuaraZo.EntityModels.PersistenceAbstraction;
+using E_Forms.Classes;
+using RoutingEngineServiceProxy = FormsModel.SharedContracts.RoutingEngineServiceProxy;
+using LfFormsTenant = E_Forms.Infrastructure.Security.LfFormsTenant;
 
 namespace E_Forms.Controllers
 {

@@ -209,6 +209,10 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     /// <summary>Recorded when the data maintenance settings of a business process were changed.</summary>
     public class DataMaintenanceSettingsChange : AuditEvent
     {
+        /// <summary>The data maintenance (retention) settings before and after.</summary>
+        public Change<object> Settings { get; set; }
+        /// <summary>The time zone the settings' times were entered in.</summary>
+        public string TimeZone { get; set; }
     }
 
     /// <summary>Recorded when access to a business process's overview (its dashboard) was granted.</summary>

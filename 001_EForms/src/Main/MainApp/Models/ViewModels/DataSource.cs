@@ -7,6 +7,8 @@ using E_Forms.Infrastructure;
 using Forms.Persistence.EntityFramework.Repositories;
 using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
+using static E_Forms.Classes.OdbcConnector;
+using E_Forms.Classes;
 using Microsoft.Win32;
 using WebCommonCtrls;
 using QuaraZo.CommonUtils.Exceptions;

@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web;
+using System.Web.Mvc;
+using System.Web.Routing;
+using System.Web.Script.Serialization;
+using E_Forms.Controllers;
+using E_Forms.Infrastructure.Security;
+using QuaraZo.CommonUtils;
+using QuaraZo.EntityModels;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The User Management tab of the authorization screens, its actions run as MVC runs them.</summary>
+    public class AuthorizationControllerTests
+    {
+        private static object Run(string method, Dictionary<string, object> parameters, ObnevioIdentity identity)
+        {
+            HttpContext http = WebRequest.Begin(identity);
+            var requestContext = new RequestContext(new HttpContextWrapper(http), new RouteData());
+            var controller = new AuthorizationController();
+            controller.ControllerContext = new ControllerContext(requestContext, controller);
+            var action = new ReflectedActionDescriptor(typeof(AuthorizationController).GetMethod(method), method, new ReflectedControllerDescriptor(typeof(AuthorizationController)));
+            try
+            {
+                return action.Execute(controller.ControllerContext, parameters);
+            }
+            finally
+            {
+                HttpContext.Current = null;
+            }
+        }
+
+        private static List<cf_v_signup_user_in_role> Listed(ObnevioIdentity admin)
+        {
+            var content = (ContentResult)Run("GetUserManagement", new Dictionary<string, object>(), admin);
+            return new JavaScriptSerializer().Deserialize<List<cf_v_signup_user_in_role>>(content.Content);
+        }
+
+        [Fact]
+        public void AFormsUserAddedToTheTenantIsGivenARoleListedAndRemoved()
+        {
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            var app = new TestAppContext();
+            var db = app.GetPersistenceContext();
+            var tenant = db.cf_tenants.Add(new cf_tenants { name = "tenant" + tag });
+            var adminRole = db.cf_roles.Add(new cf_roles { role_name = "System Administrator", lowered_role_name = "system administrator", role_type = "s" });
+            var userRole = db.cf_roles.Add(new cf_roles { role_name = "User", lowered_role_name = "user", role_type = "s" });
+            var creator = db.cf_roles.Add(new cf_roles { role_name = "Creator" + tag, lowered_role_name = "creator", role_type = "s" });
+            var admin = db.cf_users.Add(new cf_users { username = "admin" + tag, sid = "S-1-11-" + tag, is_activated = 1, user_type = UserType.FormUser });
+            var user = db.cf_users.Add(new cf_users { username = "user" + tag + "@example.com", sid = "S-1-12-" + tag, is_activated = 1, user_type = UserType.FormUser });
+            db.cf_tenant_user_mapping.Add(new cf_tenant_user_mapping { cf_tenants = tenant, cf_users = admin, cf_roles = adminRole });
+            app.Commit();
+            LfFormsTenant.Current.AddUserToTenant(app, user, tenant.tenant_id, userRole.role_id);
+            app.Commit();
+            var identity = new ObnevioIdentity(admin.username, null, admin.sid, tenant.tenant_id, admin.user_id);
+
+            var updated = (ContentResult)Run("UpdateUser", new Dictionary<string, object>
+                { { "user", new cf_v_signup_user_in_role { id = user.user_id, is_activated = 1, role_id = creator.role_id } } }, identity);
+            Assert.Contains("\"Status\":1", updated.Content);
+            var listed = Listed(identity).Single(u => u.Email == user.username);
+            Assert.Equal(1, listed.is_activated);
+            Assert.Equal(creator.role_name, listed.role_name);
+
+            Run("DeleteUser", new Dictionary<string, object> { { "id", user.user_id }, { "isActivated", true } }, identity);
+            Assert.DoesNotContain(Listed(identity), u => u.Email == user.username);
+            Assert.Contains(Listed(identity), u => u.Email == admin.username);
+            Assert.False(new TestAppContext().GetPersistenceContext().cf_tenant_user_mapping.Any(m => m.user_id == user.user_id));
+        }
+    }
+}
