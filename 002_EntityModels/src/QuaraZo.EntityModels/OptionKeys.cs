@@ -134,6 +134,7 @@ namespace QuaraZo.EntityModels
         WorkflowCallbackThrottleMaxCount,
         Workflow_Decimal,
         WorkspaceHostingServer,
-        app_location
+        app_location,
+        FormsHostEmailOverride
     }
 }

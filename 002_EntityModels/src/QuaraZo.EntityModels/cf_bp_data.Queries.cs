@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 
 namespace QuaraZo.EntityModels
@@ -26,6 +27,33 @@ namespace QuaraZo.EntityModels
                 attachment.is_deleted = true;
             }
             appContext.Commit();
+        }
+
+        /// <summary>Adds the data row (saved with the next commit).</summary>
+        public void Add(IEntityContext appContext)
+        {
+            appContext.GetPersistenceContext().cf_bp_data.Add(this);
+        }
+
+        /// <summary>Removes the data row (saved with the next commit).</summary>
+        public void Remove(IEntityContext appContext)
+        {
+            appContext.GetPersistenceContext().cf_bp_data.Remove(this);
+        }
+
+        /// <summary>The values a submission recorded: by variable, each value by its member path.</summary>
+        public static Dictionary<int, Dictionary<string, string>> GetMemberPathToDataMappingByAttributeId(cf_submissions submission)
+        {
+            var result = new Dictionary<int, Dictionary<string, string>>();
+            foreach (cf_bp_data data in submission.cf_bp_data)
+            {
+                if (!result.TryGetValue(data.attribute_id, out Dictionary<string, string> values))
+                {
+                    result[data.attribute_id] = values = new Dictionary<string, string>();
+                }
+                values[data.member_path ?? string.Empty] = data.value;
+            }
+            return result;
         }
     }
 }

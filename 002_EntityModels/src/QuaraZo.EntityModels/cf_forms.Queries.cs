@@ -16,6 +16,13 @@ namespace QuaraZo.EntityModels
             return appContext.FormRepository.FindMemoize(formId);
         }
 
+        /// <summary>Whether enabled lookup rules fill fields of the form (a rule that maps its columns to the form's fields, or reads its tokens).</summary>
+        public static bool HasLookUpRulesMemoize(IEntityContext appContext, int formId)
+        {
+            var context = appContext.GetPersistenceContext();
+            return context.cf_lookup_rules.Any(r => !r.IsDisabled && (r.cf_field_column_mapping.Any(m => m.form_id == formId) || r.cf_lookup_tokens.Any(t => t.form_id == formId)));
+        }
+
         /// <summary>The form's field with the given id, or null when the form has none.</summary>
         public cf_fields FindField(int fieldId)
         {

@@ -16,5 +16,21 @@ namespace QuaraZo.EntityModels
         {
             return appContext.GetPersistenceContext().cf_submissions.OfType<cf_form_submissions>().FirstOrDefault(s => s.submission_id == submissionId);
         }
+
+        /// <summary>
+        /// The form submission with the given id, or null; one the context already holds is taken without asking the
+        /// database.
+        /// </summary>
+        public static cf_form_submissions GetFormSubmissionByIdMemoize(IEntityContext appContext, int submissionId)
+        {
+            return appContext.GetPersistenceContext().cf_submissions.Local.OfType<cf_form_submissions>().FirstOrDefault(s => s.submission_id == submissionId)
+                ?? GetFormSubmissionById(appContext, submissionId);
+        }
+
+        /// <summary>Adds the submission (saved with the next commit).</summary>
+        public void Add(IEntityContext appContext)
+        {
+            appContext.GetPersistenceContext().cf_submissions.Add(this);
+        }
     }
 }

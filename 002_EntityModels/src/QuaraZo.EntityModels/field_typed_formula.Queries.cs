@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 
 namespace QuaraZo.EntityModels
@@ -14,6 +15,16 @@ namespace QuaraZo.EntityModels
         public FormulaErrorType GetErrorType()
         {
             return HasError() ? FormulaErrorType.SyntaxError : FormulaErrorType.None;
+        }
+
+        /// <summary>The fields that trigger the formula: those of its fields' forms that hold a variable it reads.</summary>
+        public IEnumerable<field_typed_operand> GetTypedOperands()
+        {
+            var memberIds = new HashSet<int>(this.operands.Select(m => m.id));
+            return this.populated_fields.Where(f => f.cf_forms != null).SelectMany(f => f.cf_forms.cf_fields).Distinct()
+                .Where(f => f.cf_bp_dataset != null && memberIds.Contains(f.cf_bp_dataset.member_id))
+                .Select(f => new field_typed_operand { formula = this, trigger_field = f })
+                .ToList();
         }
     }
 }

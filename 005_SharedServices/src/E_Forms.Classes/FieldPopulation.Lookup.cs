@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.Serialization;
 
 namespace E_Forms.Classes
@@ -33,5 +34,19 @@ namespace E_Forms.Classes
         /// <summary>A drop-down's own choices, kept besides the looked-up values.</summary>
         [DataMember(Order = 11, Name = "definedChoices", EmitDefaultValue = false)]
         public List<string> DefinedChoices { get; set; }
+
+        /// <summary>The values the field may be submitted with: the looked-up values (of a single field) and the drop-down's own choices.</summary>
+        [IgnoreDataMember]
+        public List<string> ValidationFieldValues
+        {
+            get { return ExpandColTable ? new List<string>(DefinedChoices ?? new List<string>()) : FieldValues.Concat(DefinedChoices ?? new List<string>()).ToList(); }
+        }
+
+        /// <summary>The values of the rows the lookup made, where its values fill a table or collection (one a row).</summary>
+        [IgnoreDataMember]
+        public List<string> ExpandedValidationFieldValues
+        {
+            get { return ExpandColTable ? new List<string>(FieldValues) : new List<string>(); }
+        }
     }
 }

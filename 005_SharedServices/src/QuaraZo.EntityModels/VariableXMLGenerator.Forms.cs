@@ -36,8 +36,8 @@ namespace QuaraZo.EntityModels
         /// </summary>
         public List<cf_submissions> AddedSubmissions { get; set; }
 
-        /// <summary>The data document of a new submission of form <paramref name="formId"/>: an empty element for each variable its fields hold.</summary>
-        public XDocument GenerateEmptyXml(int formId)
+        /// <summary>The data document of a new submission of form <paramref name="formId"/>: an empty element for each variable its fields hold (no form: an empty document).</summary>
+        public XDocument GenerateEmptyXml(int? formId)
         {
             var variables = _AppContext.GetPersistenceContext().cf_fields
                 .Where(f => f.form_id == formId && f.attribute_id != null)

@@ -62,6 +62,8 @@ namespace QuaraZo.EntityModels.Repositories
         bool GetAsyncSessionStorageCache();
         string GetFormsServerTimeZone(string formsServDefTz);
         string GetFormsServerForEmail();
+        /// <summary>The address the links of the forms' e-mails start with, where it is not the host the request came to (none: that host).</summary>
+        string GetFormsHostEmailOverride();
         bool GetAutoRetryExcludeWorkFlow();  
         bool GetLogNotifErrors();
         void SetUsePredictionServer(bool usePredictionServer);

@@ -321,6 +321,7 @@ namespace Forms.Persistence.EntityFramework.Repositories
         public string GetFormsServerTimeZone(string formsServDefTz) { return GetFormsOptions(OptionKeys.FormsServerTimeZone, false, formsServDefTz); }
 
         public string GetFormsServerForEmail() { return GetFormsOptions(OptionKeys.FormsServerForEmail); }
+        public string GetFormsHostEmailOverride() { return GetFormsOptions(OptionKeys.FormsHostEmailOverride); }
 
         public bool GetAutoRetryExcludeWorkFlow() { return GetBool(OptionKeys.AutoRetryExcludeWorkFlow, false); }
 

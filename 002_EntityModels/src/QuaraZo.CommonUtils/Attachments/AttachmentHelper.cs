@@ -77,7 +77,7 @@ namespace QuaraZo.CommonUtils.Attachments
         /// Removed before any submission (uploaded, then taken off the form): their content and rows go.
         /// The caller saves.
         /// </summary>
-        public void ProcessAttachmentToBeRemovedBySubmission(IEntityContext appContext, int[] attachmentIds, cf_form_submissions submission = null)
+        public void ProcessAttachmentToBeRemovedBySubmission(IEntityContext appContext, int[] attachmentIds, cf_submissions submission = null)
         {
             if (attachmentIds == null || attachmentIds.Length == 0)
             {

@@ -1,6 +1,5 @@
 using E_Forms.Classes;
 using E_Forms.Infrastructure;
-using E_Forms.Models.ViewModels.Shared;
 using Forms.Persistence.EntityFramework.Repositories;
 using FormsModel.DomainServices;
 using FormsModel.SharedContracts;
@@ -17,6 +16,7 @@ using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Repositories;
 using QuaraZo.EntityModels.Services;
 using QuaraZo.FormulaParser;
+using QuaraZo.FormsModel.AttributeTokens;
 using QuaraZo.Routing;
 using Newtonsoft.Json;
 using System;
@@ -179,7 +179,7 @@ namespace E_Forms.Models.ViewModels.Form
                     throw LFFormsExceptionFactory.Current.NewExceptionToLog(
                         FormsErrorCode.SubmissionRetrievedNotFound);
                 }
-                if (existingSubmissionFromDb.status != SubmissionStatus.DRAFT)
+                if (existingSubmissionFromDb.status != (int)SubmissionStatus.DRAFT)
                 {
                     throw LFFormsExceptionFactory.Current.NewExceptionToLog(
                         FormsErrorCode.FormSubmitHistoryEdit);
@@ -218,7 +218,7 @@ namespace E_Forms.Models.ViewModels.Form
             {
                 cf_user_snapshot = logonUserSnapshot,
                 date_created = DateTime.SpecifyKind(DateTime.UtcNow, DateTimeKind.Unspecified),
-                status = status,
+                status = (int)status,
                 action = Action,
                 draft_name = String.IsNullOrEmpty(tfaDraftName) ? null : tfaDraftName,
                 draft_email = String.IsNullOrEmpty(tfaEmail) ? logonUserSnapshot.email : tfaEmail,
@@ -485,7 +485,7 @@ namespace E_Forms.Models.ViewModels.Form
 
         private void ValidateForm(HttpRequestBase request, cf_forms form, Dictionary<string, FieldPopulation> Lookupdata, FormDataSet formdata, Dictionary<int, Tuple<HiddenFieldValidationType, HashSet<string>>> FieldsToIgnore, NameValueCollection formFields, Dictionary<string, bool> ItemsInSection, Dictionary<string, SubmissionChoiceData> submissionChoices, FormSetting.Mode mode)
         {
-            ValidationLevel level = form.validation_level;
+            ValidationLevel level = form.validation_level.GetValueOrDefault();
             if (level != ValidationLevel.NoValidation)
             {
                 var fieldList = form.cf_fields.OrderBy(f => f.position).Where(f => f.type != "custom");
@@ -911,7 +911,7 @@ namespace E_Forms.Models.ViewModels.Form
                                 else
                                 {
                                     var userSnapshot = (LogonUser == null) ? null : LogonUser.GetLatestSnapshot();
-                                    previousSubmissionXml = _VXMLGenerator.GetLatestDataBySubmission(RoutingInstanceId, FormId, Prev_SubmissionId, userSnapshot, null).ToXmlDocument();
+                                    previousSubmissionXml = _VXMLGenerator.GetLatestDataBySubmission(RoutingInstanceId, FormId, Prev_SubmissionId.Value, userSnapshot, null).ToXmlDocument();
                                 }
                             }
                             XmlNode previousNode = previousSubmissionXml == null ? null : previousSubmissionXml.SelectSingleNode("dataset//*[@m_path='" + path + "']");
@@ -1918,7 +1918,7 @@ namespace E_Forms.Models.ViewModels.Form
             var passiveFormulaFieldIds = new HashSet<int>(formulaFieldIdsToEvaluate);
             if ((modifiedFields != null) && (modifiedFields.Count() != 0))
             {
-                foreach (var field in fieldListForTypedFormula.SelectMany(f => (f.field_typed_formula).operands
+                foreach (var field in fieldListForTypedFormula.SelectMany(f => (f.field_typed_formula).GetTypedOperands()
                                                                                                       .OfType<field_typed_operand>())
                                                               .Select(fto => fto.trigger_field)
                                                               .Distinct()
