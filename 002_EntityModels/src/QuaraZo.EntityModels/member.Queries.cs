@@ -44,5 +44,11 @@ namespace QuaraZo.EntityModels
             var indexes = Regex.Matches(memberPath ?? "", @"\[(\d+)\]");
             return indexes.Count == 0 ? 0 : int.Parse(indexes[indexes.Count - 1].Groups[1].Value);
         }
+
+        /// <summary>The member (variable) with the given id, or null.</summary>
+        public static member GetMemberById(IEntityContext appContext, int memberId)
+        {
+            return appContext.GetPersistenceContext().member.FirstOrDefault(m => m.id == memberId);
+        }
     }
 }

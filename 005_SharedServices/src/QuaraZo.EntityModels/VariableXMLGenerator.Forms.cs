@@ -52,7 +52,7 @@ namespace QuaraZo.EntityModels
             return new XDocument(root);
         }
 
-        /// <summary><see cref="GetLatestDataBySubmission(int, int, int, cf_user_snapshot, DateTime?)"/> of a submission that may be none (null: the latest data).</summary>
+        /// <summary><see cref="GetLatestDataBySubmission(int, int?, int, cf_user_snapshot, DateTime?)"/> of a submission that may be none (null: the latest data).</summary>
         public XDocument GetLatestDataBySubmission(int routingInstanceId, int formId, int? submissionId)
         {
             return WithAddedSubmissions(GetLatestDataBySubmission(routingInstanceId, formId, submissionId ?? -1, null, null));

@@ -6,6 +6,15 @@ using QuaraZo.Routing;
 
 namespace QuaraZo.EntityModels
 {
+    /// <summary>What a data document tells beside the values (the data API's "extendedInfo").</summary>
+    [Flags]
+    public enum ExtendedDataInfo
+    {
+        None = 0,
+        /// <summary>Each value's submission_id: the submission that wrote it.</summary>
+        Submission = 0x1
+    }
+
     public partial class VariableXMLGenerator
     {
         /// <summary>
@@ -21,14 +30,45 @@ namespace QuaraZo.EntityModels
         /// Without an instance (-1), only what the submission wrote. <paramref name="startDate"/> is the instance's start,
         /// which the data document does not carry.
         /// </summary>
-        public XDocument GetLatestDataBySubmission(int routingInstanceId, int formId, int submissionId, cf_user_snapshot initiator = null, DateTime? startDate = null)
+        public XDocument GetLatestDataBySubmission(int routingInstanceId, int? formId, int submissionId, cf_user_snapshot initiator = null, DateTime? startDate = null)
         {
             FormsEntities db = _AppContext.GetPersistenceContext();
             int processId = routingInstanceId > 0
                 ? db.cf_bp_main_instances.Where(m => m.bp_instance_id == routingInstanceId).Select(m => m.process_id).FirstOrDefault()
                 : db.cf_bp_data.Where(d => d.submission_id == submissionId).Select(d => d.cf_bp_dataset.process_id).FirstOrDefault();
-            return XMLGenerator.GetLatestDataBySubmission(routingInstanceId, processId, formId, submissionId < 0 ? int.MaxValue : submissionId, initiator?.sid, routingInstanceId <= 0);
+            bool onlySubmission = routingInstanceId <= 0 || OnlySingleSubmission;
+            int lastSubmissionId = submissionId < 0 ? int.MaxValue : submissionId;
+            XDocument doc = XMLGenerator.GetLatestDataBySubmission(routingInstanceId, processId, formId ?? 0, lastSubmissionId, initiator?.sid, onlySubmission);
+            if (OnlySummaryVariables)
+            {
+                var summary = db.cf_bp_dataset.Where(d => d.process_id == processId && d.is_user_in_summary == 1).Select(d => d.attribute_id).ToList();
+                doc.Root.Elements().Where(e => e.Attribute("a_id") != null && !summary.Contains((int)e.Attribute("a_id"))).Remove();
+            }
+            if ((ExtDataInfoOptions & ExtendedDataInfo.Submission) != 0)
+            {
+                var rows = (onlySubmission
+                    ? db.cf_bp_data.Where(d => d.submission_id == submissionId)
+                    : db.cf_bp_data.Where(d => d.cf_submissions.bp_instance_id == routingInstanceId && d.submission_id <= lastSubmissionId))
+                    .Select(d => new { d.attribute_id, d.repeat_id, d.submission_id }).ToList();
+                foreach (XElement element in doc.Root.Elements().Where(e => e.Attribute("a_id") != null))
+                {
+                    int attributeId = (int)element.Attribute("a_id");
+                    int? repeatId = (int?)element.Attribute("repeat_id");
+                    element.SetAttributeValue("submission_id", rows.Where(r => r.attribute_id == attributeId && (repeatId == null || r.repeat_id == repeatId))
+                        .Select(r => (int?)r.submission_id).Max());
+                }
+            }
+            return doc;
         }
+
+        /// <summary>Only what the submission itself wrote in <see cref="GetLatestDataBySubmission(int, int?, int, cf_user_snapshot, DateTime?)"/>, not the instance's data as it stood then.</summary>
+        public bool OnlySingleSubmission { get; set; }
+
+        /// <summary>Only the variables shown in the instance's summary (is_user_in_summary).</summary>
+        public bool OnlySummaryVariables { get; set; }
+
+        /// <summary>What the data document tells beside the values.</summary>
+        public ExtendedDataInfo ExtDataInfoOptions { get; set; }
 
         private void AddUndefinedNumbers(XElement root, int bpInstanceId)
         {

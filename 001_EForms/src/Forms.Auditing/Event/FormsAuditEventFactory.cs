@@ -663,6 +663,22 @@ namespace Forms.Auditing.Event
             return events;
         }
 
+        /// <summary>The change of the values of the variables <paramref name="variableIds"/> (with their names) of an instance, with the comment given.</summary>
+        public static InstanceUpdateVariableValue InstanceUpdateVariableValue(string userAgent, IIdentity identity, int instanceId, string instanceTitle, int[] variableIds, string[] variableFullNames, string comment)
+        {
+            InstanceUpdateVariableValue e = Item<InstanceUpdateVariableValue>(userAgent, identity, instanceId, instanceTitle);
+            e.VariableIds = variableIds;
+            e.VariableNames = variableFullNames;
+            e.Comment = comment;
+            return e;
+        }
+
+        /// <summary>A change of the values of an instance's variables, of no variable yet (a refused one).</summary>
+        public static InstanceUpdateVariableValue InstanceUpdateVariableValue(string userAgent, IIdentity identity, int instanceId, string instanceTitle, string comment)
+        {
+            return InstanceUpdateVariableValue(userAgent, identity, instanceId, instanceTitle, new int[0], new string[0], comment);
+        }
+
         /// <summary>One event for each instance (or instance step) an administrator acted on, with the comment given.</summary>
         private static IEnumerable<T> InstanceAction<T>(string userAgent, IIdentity identity, IEnumerable<object> instances, string comment) where T : AuditEvent, IInstanceActionEvent, new()
         {

@@ -72,7 +72,7 @@ namespace E_Forms.WebApi.Version1.Controllers
                 throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.PermissionDenied);
             }
 
-            if (instance != null && instance.status != (int)InstanceStatus.Active)
+            if (instance != null && instance.status != (int)MainInstanceStatus.Active)
             {
                 throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.BusinessProcessInstance_NotInProcess);
             }

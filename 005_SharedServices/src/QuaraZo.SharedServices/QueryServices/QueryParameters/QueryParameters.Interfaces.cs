@@ -44,6 +44,15 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
         DataListingMode DataPopulationMode { get; }
 
         bool OnlySummaryVariables { get; }
+
+        /// <summary>Only what the submission itself wrote, not the instance's data as it stood then.</summary>
+        bool OnlySingleSubmission { get; }
+
+        /// <summary>What the data document tells beside the values.</summary>
+        BoundObject.ExtendedDataInfo GetExtDataInfo { get; }
+
+        /// <summary>The task (worker instance to resume) whose form's data is read.</summary>
+        string ResumeId { get; }
     }
 
     public interface IFieldQueryParameters : IApiQueryParameters

@@ -86,6 +86,8 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
     {
         ALL = -1,
         NONE = 0,
+        // the name the data service uses
+        None = NONE,
         Variable = 0x01,
         Instance = 0x02,
         Submission = 0x04,

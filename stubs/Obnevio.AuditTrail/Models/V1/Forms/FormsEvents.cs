@@ -382,6 +382,16 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
         public string Comment { get; set; }
     }
 
+    /// <summary>Recorded when the values of variables of a business process instance were changed by hand (or refused).</summary>
+    public class InstanceUpdateVariableValue : AuditEvent, IItemEvent
+    {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public int[] VariableIds { get; set; }
+        public string[] VariableNames { get; set; }
+        public string Comment { get; set; }
+    }
+
     /// <summary>Recorded when a business process instance was stopped.</summary>
     public class InstanceStop : AuditEvent, IInstanceActionEvent
     {

@@ -18,6 +18,7 @@ using System.Web;
 using FormsResource.Properties;
 using WebCommonCtrls.XML_Extensions;
 using E_Forms.Infrastructure;
+using E_Forms.WebApi.Version1.QueryServices.QueryParameters;
 
 namespace E_Forms.WebApi.Version1.QueryServices
 {
@@ -141,7 +142,7 @@ namespace E_Forms.WebApi.Version1.QueryServices
             }
 
             VariableXMLGenerator variableXMLGenerator = new VariableXMLGenerator(_WebApiContext.AppContext);
-            variableXMLGenerator.ListingMode = _DataQueryParameters.DataPopulationMode;
+            variableXMLGenerator.ListingMode = (XMLListingMode)_DataQueryParameters.DataPopulationMode;
             if (_DataQueryParameters.OnlySingleSubmission)
             {
                 variableXMLGenerator.OnlySingleSubmission = true;
@@ -189,7 +190,7 @@ namespace E_Forms.WebApi.Version1.QueryServices
             IBusinessProcessRepository processRepo = _WebApiContext.BusinessProcessRepository;
 
             VariableXMLGenerator variableXMLGenerator = new VariableXMLGenerator(_WebApiContext.AppContext);
-            variableXMLGenerator.ListingMode = _DataQueryParameters.DataPopulationMode;
+            variableXMLGenerator.ListingMode = (XMLListingMode)_DataQueryParameters.DataPopulationMode;
 
             string jsonResult = "";
 
@@ -227,7 +228,7 @@ namespace E_Forms.WebApi.Version1.QueryServices
             IBusinessProcessRepository processRepo = _WebApiContext.BusinessProcessRepository;
 
             VariableXMLGenerator variableXMLGenerator = new VariableXMLGenerator(_WebApiContext.AppContext);
-            variableXMLGenerator.ListingMode = _DataQueryParameters.DataPopulationMode;
+            variableXMLGenerator.ListingMode = (XMLListingMode)_DataQueryParameters.DataPopulationMode;
 
             cf_bp_worker_instnc_to_resume resumeInfo =
                 _WebApiContext.WorkerInstanceToResumeRepository.Find(_DataQueryParameters.ResumeId);

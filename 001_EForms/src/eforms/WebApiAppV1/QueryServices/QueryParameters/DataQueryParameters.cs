@@ -39,6 +39,46 @@ namespace E_Forms.WebApi.Version1.QueryServices.QueryParameters
             }
         }
 
+        private bool _OnlySingleSubmission;
+        private ExtendedDataInfo _ExtDataInfo;
+        private string _ResumeId;
+
+        public bool OnlySingleSubmission
+        {
+            get { return _OnlySingleSubmission; }
+        }
+
+        public ExtendedDataInfo GetExtDataInfo
+        {
+            get { return _ExtDataInfo; }
+        }
+
+        public string ResumeId
+        {
+            get { return _ResumeId; }
+        }
+
+        public DataQueryParameters(int instanceId, int submissionId, string mode, bool onlySummaryVariables, bool singleSubmission, string extendedInfo)
+            : this(instanceId, submissionId, mode, onlySummaryVariables)
+        {
+            _OnlySingleSubmission = singleSubmission;
+            Enum.TryParse(extendedInfo, ignoreCase: true, result: out _ExtDataInfo);
+        }
+
+        /// <summary>The data of the task <paramref name="workerresumeId"/>, all of it.</summary>
+        public DataQueryParameters(int workerresumeId, int submissionId, string extendedInfo)
+            : this(workerresumeId.ToString(), submissionId)
+        {
+            Enum.TryParse(extendedInfo, ignoreCase: true, result: out _ExtDataInfo);
+        }
+
+        /// <summary>The data of the task <paramref name="resumeId"/> (or of the submission), all of it.</summary>
+        public DataQueryParameters(string resumeId, int submissionId)
+            : this(-1, submissionId, DataListingMode.ALL.ToString(), false)
+        {
+            _ResumeId = resumeId;
+        }
+
         public DataQueryParameters(int instanceId, int submissionId, string mode, bool onlySummaryVariables)
         {
             this.Initialize(instanceId, submissionId, mode, onlySummaryVariables);
