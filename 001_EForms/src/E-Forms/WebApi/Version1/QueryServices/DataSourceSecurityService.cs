@@ -1,0 +1,55 @@
+using System.Collections.Generic;
+using System.Linq;
+using QuaraZo.CommonUtils;
+using QuaraZo.EntityModels;
+
+namespace E_Forms.WebApi.Version1.QueryServices
+{
+    /// <summary>
+    /// Which business processes may read an external database's tables and stored procedures (the links of its data
+    /// sources to business processes).
+    /// </summary>
+    public class DataSourceSecurityService
+    {
+        private readonly IEntityContext appContext;
+
+        /// <param name="identity">The user whose rights are asked about (null: the signed-in user).</param>
+        public DataSourceSecurityService(IEntityContext appContext, ILfFormsRoles roles, ObnevioIdentity identity = null)
+        {
+            this.appContext = appContext;
+            Roles = roles;
+            Identity = identity;
+        }
+
+        public ILfFormsRoles Roles { get; private set; }
+
+        public ObnevioIdentity Identity { get; private set; }
+
+        /// <summary>
+        /// Links every data source of the external database <paramref name="databaseId"/> to exactly the business processes
+        /// <paramref name="bpIds"/>; the processes whose link was dropped or made are added (id, name) to
+        /// <paramref name="removedProcesses"/> and <paramref name="addedProcesses"/>. The caller commits.
+        /// </summary>
+        public void UpdateDataSourceBusinessProcessLink(int[] bpIds, int databaseId, Dictionary<int, string> removedProcesses, Dictionary<int, string> addedProcesses)
+        {
+            var db = appContext.GetPersistenceContext();
+            var wanted = bpIds ?? new int[0];
+            var processes = db.cf_business_processes.Where(bp => wanted.Contains(bp.bp_id) && bp.is_deleted != 1).ToList();
+            var sources = db.cf_external_datasources.OfType<cf_external_dbtables>().Where(t => t.database_id == databaseId).ToList<cf_external_datasources>()
+                .Concat(db.cf_external_datasources.OfType<cf_external_stored_procedures>().Where(p => p.database_id == databaseId).ToList()).ToList();
+            foreach (var source in sources)
+            {
+                foreach (var bp in source.cf_business_processes.Where(bp => !wanted.Contains(bp.bp_id)).ToList())
+                {
+                    source.cf_business_processes.Remove(bp);
+                    removedProcesses[bp.bp_id] = bp.name;
+                }
+                foreach (var bp in processes.Where(bp => !source.cf_business_processes.Contains(bp)))
+                {
+                    source.cf_business_processes.Add(bp);
+                    addedProcesses[bp.bp_id] = bp.name;
+                }
+            }
+        }
+    }
+}
