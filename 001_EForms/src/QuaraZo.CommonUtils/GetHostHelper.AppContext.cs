@@ -22,6 +22,11 @@ namespace QuaraZo.CommonUtils
             return KeepHost(appContext, GetHost(request));
         }
 
+        public static string GetHost(IEntityContext appContext, System.Net.Http.HttpRequestMessage request)
+        {
+            return KeepHost(appContext, GetHost(request));
+        }
+
         private static string KeepHost(IEntityContext appContext, string requestHost)
         {
             var options = new OptionRepository(appContext);

@@ -14,7 +14,7 @@ namespace QuaraZo.CommonUtils
         /// <summary>
         /// The UTC time <paramref name="utc"/> in the time zone <paramref name="timeZone"/>, with its offset (null stays null).
         /// </summary>
-        public static DateTimeOffset? ConvertUTCToLocalTimeWithOffset(DateTime? utc, TimeZoneInfo timeZone)
+        public static DateTimeOffset? ConvertUTCToLocalTimeWithOffset(this DateTime? utc, TimeZoneInfo timeZone)
         {
             if (!utc.HasValue)
             {
@@ -22,6 +22,14 @@ namespace QuaraZo.CommonUtils
             }
             DateTime utcValue = DateTime.SpecifyKind(utc.Value, DateTimeKind.Utc);
             return new DateTimeOffset(utcValue).ToOffset(timeZone.GetUtcOffset(utcValue));
+        }
+
+        /// <summary>
+        /// The UTC time <paramref name="utc"/> in the time zone <paramref name="timeZone"/>, with its offset.
+        /// </summary>
+        public static DateTimeOffset? ConvertUTCToLocalTimeWithOffset(this DateTime utc, TimeZoneInfo timeZone)
+        {
+            return ConvertUTCToLocalTimeWithOffset((DateTime?)utc, timeZone);
         }
 
         /// <summary>
@@ -35,7 +43,7 @@ namespace QuaraZo.CommonUtils
         /// <summary>
         /// <paramref name="value"/> marked as UTC (the database keeps UTC without saying so).
         /// </summary>
-        public static DateTime SpecifyUTC(DateTime value)
+        public static DateTime SpecifyUTC(this DateTime value)
         {
             return DateTime.SpecifyKind(value, DateTimeKind.Utc);
         }

@@ -18,5 +18,11 @@ namespace QuaraZo.EntityModels
             var timers = appContext.GetPersistenceContext().cf_timers;
             timers.RemoveRange(timers.Where(t => mainInstanceIds.Contains(t.main_instance_id) && t.trigger_type != "StartTimer").ToList());
         }
+
+        /// <summary>Adds the timer (saved with the next commit).</summary>
+        public void AddTrigger(IEntityContext appContext)
+        {
+            appContext.GetPersistenceContext().cf_timers.Add(this);
+        }
     }
 }

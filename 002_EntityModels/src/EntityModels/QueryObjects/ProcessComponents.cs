@@ -7,6 +7,11 @@ namespace QuaraZo.EntityModels.QueryObjects
         RoutingObjectsWithFormMapped,
         Forms,
         Attributes,
-        SubProcesses
+        SubProcesses,
+        Transition,
+        TransitionSequenceFlow,  // the transitions (sequence flows)
+        StepVariable,            // the steps' variables: kept on the steps' rows, nothing more to load
+        StepVariableField,       // the same, with their fields
+        Step = Steps
     }
 }

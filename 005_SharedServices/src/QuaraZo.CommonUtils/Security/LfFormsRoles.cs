@@ -18,6 +18,9 @@ namespace QuaraZo.CommonUtils
     {
         NONE = 0x0,
         None = 0x0,
+        UNKNOWN = 0x0,                      // no tier on the business process
+        ROLE_SUBMITTER = 0x1,               // "submitter"
+        ROLE_LIMITED_SUBMITTER = 0x1,       // "submitter": may start the process under its least visibility
         ViewSubmissions = 0x1,              // "submitter"
         View = 0x1,                         // "submitter": may view the process's definition (its attributes)
         Submitter = 0x1,                    // "submitter"
@@ -25,6 +28,8 @@ namespace QuaraZo.CommonUtils
         Responder = 0x1,                    // "submitter": may see the process's instances and answer its tasks
         Instantiators = 0x1,                // "submitter": may start the process's instances (and change their variables' values)
         MONITOR_INSTANCES_ROLE = 0x3,       // "data admin"
+        ROLE_VIEWER = 0x3,                  // "data admin": may view the process's instances
+        ROLE_SUBMISSION_MANAGER = 0x3,      // "data admin": may manage the process's submissions
         DataAdmin = 0x3,                    // "data admin"
         FormsApprover = 0x3,
         CancelView = 0x3,                   // "data admin": may cancel the process's instances, retry, skip or interrupt their steps                // "data admin": may see and act on the others' submissions and tasks
@@ -63,6 +68,7 @@ namespace QuaraZo.CommonUtils
         DefaultBpId,       // the tenant the business process itself belongs to
         BusinessProcess = DefaultBpId, // the same: the business process's own tenant
         Process = DefaultBpId, // the same: the business process's own tenant
+        Global = DefaultBpId, // the same: the business process's own tenant, whichever the user's is
         All,               // any tenant: a system right held in any tenant's mapping
         AnySelectedGroup = TENANT // the signed-in user's tenant, through the user or any of its groups (as TENANT reads them)
     }

@@ -1,4 +1,5 @@
 using QuaraZo.EntityModels.Repositories;
+using QuaraZo.EntityModels.Repositories.Variables;
 
 namespace QuaraZo.SharedServices.QueryServices
 {
@@ -18,6 +19,8 @@ namespace QuaraZo.SharedServices.QueryServices
         IWorkerInstanceToResumeRepository WorkerInstanceToResumeRepository { get; }
         IWorkerInstanceToResumeArchiveRepository WorkerInstanceToResumeArchiveRepository { get; }
         IMainInstanceRepository MainInstanceRepository { get; }
+        IFormulaRepository FormulaRepository { get; }
+        IDatasetRepository DatasetRepository { get; }
 
         /// <summary>The auth key the call carries (a page calling without a session), null when none.</summary>
         string Authkey { get; set; }

@@ -1,6 +1,8 @@
 using Forms.Persistence.EntityFramework.Repositories;
+using Forms.Persistence.EntityFramework.Repositories.Variables;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Repositories;
+using QuaraZo.EntityModels.Repositories.Variables;
 
 namespace QuaraZo.SharedServices.QueryServices
 {
@@ -48,6 +50,12 @@ namespace QuaraZo.SharedServices.QueryServices
         private IWorkerInstanceToResumeArchiveRepository _WorkerInstanceToResumeArchiveRepository;
         private IMainInstanceRepository _MainInstanceRepository;
         public IMainInstanceRepository MainInstanceRepository { get { return _MainInstanceRepository ?? (_MainInstanceRepository = new MainInstanceRepository(AppContext)); } }
+
+        private IFormulaRepository _FormulaRepository;
+        public IFormulaRepository FormulaRepository { get { return _FormulaRepository ?? (_FormulaRepository = new FormulaRepository(AppContext)); } }
+
+        private IDatasetRepository _DatasetRepository;
+        public IDatasetRepository DatasetRepository { get { return _DatasetRepository ?? (_DatasetRepository = new DatasetRepository(AppContext)); } }
 
         public IWorkerInstanceToResumeArchiveRepository WorkerInstanceToResumeArchiveRepository { get { return _WorkerInstanceToResumeArchiveRepository ?? (_WorkerInstanceToResumeArchiveRepository = new WorkerInstanceToResumeArchiveRepository(AppContext)); } }
     }

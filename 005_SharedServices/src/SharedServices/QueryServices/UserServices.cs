@@ -490,7 +490,7 @@ namespace QuaraZo.SharedServices.QueryServices
             return u;
         }
 
-        public virtual UserDC ConvertToDataContract(cf_user_snapshot user, string draft_sort)
+        public virtual UserDC ConvertToDataContract(cf_user_snapshot user, string draft_sort = null)
         {
             if (this._dcStore.ContainsKey(user))
             {

@@ -9,6 +9,7 @@ using QuaraZo.SharedServices.DataContracts;
 using QuaraZo.EntityModels;
 using System.Web.Http.Routing;
 using QuaraZo.SharedServices.QueryServices.QueryParameters;
+using E_Forms.WebApi.Version1.QueryServices.QueryParameters;
 using QuaraZo.Api.DataContract;
 using E_Forms.Infrastructure;
 

@@ -31,7 +31,8 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
     public enum InstanceSummaryListingMode
     {
         None = 0,
-        ALL = 1
+        ALL = 1,
+        Show = ALL
     }
 
     public enum WorkerInstanceListingMode
@@ -149,6 +150,8 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
         NONPUBLISHED = 0x02,
         FAVORITE = 0x04,
         NONFAVORITE = 0x08,
+        NON_FAVORITE = NONFAVORITE,
+        SUPPORT_MULTIPLE_START = 0x10,  // those whose main process has a start event a user can start (none or message)
         FAVORITEPUBLISHED = FAVORITE | PUBLISHED
     }
 

@@ -23,6 +23,7 @@ using QuaraZo.SharedServices;
 using QuaraZo.SharedServices.DataContracts;
 using QuaraZo.SharedServices.QueryServices;
 using QuaraZo.SharedServices.QueryServices.QueryParameters;
+using E_Forms.WebApi.Version1.QueryServices.QueryParameters;
 using WebCommonCtrls;
 using E_Forms.Models.ViewModels.Design;
 using ThemeModel = E_Forms.Models.ViewModels.Design.ThemeModel;

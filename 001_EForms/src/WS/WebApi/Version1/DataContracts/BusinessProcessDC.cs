@@ -99,7 +99,59 @@ namespace E_Forms.WebApi.Version1.DataContracts
     [DataMember(Name = "instanceInProgressCount")]
     public int? MainInstanceInProgressCount { get; set; }
 
+    [DataMember(Name = "uniqueId")]
+    [System.ComponentModel.DefaultValue("__NA")]
+    public string UniqueId { get; set; }
+    [DataMember(Name = "timeZone")]
+    public string TimeZone { get; set; }
+    [DataMember(Name = "instanceName")]
+    public string InstanceName { get; set; }
+    [DataMember(Name = "userRole")]
+    public QuaraZo.CommonUtils.FormsBusinessProcessRole? UserRole { get; set; }
+    [DataMember(Name = "customErrorMsg")]
+    [System.ComponentModel.DefaultValue("__NA")]
+    public string CustomErrorMsg { get; set; }
+    [DataMember(Name = "isTerminalNotificationEnabled")]
+    public bool? IsTerminalNotificationEnabled { get; set; }
+    [DataMember(Name = "isSuspendNotificationEnabled")]
+    public bool? IsSuspendNotificationEnabled { get; set; }
+    [DataMember(Name = "instanceDataRetentionEnabled")]
+    public bool? InstanceDataRetentionEnabled { get; set; }
+    [DataMember(Name = "instanceDataRetentionDays")]
+    public int? InstanceDataRetentionDays { get; set; }
+    [DataMember(Name = "instanceStatsRetentionEnabled")]
+    public bool? InstanceStatsRetentionEnabled { get; set; }
+    [DataMember(Name = "instanceStatsRetentionDays")]
+    public int? InstanceStatsRetentionDays { get; set; }
+    [DataMember(Name = "storageType")]
+    public QuaraZo.CommonUtils.Attachments.AttachmentStorageType? StorageType { get; set; }
+    [DataMember(Name = "volumeId")]
+    public int? VolumeId { get; set; }
+    [DataMember(Name = "volumeName")]
+    public string VolumeName { get; set; }
+    [DataMember(Name = "uploadedFileNumber")]
+    public int? UploadedFileNumber { get; set; }
+    [DataMember(Name = "uploadedFileSize")]
+    public long? UploadedFileSize { get; set; }
+    [DataMember(Name = "migrationStatus")]
+    public string MigrationStatus { get; set; }
+    [DataMember(Name = "migrationErrors")]
+    public string MigrationErrors { get; set; }
+
     #endregion 
+
+    public BusinessProcessDC()
+    {
+    }
+
+    /// <summary>The business process as BusinessProcessServices read it: each member of the base under the same name.</summary>
+    public BusinessProcessDC(BusinessProcessDCBase baseDC)
+    {
+      foreach (var property in typeof(BusinessProcessDCBase).GetProperties())
+      {
+        typeof(BusinessProcessDC).GetProperty(property.Name).SetValue(this, property.GetValue(baseDC));
+      }
+    }
   }
 
   [CollectionDataContract(Name = "businessProcesses", Namespace = "", ItemName = "businessProcess")]

@@ -107,6 +107,27 @@ namespace QuaraZo.EntityModels.QueryObjects
             return DoQuery(where, GetEagerLoadingEntities(eagerLoadingMode), entityContext);
         }
 
+        /// <summary>
+        /// The page of the business processes that satisfy <paramref name="where"/> from <paramref name="startRowIndex"/> of
+        /// <paramref name="maximumRows"/> rows (all of them when 0), ordered by the sort key, then by the then-sort key, then
+        /// by the default key, with the components of <paramref name="eagerLoadingMode"/> loaded.
+        /// </summary>
+        public virtual IEnumerable<cf_business_processes> DoQuery<TSort, TThenSort, TDefaultSort>(
+            System.Linq.Expressions.Expression<System.Func<cf_business_processes, bool>> where
+            , System.Linq.Expressions.Expression<System.Func<cf_business_processes, TSort>> sortExpression, SortDirection sortDirection
+            , System.Linq.Expressions.Expression<System.Func<cf_business_processes, TThenSort>> thenSortExpression, SortDirection thenSortDirection
+            , System.Linq.Expressions.Expression<System.Func<cf_business_processes, TDefaultSort>> defaultSortExpression, SortDirection defaultSortDirection
+            , int maximumRows, int startRowIndex
+            , BusinessProcessPreLoadingComponents eagerLoadingMode, IEntityContext entityContext = null)
+        {
+            var query = DoQuery(where, GetEagerLoadingEntities(eagerLoadingMode), entityContext).AsQueryable();
+            var sorted = sortDirection == SortDirection.Ascending ? query.OrderBy(sortExpression) : query.OrderByDescending(sortExpression);
+            sorted = thenSortDirection == SortDirection.Ascending ? sorted.ThenBy(thenSortExpression) : sorted.ThenByDescending(thenSortExpression);
+            sorted = defaultSortDirection == SortDirection.Ascending ? sorted.ThenBy(defaultSortExpression) : sorted.ThenByDescending(defaultSortExpression);
+            query = sorted.Skip(startRowIndex);
+            return (maximumRows > 0 ? query.Take(maximumRows) : query).AsEnumerable();
+        }
+
         protected IEnumerable<string> GetEagerLoadingEntities(BusinessProcessPreLoadingComponents eagerLoadingMode)
         {
             if (eagerLoadingMode == null) return null;
@@ -149,6 +170,7 @@ namespace QuaraZo.EntityModels.QueryObjects
             switch (bpComponent)
             {
                 case BusinessProcessComponents.Processes: return new string[] { "cf_bp_processes" };
+                case BusinessProcessComponents.FormComponents: return new string[] { "cf_bp_processes.cf_forms" };
                 default: return null;
             }            
         }
@@ -158,6 +180,8 @@ namespace QuaraZo.EntityModels.QueryObjects
             switch (pComponent)
             {
                 case ProcessComponents.Steps: return new string[] { "cf_bp_processes.cf_bp_steps" };
+                case ProcessComponents.Transition:
+                case ProcessComponents.TransitionSequenceFlow: return new string[] { "cf_bp_processes.cf_bp_transitions" };
                 case ProcessComponents.RoutingObjects:
                     return new string[] { "cf_bp_processes.cf_bp_steps"
                                         , "cf_bp_processes.cf_bp_transitions"

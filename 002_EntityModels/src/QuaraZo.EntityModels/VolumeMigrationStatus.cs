@@ -12,4 +12,13 @@ namespace QuaraZo.EntityModels
         Complete = 3,
         Error = 4
     }
+
+    public static class VolumeMigrationStatusExtensions
+    {
+        /// <summary>The state as the process settings show it: its name ("None", "Queued", "Migrating", "Complete", "Error").</summary>
+        public static string AsDisplayString(this VolumeMigrationStatus status)
+        {
+            return status.ToString();
+        }
+    }
 }
