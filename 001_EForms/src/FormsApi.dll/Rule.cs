@@ -64,18 +64,18 @@ namespace QuaraZo.Api.DataContract
 		/// </summary>
 		/// <param name="formId"></param>
 		/// <param name="ruleNo"></param>
-		public Rule(int formId, int ruleNo)
+		public Rule(int formId, int ruleNo = 0)
 		{
 			this.FormId = formId;
 			this.RuleNo = ruleNo;
 		}
 
 		//read function
-		public void GetDataFromDb(cf_rules cf_rule = null)
+		public bool GetDataFromDb(cf_rules cf_rule = null)
 		{
 			if (cf_rule != null)
 				GetSingleRuleData(cf_rule);
-
+			return cf_rule != null;
 		}
 		/// <summary>
 		/// Data reading function. All the data of  table - cf_rule are converted to json format data. This function will also call it. 

@@ -30,7 +30,7 @@ namespace E_Forms.Models.ViewModels.Design
 
         public int LabelWidth;
         public bool IsTopLable;
-        public ValidationLevel ValidationLevel;
+        public ValidationLevel? ValidationLevel;
 
         [DataContract(Name = "field", Namespace = "")]
         public class TrimedField : BaseModel
@@ -185,7 +185,7 @@ namespace E_Forms.Models.ViewModels.Design
             foreach (var sa in procAttributes)
             {
                 string nameMapped = "";
-                if (WebCommonCtrls.DatasetGroup.IsDatasetGroup(sa.attribute_type) && sa.attribute_name.LastIndexOf("_") != -1)
+                if (DatasetGroup.IsDatasetGroup(sa.attribute_type) && sa.attribute_name.LastIndexOf("_") != -1)
                 {
                     nameMapped = sa.attribute_name.Substring(0, sa.attribute_name.LastIndexOf("_"));
                 }
