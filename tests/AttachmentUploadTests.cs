@@ -3,7 +3,6 @@ using System.IO;
 using System.Security.Principal;
 using System.Text;
 using System.Web;
-using System.Web.Hosting;
 using E_Forms.Handlers;
 using E_Forms.Infrastructure;
 using Newtonsoft.Json.Linq;
@@ -19,36 +18,10 @@ namespace Tests
     /// </summary>
     public class AttachmentUploadTests
     {
-        /// <summary>A request as the host hands one to ASP.NET: its page, query and (posted) body; the response goes to <c>output</c>.</summary>
-        internal class Request : SimpleWorkerRequest
-        {
-            private readonly byte[] _Body;
-            private readonly string _ContentType;
-
-            public Request(string page, string query, TextWriter output, string contentType, byte[] body)
-                : base("/", AppDomain.CurrentDomain.BaseDirectory, page, query, output)
-            {
-                _ContentType = contentType;
-                _Body = body;
-            }
-
-            public override string GetHttpVerbName() { return _Body == null ? "GET" : "POST"; }
-            public override byte[] GetPreloadedEntityBody() { return _Body; }
-            public override bool IsEntireEntityBodyIsPreloaded() { return true; }
-            public override string MapPath(string path) { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path.TrimStart('/')); }
-
-            public override string GetKnownRequestHeader(int index)
-            {
-                if (index == HeaderContentType) return _ContentType;
-                if (index == HeaderContentLength) return _Body == null ? null : _Body.Length.ToString();
-                return base.GetKnownRequestHeader(index);
-            }
-        }
-
         /// <summary>The current request of the signed-in user "uploader" to the page, as ASP.NET makes it for the handler.</summary>
         private static HttpContext Current(string page, string query, TextWriter output, string contentType = null, byte[] body = null)
         {
-            var context = new HttpContext(new Request(page, query, output, contentType, body));
+            var context = new HttpContext(new HostedRequest(page, query, output, contentType, body));
             context.User = new GenericPrincipal(new GenericIdentity("uploader"), new string[0]);
             context.ApplicationInstance = new HttpApplication();
             return HttpContext.Current = context;
@@ -87,11 +60,7 @@ namespace Tests
                 fieldId = field.field_id;
             }
             string uqid = "page" + tag;
-            // ASP.NET maps the requests' paths from the application's ("/", the tests' folder).
-            object vpath = AppDomain.CurrentDomain.GetData(".appVPath"), ppath = AppDomain.CurrentDomain.GetData(".appPath");
-            AppDomain.CurrentDomain.SetData(".appVPath", "/");
-            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
-            try
+            HostedRequest.Run(() =>
             {
                 JToken refused = Upload(formId, uqid, fieldId, "tool.exe", "MZ");
                 Assert.False((bool)refused["uploadSuccess"]);
@@ -107,13 +76,7 @@ namespace Tests
                 new DownLoadAttachment().ProcessRequest(download);
                 download.Response.Flush();
                 Assert.Equal("paid in full", received.ToString());
-            }
-            finally
-            {
-                HttpContext.Current = null;
-                AppDomain.CurrentDomain.SetData(".appVPath", vpath);
-                AppDomain.CurrentDomain.SetData(".appPath", ppath);
-            }
+            });
         }
     }
 }
