@@ -18,6 +18,10 @@ namespace Tests
     {
         private static object Run(string method, Dictionary<string, object> parameters, ObnevioIdentity identity)
         {
+            // the application's virtual path, as a hosted application has it (the serializer's configuration is read through it)
+            object vpath = AppDomain.CurrentDomain.GetData(".appVPath"), ppath = AppDomain.CurrentDomain.GetData(".appPath");
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
             HttpContext http = WebRequest.Begin(identity);
             var requestContext = new RequestContext(new HttpContextWrapper(http), new RouteData());
             var controller = new AuthorizationController();
@@ -30,6 +34,8 @@ namespace Tests
             finally
             {
                 HttpContext.Current = null;
+                AppDomain.CurrentDomain.SetData(".appVPath", vpath);
+                AppDomain.CurrentDomain.SetData(".appPath", ppath);
             }
         }
 

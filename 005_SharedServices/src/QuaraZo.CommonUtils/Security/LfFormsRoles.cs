@@ -71,7 +71,6 @@ namespace QuaraZo.CommonUtils
         Process = DefaultBpId, // the same: the business process's own tenant
         Global = DefaultBpId, // the same: the business process's own tenant, whichever the user's is
         All,               // any tenant: a system right held in any tenant's mapping
-        Global = All,      // the same: the installation as a whole, any tenant's mapping
         AnySelectedGroup = TENANT // the signed-in user's tenant, through the user or any of its groups (as TENANT reads them)
     }
 
