@@ -16,6 +16,10 @@ namespace QuaraZo.EntityModels
         public string lf_repo { get; set; }
         /// <summary>1 to connect over SSL.</summary>
         public short lf_ssl { get; set; }
+        /// <summary>The repository account processes save their documents with (save to repository); none when unset.</summary>
+        public string savetolf_account { get; set; }
+        /// <summary>The repository folder under which each process saves its documents (in a folder of its name).</summary>
+        public string root_folder { get; set; }
 
         /// <summary>The configured repository, or null when none is.</summary>
         public static cf_lfdb GetFirstLfDb(IEntityContext appContext)

@@ -91,7 +91,7 @@ namespace E_Forms.Models.ViewModels.BusinessProcess
             this.IsSTLXMLIncluded = businessProcess.is_savetolf_xml_included == 1;
             this.STLFormat = businessProcess.savetolf_format == 0 ? "pdf" : "tiff";
             this.VirDir = virDir;
-            this.ScriptCode = Form.GetEmbeddedCode(bpId.ToString(), VirDir, true);
+            this.ScriptCode = QuaraZo.Api.DataContract.Form.GetEmbeddedCode(bpId.ToString(), VirDir, true);
             var mainProcess = cf_bp_processes.GetMainProcessOfBp(this.AppContext, BusinessProcessId);
             MessageStartEvent = mainProcess.cf_forms.Any(f => f.is_triggerform == 1);
             var firstStep = cf_bp_steps.GetFirstStep(mainProcess);
