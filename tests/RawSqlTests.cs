@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The routing engine's jobs that send raw T-SQL, over the stand-in database.</summary>
+    /// <summary>The code that sends raw T-SQL (the routing engine's jobs), over the stand-in database.</summary>
     public class RawSqlTests : ProcessQueryServicesTestBase
     {
         private static object Run(object service, string method, params object[] arguments) =>
