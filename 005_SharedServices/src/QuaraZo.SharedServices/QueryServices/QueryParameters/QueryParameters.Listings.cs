@@ -31,7 +31,8 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
     public enum InstanceSummaryListingMode
     {
         None = 0,
-        ALL = 1
+        ALL = 1,
+        Show = ALL
     }
 
     public enum WorkerInstanceListingMode
@@ -86,6 +87,8 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
     {
         ALL = -1,
         NONE = 0,
+        // the name the data service uses
+        None = NONE,
         Variable = 0x01,
         Instance = 0x02,
         Submission = 0x04,
@@ -149,6 +152,8 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
         NONPUBLISHED = 0x02,
         FAVORITE = 0x04,
         NONFAVORITE = 0x08,
+        NON_FAVORITE = NONFAVORITE,
+        SUPPORT_MULTIPLE_START = 0x10,  // those whose main process has a start event a user can start (none or message)
         FAVORITEPUBLISHED = FAVORITE | PUBLISHED
     }
 
