@@ -69,6 +69,11 @@ namespace QuaraZo.Routing
             }, false);
         }
 
+        public void EnqueueMigration(string bpName, int migrationId)
+        {
+            AttachmentMigration.Current.EnqueueMigration(bpName, migrationId);
+        }
+
         public void CancelProcessInstance(int[] bpInstanceIdList)
         {
             RoutingEngineAppContext context = RoutingEngineAppContext.Current;

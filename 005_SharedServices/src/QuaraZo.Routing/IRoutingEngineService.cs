@@ -13,6 +13,10 @@ namespace QuaraZo.Routing
         [OperationContract]
         void CancelProcessInstance(int[] bpInstanceIdList);
 
+        /// <summary>Queues the attachment migration (a cf_volume_migration row) of the business process for the service to run.</summary>
+        [OperationContract]
+        void EnqueueMigration(string bpName, int migrationId);
+
         [OperationContract]
         RoutingResponseParameters StartRouting_Sync(RoutingRequestParameters requestParameters);
 

@@ -21,6 +21,11 @@ namespace FormsModel.SharedContracts
             return Call(service => service.DeleteAttchmentsForInstance(instanceIds));
         }
 
+        public void DeleteAttachmentsForBp(int[] bpIds)
+        {
+            Call(service => { service.DeleteAttachmentsForBp(bpIds); return true; });
+        }
+
         /// <summary>The attachment; its content stream stays open after the call (the caller disposes the response).</summary>
         public RetrieveFileResponse RetrieveAttachment(RetrieveFileRequest request)
         {

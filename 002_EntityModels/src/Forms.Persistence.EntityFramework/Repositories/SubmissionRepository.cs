@@ -24,5 +24,16 @@ namespace Forms.Persistence.EntityFramework.Repositories
                 .Select(s => s.unique_id.ToString())
                 .ToList();
         }
+    
+        /// <summary>Deletes the drafts (with their data) of the business processes' processes; saved at once.</summary>
+        public void DeleteDraftsInProcess(int[] bpIds)
+        {
+            var processIds = Context.cf_bp_processes.Where(p => bpIds.Contains(p.bp_id ?? 0)).Select(p => p.process_id).ToList();
+            var drafts = Context.cf_form_submissions.Where(s => s.IsDraft && s.process_id.HasValue && processIds.Contains(s.process_id.Value)).ToList();
+            var draftIds = drafts.Select(s => s.submission_id).ToList();
+            Context.cf_bp_data.RemoveRange(Context.cf_bp_data.Where(d => draftIds.Contains(d.submission_id)).ToList());
+            Context.cf_form_submissions.RemoveRange(drafts);
+            Save();
+        }
     }
 }

@@ -49,6 +49,28 @@ namespace QuaraZo.Routing
             }
         }
 
+        public void DeleteAttachmentsForBp(int[] bpIds)
+        {
+            using (LFFormsEntities entity = new LFFormsEntities())
+            {
+                using (var appContext = new RoutingEngineAppContext(entity))
+                {
+                    foreach (int bpId in bpIds)
+                    {
+                        try
+                        {
+                            AttachmentHelper.Instance.CleanUpAttachmentForProcess(appContext, bpId);
+                            appContext.Commit();
+                        }
+                        catch (Exception ex)
+                        {
+                            CommonUtils.FormsLoggingService.Current.HandleError(appContext, ex);
+                        }
+                    }
+                }
+            }
+        }
+
         public RetrieveFileResponse RetrieveAttachment(RetrieveFileRequest request)
         {
             RetrieveFileResponse response = new RetrieveFileResponse();

@@ -18,6 +18,10 @@ namespace FormsModel.SharedContracts
         [OperationContract]
         bool DeleteAttchmentsForInstance(int[] instanceIds);
 
+        /// <summary>Deletes the attachment files of the business processes' instances.</summary>
+        [OperationContract]
+        void DeleteAttachmentsForBp(int[] bpIds);
+
         [OperationContract]
         RetrieveFileResponse RetrieveAttachment(RetrieveFileRequest request);
 

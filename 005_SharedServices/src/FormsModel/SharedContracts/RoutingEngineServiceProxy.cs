@@ -70,6 +70,12 @@ namespace FormsModel.SharedContracts
             Call(proxy => { proxy.CancelProcessInstance(bpInstanceIdList); return true; }, DEFAULT_TIMEOUT_MINUTES);
         }
 
+        /// <summary>Has the routing engine service run the attachment migration of the business process.</summary>
+        public void EnqueueMigration(string bpName, int migrationId)
+        {
+            Call(proxy => { proxy.EnqueueMigration(bpName, migrationId); return true; });
+        }
+
         public bool IsRoutingEngineRunning()
         {
             return Call(proxy => proxy.IsInGoodCondition(false));

@@ -212,6 +212,35 @@ namespace QuaraZo.CommonUtils
                 .Where(g => g.is_activated != 0 && (g.group_id == -1 || groupSids.Contains(g.sid))).Select(g => g.group_id).ToList();
         }
 
+        /// <summary>The SIDs of the groups of the signed-in user (none for nobody signed in).</summary>
+        public List<string> GetAllGroupSids(IEntityContext appContext)
+        {
+            var identity = GetObnevioIdentity();
+            return identity == null ? new List<string>() : (identity.GroupSidList ?? Enumerable.Empty<string>()).ToList();
+        }
+
+        /// <summary>
+        /// Checks that the Answers server (the options' Answers server URL) knows the group a business process names for its
+        /// questions (its group suggestions name it); throws when it does not. Without an Answers server there is none to check.
+        /// </summary>
+        public void ValidateAnswersGroupForProcess(IEntityContext appContext, string groupName)
+        {
+            var options = new Forms.Persistence.EntityFramework.Repositories.OptionRepository(appContext);
+            string server = options.GetAnswersServerURL();
+            if (string.IsNullOrEmpty(server) || string.IsNullOrEmpty(groupName))
+            {
+                return;
+            }
+            string url = (options.GetAnswersSSL() ? "https:" : "http:") + server + "/api/v1/embed/GroupSuggestion?query=" + System.Uri.EscapeDataString(groupName);
+            using (var reader = new System.IO.StreamReader(System.Net.WebRequest.CreateHttp(new System.Uri(url)).GetResponse().GetResponseStream()))
+            {
+                if (reader.ReadToEnd().IndexOf(groupName, System.StringComparison.OrdinalIgnoreCase) < 0)
+                {
+                    throw new System.ArgumentException("The Answers server knows no group " + groupName + ".", nameof(groupName));
+                }
+            }
+        }
+
         /// <summary>
         /// The custom reports (view profiles, not deleted) the signed-in user may open: those whose security list names the user
         /// (type 0, by user id) or one of its groups (type 1, by group id). Null for a system administrator, who may open all.
