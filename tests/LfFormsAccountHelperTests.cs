@@ -16,17 +16,20 @@ namespace Tests
             cf_users mailed = User("mailed", "user", "u"), unmailed = User("unmailed", "user", "u");
             mailed.email = "mailed-" + tag + "@localhost";
             app.GetPersistenceContext().SaveChanges();
-            WebRequest.Begin(new ObnevioIdentity(mailed.username, "code", mailed.sid, tenant.tenant_id, mailed.user_id));
-            try
+            var requestApp = new E_Forms.Infrastructure.FormsAppContext();
+            requestApp.GetPersistenceContext().cf_users.Local.Clear();
+            // a hosted request: looking the names up reads System.Web's configuration
+            HostedRequest.Run(() =>
             {
+                HttpContext.Current = new HttpContext(new HostedRequest("User/Email", "", new System.IO.StringWriter()))
+                {
+                    User = new System.Security.Principal.GenericPrincipal(new ObnevioIdentity(mailed.username, "code", mailed.sid, tenant.tenant_id, mailed.user_id), new string[0])
+                };
+                HttpContext.Current.Items["E_Forms.Infrastructure.FormsAppContext"] = requestApp;
                 UserEmailDetails details = LfFormsAccountHelper.Current.GetEmailDetailsByName(new[] { mailed.username, unmailed.username, "nobody" + tag });
                 Assert.Equal(new[] { mailed.email }, details.EmailAddressList);
                 Assert.Equal(new[] { unmailed.username, "nobody" + tag }, details.UserWithNoEmailAddressFoundList);
-            }
-            finally
-            {
-                HttpContext.Current = null;
-            }
+            });
         }
     }
 }
