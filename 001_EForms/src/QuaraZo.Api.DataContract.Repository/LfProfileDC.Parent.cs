@@ -25,6 +25,10 @@ namespace QuaraZo.Api.DataContract.Repository
         [DataMember(Name = "schedulingId")]
         public int? SchedulingID { get; set; }
 
+        /// <summary>Whether a scheduled report stores its files with this profile (one of the schedule's profiles).</summary>
+        [DataMember(Name = "isSelected")]
+        public bool IsSelected { get; set; }
+
         /// <summary>
         /// Whether the profile is one of the process (or report) or a global one.
         /// </summary>

@@ -175,6 +175,17 @@ namespace QuaraZo.Routing
             }
         }
 
+        public void RegisterScheduledEmailTrigger(FormsModel.SharedContracts.ReportSchedulingParameters schedulingParameters, FormsModel.SharedContracts.ReportEmailParameters emailParameters,
+            FormsDataObjects.SaveToObnevio.STLConf saveToObnevioConfiguration, int subViewId, int schedulingId)
+        {
+            EmailScheduledReportTrigger.RegisterScheduledEmailTrigger(schedulingParameters, emailParameters, saveToObnevioConfiguration, subViewId, schedulingId);
+        }
+
+        public void DeleteScheduledEmailTrigger(int schedulingId)
+        {
+            EmailScheduledReportTrigger.RemoveScheduledEmailTrigger(schedulingId);
+        }
+
         /// <summary>
         /// Starts a new instance of the request's process (no worker instance given) or resumes the worker instance
         /// with the request's action.

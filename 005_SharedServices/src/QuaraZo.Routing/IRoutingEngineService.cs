@@ -41,5 +41,14 @@ namespace QuaraZo.Routing
         /// <summary>The same export, without waiting for it.</summary>
         [OperationContract(IsOneWay = true)]
         void ExportProcessInstance_Async(FormsModel.SharedContracts.ReportingExportParameters para);
+
+        /// <summary>Runs the report schedule <paramref name="schedulingId"/> of the subview at the times it gives (in place of its former times).</summary>
+        [OperationContract]
+        void RegisterScheduledEmailTrigger(FormsModel.SharedContracts.ReportSchedulingParameters schedulingParameters, FormsModel.SharedContracts.ReportEmailParameters emailParameters,
+            FormsDataObjects.SaveToObnevio.STLConf saveToObnevioConfiguration, int subViewId, int schedulingId);
+
+        /// <summary>Stops the report schedule and forgets its times.</summary>
+        [OperationContract]
+        void DeleteScheduledEmailTrigger(int schedulingId);
     }
 }

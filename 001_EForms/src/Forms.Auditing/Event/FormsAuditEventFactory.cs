@@ -205,6 +205,32 @@ namespace Forms.Auditing.Event
             return e;
         }
 
+        /// <summary>The creation of the schedule <paramref name="schedulingId"/> of the custom report <paramref name="viewId"/>.</summary>
+        public static ReportScheduleCreate ReportScheduleCreate(string userAgent, IIdentity identity, int? schedulingId, string scheduleName, int? viewId, string viewName, IEnumerable<int> processIds, IEnumerable<string> processNames, Guid? actionId = null)
+        {
+            ReportScheduleCreate e = Report<ReportScheduleCreate>(userAgent, identity, schedulingId, scheduleName, processIds, processNames, actionId);
+            e.CustomReportId = viewId;
+            e.CustomReportName = viewName;
+            return e;
+        }
+
+        public static ReportScheduleChange ReportScheduleChange(string userAgent, IIdentity identity, int? schedulingId, string scheduleName, IEnumerable<int> processIds, IEnumerable<string> processNames, Guid? actionId = null)
+        {
+            return Report<ReportScheduleChange>(userAgent, identity, schedulingId, scheduleName, processIds, processNames, actionId);
+        }
+
+        /// <summary>The accounts that were given the right to see the snapshots of the schedule, one event each.</summary>
+        public static IEnumerable<ReportScheduleSnapshotsAccessRightsAdd> ReportScheduleSnapshotsAccessRightsAddBulk(string userAgent, IIdentity identity, int? schedulingId, string scheduleName, IEnumerable<AuditAccessRightModel> accounts, Guid? actionId = null)
+        {
+            return accounts.Select(a => Grant(Report<ReportScheduleSnapshotsAccessRightsAdd>(userAgent, identity, schedulingId, scheduleName, a.ProcessIDs, a.ProcessNames, actionId), a.Name, a.SID, a.AccountType == AuditAccountType.Group)).ToList();
+        }
+
+        /// <summary>The accounts that lost the right to see the snapshots of the schedule, one event each.</summary>
+        public static IEnumerable<ReportScheduleSnapshotsAccessRightsRemove> ReportScheduleSnapshotsAccessRightsRemoveBulk(string userAgent, IIdentity identity, int? schedulingId, string scheduleName, IEnumerable<AuditAccessRightModel> accounts, Guid? actionId = null)
+        {
+            return accounts.Select(a => Grant(Report<ReportScheduleSnapshotsAccessRightsRemove>(userAgent, identity, schedulingId, scheduleName, a.ProcessIDs, a.ProcessNames, actionId), a.Name, a.SID, a.AccountType == AuditAccountType.Group)).ToList();
+        }
+
         public static IEnumerable<ReportScheduleDelete> ReportScheduleDeleteBulk(string userAgent, IIdentity identity, IEnumerable<AuditScheduleModel> schedules, Guid? actionId = null)
         {
             return schedules.Select(s =>

@@ -36,6 +36,9 @@ namespace Forms.Auditing.Model
         public string Name { get; set; }
         public string SID { get; set; }
         public AuditAccountType AccountType { get; set; }
+        /// <summary>The business processes of what the right is on (a report schedule's report).</summary>
+        public List<int> ProcessIDs { get; set; }
+        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>A custom report or snapshot: its id and name, and the business processes it reports on.</summary>
@@ -62,7 +65,7 @@ namespace Forms.Auditing.Model
     /// <summary>A report schedule: its id and name, and the business processes of its report.</summary>
     public class AuditScheduleModel
     {
-        public AuditScheduleModel(int? scheduleId, string scheduleName, List<int> processIds, List<string> processNames)
+        public AuditScheduleModel(int scheduleId, string scheduleName, List<int> processIds, List<string> processNames)
         {
             ScheduleId = scheduleId;
             ScheduleName = scheduleName;
@@ -70,7 +73,7 @@ namespace Forms.Auditing.Model
             ProcessNames = processNames;
         }
 
-        public int? ScheduleId { get; set; }
+        public int ScheduleId { get; set; }
         public string ScheduleName { get; set; }
         public List<int> ProcessIds { get; set; }
         public List<string> ProcessNames { get; set; }

@@ -31,6 +31,12 @@ namespace FormsModel.SharedContracts
         /// (WaitForLater when the engine is throttled and the notice must be kept and sent again).
         /// </summary>
         RoutingResponseParameters ProcessNotification(RoutingCallbackNotification notification);
+
+        /// <summary>Has the routing engine run the report schedule at the times it gives (in place of its former times).</summary>
+        void RegisterScheduledEmailTrigger(ReportSchedulingParameters schedulingParameters, ReportEmailParameters emailParameters, FormsDataObjects.SaveToObnevio.STLConf saveToObnevioConfiguration, int subViewId, int schedulingId);
+
+        /// <summary>Has the routing engine stop the report schedule.</summary>
+        void DeleteScheduledEmailTrigger(int schedulingId);
     }
 
     /// <summary>
@@ -68,6 +74,16 @@ namespace FormsModel.SharedContracts
         public void CancelProcessInstance(int[] bpInstanceIdList)
         {
             Call(proxy => { proxy.CancelProcessInstance(bpInstanceIdList); return true; }, DEFAULT_TIMEOUT_MINUTES);
+        }
+
+        public void RegisterScheduledEmailTrigger(ReportSchedulingParameters schedulingParameters, ReportEmailParameters emailParameters, FormsDataObjects.SaveToObnevio.STLConf saveToObnevioConfiguration, int subViewId, int schedulingId)
+        {
+            Call(proxy => { proxy.RegisterScheduledEmailTrigger(schedulingParameters, emailParameters, saveToObnevioConfiguration, subViewId, schedulingId); return true; });
+        }
+
+        public void DeleteScheduledEmailTrigger(int schedulingId)
+        {
+            Call(proxy => { proxy.DeleteScheduledEmailTrigger(schedulingId); return true; });
         }
 
         public bool IsRoutingEngineRunning()

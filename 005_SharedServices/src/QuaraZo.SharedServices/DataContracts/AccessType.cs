@@ -12,6 +12,10 @@ namespace QuaraZo.SharedServices.DataContracts
         /// <summary>Choosing who may view the dashboard, besides all the above.</summary>
         SetSecurity = 4,
         /// <summary>Administering a report: a user who may monitor every process the report covers.</summary>
-        Admin = 5
+        Admin = 5,
+        // the names the report schedules use: seeing a schedule's snapshots, changing a schedule, scheduling a report (its administrator)
+        View = ViewAccess,
+        Edit = Modify,
+        Manage = Admin
     }
 }

@@ -93,6 +93,25 @@ namespace QuaraZo.SharedServices.QueryServices
             return authorization;
         }
 
+        /// <summary>
+        /// The user's right on the schedule <paramref name="schedulingId"/> of the report <paramref name="view"/>: all of them for
+        /// an administrator of the report; changing it for its creator while the creator may view the report; none else.
+        /// </summary>
+        public AuthorizationDC GetScheduleAuthorization(int schedulingId, cf_view_profile_by_bp view)
+        {
+            var authorization = new AuthorizationDC { AccessType = AccessType.None, DeniedError = FormsErrorCode.ERR_AUTH };
+            var report = view == null ? authorization : GetReportAuthorization(view.view_id);
+            if (report.AccessType >= AccessType.Manage)
+            {
+                authorization.AccessType = AccessType.Manage;
+            }
+            else if (report.AccessType >= AccessType.View && _WebApiContext.ReportSchedulingRepository.GetScheduleCreatorSnapshot(schedulingId)?.sid == _WebApiContext.CurrentLogonUserStub.SID)
+            {
+                authorization.AccessType = AccessType.Edit;
+            }
+            return authorization;
+        }
+
         /// <summary>The ids of the signed-in user's active groups.</summary>
         private List<int> GetGroupIds()
         {

@@ -16,6 +16,7 @@ namespace QuaraZo.SharedServices.QueryServices
         ITenantRepository TenantRepository { get; }
         IFormRepository FormRepository { get; }
         IWorkerInstanceToResumeRepository WorkerInstanceToResumeRepository { get; }
+        IReportSchedulingRepository ReportSchedulingRepository { get; }
         IWorkerInstanceToResumeArchiveRepository WorkerInstanceToResumeArchiveRepository { get; }
         IMainInstanceRepository MainInstanceRepository { get; }
 

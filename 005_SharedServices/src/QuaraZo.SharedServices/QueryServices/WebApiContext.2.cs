@@ -44,6 +44,8 @@ namespace QuaraZo.SharedServices.QueryServices
 
         private IWorkerInstanceToResumeRepository _WorkerInstanceToResumeRepository;
         public IWorkerInstanceToResumeRepository WorkerInstanceToResumeRepository { get { return _WorkerInstanceToResumeRepository ?? (_WorkerInstanceToResumeRepository = new WorkerInstanceToResumeRepository(AppContext)); } }
+        private IReportSchedulingRepository _ReportSchedulingRepository;
+        public IReportSchedulingRepository ReportSchedulingRepository { get { return _ReportSchedulingRepository ?? (_ReportSchedulingRepository = new ReportSchedulingRepository(AppContext)); } }
 
         private IWorkerInstanceToResumeArchiveRepository _WorkerInstanceToResumeArchiveRepository;
         private IMainInstanceRepository _MainInstanceRepository;

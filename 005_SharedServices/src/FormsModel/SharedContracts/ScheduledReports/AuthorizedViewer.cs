@@ -12,5 +12,8 @@ namespace FormsModel.SharedContracts
 
         /// <summary>Whether the user is a participant (who cannot open reports in Forms).</summary>
         public bool IsParticipant { get; set; }
+
+        /// <summary>Whether the viewer of a schedule's snapshots is also one of its e-mail's receivers.</summary>
+        public bool IsDefault { get; set; }
     }
 }

@@ -519,14 +519,48 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
         public List<string> ProcessNames { get; set; }
     }
 
-    /// <summary>Recorded when access rights on the snapshots of a report schedule were granted.</summary>
-    public class ReportScheduleSnapshotsAccessRightsAdd : AuditEvent
+    /// <summary>Recorded when a report schedule was created.</summary>
+    public class ReportScheduleCreate : AuditEvent, IReportEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
+        public int? CustomReportId { get; set; }
+        public string CustomReportName { get; set; }
+    }
+
+    /// <summary>Recorded when a report schedule was changed.</summary>
+    public class ReportScheduleChange : AuditEvent, IReportEvent
+    {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
+    }
+
+    /// <summary>Recorded when access rights on the snapshots of a report schedule were granted.</summary>
+    public class ReportScheduleSnapshotsAccessRightsAdd : AuditEvent, IReportEvent, IAccessRightEvent
+    {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
+        public string AccountName { get; set; }
+        public string AccountSid { get; set; }
+        public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when access rights on the snapshots of a report schedule were removed.</summary>
-    public class ReportScheduleSnapshotsAccessRightsRemove : AuditEvent
+    public class ReportScheduleSnapshotsAccessRightsRemove : AuditEvent, IReportEvent, IAccessRightEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
+        public string AccountName { get; set; }
+        public string AccountSid { get; set; }
+        public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when access rights on a repository profile were granted.</summary>

@@ -6,7 +6,6 @@ using QuaraZo.CommonUtils.SharedDataContract;
 using QuaraZo.DataObjects;
 using QuaraZo.EntityModels;
 using Forms.Persistence.EntityFramework.Repositories;
-using QuaraZo.SharedServices.Validation;
 using FormsDataObjects.SaveToObnevio;
 using FormsModel.SharedContracts;
 using QuaraZo.SharedServices.QueryServices.QueryParameters;
@@ -225,7 +224,7 @@ namespace E_Forms.WebApi.Version1.QueryServices
         /// <returns> Scheduling ID of the saved row.</returns>
         public virtual int SaveSchedulingReportDefinition(ReportEmailSchedulingConfig schedulingConfig, int viewId, int subViewId, List<AuthorizedViewer> viewers = null, int? repositoryProfileId = null)
         {
-            IRoutingEngineServiceProxy RoutingEngineServiceProxy = new RoutingEngineServiceProxy();
+            IRoutingEngineServiceProxy RoutingEngineServiceProxy = new FormsModel.SharedContracts.RoutingEngineServiceProxy();
             var schedulingParameters = schedulingConfig.SchedulingDefinitionJson.DeserializeJson<ReportSchedulingParameters>().UpdateViewers(viewers);
             var emailParameters = schedulingConfig.EmailDefinitionJson.DeserializeJson<ReportEmailParameters>();
             var stlConf = GetSaveToLFConfiguration(schedulingConfig.RepositoryFileConfigurationJson, repositoryProfileId);
