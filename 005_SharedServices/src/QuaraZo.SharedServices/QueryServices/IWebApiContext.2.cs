@@ -1,4 +1,5 @@
 using QuaraZo.EntityModels.Repositories;
+using QuaraZo.EntityModels.Repositories.Variables;
 
 namespace QuaraZo.SharedServices.QueryServices
 {
@@ -16,8 +17,11 @@ namespace QuaraZo.SharedServices.QueryServices
         ITenantRepository TenantRepository { get; }
         IFormRepository FormRepository { get; }
         IWorkerInstanceToResumeRepository WorkerInstanceToResumeRepository { get; }
+        IReportSchedulingRepository ReportSchedulingRepository { get; }
         IWorkerInstanceToResumeArchiveRepository WorkerInstanceToResumeArchiveRepository { get; }
         IMainInstanceRepository MainInstanceRepository { get; }
+        IFormulaRepository FormulaRepository { get; }
+        IDatasetRepository DatasetRepository { get; }
 
         /// <summary>The auth key the call carries (a page calling without a session), null when none.</summary>
         string Authkey { get; set; }
