@@ -2,7 +2,7 @@ using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Factories;
 using QuaraZo.EntityModels.Repositories;
-using QuaraZo.Migration.Utilities;
+using E_Forms.WebApi.Version1.DataContracts;
 using QuaraZo.SharedServices.DataContracts;
 using System;
 using System.Collections.Generic;
