@@ -69,6 +69,11 @@ namespace QuaraZo.Routing
             }, false);
         }
 
+        public void EnqueueMigration(string bpName, int migrationId)
+        {
+            AttachmentMigration.Current.EnqueueMigration(bpName, migrationId);
+        }
+
         public void CancelProcessInstance(int[] bpInstanceIdList)
         {
             RoutingEngineAppContext context = RoutingEngineAppContext.Current;
@@ -173,6 +178,17 @@ namespace QuaraZo.Routing
             {
                 FormsLoggingService.Current.HandleError(RoutingEngineAppContext.Current, ex);
             }
+        }
+
+        public void RegisterScheduledEmailTrigger(FormsModel.SharedContracts.ReportSchedulingParameters schedulingParameters, FormsModel.SharedContracts.ReportEmailParameters emailParameters,
+            FormsDataObjects.SaveToObnevio.STLConf saveToObnevioConfiguration, int subViewId, int schedulingId)
+        {
+            EmailScheduledReportTrigger.RegisterScheduledEmailTrigger(schedulingParameters, emailParameters, saveToObnevioConfiguration, subViewId, schedulingId);
+        }
+
+        public void DeleteScheduledEmailTrigger(int schedulingId)
+        {
+            EmailScheduledReportTrigger.RemoveScheduledEmailTrigger(schedulingId);
         }
 
         /// <summary>

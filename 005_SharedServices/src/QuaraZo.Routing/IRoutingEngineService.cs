@@ -13,6 +13,10 @@ namespace QuaraZo.Routing
         [OperationContract]
         void CancelProcessInstance(int[] bpInstanceIdList);
 
+        /// <summary>Queues the attachment migration (a cf_volume_migration row) of the business process for the service to run.</summary>
+        [OperationContract]
+        void EnqueueMigration(string bpName, int migrationId);
+
         [OperationContract]
         RoutingResponseParameters StartRouting_Sync(RoutingRequestParameters requestParameters);
 
@@ -41,5 +45,14 @@ namespace QuaraZo.Routing
         /// <summary>The same export, without waiting for it.</summary>
         [OperationContract(IsOneWay = true)]
         void ExportProcessInstance_Async(FormsModel.SharedContracts.ReportingExportParameters para);
+
+        /// <summary>Runs the report schedule <paramref name="schedulingId"/> of the subview at the times it gives (in place of its former times).</summary>
+        [OperationContract]
+        void RegisterScheduledEmailTrigger(FormsModel.SharedContracts.ReportSchedulingParameters schedulingParameters, FormsModel.SharedContracts.ReportEmailParameters emailParameters,
+            FormsDataObjects.SaveToObnevio.STLConf saveToObnevioConfiguration, int subViewId, int schedulingId);
+
+        /// <summary>Stops the report schedule and forgets its times.</summary>
+        [OperationContract]
+        void DeleteScheduledEmailTrigger(int schedulingId);
     }
 }
