@@ -46,7 +46,7 @@ namespace Tests
         {
             var repo = new UserRepository(app);
             var sid = "profile" + tag;
-            Assert.Null(repo.TryGetTimeZoneBySID(sid));
+            Assert.Equal(repo.GetServerTimeZone(), repo.TryGetTimeZoneBySID(sid)); // the sign-in sets one not chosen yet
 
             repo.AddTimeZoneBySID(sid, "UTC");
             repo.SetHash(sid, "inbox", "#/tasks");

@@ -378,7 +378,8 @@ namespace Forms.Persistence.EntityFramework.Repositories
         /// <summary>The time zone of this server.</summary>
         public string GetServerTimeZone() { return TimeZoneInfo.Local.Id; }
 
-        public string TryGetTimeZoneBySID(string sid) { var p = Profile(sid, false); return p == null ? null : p.time_zone; }
+        // The sign-in calls it to set the user's time zone: one not chosen yet is the server's.
+        public string TryGetTimeZoneBySID(string sid) { var p = Profile(sid, true); return p.time_zone ?? (p.time_zone = GetServerTimeZone()); }
 
         public string TryGetTimeZoneDisplayNameBySID(string sid)
         {
