@@ -76,6 +76,12 @@ namespace FormsModel.SharedContracts
             Call(proxy => { proxy.CancelProcessInstance(bpInstanceIdList); return true; }, DEFAULT_TIMEOUT_MINUTES);
         }
 
+        /// <summary>Has the routing engine service run the attachment migration of the business process.</summary>
+        public void EnqueueMigration(string bpName, int migrationId)
+        {
+            Call(proxy => { proxy.EnqueueMigration(bpName, migrationId); return true; });
+        }
+
         public void RegisterScheduledEmailTrigger(ReportSchedulingParameters schedulingParameters, ReportEmailParameters emailParameters, FormsDataObjects.SaveToObnevio.STLConf saveToObnevioConfiguration, int subViewId, int schedulingId)
         {
             Call(proxy => { proxy.RegisterScheduledEmailTrigger(schedulingParameters, emailParameters, saveToObnevioConfiguration, subViewId, schedulingId); return true; });
