@@ -50,6 +50,32 @@ namespace QuaraZo.SharedServices.DataContracts
         [DataMember(Name = "paginationOptions", EmitDefaultValue = false)]
         public string paginationOptions { get; set; }
 
+        [DataMember(Name = "updatedAt", EmitDefaultValue = false)]
+        public System.DateTime? DateUpdated { get; set; }
+
+        [DataMember(Name = "attributes", EmitDefaultValue = false)]
+        public E_Forms.WebApi.Version1.DataContracts.AttributeDCList Attributes { get; set; }
+
+        /// <summary>The file extensions the options block for uploads ("" when blocking is off).</summary>
+        [DataMember(Name = "blockedFileExtension", EmitDefaultValue = false)]
+        public string BlockedFileExtension { get; set; }
+
+        /// <summary>The file extensions the options allow for uploads ("" when blocking is off).</summary>
+        [DataMember(Name = "allowedFileExtension", EmitDefaultValue = false)]
+        public string AllowedFileExtension { get; set; }
+
+        /// <summary>The largest upload the options allow (0: no limit).</summary>
+        [DataMember(Name = "globalMaxFileSize", EmitDefaultValue = false)]
+        public int? GlobalMaxFileSize { get; set; }
+
+        /// <summary>Where the business process keeps its attachments.</summary>
+        [DataMember(Name = "fileStorageLocation", EmitDefaultValue = false)]
+        public QuaraZo.CommonUtils.Attachments.AttachmentStorageType? FileStorageLocation { get; set; }
+
+        /// <summary>The form as the designer saves it (its JSON).</summary>
+        [DataMember(Name = "jsonData", EmitDefaultValue = false)]
+        public string JsonData { get; set; }
+
         /// <summary>A copy of the form that shares nothing with it.</summary>
         public FormDC DeepClone()
         {
