@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 
 namespace QuaraZo.EntityModels
@@ -27,6 +28,12 @@ namespace QuaraZo.EntityModels
         public cf_fields FindField(int fieldId)
         {
             return cf_fields.FirstOrDefault(f => f.field_id == fieldId);
+        }
+
+        /// <summary>The form's fields, in their order on the form.</summary>
+        public IEnumerable<cf_fields> GetFieldListByFormId()
+        {
+            return cf_fields.OrderBy(f => f.position);
         }
 
         /// <summary>The business process the form belongs to (through its process), or null.</summary>

@@ -33,6 +33,11 @@ namespace QuaraZo.Api.DataContract
         [DataMember(Order = 6, Name = "showName", EmitDefaultValue = false)]
         public string ShowThemeName { get; set; }
 
+        /// <summary>The theme's logo (its id and file name), as the modern form shows it.</summary>
+        public int? LogoID { get; set; }
+
+        public string LogoName { get; set; }
+
         public Theme()
         {
             parameterOptions = new FormOptions();
@@ -74,6 +79,8 @@ namespace QuaraZo.Api.DataContract
             Css = (elementsSelected != null) ? (((PropertyHelper.IsSelected(this, f => f.Css, elementsSelected)) ? cf_t.css : "")) : cf_t.css;
             Show = (elementsSelected != null) ? (((PropertyHelper.IsSelected(this, f => f.Show, elementsSelected)) ? cf_t.show : null)) : cf_t.show;
             ShowThemeName = (elementsSelected != null) ? (((PropertyHelper.IsSelected(this, f => f.ShowThemeName, elementsSelected)) ? GetShowThemeName() : null)) : GetShowThemeName();
+            LogoID = cf_t.logo_id;
+            LogoName = cf_t.logo?.file_table?.file_name;
         }
 
         private string GetShowThemeName()

@@ -35,6 +35,12 @@ namespace QuaraZo.SharedServices.DataContracts
         [DefaultValue("__NA")]
         public string StepType { get; set; }
         /// <summary>
+        /// The step's kind within its type (a start event's "message" ...)
+        /// </summary>
+        [DataMember(Name = "stepSubType")]
+        [DefaultValue("__NA")]
+        public string StepSubType { get; set; }
+        /// <summary>
         /// name of the specified step.
         /// </summary>
         [DataMember(Name = "name")]

@@ -108,6 +108,7 @@ namespace QuaraZo.SharedServices.QueryServices
             }
             step.DefinitionJson = (_FieldSelector.IsSelected(() => step.DefinitionJson)) ? cf_s.definition_json : "__NA";
             step.StepType = (_FieldSelector.IsSelected(() => step.StepType)) ? cf_s.step_type : "__NA";
+            step.StepSubType = (_FieldSelector.IsSelected(() => step.StepSubType)) ? cf_s.step_sub_type : "__NA";
 
             //get the step name.  If the name is empty, try to get it from the definition json
             var cf_s_name = cf_s.name;

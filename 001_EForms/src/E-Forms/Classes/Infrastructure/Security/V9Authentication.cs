@@ -22,6 +22,8 @@ namespace E_Forms.Classes
     {
         DefaultValue = 100,
         UserInput = 117,
-        Empty = 101
+        Empty = 101,
+        Warning = 119,
+        Error = 114
     }
 }

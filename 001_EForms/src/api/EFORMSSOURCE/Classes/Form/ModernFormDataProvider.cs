@@ -27,6 +27,7 @@ using System.Threading;
 using System.Globalization;
 using WebCommonCtrls;
 using E_Forms.Infrastructure;
+using QuaraZo.FormsModel.AttributeTokens;
 
 namespace E_Forms.Classes
 {
@@ -94,7 +95,7 @@ namespace E_Forms.Classes
 				this.RetrieveAutoPopulatedFields();
 				ConstructFormInfo();
 
-				if (IsFirstSubmissionPage() || _formMode == FormsModel.SharedContracts.FormSetting.Mode.ExternalPage || (_formMode == FormsModel.SharedContracts.FormSetting.Mode.UserTask && _submission != null && _submission.action != Properties.NoTranslate.STR_XPATH_ACTION_SAVE))
+				if (IsFirstSubmissionPage() || _formMode == FormsModel.SharedContracts.FormSetting.Mode.ExternalPage || (_formMode == FormsModel.SharedContracts.FormSetting.Mode.UserTask && _submission != null && _submission.action != FormsResource.Properties.NoTranslate.STR_XPATH_ACTION_SAVE))
 				{
 					_recaptchaEnabled = formData.isReCaptchaNeeded.GetValueOrDefault();
 					ConstructActionButtonsByDefault();
@@ -955,7 +956,7 @@ namespace E_Forms.Classes
 					}
 					else
 					{
-						TokenUserToUse tokenUserToUse = this.IsFirstSubmissionPage() ? TokenUserToUse.RetainUserToken : TokenUserToUse.SavedUserToken;
+						TokenUserToUse tokenUserToUse = this.IsFirstSubmissionPage() ? TokenUserToUse.RetainUserToken : TokenUserToUse.SubmissionUser;
 						cf_users user = GetSubmitterUser(tokenUserToUse);
 						return tokenGenerator.GenerateFromXml(_previousXml, user, options);
 					}

@@ -4,7 +4,7 @@ using System.Text;
 using System.Web;
 using PaymentServices;
 
-namespace QuaraZo.CommonUtils
+namespace WebCommonCtrls
 {
     /// <summary>The Braintree (PayPal) merchant account the payment form being written pays into.</summary>
     public static class PayPalBraintreeGateway
@@ -37,17 +37,24 @@ namespace QuaraZo.CommonUtils
         }
     }
 
-    /// <summary>What the Braintree payment form shows and sends.</summary>
-    public class BraintreePaymentBuildInfo
+    /// <summary>What every payment form shows: the account's mode, the amount and where it is read from.</summary>
+    public abstract class PaymentBuildInfo
     {
-        public bool isSecureConnection { get; set; }
         public bool isSandBoxAPI { get; set; }
         /// <summary>The field the amount is read from (-1: the amount is fixed).</summary>
         public int triggerFieldId { get; set; }
         public decimal paymentAmount { get; set; }
         public string paymentCurrency { get; set; }
-        public string buttonText { get; set; }
         public bool isLockMode { get; set; }
+    }
+
+    /// <summary>What the Braintree payment form shows and sends.</summary>
+    public class BraintreePaymentBuildInfo : PaymentBuildInfo
+    {
+        public bool isSecureConnection { get; set; }
+        public string buttonText { get; set; }
+        /// <summary>The token the browser's payment form opens the account's session with (the modern form's).</summary>
+        public string clientToken { get; set; }
     }
 
     /// <summary>Which billing details the Authorize.Net form asks for.</summary>
@@ -67,17 +74,12 @@ namespace QuaraZo.CommonUtils
     }
 
     /// <summary>What the Authorize.Net payment form shows and sends.</summary>
-    public class AuthorizeNetPaymentBuildInfo
+    public class AuthorizeNetPaymentBuildInfo : PaymentBuildInfo
     {
-        public bool isSandBoxAPI { get; set; }
-        public int triggerFieldId { get; set; }
-        public decimal paymentAmount { get; set; }
-        public string paymentCurrency { get; set; }
         public bool optCardCode { get; set; }
         public AuthorizePaymentFormBuildAddressInfo optBillingInfo { get; set; }
         public string publicKey { get; set; }
         public string apiLoginKey { get; set; }
-        public bool isLockMode { get; set; }
     }
 
     /// <summary>The parts both payment dialogs share: the frame (with "{0}" where the close button goes), the amount and the confirm button.</summary>
@@ -111,9 +113,15 @@ namespace QuaraZo.CommonUtils
     /// <summary>The payment dialog of a form paid through Braintree (PayPal): the service's payment form opens with the account's client token.</summary>
     public class PayPalBraintreeForm : PaymentFormBase
     {
+        /// <summary>A client token of the account set last (PayPalBraintreeGateway).</summary>
+        public static string GenerateClientToken()
+        {
+            return PayPalBraintreeGateway.Current.GenerateClientToken();
+        }
+
         public string GeneratePayPalForm(BraintreePaymentBuildInfo input, Dictionary<string, string> resources)
         {
-            string clientToken = PayPalBraintreeGateway.Current.GenerateClientToken();
+            string clientToken = GenerateClientToken();
             string body = "<div id='braintree-dropin' data-client-token='" + HttpUtility.HtmlAttributeEncode(clientToken) + "' data-secure='"
                 + input.isSecureConnection.ToString().ToLowerInvariant() + "'></div>"
                 + "<input type='hidden' name='payment_method_nonce' value='' />"
