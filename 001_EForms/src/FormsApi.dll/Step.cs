@@ -73,6 +73,12 @@ namespace QuaraZo.Api.DataContract
 
 		public DateTime? DateCreated { get; set; }
 
+		[DataMember(EmitDefaultValue = false, Name = "stepSubtype", Order = 11)]
+		public string StepSubtype { get; set; }
+
+		[DataMember(EmitDefaultValue = false, Name = "uniqueId", Order = 12)]
+		public Guid? UniqueId { get; set; }
+
 		public Step() { }
 
 		//read function
@@ -106,6 +112,8 @@ namespace QuaraZo.Api.DataContract
 			this.IsDeleted = elementsSelected != null ? (this.IsSelected(f => f.IsDeleted, elementsSelected) ? cf_s.is_deleted == 1 : false) : cf_s.is_deleted == 1;
 			this.StyleJson = elementsSelected != null ? (this.IsSelected(f => f.StyleJson, elementsSelected) ? cf_s.style_json : null) : cf_s.style_json;
 			this.SubProcessId = elementsSelected != null ? (this.IsSelected(f => f.SubProcessId, elementsSelected) ? cf_s.subprocess_id : 0) : cf_s.subprocess_id;
+			this.StepSubtype = cf_s.step_sub_type;
+			this.UniqueId = cf_s.unique_id;
 			if(cf_s.cf_bp_step_form_mapping != null && cf_s.cf_bp_step_form_mapping.cf_forms != null)
 			{
 				AssociatedForm = cf_s.cf_bp_step_form_mapping.cf_forms.form_id;

@@ -1,11 +1,8 @@
-using E_Forms.WorkflowServices.Common.Properties;
-using FormsCommonUtils.Api;
 using QuaraZo.Api.DataContract;
 using QuaraZo.Api.DataContract.ProcessImport;
 using QuaraZo.Api.DataContract.Repository;
 using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
-using QuaraZo.Repo;
 using QuaraZo.SharedServices;
 using QuaraZo.SharedServices.DataContracts;
 using Newtonsoft.Json.Linq;

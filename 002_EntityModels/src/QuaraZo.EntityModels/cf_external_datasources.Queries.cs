@@ -14,6 +14,18 @@ namespace QuaraZo.EntityModels
                 .SelectMany(d => d.cf_business_processes).Where(bp => bp.is_deleted != 1).ToList();
         }
 
+        /// <summary>The tables registered of the external database <paramref name="databaseId"/>.</summary>
+        public static List<cf_external_dbtables> GetDataSourceTablesByDbId(IEntityContext appContext, int databaseId)
+        {
+            return appContext.GetPersistenceContext().cf_external_datasources.OfType<cf_external_dbtables>().Where(t => t.database_id == databaseId).ToList();
+        }
+
+        /// <summary>The stored procedures registered of the external database <paramref name="databaseId"/>.</summary>
+        public static List<cf_external_stored_procedures> GetDataSourceSPByDbId(IEntityContext appContext, int databaseId)
+        {
+            return appContext.GetPersistenceContext().cf_external_datasources.OfType<cf_external_stored_procedures>().Where(p => p.database_id == databaseId).ToList();
+        }
+
         /// <summary>
         /// The data source that is table <paramref name="tableName"/> of database <paramref name="database"/> on
         /// <paramref name="server"/>, read as <paramref name="user"/>; or null.

@@ -62,7 +62,7 @@ namespace E_Forms.Handlers
             using (var entities = new LFFormsEntities())
             {
                 var objContext = entities.ConvertToObjectContext();
-                return objContext.ExecuteStoreQuery<T>(query, parameters).AsQueryable();
+                return objContext.ExecuteStoreQuery<T>(query, parameters).ToList().AsQueryable();
             }
         }
 

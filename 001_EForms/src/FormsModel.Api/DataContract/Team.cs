@@ -40,6 +40,9 @@ namespace FormsModel.Api.DataContract
         public List<TeamRole> Roles { get; set; }
         [DataMember(Order = 7)]
         public List<TeamMember> Members { get; set; }
+        /// <summary>Where an uploaded process uses the team (tasks, mails), for the import's check.</summary>
+        [IgnoreDataMember]
+        public List<string> TaskNames { get; set; }
 
         /// <summary>Reads the team with the given id, its roles and its active members.</summary>
         public void GetDataFromDb(int teamId)

@@ -19,6 +19,18 @@ namespace QuaraZo.CommonUtils.DataFilter
         public List<ColumnParameter> Columns { get; set; }
     }
 
+    /// <summary>A user (tp "u") or group (tp "g") who may view a report: vl its SID, dn its name.</summary>
+    public class ViewUser
+    {
+        public string vl { get; set; }
+        public string dn { get; set; }
+        public string tp { get; set; }
+    }
+
+    public class ViewUserList : List<ViewUser>
+    {
+    }
+
     /// <summary>
     /// A report as the instance lists read it: the saved report (cf_view_profile_by_bp) with its processes and parts,
     /// or, for view id 0 or -1, the default monitor of one business process.
@@ -30,6 +42,13 @@ namespace QuaraZo.CommonUtils.DataFilter
         public List<ViewBusinessProcess> BpList { get; set; } = new List<ViewBusinessProcess>();
         public List<cf_business_processes> ReportBps { get; set; }
         public List<SubViewProfile> SubViews { get; set; } = new List<SubViewProfile>();
+
+        /// <summary>The report's name and its id across installations (cf_view_profile_by_bp.view_name, unique_id).</summary>
+        public string Name { get; set; }
+        public Guid UniqueId { get; set; }
+
+        /// <summary>The users and groups who may view the report (cf_view_security).</summary>
+        public ViewUserList Users { get; set; } = new ViewUserList();
 
         /// <summary>
         /// Reads the report <paramref name="viewId"/>, or, for 0 or -1, makes the default monitor of <paramref name="bpid"/>;

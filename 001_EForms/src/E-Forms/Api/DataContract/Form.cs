@@ -129,6 +129,10 @@ namespace QuaraZo.Api.DataContract
         public RuleList RuleList { get; set; }
         [DataMember(Order = 38, Name = "lookupRuleList", EmitDefaultValue = false)]
         public LookupRuleList LookupRuleList { get; set; }
+        [DataMember(Order = 42, Name = "formType", EmitDefaultValue = false)]
+        public FormType FormType { get; set; }
+        [DataMember(Order = 43, Name = "component", EmitDefaultValue = false)]
+        public string Component { get; set; }
 
         private RequestContext RequestContext { get; set; }
 
@@ -341,6 +345,8 @@ namespace QuaraZo.Api.DataContract
             this.FriendlyName   = (e != null) ? (PropertyHelper.IsSelected<Form, string>(this, f => f.FriendlyName, elementsSelected)) ? cf_form.friendly_name : null : cf_form.friendly_name; ;
             this.IsTriggerForm  = (e != null) ? (PropertyHelper.IsSelected<Form, Boolean>(this, f => f.IsTriggerForm, elementsSelected)) ? cf_form.IsTriggerForm : false : cf_form.IsTriggerForm; ;
             
+            this.FormType = cf_form.form_type;
+            this.Component = cf_form.component;
             Theme t = new Theme();
             t.GetDataFromDb(cf_form.cf_theme);
             this.Theme = t;

@@ -18,6 +18,57 @@ namespace QuaraZo.Api.DataContract
         [DataMember(Order = 21, Name = "dashboardViewAccess", EmitDefaultValue = false)]
         public ViewAcessList DashboardViewAccessList { get; set; }
 
+        /// <summary>The business process's id across installations (cf_business_processes.unique_id).</summary>
+        [DataMember(Order = 22, Name = "uniqueId", EmitDefaultValue = false)]
+        public Guid UniqueId { get; set; }
+
+        /// <summary>Where the process keeps its files: 0 or none the database, 1 the volume <see cref="VolumeName"/>.</summary>
+        [DataMember(Order = 23, Name = "storageType", EmitDefaultValue = false)]
+        public int? StorageType { get; set; }
+
+        [DataMember(Order = 24, Name = "volumeName", EmitDefaultValue = false)]
+        public string VolumeName { get; set; }
+
+        /// <summary>The teams the process's user tasks assign to (by id and name).</summary>
+        [DataMember(Order = 25, Name = "teamUsedList", EmitDefaultValue = false)]
+        public List<global::FormsModel.Api.DataContract.Team> TeamUsedList { get; set; }
+
+        /// <summary>The mails sent when an instance is terminated or suspended.</summary>
+        [DataMember(Order = 26, Name = "terminalNotification", EmitDefaultValue = false)]
+        public ProcessImport.TerminalNotification TerminalNotification { get; set; }
+
+        [DataMember(Order = 27, Name = "suspendNotification", EmitDefaultValue = false)]
+        public ProcessImport.SuspendNotification SuspendNotification { get; set; }
+
+        /// <summary>Reads the unique id, the storage and the teams the user tasks of the processes read before assign to.</summary>
+        private void GetImportDataFromDb(cf_business_processes cf_bp)
+        {
+            UniqueId = cf_bp.unique_id ?? Guid.Empty;
+            StorageType = cf_bp.storage_type;
+            VolumeName = cf_bp.cf_volumes?.volume_name;
+            TerminalNotification = string.IsNullOrEmpty(cf_bp.terminal_email_template) ? null : ProcessImport.BaseNotification.Marshal<ProcessImport.TerminalNotification>(cf_bp.terminal_email_template);
+            SuspendNotification = string.IsNullOrEmpty(cf_bp.suspend_email_template) ? null : ProcessImport.BaseNotification.Marshal<ProcessImport.SuspendNotification>(cf_bp.suspend_email_template);
+            TeamUsedList = new List<global::FormsModel.Api.DataContract.Team>();
+            var db = _DB ?? _AppContext?.GetPersistenceContext();
+            if (Processes == null || db == null)
+            {
+                return;
+            }
+            var teamIds = new HashSet<int>();
+            foreach (var step in Processes.Where(p => p.Steps != null).SelectMany(p => p.Steps).Where(s => s.StepType == "userTask" && !string.IsNullOrEmpty(s.DefinitionJson)))
+            {
+                var teamId = Newtonsoft.Json.Linq.JObject.Parse(step.DefinitionJson)["teamId"];
+                if (teamId != null && int.TryParse(teamId.ToString(), out int id))
+                {
+                    teamIds.Add(id);
+                }
+            }
+            foreach (var team in db.team.Where(t => teamIds.Contains(t.id)).ToList())
+            {
+                TeamUsedList.Add(new global::FormsModel.Api.DataContract.Team { Id = team.id, Name = team.name });
+            }
+        }
+
         /// <summary>
         /// Reads the business process <paramref name="bp_id"/> with its processes. <paramref name="selectedElementsOnly"/>: only the
         /// elements the parameter options select (else all of them); <paramref name="useAppContext"/>: through the database context
@@ -79,6 +130,14 @@ namespace QuaraZo.Api.DataContract
 
         [DataMember(Order = 7, Name = "email", EmitDefaultValue = false)]
         public string Email { get; set; }
+
+        /// <summary>The account's type (cf_users.user_type), as the installation's user list reads it.</summary>
+        [IgnoreDataMember]
+        public int UserType { get; set; }
+
+        /// <summary>Where an uploaded process uses the account (access rights, tasks, mails, reports), for the import's check.</summary>
+        [IgnoreDataMember]
+        public List<string> usedPlace { get; set; }
 
         /// <summary>Takes the account and its role from the access-rights row; returns this contract.</summary>
         public UserGroupInRole WriteDataToDb(cf_v_user_group_in_role account)

@@ -142,6 +142,7 @@ namespace QuaraZo.Api.DataContract
                 }
             }
             ExternalDatabaseList = new ExternalDatabaseList(cf_bp);
+            GetImportDataFromDb(cf_bp);
 
         }
 

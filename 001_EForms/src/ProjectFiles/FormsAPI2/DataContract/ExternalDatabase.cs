@@ -13,7 +13,9 @@ namespace QuaraZo.Api.DataContract
         [DataMember(Order = 1, Name = "database", EmitDefaultValue = false)]
         public string Database { get; set; }
 
-    
+        [DataMember(Order = 2, Name = "storedProcedure", EmitDefaultValue = false)]
+        public string StoredProcedure { get; set; }
+
         [DataMember(Order = 3, Name = "tableName", EmitDefaultValue = false)]
         public string TableName { get; set; }
 

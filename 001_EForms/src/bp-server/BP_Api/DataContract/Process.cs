@@ -234,6 +234,7 @@ namespace QuaraZo.Api.DataContract
                     DBForm.GetDataFromDb(ev,true);
                     this.Forms.Add(DBForm);
                 }
+                this.GetImportDataFromDb(cf_p);
             }
         }
 

@@ -4,7 +4,7 @@ using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Repositories;
-using QuaraZo.Persistence.EntityFramework.Repositories;
+using Forms.Persistence.EntityFramework.Repositories;
 using QuaraZo.SharedServices.QueryServices;
 using Newtonsoft.Json;
 using System;

@@ -26,6 +26,25 @@ namespace E_Forms.WebApi.Version1.QueryServices
         public ObnevioIdentity Identity { get; private set; }
 
         /// <summary>
+        /// Whether the user may use the external database <paramref name="databaseId"/> in the processes they design: the
+        /// system administrators may use every one.
+        /// </summary>
+        public bool CheckDataSourceSecurityByUser(int databaseId)
+        {
+            return Roles.IsUserInRole(appContext, FormsSystemRole.Administrators, TenantScope.All)
+                && appContext.GetPersistenceContext().cf_external_databases.Any(d => d.database_id == databaseId);
+        }
+
+        /// <summary>Whether the business process <paramref name="bpId"/> may read a data source of the external database <paramref name="databaseId"/>.</summary>
+        public bool CheckDataSourceSecurityByProcess(int bpId, int databaseId)
+        {
+            var db = appContext.GetPersistenceContext();
+            return db.cf_external_datasources.OfType<cf_external_dbtables>().Where(t => t.database_id == databaseId).ToList<cf_external_datasources>()
+                .Concat(db.cf_external_datasources.OfType<cf_external_stored_procedures>().Where(p => p.database_id == databaseId).ToList())
+                .Any(s => s.cf_business_processes.Any(bp => bp.bp_id == bpId));
+        }
+
+        /// <summary>
         /// Links every data source of the external database <paramref name="databaseId"/> to exactly the business processes
         /// <paramref name="bpIds"/>; the processes whose link was dropped or made are added (id, name) to
         /// <paramref name="removedProcesses"/> and <paramref name="addedProcesses"/>. The caller commits.
