@@ -220,7 +220,7 @@ namespace E_Forms
             var signup = this.CheckUser(account.Email, account.Token);
 
             cf_users user = cf_users.GetSingleUser(FormsAppContext.Current,
-                u => string.Compare(u.username, account.Email, StringComparison.CurrentCulture) == 0 && u.is_domainaccount == UserType.Forms);
+                u => string.Compare(u.username, account.Email, StringComparison.CurrentCulture) == 0 && u.is_domainaccount == (int)UserType.Forms);
 
             if (null == user)
             {
@@ -236,7 +236,7 @@ namespace E_Forms
                     username = account.Email,
                     email = account.Email,
                     displayname = disName,
-                    is_domainaccount = UserType.Forms,
+                    is_domainaccount = (int)UserType.Forms,
                     password = passwordEncrypted,
                     is_lfadmin = (short)ISLFADMIN.No,
                     is_activated = (short)EntityStatus.Active,

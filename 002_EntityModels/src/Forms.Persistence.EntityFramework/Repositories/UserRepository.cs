@@ -23,7 +23,7 @@ namespace Forms.Persistence.EntityFramework.Repositories
         private static readonly int[] ParticipantTypes = { 3, 4, 7, 8 };
         private static readonly int[] WindowsTypes = { 1, 6 };
         private static readonly int[] LdapTypes = { 5, 7 };
-        private const int LF_NAMED = 0, HOSTED = 2, LF_PARTICIPANT = 3;
+        private const int LF_NAMED = 0, HOSTED = (int)UserType.Forms, LF_PARTICIPANT = 3; // HOSTED: the code FormsUserRegister gives the hosted users it creates
 
         /// <summary>Names of the built-in accounts.</summary>
         private const string FORMS_AGENT = "Forms Agent", DUMMY_USER = "Dummy User", ANONYMOUS_USER = "Anonymous User", LF_ADMIN = "admin";

@@ -392,6 +392,15 @@ namespace QuaraZo.CommonUtils
             }
         }
 
+        /// <summary>The id of the role whose lowered name is <paramref name="roleName"/> (cf_roles), 0 where there is none.</summary>
+        public int GetRoleIdByName(string roleName)
+        {
+            using (var db = new FormsEntities())
+            {
+                return db.cf_roles.Where(r => r.lowered_role_name == roleName).Select(r => r.role_id).FirstOrDefault();
+            }
+        }
+
         private const string ROLE_CACHE_ITEM = "LfFormsRoles.Roles";
 
         private static Dictionary<string, FormsRoleObject> RequestRoleCache(bool create)
