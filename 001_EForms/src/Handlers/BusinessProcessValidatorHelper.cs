@@ -70,9 +70,9 @@ namespace E_Forms.Handlers
                 var workerInstances = (E_Forms.Infrastructure.FormsAppContext.Current as EntityContext).GetPersistenceContext().cf_bp_worker_instances
                     .Where(wi => wi.current_process_id == runningBPProcess.process_id)
                     .Where(wi => missingSteps.Contains(wi.current_step_id))
-                    .Where(wi => wi.status == (byte)FormsWorkerStatus.Ready || wi.status == (byte)FormsWorkerStatus.Delayed
-                        || wi.status == (byte)FormsWorkerStatus.WaitUser || wi.status == (byte)FormsWorkerStatus.WaitApproval
-                        || wi.status == (byte)FormsWorkerStatus.WaitSignalThrown || wi.status == (byte)FormsWorkerStatus.WaitPayment);
+                    .Where(wi => wi.status == (RoutingInstanceStatus)FormsWorkerStatus.Ready || wi.status == (RoutingInstanceStatus)FormsWorkerStatus.Delayed
+                        || wi.status == (RoutingInstanceStatus)FormsWorkerStatus.WaitUser || wi.status == (RoutingInstanceStatus)FormsWorkerStatus.WaitApproval
+                        || wi.status == (RoutingInstanceStatus)FormsWorkerStatus.WaitSignalThrown || wi.status == (RoutingInstanceStatus)FormsWorkerStatus.WaitPayment);
                 if(workerInstances.Count()> 100)   
                 {
                     missingStepsTotal = workerInstances.Count();
@@ -307,7 +307,7 @@ namespace E_Forms.Handlers
             var results = new List<RepoProfile>();
 
             int profilesFailedToMatch = 0;
-            var existingReposInBP = (existingBP == null) ? new List<cf_bp_lfrepo_profiles>() : existingBP.cf_bp_processes.SelectMany(r => r.cf_bp_lfrepo_profiles).ToList();
+            var existingReposInBP = (existingBP == null) ? new List<cf_bp_lfrepo_profiles>() : existingBP.cf_bp_processes.SelectMany(r => cf_bp_lfrepo_profiles.GetProfilesByPid(r.process_id, E_Forms.Infrastructure.FormsAppContext.Current)).ToList();
 
             foreach (var process in bp.Processes)
             {

@@ -27,6 +27,10 @@ namespace QuaraZo.Api.DataContract
         [DataMember(Name = "username")]
         public string Username { get; set; }
 
+        /// <summary>The account's password (encrypted once the import takes it).</summary>
+        [DataMember(Name = "password", EmitDefaultValue = false)]
+        public string Password { get; set; }
+
         [DataMember(Name = "ssl")]
         public bool Ssl { get; set; }
 

@@ -582,7 +582,7 @@ namespace E_Forms.Handlers
             return users;
         }
 
-        public static (List<Team>, int, List<Team>, List<Team>) GetAllTeamsToUpdate(BusinessProcess bp)
+        public static (List<Team> fromBP, int, List<Team> fromDB, List<Team> fromFrontend) GetAllTeamsToUpdate(BusinessProcess bp)
         {
             List<Team> teamInTargetDB = GetTeamsFromTargetDB();
             List<Team> noNameMatchList = new List<Team>();
@@ -1000,7 +1000,7 @@ namespace E_Forms.Handlers
             return volumeService.GetVolumesWithDefault();
         }
 
-        public static (List<ThemeLogo>, List<ThemeLogo>, List<ThemeLogo>, int) GetThemeLogoToUpdate(BusinessProcess bp)
+        public static (List<ThemeLogo> fromBP, List<ThemeLogo>, List<ThemeLogo> fromDB, int) GetThemeLogoToUpdate(BusinessProcess bp)
         {
 
             List<ThemeLogo> noNameMath = new List<ThemeLogo>();

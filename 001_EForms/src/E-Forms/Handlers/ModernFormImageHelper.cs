@@ -28,7 +28,12 @@ namespace E_Forms.Handlers
         public static List<ModernFormImageInfo> RetrieveModernFormImages(string component)
         {
             var images = new List<ModernFormImageInfo>();
-            foreach (var image in JToken.Parse(component).DescendantsAndSelf().OfType<JObject>().Where(o => o["logoName"] != null && o["isInternal"] != null))
+            var root = JToken.Parse(component) as JContainer;
+            if (root == null)
+            {
+                return images;
+            }
+            foreach (var image in root.DescendantsAndSelf().OfType<JObject>().Where(o => o["logoName"] != null && o["isInternal"] != null))
             {
                 if (image["isInternal"].Type != JTokenType.Boolean || !(bool)image["isInternal"] || string.IsNullOrEmpty((string)image["logoName"]))
                 {
@@ -41,6 +46,34 @@ namespace E_Forms.Handlers
                 }
             }
             return images;
+        }
+    
+        /// <summary>
+        /// The component definition with each image of the logo <paramref name="replacement"/>.Key (by its id here) showing
+        /// the replacement's logo instead.
+        /// </summary>
+        public static string UpdateModernFormImages(string component, KeyValuePair<int?, ModernFormImageInfo> replacement)
+        {
+            var root = JToken.Parse(component);
+            var container = root as JContainer;
+            if (container == null)
+            {
+                return component;
+            }
+            foreach (var image in container.DescendantsAndSelf().OfType<JObject>().Where(o => o["logoName"] != null && o["isInternal"] != null).ToList())
+            {
+                int? id = int.TryParse((string)image["id"], out int logoId) ? logoId : (int?)null;
+                if (id == replacement.Key)
+                {
+                    var info = replacement.Value;
+                    image["id"] = info.Id?.ToString() ?? "";
+                    image["logoId"] = info.LogoId ?? "";
+                    image["logoName"] = info.LogoName ?? "";
+                    image["logo"] = info.Logo ?? "";
+                    image["isInternal"] = info.IsInternal;
+                }
+            }
+            return root.ToString(Newtonsoft.Json.Formatting.None);
         }
     }
 }

@@ -16,6 +16,11 @@ namespace QuaraZo.Api.DataContract.ProcessImport
         public string LogoName { get; set; }
 
         public List<string> FormName { get; set; } = new List<string>();
+
+        /// <summary>The address of a logo that is not one of this installation's, and the size a classic theme shows it at.</summary>
+        public string Logo { get; set; }
+
+        public int LogoSize { get; set; }
     }
 
     /// <summary>
@@ -62,6 +67,12 @@ namespace QuaraZo.Api.DataContract.ProcessImport
         public List<string> TableNames { get; set; } = new List<string>();
 
         public List<string> StoredProcedures { get; set; } = new List<string>();
+
+        /// <summary>The data source as a lookup rule or a process names it.</summary>
+        public ExternalDatabase ConvertToExternalDatabase()
+        {
+            return new ExternalDatabase { Server = Server, Database = Database, TableName = TableName, StoredProcedure = StoredProcedure, User = User };
+        }
     }
 
     /// <summary>A payment account that steps of an uploaded process take payments through, with those steps (type, name).</summary>
@@ -165,6 +176,14 @@ namespace QuaraZo.Api.DataContract.ProcessImport
         public string TaskId { get; set; }
 
         public string TaskNames { get; set; }
+    }
+
+    /// <summary>The workflow a workflow task of an imported process is to start, and the workflow server it runs on.</summary>
+    public class LFWorkflowService
+    {
+        public string LFWorkflowName { get; set; }
+
+        public string WorkflowHostName { get; set; }
     }
 
     /// <summary>A report of an uploaded process and, when the process being overwritten has it (same unique id), that one.</summary>

@@ -29,6 +29,22 @@ namespace QuaraZo.Api.DataContract
         [DataMember(Order = 24, Name = "volumeName", EmitDefaultValue = false)]
         public string VolumeName { get; set; }
 
+        /// <summary>The volume here that the imported process is to keep its files in.</summary>
+        [IgnoreDataMember]
+        public int? VolumeId { get; set; }
+
+        /// <summary>The business rules the process uses (by id, with the team a team rule reads).</summary>
+        [DataMember(Order = 28, Name = "businessRuleUsedList", EmitDefaultValue = false)]
+        public List<BusinessRuleUsed> BusinessRuleUsedList { get; set; }
+
+        /// <summary>Makes the process keep its files in the database (no volume).</summary>
+        public void ResetVolumeSetting()
+        {
+            StorageType = 0;
+            VolumeId = null;
+            VolumeName = null;
+        }
+
         /// <summary>The teams the process's user tasks assign to (by id and name).</summary>
         [DataMember(Order = 25, Name = "teamUsedList", EmitDefaultValue = false)]
         public List<global::FormsModel.Api.DataContract.Team> TeamUsedList { get; set; }
@@ -101,6 +117,20 @@ namespace QuaraZo.Api.DataContract
                 GetAllDataFromDb(cf_bp, null, IncludeProcesses, CollectionofProcesses);
             }
         }
+    }
+
+    /// <summary>A business rule a process uses, and the team a team rule reads.</summary>
+    [DataContract(Name = "businessRuleUsed", Namespace = "")]
+    public class BusinessRuleUsed
+    {
+        [DataMember(Order = 0, Name = "id")]
+        public int Id { get; set; }
+
+        [DataMember(Order = 1, Name = "name", EmitDefaultValue = false)]
+        public string Name { get; set; }
+
+        [DataMember(Order = 2, Name = "teamId", EmitDefaultValue = false)]
+        public int? TeamId { get; set; }
     }
 
     /// <summary>A user or group that holds a role on a business process, as the process export writes it.</summary>
@@ -185,6 +215,10 @@ namespace QuaraZo.Api.DataContract
 
         [DataMember(Order = 2, Name = "type")]
         public int Type { get; set; }
+
+        /// <summary>The user's or group's id here, once the import has matched the SID.</summary>
+        [IgnoreDataMember]
+        public int UserGroupId { get; set; }
     }
 
     [CollectionDataContract(Name = "viewAccessList", ItemName = "viewAccess", Namespace = "")]

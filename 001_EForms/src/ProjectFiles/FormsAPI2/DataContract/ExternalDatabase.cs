@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using QuaraZo.EntityModels;
@@ -48,6 +49,11 @@ namespace QuaraZo.Api.DataContract
     {
         public ExternalDatabaseList()
         { }
+
+        public ExternalDatabaseList(IEnumerable<ExternalDatabase> databases)
+        {
+            AddRange(databases);
+        }
 
         public ExternalDatabaseList(cf_business_processes cf_bp)
         {

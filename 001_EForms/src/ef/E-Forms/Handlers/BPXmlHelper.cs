@@ -25,7 +25,6 @@ using QuaraZo.Api.DataContract;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.DataFilter;
 using QuaraZo.CommonUtils.Exceptions;
-using QuaraZo.CommonUtils.SaveToObnevio;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.QueryObjects;
 using QuaraZo.EntityModels.Repositories;
