@@ -39,5 +39,43 @@ namespace Tests
                 Assert.True(users.All(u => u.IsParticipantUser() && u.is_activated == 1));
             }
         }
+
+        [Fact]
+        public void AGroupsMembersAreReadAgainFromTheDirectory()
+        {
+            cf_usergroups group;
+            using (var context = new TestAppContext())
+            using (var options = new OptionRepository(context))
+            {
+                options.SetFormsOptions(OptionKeys.LFDSServer, "lfds.test");
+                options.SetFormsOptions(OptionKeys.LFDSDb, "Directory");
+                options.SetFormsOptions(OptionKeys.LFDSUserName, "lfdsadmin");
+                options.SetFormsOptions(OptionKeys.LFDSPassword, QuaraZo.CommonUtils.LFEncryptionProvider.Encrypt("secret"));
+                var db = context.GetPersistenceContext();
+                var carl = db.cf_users.Add(new cf_users { sid = "S-LFDS-3", username = "carl", is_activated = 1 });
+                if (!db.cf_users.Any(u => u.sid == "S-LFDS-1"))
+                {
+                    db.cf_users.Add(new cf_users { sid = "S-LFDS-1", username = "ann", is_activated = 1 });
+                }
+                group = db.cf_usergroups.Add(new cf_usergroups { sid = "S-LFDS-G1", full_group_name = "Forms participants", is_activated = 1 });
+                group.cf_users.Add(carl);
+                context.Commit();
+            }
+
+            var service = new RoutingEngineService();
+            service.SyncGroupMembers(new[] { "S-LFDS-G1" });
+            for (int i = 0; i < 100 && service.GetSyncStatus() == FormsModel.SharedContracts.SyncStatus.InProgress; i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+
+            Assert.Equal(FormsModel.SharedContracts.SyncStatus.Completed, service.GetSyncStatus());
+            using (var context = new TestAppContext())
+            {
+                var members = context.GetPersistenceContext().cf_usergroups.Where(g => g.group_id == group.group_id).SelectMany(g => g.cf_users).Select(u => u.sid).ToList();
+                Assert.Contains("S-LFDS-1", members);
+                Assert.DoesNotContain("S-LFDS-3", members);
+            }
+        }
     }
 }

@@ -74,6 +74,7 @@ namespace QuaraZo.EntityModels
         LFDSDb,
         LFDSGroupAuthAllowAll,
         LFDSMigrationAttempted,
+        LFDSPassword,
         LFDSOneTimeEnabled,
         LFDSSSL,
         LFDSServer,

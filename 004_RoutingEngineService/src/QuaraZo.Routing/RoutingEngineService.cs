@@ -196,6 +196,27 @@ namespace QuaraZo.Routing
             EmailScheduledReportTrigger.RemoveScheduledEmailTrigger(schedulingId);
         }
 
+        public FormsModel.SharedContracts.SyncStatus GetSyncStatus()
+        {
+            return QuaraZo.CommonUtils.LFDSSync.GroupMembersSyncHelper.Status;
+        }
+
+        public void SyncGroupMembers(string[] groupSids)
+        {
+            QuaraZo.CommonUtils.LFDSSync.GroupMembersSyncHelper.SetStatusInProgress();
+            FormsTaskFactory.StartNew<RoutingEngineAppContext>(() =>
+            {
+                try
+                {
+                    QuaraZo.CommonUtils.LFDSSync.GroupMembersSyncHelper.Sync(RoutingEngineAppContext.Current, groupSids);
+                }
+                catch (Exception ex)
+                {
+                    FormsLoggingService.Current.HandleError(RoutingEngineAppContext.Current, ex);
+                }
+            });
+        }
+
         /// <summary>
         /// Starts a new instance of the request's process (no worker instance given) or resumes the worker instance
         /// with the request's action.

@@ -58,5 +58,13 @@ namespace QuaraZo.Routing
         /// <summary>Stops the report schedule and forgets its times.</summary>
         [OperationContract]
         void DeleteScheduledEmailTrigger(int schedulingId);
+
+        /// <summary>The state of the directory sync of the groups' members (idle, in progress, completed or failed).</summary>
+        [OperationContract]
+        FormsModel.SharedContracts.SyncStatus GetSyncStatus();
+
+        /// <summary>Reads again from the directory the members of the groups <paramref name="groupSids"/> (null: every active group), in the background.</summary>
+        [OperationContract(IsOneWay = true)]
+        void SyncGroupMembers(string[] groupSids);
     }
 }

@@ -98,6 +98,18 @@ namespace FormsModel.SharedContracts
             Call(proxy => { proxy.DeleteScheduledEmailTrigger(schedulingId); return true; });
         }
 
+        /// <summary>The state of the routing engine's directory sync of the groups' members.</summary>
+        public SyncStatus GetSyncStatus()
+        {
+            return Call(proxy => proxy.GetSyncStatus());
+        }
+
+        /// <summary>Has the routing engine read again the members of the groups <paramref name="groupSids"/> (null: every active group).</summary>
+        public void SyncGroupMembers(string[] groupSids)
+        {
+            Call(proxy => { proxy.SyncGroupMembers(groupSids); return true; });
+        }
+
         public bool IsRoutingEngineRunning()
         {
             return Call(proxy => proxy.IsInGoodCondition(false));

@@ -508,6 +508,7 @@ namespace QuaraZo.CommonUtils
         FormsAdmins = 0x70,                // "system administrator"
         Administrator = 0x70,              // "system administrator"
         Administrators = 0x70,             // the system administrators
+        ApplicationAdmin = 0x70,           // the application's administrator (the users and groups page): a system administrator
         MONITOR_INSTANCES_ROLE = 0x70,     // monitor every instance: a system administrator's
         LandingFilterManagement = 0x70,    // manage the landing pages: a system administrator's
         ConfigurationTaskbarAdministrator = 0x70 // the configuration tabs (authorization, data sources, retention): a system administrator's

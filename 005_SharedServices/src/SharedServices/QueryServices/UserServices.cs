@@ -194,10 +194,154 @@ namespace QuaraZo.SharedServices.QueryServices
             var list = new List<AccountDC>();
             dynamic sortingMode = GetGroupSortingMode(sort);
 
+            Expression<Func<cf_usergroups, bool>> query = GetGroupWhereClause(filter, idFilter, excludeIds, groupFilter, true);
+
+            var groupList = _GroupQueryObject.DoQuery<string, string>(query, sortingMode.SortKey, sortingMode.SortDirection, sortingMode.SortKey, sortingMode.SortDirection, limit, 0, null, _WebApiContext.AppContext);
+            foreach (var group in groupList)
+            {
+                list.Add(ConvertGroupToAccountDC(group));
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// The users (as accounts) that the filters keep, ordered by <paramref name="sort"/>, the page of <paramref name="limit"/>
+        /// (negative: all) from <paramref name="offset"/>, with how many the filters keep where the total count is asked for.
+        /// The name filter: with <paramref name="isFuzzySearch"/> the user name or display name contains it, else with
+        /// <paramref name="isExactSearch"/> the user name, display name or e-mail is it, else the user name or display name starts with it.
+        /// </summary>
+        public AccountDCListResponse GetUserAccountDC(string filter, string userTypeFilter, string teamFilter, string draft_sort, int limit, int offset, string sort,
+            List<string> idFilter, List<string> excludeIds, bool isExactSearch, bool isFuzzySearch)
+        {
+            if (!LfFormsRoles.Current.IsUserInRole(_WebApiContext.AppContext, FormsBusinessProcessRole.FILL_FORMS_NECESSARY_INFO_RO))
+            {
+                _UserQueryParameters.SetLimitedRights();
+            }
+
+            var whereClause = GetBasicWhereClause(filter, userTypeFilter, teamFilter, idFilter, excludeIds, isExactSearch, isFuzzySearch);
+            var sortingMode = (QuerySortParameter<cf_users, string>)GetUserSortingMode(sort);
+            var users = _UserQueryObject.DoViewQuery(whereClause, sortingMode.SortKey, sortingMode.SortDirection, sortingMode.SortKey, sortingMode.SortDirection, limit, offset, null, _WebApiContext.AppContext);
+
+            var response = new AccountDCListResponse { AccountDCList = users.Select(u => ConvertToAccountDC(u, draft_sort)).ToList() };
+            if (_UserQueryParameters.TotalCountPopulationMode == QueryParameters.TotalCountListingMode.Show)
+            {
+                response.TotalCount = _UserQueryObject.DoQueryForCounts(whereClause, _WebApiContext.AppContext);
+            }
+            return response;
+        }
+
+        /// <summary>
+        /// The active groups (as accounts) that the filters keep, ordered by <paramref name="sort"/>, the page of <paramref name="limit"/>
+        /// (negative: all) from <paramref name="offset"/>, with their total count where it is asked for. The name filter is
+        /// matched as contained with <paramref name="isFuzzySearch"/>, else as the start of the name. Groups are no team's
+        /// members: a team filter keeps none.
+        /// </summary>
+        public AccountDCListResponse GetGroupAccountDC(string filter, string teamFilter, string sort, int limit, int offset, List<string> idFilter,
+            List<string> excludeIds, string groupFilter, bool isFuzzySearch)
+        {
+            if (!LfFormsRoles.Current.IsUserInRole(_WebApiContext.AppContext, FormsBusinessProcessRole.FILL_FORMS_NECESSARY_INFO_RO))
+            {
+                _UserQueryParameters.SetLimitedRights();
+            }
+
+            var response = new AccountDCListResponse { AccountDCList = new List<AccountDC>() };
+            IQueryable<cf_usergroups> groups = _WebApiContext.AppContext.GetPersistenceContext().cf_usergroups
+                .Where(GetGroupWhereClause(filter, idFilter, excludeIds, groupFilter, isFuzzySearch));
+            if (!string.IsNullOrEmpty(teamFilter))
+            {
+                groups = groups.Where(ug => false);
+            }
+
+            var sortingMode = (QuerySortParameter<cf_usergroups, string>)GetGroupSortingMode(sort);
+            IQueryable<cf_usergroups> page = (sortingMode.SortDirection == SortDirection.ASC ? groups.OrderBy(sortingMode.SortKey) : groups.OrderByDescending(sortingMode.SortKey))
+                .Skip(Math.Max(offset, 0));
+            if (limit >= 0)
+            {
+                page = page.Take(limit);
+            }
+            response.AccountDCList.AddRange(page.ToList().Select(ConvertGroupToAccountDC));
+            if (_UserQueryParameters.TotalCountPopulationMode == QueryParameters.TotalCountListingMode.Show)
+            {
+                response.TotalCount = groups.Count();
+            }
+            return response;
+        }
+
+        /// <summary>
+        /// The users and the groups that the filters keep as one list (the users and groups page), ordered by display name as
+        /// <paramref name="sort"/> says, the page of <paramref name="limit"/> (negative: all) from <paramref name="offset"/>, with
+        /// the total count of both where it is asked for.
+        /// </summary>
+        public AccountDCListResponse GetUserAndGroupAccountDC(string filter, string userTypeFilter, string groupTypeFilter, string teamFilter, string draft_sort,
+            int limit, int offset, string sort)
+        {
+            var users = GetUserAccountDC(filter, userTypeFilter, teamFilter, draft_sort, -1, 0, sort, null, null, false, true);
+            var groups = GetGroupAccountDC(filter, teamFilter, sort, -1, 0, null, null, groupTypeFilter, true);
+            IEnumerable<AccountDC> accounts = users.AccountDCList.Concat(groups.AccountDCList);
+            accounts = sort != null && sort.EndsWith("_des")
+                ? accounts.OrderByDescending(a => a.DisplayName, StringComparer.CurrentCultureIgnoreCase)
+                : accounts.OrderBy(a => a.DisplayName, StringComparer.CurrentCultureIgnoreCase);
+            accounts = accounts.Skip(Math.Max(offset, 0));
+            var response = new AccountDCListResponse { AccountDCList = (limit >= 0 ? accounts.Take(limit) : accounts).ToList() };
+            if (_UserQueryParameters.TotalCountPopulationMode == QueryParameters.TotalCountListingMode.Show)
+            {
+                response.TotalCount = users.TotalCount.GetValueOrDefault() + groups.TotalCount.GetValueOrDefault();
+            }
+            return response;
+        }
+
+        /// <summary>The account, user or group, whose SID is <paramref name="sid"/>; refused where there is none.</summary>
+        public AccountDC GetSingleAccount(string sid)
+        {
+            cf_users user = _WebApiContext.UserRepository.GetUserBySID(sid);
+            if (user != null)
+            {
+                return ConvertToAccountDC(user, null);
+            }
+            cf_usergroups group = cf_usergroups.GetGroupBySid(_WebApiContext.AppContext, sid);
+            if (group != null)
+            {
+                return ConvertGroupToAccountDC(group);
+            }
+            throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.UserSid1NotFound, new Object[] { sid });
+        }
+
+        /// <summary>
+        /// The group <paramref name="id"/> with its active members that the name filter keeps (contained in the user name or
+        /// display name), ordered by <paramref name="sort"/>, the page of <paramref name="limit"/> from <paramref name="offset"/>,
+        /// and how many members the filter keeps; refused where there is no such group.
+        /// </summary>
+        public GroupInfoDC GetGroupInfoDC(int id, string filter, int limit, int offset, string sort)
+        {
+            cf_usergroups group = _WebApiContext.AppContext.GetPersistenceContext().cf_usergroups.FirstOrDefault(g => g.group_id == id);
+            if (group == null)
+            {
+                throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.UserGroup_SyncGroup_GroupNotFound, new Object[] { id });
+            }
+
+            Expression<Func<cf_users, bool>> whereClause = u => u.is_activated != 0 && u.cf_usergroups.Any(g => g.group_id == id);
+            if (!string.IsNullOrEmpty(filter))
+            {
+                whereClause = whereClause.And(u => u.username.Contains(filter) || u.displayname.Contains(filter));
+            }
+            var sortingMode = (QuerySortParameter<cf_users, string>)GetUserSortingMode(sort);
+            var members = _UserQueryObject.DoViewQuery(whereClause, sortingMode.SortKey, sortingMode.SortDirection, sortingMode.SortKey, sortingMode.SortDirection, limit, offset, null, _WebApiContext.AppContext);
+            return new GroupInfoDC
+            {
+                Group = ConvertGroupToAccountDC(group),
+                Members = members.Select(u => ConvertToAccountDC(u, null)).ToList(),
+                TotalCount = _UserQueryObject.DoQueryForCounts(whereClause, _WebApiContext.AppContext)
+            };
+        }
+
+        private Expression<Func<cf_usergroups, bool>> GetGroupWhereClause(string filter, List<string> idFilter, List<string> excludeIds, string groupFilter, bool isFuzzySearch)
+        {
             Expression<Func<cf_usergroups, bool>> query = ug => ug.is_activated != 0;
             if (!string.IsNullOrEmpty(filter))
             {
-                query = query.And(ug => ug.friendly_name.Contains(filter) || ug.full_group_name.Contains(filter));
+                query = isFuzzySearch
+                    ? query.And(ug => ug.friendly_name.Contains(filter) || ug.full_group_name.Contains(filter))
+                    : query.And(ug => ug.friendly_name.StartsWith(filter) || ug.full_group_name.StartsWith(filter));
             }
 
             if (idFilter != null && idFilter.Count() != 0)
@@ -215,13 +359,7 @@ namespace QuaraZo.SharedServices.QueryServices
             {
                 query = query.And(ug => !excludeIds.Contains(ug.sid));
             }
-
-            var groupList = _GroupQueryObject.DoQuery<string, string>(query, sortingMode.SortKey, sortingMode.SortDirection, sortingMode.SortKey, sortingMode.SortDirection, limit, 0, null, _WebApiContext.AppContext);
-            foreach (var group in groupList)
-            {
-                list.Add(ConvertGroupToAccountDC(group));
-            }
-            return list;
+            return query;
         }
 
         /// <summary>
@@ -627,7 +765,8 @@ namespace QuaraZo.SharedServices.QueryServices
 
         #endregion
 
-        private Expression<Func<cf_users, bool>> GetBasicWhereClause(string nameFilter, string userTypeFilter, string teamFilter, List<string> idFilter = null, List<string> excludeIds = null)
+        private Expression<Func<cf_users, bool>> GetBasicWhereClause(string nameFilter, string userTypeFilter, string teamFilter, List<string> idFilter = null, List<string> excludeIds = null,
+            bool isExactSearch = false, bool isFuzzySearch = true)
         {
             var lfIdent = LfFormsRoles.Current.GetObnevioIdentity();
             Expression<Func<cf_users, bool>> whereClause = u => u.user_id > 0 &&
@@ -637,7 +776,18 @@ namespace QuaraZo.SharedServices.QueryServices
             // filter by name
             if (!String.IsNullOrEmpty(nameFilter))
             {
-                whereClause = whereClause.And(i => i.username.Contains(nameFilter) || i.displayname.Contains(nameFilter));
+                if (isFuzzySearch)
+                {
+                    whereClause = whereClause.And(i => i.username.Contains(nameFilter) || i.displayname.Contains(nameFilter));
+                }
+                else if (isExactSearch)
+                {
+                    whereClause = whereClause.And(i => i.username == nameFilter || i.displayname == nameFilter || i.email == nameFilter);
+                }
+                else
+                {
+                    whereClause = whereClause.And(i => i.username.StartsWith(nameFilter) || i.displayname.StartsWith(nameFilter));
+                }
             }
 
             if (!String.IsNullOrEmpty(userTypeFilter))
