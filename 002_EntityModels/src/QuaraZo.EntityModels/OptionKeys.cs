@@ -38,6 +38,7 @@ namespace QuaraZo.EntityModels
         DataRetentionScheduledTime,
         DateTimePrecision,
         DefaultPublicLoadingFormError,
+        DefaultSaveToLFFormat,
         DisableInboxExpensiveSearch,
         DisableMonitorExpensiveSearch,
         DraftLockedInSecond,

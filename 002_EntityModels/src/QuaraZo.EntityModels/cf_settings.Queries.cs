@@ -39,5 +39,11 @@ namespace QuaraZo.EntityModels
         {
             return appContext.GetPersistenceContext().cf_settings.FirstOrDefault(s => s.id == 4);
         }
+
+        /// <summary>Whether both keys of the reCAPTCHA (the site key and the secret key) are set.</summary>
+        public static bool IsReCaptchaConfigured(IEntityContext appContext)
+        {
+            return !string.IsNullOrEmpty(GetRecaptchaSiteKey(appContext)?.setting) && !string.IsNullOrEmpty(GetRecaptchaSecretKey(appContext)?.setting);
+        }
     }
 }

@@ -196,6 +196,16 @@ namespace QuaraZo.Routing
             EmailScheduledReportTrigger.RemoveScheduledEmailTrigger(schedulingId);
         }
 
+        public void ManualSyncUsers(FormsModel.SharedContracts.SyncUserType type, bool checkStatus)
+        {
+            UserSyncer.Start(type, checkStatus);
+        }
+
+        public FormsModel.SharedContracts.UserSyncStatus GetSyncStatus()
+        {
+            return UserSyncer.Status;
+        }
+
         /// <summary>
         /// Starts a new instance of the request's process (no worker instance given) or resumes the worker instance
         /// with the request's action.

@@ -17,6 +17,10 @@ namespace QuaraZo.Routing
         [DataMember(Name = "stepId", EmitDefaultValue = false)]
         public int StepId { get; set; }
 
+        /// <summary>The guid that names a step the process modeler drew anew, until it has its id.</summary>
+        [DataMember(Name = "stepGuid", EmitDefaultValue = false)]
+        public System.Guid StepGuid { get; set; }
+
         /// <summary>The application context the step works in (not part of its definition).</summary>
         [IgnoreDataMember]
         public IEntityContext _AppContext { get; set; }
@@ -103,6 +107,13 @@ namespace QuaraZo.Routing
     [DataContract(Name = "boundaryEvent", Namespace = "")]
     public class BoundaryEvent : FlowObject
     {
+        /// <summary>The step the event is attached to.</summary>
+        [DataMember(Name = "attachedToRef", EmitDefaultValue = false)]
+        public int StepIdAttachedTo { get; set; }
+
+        /// <summary>The guid of the step the event is attached to, while that step has no id yet.</summary>
+        [DataMember(Name = "attachedToGuid", EmitDefaultValue = false)]
+        public System.Guid StepGuidAttachedTo { get; set; }
     }
 
     /// <summary>An event in the middle of a process that sends something (a message, a signal).</summary>

@@ -55,6 +55,17 @@ namespace QuaraZo.Routing
         void RegisterScheduledEmailTrigger(FormsModel.SharedContracts.ReportSchedulingParameters schedulingParameters, FormsModel.SharedContracts.ReportEmailParameters emailParameters,
             FormsDataObjects.SaveToObnevio.STLConf saveToObnevioConfiguration, int subViewId, int schedulingId);
 
+        /// <summary>
+        /// Synchronizes the users with the directory in the background; with <paramref name="checkStatus"/> not while one
+        /// already runs.
+        /// </summary>
+        [OperationContract(IsOneWay = true)]
+        void ManualSyncUsers(FormsModel.SharedContracts.SyncUserType type, bool checkStatus);
+
+        /// <summary>The state of the last synchronization of the users.</summary>
+        [OperationContract]
+        FormsModel.SharedContracts.UserSyncStatus GetSyncStatus();
+
         /// <summary>Stops the report schedule and forgets its times.</summary>
         [OperationContract]
         void DeleteScheduledEmailTrigger(int schedulingId);

@@ -14,5 +14,9 @@ namespace QuaraZo.Routing
         /// <summary>The object's name as the designer shows it.</summary>
         [DataMember(Name = "name", EmitDefaultValue = false)]
         public string Name { get; set; }
+
+        /// <summary>The process (cf_bp_processes.process_id) whose diagram holds the object.</summary>
+        [DataMember(Name = "processId", EmitDefaultValue = false)]
+        public int ProcessId { get; set; }
     }
 }

@@ -64,6 +64,43 @@ namespace Forms.Auditing.Event
             return e;
         }
 
+        /// <summary>The accounts that were given a right on the business process, one event each.</summary>
+        public static IEnumerable<BusinessProcessAccessRightsAdd> BusinessProcessAccessRightsAddBulk(string userAgent, IIdentity identity, int? processId, string processName, IEnumerable<AuditAccessRightModel> accounts, Guid? actionId = null)
+        {
+            return accounts.Select(a =>
+            {
+                BusinessProcessAccessRightsAdd e = ProcessAccessRight<BusinessProcessAccessRightsAdd>(userAgent, identity, processId, processName, a, actionId);
+                e.Role = a.RoleType;
+                return e;
+            }).ToList();
+        }
+
+        /// <summary>The accounts whose role on the business process was changed, one event each.</summary>
+        public static IEnumerable<BusinessProcessAccessRightsChange> BusinessProcessAccessRightsChangeBulk(string userAgent, IIdentity identity, int? processId, string processName, IEnumerable<AuditAccessRightModel> accounts, Guid? actionId = null)
+        {
+            return accounts.Select(a =>
+            {
+                BusinessProcessAccessRightsChange e = ProcessAccessRight<BusinessProcessAccessRightsChange>(userAgent, identity, processId, processName, a, actionId);
+                e.Role = a.ChangedRole;
+                return e;
+            }).ToList();
+        }
+
+        public static BusinessProcessAccessRightsRemove BusinessProcessAccessRightsRemove(string userAgent, IIdentity identity, int? processId, string processName, AuditAccessRightModel account, Guid? actionId = null)
+        {
+            BusinessProcessAccessRightsRemove e = ProcessAccessRight<BusinessProcessAccessRightsRemove>(userAgent, identity, processId, processName, account, actionId);
+            e.Role = account.RoleType;
+            return e;
+        }
+
+        public static BusinessProcessAccessRightsSettingsChange BusinessProcessAccessRightsSettingsChange(string userAgent, IIdentity identity, int? processId, string processName, AuditProcessAccessRightModel oldProcessAccessModel, AuditProcessAccessRightModel newProcessAccessModel)
+        {
+            BusinessProcessAccessRightsSettingsChange e = Process<BusinessProcessAccessRightsSettingsChange>(userAgent, identity, processId, processName);
+            e.OldSettings = oldProcessAccessModel;
+            e.NewSettings = newProcessAccessModel;
+            return e;
+        }
+
         public static BusinessProcessDownload BusinessProcessDownload(string userAgent, IIdentity identity, int? processId, string processName)
         {
             return Process<BusinessProcessDownload>(userAgent, identity, processId, processName);

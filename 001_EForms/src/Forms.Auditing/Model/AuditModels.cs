@@ -39,6 +39,10 @@ namespace Forms.Auditing.Model
         /// <summary>The business processes of what the right is on (a report schedule's report).</summary>
         public List<int> ProcessIDs { get; set; }
         public List<string> ProcessNames { get; set; }
+        /// <summary>The role the right gives on a business process.</summary>
+        public AuditRoleType? RoleType { get; set; }
+        /// <summary>The role on a business process before and after it was changed.</summary>
+        public (AuditRoleType? OldRole, AuditRoleType? NewRole) ChangedRole { get; set; }
     }
 
     /// <summary>A custom report or snapshot: its id and name, and the business processes it reports on.</summary>

@@ -23,6 +23,9 @@ namespace QuaraZo.EntityModels.Repositories
         System.DateTime GetLastSyncAccountTimeUTC();
         void SetAttachmentCounterAndCommit(long counterValue);
         void SetLastSyncAccountTime();
+
+        /// <summary>The format a new process saves its forms to the repository in (0: PDF, 1: TIFF, as cf_business_processes.savetolf_format).</summary>
+        short GetDefaultSaveToLFFormat();
         string GetLFDSUserName();
         string GetLFDSServer();
         string GetLFDSDb();

@@ -159,6 +159,9 @@ namespace Forms.Persistence.EntityFramework.Repositories
             return DateTime.TryParse(GetFormsOptions(OptionKeys.LastSyncAccountTime), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out result) ? result : DateTime.MinValue;
         }
 
+        /// <summary>The format a new process saves its forms to the repository in (0: PDF, 1: TIFF); PDF when not set.</summary>
+        public short GetDefaultSaveToLFFormat() { return (short)GetInt(OptionKeys.DefaultSaveToLFFormat, 0); }
+
         public void SetLastSyncAccountTime() { SetOption(OptionKeys.LastSyncAccountTime, DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture)); }
 
         public string GetLFDSUserName() { return GetFormsOptions(OptionKeys.LFDSUserName); }

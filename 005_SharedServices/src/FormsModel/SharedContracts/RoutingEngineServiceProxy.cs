@@ -98,6 +98,24 @@ namespace FormsModel.SharedContracts
             Call(proxy => { proxy.DeleteScheduledEmailTrigger(schedulingId); return true; });
         }
 
+        /// <summary>Has the routing engine synchronize the users with the directory, unless a synchronization runs.</summary>
+        public void ManualSyncUsersCheckStatus(SyncUserType type)
+        {
+            Call(proxy => { proxy.ManualSyncUsers(type, true); return true; });
+        }
+
+        /// <summary>Has the routing engine synchronize the users with the directory, also while a synchronization runs.</summary>
+        public void ManualSyncUsersIgnoreStatus(SyncUserType type)
+        {
+            Call(proxy => { proxy.ManualSyncUsers(type, false); return true; });
+        }
+
+        /// <summary>The state of the routing engine's last synchronization of the users.</summary>
+        public UserSyncStatus GetSyncStatus()
+        {
+            return Call(proxy => proxy.GetSyncStatus());
+        }
+
         public bool IsRoutingEngineRunning()
         {
             return Call(proxy => proxy.IsInGoodCondition(false));

@@ -47,6 +47,9 @@ namespace QuaraZo.CommonUtils
         FormDesigner = 0x7,                 // "admin": may design the process's forms (custom error messages, data sources)
         BusinessProcessTemplateAdmin = 0x7, // "admin": may open the process's forms in the (modern) designer
         Manager = 0x7,                      // "admin": may see the process's start form (its thumbnail) while it is not public
+        Owner = 0x7,                        // "admin": may publish the process, change its access rights, variables and custom errors
+        Editor = 0x7,                       // "admin": may open the process in the process modeler
+        BusinessProcessWorker = 0x3,        // "data admin": may restart the steps of the process's instances (as CancelView retries and skips them)
         FILL_FORMS_NECESSARY_INFO_RO = 0x10, // any named (not participant) user
         CREATOR = 0x30,                     // "creator": may make new business processes
         FormsAdmin = 0x70,                  // "system administrator": may import and export teams
@@ -496,6 +499,7 @@ namespace QuaraZo.CommonUtils
         Creator = 0x30,                    // "creator": may create processes and forms
         ProcessCreator = 0x30,             // "creator"
         SystemAdmin = 0x70,                // "system administrator": may create and change anything
+        GlobalAdministrator = 0x70,        // "system administrator": may synchronize the users and manage the participants' roles
         FormsAdmins = 0x70,                // "system administrator"
         Administrator = 0x70,              // "system administrator"
         Administrators = 0x70,             // the system administrators

@@ -78,23 +78,48 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when access rights on a business process were granted.</summary>
-    public class BusinessProcessAccessRightsAdd : AuditEvent
+    public class BusinessProcessAccessRightsAdd : AuditEvent, IProcessEvent, IAccessRightEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public string AccountName { get; set; }
+        public string AccountSid { get; set; }
+        public string AccountType { get; set; }
+        /// <summary>The role the right gives (the changed role: before and after).</summary>
+        public object Role { get; set; }
     }
 
     /// <summary>Recorded when access rights on a business process were changed.</summary>
-    public class BusinessProcessAccessRightsChange : AuditEvent
+    public class BusinessProcessAccessRightsChange : AuditEvent, IProcessEvent, IAccessRightEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public string AccountName { get; set; }
+        public string AccountSid { get; set; }
+        public string AccountType { get; set; }
+        /// <summary>The role the right gives (the changed role: before and after).</summary>
+        public object Role { get; set; }
     }
 
     /// <summary>Recorded when access rights on a business process were removed.</summary>
-    public class BusinessProcessAccessRightsRemove : AuditEvent
+    public class BusinessProcessAccessRightsRemove : AuditEvent, IProcessEvent, IAccessRightEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public string AccountName { get; set; }
+        public string AccountSid { get; set; }
+        public string AccountType { get; set; }
+        /// <summary>The role the right gives (the changed role: before and after).</summary>
+        public object Role { get; set; }
     }
 
     /// <summary>Recorded when the access right settings of a business process were changed.</summary>
-    public class BusinessProcessAccessRightsSettingsChange : AuditEvent
+    public class BusinessProcessAccessRightsSettingsChange : AuditEvent, IProcessEvent
     {
+        public int? ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public object OldSettings { get; set; }
+        public object NewSettings { get; set; }
     }
 
     /// <summary>Recorded when the custom error messages of a business process were changed.</summary>

@@ -1,6 +1,7 @@
 namespace E_Forms.Models.ViewModels.BusinessProcess
 {
     using QuaraZo.EntityModels;
+    using QuaraZo.EntityModels.Repositories;
     using QuaraZo.Routing;
     using System;
     using System.Collections.Generic;

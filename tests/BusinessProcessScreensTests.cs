@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Linq;
+using System.Web;
+using System.Web.Mvc;
+using System.Web.Routing;
+using E_Forms;
+using E_Forms.Controllers;
+using E_Forms.Models.ViewModels.BusinessProcess;
+using QuaraZo.CommonUtils;
+using QuaraZo.CommonUtils.Exceptions;
+using QuaraZo.EntityModels;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The process screens (BusinessProcessController), called as MVC routing calls them once the licence filter lets them through.</summary>
+    public class BusinessProcessScreensTests : QueryServicesTestBase
+    {
+        private class Request : HttpRequestBase
+        {
+            private readonly string path;
+            public Request(string path) { this.path = path; }
+            public override string AppRelativeCurrentExecutionFilePath => "~/" + path;
+            public override string PathInfo => "";
+            public override string HttpMethod => "GET";
+            public override string ApplicationPath => "/";
+            public override Uri Url => new Uri("http://localhost/" + path);
+            public override string this[string key] => null;
+            public override NameValueCollection QueryString => new NameValueCollection();
+            public override NameValueCollection ServerVariables => new NameValueCollection();
+        }
+
+        private class Context : HttpContextBase
+        {
+            private readonly HttpRequestBase request;
+            public Context(HttpRequestBase request, System.Security.Principal.IPrincipal user) { this.request = request; User = user; }
+            public override HttpRequestBase Request => request;
+            public override System.Security.Principal.IPrincipal User { get; set; }
+            public override object GetService(Type serviceType) => null;
+            public override System.Collections.IDictionary Items { get; } = new System.Collections.Hashtable();
+        }
+
+        private object Open(cf_users user, string path)
+        {
+            object result = null;
+            HostedRequest.Run(() => result = Run(user, path));
+            return result;
+        }
+
+        private object Run(cf_users user, string path)
+        {
+            HttpContext http = WebRequest.Begin(new ObnevioIdentity(user.username, "code", user.sid, tenant.tenant_id, user.user_id));
+            var routes = new RouteCollection();
+            RouteConfig.RegisterRoutes(routes);
+            var httpContext = new Context(new Request(path), http.User);
+            RouteData routeData = routes.GetRouteData(httpContext);
+            Assert.Equal("BusinessProcess", routeData.Values["controller"]);
+            var requestContext = new RequestContext(httpContext, routeData);
+            var controller = new BusinessProcessController();
+            controller.ControllerContext = new ControllerContext(requestContext, controller);
+            var action = new ReflectedControllerDescriptor(typeof(BusinessProcessController)).FindAction(controller.ControllerContext, (string)routeData.Values["action"]);
+            try
+            {
+                return action.Execute(controller.ControllerContext, new Dictionary<string, object> { { "bpId", int.Parse((string)routeData.Values["bpId"]) } });
+            }
+            catch (Exception ex)
+            {
+                return ex;
+            }
+            finally
+            {
+                HttpContext.Current = null;
+            }
+        }
+
+        [Fact]
+        public void TheProcessAdministratorOpensTheNewProcessInTheModelerAndAnotherUserIsRefused()
+        {
+            var db = app.GetPersistenceContext();
+            var bp = new cf_business_processes { name = "screens " + tag, tenant_id = tenant.tenant_id, pm_date_updated = DateTime.UtcNow };
+            var process = new cf_bp_processes { process_name = "main " + tag, is_global = 1, is_activated = 1, cf_business_processes = bp };
+            process.cf_bp_steps.Add(new cf_bp_steps { name = "Start " + tag, step_type = "startEvent", is_firststep = 1 });
+            process.cf_bp_steps.Add(new cf_bp_steps { name = "Old " + tag, step_type = "userTask", is_deleted = 1 });
+            db.cf_bp_processes.Add(process);
+            db.SaveChanges();
+            cf_users owner = User("owner", "user", "u"), user = User("user", "user", "u");
+            db.cf_users_in_role.Add(new cf_users_in_role { cf_users = owner, bizprocess_applied = bp.bp_id, cf_roles = new cf_roles { role_name = "Admin", lowered_role_name = "admin", role_type = "b" }, date_updated = DateTime.UtcNow });
+            db.SaveChanges();
+
+            var opened = Open(owner, "BP/routing/" + bp.bp_id);
+            Assert.True(opened is ViewResult, opened.ToString());
+            var view = (ViewResult)opened;
+            var model = Assert.IsType<RoutingViewModel>(view.Model);
+            Assert.Equal(bp.bp_id, model.BusinessProcessId);
+            var listed = Newtonsoft.Json.Linq.JArray.Parse(model.SerializedProcessData).Single();
+            Assert.Equal(process.process_id, (int)listed["processId"]);
+            Assert.Equal(new[] { "Start " + tag }, listed["steps"].Select(s => (string)s["name"]));
+
+            var refused = Assert.IsType<LFFormsException>(Open(user, "BP/routing/" + bp.bp_id));
+            Assert.Equal(FormsErrorCode.UserRoleLost, refused.GetErrorCode());
+        }
+    }
+}
