@@ -135,6 +135,7 @@ namespace QuaraZo.EntityModels
         Workflow_Decimal,
         WorkspaceHostingServer,
         app_location,
-        FormsHostEmailOverride
+        FormsHostEmailOverride,
+        DirectApprovalQueueLimit
     }
 }

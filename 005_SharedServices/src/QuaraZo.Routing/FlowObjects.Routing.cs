@@ -268,7 +268,7 @@ namespace QuaraZo.Routing
                 UpdateEndStatus(procInst, routingContext, "waiting");
                 cf_bp_steps step = procInst.cf_bp_steps ?? GetStep(StepId, routingContext);
                 cf_bp_step_form_mapping mapping = Context.GetPersistenceContext().cf_bp_step_form_mapping.FirstOrDefault(m => m.step_id == StepId);
-                procInst.cf_bp_worker_instnc_to_resume.Add(new cf_bp_worker_instnc_to_resume()
+                var task = new cf_bp_worker_instnc_to_resume()
                 {
                     resume_id = Guid.NewGuid().ToString(),
                     cf_bp_worker_instances = procInst,
@@ -281,7 +281,9 @@ namespace QuaraZo.Routing
                     status = WorkerInstanceToResumeStatus.ASSIGNED,
                     current_priority = procInst.current_priority,
                     last_submission_id = routingContext.LastSubmissionId > 0 ? routingContext.LastSubmissionId : (int?)null
-                });
+                };
+                AssignApprovers(task);
+                procInst.cf_bp_worker_instnc_to_resume.Add(task);
                 procInst.status = RoutingInstanceStatus.ApprovalPending;
                 return;
             }

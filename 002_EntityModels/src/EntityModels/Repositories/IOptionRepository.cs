@@ -90,6 +90,9 @@ namespace QuaraZo.EntityModels.Repositories
         int GetGridLoadLimit();
         void SetDraftLockedInSecond(int value);
         bool GetDisableInboxExpensiveSearch();
+
+        /// <summary>How many tasks a direct approval from the task list completes at once; more are queued (the client sends them again).</summary>
+        int GetDirectApprovalQueueLimit();
         void SetDisableInboxExpensiveSearch(bool value);
         bool GetDisableMonitorExpensiveSearch();
         void SetDisableMonitorExpensiveSearch(bool value);

@@ -396,6 +396,8 @@ namespace Forms.Persistence.EntityFramework.Repositories
 
         public bool GetDisableInboxExpensiveSearch() { return GetBool(OptionKeys.DisableInboxExpensiveSearch, false); }
 
+        public int GetDirectApprovalQueueLimit() { return GetInt(OptionKeys.DirectApprovalQueueLimit, 20); }
+
         public void SetDisableInboxExpensiveSearch(bool value) { SetOption(OptionKeys.DisableInboxExpensiveSearch, value); }
 
         public bool GetDisableMonitorExpensiveSearch() { return GetBool(OptionKeys.DisableMonitorExpensiveSearch, false); }

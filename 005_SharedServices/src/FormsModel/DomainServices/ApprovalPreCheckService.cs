@@ -60,6 +60,29 @@ namespace FormsModel.DomainServices
             Complete(item.User.user_id.Value, ipAddress, serverName, false);
         }
 
+        /// <summary>
+        /// Completes the task a direct approval from the task list answers, as the item's user, with the button it names;
+        /// the task is handed to the routing engine, which is waited for when <paramref name="sync"/>. False when the
+        /// item names no button; throws why the answer is refused. <paramref name="userAgent"/> and
+        /// <paramref name="correlationId"/> (one for the request's tasks) go to the forms log with the answer.
+        /// </summary>
+        public bool CompleteDirectApproval(string ipAddress, bool sync, string userAgent, Guid correlationId, string serverName)
+        {
+            var item = (DirectApprovalItem)_EmailApprovalItem;
+            if (string.IsNullOrWhiteSpace(item.Action))
+            {
+                return false;
+            }
+            if (item.User == null || !item.User.user_id.HasValue)
+            {
+                throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.NO_USER_CLAIM_RIGHT_ON_TASK_TEAM);
+            }
+            Complete(item.User.user_id.Value, ipAddress, serverName, sync);
+            FormsLoggingService.Current.LogInfo("Direct approval {0}: task {1} answered \"{2}\" by user {3} ({4}, {5})", nameof(CompleteDirectApproval),
+                correlationId, item.ResumeId, item.Action, item.User.user_id, ipAddress, userAgent);
+            return true;
+        }
+
         private void Complete(int userId, string ipAddress, string formsHost, bool sync)
         {
             EmailApprovalItem item = _EmailApprovalItem;

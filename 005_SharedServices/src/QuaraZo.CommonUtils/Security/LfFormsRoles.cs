@@ -53,7 +53,10 @@ namespace QuaraZo.CommonUtils
         TeamAdministrator = 0x70,           // "system administrator"
         SYSTEM_ADMIN = 0x70,                // "system administrator"
         Administrator = 0x70,               // "system administrator" (the tier FormsSystemRole.Administrator names)
-        AuthorizeBusinessProcess = 0x7      // "admin": may see and change who holds the process's roles
+        AuthorizeBusinessProcess = 0x7,     // "admin": may see and change who holds the process's roles
+        BpUserRole = 0x3,                   // "data admin": may manage the others' tasks of the process (release, reassign, due date, priority)
+        BpDirectApprovalRole = 0x1,         // "submitter": may answer the process's tasks from the task list (direct approval)
+        CanAdministerDesignProcess = 0x7    // "admin": may see the overdue predictions of the tasks of every user
     }
 
     /// <summary>Which tenant's role assignments a role check reads.</summary>

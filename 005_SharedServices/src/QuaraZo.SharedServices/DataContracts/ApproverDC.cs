@@ -8,6 +8,10 @@ namespace QuaraZo.SharedServices.DataContracts
         [DataMember(Name = "userId")]
         public int? user_id { get; set; }
 
+        /// <summary>The user's SID: another way than its id to name a user approver.</summary>
+        [DataMember(Name = "sid")]
+        public string sid { get; set; }
+
         [DataMember(Name = "teamId")]
         public int? team_id { get; set; }
 

@@ -23,6 +23,9 @@ namespace QuaraZo.SharedServices.QueryServices
         IFormulaRepository FormulaRepository { get; }
         IDatasetRepository DatasetRepository { get; }
 
+        /// <summary>The submissions and drafts, over the application context (its own repository).</summary>
+        ISubmissionRepository SubmissionRepository { get; }
+
         /// <summary>The auth key the call carries (a page calling without a session), null when none.</summary>
         string Authkey { get; set; }
     }

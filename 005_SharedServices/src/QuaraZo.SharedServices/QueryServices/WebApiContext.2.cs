@@ -27,6 +27,9 @@ namespace QuaraZo.SharedServices.QueryServices
 
         public IUserRepository UserRepository { get { return AppContext.UserRepository; } }
 
+        private ISubmissionRepository _SubmissionRepository;
+        public ISubmissionRepository SubmissionRepository { get { return _SubmissionRepository ?? (_SubmissionRepository = new SubmissionRepository(AppContext)); } }
+
         private IOptionRepository _OptionRepository;
         public IOptionRepository OptionRepository { get { return _OptionRepository ?? (_OptionRepository = new OptionRepository(AppContext)); } }
 

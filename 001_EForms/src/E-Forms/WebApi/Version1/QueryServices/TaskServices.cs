@@ -16,6 +16,7 @@ using System.Web;
 using WebCommonCtrls;
 using E_Forms.WebApi.Version1.Controllers;
 using E_Forms.Infrastructure;
+using E_Forms.Classes;
 using System.Threading.Tasks;
 using System.IdentityModel;
 using QuaraZo.SharedServices;
@@ -46,18 +47,15 @@ namespace E_Forms.WebApi.Version1.QueryServices
             _WebApiContext = webContext;
             _UserServices = new UserServices(
                 _WebApiContext,
-                Filter: "",
-                Select: "fullName,displayName,id,sid,avatar",
-                OrderBy: "",
-                Skip: "",
-                Top: "",
-                Count: "",
-                Expand: "none",
-                CurrentUserFilter: "",
-                UserIdType: E_Forms.User.UserIdType.hide.ToString()
+                mode: "all",
+                user_fields: "fullName,displayName,id,sid,avatar",
+                draftMode: "none",
+                draft_fields: "",
+                teamMode: "none",
+                team_fields: ""
                 );
-            _StepServices = new StepServices(OperatorFilter: "all", Select: "id,name,stepType");
-            _BPServices = new BusinessProcessServices(Select: "id,name");
+            _StepServices = new StepServices(stepMode: "all", step_fields: "id,name,stepType");
+            _BPServices = new BusinessProcessServices();
             _DueDateCalculator = new DueDateCalculator();
             _TeamUserService = new TeamUserService(_WebApiContext.AppContext);
         }

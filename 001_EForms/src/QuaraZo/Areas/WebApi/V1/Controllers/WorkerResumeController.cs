@@ -12,11 +12,9 @@ using System.ServiceModel.Activation;
 using QuaraZo.EntityModels.Repositories;
 using QuaraZo.EntityModels.Services;
 using QuaraZo.SharedServices.QueryServices;
-using QuaraZo.SharedServices.MutationServices;
-using E_Forms.Models.Helpers;
 using E_Forms.Infrastructure;
 using E_Forms.Models;
-using E_Forms.Utility;
+using WebCommonCtrls;
 using E_Forms.WebApi.Version1.QueryServices;
 using Forms.Persistence.EntityFramework.Repositories;
 
