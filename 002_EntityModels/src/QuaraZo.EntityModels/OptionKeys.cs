@@ -38,6 +38,7 @@ namespace QuaraZo.EntityModels
         DataRetentionScheduledTime,
         DateTimePrecision,
         DefaultPublicLoadingFormError,
+        DefaultSaveToLFFormat,
         DisableInboxExpensiveSearch,
         DisableMonitorExpensiveSearch,
         DraftLockedInSecond,
@@ -136,6 +137,7 @@ namespace QuaraZo.EntityModels
         Workflow_Decimal,
         WorkspaceHostingServer,
         app_location,
-        FormsHostEmailOverride
+        FormsHostEmailOverride,
+        DirectApprovalQueueLimit
     }
 }

@@ -196,6 +196,7 @@ namespace QuaraZo.Routing
             EmailScheduledReportTrigger.RemoveScheduledEmailTrigger(schedulingId);
         }
 
+<<<<<<< HEAD
         public FormsModel.SharedContracts.SyncStatus GetSyncStatus()
         {
             return QuaraZo.CommonUtils.LFDSSync.GroupMembersSyncHelper.Status;
@@ -215,6 +216,16 @@ namespace QuaraZo.Routing
                     FormsLoggingService.Current.HandleError(RoutingEngineAppContext.Current, ex);
                 }
             });
+=======
+        public void ManualSyncUsers(FormsModel.SharedContracts.SyncUserType type, bool checkStatus)
+        {
+            UserSyncer.Start(type, checkStatus);
+        }
+
+        public FormsModel.SharedContracts.UserSyncStatus GetSyncStatus()
+        {
+            return UserSyncer.Status;
+>>>>>>> main
         }
 
         /// <summary>
