@@ -64,12 +64,12 @@ namespace Tests
 
             var service = new RoutingEngineService();
             service.SyncGroupMembers(new[] { "S-LFDS-G1" });
-            for (int i = 0; i < 100 && service.GetSyncStatus() == FormsModel.SharedContracts.SyncStatus.InProgress; i++)
+            for (int i = 0; i < 100 && service.GetSyncStatus() == FormsModel.SharedContracts.UserSyncStatus.InProgress; i++)
             {
                 System.Threading.Thread.Sleep(100);
             }
 
-            Assert.Equal(FormsModel.SharedContracts.SyncStatus.Completed, service.GetSyncStatus());
+            Assert.Equal(FormsModel.SharedContracts.UserSyncStatus.Completed, service.GetSyncStatus());
             using (var context = new TestAppContext())
             {
                 var members = context.GetPersistenceContext().cf_usergroups.Where(g => g.group_id == group.group_id).SelectMany(g => g.cf_users).Select(u => u.sid).ToList();

@@ -196,15 +196,19 @@ namespace QuaraZo.Routing
             EmailScheduledReportTrigger.RemoveScheduledEmailTrigger(schedulingId);
         }
 
-<<<<<<< HEAD
-        public FormsModel.SharedContracts.SyncStatus GetSyncStatus()
+        public void ManualSyncUsers(FormsModel.SharedContracts.SyncUserType type, bool checkStatus)
         {
-            return QuaraZo.CommonUtils.LFDSSync.GroupMembersSyncHelper.Status;
+            UserSyncer.Start(type, checkStatus);
+        }
+
+        public FormsModel.SharedContracts.UserSyncStatus GetSyncStatus()
+        {
+            return UserSyncer.Status;
         }
 
         public void SyncGroupMembers(string[] groupSids)
         {
-            QuaraZo.CommonUtils.LFDSSync.GroupMembersSyncHelper.SetStatusInProgress();
+            UserSyncer.SetStatus(FormsModel.SharedContracts.UserSyncStatus.InProgress);
             FormsTaskFactory.StartNew<RoutingEngineAppContext>(() =>
             {
                 try
@@ -216,16 +220,6 @@ namespace QuaraZo.Routing
                     FormsLoggingService.Current.HandleError(RoutingEngineAppContext.Current, ex);
                 }
             });
-=======
-        public void ManualSyncUsers(FormsModel.SharedContracts.SyncUserType type, bool checkStatus)
-        {
-            UserSyncer.Start(type, checkStatus);
-        }
-
-        public FormsModel.SharedContracts.UserSyncStatus GetSyncStatus()
-        {
-            return UserSyncer.Status;
->>>>>>> main
         }
 
         /// <summary>

@@ -20,6 +20,12 @@ namespace QuaraZo.Routing
             get { return _Status; }
         }
 
+        /// <summary>Sets the state, for the synchronization of the groups' members (GroupMembersSyncHelper), which shares it.</summary>
+        public static void SetStatus(UserSyncStatus status)
+        {
+            _Status = status;
+        }
+
         /// <summary>Starts a synchronization in the background; with <paramref name="checkStatus"/> none while one runs.</summary>
         public static void Start(SyncUserType type, bool checkStatus)
         {

@@ -62,17 +62,13 @@ namespace QuaraZo.Routing
         [OperationContract(IsOneWay = true)]
         void ManualSyncUsers(FormsModel.SharedContracts.SyncUserType type, bool checkStatus);
 
-        /// <summary>The state of the last synchronization of the users.</summary>
+        /// <summary>The state of the last synchronization with the directory (of the users, or of the groups' members).</summary>
         [OperationContract]
         FormsModel.SharedContracts.UserSyncStatus GetSyncStatus();
 
         /// <summary>Stops the report schedule and forgets its times.</summary>
         [OperationContract]
         void DeleteScheduledEmailTrigger(int schedulingId);
-
-        /// <summary>The state of the directory sync of the groups' members (idle, in progress, completed or failed).</summary>
-        [OperationContract]
-        FormsModel.SharedContracts.SyncStatus GetSyncStatus();
 
         /// <summary>Reads again from the directory the members of the groups <paramref name="groupSids"/> (null: every active group), in the background.</summary>
         [OperationContract(IsOneWay = true)]

@@ -5,6 +5,7 @@ using Forms.Persistence.EntityFramework.Repositories;
 using FormsModel.SharedContracts;
 using Lfds.Client;
 using QuaraZo.EntityModels;
+using QuaraZo.Routing;
 
 namespace QuaraZo.CommonUtils.LFDSSync
 {
@@ -12,20 +13,11 @@ namespace QuaraZo.CommonUtils.LFDSSync
     /// Syncs the members of Forms' groups with the directory server (LFDS): each active group's members (cf_usergroups'
     /// users) become the accounts of the users the directory lists in the group of the same SID. The directory and the
     /// account that reads it are the server's options (LFDSServer, LFDSDb, LFDSSSL, LFDSUserName and LFDSPassword,
-    /// encrypted); one sync runs at a time.
+    /// encrypted); one sync runs at a time, and its state is the routing engine's synchronization state (UserSyncer).
     /// </summary>
     public static class GroupMembersSyncHelper
     {
         private static readonly object SyncLock = new object();
-
-        /// <summary>The state of the last sync.</summary>
-        public static SyncStatus Status { get; private set; }
-
-        /// <summary>Marks a sync as begun (before it runs in the background), so that the status says so at once.</summary>
-        public static void SetStatusInProgress()
-        {
-            Status = SyncStatus.InProgress;
-        }
 
         /// <summary>
         /// Reads the members of the active groups <paramref name="groupSids"/> (null: every active group) from the directory
@@ -35,7 +27,7 @@ namespace QuaraZo.CommonUtils.LFDSSync
         {
             lock (SyncLock)
             {
-                Status = SyncStatus.InProgress;
+                UserSyncer.SetStatus(UserSyncStatus.InProgress);
                 try
                 {
                     var db = appContext.GetPersistenceContext();
@@ -58,11 +50,11 @@ namespace QuaraZo.CommonUtils.LFDSSync
                         }
                     }
                     appContext.Commit();
-                    Status = SyncStatus.Completed;
+                    UserSyncer.SetStatus(UserSyncStatus.Completed);
                 }
                 catch
                 {
-                    Status = SyncStatus.Failed;
+                    UserSyncer.SetStatus(UserSyncStatus.Failed);
                     throw;
                 }
             }

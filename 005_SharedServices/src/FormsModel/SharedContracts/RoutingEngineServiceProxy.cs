@@ -98,10 +98,6 @@ namespace FormsModel.SharedContracts
             Call(proxy => { proxy.DeleteScheduledEmailTrigger(schedulingId); return true; });
         }
 
-<<<<<<< HEAD
-        /// <summary>The state of the routing engine's directory sync of the groups' members.</summary>
-        public SyncStatus GetSyncStatus()
-=======
         /// <summary>Has the routing engine synchronize the users with the directory, unless a synchronization runs.</summary>
         public void ManualSyncUsersCheckStatus(SyncUserType type)
         {
@@ -116,20 +112,16 @@ namespace FormsModel.SharedContracts
 
         /// <summary>The state of the routing engine's last synchronization of the users.</summary>
         public UserSyncStatus GetSyncStatus()
->>>>>>> main
         {
             return Call(proxy => proxy.GetSyncStatus());
         }
 
-<<<<<<< HEAD
         /// <summary>Has the routing engine read again the members of the groups <paramref name="groupSids"/> (null: every active group).</summary>
         public void SyncGroupMembers(string[] groupSids)
         {
             Call(proxy => { proxy.SyncGroupMembers(groupSids); return true; });
         }
 
-=======
->>>>>>> main
         public bool IsRoutingEngineRunning()
         {
             return Call(proxy => proxy.IsInGoodCondition(false));
