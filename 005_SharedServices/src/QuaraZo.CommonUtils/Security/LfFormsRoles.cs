@@ -47,13 +47,19 @@ namespace QuaraZo.CommonUtils
         FormDesigner = 0x7,                 // "admin": may design the process's forms (custom error messages, data sources)
         BusinessProcessTemplateAdmin = 0x7, // "admin": may open the process's forms in the (modern) designer
         Manager = 0x7,                      // "admin": may see the process's start form (its thumbnail) while it is not public
+        Owner = 0x7,                        // "admin": may publish the process, change its access rights, variables and custom errors
+        Editor = 0x7,                       // "admin": may open the process in the process modeler
+        BusinessProcessWorker = 0x3,        // "data admin": may restart the steps of the process's instances (as CancelView retries and skips them)
         FILL_FORMS_NECESSARY_INFO_RO = 0x10, // any named (not participant) user
         CREATOR = 0x30,                     // "creator": may make new business processes
         FormsAdmin = 0x70,                  // "system administrator": may import and export teams
         TeamAdministrator = 0x70,           // "system administrator"
         SYSTEM_ADMIN = 0x70,                // "system administrator"
         Administrator = 0x70,               // "system administrator" (the tier FormsSystemRole.Administrator names)
-        AuthorizeBusinessProcess = 0x7      // "admin": may see and change who holds the process's roles
+        AuthorizeBusinessProcess = 0x7,     // "admin": may see and change who holds the process's roles
+        BpUserRole = 0x3,                   // "data admin": may manage the others' tasks of the process (release, reassign, due date, priority)
+        BpDirectApprovalRole = 0x1,         // "submitter": may answer the process's tasks from the task list (direct approval)
+        CanAdministerDesignProcess = 0x7    // "admin": may see the overdue predictions of the tasks of every user
     }
 
     /// <summary>Which tenant's role assignments a role check reads.</summary>
@@ -505,9 +511,11 @@ namespace QuaraZo.CommonUtils
         Creator = 0x30,                    // "creator": may create processes and forms
         ProcessCreator = 0x30,             // "creator"
         SystemAdmin = 0x70,                // "system administrator": may create and change anything
+        GlobalAdministrator = 0x70,        // "system administrator": may synchronize the users and manage the participants' roles
         FormsAdmins = 0x70,                // "system administrator"
         Administrator = 0x70,              // "system administrator"
         Administrators = 0x70,             // the system administrators
+        ApplicationAdmin = 0x70,           // the application's administrator (the users and groups page): a system administrator
         MONITOR_INSTANCES_ROLE = 0x70,     // monitor every instance: a system administrator's
         LandingFilterManagement = 0x70,    // manage the landing pages: a system administrator's
         ConfigurationTaskbarAdministrator = 0x70 // the configuration tabs (authorization, data sources, retention): a system administrator's
