@@ -1,5 +1,6 @@
 using QuaraZo.Api.DataContract;
 using QuaraZo.Api.DataContract.ProcessImport;
+using PaymentGatewayDC = QuaraZo.Api.DataContract.ProcessImport.PaymentGatewayDC;
 using QuaraZo.Api.DataContract.Repository;
 using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;

@@ -9,6 +9,7 @@ using Forms.Persistence.EntityFramework.Repositories;
 using FormsResource;
 using QuaraZo.Api.DataContract;
 using QuaraZo.Api.DataContract.ProcessImport;
+using PaymentGatewayDC = QuaraZo.Api.DataContract.ProcessImport.PaymentGatewayDC;
 using QuaraZo.CommonUtils;
 using static QuaraZo.CommonUtils.LicenseFeatures;
 using QuaraZo.EntityModels;

@@ -8,6 +8,7 @@ using Forms.Persistence.EntityFramework.Repositories;
 using FormsModel.Api.DataContract;
 using QuaraZo.Api.DataContract;
 using QuaraZo.Api.DataContract.ProcessImport;
+using PaymentGatewayDC = QuaraZo.Api.DataContract.ProcessImport.PaymentGatewayDC;
 using QuaraZo.Api.DataContract.Repository;
 using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
