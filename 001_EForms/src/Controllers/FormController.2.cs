@@ -28,13 +28,13 @@ namespace E_Forms.Controllers
 
 
         [NonAction]
-        private bool VerifyAuthentication(cf_business_processes bp, bool AdminUser, bool TestingTriggerForm, bool Embedded)
+        private bool VerifyAuthentication(cf_business_processes bp, bool AdminUser, bool IsTrigger, bool Embedded = false)
         {
             try
             {
                 var fsh = new FormSubmissionHelper(_UserRepo, GlobalLicenseFeatures);
 
-                fsh.TestAuthentication(bp, AdminUser, TestingTriggerForm, HttpContext.User.Identity.IsAuthenticated);
+                fsh.TestAuthentication(bp, AdminUser, IsTrigger, HttpContext.User.Identity.IsAuthenticated);
 
                 if (VerifyIfRetainDataNeedLogin() && !HttpContext.User.Identity.IsAuthenticated)
                 {

@@ -21,8 +21,8 @@ namespace QuaraZo.CommonUtils
         public int? submitid { get; set; }
         public int? prev_submission_id { get; set; }
 
-        /// <summary>How the form was shown (a FormSetting.Mode value).</summary>
-        public int FormMode { get; set; }
+        /// <summary>How the form was shown (a FormSetting.Mode value; see also <see cref="CommonUtils.FormMode"/>); null when not set.</summary>
+        public int? FormMode { get; set; }
         public bool? IsLocked { get; set; }
         /// <summary>The user's time zone id.</summary>
         public string Timezone { get; set; }
@@ -41,5 +41,38 @@ namespace QuaraZo.CommonUtils
         public string showSubAuthKey { get; set; }
         /// <summary>Where the browser goes after the submission.</summary>
         public string RedirectUrl { get; set; }
+
+        /// <summary>The name of the business process, the submitter's snapshot and the date of the submission (a submitted form's e-mail).</summary>
+        public string process_name { get; set; }
+        public int? submitterSnapshotId { get; set; }
+        public DateTime? submissionDate { get; set; }
+
+        /// <summary>The read-only values and the page's values as the form was submitted (printed with the submission), when kept.</summary>
+        public ExtractedReadonlyValueResult ExtractedReadonlyValueResult { get; set; }
+        public ExtractedPageValueResult ExtractedPageValueResult { get; set; }
+    }
+
+    /// <summary>The values of a form's read-only fields as they were shown, by field id.</summary>
+    [Serializable]
+    public class ExtractedReadonlyValueResult
+    {
+        public System.Collections.Generic.Dictionary<string, string> Values { get; set; } = new System.Collections.Generic.Dictionary<string, string>();
+    }
+
+    /// <summary>The values of a form's page (labels and their values) as it was submitted, by field id.</summary>
+    [Serializable]
+    public class ExtractedPageValueResult
+    {
+        public System.Collections.Generic.Dictionary<string, string> Values { get; set; } = new System.Collections.Generic.Dictionary<string, string>();
+    }
+
+    /// <summary>
+    /// The modes a form's lookups tell apart in <see cref="FormDataSet.FormMode"/>: a form shown anew (None) and a
+    /// form whose saved values are being changed (Update, 3), whose lookups may change filled-in values.
+    /// </summary>
+    public static class FormMode
+    {
+        public const int None = 0;
+        public const int Update = 3;
     }
 }

@@ -49,7 +49,26 @@ namespace QuaraZo.FormsModel.AttributeTokens
             ProcessName = processName;
         }
 
+        /// <summary>A text of step <paramref name="stepId"/> of business process <paramref name="bpId"/> (a start event's message).</summary>
+        public AttributeTokenParsingInfo(AttributeTokenParsingMode mode, int stepId, int bpId, string bpName, string stepName = null)
+            : this(mode, 0, bpId, bpName)
+        {
+            StepId = stepId;
+            StepName = stepName;
+        }
+
+        /// <summary>A text of step <paramref name="stepId"/> parsed for instance <paramref name="instanceId"/> of process <paramref name="processId"/>.</summary>
+        public AttributeTokenParsingInfo(AttributeTokenParsingMode mode, int stepId, int instanceId, int processId, string processName)
+            : this(mode, 0, processId, processName)
+        {
+            StepId = stepId;
+            InstanceId = instanceId;
+        }
+
         public AttributeTokenParsingMode Mode { get; private set; }
+        public int StepId { get; private set; }
+        public string StepName { get; private set; }
+        public int InstanceId { get; private set; }
         public int ParsingFieldId { get; private set; }
         public int ProcessId { get; private set; }
         public string ProcessName { get; private set; }

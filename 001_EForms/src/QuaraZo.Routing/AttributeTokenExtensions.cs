@@ -47,6 +47,37 @@ namespace QuaraZo.Routing
         }
 
         /// <summary>
+        /// The thank-you page's form of ParseTokensDecoded: <paramref name="template"/> with its tokens filled from
+        /// <paramref name="input"/>, the current date and time tokens in <paramref name="userTimeZone"/> as
+        /// <paramref name="convertToLocalDateFormatType"/> asks, the step tokens from <paramref name="attributeTokenParsingInfo"/>,
+        /// cut to <paramref name="maxLength"/> characters (-1: not cut).
+        /// </summary>
+        public static string ParseTokensDecoded(this AttributeToken parser, XmlDocument input, string template, cf_users user, bool isLocalUser, string userTimeZone,
+            int maxLength, ConvertToLocalDateFormat convertToLocalDateFormatType, object storedValues, bool hideEmptyMapTokens, bool useHtmlTimeZoneAttributes,
+            List<cf_fields> fieldsList, bool decodePermittedHtml, bool allowMergeTags, AttributeTokenParsingInfo attributeTokenParsingInfo = null)
+        {
+            return Cut(Parse(input, template, userTimeZone, convertToLocalDateFormatType, false, StepOptions(attributeTokenParsingInfo), true, false, v => v), maxLength);
+        }
+
+        /// <summary>The thank-you page's ParseTokensDecoded with each value HTML-encoded.</summary>
+        public static string ParseTokensEncoded(this AttributeToken parser, XmlDocument input, string template, cf_users user, bool isLocalUser, string userTimeZone,
+            int maxLength, ConvertToLocalDateFormat convertToLocalDateFormatType, object storedValues, bool hideEmptyMapTokens, bool useHtmlTimeZoneAttributes,
+            List<cf_fields> fieldsList, bool decodePermittedHtml, bool allowMergeTags, AttributeTokenParsingInfo attributeTokenParsingInfo = null)
+        {
+            return Cut(Parse(input, template, userTimeZone, convertToLocalDateFormatType, false, StepOptions(attributeTokenParsingInfo), true, false, HttpUtility.HtmlEncode), maxLength);
+        }
+
+        private static ParseTokenOptions StepOptions(AttributeTokenParsingInfo info)
+        {
+            return info == null || info.StepId == 0 ? null : new ParseTokenOptions { StepId = info.StepId, StepName = info.StepName };
+        }
+
+        private static string Cut(string text, int maxLength)
+        {
+            return maxLength >= 0 && text != null && text.Length > maxLength ? text.Substring(0, maxLength) : text;
+        }
+
+        /// <summary>
         /// A form page kept in the cache with the parts that differ for each showing filled in: the draft, honeypot, payment
         /// and reCAPTCHA parts, the page's unique id, the signed-in user's SID and e-mail, the Forms server and the file extensions.
         /// </summary>

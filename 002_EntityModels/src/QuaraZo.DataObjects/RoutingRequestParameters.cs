@@ -60,5 +60,17 @@ namespace QuaraZo.DataObjects
         /// <summary>The payment made with the submission, if its step collects one.</summary>
         [DataMember]
         public PaymentParams paymentParams { get; set; }
+
+        /// <summary>A copy of the request that shares nothing with it (its data contract written and read back).</summary>
+        public RoutingRequestParameters DeepClone()
+        {
+            var serializer = new DataContractSerializer(typeof(RoutingRequestParameters));
+            using (var stream = new System.IO.MemoryStream())
+            {
+                serializer.WriteObject(stream, this);
+                stream.Position = 0;
+                return (RoutingRequestParameters)serializer.ReadObject(stream);
+            }
+        }
     }
 }

@@ -108,6 +108,16 @@ namespace QuaraZo.EntityModels
         {
             return process.cf_bp_steps.FirstOrDefault(s => s.is_firststep == 1 && s.is_deleted == 0);
         }
+
+        /// <summary>
+        /// The first step of business process <paramref name="bpId"/>'s main (global) process, or null; with
+        /// <see cref="BpStepPreLoading.DefinitionJson"/> its definition is read with it.
+        /// </summary>
+        public static cf_bp_steps GetFirstStepMemoize(IEntityContext appContext, int bpId, BpStepPreLoading preLoading)
+        {
+            return appContext.GetPersistenceContext().cf_bp_steps
+                .FirstOrDefault(s => s.is_firststep == 1 && s.is_deleted == 0 && s.cf_bp_processes.bp_id == bpId && s.cf_bp_processes.is_global == 1);
+        }
     }
 
     public partial class cf_bp_attachment_data
@@ -164,5 +174,12 @@ namespace QuaraZo.EntityModels
         {
             return appContext.GetPersistenceContext().cf_bp_dataset.FirstOrDefault(d => d.attribute_id == attributeId);
         }
+    }
+
+    /// <summary>What of a step is read with it.</summary>
+    public enum BpStepPreLoading
+    {
+        NoLoad,
+        DefinitionJson
     }
 }

@@ -165,7 +165,7 @@ namespace QuaraZo.EntityModels
             // An API session shares the key of the web session it was signed in with (sess_id is the session's id).
             modelBuilder.Entity<cf_api_session>().HasRequired(a => a.cf_sessions).WithOptional();
             // A worker instance points at its parent and at the instance it came from.
-            modelBuilder.Entity<cf_bp_worker_instances>().HasOptional(w => w.cf_bp_worker_instances_prev).WithMany().Map(m => m.MapKey("prev_instance_id"));
+            modelBuilder.Entity<cf_bp_worker_instances>().HasOptional(w => w.cf_bp_worker_instances_prev).WithMany(w => w.cf_bp_worker_instances_next).Map(m => m.MapKey("prev_instance_id"));
         }
 
         public virtual DbSet<attributes_grouping_key> attributes_grouping_key { get; set; }

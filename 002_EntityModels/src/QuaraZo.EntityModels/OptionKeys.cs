@@ -135,6 +135,8 @@ namespace QuaraZo.EntityModels
         Workflow_Decimal,
         WorkspaceHostingServer,
         app_location,
-        FormsHostEmailOverride
+        FormsHostEmailOverride,
+        MaxSecondsWaitForRoutingEngineToProcessForm,
+        GetNextAssignedTaskRetries
     }
 }

@@ -141,6 +141,12 @@ namespace QuaraZo.Routing
             return context.CheckDbConnection() && !RoutingEngineThrottler.IsRoutingEngineDisabled;
         }
 
+        /// <summary>The state of the participants' sync from the directory server, as the sync keeps it.</summary>
+        public string GetSyncStatus()
+        {
+            return QuaraZo.CommonUtils.LFDSSync.LfdsSyncHelper.GetUserReport().Status.ToString();
+        }
+
         /// <summary>
         /// Goes on with the step that waited for the outside workflow, with the workflow's data and outcome; put off
         /// (WaitForLater) while the engine is throttled.

@@ -15,6 +15,10 @@ namespace E_Forms.Classes
         [DataMember(Order = 6, Name = "triggerValues", EmitDefaultValue = false)]
         public Dictionary<string, string> TriggerValues { get; set; }
 
+        /// <summary>The values fill a field of a repeating section (one value a row), kept with the field's read-only values.</summary>
+        [DataMember(Order = 12, Name = "repeatPopulation", EmitDefaultValue = false)]
+        public bool RepeatPopulation { get; set; }
+
         /// <summary>The lookup ran when the form was loaded, without a trigger field.</summary>
         [DataMember(Order = 7, Name = "isAutoPopulate", EmitDefaultValue = false)]
         public bool IsAutoPopulate { get; set; }

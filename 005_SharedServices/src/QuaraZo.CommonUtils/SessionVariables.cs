@@ -243,6 +243,57 @@ namespace QuaraZo.CommonUtils
                 Dictionary<string, FieldPopulation> values;
                 return cache != null && id != null && cache.TryGetValue(id, out values) ? values : new Dictionary<string, FieldPopulation>();
             }
+
+            /// <summary>
+            /// Keeps what the lookups gave the page <paramref name="id"/>'s fields, by field key (the field id, with
+            /// "(column)" for a column of a table), in place of what they gave before: the trigger values they ran on
+            /// (<paramref name="postedData"/>), whether they ran for the start event and on a responsive (lightning) or an
+            /// edited form. <paramref name="storeNum"/> is the page's store the populations fill; <paramref name="addselected"/>
+            /// adds the values to those kept for the field.
+            /// </summary>
+            public void AddLookupValues(string id, List<FieldPopulation> populations, int storeNum, bool startEvent = false, bool addselected = false,
+                bool isResponsive = false, Dictionary<string, string> postedData = null, bool isEditing = false)
+            {
+                var session = HttpContext.Current.Session;
+                lock (session?.SyncRoot ?? HttpRuntime.Cache)
+                {
+                    var cache = Load<Dictionary<string, Dictionary<string, FieldPopulation>>>(_Name) ?? new Dictionary<string, Dictionary<string, FieldPopulation>>();
+                    Dictionary<string, FieldPopulation> values;
+                    if (!cache.TryGetValue(id ?? "", out values))
+                    {
+                        values = cache[id ?? ""] = new Dictionary<string, FieldPopulation>();
+                    }
+                    foreach (FieldPopulation population in populations ?? new List<FieldPopulation>())
+                    {
+                        string key = population.FieldId + (population.Column.HasValue ? "(" + population.Column.Value + ")" : "");
+                        population.IsStartEvent = startEvent;
+                        if (postedData != null)
+                        {
+                            population.TriggerValues = new Dictionary<string, string>(postedData);
+                        }
+                        FieldPopulation kept;
+                        if (addselected && values.TryGetValue(key, out kept))
+                        {
+                            kept.FieldValues.AddRange(population.FieldValues.Where(v => !kept.FieldValues.Contains(v)));
+                        }
+                        else
+                        {
+                            values[key] = population;
+                        }
+                    }
+                    Store(_Name, cache);
+                }
+            }
+
+            /// <summary>Forgets what the lookups gave the page <paramref name="id"/>.</summary>
+            public void Remove(string id)
+            {
+                var cache = Load<Dictionary<string, Dictionary<string, FieldPopulation>>>(_Name);
+                if (cache != null && id != null)
+                {
+                    cache.Remove(id);
+                }
+            }
         }
     }
 }

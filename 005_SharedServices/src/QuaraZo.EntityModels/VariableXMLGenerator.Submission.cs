@@ -30,6 +30,16 @@ namespace QuaraZo.EntityModels
         /// Without an instance (-1), only what the submission wrote. <paramref name="startDate"/> is the instance's start,
         /// which the data document does not carry.
         /// </summary>
+        /// <summary>
+        /// The data of instance <paramref name="routingInstanceId"/> as submission <paramref name="submissionId"/> (null: its
+        /// latest data) left it, with <paramref name="submitter"/> and <paramref name="submissionDate"/> (the e-mail of a
+        /// submitted form). The two last arguments are not known: the one caller passes null and -1, and nothing reads them.
+        /// </summary>
+        public XDocument GenerateXml(int routingInstanceId, int? formId, cf_user_snapshot submitter, int? submissionId, DateTime? submissionDate, object unknown6, int unknown7)
+        {
+            return GetLatestDataBySubmission(routingInstanceId, formId, submissionId ?? -1, submitter, submissionDate);
+        }
+
         public XDocument GetLatestDataBySubmission(int routingInstanceId, int? formId, int submissionId, cf_user_snapshot initiator = null, DateTime? startDate = null)
         {
             FormsEntities db = _AppContext.GetPersistenceContext();

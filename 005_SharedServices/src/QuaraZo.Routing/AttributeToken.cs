@@ -60,5 +60,20 @@ namespace QuaraZo.Routing
                 return nodes == null ? string.Empty : string.Join(", ", nodes.Cast<XmlNode>().Select(n => n.InnerText));
             });
         }
+
+        /// <summary>ParseTokensDecoded with each value HTML-encoded (the text is shown or mailed as HTML).</summary>
+        public string ParseTokensEncoded(XmlDocument input, string template, cf_users user, bool isLocalUser, string tz,
+            bool convertDateTimeToLocalTimezone = false, bool ignoreOptions = false)
+        {
+            XmlDocument encoded = input == null ? null : (XmlDocument)input.CloneNode(true);
+            if (encoded != null)
+            {
+                foreach (XmlText text in encoded.SelectNodes("//text()").Cast<XmlNode>().OfType<XmlText>().ToList())
+                {
+                    text.Value = System.Web.HttpUtility.HtmlEncode(text.Value);
+                }
+            }
+            return ParseTokensDecoded(encoded, template, user, isLocalUser, tz, convertDateTimeToLocalTimezone, ignoreOptions);
+        }
     }
 }

@@ -26,6 +26,10 @@ namespace QuaraZo.Routing
         [OperationContract]
         bool IsInGoodCondition(bool isDemo);
 
+        /// <summary>The state of the participants' sync from the directory server (Idle, InProgress, Completed, Failed).</summary>
+        [OperationContract]
+        string GetSyncStatus();
+
         /// <summary>
         /// An outside workflow a step waited on has finished: the waiting step goes on with the workflow's data and outcome.
         /// </summary>

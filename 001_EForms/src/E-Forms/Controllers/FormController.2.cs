@@ -1,7 +1,9 @@
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Repositories;
 using WebCommonCtrls;
+using E_Forms.Classes;
 using E_Forms.Infrastructure;
+using RoutingEngineServiceProxy = FormsModel.SharedContracts.RoutingEngineServiceProxy;
 using E_Forms.Models;
 using E_Forms.Models.ViewModels.Form;
 using E_Forms.Models.ViewModels.ModernForm;
@@ -181,8 +183,7 @@ namespace E_Forms.Controllers
                 else
                 {
                     var lookupProvider = new LookupServiceProvider(formId, FormsAppContext.Current.GetPersistenceContext());
-                    populations = lookupProvider.GetLookupResult(ruleId, alteredPostedFormData, FormsAppContext.Current,
-                        userName, enableEditMode);
+                    populations = lookupProvider.GetLookupResult(ruleId, alteredPostedFormData);
                 }
 
                 foreach (var population in populations.Where(p => readonlyFields.ContainsKey(p.FieldId.ToString())).ToList())

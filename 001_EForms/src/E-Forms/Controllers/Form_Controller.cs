@@ -3,10 +3,8 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Web.Mvc;
 using E_Forms.Models;
-using E_Forms.Models.ModelBinder;
 using System.Net.Http;
 using System.IO;
-using E_Forms.Attributes;
 
 using QuaraZo.EntityModels;
 using QuaraZo.CommonUtils;
@@ -15,9 +13,7 @@ using E_Forms.Models.ViewModels.Form;
 using E_Forms.Models.ViewModels;
 using E_Forms.Models.ViewModels.ModernForm;
 using E_Forms.Infrastructure;
-using QuaraZo.EntityModels.Exceptions;
 using System.Web;
-using System.Windows.Forms;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using DevTrends.MvcDonutCaching;
@@ -207,7 +203,7 @@ namespace E_Forms.Controllers
 						{
 							tenantOptions = currentBP.tenant_id;
 						}
-						errorMessage = _OptionRepo.GetFormsOptions(OptionKeys.DefaultPublicLoadingFormError, includeStr: true, tenantId: tenantOptions);
+						errorMessage = _OptionRepo.GetFormsOptions(OptionKeys.DefaultPublicLoadingFormError, AddIfNull: true, tenantID: tenantOptions);
 					}
 
 					FormsLoggingService.Current.LogError(String.Format(FormsResource.Properties.Resources.WRN_REQUESTED_FORM, currentForm == null ? formId.ToString() : currentForm.name), new StackTrace().GetFrame(1).GetMethod().Name);

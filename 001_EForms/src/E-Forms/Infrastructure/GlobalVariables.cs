@@ -23,5 +23,20 @@ namespace E_Forms.Infrastructure
             bool enabled;
             return bool.TryParse(ConfigurationManager.AppSettings["EnableAttachmentTransfer"], out enabled) && enabled;
         });
+
+        /// <summary>
+        /// Whether the forms' lookup rules run in the routing engine service (LookupServiceProxy) rather than here.
+        /// appSettings "EnableRoutingLookupProxy" (read once); off when not set.
+        /// </summary>
+        public static bool EnableRoutingLookupProxy
+        {
+            get { return _EnableRoutingLookupProxy.Value; }
+        }
+
+        private static readonly Lazy<bool> _EnableRoutingLookupProxy = new Lazy<bool>(() =>
+        {
+            bool enabled;
+            return bool.TryParse(ConfigurationManager.AppSettings["EnableRoutingLookupProxy"], out enabled) && enabled;
+        });
     }
 }

@@ -247,7 +247,7 @@ namespace E_Forms.Models.ViewModels.Form
         /// <param name="returnurl">Where to return after approval page. Can be non-existent.</param>
         /// <param name="urlHelper">Required parameter for MVC Apps</param>
         /// <param name="readonly">Authorize user to view permissions?</param>
-        public Approval(string routingResumeId, int currentUserId, string returnurl, UrlHelper urlHelper, bool @readonly, TempDataDictionary tempData) : base(urlHelper)
+        public Approval(string routingResumeId, int currentUserId, string returnurl, UrlHelper urlHelper, bool @readonly = false, TempDataDictionary tempData = null) : base(urlHelper)
         {
             returnUrl = returnurl;
             IsViewing = @readonly;

@@ -11,9 +11,9 @@ namespace FormsModel.SharedContracts
     /// </summary>
     public class AttachmentTransferProxy : IAttachmentTransferService
     {
-        public void DeleteAttachmentsForSubmission(int submissionId, int[] attachmentsToDelete)
+        public void DeleteAttachmentsForSubmission(int submissionId, int[] attachmentIds)
         {
-            Call(service => { service.DeleteAttachmentsForSubmission(submissionId, attachmentsToDelete); return true; });
+            Call(service => { service.DeleteAttachmentsForSubmission(submissionId, attachmentIds); return true; });
         }
 
         public bool DeleteAttchmentsForInstance(int[] instanceIds)

@@ -28,6 +28,10 @@ namespace FormsModel.SharedContracts
 
         [OperationContract]
         void Unregister(PushServiceRegisterRequest request);
+
+        /// <summary>Pushes <paramref name="message"/> on <paramref name="topic"/> to the devices of the group <paramref name="groupName"/>.</summary>
+        [OperationContract]
+        void Notify(string groupName, string topic, string message);
     }
 
     /// <summary>
@@ -53,6 +57,12 @@ namespace FormsModel.SharedContracts
         public void Unregister(PushServiceRegisterRequest request)
         {
             Call<object>(service => { service.Unregister(request); return null; });
+        }
+
+        /// <summary>Pushes <paramref name="message"/> on <paramref name="topic"/> to the devices the user <paramref name="sid"/> registered for the forms.</summary>
+        public void Notify(string sid, string topic, string message)
+        {
+            Call<object>(service => { service.Notify(string.Format("{0}-{1}", RegisteredApplication.Forms, sid), topic, message); return null; });
         }
 
         public void UnRegisterObnevioUser(LfFormsSession session, ObnevioIdentity user)

@@ -21,18 +21,22 @@ namespace E_Forms.Models.ViewModels
 
         public bool RemoveHead;
         public bool ShowLfdsLogoutBtn;
+        public bool IsPublic;
+        public bool IsFromViewDraftPage;
 
         /// <summary>
         /// View error page with an option to show the logout button and log the error
         /// </summary>
         /// <param name="log">Log error</param>
         /// <param name="showLfdsLogoutBtn">Show the logout button for LfDS instances</param>
-        public Error(string message1, string message2 = "", bool log = true, bool showLfdsLogoutBtn = false)
+        public Error(string message1, string message2 = "", bool log = true, bool showLfdsLogoutBtn = false, bool isPublic = false, bool isFromViewDraftPage = false)
         {
             CheckRemoveHeader();
             Message_Line1 = MvcHtmlString.Create(message1);
             Message_Line2 = MvcHtmlString.Create(message2);
             ShowLfdsLogoutBtn = showLfdsLogoutBtn;
+            IsPublic = isPublic;
+            IsFromViewDraftPage = isFromViewDraftPage;
             AutoAssignRedirect(message1);
             if (log)
                 FormsLoggingService.Current.LogError(Message_Line1 + "\n" + Message_Line2, new StackTrace().GetFrame(1).GetMethod().Name);

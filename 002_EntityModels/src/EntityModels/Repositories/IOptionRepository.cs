@@ -64,6 +64,10 @@ namespace QuaraZo.EntityModels.Repositories
         string GetFormsServerForEmail();
         /// <summary>The address the links of the forms' e-mails start with, where it is not the host the request came to (none: that host).</summary>
         string GetFormsHostEmailOverride();
+        string GetAnswersServerURL();
+        bool GetAnswersSSL();
+        /// <summary>How long (seconds) a submitted form's page waits for the routing engine to record the submission (text; 50 when not a number).</summary>
+        string GetMaxSecondsWaitForRoutingEngineToProcessForm();
         bool GetAutoRetryExcludeWorkFlow();  
         bool GetLogNotifErrors();
         void SetUsePredictionServer(bool usePredictionServer);

@@ -124,6 +124,11 @@ namespace Forms.Persistence.EntityFramework.Repositories
 
         public bool GetAnswersSSL() { return GetBool(OptionKeys.AnswersSSL, false); }
 
+        public string GetMaxSecondsWaitForRoutingEngineToProcessForm() { return GetFormsOptions(OptionKeys.MaxSecondsWaitForRoutingEngineToProcessForm) ?? "50"; }
+
+        /// <summary>How many times (of about 4 checks) a submitted form waits for the next task assigned to its submitter (5 when not set).</summary>
+        public int GetGetNextAssignedTaskRetries() { return GetInt(OptionKeys.GetNextAssignedTaskRetries, 5); }
+
         public bool GetRedirectAllToSSL() { return ToBool(GetFormsOptionsFromCache(OptionKeys.RedirectAllToSSL), false); }
 
         public bool GetNoCacheRedirectAllToSSL() { return GetBool(OptionKeys.RedirectAllToSSL, false); }

@@ -26,6 +26,8 @@ namespace QuaraZo.EntityModels
         public virtual ICollection<cf_bp_worker_instance_history> cf_bp_worker_instance_history { get; set; }
         public virtual cf_bp_worker_instances cf_bp_worker_instances_parent { get; set; }
         public virtual cf_bp_worker_instances cf_bp_worker_instances_prev { get; set; }
+        /// <summary>The worker instances that follow this one (whose previous instance it is).</summary>
+        public virtual ICollection<cf_bp_worker_instances> cf_bp_worker_instances_next { get; set; }
         public virtual ICollection<cf_bp_worker_instnc_to_resume> cf_bp_worker_instnc_to_resume { get; set; }
         public byte current_priority { get; set; }
         public int current_process_id { get; set; }

@@ -23,6 +23,9 @@ namespace FormsModel.SharedContracts
         /// <summary>Whether the routing engine service answers and can take routing requests (its database answers, it is not throttled).</summary>
         bool IsRoutingEngineRunning();
 
+        /// <summary>The state of the routing engine's participants' sync from the directory server; fails when the service does not answer.</summary>
+        string GetSyncStatus();
+
         /// <summary>Has the routing engine cancel (terminate) the process instances.</summary>
         void CancelProcessInstance(int[] bpInstanceIdList);
 
@@ -96,6 +99,11 @@ namespace FormsModel.SharedContracts
         public void DeleteScheduledEmailTrigger(int schedulingId)
         {
             Call(proxy => { proxy.DeleteScheduledEmailTrigger(schedulingId); return true; });
+        }
+
+        public string GetSyncStatus()
+        {
+            return Call(proxy => proxy.GetSyncStatus());
         }
 
         public bool IsRoutingEngineRunning()

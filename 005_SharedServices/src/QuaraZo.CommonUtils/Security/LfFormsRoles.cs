@@ -27,6 +27,9 @@ namespace QuaraZo.CommonUtils
         FormsInitiator = 0x1,               // "submitter": may start the process (fill its trigger form)
         Responder = 0x1,                    // "submitter": may see the process's instances and answer its tasks
         Instantiators = 0x1,                // "submitter": may start the process's instances (and change their variables' values)
+        FormSubmitter = 0x1,                // "submitter": may see their own drafts of the process's forms
+        InstantiateProcess = 0x1,           // "submitter": may submit the process's start form
+        SubmissionProcessor = 0x1,          // "submitter": may open the process's start form while it is not public
         MONITOR_INSTANCES_ROLE = 0x3,       // "data admin"
         ROLE_VIEWER = 0x3,                  // "data admin": may view the process's instances
         ROLE_SUBMISSION_MANAGER = 0x3,      // "data admin": may manage the process's submissions
@@ -47,6 +50,7 @@ namespace QuaraZo.CommonUtils
         FormDesigner = 0x7,                 // "admin": may design the process's forms (custom error messages, data sources)
         BusinessProcessTemplateAdmin = 0x7, // "admin": may open the process's forms in the (modern) designer
         Manager = 0x7,                      // "admin": may see the process's start form (its thumbnail) while it is not public
+        ProcessDesigner = 0x7,              // "admin": may preview the process's forms and see their thumbnails
         FILL_FORMS_NECESSARY_INFO_RO = 0x10, // any named (not participant) user
         CREATOR = 0x30,                     // "creator": may make new business processes
         FormsAdmin = 0x70,                  // "system administrator": may import and export teams
@@ -71,7 +75,8 @@ namespace QuaraZo.CommonUtils
         Process = DefaultBpId, // the same: the business process's own tenant
         Global = DefaultBpId, // the same: the business process's own tenant, whichever the user's is
         All,               // any tenant: a system right held in any tenant's mapping
-        AnySelectedGroup = TENANT // the signed-in user's tenant, through the user or any of its groups (as TENANT reads them)
+        AnySelectedGroup = TENANT, // the signed-in user's tenant, through the user or any of its groups (as TENANT reads them)
+        Both = TENANT      // the signed-in user's tenant, which the business process belongs to as well
     }
 
     /// <summary>Role checks of the signed-in user (the ObnevioIdentity of the request, or of the thread outside a request).</summary>

@@ -72,6 +72,29 @@ namespace QuaraZo.SharedServices.QueryServices
         }
 
         /// <summary>
+        /// The instance <paramref name="mainInstanceId"/> for the Web API context's user (as Get(context, id) gives it), with
+        /// <paramref name="recordQueriedCount"/> of its worker instances and tasks from <paramref name="recordSkippedCount"/>
+        /// (the printed action history).
+        /// </summary>
+        public MainInstanceDC Get(int mainInstanceId, int recordQueriedCount, int recordSkippedCount)
+        {
+            MainInstanceDC instance = Get(_WebApiContext, mainInstanceId);
+            if (instance?.WorkerInstances != null)
+            {
+                var page = instance.WorkerInstances.Skip(recordSkippedCount).Take(recordQueriedCount).ToList();
+                instance.WorkerInstances.Clear();
+                instance.WorkerInstances.AddRange(page);
+            }
+            if (instance?.Tasks != null)
+            {
+                var page = instance.Tasks.Skip(recordSkippedCount).Take(recordQueriedCount).ToList();
+                instance.Tasks.Clear();
+                instance.Tasks.AddRange(page);
+            }
+            return instance;
+        }
+
+        /// <summary>
         /// The newer version's listing (the operational dashboard counts a process's instances with it), for the Web API
         /// context's user: the instances of the page (<paramref name="recordQueriedCount"/> from <paramref name="recordSkippedCount"/>,
         /// sorted) and their total count, of the business processes <paramref name="bpid"/> (comma-separated ids, all when

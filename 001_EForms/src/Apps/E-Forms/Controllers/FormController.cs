@@ -1,13 +1,12 @@
+using E_Forms.Classes;
 using E_Forms.Infrastructure;
 using E_Forms.Models.ViewModels;
 using E_Forms.Models.ViewModels.Form;
 using E_Forms.Models.ViewModels.ModernForm;
-using E_Forms.Models.ViewModels.StandardForm;
 using Forms.Auditing.Event;
 using FormsResource.Properties;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
-using QuaraZo.CommonUtils.FormsEditConstants;
 using static QuaraZo.CommonUtils.LicenseFeatures;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Repositories;
@@ -40,7 +39,7 @@ namespace E_Forms.Controllers
                 {
                     var submission = formsEntities
                         .cf_submissions.OfType<cf_form_submissions>().Include(q => q.cf_bp_step_form_mapping).FirstOrDefault(q => q.submission_id == submissionid);
-                    if (submission == null || submission.status != SubmissionStatus.Draft)
+                    if (submission == null || submission.status != (int)SubmissionStatus.DRAFT)
                     {
                         throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.DraftNotExists);
                     }
@@ -235,7 +234,7 @@ namespace E_Forms.Controllers
                 }
                 else
                 {
-                    populationList = new LookupServiceProvider(formId, FormsAppContext.Current.GetPersistenceContext()).AutoPopulate(FormsAppContext.Current, username, isEditing);
+                    populationList = new LookupServiceProvider(formId, FormsAppContext.Current.GetPersistenceContext()).AutoPopulate();
                 }
                 
                 if (populationList.Count == 0)

@@ -127,15 +127,15 @@ namespace E_Forms.Controllers
                     }
                 var modelSubmit = new Models.ViewModels.Form.Submit( processId: processId,
                                                               formId: formId,
-                                                              submitId: submitId,
-                                                              instanceId: instanceId,
+                                                              submissionId: submitId,
+                                                              routingInstanceId: instanceId,
                                                               action: action,
-                                                              isSaveDraft: isSaveDraft,
+                                                              isDraftSubmission: isSaveDraft,
                                                               isDemo: FormController.GlobalLicenseFeatures.IsDemo,
-                                                              envId: workerInstanceId,
-                                                              prev_submission_id: prevSubmissionId,
-                                                              stepId: stepId,
-                                                              resumeId: resumeId,
+                                                              workerInstanceId: workerInstanceId,
+                                                              prev_submissionId: prevSubmissionId,
+                                                              StepId: stepId,
+                                                              routingResumeId: resumeId,
                                                               isLocked: isLocked );
 
                 Models.ViewModels.Form.RetrievedFormData singleData = new Models.ViewModels.Form.RetrievedFormData();
