@@ -38,6 +38,7 @@ namespace QuaraZo.EntityModels
         DataRetentionScheduledTime,
         DateTimePrecision,
         DefaultPublicLoadingFormError,
+        DefaultSaveToLFFormat,
         DisableInboxExpensiveSearch,
         DisableMonitorExpensiveSearch,
         DraftLockedInSecond,
@@ -137,6 +138,7 @@ namespace QuaraZo.EntityModels
         app_location,
         FormsHostEmailOverride,
         MaxSecondsWaitForRoutingEngineToProcessForm,
-        GetNextAssignedTaskRetries
+        GetNextAssignedTaskRetries,
+        DirectApprovalQueueLimit
     }
 }

@@ -141,12 +141,6 @@ namespace QuaraZo.Routing
             return context.CheckDbConnection() && !RoutingEngineThrottler.IsRoutingEngineDisabled;
         }
 
-        /// <summary>The state of the participants' sync from the directory server, as the sync keeps it.</summary>
-        public string GetSyncStatus()
-        {
-            return QuaraZo.CommonUtils.LFDSSync.LfdsSyncHelper.GetUserReport().Status.ToString();
-        }
-
         /// <summary>
         /// Goes on with the step that waited for the outside workflow, with the workflow's data and outcome; put off
         /// (WaitForLater) while the engine is throttled.
@@ -200,6 +194,16 @@ namespace QuaraZo.Routing
         public void DeleteScheduledEmailTrigger(int schedulingId)
         {
             EmailScheduledReportTrigger.RemoveScheduledEmailTrigger(schedulingId);
+        }
+
+        public void ManualSyncUsers(FormsModel.SharedContracts.SyncUserType type, bool checkStatus)
+        {
+            UserSyncer.Start(type, checkStatus);
+        }
+
+        public FormsModel.SharedContracts.UserSyncStatus GetSyncStatus()
+        {
+            return UserSyncer.Status;
         }
 
         /// <summary>

@@ -26,10 +26,6 @@ namespace QuaraZo.Routing
         [OperationContract]
         bool IsInGoodCondition(bool isDemo);
 
-        /// <summary>The state of the participants' sync from the directory server (Idle, InProgress, Completed, Failed).</summary>
-        [OperationContract]
-        string GetSyncStatus();
-
         /// <summary>
         /// An outside workflow a step waited on has finished: the waiting step goes on with the workflow's data and outcome.
         /// </summary>
@@ -58,6 +54,17 @@ namespace QuaraZo.Routing
         [OperationContract]
         void RegisterScheduledEmailTrigger(FormsModel.SharedContracts.ReportSchedulingParameters schedulingParameters, FormsModel.SharedContracts.ReportEmailParameters emailParameters,
             FormsDataObjects.SaveToObnevio.STLConf saveToObnevioConfiguration, int subViewId, int schedulingId);
+
+        /// <summary>
+        /// Synchronizes the users with the directory in the background; with <paramref name="checkStatus"/> not while one
+        /// already runs.
+        /// </summary>
+        [OperationContract(IsOneWay = true)]
+        void ManualSyncUsers(FormsModel.SharedContracts.SyncUserType type, bool checkStatus);
+
+        /// <summary>The state of the last synchronization of the users.</summary>
+        [OperationContract]
+        FormsModel.SharedContracts.UserSyncStatus GetSyncStatus();
 
         /// <summary>Stops the report schedule and forgets its times.</summary>
         [OperationContract]

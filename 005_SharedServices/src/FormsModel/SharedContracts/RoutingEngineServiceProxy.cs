@@ -23,8 +23,8 @@ namespace FormsModel.SharedContracts
         /// <summary>Whether the routing engine service answers and can take routing requests (its database answers, it is not throttled).</summary>
         bool IsRoutingEngineRunning();
 
-        /// <summary>The state of the routing engine's participants' sync from the directory server; fails when the service does not answer.</summary>
-        string GetSyncStatus();
+        /// <summary>The state of the routing engine's last synchronization of the users; fails when the service does not answer.</summary>
+        UserSyncStatus GetSyncStatus();
 
         /// <summary>Has the routing engine cancel (terminate) the process instances.</summary>
         void CancelProcessInstance(int[] bpInstanceIdList);
@@ -101,7 +101,20 @@ namespace FormsModel.SharedContracts
             Call(proxy => { proxy.DeleteScheduledEmailTrigger(schedulingId); return true; });
         }
 
-        public string GetSyncStatus()
+        /// <summary>Has the routing engine synchronize the users with the directory, unless a synchronization runs.</summary>
+        public void ManualSyncUsersCheckStatus(SyncUserType type)
+        {
+            Call(proxy => { proxy.ManualSyncUsers(type, true); return true; });
+        }
+
+        /// <summary>Has the routing engine synchronize the users with the directory, also while a synchronization runs.</summary>
+        public void ManualSyncUsersIgnoreStatus(SyncUserType type)
+        {
+            Call(proxy => { proxy.ManualSyncUsers(type, false); return true; });
+        }
+
+        /// <summary>The state of the routing engine's last synchronization of the users.</summary>
+        public UserSyncStatus GetSyncStatus()
         {
             return Call(proxy => proxy.GetSyncStatus());
         }
