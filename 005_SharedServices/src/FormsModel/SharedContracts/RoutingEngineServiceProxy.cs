@@ -119,6 +119,12 @@ namespace FormsModel.SharedContracts
             return Call(proxy => proxy.GetSyncStatus());
         }
 
+        /// <summary>Has the routing engine read again the members of the groups <paramref name="groupSids"/> (null: every active group).</summary>
+        public void SyncGroupMembers(string[] groupSids)
+        {
+            Call(proxy => { proxy.SyncGroupMembers(groupSids); return true; });
+        }
+
         public bool IsRoutingEngineRunning()
         {
             return Call(proxy => proxy.IsInGoodCondition(false));
