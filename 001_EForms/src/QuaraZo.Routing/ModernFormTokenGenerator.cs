@@ -11,9 +11,10 @@ using QuaraZo.FormsModel.AttributeTokens;
 namespace QuaraZo.Routing
 {
     /// <summary>
-    /// The values of the tokens that a modern form's texts hold (its title and description, its fields' labels, sub labels,
-    /// tooltips and help texts), which the browser puts in place: each token ("{/dataset/name}", "{/_step_name}" ...) with
-    /// its value in the instance's data, in the culture given.
+    /// The values of the tokens that the browser puts in place on a modern form: each value of the instance's data
+    /// ("{/dataset/name}", the values of a repeating one joined by ", "), the step's ("{/_step_name}", "{/_step_id}") and
+    /// the other tokens its texts hold (title, description, the fields' labels, sub labels, tooltips and help texts),
+    /// written in the culture given.
     /// </summary>
     public class ModernFormTokenGenerator
     {
@@ -32,7 +33,11 @@ namespace QuaraZo.Routing
 
         public Dictionary<string, string> GenerateFromXml(XmlDocument xml, cf_users user, ParseTokenOptions options)
         {
-            var texts = new List<string> { _form.Title, _form.Description };
+            var texts = new List<string> { _form.Title, _form.Description, "{/_step_name}{/_step_id}" };
+            if (xml != null)
+            {
+                texts.AddRange(xml.SelectNodes("//*[not(*)]").Cast<XmlNode>().Select(n => "{" + PathOf(n) + "}"));
+            }
             if (_form.Fields != null)
             {
                 texts.AddRange(_form.Fields.SelectMany(f => new[] { f.Label, f.SubLabel, f.ToolTip, f.Helptext }));
@@ -56,6 +61,11 @@ namespace QuaraZo.Routing
             {
                 Thread.CurrentThread.CurrentCulture = culture;
             }
+        }
+
+        private static string PathOf(XmlNode node)
+        {
+            return node.ParentNode is XmlElement parent ? PathOf(parent) + "/" + node.Name : "/" + node.Name;
         }
     }
 }

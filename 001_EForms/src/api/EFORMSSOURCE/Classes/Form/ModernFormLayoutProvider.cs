@@ -17,10 +17,10 @@ namespace E_Forms.Classes
 
         public string GetExportedJson()
         {
-            var form = new QuaraZo.Api.DataContract.Form(_formId);
-            form.GetDataFromDb(true);
-            JObject layout = JObject.Parse(form.GenerateJsonData());
             cf_forms entity = FormsAppContext.Current.FormRepository.FindMemoize(_formId);
+            var form = new QuaraZo.Api.DataContract.Form(_formId);
+            form.GetDataFromDb(entity, GetFieldList: true);
+            JObject layout = JObject.Parse(form.GenerateJsonData());
             layout["component"] = entity.component;
             layout["wrapper"] = entity.wrapper;
             return layout.ToString(Formatting.None);
