@@ -75,6 +75,7 @@ namespace QuaraZo.EntityModels
         LFDSDb,
         LFDSGroupAuthAllowAll,
         LFDSMigrationAttempted,
+        LFDSPassword,
         LFDSOneTimeEnabled,
         LFDSSSL,
         LFDSServer,
