@@ -17,7 +17,7 @@ namespace Tests
             using (var db = StandInDatabase.Context())
             {
                 var process = new cf_bp_processes { process_name = "rules", is_global = 1, cf_business_processes = new cf_business_processes { name = "rules", pm_date_updated = System.DateTime.UtcNow } };
-                var form = new cf_forms { name = "rules page", date_created = System.DateTime.UtcNow, cf_forms_updated_info = System.DateTime.UtcNow };
+                var form = new cf_forms { name = "rules page", date_created = System.DateTime.UtcNow };
                 process.cf_forms.Add(form);
                 db.cf_bp_processes.Add(process);
                 db.cf_rules.Add(new cf_rules { cf_forms = form, num = 1, position = 0, target = 5, action = "show", bool1 = "all", field_id = 4, op = "is", answer = "yes" });

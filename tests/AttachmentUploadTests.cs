@@ -51,7 +51,7 @@ namespace Tests
             using (var db = new LFFormsEntities())
             {
                 var process = new cf_bp_processes { process_name = "p" + tag, is_global = 1, cf_business_processes = new cf_business_processes { name = "bp" + tag, pm_date_updated = DateTime.UtcNow } };
-                var form = new cf_forms { name = "upload " + tag, date_created = DateTime.UtcNow, cf_forms_updated_info = DateTime.UtcNow };
+                var form = new cf_forms { name = "upload " + tag, date_created = DateTime.UtcNow };
                 form.cf_bp_processes.Add(process);
                 var field = new cf_fields { cf_forms = form, label = "Receipt", type = "doc", file_extensions = "txt,pdf", range_datetime_min = DateTime.UtcNow, range_datetime_max = DateTime.UtcNow };
                 db.cf_fields.Add(field);

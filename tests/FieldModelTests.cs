@@ -13,7 +13,7 @@ namespace Tests
         {
             var app = new TestAppContext();
             var db = app.GetPersistenceContext();
-            var form = new cf_forms { name = "designed " + Guid.NewGuid().ToString("N"), date_created = DateTime.UtcNow, cf_forms_updated_info = DateTime.UtcNow };
+            var form = new cf_forms { name = "designed " + Guid.NewGuid().ToString("N"), date_created = DateTime.UtcNow };
             form.cf_bp_processes.Add(new cf_bp_processes { process_name = "designed", is_global = 1, cf_business_processes = new cf_business_processes { name = "designed", pm_date_updated = DateTime.UtcNow } });
             var colour = new cf_fields { cf_forms = form, label = "Colour", type = "select", choices = "{\"Red\":\"r\"},{\"Blue\":\"b\"}", position = 1, range_datetime_min = DateTime.UtcNow, range_datetime_max = DateTime.UtcNow };
             db.cf_fields.Add(colour);

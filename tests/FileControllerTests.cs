@@ -43,7 +43,7 @@ namespace Tests
         {
             var db = app.GetPersistenceContext();
             var bp = new cf_business_processes { name = "thumbnail " + tag, tenant_id = tenant.tenant_id, is_activated = 1, pm_date_updated = DateTime.UtcNow };
-            var form = new cf_forms { name = "start " + tag, is_triggerform = 1, form_type = FormType.Manual, date_created = DateTime.UtcNow, cf_forms_updated_info = DateTime.UtcNow };
+            var form = new cf_forms { name = "start " + tag, is_triggerform = 1, form_type = FormType.Manual, date_created = DateTime.UtcNow };
             form.cf_bp_processes.Add(new cf_bp_processes { process_name = "p" + tag, is_global = 1, cf_business_processes = bp });
             form.cf_thumbnails = new cf_thumbnails { thumbnail = new byte[] { 0xFF, 0xD8, 0xFF } };
             db.cf_forms.Add(form);

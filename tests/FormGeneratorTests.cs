@@ -32,7 +32,7 @@ namespace Tests
                 }
                 var process = new cf_bp_processes { process_name = "p" + tag, is_global = 1, tz_setting = "UTC",
                     cf_business_processes = new cf_business_processes { name = "bp" + tag, pm_date_updated = DateTime.UtcNow } };
-                var form = new cf_forms { name = "form" + tag, title = "Leave request " + tag, label_pos = "top", date_created = DateTime.UtcNow, date_updated = DateTime.UtcNow, cf_forms_updated_info = DateTime.UtcNow };
+                var form = new cf_forms { name = "form" + tag, title = "Leave request " + tag, label_pos = "top", date_created = DateTime.UtcNow, date_updated = DateTime.UtcNow };
                 form.cf_fields.Add(Field("Full name", "text", 1, required: true));
                 form.cf_fields.Add(Field("Days", "number", 2, required: false));
                 process.cf_forms.Add(form);
@@ -67,7 +67,7 @@ namespace Tests
                 }
                 var process = new cf_bp_processes { process_name = "p" + tag, is_global = 1, tz_setting = "UTC",
                     cf_business_processes = new cf_business_processes { name = "bp" + tag, pm_date_updated = DateTime.UtcNow } };
-                var form = new cf_forms { name = "form" + tag, title = "Printed " + tag, label_pos = "top", date_created = DateTime.UtcNow, date_updated = DateTime.UtcNow, cf_forms_updated_info = DateTime.UtcNow };
+                var form = new cf_forms { name = "form" + tag, title = "Printed " + tag, label_pos = "top", date_created = DateTime.UtcNow, date_updated = DateTime.UtcNow };
                 process.cf_forms.Add(form);
                 var member = new member { name = "FullName", parent_entity = new entity { name = "Custom" + tag, @namespace = "ns" } };
                 db.cf_bp_processes.Add(process);

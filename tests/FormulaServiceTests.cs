@@ -17,7 +17,7 @@ namespace Tests
             var db = FormsAppContext.Current.GetPersistenceContext();
             var process = new cf_bp_processes { process_name = "formula", is_global = 1, cf_business_processes = new cf_business_processes { name = "formula", pm_date_updated = DateTime.UtcNow } };
             var variables = new entity { name = "formula variables" };
-            var form = new cf_forms { name = "formula " + Guid.NewGuid().ToString("N"), date_created = DateTime.UtcNow, cf_forms_updated_info = DateTime.UtcNow };
+            var form = new cf_forms { name = "formula " + Guid.NewGuid().ToString("N"), date_created = DateTime.UtcNow };
             cf_fields Field(string name, string type)
             {
                 var dataset = new cf_bp_dataset { member = new member { name = name, parent_entity = variables } };

@@ -15,7 +15,7 @@ namespace Tests
             int formId, fieldId;
             using (var db = new FormsEntities())
             {
-                var form = new cf_forms { name = "layout " + Guid.NewGuid().ToString("N"), date_created = DateTime.UtcNow, cf_forms_updated_info = DateTime.UtcNow };
+                var form = new cf_forms { name = "layout " + Guid.NewGuid().ToString("N"), date_created = DateTime.UtcNow };
                 var field = new cf_fields { cf_forms = form, label = "Old", type = "text", range_datetime_min = DateTime.UtcNow, range_datetime_max = DateTime.UtcNow };
                 db.cf_fields.Add(field);
                 db.SaveChanges();

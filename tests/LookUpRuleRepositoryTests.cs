@@ -15,8 +15,8 @@ namespace Tests
             var db = app.GetPersistenceContext();
             var source = new cf_external_datasources();
             var other = new cf_external_datasources();
-            var form = new cf_forms { name = "lookups", date_created = System.DateTime.UtcNow, cf_forms_updated_info = System.DateTime.UtcNow };
-            var otherForm = new cf_forms { name = "other", date_created = System.DateTime.UtcNow, cf_forms_updated_info = System.DateTime.UtcNow };
+            var form = new cf_forms { name = "lookups", date_created = System.DateTime.UtcNow };
+            var otherForm = new cf_forms { name = "other", date_created = System.DateTime.UtcNow };
             db.cf_forms.Add(form);
             db.cf_forms.Add(otherForm);
             db.SaveChanges();

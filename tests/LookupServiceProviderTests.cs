@@ -13,7 +13,7 @@ namespace Tests
         {
             using (var db = StandInDatabase.Context())
             {
-                var form = new cf_forms { name = "lookup page", date_created = System.DateTime.UtcNow, cf_forms_updated_info = System.DateTime.UtcNow };
+                var form = new cf_forms { name = "lookup page", date_created = System.DateTime.UtcNow };
                 db.cf_forms.Add(form);
                 var fields = Enumerable.Range(1, 3).Select(i => new cf_fields { cf_forms = form, label = "f" + i, type = "text", position = i, range_datetime_min = System.DateTime.UtcNow, range_datetime_max = System.DateTime.UtcNow }).ToArray();
                 db.cf_fields.AddRange(fields);

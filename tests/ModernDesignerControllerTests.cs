@@ -78,7 +78,7 @@ namespace Tests
         {
             var db = app.GetPersistenceContext();
             var bp = new cf_business_processes { name = "designed " + tag, tenant_id = tenant.tenant_id, pm_date_updated = DateTime.UtcNow };
-            var form = new cf_forms { name = "modern " + tag, form_type = FormType.RESPONSIVE_LAYOUT, date_created = DateTime.UtcNow, cf_forms_updated_info = DateTime.UtcNow };
+            var form = new cf_forms { name = "modern " + tag, form_type = FormType.RESPONSIVE_LAYOUT, date_created = DateTime.UtcNow };
             form.cf_bp_processes.Add(new cf_bp_processes { process_name = "p" + tag, is_global = 1, cf_business_processes = bp });
             db.cf_forms.Add(form);
             db.SaveChanges();

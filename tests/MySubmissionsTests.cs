@@ -18,7 +18,7 @@ namespace Tests
             {
                 var process = new cf_bp_processes { process_name = "p" + tag, is_global = 1, cf_business_processes = new cf_business_processes { name = "bp" + tag, pm_date_updated = DateTime.UtcNow } };
                 var step = new cf_bp_steps { name = "Request step " + tag, cf_bp_processes = process, step_type = "startEvent" };
-                var form = new cf_forms { name = "Leave " + tag, date_created = DateTime.UtcNow, cf_forms_updated_info = DateTime.UtcNow };
+                var form = new cf_forms { name = "Leave " + tag, date_created = DateTime.UtcNow };
                 db.cf_bp_step_form_mapping.Add(new cf_bp_step_form_mapping { cf_bp_steps = step, cf_forms = form });
                 db.SaveChanges();
                 var snapshot = new cf_user_snapshot { sid = "S-" + tag, username = "ann" + tag };

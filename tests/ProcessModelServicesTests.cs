@@ -92,7 +92,7 @@ namespace Tests
         [Fact]
         public void ListsTheFieldsOfAFormWithTheSelectedFieldsAndTheirFormulas()
         {
-            var form = new cf_forms { name = "order", date_created = System.DateTime.UtcNow, cf_forms_updated_info = System.DateTime.UtcNow };
+            var form = new cf_forms { name = "order", date_created = System.DateTime.UtcNow };
             var process = new cf_bp_processes { process_name = "order", is_global = 1, cf_business_processes = new cf_business_processes { name = "order", pm_date_updated = System.DateTime.UtcNow } };
             process.cf_forms.Add(form);
             var entity = new entity { name = "Order" };

@@ -24,7 +24,7 @@ namespace Tests
 
         private cf_forms Form(string name, cf_bp_processes process, bool trigger, int? themeId = null)
         {
-            var form = new cf_forms { name = name + tag, is_triggerform = trigger ? 1 : 0, theme_id = themeId, date_created = DateTime.UtcNow, cf_forms_updated_info = DateTime.UtcNow };
+            var form = new cf_forms { name = name + tag, is_triggerform = trigger ? 1 : 0, theme_id = themeId, date_created = DateTime.UtcNow };
             process.cf_forms.Add(form);
             return form;
         }

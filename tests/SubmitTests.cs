@@ -43,7 +43,7 @@ namespace Tests
                 var process = new cf_bp_processes { process_name = "p" + tag, is_global = 1, tz_setting = "UTC",
                     cf_business_processes = new cf_business_processes { name = "bp" + tag, pm_date_updated = DateTime.UtcNow, date_updated = DateTime.UtcNow } };
                 var form = new cf_forms { name = "form" + tag, title = "Leave " + tag, label_pos = "top", is_triggerform = 1, validation_level = ValidationLevel.Errors,
-                    date_created = DateTime.UtcNow, date_updated = DateTime.UtcNow, cf_forms_updated_info = DateTime.UtcNow };
+                    date_created = DateTime.UtcNow, date_updated = DateTime.UtcNow };
                 var none = new DateTime(1900, 1, 1);
                 var name = new cf_fields { label = "Full name", type = "text", position = 1, is_required = 1, range_datetime_min = none, range_datetime_max = none };
                 var days = new cf_fields { label = "Days", type = "number", position = 2, is_required = 0, range_min = 1, range_max = 30, range_datetime_min = none, range_datetime_max = none };

@@ -12,7 +12,7 @@ namespace QuaraZo.Api.DataContract
 	/// A rule for an E-Form object
 	/// </summary>
 	[DataContract(Name = "rule", Namespace = "")]
-	public class Rule : BaseModel
+	public partial class Rule : BaseModel
 	{
 		/// <summary>
 		/// id of the form
@@ -136,6 +136,8 @@ namespace QuaraZo.Api.DataContract
 
 		private void CreateRuleData(cf_forms form)
 		{
+			if (CreateDesignerRuleData(form))
+				return;
 			cf_rules cf_r = CreateRuleAndSetKey();
 			if (RuleCriteria != null)
 			{

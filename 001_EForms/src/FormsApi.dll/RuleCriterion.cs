@@ -23,6 +23,12 @@ namespace QuaraZo.Api.DataContract
 		[DataMember(Name = "value", Order = 2)]
 		public string Condition { get; set; }
 
+		/// <summary>
+		/// What the referenced value is compared as (the designer's criterion type)
+		/// </summary>
+		[DataMember(Name = "type", EmitDefaultValue = false, Order = 3)]
+		public string Type { get; set; }
+
 		public RuleCriterion() { }
 	}
 }

@@ -135,6 +135,7 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_bp_dataset>().HasRequired(x => x.member).WithMany(t => t.cf_bp_dataset).HasForeignKey(x => x.member_id);
             modelBuilder.Entity<cf_data_submissions>().HasRequired(x => x.cf_bp_steps).WithMany().HasForeignKey(x => x.step_id);
             modelBuilder.Entity<cf_form_submissions>().HasOptional(x => x.cf_bp_step_form_mapping).WithMany().HasForeignKey(x => x.step_id);
+            modelBuilder.Entity<cf_forms_updated_info>().HasRequired(x => x.cf_forms).WithMany(t => t.cf_forms_updated_info).HasForeignKey(x => x.form_id);
             modelBuilder.Entity<cf_lookup_tokens>().HasRequired(x => x.cf_lookup_rules).WithMany(t => t.cf_lookup_tokens).HasForeignKey(x => x.lookup_rule_id);
             modelBuilder.Entity<cf_rules>().HasRequired(x => x.cf_forms).WithMany(t => t.cf_rules).HasForeignKey(x => x.form_id);
             modelBuilder.Entity<cf_submissions>().HasOptional(x => x.cf_bp_main_instances).WithMany(t => t.cf_submissions).HasForeignKey(x => x.bp_instance_id);
@@ -216,6 +217,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_lookup_parent_fields> cf_lookup_parent_fields { get; set; }
         public virtual DbSet<cf_lookup_populated_fields> cf_lookup_populated_fields { get; set; }
         public virtual DbSet<cf_lookup_rules> cf_lookup_rules { get; set; }
+        public virtual DbSet<cf_forms_updated_info> cf_forms_updated_info { get; set; }
         public virtual DbSet<cf_lookup_tokens> cf_lookup_tokens { get; set; }
         public virtual DbSet<cf_options> cf_options { get; set; }
         public virtual DbSet<cf_roles> cf_roles { get; set; }

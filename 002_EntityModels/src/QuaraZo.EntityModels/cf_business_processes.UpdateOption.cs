@@ -23,6 +23,7 @@ namespace QuaraZo.EntityModels
             ATTRIBUTE_UPDATE = 1L << 9,
             TOP_LEVEL_ATTRIBUTE_UPDATE = 1L << 10,
             ADD_FORM = 1L << 11,
+            AddForm = ADD_FORM,
             DELETE_FORM = 1L << 12,
             NEW_FORM_CREATED = 1L << 13,
             ADD_VIEW = 1L << 14,

@@ -1136,7 +1136,7 @@ namespace E_Forms.Classes
         }
 
         [DataContract(Name = "field", Namespace = "")]
-        private class Field
+        public class Field
         {
             [DataMember(Order = 0, Name = "fieldId")]
             public int FieldId { get; set; }
@@ -1157,7 +1157,7 @@ namespace E_Forms.Classes
         }
 
         [DataContract(Name = "dataSource", Namespace = "")]
-        private class DataSource
+        public class DataSource
         {
             [DataMember(Order = 0, Name = "dbId")]
             public int DBId { get; set; }

@@ -113,8 +113,8 @@ namespace QuaraZo.SharedServices.DataContracts
         [DataMember(Name = "labelWidth", EmitDefaultValue = false)]
         public int? LabelWidth { get; set; }
 
-        [DataMember(Name = "showHeader", EmitDefaultValue = false)]
-        public bool? ShowHeader { get; set; }
+        [DataMember(Name = "showHeader")]
+        public bool ShowHeader { get; set; }
 
         [DataMember(Name = "isResponsive")]
         public bool IsResponsive { get; set; }

@@ -14,6 +14,7 @@ namespace QuaraZo.EntityModels
             this.cf_fields = new HashSet<cf_fields>();
             this.cf_lookup_tokens = new HashSet<cf_lookup_tokens>();
             this.cf_rules = new HashSet<cf_rules>();
+            this.cf_forms_updated_info = new HashSet<cf_forms_updated_info>();
         }
 
         [Key]
@@ -23,7 +24,7 @@ namespace QuaraZo.EntityModels
         public int? auto_index { get; set; }
         public virtual ICollection<cf_bp_processes> cf_bp_processes { get; set; }
         public virtual ICollection<cf_fields> cf_fields { get; set; }
-        public DateTime cf_forms_updated_info { get; set; }
+        public virtual ICollection<cf_forms_updated_info> cf_forms_updated_info { get; set; }
         public virtual ICollection<cf_lookup_tokens> cf_lookup_tokens { get; set; }
         public virtual ICollection<cf_rules> cf_rules { get; set; }
         public virtual cf_theme cf_theme { get; set; }

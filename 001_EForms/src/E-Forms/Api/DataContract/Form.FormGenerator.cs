@@ -23,13 +23,13 @@ namespace QuaraZo.Api.DataContract
 
         /// <summary>The formulas that fill the form's fields.</summary>
         [DataMember(Order = 41, Name = "formulas", EmitDefaultValue = false)]
-        public List<Formula> Formulas { get; set; }
+        public FormulaList Formulas { get; set; }
 
         /// <summary>A form as the designer sends it to be previewed (the JSON this contract writes).</summary>
         public static Form CreateFromJsonString(string json)
         {
             Form form = JsonConvert.DeserializeObject<Form>(json);
-            form.Formulas = form.Formulas ?? new List<Formula>();
+            form.Formulas = form.Formulas ?? new FormulaList();
             return form;
         }
 
@@ -50,7 +50,7 @@ namespace QuaraZo.Api.DataContract
                 GetDataFromDb(cf_form, GetFieldList: true);
                 CustomErrorMsg = cf_form.custom_error_msg;
                 var fieldsByMember = cf_form.cf_fields.Where(f => f.cf_bp_dataset != null).ToList();
-                Formulas = cf_form.cf_fields.Where(f => f.field_typed_formula != null).Select(f => new Formula
+                Formulas = new FormulaList(cf_form.cf_fields.Where(f => f.field_typed_formula != null).Select(f => new Formula
                 {
                     Expression = f.field_typed_formula.expression,
                     ParsedExpression = f.field_typed_formula.parsed_expression ?? "",
@@ -58,7 +58,7 @@ namespace QuaraZo.Api.DataContract
                     PopulatedField = f.field_id,
                     TriggerFields = f.field_typed_formula.operands
                         .SelectMany(m => fieldsByMember.Where(t => t.cf_bp_dataset.member_id == m.id).Select(t => t.field_id)).Distinct().ToList()
-                }).ToList();
+                }));
             }
         }
     }

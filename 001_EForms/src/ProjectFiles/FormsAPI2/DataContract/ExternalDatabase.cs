@@ -19,6 +19,10 @@ namespace QuaraZo.Api.DataContract
 
         [DataMember(Order = 4, Name = "user", EmitDefaultValue = false)]
         public string User { get; set; }
+
+        /// <summary>The data source's id (cf_external_datasources).</summary>
+        [DataMember(Order = 5, Name = "id", EmitDefaultValue = false)]
+        public int Id { get; set; }
      
 
         public ExternalDatabase()
@@ -28,6 +32,7 @@ namespace QuaraZo.Api.DataContract
         public void PopulateFromExternalDatasource(cf_external_datasources ds)
         {
             //get the external database from the data source
+            Id = ds.datasource_id;
             Server = ((cf_external_dbtables)ds).cf_external_databases.sql_server;
             Database = ((cf_external_dbtables)ds).cf_external_databases.sql_database;
             TableName = ((cf_external_dbtables)ds).table_name;

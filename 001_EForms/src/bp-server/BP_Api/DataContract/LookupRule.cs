@@ -10,7 +10,7 @@ namespace QuaraZo.Api.DataContract
     /// LookupRule class
     /// </summary>
     [DataContract(Name = "LookupRules", Namespace = "")]
-    public class LookupRule : BaseModel
+    public partial class LookupRule : BaseModel
     {
         /// <summary>
         /// ExternalDatabase object

@@ -72,6 +72,9 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
 
         IFieldQueryParameters FieldQueryParameters { get; set; }
         IFieldRuleQueryParameters FieldRuleQueryParameters { get;set;}
+        IAttributeQueryParameters AttributeQueryParameters { get; set; }
+        ILookupRuleQueryParameters LookupRuleQueryParameters { get; set; }
+        IThemeQueryParameters ThemeQueryParameters { get; set; }
 
         FormPreLoadingComponents PreLoadingComponents { get; }
     }

@@ -51,5 +51,48 @@ namespace E_Forms.WebApi.Version1.QueryServices
                 }
             }
         }
+
+        /// <summary>The external databases that the business process of the form may read (by name), for its lookup rules.</summary>
+        public List<E_Forms.Classes.LookupServiceProvider.DataSource> GetAvailableDataSourcesByForm(int formId)
+        {
+            var bp = cf_bp_processes.GetProcessByFormId(appContext, formId)?.cf_business_processes;
+            if (bp == null)
+            {
+                return new List<E_Forms.Classes.LookupServiceProvider.DataSource>();
+            }
+            return E_Forms.Classes.LookupServiceProvider.GetDataSourcesOfBusinessProcess(appContext.GetPersistenceContext(), bp.bp_id);
+        }
+
+        /// <summary>
+        /// Whether the user may have the business process read the data sources (tables and stored procedures)
+        /// <paramref name="datasourceIds"/>: those it already reads, and any for a system administrator.
+        /// </summary>
+        public bool CheckTableStoredProcedureSecurity(int bpId, List<int> datasourceIds)
+        {
+            var db = appContext.GetPersistenceContext();
+            var linked = db.cf_external_datasources.Where(d => datasourceIds.Contains(d.datasource_id) && d.cf_business_processes.Any(b => b.bp_id == bpId))
+                .Select(d => d.datasource_id).ToList();
+            if (datasourceIds.All(linked.Contains))
+            {
+                return true;
+            }
+            return Roles.IsUserInRole(appContext, FormsBusinessProcessRole.SYSTEM_ADMIN, -1);
+        }
+
+        /// <summary>Links the data sources to the business process; the ids of those it did not read yet. The caller commits.</summary>
+        public List<int> AddDataSourceBusinessProcessLink(cf_business_processes bp, List<int> datasourceIds)
+        {
+            var added = new List<int>();
+            var db = appContext.GetPersistenceContext();
+            foreach (var source in db.cf_external_datasources.Where(d => datasourceIds.Contains(d.datasource_id)).ToList())
+            {
+                if (!source.cf_business_processes.Any(b => b.bp_id == bp.bp_id))
+                {
+                    source.cf_business_processes.Add(bp);
+                    added.Add(source.datasource_id);
+                }
+            }
+            return added;
+        }
     }
 }

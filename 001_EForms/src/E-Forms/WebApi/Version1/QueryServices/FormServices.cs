@@ -14,7 +14,10 @@ using QuaraZo.Api.DataContract;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Attachments;
 using QuaraZo.CommonUtils.Exceptions;
-using QuaraZo.CommonUtils.LegaSign;
+using PageType = QuaraZo.EntityModels.FormPageType;
+using QuaraZo.FormulaParser;
+using Rule = QuaraZo.Api.DataContract.Rule;
+using AttributeDC = E_Forms.WebApi.Version1.DataContracts.AttributeDC;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Factories;
 using QuaraZo.EntityModels.QueryObjects;
@@ -495,7 +498,7 @@ namespace E_Forms.WebApi.Version1.QueryServices
                 SaveCommittedFormProperties(webApiContext, topLevelProcess, form, formDC);
                 UpdateMetadata(webApiContext, topLevelProcess, form);
                 IFormulaRepository formulaRepository = webApiContext.FormulaRepository;
-                HashSet<int> fieldFormulaIds = formulaRepository.ObtainFieldFormulaIds(form);
+                HashSet<int> fieldFormulaIds = new HashSet<int>(formulaRepository.ObtainFieldFormulaIds(form.form_id));
 
                 var deserializedForm = DeserializeJsonDataWithRTFSanitize(formDataToUpdate);
                 deserializedForm.Fields.WriteUpdateDataToDb(webApiContext.AppContext, form, topLevelProcess);
@@ -546,7 +549,7 @@ namespace E_Forms.WebApi.Version1.QueryServices
 
                 }
             }
-            formulaRepository.DeleteFieldFormulas(formulaIdsBeforeUpdate);
+            formulaRepository.DeleteFieldFormulas(formulaIdsBeforeUpdate.ToList());
 
             List<member> activeMemberVariables = topLevelProcess.GetActiveMembers(FormsAppContext.Current);
 
@@ -825,7 +828,7 @@ namespace E_Forms.WebApi.Version1.QueryServices
                         Label = field.label,
                         Type = field.type,
                         Format = field.format,
-                        Option_Label = fieldChoiceDict.Count == 0 ? null : new QuaraZo.CommonUtils.OptionLabelDictionary(fieldChoiceDict),
+                        Option_Label = fieldChoiceDict.Count == 0 ? null : new OptionLabelDictionary(fieldChoiceDict),
                         AllowOther = field.IsOtherAllowed,
                         OtherChoice = field.other_choice,
                         AttributeMapped = field.attribute_id,
@@ -1080,7 +1083,7 @@ namespace E_Forms.WebApi.Version1.QueryServices
             FieldList fieldList = DataContractConverter.ConvertFieldDCList(formDC.FieldDCList);
             FormulaList formulaList = DataContractConverter.ConvertFormulaDCList(formDC.FormulaList);
             SaveCommittedFormProperties(webApiContext, topLevelProcess, form, formDC);
-            HashSet<int> fieldFormulaIds = webApiContext.FormulaRepository.ObtainFieldFormulaIds(form);
+            HashSet<int> fieldFormulaIds = new HashSet<int>(webApiContext.FormulaRepository.ObtainFieldFormulaIds(form.form_id));
             fieldList.WriteUpdateDataToDb(webApiContext.AppContext, form, topLevelProcess);
 			SaveFormulas(webApiContext.FormulaRepository, fieldFormulaIds, form, topLevelProcess, formulaList);
 			webApiContext.AppContext.Commit();

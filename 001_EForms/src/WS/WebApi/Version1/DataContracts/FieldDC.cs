@@ -11,6 +11,9 @@ namespace E_Forms.WebApi.Version1.DataContracts
     [DataMember(Name = "id", EmitDefaultValue = false)]
     public int? Id { get; set; }
 
+    [DataMember(Name = "parentId", EmitDefaultValue = false)]
+    public int? ParentId { get; set; }
+
     [System.ComponentModel.DefaultValue("__NA")]
     [DataMember(Name = "label", EmitDefaultValue = false)]
     public string Label { get; set; }

@@ -16,7 +16,9 @@ namespace QuaraZo.Api.DataContract
     [CollectionDataContract(ItemName = "option", KeyName = "text", ValueName = "value", Namespace = "")]
     public class OptionLabelDictionary : Dictionary<string, string>
     {
+        public OptionLabelDictionary() { }
 
+        public OptionLabelDictionary(IDictionary<string, string> options) : base(options) { }
     }
 
     /// <summary>
@@ -287,7 +289,7 @@ namespace QuaraZo.Api.DataContract
     /// </summary>
     [CollectionDataContract(Name = "fields", ItemName = "field", Namespace = "")]
     [KnownType(typeof(Field))]
-    public class FieldList : BaseModelList<Field>
+    public partial class FieldList : BaseModelList<Field>
     {
 
         public FieldList()

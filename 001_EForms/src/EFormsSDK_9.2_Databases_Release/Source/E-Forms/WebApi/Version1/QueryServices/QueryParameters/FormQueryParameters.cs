@@ -12,6 +12,9 @@ namespace E_Forms.WebApi.Version1.QueryServices.QueryParameters
         public FormListingMode FormPopulationMode { get { return _FormPopulationMode; } }
         public IFieldQueryParameters FieldQueryParameters { get; set; }
         public IFieldRuleQueryParameters FieldRuleQueryParameters { get; set; }
+        public IAttributeQueryParameters AttributeQueryParameters { get; set; }
+        public ILookupRuleQueryParameters LookupRuleQueryParameters { get; set; }
+        public IThemeQueryParameters ThemeQueryParameters { get; set; }
 
         public FormPreLoadingComponents PreLoadingComponents
         {
@@ -41,6 +44,18 @@ namespace E_Forms.WebApi.Version1.QueryServices.QueryParameters
            this.Initialize(formMode, form_fields, fieldMode, field_fields, fieldRuleMode);
         }
 
+        public FormQueryParameters(string formMode, string form_fields, string fieldMode, string field_fields, string fieldRuleMode,
+            string attributeMode, string attribute_fields, string variableMode, string variable_fields,
+            string lookupRuleMode, string lookupRuleFields, string themeMode)
+            : this(formMode, form_fields, fieldMode, field_fields, fieldRuleMode)
+        {
+            if (_FormPopulationMode != FormListingMode.NONE)
+            {
+                this.AttributeQueryParameters = new AttributeQueryParameters(attributeMode, attribute_fields, variableMode, variable_fields);
+                this.LookupRuleQueryParameters = new LookupRuleQueryParameters(lookupRuleMode, lookupRuleFields, "all", "all", "all");
+                this.ThemeQueryParameters = new ThemeQueryParameters(themeMode);
+            }
+        }
 
         public void Initialize(string formMode, string form_fields, string fieldMode, string field_fields, string fieldRuleMode)
         {
