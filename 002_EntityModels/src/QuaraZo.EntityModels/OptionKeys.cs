@@ -38,6 +38,7 @@ namespace QuaraZo.EntityModels
         DataRetentionScheduledTime,
         DateTimePrecision,
         DefaultPublicLoadingFormError,
+        DefaultSaveToLFFormat,
         DisableInboxExpensiveSearch,
         DisableMonitorExpensiveSearch,
         DraftLockedInSecond,
@@ -74,6 +75,7 @@ namespace QuaraZo.EntityModels
         LFDSDb,
         LFDSGroupAuthAllowAll,
         LFDSMigrationAttempted,
+        LFDSPassword,
         LFDSOneTimeEnabled,
         LFDSSSL,
         LFDSServer,
@@ -135,6 +137,7 @@ namespace QuaraZo.EntityModels
         Workflow_Decimal,
         WorkspaceHostingServer,
         app_location,
-        FormsHostEmailOverride
+        FormsHostEmailOverride,
+        DirectApprovalQueueLimit
     }
 }

@@ -196,6 +196,32 @@ namespace QuaraZo.Routing
             EmailScheduledReportTrigger.RemoveScheduledEmailTrigger(schedulingId);
         }
 
+        public void ManualSyncUsers(FormsModel.SharedContracts.SyncUserType type, bool checkStatus)
+        {
+            UserSyncer.Start(type, checkStatus);
+        }
+
+        public FormsModel.SharedContracts.UserSyncStatus GetSyncStatus()
+        {
+            return UserSyncer.Status;
+        }
+
+        public void SyncGroupMembers(string[] groupSids)
+        {
+            UserSyncer.SetStatus(FormsModel.SharedContracts.UserSyncStatus.InProgress);
+            FormsTaskFactory.StartNew<RoutingEngineAppContext>(() =>
+            {
+                try
+                {
+                    QuaraZo.CommonUtils.LFDSSync.GroupMembersSyncHelper.Sync(RoutingEngineAppContext.Current, groupSids);
+                }
+                catch (Exception ex)
+                {
+                    FormsLoggingService.Current.HandleError(RoutingEngineAppContext.Current, ex);
+                }
+            });
+        }
+
         /// <summary>
         /// Starts a new instance of the request's process (no worker instance given) or resumes the worker instance
         /// with the request's action.

@@ -23,6 +23,9 @@ namespace QuaraZo.EntityModels.Repositories
         System.DateTime GetLastSyncAccountTimeUTC();
         void SetAttachmentCounterAndCommit(long counterValue);
         void SetLastSyncAccountTime();
+
+        /// <summary>The format a new process saves its forms to the repository in (0: PDF, 1: TIFF, as cf_business_processes.savetolf_format).</summary>
+        short GetDefaultSaveToLFFormat();
         string GetLFDSUserName();
         string GetLFDSServer();
         string GetLFDSDb();
@@ -90,6 +93,9 @@ namespace QuaraZo.EntityModels.Repositories
         int GetGridLoadLimit();
         void SetDraftLockedInSecond(int value);
         bool GetDisableInboxExpensiveSearch();
+
+        /// <summary>How many tasks a direct approval from the task list completes at once; more are queued (the client sends them again).</summary>
+        int GetDirectApprovalQueueLimit();
         void SetDisableInboxExpensiveSearch(bool value);
         bool GetDisableMonitorExpensiveSearch();
         void SetDisableMonitorExpensiveSearch(bool value);

@@ -159,6 +159,9 @@ namespace Forms.Persistence.EntityFramework.Repositories
             return DateTime.TryParse(GetFormsOptions(OptionKeys.LastSyncAccountTime), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out result) ? result : DateTime.MinValue;
         }
 
+        /// <summary>The format a new process saves its forms to the repository in (0: PDF, 1: TIFF); PDF when not set.</summary>
+        public short GetDefaultSaveToLFFormat() { return (short)GetInt(OptionKeys.DefaultSaveToLFFormat, 0); }
+
         public void SetLastSyncAccountTime() { SetOption(OptionKeys.LastSyncAccountTime, DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture)); }
 
         public string GetLFDSUserName() { return GetFormsOptions(OptionKeys.LFDSUserName); }
@@ -395,6 +398,8 @@ namespace Forms.Persistence.EntityFramework.Repositories
         public void SetDraftLockedInSecond(int value) { SetOption(OptionKeys.DraftLockedInSecond, value); }
 
         public bool GetDisableInboxExpensiveSearch() { return GetBool(OptionKeys.DisableInboxExpensiveSearch, false); }
+
+        public int GetDirectApprovalQueueLimit() { return GetInt(OptionKeys.DirectApprovalQueueLimit, 20); }
 
         public void SetDisableInboxExpensiveSearch(bool value) { SetOption(OptionKeys.DisableInboxExpensiveSearch, value); }
 

@@ -3,16 +3,20 @@ using System.Runtime.Serialization;
 
 namespace QuaraZo.Api.DataContract
 {
-    /// <summary>The formulas of a form (what the designer saves and the form generator reads).</summary>
-    [CollectionDataContract(Name = "formulas", Namespace = "", ItemName = "formula")]
-    public class FormulaList : List<Formula>
-    {
-        public FormulaList()
-        {
-        }
+	/// <summary>
+	/// List of Formula
+	/// </summary>
+	[CollectionDataContract(ItemName = "formula", Name = "formulas", Namespace = "")]
+	public class FormulaList : BaseModelList<Formula>
+	{
+		public FormulaList()
+		{
+		}
 
-        public FormulaList(IEnumerable<Formula> formulas) : base(formulas)
-        {
-        }
-    }
+		public FormulaList(IEnumerable<Formula> formulas)
+		{
+			AddRange(formulas);
+		}
+	}
+
 }
