@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Runtime.Serialization;
 
 namespace QuaraZo.Api.DataContract
@@ -8,6 +9,14 @@ namespace QuaraZo.Api.DataContract
 	[CollectionDataContract(ItemName = "formula", Name = "formulas", Namespace = "")]
 	public class FormulaList : BaseModelList<Formula>
 	{
+		public FormulaList()
+		{
+		}
+
+		public FormulaList(IEnumerable<Formula> formulas)
+		{
+			AddRange(formulas);
+		}
 	}
 
 }
