@@ -234,6 +234,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_theme> cf_theme { get; set; }
         public virtual DbSet<cf_thumbnails> cf_thumbnails { get; set; }
         public virtual DbSet<cf_timers> cf_timers { get; set; }
+        public virtual DbSet<task_reminder_timers> task_reminder_timers { get; set; }
         public virtual DbSet<cf_user_profile> cf_user_profile { get; set; }
         public virtual DbSet<cf_user_snapshot> cf_user_snapshot { get; set; }
         public virtual DbSet<cf_usergroups> cf_usergroups { get; set; }

@@ -86,6 +86,7 @@ namespace QuaraZo.EntityModels
         DbSet<cf_tenants> cf_tenants { get; set; }
         DbSet<cf_theme> cf_theme { get; set; }
         DbSet<cf_timers> cf_timers { get; set; }
+        DbSet<task_reminder_timers> task_reminder_timers { get; set; }
         DbSet<cf_user_profile> cf_user_profile { get; set; }
         DbSet<cf_user_snapshot> cf_user_snapshot { get; set; }
         DbSet<cf_usergroups> cf_usergroups { get; set; }

@@ -2,6 +2,7 @@ using E_Forms.Infrastructure;
 using Forms.Persistence.EntityFramework.Repositories;
 using QuaraZo.Api.DataContract;
 using QuaraZo.Api.DataContract.Repository;
+using QuaraZo.Api.DataContract.ProcessImport;
 using QuaraZo.Routing;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Attachments;

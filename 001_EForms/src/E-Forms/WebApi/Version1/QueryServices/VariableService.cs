@@ -3,7 +3,6 @@ using Forms.Persistence.EntityFramework.Repositories;
 using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.EntityModels;
-using QuaraZo.EntityModels.Extensions;
 using QuaraZo.EntityModels.Repositories;
 using QuaraZo.EntityModels.Services;
 using QuaraZo.FormulaParser;

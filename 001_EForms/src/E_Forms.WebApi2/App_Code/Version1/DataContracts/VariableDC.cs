@@ -1,6 +1,6 @@
 using System.Runtime.Serialization;
 using System.ComponentModel;
-namespace E_Forms.WebApi.Version1.DataContracts
+namespace QuaraZo.SharedServices.DataContracts
 {
     [DataContract(Name = "variable", Namespace = "")]
     public class VariableDC
@@ -65,5 +65,15 @@ namespace E_Forms.WebApi.Version1.DataContracts
         public int ParentEntityId { get; set; }
         [DataMember(Name = "isInSummary", EmitDefaultValue = false)]
         public bool? IsInSummary { get; set; }
+        [DataMember(Name = "indexedOrderInSummary", EmitDefaultValue = false)]
+        public short? IndexedOrderInSummary { get; set; }
+        [DataMember(Name = "agkGuid", EmitDefaultValue = false)]
+        public string agkGuid { get; set; }
+        [DataMember(Name = "uniqueId", EmitDefaultValue = false)]
+        public string UniqueId { get; set; }
+        [DataMember(Name = "retentionEnabled")]
+        public bool RetentionEnabled { get; set; }
+        [DataMember(Name = "retentionDays", EmitDefaultValue = false)]
+        public int? RetentionDays { get; set; }
     }
 }

@@ -1,4 +1,5 @@
 using QuaraZo.Api.DataContract;
+using QuaraZo.SharedServices.DataContracts;
 using System.Runtime.Serialization;
 
 namespace E_Forms.WebApi.Version1.DataContracts

@@ -137,6 +137,10 @@ namespace E_Forms.WebApi.Version1.DataContracts
     public string MigrationStatus { get; set; }
     [DataMember(Name = "migrationErrors")]
     public string MigrationErrors { get; set; }
+    [DataMember(Name = "terminalNotification")]
+    public QuaraZo.Api.DataContract.ProcessImport.TerminalNotification TerminalNotification { get; set; }
+    [DataMember(Name = "suspendNotification")]
+    public QuaraZo.Api.DataContract.ProcessImport.SuspendNotification SuspendNotification { get; set; }
 
     #endregion 
 
@@ -144,12 +148,12 @@ namespace E_Forms.WebApi.Version1.DataContracts
     {
     }
 
-    /// <summary>The business process as BusinessProcessServices read it: each member of the base under the same name.</summary>
+    /// <summary>The business process as BusinessProcessServices read it: each of its members.</summary>
     public BusinessProcessDC(BusinessProcessDCBase baseDC)
     {
-      foreach (var property in typeof(BusinessProcessDCBase).GetProperties())
+      foreach (var property in typeof(BusinessProcessDC).GetProperties())
       {
-        typeof(BusinessProcessDC).GetProperty(property.Name).SetValue(this, property.GetValue(baseDC));
+        property.SetValue(this, property.GetValue(baseDC));
       }
     }
   }
