@@ -23,6 +23,9 @@ namespace FormsModel.SharedContracts
         /// <summary>Whether the routing engine service answers and can take routing requests (its database answers, it is not throttled).</summary>
         bool IsRoutingEngineRunning();
 
+        /// <summary>The state of the routing engine's last synchronization of the users; fails when the service does not answer.</summary>
+        UserSyncStatus GetSyncStatus();
+
         /// <summary>Has the routing engine cancel (terminate) the process instances.</summary>
         void CancelProcessInstance(int[] bpInstanceIdList);
 
