@@ -49,12 +49,21 @@ namespace QuaraZo.Api.DataContract
         [DataMember(Order = 25, Name = "teamUsedList", EmitDefaultValue = false)]
         public List<global::FormsModel.Api.DataContract.Team> TeamUsedList { get; set; }
 
+        /// <summary>The mails sent when an instance is terminated or suspended.</summary>
+        [DataMember(Order = 26, Name = "terminalNotification", EmitDefaultValue = false)]
+        public ProcessImport.TerminalNotification TerminalNotification { get; set; }
+
+        [DataMember(Order = 27, Name = "suspendNotification", EmitDefaultValue = false)]
+        public ProcessImport.SuspendNotification SuspendNotification { get; set; }
+
         /// <summary>Reads the unique id, the storage and the teams the user tasks of the processes read before assign to.</summary>
         private void GetImportDataFromDb(cf_business_processes cf_bp)
         {
             UniqueId = cf_bp.unique_id ?? Guid.Empty;
             StorageType = cf_bp.storage_type;
             VolumeName = cf_bp.cf_volumes?.volume_name;
+            TerminalNotification = string.IsNullOrEmpty(cf_bp.terminal_email_template) ? null : ProcessImport.BaseNotification.Marshal<ProcessImport.TerminalNotification>(cf_bp.terminal_email_template);
+            SuspendNotification = string.IsNullOrEmpty(cf_bp.suspend_email_template) ? null : ProcessImport.BaseNotification.Marshal<ProcessImport.SuspendNotification>(cf_bp.suspend_email_template);
             TeamUsedList = new List<global::FormsModel.Api.DataContract.Team>();
             var db = _DB ?? _AppContext?.GetPersistenceContext();
             if (Processes == null || db == null)
