@@ -185,10 +185,7 @@ namespace QuaraZo.Routing
             history.external_op = action;
             history.external_op_data1 = comment;
             UpdateEndStatus(procInst, routingContext, status);
-            foreach (cf_bp_worker_instnc_to_resume task in procInst.cf_bp_worker_instnc_to_resume.ToList())
-            {
-                Context.GetPersistenceContext().cf_bp_worker_instnc_to_resume.Remove(task);
-            }
+            RemoveTasks(procInst);
             procInst.status = RoutingInstanceStatus.Active;
             procInst.AllowedToGetSubsequentStep = true;
         }
@@ -288,10 +285,7 @@ namespace QuaraZo.Routing
                 return;
             }
             waiting.submission_id = routingContext.LastSubmissionId > 0 ? routingContext.LastSubmissionId : waiting.submission_id;
-            foreach (cf_bp_worker_instnc_to_resume task in procInst.cf_bp_worker_instnc_to_resume.ToList())
-            {
-                Context.GetPersistenceContext().cf_bp_worker_instnc_to_resume.Remove(task);
-            }
+            RemoveTasks(procInst);
             procInst.status = RoutingInstanceStatus.Active;
             base.Execute(instanceId, routingContext);
         }

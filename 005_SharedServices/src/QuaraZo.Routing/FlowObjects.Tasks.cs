@@ -6,6 +6,20 @@ using QuaraZo.EntityModels;
 
 namespace QuaraZo.Routing
 {
+    public abstract partial class FlowObject
+    {
+        /// <summary>The worker instance's tasks are done: they go, with their approvers.</summary>
+        protected void RemoveTasks(cf_bp_worker_instances procInst)
+        {
+            var db = Context.GetPersistenceContext();
+            foreach (cf_bp_worker_instnc_to_resume task in procInst.cf_bp_worker_instnc_to_resume.ToList())
+            {
+                db.cf_bp_instance_approvers.RemoveRange(task.cf_bp_instance_approvers.ToList());
+                db.cf_bp_worker_instnc_to_resume.Remove(task);
+            }
+        }
+    }
+
     /// <summary>Who a user task goes to, and what its participants may do with it, as the process designer set it.</summary>
     public partial class UserTask
     {
