@@ -38,6 +38,7 @@ namespace QuaraZo.EntityModels
         DataRetentionScheduledTime,
         DateTimePrecision,
         DefaultPublicLoadingFormError,
+        DefaultSaveToLFFormat,
         DisableInboxExpensiveSearch,
         DisableMonitorExpensiveSearch,
         DraftLockedInSecond,
@@ -74,6 +75,7 @@ namespace QuaraZo.EntityModels
         LFDSDb,
         LFDSGroupAuthAllowAll,
         LFDSMigrationAttempted,
+        LFDSPassword,
         LFDSOneTimeEnabled,
         LFDSSSL,
         LFDSServer,
@@ -136,6 +138,8 @@ namespace QuaraZo.EntityModels
         WorkspaceHostingServer,
         app_location,
         FormsHostEmailOverride,
+        MaxSecondsWaitForRoutingEngineToProcessForm,
+        GetNextAssignedTaskRetries,
         DirectApprovalQueueLimit
     }
 }

@@ -55,8 +55,23 @@ namespace QuaraZo.Routing
         void RegisterScheduledEmailTrigger(FormsModel.SharedContracts.ReportSchedulingParameters schedulingParameters, FormsModel.SharedContracts.ReportEmailParameters emailParameters,
             FormsDataObjects.SaveToObnevio.STLConf saveToObnevioConfiguration, int subViewId, int schedulingId);
 
+        /// <summary>
+        /// Synchronizes the users with the directory in the background; with <paramref name="checkStatus"/> not while one
+        /// already runs.
+        /// </summary>
+        [OperationContract(IsOneWay = true)]
+        void ManualSyncUsers(FormsModel.SharedContracts.SyncUserType type, bool checkStatus);
+
+        /// <summary>The state of the last synchronization with the directory (of the users, or of the groups' members).</summary>
+        [OperationContract]
+        FormsModel.SharedContracts.UserSyncStatus GetSyncStatus();
+
         /// <summary>Stops the report schedule and forgets its times.</summary>
         [OperationContract]
         void DeleteScheduledEmailTrigger(int schedulingId);
+
+        /// <summary>Reads again from the directory the members of the groups <paramref name="groupSids"/> (null: every active group), in the background.</summary>
+        [OperationContract(IsOneWay = true)]
+        void SyncGroupMembers(string[] groupSids);
     }
 }

@@ -23,6 +23,9 @@ namespace QuaraZo.EntityModels.Repositories
         System.DateTime GetLastSyncAccountTimeUTC();
         void SetAttachmentCounterAndCommit(long counterValue);
         void SetLastSyncAccountTime();
+
+        /// <summary>The format a new process saves its forms to the repository in (0: PDF, 1: TIFF, as cf_business_processes.savetolf_format).</summary>
+        short GetDefaultSaveToLFFormat();
         string GetLFDSUserName();
         string GetLFDSServer();
         string GetLFDSDb();
@@ -64,6 +67,10 @@ namespace QuaraZo.EntityModels.Repositories
         string GetFormsServerForEmail();
         /// <summary>The address the links of the forms' e-mails start with, where it is not the host the request came to (none: that host).</summary>
         string GetFormsHostEmailOverride();
+        string GetAnswersServerURL();
+        bool GetAnswersSSL();
+        /// <summary>How long (seconds) a submitted form's page waits for the routing engine to record the submission (text; 50 when not a number).</summary>
+        string GetMaxSecondsWaitForRoutingEngineToProcessForm();
         bool GetAutoRetryExcludeWorkFlow();  
         bool GetLogNotifErrors();
         void SetUsePredictionServer(bool usePredictionServer);

@@ -124,6 +124,11 @@ namespace Forms.Persistence.EntityFramework.Repositories
 
         public bool GetAnswersSSL() { return GetBool(OptionKeys.AnswersSSL, false); }
 
+        public string GetMaxSecondsWaitForRoutingEngineToProcessForm() { return GetFormsOptions(OptionKeys.MaxSecondsWaitForRoutingEngineToProcessForm) ?? "50"; }
+
+        /// <summary>How many times (of about 4 checks) a submitted form waits for the next task assigned to its submitter (5 when not set).</summary>
+        public int GetGetNextAssignedTaskRetries() { return GetInt(OptionKeys.GetNextAssignedTaskRetries, 5); }
+
         public bool GetRedirectAllToSSL() { return ToBool(GetFormsOptionsFromCache(OptionKeys.RedirectAllToSSL), false); }
 
         public bool GetNoCacheRedirectAllToSSL() { return GetBool(OptionKeys.RedirectAllToSSL, false); }
@@ -158,6 +163,9 @@ namespace Forms.Persistence.EntityFramework.Repositories
             DateTime result;
             return DateTime.TryParse(GetFormsOptions(OptionKeys.LastSyncAccountTime), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out result) ? result : DateTime.MinValue;
         }
+
+        /// <summary>The format a new process saves its forms to the repository in (0: PDF, 1: TIFF); PDF when not set.</summary>
+        public short GetDefaultSaveToLFFormat() { return (short)GetInt(OptionKeys.DefaultSaveToLFFormat, 0); }
 
         public void SetLastSyncAccountTime() { SetOption(OptionKeys.LastSyncAccountTime, DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture)); }
 

@@ -23,6 +23,9 @@ namespace FormsModel.SharedContracts
         /// <summary>Whether the routing engine service answers and can take routing requests (its database answers, it is not throttled).</summary>
         bool IsRoutingEngineRunning();
 
+        /// <summary>The state of the routing engine's last synchronization of the users; fails when the service does not answer.</summary>
+        UserSyncStatus GetSyncStatus();
+
         /// <summary>Has the routing engine cancel (terminate) the process instances.</summary>
         void CancelProcessInstance(int[] bpInstanceIdList);
 
@@ -96,6 +99,30 @@ namespace FormsModel.SharedContracts
         public void DeleteScheduledEmailTrigger(int schedulingId)
         {
             Call(proxy => { proxy.DeleteScheduledEmailTrigger(schedulingId); return true; });
+        }
+
+        /// <summary>Has the routing engine synchronize the users with the directory, unless a synchronization runs.</summary>
+        public void ManualSyncUsersCheckStatus(SyncUserType type)
+        {
+            Call(proxy => { proxy.ManualSyncUsers(type, true); return true; });
+        }
+
+        /// <summary>Has the routing engine synchronize the users with the directory, also while a synchronization runs.</summary>
+        public void ManualSyncUsersIgnoreStatus(SyncUserType type)
+        {
+            Call(proxy => { proxy.ManualSyncUsers(type, false); return true; });
+        }
+
+        /// <summary>The state of the routing engine's last synchronization of the users.</summary>
+        public UserSyncStatus GetSyncStatus()
+        {
+            return Call(proxy => proxy.GetSyncStatus());
+        }
+
+        /// <summary>Has the routing engine read again the members of the groups <paramref name="groupSids"/> (null: every active group).</summary>
+        public void SyncGroupMembers(string[] groupSids)
+        {
+            Call(proxy => { proxy.SyncGroupMembers(groupSids); return true; });
         }
 
         public bool IsRoutingEngineRunning()
