@@ -101,5 +101,29 @@ namespace Tests
             var refused = Assert.IsType<LFFormsException>(Open(user, "BP/routing/" + bp.bp_id));
             Assert.Equal(FormsErrorCode.UserRoleLost, refused.GetErrorCode());
         }
+
+        [Fact]
+        public void TheModelerSavesANewSubprocessAsAProcessUnderTheOneThatCallsIt()
+        {
+            var db = app.GetPersistenceContext();
+            var bp = new cf_business_processes { name = "modeled " + tag, tenant_id = tenant.tenant_id, pm_date_updated = DateTime.UtcNow };
+            var main = new cf_bp_processes { process_name = "main " + tag, is_global = 1, is_activated = 1, cf_business_processes = bp };
+            db.cf_bp_processes.Add(main);
+            db.SaveChanges();
+            var mainProcess = new QuaraZo.Routing.RoutingProcess(true, bp.bp_id, 0, app) { ProcessId = main.process_id };
+            var drawn = new QuaraZo.Routing.RoutingProcess(false, bp.bp_id, 0, app) { ProcessGuid = Guid.NewGuid() };
+            drawn.Milestones.Add(new QuaraZo.Routing.RoutingMilestone());
+            mainProcess.RoutingElements.Add(new QuaraZo.Routing.SubProcess { SubProcessGuid = drawn.ProcessGuid });
+            var ids = new Dictionary<object, int>();
+
+            new CreatorForObjectWithGuid(app).CreateSubProcess(drawn, new List<QuaraZo.Routing.RoutingProcess> { mainProcess, drawn }, ref ids);
+
+            var saved = new TestAppContext().GetPersistenceContext().cf_bp_processes.Single(p => p.process_id == drawn.ProcessId);
+            Assert.Equal(main.process_id, saved.parent_process_id);
+            Assert.Equal(bp.bp_id, saved.bp_id);
+            Assert.Equal(0, saved.is_global);
+            Assert.Equal(drawn.ProcessId, ids[drawn.ProcessGuid]);
+            Assert.Equal(drawn.ProcessId, drawn.Milestones.Single().ProcessId);
+        }
     }
 }
