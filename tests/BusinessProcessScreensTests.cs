@@ -20,15 +20,17 @@ namespace Tests
     {
         private class Request : HttpRequestBase
         {
-            private readonly string path;
-            public Request(string path) { this.path = path; }
+            private readonly string path, method;
+            public Request(string path, string method) { this.path = path; this.method = method; }
             public override string AppRelativeCurrentExecutionFilePath => "~/" + path;
             public override string PathInfo => "";
-            public override string HttpMethod => "GET";
+            public override string HttpMethod => method;
             public override string ApplicationPath => "/";
             public override Uri Url => new Uri("http://localhost/" + path);
             public override string this[string key] => null;
             public override NameValueCollection QueryString => new NameValueCollection();
+            public override NameValueCollection Headers => new NameValueCollection();
+            public override NameValueCollection Form => new NameValueCollection();
             public override NameValueCollection ServerVariables => new NameValueCollection();
         }
 
@@ -42,19 +44,19 @@ namespace Tests
             public override System.Collections.IDictionary Items { get; } = new System.Collections.Hashtable();
         }
 
-        private object Open(cf_users user, string path)
+        private object Open(cf_users user, string path, Dictionary<string, object> parameters = null)
         {
             object result = null;
-            HostedRequest.Run(() => result = Run(user, path));
+            HostedRequest.Run(() => result = Run(user, path, parameters));
             return result;
         }
 
-        private object Run(cf_users user, string path)
+        private object Run(cf_users user, string path, Dictionary<string, object> parameters = null)
         {
             HttpContext http = WebRequest.Begin(new ObnevioIdentity(user.username, "code", user.sid, tenant.tenant_id, user.user_id));
             var routes = new RouteCollection();
             RouteConfig.RegisterRoutes(routes);
-            var httpContext = new Context(new Request(path), http.User);
+            var httpContext = new Context(new Request(path, parameters == null ? "GET" : "POST"), http.User);
             RouteData routeData = routes.GetRouteData(httpContext);
             Assert.Equal("BusinessProcess", routeData.Values["controller"]);
             var requestContext = new RequestContext(httpContext, routeData);
@@ -63,7 +65,7 @@ namespace Tests
             var action = new ReflectedControllerDescriptor(typeof(BusinessProcessController)).FindAction(controller.ControllerContext, (string)routeData.Values["action"]);
             try
             {
-                return action.Execute(controller.ControllerContext, new Dictionary<string, object> { { "bpId", int.Parse((string)routeData.Values["bpId"]) } });
+                return action.Execute(controller.ControllerContext, parameters ?? new Dictionary<string, object> { { "bpId", int.Parse((string)routeData.Values["bpId"]) } });
             }
             catch (Exception ex)
             {
@@ -124,6 +126,27 @@ namespace Tests
             Assert.Equal(0, saved.is_global);
             Assert.Equal(drawn.ProcessId, ids[drawn.ProcessGuid]);
             Assert.Equal(drawn.ProcessId, drawn.Milestones.Single().ProcessId);
+        }
+
+        [Fact]
+        public void OnlyTheProcessOwnerHidesTheActionHistoryFromTheInitiator()
+        {
+            var db = app.GetPersistenceContext();
+            var bp = new cf_business_processes { name = "history " + tag, tenant_id = tenant.tenant_id, pm_date_updated = DateTime.UtcNow };
+            db.cf_business_processes.Add(bp);
+            db.SaveChanges();
+            cf_users owner = User("owner", "user", "u"), user = User("user", "user", "u");
+            db.cf_users_in_role.Add(new cf_users_in_role { cf_users = owner, bizprocess_applied = bp.bp_id, cf_roles = new cf_roles { role_name = "Admin", lowered_role_name = "admin", role_type = "b" }, date_updated = DateTime.UtcNow });
+            db.SaveChanges();
+            Func<bool> hidden = () => new TestAppContext().GetPersistenceContext().cf_business_processes.Single(b => b.bp_id == bp.bp_id).hide_history_from_initiator;
+            var parameters = new Dictionary<string, object> { { "bpId", bp.bp_id }, { "hide", true } };
+
+            var refused = Assert.IsType<LFFormsException>(Open(user, "BusinessProcess/SetActionHistoryAccessRightForInitiator", parameters));
+            Assert.Equal(FormsErrorCode.ERR_AUTH, refused.GetErrorCode());
+            Assert.False(hidden());
+
+            Assert.Null(Open(owner, "BusinessProcess/SetActionHistoryAccessRightForInitiator", parameters));
+            Assert.True(hidden());
         }
     }
 }
