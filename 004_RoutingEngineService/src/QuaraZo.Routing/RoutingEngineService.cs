@@ -206,6 +206,22 @@ namespace QuaraZo.Routing
             return UserSyncer.Status;
         }
 
+        public void SyncGroupMembers(string[] groupSids)
+        {
+            UserSyncer.SetStatus(FormsModel.SharedContracts.UserSyncStatus.InProgress);
+            FormsTaskFactory.StartNew<RoutingEngineAppContext>(() =>
+            {
+                try
+                {
+                    QuaraZo.CommonUtils.LFDSSync.GroupMembersSyncHelper.Sync(RoutingEngineAppContext.Current, groupSids);
+                }
+                catch (Exception ex)
+                {
+                    FormsLoggingService.Current.HandleError(RoutingEngineAppContext.Current, ex);
+                }
+            });
+        }
+
         /// <summary>
         /// Starts a new instance of the request's process (no worker instance given) or resumes the worker instance
         /// with the request's action.
