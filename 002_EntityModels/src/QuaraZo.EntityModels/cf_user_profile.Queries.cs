@@ -18,6 +18,28 @@ namespace QuaraZo.EntityModels
             appContext.UserRepository.AddTimeZoneBySID(sid, timeZone);
         }
 
+        /// <summary>Whether the user is warned when the browser's time zone is not the one of the profile (1, the default) or not (0).</summary>
+        public int? is_tz_warning { get; set; }
+
+        /// <summary>Whether the user is to be warned of a time zone that differs from the browser's: 1 (the default) or 0.</summary>
+        public static int GetIsTZWarning(IEntityContext appContext, string sid)
+        {
+            return appContext.GetPersistenceContext().cf_user_profile.Where(p => p.sid == sid).Select(p => p.is_tz_warning).FirstOrDefault() ?? 1;
+        }
+
+        /// <summary>Keeps whether the user is to be warned of a time zone that differs from the browser's (1 or 0) and saves.</summary>
+        public static void SetIsTZWarning(IEntityContext appContext, string sid, int showWarning)
+        {
+            var profiles = appContext.GetPersistenceContext().cf_user_profile;
+            cf_user_profile profile = profiles.FirstOrDefault(p => p.sid == sid);
+            if (profile == null)
+            {
+                profiles.Add(profile = new cf_user_profile { sid = sid });
+            }
+            profile.is_tz_warning = showWarning;
+            appContext.Commit();
+        }
+
         /// <summary>The user's home page (the bookmark of the list the user starts on, as JSON), or null.</summary>
         public static string GetHomePageBySID(IEntityContext appContext, string sid)
         {

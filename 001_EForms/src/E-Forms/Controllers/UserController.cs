@@ -7,10 +7,11 @@ using System.Linq;
 using System.Web;
 using System.Web.Http;
 using EntityModels = QuaraZo.EntityModels;
-using SharedServices = QuaraZo.SharedServices;
 
 namespace E_Forms.WebApi.Version1.Controllers
 {   
+    using SharedServices = QuaraZo.SharedServices;
+
     public class UserController : MainController
     {
         [System.Web.Http.HttpGet]

@@ -121,8 +121,9 @@ namespace QuaraZo.SharedServices.QueryServices
         /// <param name="sort">Query string value that determines the sorting option for users and user groups.</param>
         /// <param name="idFilter">Sid to filter on the query</param>
         /// <returns>The UserServices' UserDC list of users ordered by sort parameter.</returns>
+        /// <param name="isFuzzySearch">The user name or display name contains the filter; else it starts with it.</param>
         public UserDCListResponse Get(string filter, string userTypeFilter, string teamFilter, string draft_sort, int limit,
-            int offset, string sort, List<string> idFilter = null)
+            int offset, string sort, List<string> idFilter = null, bool isFuzzySearch = true)
         {
             if (!LfFormsRoles.Current.IsUserInRole(_WebApiContext.AppContext, FormsBusinessProcessRole.FILL_FORMS_NECESSARY_INFO_RO))
             {
@@ -131,13 +132,14 @@ namespace QuaraZo.SharedServices.QueryServices
 
             var response = new UserDCListResponse();
             response.UserDCList = new UserDCList();
-            var users = GetViewListQuery(limit, offset, sort, filter, userTypeFilter, teamFilter, idFilter).ToList();
+            var whereClause = GetBasicWhereClause(filter, userTypeFilter, teamFilter, idFilter, null, false, isFuzzySearch);
+            var sortingMode = (QuerySortParameter<cf_users, string>)GetUserSortingMode(sort);
+            var users = _UserQueryObject.DoViewQuery(whereClause, sortingMode.SortKey, sortingMode.SortDirection, sortingMode.SortKey, sortingMode.SortDirection, limit, offset, null, _WebApiContext.AppContext);
             foreach (var user in users)
             {
                 response.UserDCList.Add(ConvertToDataContract(user, draft_sort));
             }
 
-            var whereClause = GetBasicWhereClause(filter, userTypeFilter, teamFilter, idFilter);
 
             if (_UserQueryParameters.TotalCountPopulationMode == QueryParameters.TotalCountListingMode.Show)
             {

@@ -6,6 +6,8 @@ using System.Linq.Expressions;
 using System.Web;
 using Forms.Persistence.EntityFramework.Repositories;
 using E_Forms.Infrastructure;
+using E_Forms.Infrastructure.Security;
+using QuaraZo.EntityModels.Repositories;
 
 namespace E_Forms.Models.ViewModels
 {
