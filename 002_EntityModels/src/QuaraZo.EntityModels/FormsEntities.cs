@@ -135,6 +135,7 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_bp_dataset>().HasRequired(x => x.member).WithMany(t => t.cf_bp_dataset).HasForeignKey(x => x.member_id);
             modelBuilder.Entity<cf_data_submissions>().HasRequired(x => x.cf_bp_steps).WithMany().HasForeignKey(x => x.step_id);
             modelBuilder.Entity<cf_form_submissions>().HasOptional(x => x.cf_bp_step_form_mapping).WithMany().HasForeignKey(x => x.step_id);
+            modelBuilder.Entity<cf_forms_updated_info>().HasRequired(x => x.cf_forms).WithMany(t => t.cf_forms_updated_info).HasForeignKey(x => x.form_id);
             modelBuilder.Entity<cf_lookup_tokens>().HasRequired(x => x.cf_lookup_rules).WithMany(t => t.cf_lookup_tokens).HasForeignKey(x => x.lookup_rule_id);
             modelBuilder.Entity<cf_rules>().HasRequired(x => x.cf_forms).WithMany(t => t.cf_rules).HasForeignKey(x => x.form_id);
             modelBuilder.Entity<cf_submissions>().HasOptional(x => x.cf_bp_main_instances).WithMany(t => t.cf_submissions).HasForeignKey(x => x.bp_instance_id);
@@ -165,7 +166,7 @@ namespace QuaraZo.EntityModels
             // An API session shares the key of the web session it was signed in with (sess_id is the session's id).
             modelBuilder.Entity<cf_api_session>().HasRequired(a => a.cf_sessions).WithOptional();
             // A worker instance points at its parent and at the instance it came from.
-            modelBuilder.Entity<cf_bp_worker_instances>().HasOptional(w => w.cf_bp_worker_instances_prev).WithMany().Map(m => m.MapKey("prev_instance_id"));
+            modelBuilder.Entity<cf_bp_worker_instances>().HasOptional(w => w.cf_bp_worker_instances_prev).WithMany(w => w.cf_bp_worker_instances_next).Map(m => m.MapKey("prev_instance_id"));
         }
 
         public virtual DbSet<attributes_grouping_key> attributes_grouping_key { get; set; }
@@ -216,6 +217,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_lookup_parent_fields> cf_lookup_parent_fields { get; set; }
         public virtual DbSet<cf_lookup_populated_fields> cf_lookup_populated_fields { get; set; }
         public virtual DbSet<cf_lookup_rules> cf_lookup_rules { get; set; }
+        public virtual DbSet<cf_forms_updated_info> cf_forms_updated_info { get; set; }
         public virtual DbSet<cf_lookup_tokens> cf_lookup_tokens { get; set; }
         public virtual DbSet<cf_options> cf_options { get; set; }
         public virtual DbSet<cf_roles> cf_roles { get; set; }
@@ -234,6 +236,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_theme> cf_theme { get; set; }
         public virtual DbSet<cf_thumbnails> cf_thumbnails { get; set; }
         public virtual DbSet<cf_timers> cf_timers { get; set; }
+        public virtual DbSet<task_reminder_timers> task_reminder_timers { get; set; }
         public virtual DbSet<cf_user_profile> cf_user_profile { get; set; }
         public virtual DbSet<cf_user_snapshot> cf_user_snapshot { get; set; }
         public virtual DbSet<cf_usergroups> cf_usergroups { get; set; }

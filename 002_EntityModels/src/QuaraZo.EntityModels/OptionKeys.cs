@@ -138,6 +138,8 @@ namespace QuaraZo.EntityModels
         WorkspaceHostingServer,
         app_location,
         FormsHostEmailOverride,
+        MaxSecondsWaitForRoutingEngineToProcessForm,
+        GetNextAssignedTaskRetries,
         DirectApprovalQueueLimit
     }
 }
