@@ -31,6 +31,28 @@ namespace QuaraZo.CommonUtils
             return candidate;
         }
 
+        /// <summary>
+        /// <paramref name="name"/> as a variable's name: it must start with a letter or "_" and hold only letters, digits and
+        /// "_" (else FORM_REGEX_ERROR); at most <paramref name="maxLength"/> characters; when <paramref name="existing"/> is
+        /// given, a name none of its rows holds yet (<see cref="GetNextValidName"/>).
+        /// </summary>
+        public string GetVariableValidatedName<T>(IQueryable<T> existing, PropertyInfo nameProperty, string name, bool caseSensitive, int maxLength)
+        {
+            name = (name ?? "").Trim();
+            if (!System.Text.RegularExpressions.Regex.IsMatch(name, @"^[\p{L}_][\p{L}\p{N}_]*$"))
+            {
+                throw Exceptions.LFFormsExceptionFactory.Current.NewException(Exceptions.FormsErrorCode.FORM_REGEX_ERROR);
+            }
+            return existing == null ? Shorten(name, "", maxLength) : GetNextValidName(existing, nameProperty, name, maxLength, caseSensitive);
+        }
+
+        /// <summary>Whether no two of <paramref name="items"/> have the same <paramref name="key"/>; the keys held twice or more come back in <paramref name="duplicates"/>.</summary>
+        public bool IsUniqueSet<T>(IEnumerable<T> items, Func<T, string> key, out List<string> duplicates)
+        {
+            duplicates = items.GroupBy(key).Where(g => g.Count() > 1).Select(g => g.Key).ToList();
+            return duplicates.Count == 0;
+        }
+
         private static string Shorten(string name, string suffix, int maxLength)
         {
             return (name.Length + suffix.Length > maxLength ? name.Substring(0, Math.Max(0, maxLength - suffix.Length)) : name) + suffix;

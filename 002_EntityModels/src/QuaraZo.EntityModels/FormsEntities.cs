@@ -151,7 +151,7 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_users_in_role>().HasRequired(x => x.cf_users).WithMany(t => t.cf_users_in_role).HasForeignKey(x => x.user_id);
             modelBuilder.Entity<dashboard>().HasRequired(x => x.cf_business_processes).WithMany(t => t.dashboard).HasForeignKey(x => x.bp_id);
             modelBuilder.Entity<dashboard_security>().HasRequired(x => x.dashboard).WithMany(t => t.dashboard_security).HasForeignKey(x => x.dash_id);
-            modelBuilder.Entity<member>().HasOptional(x => x.entity_associated).WithMany().HasForeignKey(x => x.entity_associated_id);
+            modelBuilder.Entity<member>().HasOptional(x => x.entity_associated).WithMany(t => t.references).HasForeignKey(x => x.entity_associated_id);
             modelBuilder.Entity<member>().HasRequired(x => x.parent_entity).WithMany(t => t.members).HasForeignKey(x => x.parent_entity_id);
             modelBuilder.Entity<report_email_scheduling>().HasRequired(x => x.report_subview).WithMany().HasForeignKey(x => x.subview_id);
             // the view's subviews are the report's (report_subview.view_id names the view profile, not a row of the view)

@@ -18,6 +18,8 @@ namespace QuaraZo.EntityModels
         public string @namespace { get; set; }
         public bool is_deleted { get; set; }
         public virtual ICollection<member> members { get; set; }
+        /// <summary>The variables of this entity's type (member.entity_associated): a group's variable, an address variable ...</summary>
+        public virtual ICollection<member> references { get; set; } = new HashSet<member>();
         public string name { get; set; }
         public virtual cf_tenants tenant { get; set; }
         public virtual cf_bp_processes top_level_process { get; set; }

@@ -80,7 +80,10 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
     public enum VariableListingMode
     {
         ALL = -1,
-        NONE = 0
+        NONE = 0,
+        // the names VariableService uses: no variables, or each variable with the variables of its group (entity)
+        Off = NONE,
+        Group = 1
     }
 
     public enum DataListingMode

@@ -4,12 +4,10 @@ using System.Linq;
 using QuaraZo.CommonUtils;
 using System.Web.Http;
 using System.Web.Http.Description;
-using QuaraZo.SharedServices.MutationServices;
 using QuaraZo.SharedServices.QueryServices;
 using System.Web;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.EntityModels;
-using E_Forms.Models.Helpers;
 using E_Forms.Infrastructure;
 using QuaraZo.SharedServices.DataContracts;
 using E_Forms.Models;
@@ -20,11 +18,6 @@ using System.Runtime.Remoting.Contexts;
 
 using Forms.Auditing.Service;
 using Forms.Auditing.Event;
-using QuaraZo.EntityModels.Services.DataTransfer;
-using QuaraZo.SharedServices.DataContracts.QueryParameters;
-using QuaraZo.SharedServices.DataContracts.Impl;
-using QuaraZo.EntityModels.NumberGenerating;
-using QuaraZo.Repositories;
 using QuaraZo.EntityModels.Services;
 
 namespace E_Forms.WebApi.Version1.Controllers
