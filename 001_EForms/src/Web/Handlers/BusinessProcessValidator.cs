@@ -3,6 +3,7 @@ namespace E_Forms.Handlers
     using Infrastructure;
     using QuaraZo.Api.DataContract;
     using QuaraZo.Api.DataContract.ProcessImport;
+    using PaymentGatewayDC = QuaraZo.Api.DataContract.ProcessImport.PaymentGatewayDC;
     using QuaraZo.CommonUtils;
     using QuaraZo.CommonUtils.Exceptions;
     using QuaraZo.EntityModels;

@@ -50,6 +50,7 @@ namespace QuaraZo.CommonUtils
         FormDesigner = 0x7,                 // "admin": may design the process's forms (custom error messages, data sources)
         BusinessProcessTemplateAdmin = 0x7, // "admin": may open the process's forms in the (modern) designer
         Manager = 0x7,                      // "admin": may see the process's start form (its thumbnail) while it is not public
+        PublishProcess = 0x7,               // "admin": may publish the process (as an import that overwrites it leaves it)
         ProcessDesigner = 0x7,              // "admin": may preview the process's forms and see their thumbnails
         Owner = 0x7,                        // "admin": may publish the process, change its access rights, variables and custom errors
         Editor = 0x7,                       // "admin": may open the process in the process modeler
@@ -515,7 +516,10 @@ namespace QuaraZo.CommonUtils
         BasicUser = 0x10,                  // "user": any named (not participant) user
         Creator = 0x30,                    // "creator": may create processes and forms
         ProcessCreator = 0x30,             // "creator"
+        Designer = 0x30,                   // "creator": may design processes (and upload a process file to check it)
+        PublishProcess = 0x30,             // "creator": may publish the processes it makes (an imported new one)
         SystemAdmin = 0x70,                // "system administrator": may create and change anything
+        UltimateAdministrator = 0x70,      // "system administrator": may import a process file
         GlobalAdministrator = 0x70,        // "system administrator": may synchronize the users and manage the participants' roles
         FormsAdmins = 0x70,                // "system administrator"
         Administrator = 0x70,              // "system administrator"

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using QuaraZo.Api.DataContract.ProcessImport;
 using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
 
@@ -33,6 +34,29 @@ namespace E_Forms.WebApi.Version1.QueryServices
         {
             return Roles.IsUserInRole(appContext, FormsSystemRole.Administrators, TenantScope.All)
                 && appContext.GetPersistenceContext().cf_external_databases.Any(d => d.database_id == databaseId);
+        }
+
+        /// <summary>
+        /// The registered data sources (tables and stored procedures with their databases) an imported process may be pointed
+        /// at: those the user may use, and those the process being overwritten (<paramref name="bpId"/>) already reads
+        /// (ProcessRights).
+        /// </summary>
+        public List<DataSourceSetting> GetAvailableDataSourcesForUpload(int? bpId)
+        {
+            var available = new List<DataSourceSetting>();
+            foreach (var source in E_Forms.Handlers.BusinessProcessUtil.GetAllTablesSPsFromTargetDB())
+            {
+                if (CheckDataSourceSecurityByUser(source.DatabaseId))
+                {
+                    available.Add(source);
+                }
+                else if (bpId.HasValue && CheckDataSourceSecurityByProcess(bpId.Value, source.DatabaseId))
+                {
+                    source.ProcessRights = true;
+                    available.Add(source);
+                }
+            }
+            return available;
         }
 
         /// <summary>Whether the business process <paramref name="bpId"/> may read a data source of the external database <paramref name="databaseId"/>.</summary>
