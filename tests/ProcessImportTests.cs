@@ -16,7 +16,7 @@ namespace Tests
     /// <summary>The import's checks of a process file, as the process export wrote it, against this installation.</summary>
     public class ProcessImportTests : QueryServicesTestBase
     {
-        private cf_business_processes Process(params string[] stepNames)
+        private cf_business_processes Process(int teamId, params string[] stepNames)
         {
             var process = new cf_bp_processes { process_name = "main" + tag, is_global = 1 };
             var bp = new cf_business_processes { name = "bp" + tag, tenant_id = tenant.tenant_id, pm_date_updated = DateTime.UtcNow, unique_id = Guid.NewGuid() };
@@ -25,6 +25,11 @@ namespace Tests
             {
                 process.cf_bp_steps.Add(new cf_bp_steps { name = name, step_type = "userTask", unique_id = Guid.NewGuid(),
                     definition_json = "{\"__type\":\"userTask\",\"id\":\"" + name + "\",\"name\":\"" + name + "\",\"approver\":[{\"tp\":\"u\",\"vl\":\"S-gone" + tag + "\",\"dn\":\"gone\"}]}" });
+            }
+            if (teamId > 0)
+            {
+                process.cf_bp_steps.Add(new cf_bp_steps { name = "by team", step_type = "userTask",
+                    definition_json = "{\"__type\":\"userTask\",\"id\":\"t\",\"name\":\"by team\",\"teamEnabled\":true,\"teamId\":" + teamId + "}" });
             }
             process.cf_bp_steps.Add(new cf_bp_steps { name = "hook", step_type = "serviceTask", step_sub_type = "webhook", unique_id = Guid.NewGuid(),
                 definition_json = "{\"__type\":\"serviceTask\",\"id\":\"hook\",\"name\":\"hook\",\"service\":{\"__type\":\"webhookService\",\"url\":\"not an address\"}}" });
@@ -47,7 +52,14 @@ namespace Tests
         [Fact]
         public void AnExportedProcessIsCheckedForItsUnknownUsersAndWebhooks()
         {
-            var bp = Process("review");
+            var team = Team("team");
+            var bp = Process(team.id, "review");
+            var viewer = User("viewer", "user", "s");
+            var report = new cf_view_profile_by_bp { view_name = "report" + tag, unique_id = Guid.NewGuid() };
+            report.cf_business_processes.Add(bp);
+            report.cf_view_security.Add(new cf_view_security { user_group_id = viewer.user_id, type = 0 });
+            app.GetPersistenceContext().cf_view_profile_by_bp.Add(report);
+            app.GetPersistenceContext().SaveChanges();
             var file = ExportedFile(bp);
             Assert.Equal(bp.unique_id, file.UniqueId);
             Assert.Equal("webhook", file.Processes.Single().Steps.Single(s => s.Name == "hook").StepSubtype);
@@ -56,16 +68,26 @@ namespace Tests
             var gone = users.Item1.Single(u => u.Sid == "S-gone" + tag);
             Assert.Equal("review: " + FormsResource.Properties.Resources.STR_APPROVER, gone.usedPlace.Single());
 
+            var teams = BusinessProcessValidatorHelper.Instance.GetAllTeamsToUpdate(file);
+            Assert.Empty(teams.Item1);
+            Assert.Equal(1, teams.Item2);
+            Assert.Equal(team.id, teams.Item4.Single().Id);
+
             var webhooks = BusinessProcessValidatorHelper.Instance.GetWebHook(file);
             Assert.Equal("not an address", webhooks.Item1.Single().Url);
             Assert.Equal("hook", webhooks.Item1.Single().TaskNames.Single());
             Assert.Equal(0, webhooks.Item2);
+
+            Assert.Equal(viewer.sid, file.Processes.Single().Reports.Single().Users.Single().vl);
+            var reports = BusinessProcessValidatorHelper.Instance.GetReportListToUpdate(file, null);
+            Assert.Equal(report.unique_id, reports.Item2.Single().UniqueId);
+            Assert.False(reports.Item2.Single().HasMatch);
         }
 
         [Fact]
         public void InstancesWaitingInAStepTheFileNoLongerHasAreListed()
         {
-            var bp = Process("review", "approve");
+            var bp = Process(0, "review", "approve");
             var process = bp.cf_bp_processes.Single();
             var approve = process.cf_bp_steps.Single(s => s.name == "approve");
             var main = new cf_bp_main_instances { title = "waiting", status = (int)MainInstanceStatus.Active, cf_user_snapshot = new cf_user_snapshot { username = "u" + tag, sid = "u" + tag } };
