@@ -148,5 +148,28 @@ namespace Tests
             Assert.Null(Open(owner, "BusinessProcess/SetActionHistoryAccessRightForInitiator", parameters));
             Assert.True(hidden());
         }
+
+        [Fact]
+        public void RestartingAStepIsRefusedToAUserWithoutTheTierAndForAStepOfAnotherProcess()
+        {
+            var db = app.GetPersistenceContext();
+            cf_users admin = User("dataadmin", "user", "u"), user = User("user", "user", "u");
+            var process = new cf_bp_processes { process_name = "p" + tag, is_global = 1, cf_business_processes = new cf_business_processes { name = "restart " + tag, tenant_id = tenant.tenant_id, pm_date_updated = DateTime.UtcNow } };
+            var step = new cf_bp_steps { name = "review", cf_bp_processes = process, step_type = "userTask" };
+            var other = new cf_bp_steps { name = "elsewhere", cf_bp_processes = new cf_bp_processes { process_name = "q" + tag, is_global = 1 }, step_type = "userTask" };
+            var instance = new cf_bp_main_instances { cf_bp_processes = process, cf_user_snapshot = db.cf_user_snapshot.First(s => s.sid == user.sid), status = (int)MainInstanceStatus.Active, title = "order " + tag, start_date = DateTime.UtcNow };
+            var worker = new cf_bp_worker_instances { cf_bp_main_instances = instance, cf_bp_steps = step, current_process_id = 0, status = RoutingInstanceStatus.Waiting, update_date = DateTime.UtcNow };
+            db.cf_bp_worker_instances.Add(worker);
+            db.cf_bp_steps.Add(other);
+            db.SaveChanges();
+            worker.current_process_id = process.process_id;
+            db.cf_users_in_role.Add(new cf_users_in_role { cf_users = admin, bizprocess_applied = process.bp_id.Value, cf_roles = new cf_roles { role_name = "Data Admin", lowered_role_name = "data admin", role_type = "b" }, date_updated = DateTime.UtcNow });
+            db.SaveChanges();
+            Func<cf_users, int, FormsErrorCode> restart = (by, stepId) => Assert.IsType<LFFormsException>(Open(by, "BusinessProcess/RestartSteps",
+                new Dictionary<string, object> { { "instanceId", worker.instance_id }, { "stepId", stepId }, { "actionComment", "again" } })).GetErrorCode();
+
+            Assert.Equal(FormsErrorCode.E_FORMS_NO_RIGHTS_FOR_BP, restart(user, step.step_id));
+            Assert.Equal(FormsErrorCode.STEPNOTEXIST_MSGID, restart(admin, other.step_id));
+        }
     }
 }
