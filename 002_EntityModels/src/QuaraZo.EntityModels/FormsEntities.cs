@@ -112,7 +112,7 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_bp_processes>().HasOptional(x => x.cf_business_processes).WithMany(t => t.cf_bp_processes).HasForeignKey(x => x.bp_id);
             modelBuilder.Entity<cf_bp_processes>().HasOptional(x => x.starting_entity).WithMany().HasForeignKey(x => x.start_entity_id);
             modelBuilder.Entity<cf_bp_step_form_mapping>().HasOptional(x => x.cf_forms).WithMany().HasForeignKey(x => x.form_id);
-            modelBuilder.Entity<cf_bp_steps>().HasRequired(x => x.cf_bp_processes).WithMany().HasForeignKey(x => x.process_id);
+            modelBuilder.Entity<cf_bp_steps>().HasRequired(x => x.cf_bp_processes).WithMany(p => p.cf_bp_steps).HasForeignKey(x => x.process_id);
             modelBuilder.Entity<cf_bp_worker_instance_history>().HasOptional(x => x.cf_bp_steps).WithMany().HasForeignKey(x => x.step_id);
             modelBuilder.Entity<cf_bp_worker_instance_history>().HasRequired(x => x.cf_bp_worker_instances).WithMany(t => t.cf_bp_worker_instance_history).HasForeignKey(x => x.instance_id);
             modelBuilder.Entity<cf_bp_worker_instance_history>().HasOptional(x => x.submission).WithMany(t => t.worker_instance_history).HasForeignKey(x => x.submission_id);

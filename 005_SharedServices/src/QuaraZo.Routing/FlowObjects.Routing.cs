@@ -200,6 +200,11 @@ namespace QuaraZo.Routing
         public override void Execute(int instanceId, IRoutingContext routingContext)
         {
             cf_bp_worker_instances procInst = routingContext.RoutingProcessInstanceList[instanceId];
+            if (routingContext.LastSubmissionId <= 0 && !routingContext.IsSubmissionDataStored && routingContext.InputData?.HeaderData != null)
+            {
+                routingContext.LastSubmissionId = StoreSubmission(procInst, routingContext.InputData);
+                routingContext.IsSubmissionDataStored = true;
+            }
             if (routingContext.LastSubmissionId > 0)
             {
                 cf_submissions submission = Context.GetPersistenceContext().cf_submissions.FirstOrDefault(s => s.submission_id == routingContext.LastSubmissionId);
@@ -217,6 +222,39 @@ namespace QuaraZo.Routing
                 }
             }
             base.Execute(instanceId, routingContext);
+        }
+
+        /// <summary>
+        /// Keeps the trigger form's submission that starts the instance, as the web application handed it over: the
+        /// submission of the start step's form by the instance's initiator, and its values; the submission's id.
+        /// </summary>
+        private int StoreSubmission(cf_bp_worker_instances procInst, SubmissionDataSet data)
+        {
+            FormsEntities db = Context.GetPersistenceContext();
+            cf_user_snapshot submitter = procInst.cf_bp_main_instances.cf_user_snapshot;
+            Guid uniqueId;
+            var submission = new cf_form_submissions
+            {
+                bp_instance_id = procInst.bp_instance_id,
+                process_id = procInst.cf_bp_main_instances.process_id,
+                step_id = StepId,
+                form_id = db.cf_bp_step_form_mapping.Where(m => m.step_id == StepId).Select(m => m.form_id).FirstOrDefault(),
+                status = (int)QuaraZo.SharedServices.DataContracts.SubmissionStatus.SUBMITTED,
+                action = data.HeaderData.Action ?? "Submit",
+                comment = data.HeaderData.Comment,
+                ip_address = data.HeaderData.IpAddress,
+                created_by = submitter?.username,
+                cf_user_snapshot = submitter,
+                date_created = data.HeaderData.CreationDate == default(DateTime) ? DateTime.UtcNow : data.HeaderData.CreationDate,
+                unique_id = Guid.TryParse(data.HeaderData.SubmissionUniqueId, out uniqueId) ? uniqueId : Guid.NewGuid()
+            };
+            db.cf_submissions.Add(submission);
+            foreach (SubmissionAttributeData value in (data.AttributeDataSet ?? new SubmissionAttributeData[0]).Where(v => !v.IgnoredInsertData && v.AttributeId > 0))
+            {
+                db.cf_bp_data.Add(new cf_bp_data { attribute_id = value.AttributeId, member_path = value.MemberPath, repeat_id = value.RepeatId, value = value.Value, cf_submissions = submission });
+            }
+            db.SaveChanges();
+            return submission.submission_id;
         }
     }
 

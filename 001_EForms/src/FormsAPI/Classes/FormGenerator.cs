@@ -434,9 +434,9 @@ namespace E_Forms.Classes
 		{
 			try
 			{
-				string dir = AppDomain.CurrentDomain.BaseDirectory + "Partials\\Cache";
+				string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Partials", "Cache");
 				// actual cache file
-				string cacheFile = dir + "\\" + _formUniqueId + _formId.ToString() + _locale + ".html";
+				string cacheFile = Path.Combine(dir, _formUniqueId + _formId.ToString() + _locale + ".html");
 
 				Directory.CreateDirectory(dir);
 
