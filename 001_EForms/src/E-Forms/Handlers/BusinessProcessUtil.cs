@@ -9,6 +9,7 @@ using Forms.Persistence.EntityFramework.Repositories;
 using FormsResource;
 using QuaraZo.Api.DataContract;
 using QuaraZo.Api.DataContract.ProcessImport;
+using PaymentGatewayDC = QuaraZo.Api.DataContract.ProcessImport.PaymentGatewayDC;
 using QuaraZo.CommonUtils;
 using static QuaraZo.CommonUtils.LicenseFeatures;
 using QuaraZo.EntityModels;
@@ -62,7 +63,7 @@ namespace E_Forms.Handlers
             using (var entities = new LFFormsEntities())
             {
                 var objContext = entities.ConvertToObjectContext();
-                return objContext.ExecuteStoreQuery<T>(query, parameters).AsQueryable();
+                return objContext.ExecuteStoreQuery<T>(query, parameters).ToList().AsQueryable();
             }
         }
 
@@ -582,7 +583,7 @@ namespace E_Forms.Handlers
             return users;
         }
 
-        public static (List<Team>, int, List<Team>, List<Team>) GetAllTeamsToUpdate(BusinessProcess bp)
+        public static (List<Team> fromBP, int, List<Team> fromDB, List<Team> fromFrontend) GetAllTeamsToUpdate(BusinessProcess bp)
         {
             List<Team> teamInTargetDB = GetTeamsFromTargetDB();
             List<Team> noNameMatchList = new List<Team>();
@@ -1000,7 +1001,7 @@ namespace E_Forms.Handlers
             return volumeService.GetVolumesWithDefault();
         }
 
-        public static (List<ThemeLogo>, List<ThemeLogo>, List<ThemeLogo>, int) GetThemeLogoToUpdate(BusinessProcess bp)
+        public static (List<ThemeLogo> fromBP, List<ThemeLogo>, List<ThemeLogo> fromDB, int) GetThemeLogoToUpdate(BusinessProcess bp)
         {
 
             List<ThemeLogo> noNameMath = new List<ThemeLogo>();

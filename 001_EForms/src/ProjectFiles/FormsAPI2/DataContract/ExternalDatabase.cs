@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using QuaraZo.EntityModels;
@@ -13,7 +14,9 @@ namespace QuaraZo.Api.DataContract
         [DataMember(Order = 1, Name = "database", EmitDefaultValue = false)]
         public string Database { get; set; }
 
-    
+        [DataMember(Order = 2, Name = "storedProcedure", EmitDefaultValue = false)]
+        public string StoredProcedure { get; set; }
+
         [DataMember(Order = 3, Name = "tableName", EmitDefaultValue = false)]
         public string TableName { get; set; }
 
@@ -51,6 +54,11 @@ namespace QuaraZo.Api.DataContract
     {
         public ExternalDatabaseList()
         { }
+
+        public ExternalDatabaseList(IEnumerable<ExternalDatabase> databases)
+        {
+            AddRange(databases);
+        }
 
         public ExternalDatabaseList(cf_business_processes cf_bp)
         {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using QuaraZo.Api.DataContract.ProcessImport;
 using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
 
@@ -24,6 +25,48 @@ namespace E_Forms.WebApi.Version1.QueryServices
         public ILfFormsRoles Roles { get; private set; }
 
         public ObnevioIdentity Identity { get; private set; }
+
+        /// <summary>
+        /// Whether the user may use the external database <paramref name="databaseId"/> in the processes they design: the
+        /// system administrators may use every one.
+        /// </summary>
+        public bool CheckDataSourceSecurityByUser(int databaseId)
+        {
+            return Roles.IsUserInRole(appContext, FormsSystemRole.Administrators, TenantScope.All)
+                && appContext.GetPersistenceContext().cf_external_databases.Any(d => d.database_id == databaseId);
+        }
+
+        /// <summary>
+        /// The registered data sources (tables and stored procedures with their databases) an imported process may be pointed
+        /// at: those the user may use, and those the process being overwritten (<paramref name="bpId"/>) already reads
+        /// (ProcessRights).
+        /// </summary>
+        public List<DataSourceSetting> GetAvailableDataSourcesForUpload(int? bpId)
+        {
+            var available = new List<DataSourceSetting>();
+            foreach (var source in E_Forms.Handlers.BusinessProcessUtil.GetAllTablesSPsFromTargetDB())
+            {
+                if (CheckDataSourceSecurityByUser(source.DatabaseId))
+                {
+                    available.Add(source);
+                }
+                else if (bpId.HasValue && CheckDataSourceSecurityByProcess(bpId.Value, source.DatabaseId))
+                {
+                    source.ProcessRights = true;
+                    available.Add(source);
+                }
+            }
+            return available;
+        }
+
+        /// <summary>Whether the business process <paramref name="bpId"/> may read a data source of the external database <paramref name="databaseId"/>.</summary>
+        public bool CheckDataSourceSecurityByProcess(int bpId, int databaseId)
+        {
+            var db = appContext.GetPersistenceContext();
+            return db.cf_external_datasources.OfType<cf_external_dbtables>().Where(t => t.database_id == databaseId).ToList<cf_external_datasources>()
+                .Concat(db.cf_external_datasources.OfType<cf_external_stored_procedures>().Where(p => p.database_id == databaseId).ToList())
+                .Any(s => s.cf_business_processes.Any(bp => bp.bp_id == bpId));
+        }
 
         /// <summary>
         /// Links every data source of the external database <paramref name="databaseId"/> to exactly the business processes

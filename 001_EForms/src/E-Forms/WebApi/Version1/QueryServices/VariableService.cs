@@ -9,6 +9,7 @@ using QuaraZo.EntityModels.Services;
 using QuaraZo.FormulaParser;
 using QuaraZo.SharedServices.QueryServices;
 using QuaraZo.SharedServices.QueryServices.QueryParameters;
+using E_Forms.WebApi.Version1.QueryServices.QueryParameters;
 using System;
 using System.Collections.Generic;
 using System.Linq;
