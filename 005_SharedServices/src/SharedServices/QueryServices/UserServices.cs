@@ -72,6 +72,7 @@ namespace QuaraZo.SharedServices.QueryServices
         /// </summary>
         /// <param name="webApiContext">Web API Context that provides database access to query user information from.</param>
         public UserServices(IWebApiContext webApiContext)
+            : this(webApiContext, "all", "all", "none", "", "none", "")
         {
             this._WebApiContext = webApiContext;
         }
