@@ -79,6 +79,10 @@ namespace QuaraZo.Api.DataContract
 		[DataMember(EmitDefaultValue = false, Name = "uniqueId", Order = 12)]
 		public Guid? UniqueId { get; set; }
 
+		/// <summary>the step a boundary event is attached to (its definition's attachTo)</summary>
+		[DataMember(EmitDefaultValue = false, Name = "attachedToRef", Order = 13)]
+		public int? AttachedToRef { get; set; }
+
 		public Step() { }
 
 		//read function

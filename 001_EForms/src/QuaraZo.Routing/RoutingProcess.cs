@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.Serialization;
 using QuaraZo.EntityModels;
 
@@ -150,5 +151,31 @@ namespace QuaraZo.Routing
 
         [DataMember(Name = "uniqueId", EmitDefaultValue = false)]
         public Guid UniqueId { get; set; }
+
+        /// <summary>The user task it reminds of, its name and its mail (as the process export writes them).</summary>
+        [DataMember(Name = "stepId", EmitDefaultValue = false)]
+        public int StepId { get; set; }
+
+        [DataMember(Name = "name", EmitDefaultValue = false)]
+        public string Name { get; set; }
+
+        [DataMember(Name = "emailDefinition", EmitDefaultValue = false)]
+        public string EmailDefinition { get; set; }
+
+        [DataMember(Name = "isDeleted", EmitDefaultValue = false)]
+        public bool IsDeleted { get; set; }
+
+        /// <summary>
+        /// Stops the pending reminders (task_reminder_timers) of the tasks of the process <paramref name="processId"/> once its
+        /// reminder <paramref name="reminderId"/> is deleted: a timer names only the task it reminds of, so those of every
+        /// task of the process go. Saved at once.
+        /// </summary>
+        public static void UnregisterTaskReminderInBulk(IEntityContext appContext, int processId, int reminderId)
+        {
+            var db = appContext.GetPersistenceContext();
+            var tasks = db.cf_bp_worker_instances.Where(w => w.current_process_id == processId).Select(w => w.instance_id);
+            db.task_reminder_timers.RemoveRange(db.task_reminder_timers.Where(t => tasks.Contains(t.worker_instance_id)).ToList());
+            db.SaveChanges();
+        }
     }
 }

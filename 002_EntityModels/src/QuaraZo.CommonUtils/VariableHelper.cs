@@ -10,6 +10,26 @@ namespace QuaraZo.CommonUtils
         public static VariableHelper Current { get; } = new VariableHelper();
 
         /// <summary>The type of the values of a regular report column.</summary>
+        /// <summary>
+        /// The variable type of an attribute type of an older process file (its datasets): text, paragraph, number, currency,
+        /// date, time, file; a table or collection (list), and the rest text.
+        /// </summary>
+        public virtual primitive_type getPrimitiveDataType(string attributeType)
+        {
+            switch ((attributeType ?? "").ToLowerInvariant())
+            {
+                case "paragraph": case "textarea": case "multiline": return primitive_type.paragraph;
+                case "number": case "integer": case "int": return primitive_type.@int;
+                case "decimal": case "float": case "single": return primitive_type.single;
+                case "currency": case "money": return primitive_type.money;
+                case "date": case "datetime": return primitive_type.date;
+                case "time": case "tod": return primitive_type.tod;
+                case "file": case "fileupload": case "signature": return primitive_type.file;
+                case "table": case "collection": case "list": return primitive_type.List;
+                default: return primitive_type.text;
+            }
+        }
+
         public virtual Type GetReportRegularColumnType(ReportRegularColumnName column)
         {
             switch (column)

@@ -17,6 +17,11 @@ namespace QuaraZo.EntityModels
         DbEntityEntry<TEntity> Entry<TEntity>(TEntity entity) where TEntity : class;
         DbSet<TEntity> Set<TEntity>() where TEntity : class;
         int SaveChanges();
+
+        /// <summary>The upgrades of a process's milestones that older process files need (order, ends, duplicates); each saves.</summary>
+        void FixMilestoneIds(int processId);
+        void FixMilestoneEndsAt(int processId);
+        void FixMilestoneDuplicate(int processId);
         ObjectContext ConvertToObjectContext();
         void DisableAutoChangeTrack();
         void EnableAutoChangeTrack();

@@ -196,6 +196,11 @@ namespace QuaraZo.Routing
             EmailScheduledReportTrigger.RemoveScheduledEmailTrigger(schedulingId);
         }
 
+        public void UpdateScheduledEmailTriggerSubViewId(int oldSubViewId, int newSubViewId)
+        {
+            EmailScheduledReportTrigger.UpdateScheduledEmailTriggerSubViewId(oldSubViewId, newSubViewId);
+        }
+
         public void ManualSyncUsers(FormsModel.SharedContracts.SyncUserType type, bool checkStatus)
         {
             UserSyncer.Start(type, checkStatus);

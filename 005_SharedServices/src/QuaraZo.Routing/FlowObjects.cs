@@ -114,6 +114,15 @@ namespace QuaraZo.Routing
         /// <summary>The guid of the step the event is attached to, while that step has no id yet.</summary>
         [DataMember(Name = "attachedToGuid", EmitDefaultValue = false)]
         public System.Guid StepGuidAttachedTo { get; set; }
+
+        /// <summary>Stops the event's timer (cf_timers) for the task <paramref name="instance"/> waits in; saved at once.</summary>
+        public void UnregisterTimer(QuaraZo.EntityModels.cf_bp_worker_instances instance)
+        {
+            var db = _AppContext.GetPersistenceContext();
+            int stepId = StepId;
+            db.cf_timers.RemoveRange(System.Linq.Enumerable.ToList(System.Linq.Queryable.Where(db.cf_timers, t => t.worker_instance_id == instance.instance_id && (stepId == 0 || t.step_id == stepId))));
+            db.SaveChanges();
+        }
     }
 
     /// <summary>An event in the middle of a process that sends something (a message, a signal).</summary>

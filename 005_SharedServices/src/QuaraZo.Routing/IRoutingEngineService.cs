@@ -70,6 +70,10 @@ namespace QuaraZo.Routing
         [OperationContract]
         void DeleteScheduledEmailTrigger(int schedulingId);
 
+        /// <summary>Has the report schedules of the report part <paramref name="oldSubViewId"/> run for <paramref name="newSubViewId"/> (the part that replaced it).</summary>
+        [OperationContract]
+        void UpdateScheduledEmailTriggerSubViewId(int oldSubViewId, int newSubViewId);
+
         /// <summary>Reads again from the directory the members of the groups <paramref name="groupSids"/> (null: every active group), in the background.</summary>
         [OperationContract(IsOneWay = true)]
         void SyncGroupMembers(string[] groupSids);

@@ -35,7 +35,11 @@ namespace QuaraZo.Api.DataContract
         public bool HideSectionLabel { get; set; }
 
         /// <summary>Whether the field repeats (its variable is a collection's).</summary>
-        public bool IsRepeatable { get { return isRepeatable == "Yes"; } }
+        public bool IsRepeatable { get { return isRepeatable == "Yes"; } set { isRepeatable = value ? "Yes" : "No"; } }
+
+        /// <summary>Whether a date field shows the time too (cf_fields.show_time).</summary>
+        [DataMember(Order = 60, Name = "showTime", EmitDefaultValue = false)]
+        public bool ShowTime { get; set; }
 
         [DataMember(Order = 49, Name = "isSeparatorEnabled", EmitDefaultValue = false)]
         public bool IsSeparatorEnabled { get; set; }

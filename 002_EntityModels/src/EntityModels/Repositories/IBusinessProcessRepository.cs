@@ -138,7 +138,7 @@ namespace QuaraZo.EntityModels.Repositories
         void UpdateInstanceNameByBPId(int bp_id, string instanceName);
 
         void ClearCache(cf_business_processes bp);
-        void DeleteProcess(cf_business_processes bp, cf_users deleter, bool deleteSchedules=true);
+        void DeleteProcess(cf_business_processes bp, cf_users deleter, bool deleteSchedules=true, bool shouldCommit=false);
         IEnumerable<int> GetActiveStepIdsFromAllInstances(int bpId);
         cf_submissions FindFormSubmissionBySubmissionId(int submissionId);
          

@@ -622,9 +622,9 @@ namespace Forms.Persistence.EntityFramework.Repositories
 
         /// <summary>
         /// Marks the business process and its processes deleted, recording who deleted it and when; deletes the
-        /// timers that would start it unless told not to.
+        /// timers that would start it unless told not to; saved at once with <paramref name="shouldCommit"/>, else with the next commit.
         /// </summary>
-        public void DeleteProcess(cf_business_processes bp, cf_users deleter, bool deleteSchedules = true)
+        public void DeleteProcess(cf_business_processes bp, cf_users deleter, bool deleteSchedules = true, bool shouldCommit = false)
         {
             bp.is_deleted = 1;
             bp.status_date_updated = DateTime.UtcNow;
@@ -639,6 +639,10 @@ namespace Forms.Persistence.EntityFramework.Repositories
             if (deleteSchedules)
             {
                 DeleteStartTriggerByProcessId(processIds);
+            }
+            if (shouldCommit)
+            {
+                Context.SaveChanges();
             }
             ClearMemo();
         }

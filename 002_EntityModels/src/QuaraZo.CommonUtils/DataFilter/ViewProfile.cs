@@ -10,12 +10,16 @@ namespace QuaraZo.CommonUtils.DataFilter
     public class ViewBusinessProcess
     {
         public int Id { get; set; }
+        public string Name { get; set; }
     }
 
     /// <summary>A part of a report (its list or a summary) with the columns it shows.</summary>
-    public class SubViewProfile
+    [System.Runtime.Serialization.DataContract(Name = "subView", Namespace = "")]
+    public partial class SubViewProfile
     {
+        [System.Runtime.Serialization.DataMember(Name = "subViewId", Order = 0)]
         public int SubViewId { get; set; }
+        [System.Runtime.Serialization.DataMember(Name = "columns", Order = 1)]
         public List<ColumnParameter> Columns { get; set; }
     }
 
@@ -35,7 +39,7 @@ namespace QuaraZo.CommonUtils.DataFilter
     /// A report as the instance lists read it: the saved report (cf_view_profile_by_bp) with its processes and parts,
     /// or, for view id 0 or -1, the default monitor of one business process.
     /// </summary>
-    public class ViewProfile
+    public partial class ViewProfile
     {
         public int ViewId { get; set; }
         public bool IncludeArchivedInst { get; set; }

@@ -40,6 +40,9 @@ namespace FormsModel.SharedContracts
 
         /// <summary>Has the routing engine stop the report schedule.</summary>
         void DeleteScheduledEmailTrigger(int schedulingId);
+
+        /// <summary>Has the routing engine run the schedules of the report part <paramref name="oldSubViewId"/> for <paramref name="newSubViewId"/>.</summary>
+        void UpdateScheduledEmailTriggerSubViewId(int oldSubViewId, int newSubViewId);
     }
 
     /// <summary>
@@ -99,6 +102,11 @@ namespace FormsModel.SharedContracts
         public void DeleteScheduledEmailTrigger(int schedulingId)
         {
             Call(proxy => { proxy.DeleteScheduledEmailTrigger(schedulingId); return true; });
+        }
+
+        public void UpdateScheduledEmailTriggerSubViewId(int oldSubViewId, int newSubViewId)
+        {
+            Call(proxy => { proxy.UpdateScheduledEmailTriggerSubViewId(oldSubViewId, newSubViewId); return true; });
         }
 
         /// <summary>Has the routing engine synchronize the users with the directory, unless a synchronization runs.</summary>

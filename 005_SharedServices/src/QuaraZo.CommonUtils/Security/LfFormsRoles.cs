@@ -61,6 +61,7 @@ namespace QuaraZo.CommonUtils
         TeamAdministrator = 0x70,           // "system administrator"
         SYSTEM_ADMIN = 0x70,                // "system administrator"
         Administrator = 0x70,               // "system administrator" (the tier FormsSystemRole.Administrator names)
+        SystemAdministrator = 0x70,         // "system administrator": keeps the business process admin right after an import
         AuthorizeBusinessProcess = 0x7,     // "admin": may see and change who holds the process's roles
         BpUserRole = 0x3,                   // "data admin": may manage the others' tasks of the process (release, reassign, due date, priority)
         BpDirectApprovalRole = 0x1,         // "submitter": may answer the process's tasks from the task list (direct approval)
@@ -82,6 +83,7 @@ namespace QuaraZo.CommonUtils
         Process = DefaultBpId, // the same: the business process's own tenant
         Global = DefaultBpId, // the same: the business process's own tenant, whichever the user's is
         All,               // any tenant: a system right held in any tenant's mapping
+        NoTenant = All,    // the same: whichever tenant holds the right
         AnySelectedGroup = TENANT, // the signed-in user's tenant, through the user or any of its groups (as TENANT reads them)
         Both = TENANT      // the signed-in user's tenant, which the business process belongs to as well
     }
@@ -404,6 +406,24 @@ namespace QuaraZo.CommonUtils
             }
         }
 
+        /// <summary>
+        /// Gives the user <paramref name="sid"/> the business process role <paramref name="roleName"/> (cf_roles of type "b", by
+        /// lowered name) on <paramref name="businessProcessId"/>, unless the user holds it already; saved with the next commit.
+        /// </summary>
+        public void AddUserToRole(IEntityContext appContext, string sid, string roleName, int businessProcessId)
+        {
+            var db = appContext.GetPersistenceContext();
+            var user = db.cf_users.FirstOrDefault(u => u.sid == sid);
+            var role = db.cf_roles.FirstOrDefault(r => r.role_type == "b" && r.lowered_role_name == roleName);
+            if (user == null || role == null
+                || db.cf_users_in_role.Any(ur => ur.user_id == user.user_id && ur.role_id == role.role_id && ur.bizprocess_applied == businessProcessId))
+            {
+                return;
+            }
+            db.cf_users_in_role.Add(new cf_users_in_role { user_id = user.user_id, role_id = role.role_id, bizprocess_applied = businessProcessId, date_updated = System.DateTime.UtcNow });
+            SetDirty();
+        }
+
         /// <summary>The id of the role whose lowered name is <paramref name="roleName"/> (cf_roles), 0 where there is none.</summary>
         public int GetRoleIdByName(string roleName)
         {
@@ -523,6 +543,7 @@ namespace QuaraZo.CommonUtils
         GlobalAdministrator = 0x70,        // "system administrator": may synchronize the users and manage the participants' roles
         FormsAdmins = 0x70,                // "system administrator"
         Administrator = 0x70,              // "system administrator"
+        SystemAdministrator = 0x70,        // "system administrator"
         Administrators = 0x70,             // the system administrators
         ApplicationAdmin = 0x70,           // the application's administrator (the users and groups page): a system administrator
         MONITOR_INSTANCES_ROLE = 0x70,     // monitor every instance: a system administrator's

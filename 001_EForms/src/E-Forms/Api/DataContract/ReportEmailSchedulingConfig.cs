@@ -65,6 +65,15 @@ namespace QuaraZo.Api.DataContract
             new ReportSchedulingRepository(appContext).DeleteSchedulings(schedulingIds);
         }
 
+        /// <summary>Has the schedules of the report part <paramref name="oldSubViewId"/> run the part that replaced it (saved with the next commit).</summary>
+        public void UpdateSubViewId(IEntityContext appContext, int oldSubViewId, int newSubViewId)
+        {
+            foreach (var scheduling in appContext.GetPersistenceContext().report_email_scheduling.Where(s => s.subview_id == oldSubViewId).ToList())
+            {
+                scheduling.subview_id = newSubViewId;
+            }
+        }
+
         // The schedule runs a subview of the report: the one given, or the report's first.
         private void WriteDataToDb(IEntityContext appContext, report_email_scheduling scheduling, int viewId)
         {

@@ -60,6 +60,7 @@ namespace QuaraZo.Api.DataContract
         private void GetImportDataFromDb(cf_business_processes cf_bp)
         {
             UniqueId = cf_bp.unique_id ?? Guid.Empty;
+            FriendlyName = cf_bp.friendly_name;
             StorageType = cf_bp.storage_type;
             VolumeName = cf_bp.cf_volumes?.volume_name;
             TerminalNotification = string.IsNullOrEmpty(cf_bp.terminal_email_template) ? null : ProcessImport.BaseNotification.Marshal<ProcessImport.TerminalNotification>(cf_bp.terminal_email_template);

@@ -35,7 +35,7 @@ namespace QuaraZo.Api.DataContract
                 ProcessId = d.process_id
             }));
             TaskReminders = new TaskReminderList();
-            TaskReminders.AddRange(cf_p.cf_bp_task_reminders.Select(r => new TaskReminder { ReminderId = r.reminder_id, IsDeleted = r.is_deleted }));
+            TaskReminders.AddRange(cf_p.cf_bp_task_reminders.Select(r => new QuaraZo.Routing.TaskReminder { ReminderId = r.reminder_id, IsDeleted = r.is_deleted }));
             if (cf_p.root_process_id.HasValue || cf_p.cf_business_processes == null)
             {
                 return;
@@ -92,6 +92,38 @@ namespace QuaraZo.Api.DataContract
 
         [DataMember(Order = 4, Name = "processId", EmitDefaultValue = false)]
         public int ProcessId { get; set; }
+
+        /// <summary>
+        /// What an older process file's dataset attribute becomes as a variable (the import's upgrade): its display name, its type,
+        /// the entity it is a member of (a collection's lookup entity, or the special Address entity), whether it shows in the
+        /// instance summary, and, for a collection, its members.
+        /// </summary>
+        [DataMember(Order = 5, Name = "displayName", EmitDefaultValue = false)]
+        public string DisplayName { get; set; }
+
+        [DataMember(Order = 6, Name = "type", EmitDefaultValue = false)]
+        public primitive_type Type { get; set; }
+
+        [DataMember(Order = 7, Name = "entityName", EmitDefaultValue = false)]
+        public string EntityName { get; set; }
+
+        [DataMember(Order = 8, Name = "entityNameSpace", EmitDefaultValue = false)]
+        public string EntityNameSpace { get; set; }
+
+        [DataMember(Order = 9, Name = "entityId", EmitDefaultValue = false)]
+        public int? EntityId { get; set; }
+
+        [DataMember(Order = 10, Name = "entityType", EmitDefaultValue = false)]
+        public entity_type? EntityType { get; set; }
+
+        [DataMember(Order = 11, Name = "multiplicity", EmitDefaultValue = false)]
+        public int? Multiplicity { get; set; }
+
+        [DataMember(Order = 12, Name = "isUserInSummary", EmitDefaultValue = false)]
+        public short IsUserInSummary { get; set; }
+
+        [DataMember(Order = 13, Name = "members", EmitDefaultValue = false)]
+        public VariableList Members { get; set; }
     }
 
     [CollectionDataContract(Name = "variables", ItemName = "variable", Namespace = "")]
@@ -99,28 +131,8 @@ namespace QuaraZo.Api.DataContract
     {
     }
 
-    /// <summary>A task reminder of a process: the user task it reminds of and the mail it sends.</summary>
-    [DataContract(Name = "taskReminder", Namespace = "")]
-    public class TaskReminder
-    {
-        [DataMember(Order = 0, Name = "reminderId", EmitDefaultValue = false)]
-        public int ReminderId { get; set; }
-
-        [DataMember(Order = 1, Name = "stepId", EmitDefaultValue = false)]
-        public int StepId { get; set; }
-
-        [DataMember(Order = 2, Name = "name", EmitDefaultValue = false)]
-        public string Name { get; set; }
-
-        [DataMember(Order = 3, Name = "emailDefinition", EmitDefaultValue = false)]
-        public string EmailDefinition { get; set; }
-
-        [DataMember(Order = 4, Name = "isDeleted", EmitDefaultValue = false)]
-        public bool IsDeleted { get; set; }
-    }
-
     [CollectionDataContract(Name = "taskReminders", ItemName = "taskReminder", Namespace = "")]
-    public class TaskReminderList : List<TaskReminder>
+    public class TaskReminderList : List<QuaraZo.Routing.TaskReminder>
     {
     }
 }

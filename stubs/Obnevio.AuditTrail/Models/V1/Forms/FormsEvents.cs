@@ -530,8 +530,15 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when access rights on a report were granted.</summary>
-    public class ReportAccessRightsAdd : AuditEvent
+    public class ReportAccessRightsAdd : AuditEvent, IReportEvent, IAccessRightEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
+        public string AccountName { get; set; }
+        public string AccountSid { get; set; }
+        public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when access rights on a report were removed.</summary>

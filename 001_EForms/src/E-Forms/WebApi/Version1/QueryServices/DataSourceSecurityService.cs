@@ -122,6 +122,32 @@ namespace E_Forms.WebApi.Version1.QueryServices
             return Roles.IsUserInRole(appContext, FormsBusinessProcessRole.SYSTEM_ADMIN, -1);
         }
 
+        /// <summary>
+        /// Links the imported business process to the data sources of its file (<paramref name="databases"/>, matched here by
+        /// server, database, table and account) that the user may use, or, for a process that is overwritten (not
+        /// <paramref name="isNew"/>), of the databases it already read; the ids of the databases whose data sources it was
+        /// newly linked to. The caller saves.
+        /// </summary>
+        public List<int> AddDataSourceToNewBusinessProcess(cf_business_processes bp, QuaraZo.Api.DataContract.ExternalDatabaseList databases, bool isNew)
+        {
+            var databaseIds = new List<int>();
+            foreach (var database in databases ?? new QuaraZo.Api.DataContract.ExternalDatabaseList())
+            {
+                var source = database.GetExternalDatasource(appContext) as cf_external_dbtables;
+                if (source == null || source.cf_business_processes.Any(b => b == bp)
+                    || !(CheckDataSourceSecurityByUser(source.database_id) || (!isNew && CheckDataSourceSecurityByProcess(bp.bp_id, source.database_id))))
+                {
+                    continue;
+                }
+                source.cf_business_processes.Add(bp);
+                if (!databaseIds.Contains(source.database_id))
+                {
+                    databaseIds.Add(source.database_id);
+                }
+            }
+            return databaseIds;
+        }
+
         /// <summary>Links the data sources to the business process; the ids of those it did not read yet. The caller commits.</summary>
         public List<int> AddDataSourceBusinessProcessLink(cf_business_processes bp, List<int> datasourceIds)
         {
