@@ -113,5 +113,103 @@ namespace Tests
                 HttpContext.Current = null;
             }
         }
+
+        /// <summary>The current request of <paramref name="user"/> to the handler's page, as ASP.NET makes it for the handler.</summary>
+        private HttpContext Current(cf_users user, string page, string query, TextWriter output, string contentType = null, byte[] body = null)
+        {
+            var context = new HttpContext(new HostedRequest(page, query, output, contentType, body));
+            context.User = new System.Security.Principal.GenericPrincipal(new ObnevioIdentity(user.username, Guid.NewGuid().ToString(), user.sid, tenant.tenant_id, user.user_id), new string[0]);
+            context.ApplicationInstance = new HttpApplication();
+            return HttpContext.Current = context;
+        }
+
+        /// <summary>Posts the file to the handler (with the anti-forgery tokens of the user's page); its answer.</summary>
+        private string Post(cf_users user, IHttpHandler handler, string page, byte[] file, string query = "")
+        {
+            Current(user, page, "", new StringWriter());
+            string cookieToken, formToken;
+            System.Web.Helpers.AntiForgery.GetTokens(null, out cookieToken, out formToken);
+            const string boundary = "----import";
+            var body = new MemoryStream();
+            var head = System.Text.Encoding.UTF8.GetBytes("--" + boundary + "\r\nContent-Disposition: form-data; name=\"__RequestVerificationToken\"\r\n\r\n" + formToken
+                + "\r\n--" + boundary + "\r\nContent-Disposition: form-data; name=\"file\"; filename=\"process.xml\"\r\nContent-Type: text/xml\r\n\r\n");
+            body.Write(head, 0, head.Length);
+            body.Write(file, 0, file.Length);
+            var tail = System.Text.Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
+            body.Write(tail, 0, tail.Length);
+            var output = new StringWriter();
+            HttpContext post = Current(user, page, query, output, "multipart/form-data; boundary=" + boundary, body.ToArray());
+            post.Request.Cookies.Add(new HttpCookie(System.Web.Helpers.AntiForgeryConfig.CookieName, cookieToken));
+            handler.ProcessRequest(post);
+            post.Response.Flush();
+            return output.ToString();
+        }
+
+        [Fact]
+        public void AnExportedProcessIsImportedAsANewProcessWithItsStepsTransitionsAndForm()
+        {
+            var admin = User("importer", "system administrator", "s");
+            var db0 = app.GetPersistenceContext();
+            if (!db0.cf_options.Any(o => o.option_name == "FORMS_UPGRADE_STEP" && o.tenant_id == 0))
+            {
+                db0.cf_options.Add(new cf_options { option_name = "FORMS_UPGRADE_STEP", option_value = "659", tenant_id = 0 });   // as a new installation has it
+            }
+            if (!db0.cf_roles.Any(r => r.lowered_role_name == "admin" && r.role_type == "b"))
+            {
+                db0.cf_roles.Add(new cf_roles { role_name = "Admin", lowered_role_name = "admin", role_type = "b" });
+            }
+            var bp = Process(0, "review");
+            var process = bp.cf_bp_processes.Single();
+            var review = process.cf_bp_steps.Single(s => s.name == "review");
+            var start = new cf_bp_steps { name = "start", step_type = "startEvent", unique_id = Guid.NewGuid(), is_firststep = 1, definition_json = "{\"__type\":\"startEvent\",\"id\":\"start\"}" };
+            process.cf_bp_steps.Add(start);
+            var form = new cf_forms { name = "form" + tag, date_created = DateTime.UtcNow, unique_id = Guid.NewGuid() };
+            form.cf_fields.Add(new cf_fields { label = "Amount", type = "number", position = 1, range_datetime_min = DateTime.UtcNow, range_datetime_max = DateTime.UtcNow });
+            process.cf_forms.Add(form);
+            review.cf_bp_step_form_mapping = new cf_bp_step_form_mapping { cf_forms = form };
+            app.GetPersistenceContext().SaveChanges();
+            process.cf_bp_transitions.Add(new cf_bp_transitions { source_step_id = start.step_id, target_step_id = review.step_id, name = "go" });
+            app.GetPersistenceContext().SaveChanges();
+
+            HostedRequest.Run(() =>
+            {
+                var exported = new MemoryStream();
+                var output = new StringWriter();
+                HttpContext download = Current(admin, "Handlers/BusinessProcessExport.ashx", "BusinessProcessId=" + bp.bp_id + "&IncludeBP=true", output);
+                new BusinessProcessExport().ProcessRequest(download);
+                download.Response.Flush();
+                byte[] file = System.Text.Encoding.UTF8.GetBytes(output.ToString());
+                Assert.Contains("<businessprocess", output.ToString());
+
+                // the process is still here: the importer offers to overwrite it; as a new process (keepguids off) it is written anew
+                string offer = Post(admin, new BusinessProcessImporter(), "Handlers/BusinessProcessImporter.ashx", file);
+                Assert.Contains("\"existingBpFound\":true", offer);
+                string answer = Post(admin, new BusinessProcessImporter(), "Handlers/BusinessProcessImporter.ashx", file, "keepguids=false");
+                int newId = (int)Newtonsoft.Json.Linq.JObject.Parse(answer)["id"];
+
+                using (var db = new LFFormsEntities())
+                {
+                    var copy = db.cf_business_processes.Single(b => b.bp_id == newId);
+                    Assert.NotEqual(bp.bp_id, copy.bp_id);
+                    Assert.NotEqual(bp.unique_id, copy.unique_id);
+                    var newProcess = copy.cf_bp_processes.Single(p => p.is_deleted == 0);
+                    var newReview = newProcess.cf_bp_steps.Single(s => s.name == "review");
+                    var newStart = newProcess.cf_bp_steps.Single(s => s.name == "start");
+                    Assert.NotEqual(review.step_id, newReview.step_id);
+                    Assert.Equal(review.unique_id, newReview.unique_id);
+                    var transition = newProcess.cf_bp_transitions.Single();
+                    Assert.Equal(newStart.step_id, transition.source_step_id);
+                    Assert.Equal(newReview.step_id, transition.target_step_id);
+                    var newForm = newReview.cf_bp_step_form_mapping.cf_forms;
+                    Assert.NotEqual(form.form_id, newForm.form_id);
+                    Assert.Equal("Amount", newForm.cf_fields.Single(f => f.type == "number").label);
+                    Assert.Contains(db.cf_users_in_role.ToList(), r => r.user_id == admin.user_id && r.bizprocess_applied == newId);
+                }
+
+                // a file that is no process file is refused
+                Assert.Contains("FORM_FILE_UPLOAD_FAIL",
+                    Post(admin, new BusinessProcessValidator(), "Handlers/BusinessProcessValidator.ashx", System.Text.Encoding.UTF8.GetBytes("<businessprocess xmlns:i=\"http://www.w3.org/2001/XMLSchema-instance\"/>")));
+            });
+        }
     }
 }

@@ -118,7 +118,7 @@ namespace E_Forms.Handlers
                     {
                         serializer.WriteStartObject(XmlTexttWriter, BusinessProcess);
                         XmlTexttWriter.WriteAttributeString("upgradestep",
-                            _OptionRepository.GetFormsOptions(OptionKeys.UpgradeCurrentStepNumber));
+                            _OptionRepository.GetFormsOptions(OptionKeys.FORMS_UPGRADE_STEP));
                         XmlTexttWriter.WriteAttributeString("version", new AssemblyHelper(typeof(MvcApplication)).FileVersion);
 
                         serializer.WriteObjectContent(XmlTexttWriter, BusinessProcess);
