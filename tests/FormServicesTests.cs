@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using E_Forms.WebApi.Version1.QueryServices;
 using QuaraZo.CommonUtils.Exceptions;
@@ -59,6 +60,90 @@ namespace Tests
             service.Delete(ctx, process, id);
             Assert.Null(db.cf_forms.FirstOrDefault(f => f.form_id == id));
             Assert.Equal(new[] { "Request" }, process.cf_forms.Select(f => f.name));
+        }
+
+        [Fact]
+        public void AFormsRulesAreSavedWithTheirTargetsAndARuleOnAMissingFieldIsRefused()
+        {
+            var ctx = SignIn(User("designer", "system administrator", "s"));
+            var process = Process("Request");
+            var form = process.cf_forms.Single();
+            var db = app.GetPersistenceContext();
+            cf_fields kind = new cf_fields { label = "Kind", type = "radio", position = 0 }, days = new cf_fields { label = "Days", type = "number", position = 1 };
+            form.cf_fields.Add(kind); form.cf_fields.Add(days);
+            db.SaveChanges();
+            var service = new FormServices("all", "all", "none", "", "all", "none", "", "none", "", "none", "", "none");
+            QuaraZo.Api.DataContract.RuleList Rules(int conditionField) => new QuaraZo.Api.DataContract.RuleList
+            {
+                new QuaraZo.Api.DataContract.Rule
+                {
+                    CriteriaBool = "all",
+                    RuleCriteria = new List<QuaraZo.Api.DataContract.RuleCriterion> { new QuaraZo.Api.DataContract.RuleCriterion { ConditionalFieldId = conditionField, Operator = "is", Condition = "leave" } },
+                    Targets = new List<QuaraZo.Api.DataContract.RuleTarget> { new QuaraZo.Api.DataContract.RuleTarget { TargetFieldId = days.field_id, Action = "show" } }
+                }
+            };
+
+            service.SaveRuleList(ctx, process.cf_business_processes, form, Rules(kind.field_id));
+            ctx.AppContext.Commit();
+            var missing = Assert.Throws<LFFormsException>(() => service.SaveRuleList(ctx, process.cf_business_processes, form, Rules(-7)));
+
+            Assert.Equal(FormsErrorCode.FieldRuleMissingConditionalField, missing.GetErrorCode());
+            var saved = service.Get(ctx, form.form_id).FieldRuleDCList.Single();
+            Assert.Equal("all", saved.CriteriaLogic);
+            Assert.Equal(kind.field_id, saved.RuleCriteria.Single().ConditionalFieldId);
+            Assert.Equal(new int?[] { days.field_id }, saved.RuleTargets.Select(t => t.TargetFieldId));
+            Assert.Equal("show", saved.RuleTargets.Single().Action);
+        }
+
+        [Fact]
+        public void AModernFormIsSavedFromTheDesignersLists()
+        {
+            var ctx = SignIn(User("designer", "system administrator", "s"));
+            var process = Process("Request");
+            var form = process.cf_forms.Single();
+            form.form_type = FormType.Modern;
+            cf_fields name = new cf_fields { label = "Name", type = "text", position = 0 }, note = new cf_fields { label = "Note", type = "textarea", position = 1 };
+            form.cf_fields.Add(name); form.cf_fields.Add(note);
+            app.GetPersistenceContext().SaveChanges();
+            var service = new FormServices("all", "all", "all", "all", "all", "none", "", "none", "", "all", "all", "none");
+            FormDC designed = service.Get(ctx, form.form_id);
+            designed.FieldDCList.Single(f => f.Id == name.field_id).Label = "Full name";
+            designed.FieldDCList.RemoveAll(f => f.Id == note.field_id);
+            designed.FieldDCList.Add(new E_Forms.WebApi.Version1.DataContracts.FieldDC { Type = "number", Label = "Days", Position = 2, IsReadonly = false });
+            designed.FieldRuleDCList.Add(new E_Forms.WebApi.Version1.DataContracts.FieldRuleDC
+            {
+                CriteriaLogic = "any",
+                RuleCriteria = new E_Forms.WebApi.Version1.DataContracts.RuleCriterionDCList { new E_Forms.WebApi.Version1.DataContracts.RuleCriterionDC { ConditionalFieldId = name.field_id, Operator = "is", Condition = "x" } },
+                RuleTargets = new E_Forms.WebApi.Version1.DataContracts.RuleTargetDCList { new E_Forms.WebApi.Version1.DataContracts.RuleTargetDC { TargetFieldId = name.field_id, Action = "hide" } }
+            });
+
+            service.SaveModernForm(ctx, process, form, designed);
+
+            FormDC saved = service.Get(ctx, form.form_id);
+            Assert.Equal(new[] { "Full name", "Days" }, saved.FieldDCList.OrderBy(f => f.Position).Select(f => f.Label));
+            Assert.Equal(name.field_id, saved.FieldDCList.Single(f => f.Label == "Full name").Id);
+            Assert.Equal("hide", saved.FieldRuleDCList.Single().RuleTargets.Single().Action);
+        }
+
+        [Fact]
+        public void AClassicFormIsConvertedIntoANewModernCopy()
+        {
+            var ctx = SignIn(User("designer", "system administrator", "s"));
+            var process = Process("Request");
+            var classic = process.cf_forms.Single();
+            classic.label_pos = "top"; classic.label_width = 20;
+            classic.cf_fields.Add(new cf_fields { label = "Who", type = "section", position = 0 });
+            classic.cf_fields.Add(new cf_fields { label = "Name", type = "text", position = 1 });
+            app.GetPersistenceContext().SaveChanges();
+            var service = new FormServices("all", "all", "all", "all", "all", "none", "", "none", "", "all", "all", "none");
+
+            int id = (int)service.ConvertToModernForm(ctx, process, classic.form_id, new FormDC { Name = "Request (modern)" }).Id;
+
+            var modern = app.GetPersistenceContext().cf_forms.Single(f => f.form_id == id);
+            Assert.Equal(FormType.Modern, modern.form_type);
+            Assert.Equal(new[] { "Who", "Name" }, modern.cf_fields.Where(f => f.type != "section-end").OrderBy(f => f.position).Select(f => f.label));
+            Assert.False(string.IsNullOrEmpty(modern.component));
+            Assert.Equal(FormType.Classic, classic.form_type);
         }
     }
 }
