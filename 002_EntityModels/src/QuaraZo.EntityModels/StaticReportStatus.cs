@@ -5,6 +5,7 @@ namespace QuaraZo.EntityModels
     /// </summary>
     public enum StaticReportStatus
     {
-        InProgress = 0
+        InProgress = 0,
+        Completed = 1
     }
 }

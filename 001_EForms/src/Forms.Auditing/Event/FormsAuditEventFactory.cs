@@ -268,6 +268,18 @@ namespace Forms.Auditing.Event
             return accounts.Select(a => Grant(Report<ReportScheduleSnapshotsAccessRightsRemove>(userAgent, identity, schedulingId, scheduleName, a.ProcessIDs, a.ProcessNames, actionId), a.Name, a.SID, a.AccountType == AuditAccountType.Group)).ToList();
         }
 
+        /// <summary>The accounts that were given the right to see the snapshot, one event each.</summary>
+        public static IEnumerable<SnapshotAccessRightsAdd> SnapshotAccessRightsAddBulk(string userAgent, IIdentity identity, int? snapshotId, string snapshotName, IEnumerable<AuditAccessRightModel> accounts, Guid? actionId = null)
+        {
+            return accounts.Select(a => Grant(Report<SnapshotAccessRightsAdd>(userAgent, identity, snapshotId, snapshotName, a.ProcessIDs, a.ProcessNames, actionId), a.Name, a.SID, a.AccountType == AuditAccountType.Group)).ToList();
+        }
+
+        /// <summary>The accounts that lost the right to see the snapshot, one event each.</summary>
+        public static IEnumerable<SnapshotAccessRightsRemove> SnapshotAccessRightsRemoveBulk(string userAgent, IIdentity identity, int? snapshotId, string snapshotName, IEnumerable<AuditAccessRightModel> accounts, Guid? actionId = null)
+        {
+            return accounts.Select(a => Grant(Report<SnapshotAccessRightsRemove>(userAgent, identity, snapshotId, snapshotName, a.ProcessIDs, a.ProcessNames, actionId), a.Name, a.SID, a.AccountType == AuditAccountType.Group)).ToList();
+        }
+
         public static IEnumerable<ReportScheduleDelete> ReportScheduleDeleteBulk(string userAgent, IIdentity identity, IEnumerable<AuditScheduleModel> schedules, Guid? actionId = null)
         {
             return schedules.Select(s =>

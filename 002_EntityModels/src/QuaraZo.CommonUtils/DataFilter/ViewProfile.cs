@@ -10,6 +10,7 @@ namespace QuaraZo.CommonUtils.DataFilter
     public class ViewBusinessProcess
     {
         public int Id { get; set; }
+        public string Name { get; set; }
     }
 
     /// <summary>A part of a report (its list or a summary) with the columns it shows.</summary>
@@ -67,7 +68,7 @@ namespace QuaraZo.CommonUtils.DataFilter
                 }
                 IncludeArchivedInst = true;
                 ReportBps = new List<cf_business_processes> { bp };
-                BpList = new List<ViewBusinessProcess> { new ViewBusinessProcess { Id = bp.bp_id } };
+                BpList = new List<ViewBusinessProcess> { new ViewBusinessProcess { Id = bp.bp_id, Name = bp.name } };
                 SubViews = new List<SubViewProfile>();
                 return;
             }
@@ -77,9 +78,19 @@ namespace QuaraZo.CommonUtils.DataFilter
                 throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.NoMetricFound);
             }
             IncludeArchivedInst = view.include_archived_inst;
+            Name = view.view_name;
             ReportBps = view.cf_business_processes.ToList();
-            BpList = ReportBps.Where(b => b.is_deleted != 1).Select(b => new ViewBusinessProcess { Id = b.bp_id }).ToList();
+            BpList = ReportBps.Where(b => b.is_deleted != 1).Select(b => new ViewBusinessProcess { Id = b.bp_id, Name = b.name }).ToList();
             SubViews = view.report_subview.Select(s => new SubViewProfile { SubViewId = s.subview_id, Columns = new List<ColumnParameter>() }).ToList();
+        }
+
+        /// <summary>Reads the saved report <paramref name="viewId"/> (its name and processes) with a context of its own; fails with NoMetricFound when there is none.</summary>
+        public void GetDataFromDb(int viewId)
+        {
+            using (var appContext = new EntityContext())
+            {
+                GetDataFromDbIncludeDefault(appContext, null, null, viewId, 0, false);
+            }
         }
 
         /// <summary>The part <paramref name="subViewId"/> of the report; none when the report has no such part.</summary>

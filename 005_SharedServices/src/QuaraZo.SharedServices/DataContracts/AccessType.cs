@@ -16,6 +16,9 @@ namespace QuaraZo.SharedServices.DataContracts
         // the names the report schedules use: seeing a schedule's snapshots, changing a schedule, scheduling a report (its administrator)
         View = ViewAccess,
         Edit = Modify,
-        Manage = Admin
+        Manage = Admin,
+        // the names the snapshots (static reports) use: seeing one, and renaming, deleting or sharing it (its administrator)
+        READ = ViewAccess,
+        WRITE = Admin
     }
 }

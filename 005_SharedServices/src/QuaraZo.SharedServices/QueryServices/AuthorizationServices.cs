@@ -112,6 +112,32 @@ namespace QuaraZo.SharedServices.QueryServices
             return authorization;
         }
 
+        /// <summary>
+        /// The user's right on the snapshot <paramref name="srId"/>: administering it (renaming, sharing, deleting) for its creator and
+        /// for a user who may monitor the instances of every process it covers, viewing it for the users and groups it is shared with,
+        /// none else (nor for a snapshot that is gone).
+        /// </summary>
+        public AuthorizationDC GetStaticReportAuthorization(int srId)
+        {
+            var authorization = new AuthorizationDC { AccessType = AccessType.None, DeniedError = FormsErrorCode.FORBIDDEN_ACTION };
+            var report = _WebApiContext.StaticReportRepository.GetStaticReportInstance(srId);
+            if (report == null)
+            {
+                return authorization;
+            }
+            var bpIds = report.static_report_process_mapping.Select(m => m.bp_id).ToList();
+            if (report.created_by_sid == _WebApiContext.CurrentLogonUserStub.SID
+                || (bpIds.Any() && bpIds.All(bpid => LfFormsRoles.Current.IsUserInRole(_WebApiContext.AppContext, FormsBusinessProcessRole.MONITOR_INSTANCES_ROLE, bpid))))
+            {
+                authorization.AccessType = AccessType.WRITE;
+            }
+            else if (LfFormsRoles.Current.HasSrInstanceViewAccess(_WebApiContext.AppContext, srId))
+            {
+                authorization.AccessType = AccessType.READ;
+            }
+            return authorization;
+        }
+
         /// <summary>The ids of the signed-in user's active groups.</summary>
         private List<int> GetGroupIds()
         {

@@ -18,6 +18,7 @@ namespace QuaraZo.SharedServices.QueryServices
         IFormRepository FormRepository { get; }
         IWorkerInstanceToResumeRepository WorkerInstanceToResumeRepository { get; }
         IReportSchedulingRepository ReportSchedulingRepository { get; }
+        IStaticReportRepository StaticReportRepository { get; }
         IWorkerInstanceToResumeArchiveRepository WorkerInstanceToResumeArchiveRepository { get; }
         IMainInstanceRepository MainInstanceRepository { get; }
         IFormulaRepository FormulaRepository { get; }

@@ -52,6 +52,9 @@ namespace QuaraZo.SharedServices.QueryServices
         private IReportSchedulingRepository _ReportSchedulingRepository;
         public IReportSchedulingRepository ReportSchedulingRepository { get { return _ReportSchedulingRepository ?? (_ReportSchedulingRepository = new ReportSchedulingRepository(AppContext)); } }
 
+        private IStaticReportRepository _StaticReportRepository;
+        public IStaticReportRepository StaticReportRepository { get { return _StaticReportRepository ?? (_StaticReportRepository = new StaticReportRepository(AppContext)); } }
+
         private IWorkerInstanceToResumeArchiveRepository _WorkerInstanceToResumeArchiveRepository;
         private IMainInstanceRepository _MainInstanceRepository;
         public IMainInstanceRepository MainInstanceRepository { get { return _MainInstanceRepository ?? (_MainInstanceRepository = new MainInstanceRepository(AppContext)); } }

@@ -665,13 +665,27 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when access rights on a report snapshot were granted.</summary>
-    public class SnapshotAccessRightsAdd : AuditEvent
+    public class SnapshotAccessRightsAdd : AuditEvent, IReportEvent, IAccessRightEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
+        public string AccountName { get; set; }
+        public string AccountSid { get; set; }
+        public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when access rights on a report snapshot were removed.</summary>
-    public class SnapshotAccessRightsRemove : AuditEvent
+    public class SnapshotAccessRightsRemove : AuditEvent, IReportEvent, IAccessRightEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
+        public string AccountName { get; set; }
+        public string AccountSid { get; set; }
+        public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when a report snapshot was created.</summary>

@@ -1,3 +1,4 @@
+using QuaraZo.CommonUtils.DataFilter;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.EntityModels;
 using QuaraZo.SharedServices.DataContracts;
@@ -478,7 +479,7 @@ namespace E_Forms.WebApi.Version1.Controllers
             var actionId = Guid.NewGuid();
             foreach (var model in models)
             {
-                if (!errorCode.HasValue || !IsPermissionAllowed(model.ReportId))
+                if (!errorCode.HasValue || !IsPermissionAllowed(model.ReportId.GetValueOrDefault()))
                 {
                     FormsAuditEventFactory.SnapshotDelete(HttpContext.Current.Request.UserAgent, HttpContext.Current.User.Identity, model.ReportId, model.ReportName, model.ProcessIdList, model.ProcessNameList, actionId).RecordSuccessOrFailure(errorCode);
                 }
