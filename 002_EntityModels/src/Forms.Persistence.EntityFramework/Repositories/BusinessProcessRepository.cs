@@ -70,8 +70,8 @@ namespace Forms.Persistence.EntityFramework.Repositories
         private IQueryable<BPWithStartEvt> StartEvents(IEnumerable<int> bpIds, bool orNormal)
         {
             var ids = bpIds == null ? null : bpIds.ToList();
-            return from bp in NotDeleted
-                   where ids == null || ids.Contains(bp.bp_id)
+            var bps = ids == null ? NotDeleted : NotDeleted.Where(bp => ids.Contains(bp.bp_id)); // EF compares no list with null
+            return from bp in bps
                    from p in bp.cf_bp_processes
                    where p.is_global == 1 && p.is_deleted == 0
                    from s in p.cf_bp_steps

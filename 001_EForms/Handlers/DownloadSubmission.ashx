@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" Class="E_Forms.Handlers.DownloadSubmission" %>

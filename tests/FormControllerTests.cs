@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Principal;
+using System.Text;
+using System.Web;
+using System.Web.Mvc;
+using System.Web.Routing;
+using E_Forms.Controllers;
+using E_Forms.Infrastructure;
+using E_Forms.Models.ViewModels.Form;
+using QuaraZo.CommonUtils;
+using QuaraZo.EntityModels;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The form screens (FormController), run as MVC runs an action once the request reaches it.</summary>
+    public class FormControllerTests : QueryServicesTestBase
+    {
+        private int formId, stepId, processId, fieldId;
+        private cf_users submitter;
+
+        /// <summary>A process started by a two-field form (a required name and a receipt), open to its submitter by a friendly name.</summary>
+        private void NewProcess()
+        {
+            var db = app.GetPersistenceContext();
+            submitter = User("submitter", "system administrator", "s");
+            var bp = new cf_business_processes { name = "leave " + tag, friendly_name = "leave" + tag, is_activated = 1, tenant_id = tenant.tenant_id, pm_date_updated = DateTime.UtcNow, date_updated = DateTime.UtcNow };
+            var process = new cf_bp_processes { process_name = "leave " + tag, is_global = 1, is_activated = 1, tz_setting = "UTC", cf_business_processes = bp };
+            var start = new cf_bp_steps { name = "Request", cf_bp_processes = process, step_type = "startEvent", step_sub_type = "message", is_firststep = 1, definition_json = "{\"__type\":\"startEvent\",\"IsDraftAllowed\":true}" };
+            var form = new cf_forms { name = "leave form " + tag, title = "Leave " + tag, label_pos = "top", is_triggerform = 1, validation_level = ValidationLevel.Errors, date_created = DateTime.UtcNow, date_updated = DateTime.UtcNow };
+            process.cf_forms.Add(form);
+            db.cf_bp_step_form_mapping.Add(new cf_bp_step_form_mapping { cf_bp_steps = start, cf_forms = form });
+            db.SaveChanges();
+            var none = new DateTime(1900, 1, 1);
+            foreach (var name in new[] { "FullName", "Receipt" })
+            {
+                var member = new member { name = name, parent_entity = new entity { name = name + tag, @namespace = "ns" } };
+                form.cf_fields.Add(new cf_fields { label = name, type = name == "Receipt" ? "doc" : "text", position = form.cf_fields.Count + 1, is_required = name == "FullName" ? 1 : 0,
+                    range_datetime_min = none, range_datetime_max = none, cf_bp_dataset = new cf_bp_dataset { attribute_name = name, attribute_type = "text", process_id = process.process_id, member = member } });
+            }
+            db.SaveChanges();
+            formId = form.form_id;
+            stepId = start.step_id;
+            processId = process.process_id;
+            fieldId = form.cf_fields.Single(f => f.label == "FullName").field_id;
+        }
+
+        /// <summary>Runs <paramref name="action"/> of a FormController for a request of <paramref name="page"/> (posting <paramref name="body"/>) by <paramref name="user"/>.</summary>
+        private object Run(cf_users user, string page, string action, IDictionary<string, object> parameters, string body = null)
+        {
+            object result = null;
+            HostedRequest.Run(() =>
+            {
+                var http = new HttpContext(new HostedRequest(page, "", TextWriter.Null, body == null ? null : "application/x-www-form-urlencoded", body == null ? null : Encoding.UTF8.GetBytes(body)));
+                http.User = new GenericPrincipal(user == null ? new ObnevioIdentity(null, null, null) : new ObnevioIdentity(user.username, "code", user.sid, tenant.tenant_id, user.user_id), new string[0]);
+                http.Items["E_Forms.Infrastructure.FormsAppContext"] = new FormsAppContext();
+                HttpContext.Current = http;
+                var controller = new FormController();
+                controller.ControllerContext = new ControllerContext(new RequestContext(new HttpContextWrapper(http), new RouteData()), controller);
+                controller.Url = new UrlHelper(controller.ControllerContext.RequestContext, RouteTable.Routes);
+                var descriptor = new ReflectedControllerDescriptor(typeof(FormController)).FindAction(controller.ControllerContext, action);
+                try
+                {
+                    result = descriptor.Execute(controller.ControllerContext, parameters);
+                }
+                catch (Exception ex)
+                {
+                    result = ex;
+                }
+            });
+            return result;
+        }
+
+        [Fact]
+        public void AFriendlyNameOpensTheProcessStartFormForItsSubmitter()
+        {
+            NewProcess();
+
+            var opened = Run(submitter, "leave" + tag, "CheckFriendlyName", new Dictionary<string, object> { { "FriendlyName", "leave" + tag } });
+
+            var view = Assert.IsType<PartialViewResult>(opened);
+            Assert.Equal("NewSubmission", view.ViewName);
+            Assert.Equal(formId, Assert.IsType<NewSubmission>(view.Model).FormId);
+        }
+
+        [Fact]
+        public void TheLandingPageOfAPublicLandingIsShownWithoutSignIn()
+        {
+            var db = app.GetPersistenceContext();
+            db.landing.Add(new landing { friendly_name = "public" + tag, name = "Public", json_data = "{\"type\":" + (int)QuaraZo.EntityModels.Repositories.LandingType.PUBLIC + "}" });
+            db.SaveChanges();
+
+            var shown = Run(null, "form/Landing", "GetLandingPage", new Dictionary<string, object> { { "FriendlyName", "public" + tag } });
+
+            Assert.True(shown is ViewResult, shown.ToString());
+            Assert.Equal("Landing", ((ViewResult)shown).ViewName);
+        }
+
+        [Fact]
+        public void ASubmissionWithItsRequiredFieldEmptyIsRefusedByTheFormsValidation()
+        {
+            NewProcess();
+            string uqid = Guid.NewGuid().ToString();
+            HostedRequest.Run(() =>
+            {
+                HttpContext.Current = new HttpContext(new HostedRequest("form/submit", "", TextWriter.Null));
+                SessionVariables.Get(uqid, null).FormDataValues.AddFormDataValues(uqid, new FormDataSet
+                {
+                    formid = formId, processId = processId, xstep = stepId, submitid = 0, workerInstanceId = 0, IsLocked = false, Timezone = "UTC",
+                    FormMode = (int)FormsModel.SharedContracts.FormSetting.Mode.NewForm
+                }, false);
+            });
+
+            var refused = Run(submitter, "form/submit", "Submit", new Dictionary<string, object> { { "collection", new FormCollection() } },
+                "uqid=" + uqid + "&formid=" + formId + "&stepid=" + stepId + "&action=Submit&Field" + fieldId + "=&HiddenFieldIgnore=&HiddenContainerIgnore=&__validator=");
+
+            Assert.Contains("Required", Assert.IsAssignableFrom<Exception>(refused).Message);
+            Assert.False(app.GetPersistenceContext().cf_bp_main_instances.Any(m => m.process_id == processId));
+        }
+
+        [Fact]
+        public void ASavedDraftReopensForItsOwnerAndNotForAnotherUser()
+        {
+            NewProcess();
+            var db = app.GetPersistenceContext();
+            var draft = new cf_form_submissions { created_by = submitter.username, date_created = DateTime.UtcNow, action = "Draft", status = 1, step_id = stepId, process_id = processId,
+                cf_user_snapshot = db.cf_user_snapshot.First(s => s.sid == submitter.sid), draft_name = "mine" };
+            db.cf_submissions.Add(draft);
+            db.SaveChanges();
+            var parameters = new Dictionary<string, object> { { "formId", formId }, { "submissionId", draft.submission_id } };
+
+            var reopened = Run(submitter, "form/resume", "Resume", parameters);
+            var refused = Run(User("other", "system administrator", "s"), "form/resume", "Resume", parameters);
+
+            Assert.True(reopened is PartialViewResult, reopened.ToString());
+            Assert.Equal(draft.submission_id, Assert.IsType<ResumeSubmission>(((PartialViewResult)reopened).Model).SubmissionId);
+            Assert.Equal(QuaraZo.CommonUtils.Exceptions.FormsErrorCode.DraftOfAnotherUser, Assert.IsType<QuaraZo.CommonUtils.Exceptions.LFFormsException>(refused).GetErrorCode());
+        }
+    }
+}
