@@ -23,13 +23,18 @@ namespace Tests
 
         private int AddModernForm(out cf_fields name, out cf_fields days)
         {
+            return AddModernForm(out name, out days, out _, out _);
+        }
+
+        private int AddModernForm(out cf_fields name, out cf_fields days, out cf_bp_processes process, out cf_bp_steps start)
+        {
             using (var db = StandInDatabase.Context())
             {
                 if (!System.Linq.Queryable.Any(db.cf_users, u => u.sid == "NO_SID_002"))
                 {
                     db.cf_users.Add(new cf_users { username = "anonymous", sid = "NO_SID_002", is_activated = 1 });
                 }
-                var process = new cf_bp_processes { process_name = "p" + tag, is_global = 1, tz_setting = "UTC",
+                process = new cf_bp_processes { process_name = "p" + tag, is_global = 1, tz_setting = "UTC",
                     cf_business_processes = new cf_business_processes { name = "bp" + tag, pm_date_updated = DateTime.UtcNow, is_activated = 1 } };
                 var form = new cf_forms { name = "form" + tag, title = "Leave request " + tag, label_pos = "top", form_type = FormType.Modern,
                     component = "{\"type\":\"form\",\"children\":[]}", date_created = DateTime.UtcNow, date_updated = DateTime.UtcNow };
@@ -37,6 +42,9 @@ namespace Tests
                 days = Field("Days", "number", 2);
                 process.cf_forms.Add(form);
                 db.cf_bp_processes.Add(process);
+                start = new cf_bp_steps { name = "Request " + tag, cf_bp_processes = process, step_type = "startEvent",
+                    cf_bp_milestones = new cf_bp_milestones { name = "Asking " + tag } };
+                db.cf_bp_step_form_mapping.Add(new cf_bp_step_form_mapping { cf_bp_steps = start, cf_forms = form });
                 db.SaveChanges();
                 var member = new member { name = "FullName", parent_entity = new entity { name = "Custom" + tag, @namespace = "ns" } };
                 name.cf_bp_dataset = new cf_bp_dataset { attribute_name = "FullName", attribute_type = "text", process_id = process.process_id, member = member };
@@ -75,6 +83,34 @@ namespace Tests
             Assert.Equal("", (string)info["TokenData"]["{/dataset/FullName}"]);
             Assert.True((bool)info["IsProcessEnabled"]);
             Assert.False((bool)info["IsReadOnly"]);
+        }
+
+        [Fact]
+        public void AReopenedDraftLoadsTheValuesItWasSavedWith()
+        {
+            int formId = AddModernForm(out cf_fields name, out cf_fields days, out cf_bp_processes process, out cf_bp_steps start);
+            int draftId;
+            using (var db = StandInDatabase.Context())
+            {
+                var draft = new cf_form_submissions { created_by = "anonymous", date_created = DateTime.UtcNow, action = "Draft", IsDraft = true, form_id = formId,
+                    process_id = process.process_id, step_id = start.step_id, cf_user_snapshot = new cf_user_snapshot { sid = "NO_SID_002", username = "anonymous" } };
+                db.cf_submissions.Add(draft);
+                db.SaveChanges();
+                db.cf_bp_data.Add(new cf_bp_data { attribute_id = name.attribute_id.Value, submission_id = draft.submission_id, value = "Ann draft " + tag, repeat_id = 0 });
+                db.SaveChanges();
+                draftId = draft.submission_id;
+            }
+            AsAnonymousRequest("/form/draft/" + draftId);
+
+            var model = new ModernFormRendererModel(formId);
+            model.RetrieveFormInfoFromDraft(draftId, "/return");
+
+            JObject info = JObject.Parse(model.FormInfo);
+            Assert.Equal("EditDraft", model.Mode);
+            Assert.Equal(draftId, (int)info["SubmissionId"]);
+            Assert.Equal("Ann draft " + tag, (string)info["FieldData"]["Field" + name.field_id]["Data"]);
+            Assert.Equal("Request " + tag, (string)info["StepInfo"]["StepName"]);
+            Assert.Equal("Asking " + tag, (string)info["StepInfo"]["StageName"]);
         }
 
         [Fact]
