@@ -49,7 +49,7 @@ namespace Tests
         }
 
         /// <summary>Runs <paramref name="action"/> of a FormController for a request of <paramref name="page"/> (posting <paramref name="body"/>) by <paramref name="user"/>.</summary>
-        private object Run(cf_users user, string page, string action, IDictionary<string, object> parameters, string body = null)
+        private object Run(cf_users user, string page, string action, IDictionary<string, object> parameters, string body = null, Controller controller = null)
         {
             object result = null;
             HostedRequest.Run(() =>
@@ -58,10 +58,10 @@ namespace Tests
                 http.User = new GenericPrincipal(user == null ? new ObnevioIdentity(null, null, null) : new ObnevioIdentity(user.username, "code", user.sid, tenant.tenant_id, user.user_id), new string[0]);
                 http.Items["E_Forms.Infrastructure.FormsAppContext"] = new FormsAppContext();
                 HttpContext.Current = http;
-                var controller = new FormController();
+                controller = controller ?? new FormController();
                 controller.ControllerContext = new ControllerContext(new RequestContext(new HttpContextWrapper(http), new RouteData()), controller);
                 controller.Url = new UrlHelper(controller.ControllerContext.RequestContext, RouteTable.Routes);
-                var descriptor = new ReflectedControllerDescriptor(typeof(FormController)).FindAction(controller.ControllerContext, action);
+                var descriptor = new ReflectedControllerDescriptor(controller.GetType()).FindAction(controller.ControllerContext, action);
                 try
                 {
                     result = descriptor.Execute(controller.ControllerContext, parameters);
@@ -138,6 +138,21 @@ namespace Tests
             Assert.True(reopened is PartialViewResult, reopened.ToString());
             Assert.Equal(draft.submission_id, Assert.IsType<ResumeSubmission>(((PartialViewResult)reopened).Model).SubmissionId);
             Assert.Equal(QuaraZo.CommonUtils.Exceptions.FormsErrorCode.DraftOfAnotherUser, Assert.IsType<QuaraZo.CommonUtils.Exceptions.LFFormsException>(refused).GetErrorCode());
+        }
+
+        [Fact]
+        public void MySubmissionsListsTheSubmittersSubmission()
+        {
+            NewProcess();
+            var db = app.GetPersistenceContext();
+            db.cf_submissions.Add(new cf_form_submissions { created_by = submitter.username, date_created = DateTime.UtcNow, action = "Submit", status = 2, step_id = stepId, process_id = processId,
+                cf_user_snapshot = db.cf_user_snapshot.First(s => s.sid == submitter.sid) });
+            db.SaveChanges();
+
+            var listed = Run(submitter, "Home/MySubmissions", "MySubmissions", new Dictionary<string, object> { { "sortBy", "date_des" }, { "page", 1 }, { "filter", "" } }, controller: new HomeController());
+
+            Assert.True(listed is ViewResult, listed.ToString());
+            Assert.Equal("leave form " + tag, Assert.Single(Assert.IsType<MySubmissions>(((ViewResult)listed).Model).ListUS).FormName);
         }
     }
 }

@@ -69,6 +69,12 @@ namespace E_Forms.Controllers
       return RedirectToAction("Tasks", "Home");
     }
 
+    /// <summary>The signed-in user's submissions and drafts (the route "Home/MySubmissions").</summary>
+    public ViewResult MySubmissions(string sortBy = "date_des", int page = 1, string filter = "")
+    {
+      return View(new Models.ViewModels.Form.MySubmissions(HttpContext.User.Identity.Name, sortBy, page, filter));
+    }
+
     public ActionResult Tasks()
     {
 
