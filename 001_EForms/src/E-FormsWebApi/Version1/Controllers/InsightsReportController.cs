@@ -3,6 +3,7 @@ using System.Web.Http;
 using SharedDC = QuaraZo.SharedServices.DataContracts;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.CommonUtils;
+using Forms.Auditing.Event;
 
 namespace E_Forms.WebApi.Version1.Controllers
 {
