@@ -60,6 +60,15 @@ namespace QuaraZo.EntityModels
         /// <summary>The filter's conditions by column, as the lists' filters give them (column name to condition).</summary>
         public Dictionary<string, string> Conditions { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>The time zone (its system id) the filter's dates and the list's dates are in; UTC when none is set.</summary>
+        public string TimeZone { get; private set; }
+
+        /// <summary>Sets the time zone the filter's and the list's dates are in.</summary>
+        public void SetTimeZone(string timeZone)
+        {
+            TimeZone = string.IsNullOrEmpty(timeZone) ? "UTC" : timeZone;
+        }
+
         /// <summary>
         /// Adds the conditions of <paramref name="filter"/>, a JSON object of column names and conditions ({"status":"1,2"}); a
         /// "status" condition lists the states kept, by number or name, separated by commas. An empty filter adds nothing.

@@ -83,6 +83,10 @@ namespace QuaraZo.EntityModels.Repositories
         cf_business_processes UpdateBpMetaData(int? bpId, int user_id, cf_business_processes.UpdateOption opt = cf_business_processes.UpdateOption.None);
         IEnumerable<v_total_cycle_by_milestone> GetStepStageCycleTimes(int bpid, int step_id, DateTime? startDateFrom, DateTime? startDateTo, DateTime? endDateFrom, DateTime? endDateTo, int timezoneOffset, bool excludeWeekends, bool backgroundQuery, int retryCount = 0, int isInprogress = 2, DateTime? currentUtcTime = null);
         List<BPStepDef> GetValidStepsByBPInstanceID(int bpid);
+        List<BPFormDef> GetValidFormsByBPInstanceID(int bpid);
+        List<BPInstanceAttrItem> GetAllAttrByBPInstanceID(int bpid);
+        List<EntityViewModel.BPInstanceView_New> GetBPInstanceDataByID(int bpId, string sortBy, bool isAsce, bool useShowList, List<string> attr2Shows, BPInstancesFilter filter,
+            int pageIndex, int pageSize, out int totalItemCount, out int[] instanceIdList, out List<BPInstanceAttrItem> bpInstanceAttrItems, bool addDBColumn = true, string userTimeZone = "UTC");
         IQueryable<cf_forms> GetFormsByBpId(int bpid);
         void SetAuthenticationMode(bool ispublic, int bpid); // true means Public, false means Authenticated
         cf_forms GetFirstTriggerFormInfo(int bpId);

@@ -408,6 +408,100 @@ namespace Forms.Persistence.EntityFramework.Repositories
                 .Select(s => new { s.step_id, s.name }).ToList().Select(s => new BPStepDef { id = s.step_id, name = s.name }).ToList();
         }
 
+        /// <summary>The forms of the business process's processes.</summary>
+        public List<BPFormDef> GetValidFormsByBPInstanceID(int bpid)
+        {
+            return GetFormsByBpId(bpid).Select(f => new { f.form_id, f.name }).ToList()
+                .Select(f => new BPFormDef { id = f.form_id, name = f.name }).ToList();
+        }
+
+        /// <summary>The variables (not deleted) of the business process's processes, as instance list columns, each with the group it is in.</summary>
+        public List<BPInstanceAttrItem> GetAllAttrByBPInstanceID(int bpid)
+        {
+            var datasets = Context.cf_bp_dataset.Include("member").Include("attributes_grouping_map.attributes_grouping_key")
+                .Where(d => d.is_deleted != 1 && Context.cf_bp_processes.Any(p => p.process_id == d.process_id && p.bp_id == bpid)).ToList();
+            var items = new List<BPInstanceAttrItem>();
+            foreach (var d in datasets)
+            {
+                var item = ConvertToBPInstanceAttrItem(d);
+                var key = d.attributes_grouping_map.Select(m => m.attributes_grouping_key).FirstOrDefault(k => k != null);
+                if (key != null)
+                {
+                    item.attribute_grouping_id = key.attributes_grouping_key_guid;
+                    item.attribute_grouping_name = key.attributes_grouping_name;
+                }
+                items.Add(item);
+            }
+            return items;
+        }
+
+        /// <summary>
+        /// A page (from 1) of the business process's instances that the filter keeps (its states, and its conditions on the
+        /// instance name ("title"), the initiator or the instance id, each matched as a part of the text), sorted by
+        /// <paramref name="sortBy"/> (start_date, end_date, last_updated, title, status, initiator or the instance id, or a report's regular column of these), with the
+        /// values of the shown variables (<paramref name="attr2Shows"/>: variable names or their groups' ids) when
+        /// <paramref name="useShowList"/>; dates in <paramref name="userTimeZone"/>. Also the ids of all the instances kept, in order,
+        /// and the shown variables.
+        /// </summary>
+        public List<QuaraZo.EntityModels.EntityViewModel.BPInstanceView_New> GetBPInstanceDataByID(int bpId, string sortBy, bool isAsce, bool useShowList, List<string> attr2Shows, BPInstancesFilter filter,
+            int pageIndex, int pageSize, out int totalItemCount, out int[] instanceIdList, out List<BPInstanceAttrItem> bpInstanceAttrItems, bool addDBColumn = true, string userTimeZone = "UTC")
+        {
+            filter = filter ?? new BPInstancesFilter();
+            var timeZone = string.IsNullOrEmpty(userTimeZone) ? filter.TimeZone ?? "UTC" : userTimeZone;
+            IQueryable<cf_bp_main_instances> query = Context.cf_bp_main_instances.Where(i => i.cf_bp_processes.bp_id == bpId);
+            if (filter.Status != null)
+            {
+                var states = filter.Status.Select(s => (int)s).ToList();
+                query = query.Where(i => states.Contains(i.status));
+            }
+            foreach (var condition in filter.Conditions.Where(c => !string.IsNullOrEmpty(c.Value)))
+            {
+                var value = condition.Value;
+                switch (condition.Key.ToLowerInvariant())
+                {
+                    case "title": case "instancename": query = query.Where(i => i.title.Contains(value)); break;
+                    case "initiator": query = query.Where(i => i.initiator.Contains(value)); break;
+                    case "bp_instance_id": case "instanceid": query = query.Where(i => i.bp_instance_id.ToString() == value); break;
+                }
+            }
+            switch ((sortBy ?? "").ToLowerInvariant())
+            {
+                case "end_date": case "enddate": query = isAsce ? query.OrderBy(i => i.end_date) : query.OrderByDescending(i => i.end_date); break;
+                case "last_updated": case "lastacted_date": case "lastupdated": query = isAsce ? query.OrderBy(i => i.lastacted_date) : query.OrderByDescending(i => i.lastacted_date); break;
+                case "title": case "instancename": query = isAsce ? query.OrderBy(i => i.title) : query.OrderByDescending(i => i.title); break;
+                case "status": case "main_status": case "runningstatus": query = isAsce ? query.OrderBy(i => i.status) : query.OrderByDescending(i => i.status); break;
+                case "initiator": query = isAsce ? query.OrderBy(i => i.initiator) : query.OrderByDescending(i => i.initiator); break;
+                case "bp_instance_id": case "instanceid": query = isAsce ? query.OrderBy(i => i.bp_instance_id) : query.OrderByDescending(i => i.bp_instance_id); break;
+                default: query = isAsce ? query.OrderBy(i => i.start_date) : query.OrderByDescending(i => i.start_date); break;
+            }
+            query = ((IOrderedQueryable<cf_bp_main_instances>)query).ThenBy(i => i.bp_instance_id);
+            instanceIdList = query.Select(i => i.bp_instance_id).ToArray();
+            totalItemCount = instanceIdList.Length;
+
+            var shown = attr2Shows ?? new List<string>();
+            bpInstanceAttrItems = !useShowList ? new List<BPInstanceAttrItem>() : GetAllAttrByBPInstanceID(bpId)
+                .Where(a => shown.Contains(a.attribute_name) || shown.Contains(a.attribute_grouping_id.ToString())).ToList();
+            var shownIds = bpInstanceAttrItems.Select(a => a.attribute_id).ToList();
+            var page = (pageSize > 0 ? query.Skip((Math.Max(pageIndex, 1) - 1) * pageSize).Take(pageSize) : query)
+                .Include("cf_bp_processes").Include("cf_submissions.cf_bp_data").ToList();
+            Func<DateTime?, string> local = d => d.HasValue ? TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.SpecifyKind(d.Value, DateTimeKind.Utc), "UTC", timeZone).ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff") : null;
+            return page.Select(i => new QuaraZo.EntityModels.EntityViewModel.BPInstanceView_New
+            {
+                bp_instance_id = i.bp_instance_id,
+                bp_id = bpId,
+                process_id = i.process_id,
+                process_name = i.bp_name,
+                title = i.title,
+                main_status = i.status,
+                is_archived = i.submission_data_removed,
+                start_date = local(i.start_date),
+                end_date = local(i.end_date),
+                last_updated = local(i.lastacted_date),
+                cycle_time = i.start_date.HasValue && i.end_date.HasValue ? (i.end_date.Value - i.start_date.Value).TotalMinutes : (double?)null,
+                variable_data = i.cf_submissions.SelectMany(s => s.cf_bp_data).Where(d => shownIds.Contains(d.attribute_id)).ToList()
+            }).ToList();
+        }
+
         public IQueryable<cf_forms> GetFormsByBpId(int bpid) { return Processes.Where(p => p.bp_id == bpid).SelectMany(p => p.cf_forms).Distinct(); }
 
         public void SetAuthenticationMode(bool ispublic, int bpid) { Find(bpid).is_triggerpublic = ispublic ? 1 : 0; }

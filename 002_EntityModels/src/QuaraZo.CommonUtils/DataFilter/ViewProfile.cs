@@ -36,7 +36,7 @@ namespace QuaraZo.CommonUtils.DataFilter
     /// A report as the instance lists read it: the saved report (cf_view_profile_by_bp) with its processes and parts,
     /// or, for view id 0 or -1, the default monitor of one business process.
     /// </summary>
-    public class ViewProfile
+    public partial class ViewProfile
     {
         public int ViewId { get; set; }
         public bool IncludeArchivedInst { get; set; }

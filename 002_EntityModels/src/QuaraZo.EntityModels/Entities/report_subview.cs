@@ -18,5 +18,16 @@ namespace QuaraZo.EntityModels
         public virtual ICollection<cf_bp_chart_config> cf_bp_chart_config { get; set; }
         public int type { get; set; }
         public int view_id { get; set; }
+        /// <summary>The columns the part shows, its sorts, filter, grouping and summaries, as the report builder saves them (JSON).</summary>
+        public string columns { get; set; }
+        public string sorts { get; set; }
+        public string filter { get; set; }
+        public string group_by { get; set; }
+        public string aggregations { get; set; }
+        /// <summary>The groups of process variables the part names (JSON), and whether its date grouping is also by year.</summary>
+        public string attributes_groups { get; set; }
+        public bool also_by_year { get; set; }
+        /// <summary>The part's display style (JSON), as the report builder sends it.</summary>
+        public string style_json { get; set; }
     }
 }

@@ -9,6 +9,9 @@ using QuaraZo.EntityModels;
 using System.Web;
 using E_Forms.Infrastructure.Security;
 using FormsResource.Properties;
+using QuaraZo.CommonUtils;
+using QuaraZo.CommonUtils.DataFilter;
+using QuaraZo.EntityModels.EntityViewModel;
 
 namespace E_Forms.Models.ViewModels.BusinessProcess
 {
@@ -182,11 +185,11 @@ namespace E_Forms.Models.ViewModels.BusinessProcess
 
             {//Does the user has the previlege to drop the submission?
 
-                List<int> bpIdsForCurrentUser = LfFormsRoles.Current.BusinessProcessesThatHasRole(FormsBusinessProcessRole.DataAdmin);
+                List<int> bpIdsForCurrentUser = LfFormsRoles.Current.BusinessProcessesThatHasRole(FormsAppContext.Current, FormsBusinessProcessRole.DataAdmin);
                 bool isAdmin = bpIdsForCurrentUser == null || bpIdsForCurrentUser.Contains(bpId);
                 jsonList.Add(string.Format("\"isAdmin\":{0}", (isAdmin) ? "true" : "false"));
 
-                bool canDelete = LfFormsRoles.Current.IsUserInRole(FormsBusinessProcessRole.Admin, bpId, TenantScope.All);
+                bool canDelete = LfFormsRoles.Current.IsUserInRole(FormsAppContext.Current, FormsBusinessProcessRole.Admin, bpId, TenantScope.All);
                 jsonList.Add(string.Format("\"canDeleteInstances\":{0}", (canDelete) ? "true" : "false"));
             }
 
