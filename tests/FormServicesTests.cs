@@ -145,5 +145,43 @@ namespace Tests
             Assert.False(string.IsNullOrEmpty(modern.component));
             Assert.Equal(FormType.Classic, classic.form_type);
         }
+
+        [Fact]
+        public void AFormsLookupRulesAreSavedOnTheProcesssDataSourcesOnly()
+        {
+            var ctx = SignIn(User("designer", "user", "u"));
+            var process = Process("Request");
+            var form = process.cf_forms.Single();
+            cf_fields customer = new cf_fields { label = "Customer", type = "text", position = 0 }, city = new cf_fields { label = "City", type = "text", position = 1 };
+            form.cf_fields.Add(customer); form.cf_fields.Add(city);
+            var crm = new cf_external_databases { sql_server = "db.example", sql_database = "crm", user_account = "reader" };
+            cf_external_dbtables linked = new cf_external_dbtables { table_name = "Customers", cf_external_databases = crm }, other = new cf_external_dbtables { table_name = "Salaries", cf_external_databases = crm };
+            linked.cf_business_processes.Add(process.cf_business_processes);
+            var db = app.GetPersistenceContext();
+            db.cf_external_datasources.Add(linked); db.cf_external_datasources.Add(other);
+            db.SaveChanges();
+            var service = new FormServices("all", "all", "none", "", "none", "none", "", "none", "", "all", "all", "none");
+            QuaraZo.Api.DataContract.LookupRuleList Rules(int sourceId) => new QuaraZo.Api.DataContract.LookupRuleList
+            {
+                new QuaraZo.Api.DataContract.LookupRule
+                {
+                    ExternalDatabase = new QuaraZo.Api.DataContract.ExternalDatabase { Id = sourceId },
+                    PopulatedParentFieldList = new SharedServices.DataContracts.LookupPopulatedParentFieldDCList
+                    {
+                        new SharedServices.DataContracts.LookupPopulatedParentFieldDC { ParentField = customer.field_id, ExternalColumn = "Name", IsTrigger = true },
+                        new SharedServices.DataContracts.LookupPopulatedParentFieldDC { FieldPopulated = city.field_id, ExternalColumn = "City" }
+                    }
+                }
+            };
+
+            var saved = service.SaveLookupRuleList(ctx, process.cf_business_processes, form, Rules(linked.datasource_id)).Item1.Single();
+            var refused = Assert.Throws<LFFormsException>(() => service.SaveLookupRuleList(ctx, process.cf_business_processes, form, Rules(other.datasource_id)));
+
+            Assert.Equal(FormsErrorCode.LookupNoAccess, refused.GetErrorCode());
+            Assert.Equal("Customers", saved.ExternalDatabase.TableName);
+            Assert.Equal(customer.field_id, saved.PopulatedParentFieldList.Single(f => f.ParentField != null).ParentField);
+            Assert.Equal(city.field_id, saved.PopulatedParentFieldList.Single(f => f.FieldPopulated != null).FieldPopulated);
+            Assert.Equal(linked.datasource_id, cf_lookup_rules.GetLookUpRulesByFormId(ctx.AppContext, form.form_id).Single().external_datasource_id);
+        }
     }
 }

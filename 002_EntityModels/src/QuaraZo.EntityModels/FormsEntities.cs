@@ -136,6 +136,7 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_data_submissions>().HasRequired(x => x.cf_bp_steps).WithMany().HasForeignKey(x => x.step_id);
             modelBuilder.Entity<cf_form_submissions>().HasOptional(x => x.cf_bp_step_form_mapping).WithMany().HasForeignKey(x => x.step_id);
             modelBuilder.Entity<cf_forms_updated_info>().HasRequired(x => x.cf_forms).WithMany(t => t.cf_forms_updated_info).HasForeignKey(x => x.form_id);
+            modelBuilder.Entity<cf_lookup_rules>().HasRequired(x => x.cf_external_datasources).WithMany().HasForeignKey(x => x.external_datasource_id);
             modelBuilder.Entity<cf_lookup_tokens>().HasRequired(x => x.cf_lookup_rules).WithMany(t => t.cf_lookup_tokens).HasForeignKey(x => x.lookup_rule_id);
             modelBuilder.Entity<cf_rules>().HasRequired(x => x.cf_forms).WithMany(t => t.cf_rules).HasForeignKey(x => x.form_id);
             modelBuilder.Entity<cf_submissions>().HasOptional(x => x.cf_bp_main_instances).WithMany(t => t.cf_submissions).HasForeignKey(x => x.bp_instance_id);
