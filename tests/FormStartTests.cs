@@ -26,6 +26,8 @@ namespace Tests
             var variable = new cf_bp_dataset { attribute_name = "FullName", attribute_type = "text", process_id = process.process_id,
                 member = new member { name = "FullName", parent_entity = new entity { name = "e" + tag, @namespace = "ns" } } };
             db.cf_bp_dataset.Add(variable);
+            var receipt = db.cf_bp_attachment_data.Add(new cf_bp_attachment_data { file_name = "receipt" + tag + ".txt", attachment = new byte[] { 1 } });
+            db.SaveChanges();
             db.cf_bp_transitions.Add(new cf_bp_transitions { process_id = process.process_id, source_step_id = start.step_id, target_step_id = review.step_id });
             db.SaveChanges();
             var uniqueId = Guid.NewGuid();
@@ -36,7 +38,8 @@ namespace Tests
                 ProcessDataSet = new SubmissionDataSet
                 {
                     HeaderData = new SubmissionHeaderData { Action = "Submit", SubmissionUniqueId = uniqueId.ToString(), UserId = initiator.user_id },
-                    AttributeDataSet = new[] { new SubmissionAttributeData { AttributeId = variable.attribute_id, Value = "Ann " + tag } }
+                    AttributeDataSet = new[] { new SubmissionAttributeData { AttributeId = variable.attribute_id, Value = "Ann " + tag },
+                        new SubmissionAttributeData { AttributeId = variable.attribute_id, RepeatId = 1, Type = "doc", Value = receipt.attachment_id.ToString() } }
                 }
             })).Wait();
 
@@ -47,7 +50,9 @@ namespace Tests
                 Assert.Equal(instance.bp_instance_id, submission.bp_instance_id);
                 Assert.Equal(form.form_id, submission.form_id);
                 Assert.Equal(2, submission.status);
-                Assert.Equal("Ann " + tag, check.cf_bp_data.Single(d => d.submission_id == submission.submission_id).value);
+                var values = check.cf_bp_data.Where(d => d.submission_id == submission.submission_id).OrderBy(d => d.repeat_id).ToList();
+                Assert.Equal("Ann " + tag, values[0].value);
+                Assert.Equal("receipt" + tag + ".txt", values[1].cf_bp_attachment_data.Single().file_name);
             }
         }
 

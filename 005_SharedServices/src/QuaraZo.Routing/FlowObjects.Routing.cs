@@ -223,7 +223,7 @@ namespace QuaraZo.Routing
 
         /// <summary>
         /// Keeps the trigger form's submission that starts the instance, as the web application handed it over: the
-        /// submission of the start step's form by the instance's initiator, and its values; the submission's id.
+        /// submission of the start step's form by the instance's initiator, and its values (a file field's, its attachments); the submission's id.
         /// </summary>
         private int StoreSubmission(cf_bp_worker_instances procInst, SubmissionDataSet data)
         {
@@ -248,7 +248,16 @@ namespace QuaraZo.Routing
             db.cf_submissions.Add(submission);
             foreach (SubmissionAttributeData value in (data.AttributeDataSet ?? new SubmissionAttributeData[0]).Where(v => !v.IgnoredInsertData && v.AttributeId > 0))
             {
-                db.cf_bp_data.Add(new cf_bp_data { attribute_id = value.AttributeId, member_path = value.MemberPath, repeat_id = value.RepeatId, value = value.Value, cf_submissions = submission });
+                var row = db.cf_bp_data.Add(new cf_bp_data { attribute_id = value.AttributeId, member_path = value.MemberPath, repeat_id = value.RepeatId, cf_submissions = submission });
+                if (value.Type == "doc") // a file field's value: its attachments (as a draft's are kept)
+                {
+                    var ids = (value.Value ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList();
+                    db.cf_bp_attachment_data.Where(a => ids.Contains(a.attachment_id)).ToList().ForEach(a => row.cf_bp_attachment_data.Add(a));
+                }
+                else
+                {
+                    row.value = value.Value;
+                }
             }
             db.SaveChanges();
             return submission.submission_id;
