@@ -36,7 +36,7 @@ namespace QuaraZo.Routing
             var texts = new List<string> { _form.Title, _form.Description, "{/_step_name}{/_step_id}" };
             if (xml != null)
             {
-                texts.AddRange(xml.SelectNodes("//*[not(*)]").Cast<XmlNode>().Select(n => "{" + PathOf(n) + "}"));
+                texts.AddRange(xml.SelectNodes("/*//*[not(*)]").Cast<XmlNode>().Select(n => "{" + PathOf(n) + "}"));
             }
             if (_form.Fields != null)
             {
