@@ -114,6 +114,31 @@ namespace Tests
         }
 
         [Fact]
+        public void APrintedSubmissionShowsItsSubmittedValuesAndTheLayout()
+        {
+            int formId = AddModernForm(out cf_fields name, out cf_fields days, out cf_bp_processes process, out cf_bp_steps start);
+            int submissionId;
+            using (var db = StandInDatabase.Context())
+            {
+                var submission = new cf_form_submissions { created_by = "anonymous", date_created = DateTime.UtcNow, action = "Submit", form_id = formId,
+                    process_id = process.process_id, step_id = start.step_id, cf_user_snapshot = new cf_user_snapshot { sid = "NO_SID_002", username = "anonymous" } };
+                db.cf_submissions.Add(submission);
+                db.SaveChanges();
+                db.cf_bp_data.Add(new cf_bp_data { attribute_id = name.attribute_id.Value, submission_id = submission.submission_id, value = "Ann printed " + tag, repeat_id = 0 });
+                db.SaveChanges();
+                submissionId = submission.submission_id;
+            }
+            AsAnonymousRequest("/form/printform");
+
+            var model = new ModernFormRendererModel(formId);
+            model.RetrieveFormInfoForPrint(null, 0, submissionId, process.process_id, 0, "key" + tag, "NO_SID_002");
+
+            Assert.Equal("Print", model.Mode);
+            Assert.Equal("Ann printed " + tag, (string)JObject.Parse(model.FormInfo)["FieldData"]["Field" + name.field_id]["Data"]);
+            Assert.Contains("Full name", model.FormJson);
+        }
+
+        [Fact]
         public void AThumbnailCarriesTheFormsLayoutAndBlankTokens()
         {
             int formId = AddModernForm(out cf_fields name, out cf_fields days);
