@@ -58,7 +58,7 @@ namespace QuaraZo.Api.DataContract
             cf_bp.style_json = StyleJson;
             cf_bp.friendly_name = FriendlyName;
             cf_bp.tenant_id = TenantId;
-            cf_bp.unique_id = overwrite || context.bpNotInCurServer ? UniqueId : Guid.NewGuid();
+            cf_bp.unique_id = (overwrite || context.bpNotInCurServer) && UniqueId != Guid.Empty ? UniqueId : Guid.NewGuid();
             cf_bp.storage_type = StorageType ?? 0;
             cf_bp.volume_id = StorageType == 1 ? VolumeId : null;
             cf_bp.terminal_email_template = TerminalNotification == null ? null : ProcessImport.BaseNotification.Serialize(TerminalNotification);
