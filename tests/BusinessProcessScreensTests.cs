@@ -18,7 +18,7 @@ namespace Tests
     /// <summary>The process screens (BusinessProcessController), called as MVC routing calls them once the licence filter lets them through.</summary>
     public class BusinessProcessScreensTests : QueryServicesTestBase
     {
-        private class Request : HttpRequestBase
+        internal class Request : HttpRequestBase
         {
             private readonly string path, method;
             public Request(string path, string method) { this.path = path; this.method = method; }
@@ -34,7 +34,7 @@ namespace Tests
             public override NameValueCollection ServerVariables => new NameValueCollection();
         }
 
-        private class Context : HttpContextBase
+        internal class Context : HttpContextBase
         {
             private readonly HttpRequestBase request;
             public Context(HttpRequestBase request, System.Security.Principal.IPrincipal user) { this.request = request; User = user; }

@@ -1,7 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Web;
+using System.Web.Mvc;
+using System.Web.Routing;
+using E_Forms;
+using E_Forms.Controllers;
 using E_Forms.Models.ViewModels.BusinessProcess;
+using Newtonsoft.Json.Linq;
 using QuaraZo.CommonUtils;
+using QuaraZo.CommonUtils.DataFilter;
+using QuaraZo.EntityModels;
 using Xunit;
 
 namespace Tests
@@ -30,6 +39,58 @@ namespace Tests
                 Assert.Contains("\"canDeleteInstances\":false", info);
                 Assert.Contains("\"forms\":[]", info);
             });
+        }
+    
+        /// <summary>Runs the report builder's action that routing finds for <paramref name="path"/>, as the user, with the parameters.</summary>
+        private JObject Report(cf_users user, string path, string method, Dictionary<string, object> parameters)
+        {
+            JObject result = null;
+            HostedRequest.Run(() =>
+            {
+                HttpContext http = WebRequest.Begin(new ObnevioIdentity(user.username, "code", user.sid, tenant.tenant_id, user.user_id));
+                var routes = new RouteCollection();
+                RouteConfig.RegisterRoutes(routes);
+                var httpContext = new BusinessProcessScreensTests.Context(new BusinessProcessScreensTests.Request(path, method), http.User);
+                var routeData = routes.GetRouteData(httpContext);
+                var controller = new BPResultViewController();
+                controller.ControllerContext = new ControllerContext(new RequestContext(httpContext, routeData), controller);
+                var action = new ReflectedControllerDescriptor(typeof(BPResultViewController)).FindAction(controller.ControllerContext, (string)routeData.Values["action"]);
+                result = JObject.Parse(((ContentResult)action.Execute(controller.ControllerContext, parameters)).Content);
+            });
+            return result;
+        }
+
+        [Fact]
+        public void SavedReportLoadsBackWithItsPartAndViewers()
+        {
+            var builder = Viewer("builder");
+            ProcessRole(builder, "data admin");
+            var reader = Viewer("reader");
+            var saved = Report(builder, "reporting/default", "POST", new Dictionary<string, object>
+            {
+                { "viewId", null }, { "subViewId", null }, { "name", "  report " + tag + "  " },
+                { "columns", "[{\"RegularColumnId\":1,\"Rank\":1},{\"RegularColumnId\":5,\"Rank\":0}]" },
+                { "sorts", "[{\"RegularColumnId\":1,\"Direction\":1}]" },
+                { "filters", "{\"rootOperator\":{\"operator\":\"AND\",\"children\":[{\"regularColumnId\":\"INSTANCENAME\",\"comparison\":\"contains\",\"value\":\"a\"}]}}" },
+                { "users", new ViewUserList { new ViewUser { tp = "u", vl = reader.sid } } },
+                { "externalUrl", "" }, { "groupBy", "[]" }, { "aggregations", "[]" }, { "reportType", 0 }, { "chartInfo", "[]" }, { "alsoByYear", false },
+                { "bpList", "[{\"Id\":" + bp.bp_id + "}]" }, { "styleJson", "" }, { "attributesGroups", "[]" }, { "includeArchivedInst", true },
+                { "copy", false }, { "IdToCopy", null }, { "edit", false }
+            });
+            int viewId = (int)saved["ViewId"];
+            Assert.True(viewId > 0);
+
+            var loaded = Report(builder, "reporting/default", "GET", new Dictionary<string, object> { { "id", viewId }, { "bpid", null }, { "subViewId", null } });
+            Assert.Equal("report " + tag, (string)loaded["Name"]);
+            Assert.Equal(reader.sid, (string)loaded["Users"][0]["vl"]);
+            var part = loaded["SubViews"].Single();
+            Assert.Equal(new[] { "STARTDATE", "INSTANCENAME" }, part["columns"].Select(c => ((ReportRegularColumnName)(int)c["RegularColumnId"]).ToString()));
+            Assert.Equal("a", (string)part["filter"]["rootOperator"]["children"][0]["value"]);
+
+            var model = new ViewProfile();
+            model.GetDataFromDbIncludeDefault(app, builder.sid, bp.bp_id, viewId);
+            Assert.Equal("INSTANCENAME", model.SortColumn);
+            Assert.False(model.Sorted);
         }
     }
 }

@@ -213,6 +213,12 @@ namespace Forms.Auditing.Event
             return e;
         }
 
+        /// <summary>The accounts that were given the right to view the custom report, one event each.</summary>
+        public static IEnumerable<ReportAccessRightsAdd> ReportAccessRightsAddBulk(string userAgent, IIdentity identity, int? reportId, string reportName, IEnumerable<AuditAccessRightModel> accounts, Guid? actionId = null)
+        {
+            return accounts.Select(a => Grant(Report<ReportAccessRightsAdd>(userAgent, identity, reportId, reportName, a.ProcessIDs, a.ProcessNames, actionId), a.Name, a.SID, a.AccountType == AuditAccountType.Group)).ToList();
+        }
+
         public static IEnumerable<CustomReportDelete> CustomReportDeleteBulk(string userAgent, IIdentity identity, IEnumerable<AuditReportModel> reports, Guid? actionId = null)
         {
             return reports.Select(r => Report<CustomReportDelete>(userAgent, identity, r.ReportId, r.ReportName, r.ProcessIdList, r.ProcessNameList, actionId)).ToList();
@@ -278,6 +284,12 @@ namespace Forms.Auditing.Event
         public static IEnumerable<SnapshotAccessRightsRemove> SnapshotAccessRightsRemoveBulk(string userAgent, IIdentity identity, int? snapshotId, string snapshotName, IEnumerable<AuditAccessRightModel> accounts, Guid? actionId = null)
         {
             return accounts.Select(a => Grant(Report<SnapshotAccessRightsRemove>(userAgent, identity, snapshotId, snapshotName, a.ProcessIDs, a.ProcessNames, actionId), a.Name, a.SID, a.AccountType == AuditAccountType.Group)).ToList();
+        }
+
+        /// <summary>The accounts that lost the right to view the custom report, one event each.</summary>
+        public static IEnumerable<ReportAccessRightsRemove> ReportAccessRightsRemoveBulk(string userAgent, IIdentity identity, int? reportId, string reportName, IEnumerable<AuditAccessRightModel> accounts, Guid? actionId = null)
+        {
+            return accounts.Select(a => Grant(Report<ReportAccessRightsRemove>(userAgent, identity, reportId, reportName, a.ProcessIDs, a.ProcessNames, actionId), a.Name, a.SID, a.AccountType == AuditAccountType.Group)).ToList();
         }
 
         public static IEnumerable<ReportScheduleDelete> ReportScheduleDeleteBulk(string userAgent, IIdentity identity, IEnumerable<AuditScheduleModel> schedules, Guid? actionId = null)
@@ -380,9 +392,9 @@ namespace Forms.Auditing.Event
             return e;
         }
 
-        public static DataSourceProcessesAddOrRemove DataSourceProcessesAddOrRemove(string userAgent, IIdentity identity, int? dataSourceId, string dataSourceName, string[] addedProcesses, string[] removedProcesses)
+        public static DataSourceProcessesAddOrRemove DataSourceProcessesAddOrRemove(string userAgent, IIdentity identity, int? dataSourceId, string dataSourceName, string[] addedProcesses, string[] removedProcesses, Guid? actionId = null)
         {
-            DataSourceProcessesAddOrRemove e = Item<DataSourceProcessesAddOrRemove>(userAgent, identity, dataSourceId, dataSourceName);
+            DataSourceProcessesAddOrRemove e = Item<DataSourceProcessesAddOrRemove>(userAgent, identity, dataSourceId, dataSourceName, actionId);
             e.Added = addedProcesses;
             e.Removed = removedProcesses;
             return e;

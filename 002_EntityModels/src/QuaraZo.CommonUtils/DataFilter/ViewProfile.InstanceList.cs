@@ -27,13 +27,17 @@ namespace QuaraZo.CommonUtils.DataFilter
     public partial class ViewProfile
     {
         /// <summary>The column the list sorts by, and whether ascending; none when the report does not sort.</summary>
+        [System.Runtime.Serialization.IgnoreDataMember]
         public string SortColumn { get; set; }
+        [System.Runtime.Serialization.IgnoreDataMember]
         public bool? Sorted { get; set; }
 
         /// <summary>The names of the columns shown: a regular column's name or a variable group's id.</summary>
+        [System.Runtime.Serialization.IgnoreDataMember]
         public List<string> Columns { get; set; } = new List<string>();
 
         /// <summary>The conditions of the report's filter, by column.</summary>
+        [System.Runtime.Serialization.IgnoreDataMember]
         public List<ViewFilterCriterion> Filters { get; set; } = new List<ViewFilterCriterion>();
 
         /// <summary>
@@ -46,7 +50,7 @@ namespace QuaraZo.CommonUtils.DataFilter
             GetDataFromDbIncludeDefault(appContext, sid, bpid, viewId, 0, false);
             if (viewId == 0 || viewId == -1)
             {
-                Columns = cf_user_profile_by_bp.GetShownColumnList(appContext, sid, bpid.Value);
+                Columns = cf_user_profile_by_bp.GetShownColumnList(appContext, sid, bpid);
                 return;
             }
             var part = appContext.GetPersistenceContext().report_subview.Where(s => s.view_id == viewId).OrderBy(s => s.subview_id).FirstOrDefault();

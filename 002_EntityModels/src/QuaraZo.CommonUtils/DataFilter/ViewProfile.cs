@@ -14,9 +14,12 @@ namespace QuaraZo.CommonUtils.DataFilter
     }
 
     /// <summary>A part of a report (its list or a summary) with the columns it shows.</summary>
-    public class SubViewProfile
+    [System.Runtime.Serialization.DataContract(Name = "subView", Namespace = "")]
+    public partial class SubViewProfile
     {
+        [System.Runtime.Serialization.DataMember(Name = "subViewId", Order = 0)]
         public int SubViewId { get; set; }
+        [System.Runtime.Serialization.DataMember(Name = "columns", Order = 1)]
         public List<ColumnParameter> Columns { get; set; }
     }
 
@@ -41,6 +44,7 @@ namespace QuaraZo.CommonUtils.DataFilter
         public int ViewId { get; set; }
         public bool IncludeArchivedInst { get; set; }
         public List<ViewBusinessProcess> BpList { get; set; } = new List<ViewBusinessProcess>();
+        [System.Runtime.Serialization.IgnoreDataMember]
         public List<cf_business_processes> ReportBps { get; set; }
         public List<SubViewProfile> SubViews { get; set; } = new List<SubViewProfile>();
 
@@ -81,15 +85,24 @@ namespace QuaraZo.CommonUtils.DataFilter
             Name = view.view_name;
             ReportBps = view.cf_business_processes.ToList();
             BpList = ReportBps.Where(b => b.is_deleted != 1).Select(b => new ViewBusinessProcess { Id = b.bp_id, Name = b.name }).ToList();
-            SubViews = view.report_subview.Select(s => new SubViewProfile { SubViewId = s.subview_id, Columns = new List<ColumnParameter>() }).ToList();
+            ExternalUrl = view.external_url;
+            ReportSubViews = view.report_subview.ToList();
+            SubViews = ReportSubViews.Select(s => SubViewProfile.FromDb(db, s)).ToList();
         }
 
-        /// <summary>Reads the saved report <paramref name="viewId"/> (its name and processes) with a context of its own; fails with NoMetricFound when there is none.</summary>
-        public void GetDataFromDb(int viewId)
+        /// <summary>
+        /// Reads the saved report <paramref name="viewId"/> (its name, processes and parts: all, or only <paramref name="subViewId"/>
+        /// unless <paramref name="isFillingAllSubViews"/>) with a context of its own; fails with NoMetricFound when there is none.
+        /// </summary>
+        public void GetDataFromDb(int viewId, int? subViewId = null, bool isFillingAllSubViews = true)
         {
             using (var appContext = new EntityContext())
             {
                 GetDataFromDbIncludeDefault(appContext, null, null, viewId, 0, false);
+            }
+            if (!isFillingAllSubViews && subViewId.HasValue)
+            {
+                SubViews = SubViews.Where(s => s.SubViewId == subViewId.Value).ToList();
             }
         }
 

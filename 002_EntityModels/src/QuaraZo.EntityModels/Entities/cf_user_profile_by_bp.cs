@@ -30,7 +30,7 @@ namespace QuaraZo.EntityModels
         }
 
         /// <summary>The columns the user (by SID) shows in the report of the business process; none when the user chose none.</summary>
-        public static List<string> GetShownColumnList(IEntityContext appContext, string sid, int bpId)
+        public static List<string> GetShownColumnList(IEntityContext appContext, string sid, int? bpId)
         {
             var row = appContext.GetPersistenceContext().cf_user_profile_by_bp.FirstOrDefault(p => p.sid == sid && p.bp_id == bpId);
             return row == null || string.IsNullOrEmpty(row.shown_column_list) ? new List<string>() : JsonConvert.DeserializeObject<List<string>>(row.shown_column_list);

@@ -34,6 +34,7 @@ namespace QuaraZo.CommonUtils
         ROLE_VIEWER = 0x3,                  // "data admin": may view the process's instances
         ROLE_SUBMISSION_MANAGER = 0x3,      // "data admin": may manage the process's submissions
         DataAdmin = 0x3,                    // "data admin"
+        STR_FormsBPRoleDbAdministrator = 0x3, // "data admin": may build the process's custom reports
         FormsApprover = 0x3,
         CancelView = 0x3,                   // "data admin": may cancel the process's instances, retry, skip or interrupt their steps                // "data admin": may see and act on the others' submissions and tasks
         BUSINESS_PROCESS_ROLE_VIEWER = 0x3, // "data admin": may view every dashboard of the process

@@ -19,6 +19,8 @@ namespace QuaraZo.SharedServices.DataContracts
         Manage = Admin,
         // the names the snapshots (static reports) use: seeing one, and renaming, deleting or sharing it (its administrator)
         READ = ViewAccess,
+        // the name the custom report builder uses: viewing a report
+        Read = ViewAccess,
         WRITE = Admin
     }
 }

@@ -146,6 +146,12 @@ namespace QuaraZo.SharedServices.QueryServices
             return _WebApiContext.AppContext.GetPersistenceContext().cf_usergroups.Where(g => g.is_activated != 0 && groupSids.Contains(g.sid)).Select(g => g.group_id).ToList();
         }
 
+        /// <summary>Whether the user is a data administrator of every business process of <paramref name="bpIds"/> (and of at least one).</summary>
+        public bool IsDataAdmin(List<int> bpIds)
+        {
+            return bpIds.Any() && bpIds.All(bpid => LfFormsRoles.Current.IsUserInRole(_WebApiContext.AppContext, FormsBusinessProcessRole.DataAdmin, bpid));
+        }
+
         /// <summary>Stops the request (with the authorization's error) unless the right is at least <paramref name="required"/>.</summary>
         public void CheckAuthorization(AuthorizationDC authorization, AccessType required)
         {

@@ -530,13 +530,27 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when access rights on a report were granted.</summary>
-    public class ReportAccessRightsAdd : AuditEvent
+    public class ReportAccessRightsAdd : AuditEvent, IReportEvent, IAccessRightEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
+        public string AccountName { get; set; }
+        public string AccountSid { get; set; }
+        public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when access rights on a report were removed.</summary>
-    public class ReportAccessRightsRemove : AuditEvent
+    public class ReportAccessRightsRemove : AuditEvent, IReportEvent, IAccessRightEvent
     {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
+        public string AccountName { get; set; }
+        public string AccountSid { get; set; }
+        public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when a report schedule was deleted.</summary>

@@ -114,9 +114,9 @@ namespace E_Forms.Controllers
             }
             else
             {
-                var userId = ((ObnevioIdentity)(HttpContext.User.Identity)).TenantId;
+                var userId = ((ObnevioIdentity)(HttpContext.User.Identity)).UserId;
                 var userGrpList = LfFormsRoles.Current.GetAllGroupSids(FormsAppContext.Current);
-                var bpIdList = LfFormsRoles.Current.BusinessProcessesThatHasRole(FormsAppContext.Current, FormsBusinessProcessRole.STR_FormsBPRoleDbAdministrator, isPorted: false);
+                var bpIdList = LfFormsRoles.Current.BusinessProcessesThatHasRole(FormsAppContext.Current, FormsBusinessProcessRole.STR_FormsBPRoleDbAdministrator, includeParticipantsGroup: false);
                 var viewProfileList = ViewProfile.GetViewProfileByFilter(FormsAppContext.Current, userGrpList, bpIdList, userId);
                 foreach (var viewProfile in viewProfileList)
                 {
@@ -277,7 +277,7 @@ namespace E_Forms.Controllers
 
 
             DataContractJsonSerialization jsonObject = new DataContractJsonSerialization();
-            string json = jsonObject.SerializeObject(typeof(List<ViewProfile>), view);
+            string json = jsonObject.SerializeObject(typeof(ViewProfile), view);
             json = WebCommonCtrls.StringUtility.RemoveJsonType(json);
 
             AuditCustomReportCreateChangeOrCopy(view, reportType, copy, IdToCopy, edit, viewId, oldUsers);
