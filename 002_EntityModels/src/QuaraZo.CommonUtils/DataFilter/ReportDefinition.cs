@@ -65,7 +65,7 @@ namespace QuaraZo.CommonUtils.DataFilter
 
     /// <summary>The filter of a report part: conditions that all hold (or any, with <see cref="MatchAny"/>).</summary>
     [DataContract(Name = "filter", Namespace = "")]
-    public class DataFilter
+    public partial class DataFilter
     {
         [DataMember(Name = "matchAny", Order = 0)]
         public bool MatchAny { get; set; }
@@ -74,7 +74,7 @@ namespace QuaraZo.CommonUtils.DataFilter
     }
 
     /// <summary>The conversions of older process files' report definitions.</summary>
-    public static class DataFilterUtils
+    public static partial class DataFilterUtils
     {
         /// <summary>The column an older report named by text (a regular column's name, else a variable's grouping id), at <paramref name="rank"/>; none when it names neither.</summary>
         public static ColumnParameter ConvertToColumnParameter(string column, int rank)
@@ -202,6 +202,7 @@ namespace QuaraZo.CommonUtils.DataFilter
             foreach (var subView in SubViews ?? new List<SubViewProfile>())
             {
                 subView.ReportSubView = new report_subview { type = (int)subView.ReportType };
+                subView.WriteTo(db, subView.ReportSubView);
                 view.report_subview.Add(subView.ReportSubView);
             }
             db.cf_view_profile_by_bp.Add(view);
@@ -210,7 +211,9 @@ namespace QuaraZo.CommonUtils.DataFilter
             foreach (var subView in SubViews ?? new List<SubViewProfile>())
             {
                 subView.SubViewId = subView.ReportSubView.subview_id;
+                subView.WriteAttributesGroups(db);
             }
+            db.SaveChanges();
             return view.view_id;
         }
 
