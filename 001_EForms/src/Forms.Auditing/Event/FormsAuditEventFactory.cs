@@ -286,6 +286,12 @@ namespace Forms.Auditing.Event
             return accounts.Select(a => Grant(Report<SnapshotAccessRightsRemove>(userAgent, identity, snapshotId, snapshotName, a.ProcessIDs, a.ProcessNames, actionId), a.Name, a.SID, a.AccountType == AuditAccountType.Group)).ToList();
         }
 
+        /// <summary>The accounts that lost the right to view the custom report, one event each.</summary>
+        public static IEnumerable<ReportAccessRightsRemove> ReportAccessRightsRemoveBulk(string userAgent, IIdentity identity, int? reportId, string reportName, IEnumerable<AuditAccessRightModel> accounts, Guid? actionId = null)
+        {
+            return accounts.Select(a => Grant(Report<ReportAccessRightsRemove>(userAgent, identity, reportId, reportName, a.ProcessIDs, a.ProcessNames, actionId), a.Name, a.SID, a.AccountType == AuditAccountType.Group)).ToList();
+        }
+
         public static IEnumerable<ReportScheduleDelete> ReportScheduleDeleteBulk(string userAgent, IIdentity identity, IEnumerable<AuditScheduleModel> schedules, Guid? actionId = null)
         {
             return schedules.Select(s =>
