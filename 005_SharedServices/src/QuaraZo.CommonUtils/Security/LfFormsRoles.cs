@@ -63,6 +63,7 @@ namespace QuaraZo.CommonUtils
         SYSTEM_ADMIN = 0x70,                // "system administrator"
         Administrator = 0x70,               // "system administrator" (the tier FormsSystemRole.Administrator names)
         SystemAdministrator = 0x70,         // "system administrator": keeps the business process admin right after an import
+        FILE_NAMER = 0x7,                   // "admin": may read the tables and stored procedures of a database the process's lookups use
         AuthorizeBusinessProcess = 0x7,     // "admin": may see and change who holds the process's roles
         BpUserRole = 0x3,                   // "data admin": may manage the others' tasks of the process (release, reassign, due date, priority)
         BpDirectApprovalRole = 0x1,         // "submitter": may answer the process's tasks from the task list (direct approval)
@@ -85,6 +86,7 @@ namespace QuaraZo.CommonUtils
         Global = DefaultBpId, // the same: the business process's own tenant, whichever the user's is
         All,               // any tenant: a system right held in any tenant's mapping
         NoTenant = All,    // the same: whichever tenant holds the right
+        SkipTenantScope = All, // the same: the tenant is not looked at
         AnySelectedGroup = TENANT, // the signed-in user's tenant, through the user or any of its groups (as TENANT reads them)
         Both = TENANT      // the signed-in user's tenant, which the business process belongs to as well
     }
@@ -545,6 +547,7 @@ namespace QuaraZo.CommonUtils
         FormsAdmins = 0x70,                // "system administrator"
         Administrator = 0x70,              // "system administrator"
         SystemAdministrator = 0x70,        // "system administrator"
+        ADMINISTRATORS = 0x70,             // the system administrators: may read any registered database's tables and stored procedures
         Administrators = 0x70,             // the system administrators
         ApplicationAdmin = 0x70,           // the application's administrator (the users and groups page): a system administrator
         MONITOR_INSTANCES_ROLE = 0x70,     // monitor every instance: a system administrator's
