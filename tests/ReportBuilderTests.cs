@@ -42,9 +42,9 @@ namespace Tests
         }
     
         /// <summary>Runs the report builder's action that routing finds for <paramref name="path"/>, as the user, with the parameters.</summary>
-        private JObject Report(cf_users user, string path, string method, Dictionary<string, object> parameters)
+        private object Report(cf_users user, string path, string method, Dictionary<string, object> parameters)
         {
-            JObject result = null;
+            object result = null;
             HostedRequest.Run(() =>
             {
                 HttpContext http = WebRequest.Begin(new ObnevioIdentity(user.username, "code", user.sid, tenant.tenant_id, user.user_id));
@@ -55,20 +55,24 @@ namespace Tests
                 var controller = new BPResultViewController();
                 controller.ControllerContext = new ControllerContext(new RequestContext(httpContext, routeData), controller);
                 var action = new ReflectedControllerDescriptor(typeof(BPResultViewController)).FindAction(controller.ControllerContext, (string)routeData.Values["action"]);
-                result = JObject.Parse(((ContentResult)action.Execute(controller.ControllerContext, parameters)).Content);
+                try
+                {
+                    result = action.Execute(controller.ControllerContext, parameters);
+                    result = result is ContentResult content ? JObject.Parse(content.Content) : result;
+                }
+                catch (Exception ex)
+                {
+                    result = ex;
+                }
             });
             return result;
         }
 
-        [Fact]
-        public void SavedReportLoadsBackWithItsPartAndViewers()
+        private JObject Save(cf_users builder, string name, cf_users reader)
         {
-            var builder = Viewer("builder");
-            ProcessRole(builder, "data admin");
-            var reader = Viewer("reader");
-            var saved = Report(builder, "reporting/default", "POST", new Dictionary<string, object>
+            return (JObject)Report(builder, "reporting/default", "POST", new Dictionary<string, object>
             {
-                { "viewId", null }, { "subViewId", null }, { "name", "  report " + tag + "  " },
+                { "viewId", null }, { "subViewId", null }, { "name", name },
                 { "columns", "[{\"RegularColumnId\":1,\"Rank\":1},{\"RegularColumnId\":5,\"Rank\":0}]" },
                 { "sorts", "[{\"RegularColumnId\":1,\"Direction\":1}]" },
                 { "filters", "{\"rootOperator\":{\"operator\":\"AND\",\"children\":[{\"regularColumnId\":\"INSTANCENAME\",\"comparison\":\"contains\",\"value\":\"a\"}]}}" },
@@ -77,10 +81,19 @@ namespace Tests
                 { "bpList", "[{\"Id\":" + bp.bp_id + "}]" }, { "styleJson", "" }, { "attributesGroups", "[]" }, { "includeArchivedInst", true },
                 { "copy", false }, { "IdToCopy", null }, { "edit", false }
             });
+        }
+
+        [Fact]
+        public void SavedReportLoadsBackWithItsPartAndViewers()
+        {
+            var builder = Viewer("builder");
+            ProcessRole(builder, "data admin");
+            var reader = Viewer("reader");
+            var saved = Save(builder, "  report " + tag + "  ", reader);
             int viewId = (int)saved["ViewId"];
             Assert.True(viewId > 0);
 
-            var loaded = Report(builder, "reporting/default", "GET", new Dictionary<string, object> { { "id", viewId }, { "bpid", null }, { "subViewId", null } });
+            var loaded = (JObject)Report(builder, "reporting/default", "GET", new Dictionary<string, object> { { "id", viewId }, { "bpid", null }, { "subViewId", null } });
             Assert.Equal("report " + tag, (string)loaded["Name"]);
             Assert.Equal(reader.sid, (string)loaded["Users"][0]["vl"]);
             var part = loaded["SubViews"].Single();
@@ -91,6 +104,22 @@ namespace Tests
             model.GetDataFromDbIncludeDefault(app, builder.sid, bp.bp_id, viewId);
             Assert.Equal("INSTANCENAME", model.SortColumn);
             Assert.False(model.Sorted);
+        }
+    
+        [Fact]
+        public void ReportNameIsTakenUntilADataAdministratorDeletesTheReport()
+        {
+            var builder = Viewer("owner");
+            ProcessRole(builder, "data admin");
+            var other = Viewer("other");
+            int viewId = (int)Save(builder, "taken " + tag, other)["ViewId"];
+            var available = new Dictionary<string, object> { { "name", "TAKEN " + tag } };
+            Assert.False((bool)((JObject)Report(builder, "BPResultView/IsNameAvailable", "GET", available))["d"]);
+
+            var delete = new Dictionary<string, object> { { "ids", new List<int> { viewId } } };
+            Assert.IsType<QuaraZo.CommonUtils.Exceptions.LFFormsException>(Report(other, "reporting/PostIndexDelete", "POST", delete));
+            Assert.Equal("ok", Report(builder, "reporting/PostIndexDelete", "POST", delete));
+            Assert.True((bool)((JObject)Report(builder, "BPResultView/IsNameAvailable", "GET", available))["d"]);
         }
     }
 }
