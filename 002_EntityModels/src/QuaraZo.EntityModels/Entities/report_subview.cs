@@ -24,8 +24,7 @@ namespace QuaraZo.EntityModels
         public string filter { get; set; }
         public string group_by { get; set; }
         public string aggregations { get; set; }
-        /// <summary>The groups of process variables the part names (JSON), and whether its date grouping is also by year.</summary>
-        public string attributes_groups { get; set; }
+        /// <summary>Whether the part's date grouping is also by year (none in rows written before the column).</summary>
         public bool? also_by_year { get; set; }
         /// <summary>The part's display style (JSON), as the report builder sends it.</summary>
         public string style_json { get; set; }
