@@ -88,15 +88,15 @@ namespace QuaraZo.SharedServices.QueryServices
             }
 
             var groups = rows
-                .GroupBy(r => string.Join("\u0001", groupBy.Select((g, i) => GroupValue(r.RowData.ElementAtOrDefault(i), metricColumns.ElementAtOrDefault(i)?.DataType, g.AlsoByYear))))
+                .GroupBy(r => string.Join("\u0001", groupBy.Select((g, i) => Convert.ToString(GroupValue(r.RowData.ElementAtOrDefault(i), metricColumns.ElementAtOrDefault(i)?.DataType, g.AlsoByYear), CultureInfo.InvariantCulture))))
                 .Select(g => new InstancesAggregationResultDC
                 {
-                    RowData = groupBy.Select((p, i) => (object)GroupValue(g.First().RowData.ElementAtOrDefault(i), metricColumns.ElementAtOrDefault(i)?.DataType, p.AlsoByYear))
+                    RowData = groupBy.Select((p, i) => GroupValue(g.First().RowData.ElementAtOrDefault(i), metricColumns.ElementAtOrDefault(i)?.DataType, p.AlsoByYear))
                         .Concat(aggregations.Select((a, i) => Aggregate(a.Operation, g.Select(r => aggregationIndexes[i].HasValue ? r.RowData.ElementAtOrDefault(aggregationIndexes[i].Value) : 1))))
                         .ToList(),
                     InstanceCount = g.Count()
                 })
-                .OrderBy(g => string.Join("\u0001", g.RowData.Take(groupBy.Count)), StringComparer.OrdinalIgnoreCase)
+                .OrderBy(g => string.Join("\u0001", g.RowData.Take(groupBy.Count).Select(v => Convert.ToString(v, CultureInfo.InvariantCulture))), StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
             response.TotalCount = groups.Count;
@@ -114,15 +114,15 @@ namespace QuaraZo.SharedServices.QueryServices
         }
 
         /// <summary>The value an instance is grouped by: a date by its month ("2024-03" when also by year), several values joined.</summary>
-        private static string GroupValue(object value, string dataType, bool alsoByYear)
+        private static object GroupValue(object value, string dataType, bool alsoByYear)
         {
-            var values = Values(value).Select(v => Convert.ToString(v, CultureInfo.InvariantCulture)).ToList();
+            var values = Values(value).ToList();
             if (dataType == typeof(DateTime).Name)
             {
-                values = values.Select(v => DateTime.TryParse(v, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date)
+                values = values.Select(v => DateTime.TryParse(Convert.ToString(v, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date)
                     ? date.ToString(alsoByYear ? "yyyy'-'MM" : "MM", CultureInfo.InvariantCulture) : v).ToList();
             }
-            return values.Any() ? string.Join(", ", values) : null;
+            return values.Count > 1 ? string.Join(", ", values.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture))) : values.FirstOrDefault();
         }
 
         /// <summary>A summary of a column's values over a group's instances (their values, several for a repeated variable).</summary>
@@ -133,18 +133,21 @@ namespace QuaraZo.SharedServices.QueryServices
             {
                 return values.Count;
             }
-            var numbers = values.Select(v => double.TryParse(Convert.ToString(v, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? (double?)d : null)
-                .Where(d => d.HasValue).Select(d => d.Value).ToList();
+            var numbers = values.Select(v => new { Value = v, Number = double.TryParse(Convert.ToString(v, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? (double?)d : null })
+                .Where(n => n.Number.HasValue).ToList();
+            // min and max keep the value as the column gives it: a number by its size, else (dates, texts) in order
+            var ordered = numbers.Any() ? numbers.OrderBy(n => n.Number).Select(n => n.Value).ToList()
+                : values.OrderBy(v => Convert.ToString(v, CultureInfo.InvariantCulture), StringComparer.Ordinal).ToList();
             switch (operation)
             {
                 case AggregationType.Sum:
-                    return numbers.Sum();
+                    return numbers.Sum(n => n.Number.Value);
                 case AggregationType.Average:
-                    return numbers.Any() ? (object)numbers.Average() : null;
+                    return numbers.Any() ? (object)numbers.Average(n => n.Number.Value) : null;
                 case AggregationType.Min:
-                    return numbers.Any() ? (object)numbers.Min() : values.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture)).OrderBy(v => v, StringComparer.Ordinal).FirstOrDefault();
+                    return ordered.FirstOrDefault();
                 case AggregationType.Max:
-                    return numbers.Any() ? (object)numbers.Max() : values.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture)).OrderBy(v => v, StringComparer.Ordinal).LastOrDefault();
+                    return ordered.LastOrDefault();
                 default:
                     return null;
             }
