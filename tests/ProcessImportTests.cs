@@ -211,5 +211,49 @@ namespace Tests
                     Post(admin, new BusinessProcessValidator(), "Handlers/BusinessProcessValidator.ashx", System.Text.Encoding.UTF8.GetBytes("<businessprocess xmlns:i=\"http://www.w3.org/2001/XMLSchema-instance\"/>")));
             });
         }
+
+        [Fact]
+        public void AFileMarkedToOverrideReplacesTheProcessAndMovesItsRunningTaskToTheStepThatReplacedItsStep()
+        {
+            var admin = User("overrider", "system administrator", "s");
+            var db = app.GetPersistenceContext();
+            if (!db.cf_options.Any(o => o.option_name == "FORMS_UPGRADE_STEP" && o.tenant_id == 0))
+            {
+                db.cf_options.Add(new cf_options { option_name = "FORMS_UPGRADE_STEP", option_value = "659", tenant_id = 0 });
+            }
+            var bp = Process(0, "review", "approve");
+            var process = bp.cf_bp_processes.Single();
+            var review = process.cf_bp_steps.Single(s => s.name == "review");
+            var main = new cf_bp_main_instances { title = "running", status = (int)MainInstanceStatus.Active, cf_user_snapshot = new cf_user_snapshot { username = "u" + tag, sid = "u" + tag } };
+            process.cf_bp_main_instances.Add(main);
+            db.SaveChanges();
+            var task = new cf_bp_worker_instances { bp_instance_id = main.bp_instance_id, current_process_id = process.process_id, current_step_id = review.step_id, status = RoutingInstanceStatus.Waiting };
+            db.cf_bp_worker_instances.Add(task);
+            db.SaveChanges();
+
+            HostedRequest.Run(() =>
+            {
+                var output = new StringWriter();
+                HttpContext download = Current(admin, "Handlers/BusinessProcessExport.ashx", "BusinessProcessId=" + bp.bp_id + "&IncludeBP=true", output);
+                new BusinessProcessExport().ProcessRequest(download);
+                download.Response.Flush();
+                byte[] file = System.Text.Encoding.UTF8.GetBytes(output.ToString().Replace("<businessprocess ", "<businessprocess override=\"true\" "));
+
+                string answer = Post(admin, new BusinessProcessImporter(), "Handlers/BusinessProcessImporter.ashx", file);
+                Assert.Equal(bp.bp_id, (int)Newtonsoft.Json.Linq.JObject.Parse(answer)["id"]);
+            });
+
+            using (var check = new LFFormsEntities())
+            {
+                var processes = check.cf_bp_processes.Where(p => p.bp_id == bp.bp_id).ToList();
+                Assert.Equal(1, processes.Single(p => p.process_id == process.process_id).is_deleted);
+                var newReview = processes.Single(p => p.is_deleted == 0).cf_bp_steps.Single(s => s.name == "review");
+                Assert.Equal(review.unique_id, newReview.unique_id);
+                Assert.Equal(1, check.cf_bp_steps.Single(s => s.step_id == review.step_id).is_deleted);
+                var moved = check.cf_bp_worker_instances.Single(w => w.instance_id == task.instance_id);
+                Assert.Equal(newReview.step_id, moved.current_step_id);
+                Assert.Equal(newReview.process_id, check.cf_bp_main_instances.Single(m => m.bp_instance_id == main.bp_instance_id).process_id);
+            }
+        }
     }
 }
