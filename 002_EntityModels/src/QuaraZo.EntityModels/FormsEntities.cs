@@ -206,6 +206,7 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_bp_worker_instnc_to_resume_archive> cf_bp_worker_instnc_to_resume_archive { get; set; }
         public virtual DbSet<cf_business_processes> cf_business_processes { get; set; }
         public virtual DbSet<cf_external_databases> cf_external_databases { get; set; }
+        public virtual DbSet<cf_external_database_security> cf_external_database_security { get; set; }
         public virtual DbSet<cf_external_datasources> cf_external_datasources { get; set; }
         public virtual DbSet<cf_field_column_mapping> cf_field_column_mapping { get; set; }
         public virtual DbSet<cf_fields> cf_fields { get; set; }

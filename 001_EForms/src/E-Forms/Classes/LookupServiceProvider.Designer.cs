@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Json;
+using System.Text;
 using QuaraZo.EntityModels;
 
 namespace E_Forms.Classes
@@ -57,6 +61,51 @@ namespace E_Forms.Classes
                     : string.Format("{0} ({1})", item.d.sql_server, item.d.user_account),
                 Types = (item.sc ? (int)SourceType.StoredProcedure : 0) | (item.tc ? (int)SourceType.DataBase : 0)
             }).OrderBy(i => i.Name).ToList();
+        }
+
+        /// <summary>
+        /// The lists of the lookup page (<see cref="GetLookupList()"/>: the form's lookup rules, fields, tokens and the data
+        /// sources of its process) as an object; with <paramref name="excludeDataSources"/> the data sources are left for the
+        /// caller to fill (the Web API fills those the user may use).
+        /// </summary>
+        public LookupList GetLookupList(bool excludeDataSources)
+        {
+            LookupList list;
+            using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(GetLookupList())))
+            {
+                list = (LookupList)new DataContractJsonSerializer(typeof(LookupList)).ReadObject(stream);
+            }
+            if (excludeDataSources)
+            {
+                list.DataSourceList = new List<DataSource>();
+            }
+            return list;
+        }
+
+        /// <summary>The lists of the lookup page, written as <see cref="GetLookupList()"/> writes them.</summary>
+        [DataContract(Name = "lookupList", Namespace = "")]
+        public class LookupList
+        {
+            [DataMember(Name = "lookups", Order = 0)]
+            public List<LookupRule> Lookups { get; set; }
+
+            [DataMember(Name = "fields", Order = 1)]
+            public List<Field> Fields { get; set; }
+
+            [DataMember(Name = "tokens", Order = 2)]
+            public List<LookupTokenDefinition> Tokens { get; set; }
+
+            [DataMember(Name = "dataSources", Order = 3)]
+            public List<DataSource> DataSourceList { get; set; }
+
+            public string ToJsonString()
+            {
+                using (var stream = new MemoryStream())
+                {
+                    new DataContractJsonSerializer(typeof(LookupList)).WriteObject(stream, this);
+                    return Encoding.UTF8.GetString(stream.ToArray());
+                }
+            }
         }
     }
 }

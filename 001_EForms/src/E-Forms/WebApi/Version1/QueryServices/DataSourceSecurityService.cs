@@ -2,7 +2,9 @@ using System.Collections.Generic;
 using System.Linq;
 using QuaraZo.Api.DataContract.ProcessImport;
 using QuaraZo.CommonUtils;
+using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.EntityModels;
+using QuaraZo.SharedServices.DataContracts;
 
 namespace E_Forms.WebApi.Version1.QueryServices
 {
@@ -136,6 +138,84 @@ namespace E_Forms.WebApi.Version1.QueryServices
                 }
             }
             return added;
+        }
+
+        /// <summary>Refuses (ConfigurationDataSourceNotFoundError) an external database <paramref name="databaseId"/> that is not registered.</summary>
+        public void CheckDataSourceExisted(int databaseId)
+        {
+            if (!appContext.GetPersistenceContext().cf_external_databases.Any(d => d.database_id == databaseId))
+            {
+                throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.ConfigurationDataSourceNotFoundError, databaseId);
+            }
+        }
+
+        /// <summary>
+        /// Unlinks the data sources of the external database <paramref name="databaseId"/> from the business processes of
+        /// <paramref name="processData"/>; the names of the processes unlinked are added to <paramref name="removedProcessNames"/>.
+        /// </summary>
+        public void DeleteDataSourceBusinessProcesses(int databaseId, DataSourceProcessDataDC processData, List<string> removedProcessNames)
+        {
+            CheckDataSourceExisted(databaseId);
+            var bpIds = (processData?.BusinessProcesses ?? new List<DataSourceProcessDC>()).Select(p => p.Id).ToList();
+            var removed = new Dictionary<int, string>();
+            var linked = appContext.GetPersistenceContext().cf_external_datasources.Where(d => d.cf_business_processes.Any(bp => bpIds.Contains(bp.bp_id))).ToList();
+            foreach (var source in linked.Where(d => (d as cf_external_dbtables)?.database_id == databaseId || (d as cf_external_stored_procedures)?.database_id == databaseId))
+            {
+                foreach (var bp in source.cf_business_processes.Where(bp => bpIds.Contains(bp.bp_id)).ToList())
+                {
+                    source.cf_business_processes.Remove(bp);
+                    removed[bp.bp_id] = bp.name;
+                }
+            }
+            appContext.Commit();
+            removedProcessNames.AddRange(removed.Values);
+        }
+
+        /// <summary>The users and groups that may use the external database <paramref name="databaseId"/>.</summary>
+        public DataSourceSecurityDCList GetDataSourceAccounts(int databaseId)
+        {
+            CheckDataSourceExisted(databaseId);
+            var list = new DataSourceSecurityDCList();
+            foreach (var row in appContext.GetPersistenceContext().cf_external_database_security.Where(s => s.database_id == databaseId).ToList())
+            {
+                bool isGroup = row.type == (int)SecurityAccountType.Group;
+                list.Add(new DataSourceSecurityDC
+                {
+                    Id = row.user_group_id,
+                    Name = row.rdname,
+                    IsGroup = isGroup,
+                    Sid = isGroup ? cf_usergroups.GetGroupById(appContext, row.user_group_id)?.sid : cf_users.GetSingleUserById(appContext, row.user_group_id)?.sid
+                });
+            }
+            return list;
+        }
+
+        /// <summary>Lets the users and groups <paramref name="accounts"/> use the external database <paramref name="databaseId"/> (those not listed yet).</summary>
+        public void AddDataSourceAccounts(int databaseId, DataSourceSecurityDCList accounts)
+        {
+            CheckDataSourceExisted(databaseId);
+            var security = appContext.GetPersistenceContext().cf_external_database_security;
+            foreach (var account in accounts ?? new DataSourceSecurityDCList())
+            {
+                int type = (int)(account.IsGroup ? SecurityAccountType.Group : SecurityAccountType.User);
+                if (!security.Any(s => s.database_id == databaseId && s.user_group_id == account.Id && s.type == type))
+                {
+                    security.Add(new cf_external_database_security { database_id = databaseId, user_group_id = account.Id, type = type, rdname = account.Name });
+                }
+            }
+            appContext.Commit();
+        }
+
+        /// <summary>Takes from the users and groups <paramref name="accounts"/> the use of the external database <paramref name="databaseId"/>.</summary>
+        public void DeleteDataSourceAccounts(int databaseId, DataSourceSecurityDCList accounts)
+        {
+            var security = appContext.GetPersistenceContext().cf_external_database_security;
+            foreach (var account in accounts ?? new DataSourceSecurityDCList())
+            {
+                int type = (int)(account.IsGroup ? SecurityAccountType.Group : SecurityAccountType.User);
+                security.RemoveRange(security.Where(s => s.database_id == databaseId && s.user_group_id == account.Id && s.type == type).ToList());
+            }
+            appContext.Commit();
         }
     }
 }
