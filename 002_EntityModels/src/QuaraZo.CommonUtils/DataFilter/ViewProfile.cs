@@ -14,9 +14,12 @@ namespace QuaraZo.CommonUtils.DataFilter
     }
 
     /// <summary>A part of a report (its list or a summary) with the columns it shows.</summary>
-    public class SubViewProfile
+    [System.Runtime.Serialization.DataContract(Name = "subView", Namespace = "")]
+    public partial class SubViewProfile
     {
+        [System.Runtime.Serialization.DataMember(Name = "subViewId", Order = 0)]
         public int SubViewId { get; set; }
+        [System.Runtime.Serialization.DataMember(Name = "columns", Order = 1)]
         public List<ColumnParameter> Columns { get; set; }
     }
 
