@@ -539,7 +539,6 @@ namespace QuaraZo.CommonUtils
         Designer = 0x30,                   // "creator": may design processes (and upload a process file to check it)
         PublishProcess = 0x30,             // "creator": may publish the processes it makes (an imported new one)
         SystemAdmin = 0x70,                // "system administrator": may create and change anything
-        SystemAdministrator = 0x70,        // "system administrator": the data sources' processes and users
         UltimateAdministrator = 0x70,      // "system administrator": may import a process file
         GlobalAdministrator = 0x70,        // "system administrator": may synchronize the users and manage the participants' roles
         FormsAdmins = 0x70,                // "system administrator"
