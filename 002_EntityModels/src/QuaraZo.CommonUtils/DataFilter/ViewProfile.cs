@@ -44,6 +44,7 @@ namespace QuaraZo.CommonUtils.DataFilter
         public int ViewId { get; set; }
         public bool IncludeArchivedInst { get; set; }
         public List<ViewBusinessProcess> BpList { get; set; } = new List<ViewBusinessProcess>();
+        [System.Runtime.Serialization.IgnoreDataMember]
         public List<cf_business_processes> ReportBps { get; set; }
         public List<SubViewProfile> SubViews { get; set; } = new List<SubViewProfile>();
 
@@ -84,15 +85,24 @@ namespace QuaraZo.CommonUtils.DataFilter
             Name = view.view_name;
             ReportBps = view.cf_business_processes.ToList();
             BpList = ReportBps.Where(b => b.is_deleted != 1).Select(b => new ViewBusinessProcess { Id = b.bp_id, Name = b.name }).ToList();
-            SubViews = view.report_subview.Select(s => new SubViewProfile { SubViewId = s.subview_id, Columns = new List<ColumnParameter>() }).ToList();
+            ExternalUrl = view.external_url;
+            ReportSubViews = view.report_subview.ToList();
+            SubViews = ReportSubViews.Select(s => SubViewProfile.FromDb(db, s)).ToList();
         }
 
-        /// <summary>Reads the saved report <paramref name="viewId"/> (its name and processes) with a context of its own; fails with NoMetricFound when there is none.</summary>
-        public void GetDataFromDb(int viewId)
+        /// <summary>
+        /// Reads the saved report <paramref name="viewId"/> (its name, processes and parts: all, or only <paramref name="subViewId"/>
+        /// unless <paramref name="isFillingAllSubViews"/>) with a context of its own; fails with NoMetricFound when there is none.
+        /// </summary>
+        public void GetDataFromDb(int viewId, int? subViewId = null, bool isFillingAllSubViews = true)
         {
             using (var appContext = new EntityContext())
             {
                 GetDataFromDbIncludeDefault(appContext, null, null, viewId, 0, false);
+            }
+            if (!isFillingAllSubViews && subViewId.HasValue)
+            {
+                SubViews = SubViews.Where(s => s.SubViewId == subViewId.Value).ToList();
             }
         }
 
