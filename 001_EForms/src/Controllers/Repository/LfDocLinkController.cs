@@ -2,6 +2,7 @@ using System.Net.Http;
 using System.Web.Http;
 
 using Obnevio.RepositoryAccess;
+using RepositoryAccess = Obnevio.RepositoryAccess;
 using E_Forms.WebApi.Version1.DataContracts;
 
 namespace E_Forms.WebApi.Version1.Controllers.Repository

@@ -2,6 +2,7 @@ using System.Net.Http;
 using System.Web.Http;
 
 using Obnevio.RepositoryAccess;
+using RepositoryAccess = Obnevio.RepositoryAccess;
 using E_Forms.WebApi.Version1.DataContracts;
 
 namespace E_Forms.WebApi.Version1.Controllers.Repository
@@ -27,7 +28,7 @@ namespace E_Forms.WebApi.Version1.Controllers.Repository
             using (RepositoryAccess.Session session = RetrieveConnectionFromProfileData(profileId))
             {
                 LfFieldDC result = new LfFieldDC();
-                result.GetAllDataFromDb(Field.GetInfo(id, session), null);
+                result.GetAllDataFromDb(Field.GetInfo(id, session), null, session);
                 return result;
             }
         }
@@ -39,7 +40,7 @@ namespace E_Forms.WebApi.Version1.Controllers.Repository
             using (RepositoryAccess.Session session = RetrieveConnectionFromProfileData(profileId))
             {
                 LfFieldDC result = new LfFieldDC();
-                result.GetAllDataFromDb(Field.GetInfo(name, session), null);
+                result.GetAllDataFromDb(Field.GetInfo(name, session), null, session);
                 return result;
             }
         }

@@ -30,6 +30,14 @@ namespace E_Forms.WebApi.Version1.Controllers.Repository
         }
 
         /// <summary>
+        /// For the repository controllers made without arguments: the same services the container gives the others.
+        /// </summary>
+        public BaseRepository() : this(E_Forms.DependencyInjectionHelper.Container.GetInstance<ILfFormsRoles>(), E_Forms.DependencyInjectionHelper.Container.GetInstance<IEntityContext>(),
+            E_Forms.DependencyInjectionHelper.Container.GetInstance<IReportSchedulingRepository>(), E_Forms.DependencyInjectionHelper.Container.GetInstance<IGlobalLfProfileSecurityService>())
+        {
+        }
+
+        /// <summary>
         /// The signed-in user must administer the business process.
         /// </summary>
         protected void CheckAuth(int bpId)
@@ -104,6 +112,21 @@ namespace E_Forms.WebApi.Version1.Controllers.Repository
                 throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.InsufficientPrivilege);
             }
             return LFHelper.Current.CreateSession(profile.server, profile.repository, profile.username, LFEncryptionProvider.Decrypt(profile.password), profile.ssl, validateLicense: false);
+        }
+
+        /// <summary>
+        /// Signs in to the repository of a saved profile of a process, whose business process the signed-in user must administer.
+        /// </summary>
+        protected Session RetrieveConnectionFromProfileData(int profileId)
+        {
+            int? processId = cf_bp_lfrepo_profiles.GetById(profileId, _Context)?.process_id;
+            int? bpId = _Context.GetPersistenceContext().cf_bp_processes.Where(p => p.process_id == processId).Select(p => p.bp_id).FirstOrDefault();
+            if (bpId == null)
+            {
+                throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.InsufficientPrivilege);
+            }
+            CheckAuth(bpId.Value);
+            return RetrieveConnectionFromProfileData(profileId, bpId.Value, LfProfileType.Default);
         }
 
         /// <summary>
