@@ -44,6 +44,10 @@ namespace Tests
                 var asUser = new SignedInController(SignIn(user));
                 var refused = Assert.Throws<LFFormsException>(() => asUser.GetTablesById(database.database_id, 0));
                 Assert.Equal(FormsErrorCode.NO_PRIVILEGE, refused.GetErrorCode());
+                // a user the data source lists (its Users of the Web API) may use it
+                db.cf_external_database_security.Add(new cf_external_database_security { database_id = database.database_id, user_group_id = user.user_id, type = (int)SecurityAccountType.User });
+                db.SaveChanges();
+                Assert.Equal(new[] { "dbo.cf_tenants" }, asUser.GetTablesById(database.database_id, 0));
                 // the rows a form reads offline are behind the licence, which this installation does not have
                 var unlicensed = Assert.Throws<LFFormsException>(() => asUser.Get(table.datasource_id, 0));
                 Assert.Equal(FormsErrorCode.BUSINESS_APP_GENERIC, unlicensed.GetErrorCode());

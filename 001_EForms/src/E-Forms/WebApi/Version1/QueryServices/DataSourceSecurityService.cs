@@ -30,12 +30,28 @@ namespace E_Forms.WebApi.Version1.QueryServices
 
         /// <summary>
         /// Whether the user may use the external database <paramref name="databaseId"/> in the processes they design: the
-        /// system administrators may use every one.
+        /// system administrators may use every one, the others those that list them or one of their groups (GetDataSourceAccounts).
         /// </summary>
         public bool CheckDataSourceSecurityByUser(int databaseId)
         {
-            return Roles.IsUserInRole(appContext, FormsSystemRole.Administrators, TenantScope.All)
-                && appContext.GetPersistenceContext().cf_external_databases.Any(d => d.database_id == databaseId);
+            var db = appContext.GetPersistenceContext();
+            if (!db.cf_external_databases.Any(d => d.database_id == databaseId))
+            {
+                return false;
+            }
+            if (Roles.IsUserInRole(appContext, FormsSystemRole.Administrators, TenantScope.All))
+            {
+                return true;
+            }
+            var user = Identity ?? LfFormsRoles.Current.GetObnevioIdentity();
+            if (user == null)
+            {
+                return false;
+            }
+            var groupSids = (user.GroupSidList ?? Enumerable.Empty<string>()).ToList();
+            var groupIds = db.cf_usergroups.Where(g => groupSids.Contains(g.sid)).Select(g => g.group_id).ToList();
+            return db.cf_external_database_security.Where(s => s.database_id == databaseId).ToList().Any(s =>
+                s.type == (int)SecurityAccountType.Group ? groupIds.Contains(s.user_group_id) : s.user_group_id == user.UserId);
         }
 
         /// <summary>
