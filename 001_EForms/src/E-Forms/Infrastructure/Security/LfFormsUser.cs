@@ -173,6 +173,16 @@ namespace E_Forms.Infrastructure.Security
             GetDataFromDb(cf_user, minimum);
         }
 
+        public void GetDataFromDbViaFullName(String fullUserName, bool minimum = false)
+        {
+            cf_users cf_user = _UserRepo.GetSingleUser(u => u.username == fullUserName);
+            if (cf_user == null)
+            {
+                return;
+            }
+            GetDataFromDb(cf_user, minimum);
+        }
+
         public void GetDataFromDb(cf_users cf_user, bool minimum = false)
         {
             if (minimum)

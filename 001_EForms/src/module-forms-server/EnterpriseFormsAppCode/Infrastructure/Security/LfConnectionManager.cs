@@ -71,12 +71,12 @@ namespace E_Forms.Infrastructure.Security
             try
             {
                 //if forms agent does not exist, throw an exception.
-                if (cf_users.GetFormsAgent() == null)
+                if (cf_users.GetFormsAgent(FormsAppContext.Current) == null)
                 {
                     throw new Exception(FormsResource.Properties.Resources.ERR_FORMSAGENT_NOT_SET);
                 }
 
-                LFSO83Lib.ILFDatabase con = GetFormsSpecificConnection().Database;
+                var con = GetFormsSpecificConnection().Database;
                 if (userMode == FormsUserCategory.DomainUser)
                 {
                     return (System.Collections.IEnumerable)con.Server.GetAllNamedUsers();
@@ -116,7 +116,7 @@ namespace E_Forms.Infrastructure.Security
             {
                 if (reconnectIfTerminated)
                 {
-                    var formsAgent = cf_users.GetFormsAgent();
+                    var formsAgent = cf_users.GetFormsAgent(FormsAppContext.Current);
                     if (formsAgent == null)
                     {
                         //the forms agent is not set in the forms UI. This might happen when some third party application is trying to access the forms api. Make sure that the entry in table "cf_miscellaneous" has a valid cf_users
@@ -124,7 +124,7 @@ namespace E_Forms.Infrastructure.Security
                     }
 
                     
-                    LFSO83Lib.LFConnection connRenewed = new LFSO83Lib.LFConnection { ApplicationName = "" + FormsResource.Properties.Resources.STR_APPLICATION_NAME + " " + LFAssembly.GetAssemblyFileVersion() + "", UserName = formsAgent.fullname, Password = LfEncryptionProvider.Decrypt(formsAgent.password), Secure = LfDataSource.UseSSL };
+                    LFSO83Lib.LFConnection connRenewed = new LFSO83Lib.LFConnection { ApplicationName = "" + FormsResource.Properties.Resources.STR_APPLICATION_NAME + " " + QuaraZo.SharedServices.CommonServices.LFAssembly.GetAssemblyFileVersion() + "", UserName = formsAgent.username, Password = LFEncryptionProvider.Decrypt(formsAgent.password), Secure = LfDataSource.UseSSL };
                     try
                     {
                         connRenewed.Create(LfDataSource.LfRepo);
@@ -308,7 +308,7 @@ namespace E_Forms.Infrastructure.Security
         /// </summary>
         private static void CheckFullLicense(LFSO83Lib.LFConnection conn)
         {
-            if (conn.LicenseType != LFSO83Lib.License_Type.LICENSE_TYPE_FULL_USER)
+            if ((int)conn.LicenseType != (int)LFSO83Lib.License_Type.LICENSE_TYPE_FULL_USER)
             {
                 conn.Terminate();
                 throw new Exception(FormsResource.Properties.Resources.ERR_NOT_FULL_NAMED_USER_C);
