@@ -2,7 +2,8 @@
 // which cannot be had here: the events that part 001 names or records (the values of the product's
 // FormsAuditEventFactory calls, one event or, for the *Bulk calls, several), as plain data (see AuditEvent).
 // The members of each event are those the factory sets; the product's own audit models (Forms.Auditing.Model,
-// part 001) go in as values of type object, the interfaces name the members several events share.
+// part 001) go in as values of type object, the interfaces name the members several events share, and the
+// abstract events hold the process, report and item members once.
 using System.Collections.Generic;
 using Obnevio.AuditTrail.Models;
 
@@ -77,11 +78,32 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
         string AccountType { get; set; }
     }
 
-    /// <summary>Recorded when access rights on a business process were granted.</summary>
-    public class BusinessProcessAccessRightsAdd : AuditEvent, IProcessEvent, IAccessRightEvent
+    /// <summary>An event of a process: the members of <see cref="IProcessEvent"/>.</summary>
+    public abstract class ProcessAuditEvent : AuditEvent, IProcessEvent
     {
         public int? ProcessId { get; set; }
         public string ProcessName { get; set; }
+    }
+
+    /// <summary>An event of a report: the members of <see cref="IReportEvent"/>.</summary>
+    public abstract class ReportAuditEvent : AuditEvent, IReportEvent
+    {
+        public int? ReportId { get; set; }
+        public string ReportName { get; set; }
+        public List<int> ProcessIds { get; set; }
+        public List<string> ProcessNames { get; set; }
+    }
+
+    /// <summary>An event of an item: the members of <see cref="IItemEvent"/>.</summary>
+    public abstract class ItemAuditEvent : AuditEvent, IItemEvent
+    {
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+    }
+
+    /// <summary>Recorded when access rights on a business process were granted.</summary>
+    public class BusinessProcessAccessRightsAdd : ProcessAuditEvent, IAccessRightEvent
+    {
         public string AccountName { get; set; }
         public string AccountSid { get; set; }
         public string AccountType { get; set; }
@@ -90,10 +112,8 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when access rights on a business process were changed.</summary>
-    public class BusinessProcessAccessRightsChange : AuditEvent, IProcessEvent, IAccessRightEvent
+    public class BusinessProcessAccessRightsChange : ProcessAuditEvent, IAccessRightEvent
     {
-        public int? ProcessId { get; set; }
-        public string ProcessName { get; set; }
         public string AccountName { get; set; }
         public string AccountSid { get; set; }
         public string AccountType { get; set; }
@@ -102,10 +122,8 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when access rights on a business process were removed.</summary>
-    public class BusinessProcessAccessRightsRemove : AuditEvent, IProcessEvent, IAccessRightEvent
+    public class BusinessProcessAccessRightsRemove : ProcessAuditEvent, IAccessRightEvent
     {
-        public int? ProcessId { get; set; }
-        public string ProcessName { get; set; }
         public string AccountName { get; set; }
         public string AccountSid { get; set; }
         public string AccountType { get; set; }
@@ -114,121 +132,77 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when the access right settings of a business process were changed.</summary>
-    public class BusinessProcessAccessRightsSettingsChange : AuditEvent, IProcessEvent
+    public class BusinessProcessAccessRightsSettingsChange : ProcessAuditEvent
     {
-        public int? ProcessId { get; set; }
-        public string ProcessName { get; set; }
         public object OldSettings { get; set; }
         public object NewSettings { get; set; }
     }
 
     /// <summary>Recorded when the custom error messages of a business process were changed.</summary>
-    public class BusinessProcessChangeErrorMessages : AuditEvent, IProcessEvent
+    public class BusinessProcessChangeErrorMessages : ProcessAuditEvent
     {
-        public int? ProcessId { get; set; }
-        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when a business process was downloaded.</summary>
-    public class BusinessProcessDownload : AuditEvent, IProcessEvent
+    public class BusinessProcessDownload : ProcessAuditEvent
     {
-        public int? ProcessId { get; set; }
-        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when the custom error messages of a business process were downloaded.</summary>
-    public class BusinessProcessDownloadErrorMessages : AuditEvent, IProcessEvent
+    public class BusinessProcessDownloadErrorMessages : ProcessAuditEvent
     {
-        public int? ProcessId { get; set; }
-        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when a custom report was changed.</summary>
-    public class CustomReportChange : AuditEvent, IReportEvent
+    public class CustomReportChange : ReportAuditEvent
     {
-        public int? ReportId { get; set; }
-        public string ReportName { get; set; }
-        public List<int> ProcessIds { get; set; }
-        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a custom report was copied.</summary>
-    public class CustomReportCopy : AuditEvent, IReportEvent
+    public class CustomReportCopy : ReportAuditEvent
     {
-        public int? ReportId { get; set; }
-        public string ReportName { get; set; }
-        public List<int> ProcessIds { get; set; }
-        public List<string> ProcessNames { get; set; }
         public int? CopyId { get; set; }
         public string CopyName { get; set; }
     }
 
     /// <summary>Recorded when a custom report was created.</summary>
-    public class CustomReportCreate : AuditEvent, IReportEvent
+    public class CustomReportCreate : ReportAuditEvent
     {
-        public int? ReportId { get; set; }
-        public string ReportName { get; set; }
-        public List<int> ProcessIds { get; set; }
-        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a custom report was deleted.</summary>
-    public class CustomReportDelete : AuditEvent, IReportEvent
+    public class CustomReportDelete : ReportAuditEvent
     {
-        public int? ReportId { get; set; }
-        public string ReportName { get; set; }
-        public List<int> ProcessIds { get; set; }
-        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a custom report was downloaded.</summary>
-    public class CustomReportDownload : AuditEvent, IReportEvent
+    public class CustomReportDownload : ReportAuditEvent
     {
-        public int? ReportId { get; set; }
-        public string ReportName { get; set; }
-        public List<int> ProcessIds { get; set; }
-        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a drill-down of a custom report was downloaded.</summary>
-    public class CustomReportDrilldownDownload : AuditEvent, IReportEvent
+    public class CustomReportDrilldownDownload : ReportAuditEvent
     {
-        public int? ReportId { get; set; }
-        public string ReportName { get; set; }
-        public List<int> ProcessIds { get; set; }
-        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a drill-down of a custom report was viewed.</summary>
-    public class CustomReportDrilldownView : AuditEvent, IReportEvent
+    public class CustomReportDrilldownView : ReportAuditEvent
     {
-        public int? ReportId { get; set; }
-        public string ReportName { get; set; }
-        public List<int> ProcessIds { get; set; }
-        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a custom report was viewed.</summary>
-    public class CustomReportView : AuditEvent, IReportEvent
+    public class CustomReportView : ReportAuditEvent
     {
-        public int? ReportId { get; set; }
-        public string ReportName { get; set; }
-        public List<int> ProcessIds { get; set; }
-        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a custom theme was added.</summary>
-    public class CustomThemeAdd : AuditEvent, IItemEvent
+    public class CustomThemeAdd : ItemAuditEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
     }
 
     /// <summary>Recorded when a custom theme was overwritten.</summary>
-    public class CustomThemeOverwrite : AuditEvent, IItemEvent
+    public class CustomThemeOverwrite : ItemAuditEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
     }
 
     /// <summary>Recorded when the data maintenance settings of a business process were changed.</summary>
@@ -241,145 +215,111 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when access to a business process's overview (its dashboard) was granted.</summary>
-    public class ProcessOverviewAccessRightsAdd : AuditEvent, IProcessEvent, IAccessRightEvent
+    public class ProcessOverviewAccessRightsAdd : ProcessAuditEvent, IAccessRightEvent
     {
-        public int? ProcessId { get; set; }
-        public string ProcessName { get; set; }
         public string AccountName { get; set; }
         public string AccountSid { get; set; }
         public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when access to a business process's overview (its dashboard) was removed.</summary>
-    public class ProcessOverviewAccessRightsRemove : AuditEvent, IProcessEvent, IAccessRightEvent
+    public class ProcessOverviewAccessRightsRemove : ProcessAuditEvent, IAccessRightEvent
     {
-        public int? ProcessId { get; set; }
-        public string ProcessName { get; set; }
         public string AccountName { get; set; }
         public string AccountSid { get; set; }
         public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when access rights on a data source were granted.</summary>
-    public class DataSourceAccessRightsAdd : AuditEvent, IItemEvent, IAccessRightEvent
+    public class DataSourceAccessRightsAdd : ItemAuditEvent, IAccessRightEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
         public string AccountName { get; set; }
         public string AccountSid { get; set; }
         public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when access rights on a data source were removed.</summary>
-    public class DataSourceAccessRightsRemove : AuditEvent, IItemEvent, IAccessRightEvent
+    public class DataSourceAccessRightsRemove : ItemAuditEvent, IAccessRightEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
         public string AccountName { get; set; }
         public string AccountSid { get; set; }
         public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when a data source was changed.</summary>
-    public class DataSourceChange : AuditEvent, IItemEvent
+    public class DataSourceChange : ItemAuditEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
         public Change<object> DataSource { get; set; }
     }
 
     /// <summary>Recorded when a data source was created.</summary>
-    public class DataSourceCreate : AuditEvent, IItemEvent
+    public class DataSourceCreate : ItemAuditEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
         public object DataSource { get; set; }
     }
 
     /// <summary>Recorded when a data source was deleted.</summary>
-    public class DataSourceDelete : AuditEvent, IItemEvent
+    public class DataSourceDelete : ItemAuditEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
     }
 
     /// <summary>Recorded when business processes were added to or removed from a data source.</summary>
-    public class DataSourceProcessesAddOrRemove : AuditEvent, IItemEvent
+    public class DataSourceProcessesAddOrRemove : ItemAuditEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
         public string[] Added { get; set; }
         public string[] Removed { get; set; }
     }
 
     /// <summary>Recorded when the details of a draft were viewed.</summary>
-    public class DraftViewDetail : AuditEvent, IProcessEvent
+    public class DraftViewDetail : ProcessAuditEvent
     {
-        public int? ProcessId { get; set; }
-        public string ProcessName { get; set; }
         public int? SubmissionId { get; set; }
         public string DraftName { get; set; }
     }
 
     /// <summary>Recorded when a form was created.</summary>
-    public class FormCreate : AuditEvent, IProcessEvent
+    public class FormCreate : ProcessAuditEvent
     {
-        public int? ProcessId { get; set; }
-        public string ProcessName { get; set; }
         public int? FormId { get; set; }
         public string FormName { get; set; }
     }
 
     /// <summary>Recorded when a form was deleted.</summary>
-    public class FormDelete : AuditEvent, IProcessEvent
+    public class FormDelete : ProcessAuditEvent
     {
-        public int? ProcessId { get; set; }
-        public string ProcessName { get; set; }
         public int? FormId { get; set; }
         public string FormName { get; set; }
     }
 
     /// <summary>Recorded when the instances of an insights report were downloaded.</summary>
-    public class InsightsReportInstancesDownload : AuditEvent, IProcessEvent
+    public class InsightsReportInstancesDownload : ProcessAuditEvent
     {
-        public int? ProcessId { get; set; }
-        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when the instances of an insights report were viewed.</summary>
-    public class InsightsReportInstancesView : AuditEvent, IProcessEvent
+    public class InsightsReportInstancesView : ProcessAuditEvent
     {
-        public int? ProcessId { get; set; }
-        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when the tasks of an insights report were downloaded.</summary>
-    public class InsightsReportTasksDownload : AuditEvent, IProcessEvent
+    public class InsightsReportTasksDownload : ProcessAuditEvent
     {
-        public int? ProcessId { get; set; }
-        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when the tasks of an insights report were viewed.</summary>
-    public class InsightsReportTasksView : AuditEvent, IProcessEvent
+    public class InsightsReportTasksView : ProcessAuditEvent
     {
-        public int? ProcessId { get; set; }
-        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when an insights report was viewed.</summary>
-    public class InsightsReportView : AuditEvent, IProcessEvent
+    public class InsightsReportView : ProcessAuditEvent
     {
-        public int? ProcessId { get; set; }
-        public string ProcessName { get; set; }
         public string ReportType { get; set; }
     }
 
     /// <summary>Recorded when a list of business process instances was downloaded.</summary>
-    public class InstanceDownloadList : AuditEvent, IItemEvent
+    public class InstanceDownloadList : ItemAuditEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
         public string Source { get; set; }
     }
 
@@ -412,10 +352,8 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when the values of variables of a business process instance were changed by hand (or refused).</summary>
-    public class InstanceUpdateVariableValue : AuditEvent, IItemEvent
+    public class InstanceUpdateVariableValue : ItemAuditEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
         public int[] VariableIds { get; set; }
         public string[] VariableNames { get; set; }
         public string Comment { get; set; }
@@ -429,10 +367,8 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when a list of business process instances was viewed.</summary>
-    public class InstanceViewList : AuditEvent, IProcessEvent
+    public class InstanceViewList : ProcessAuditEvent
     {
-        public int? ProcessId { get; set; }
-        public string ProcessName { get; set; }
         public string Source { get; set; }
         public string Listing { get; set; }
     }
@@ -450,34 +386,26 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when a landing page filter was copied.</summary>
-    public class LandingFilterCopy : AuditEvent, IItemEvent
+    public class LandingFilterCopy : ItemAuditEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
         public int? CopyId { get; set; }
         public string CopyName { get; set; }
     }
 
     /// <summary>Recorded when a landing page filter was created.</summary>
-    public class LandingFilterCreate : AuditEvent, IItemEvent
+    public class LandingFilterCreate : ItemAuditEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
         public object Landing { get; set; }
     }
 
     /// <summary>Recorded when a landing page filter was deleted.</summary>
-    public class LandingFilterDelete : AuditEvent, IItemEvent
+    public class LandingFilterDelete : ItemAuditEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
     }
 
     /// <summary>Recorded when a landing page filter was modified.</summary>
-    public class LandingFilterModify : AuditEvent, IItemEvent
+    public class LandingFilterModify : ItemAuditEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
         public Change<object> Landing { get; set; }
     }
 
@@ -488,10 +416,8 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when offline lookup tables were added to or removed from a business process.</summary>
-    public class OfflineLookupTablesAddOrRemove : AuditEvent, IItemEvent
+    public class OfflineLookupTablesAddOrRemove : ItemAuditEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
         public string[] Added { get; set; }
         public string[] Removed { get; set; }
     }
@@ -523,138 +449,98 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when a process overview report was downloaded.</summary>
-    public class ProcessOverviewReportDownload : AuditEvent, IProcessEvent
+    public class ProcessOverviewReportDownload : ProcessAuditEvent
     {
-        public int? ProcessId { get; set; }
-        public string ProcessName { get; set; }
     }
 
     /// <summary>Recorded when access rights on a report were granted.</summary>
-    public class ReportAccessRightsAdd : AuditEvent, IReportEvent, IAccessRightEvent
+    public class ReportAccessRightsAdd : ReportAuditEvent, IAccessRightEvent
     {
-        public int? ReportId { get; set; }
-        public string ReportName { get; set; }
-        public List<int> ProcessIds { get; set; }
-        public List<string> ProcessNames { get; set; }
         public string AccountName { get; set; }
         public string AccountSid { get; set; }
         public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when access rights on a report were removed.</summary>
-    public class ReportAccessRightsRemove : AuditEvent, IReportEvent, IAccessRightEvent
+    public class ReportAccessRightsRemove : ReportAuditEvent, IAccessRightEvent
     {
-        public int? ReportId { get; set; }
-        public string ReportName { get; set; }
-        public List<int> ProcessIds { get; set; }
-        public List<string> ProcessNames { get; set; }
         public string AccountName { get; set; }
         public string AccountSid { get; set; }
         public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when a report schedule was deleted.</summary>
-    public class ReportScheduleDelete : AuditEvent, IItemEvent
+    public class ReportScheduleDelete : ItemAuditEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
         public List<int> ProcessIds { get; set; }
         public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a report schedule was created.</summary>
-    public class ReportScheduleCreate : AuditEvent, IReportEvent
+    public class ReportScheduleCreate : ReportAuditEvent
     {
-        public int? ReportId { get; set; }
-        public string ReportName { get; set; }
-        public List<int> ProcessIds { get; set; }
-        public List<string> ProcessNames { get; set; }
         public int? CustomReportId { get; set; }
         public string CustomReportName { get; set; }
     }
 
     /// <summary>Recorded when a report schedule was changed.</summary>
-    public class ReportScheduleChange : AuditEvent, IReportEvent
+    public class ReportScheduleChange : ReportAuditEvent
     {
-        public int? ReportId { get; set; }
-        public string ReportName { get; set; }
-        public List<int> ProcessIds { get; set; }
-        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when access rights on the snapshots of a report schedule were granted.</summary>
-    public class ReportScheduleSnapshotsAccessRightsAdd : AuditEvent, IReportEvent, IAccessRightEvent
+    public class ReportScheduleSnapshotsAccessRightsAdd : ReportAuditEvent, IAccessRightEvent
     {
-        public int? ReportId { get; set; }
-        public string ReportName { get; set; }
-        public List<int> ProcessIds { get; set; }
-        public List<string> ProcessNames { get; set; }
         public string AccountName { get; set; }
         public string AccountSid { get; set; }
         public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when access rights on the snapshots of a report schedule were removed.</summary>
-    public class ReportScheduleSnapshotsAccessRightsRemove : AuditEvent, IReportEvent, IAccessRightEvent
+    public class ReportScheduleSnapshotsAccessRightsRemove : ReportAuditEvent, IAccessRightEvent
     {
-        public int? ReportId { get; set; }
-        public string ReportName { get; set; }
-        public List<int> ProcessIds { get; set; }
-        public List<string> ProcessNames { get; set; }
         public string AccountName { get; set; }
         public string AccountSid { get; set; }
         public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when access rights on a repository profile were granted.</summary>
-    public class RepositoryProfileAccessRightsAdd : AuditEvent, IItemEvent, IAccessRightEvent
+    public class RepositoryProfileAccessRightsAdd : ItemAuditEvent, IAccessRightEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
         public string AccountName { get; set; }
         public string AccountSid { get; set; }
         public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when access rights on a repository profile were removed.</summary>
-    public class RepositoryProfileAccessRightsRemove : AuditEvent, IItemEvent, IAccessRightEvent
+    public class RepositoryProfileAccessRightsRemove : ItemAuditEvent, IAccessRightEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
         public string AccountName { get; set; }
         public string AccountSid { get; set; }
         public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when a repository profile was changed.</summary>
-    public class RepositoryProfileChange : AuditEvent, IItemEvent
+    public class RepositoryProfileChange : ItemAuditEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
         public Change<object> Profile { get; set; }
     }
 
     /// <summary>Recorded when a repository profile was created.</summary>
-    public class RepositoryProfileCreate : AuditEvent, IItemEvent
+    public class RepositoryProfileCreate : ItemAuditEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
         public object Profile { get; set; }
         public bool IsGlobal { get; set; }
     }
 
     /// <summary>Recorded when a repository profile was deleted.</summary>
-    public class RepositoryProfileDelete : AuditEvent, IItemEvent
+    public class RepositoryProfileDelete : ItemAuditEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
     }
 
     /// <summary>Recorded when business processes were added to or removed from a repository profile.</summary>
-    public class RepositoryProfileProcessesAddOrRemove : AuditEvent, IItemEvent
+    public class RepositoryProfileProcessesAddOrRemove : ItemAuditEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
         public Dictionary<int, string> AddedProcesses { get; set; }
         public Dictionary<int, string> RemovedProcesses { get; set; }
     }
@@ -679,75 +565,47 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when access rights on a report snapshot were granted.</summary>
-    public class SnapshotAccessRightsAdd : AuditEvent, IReportEvent, IAccessRightEvent
+    public class SnapshotAccessRightsAdd : ReportAuditEvent, IAccessRightEvent
     {
-        public int? ReportId { get; set; }
-        public string ReportName { get; set; }
-        public List<int> ProcessIds { get; set; }
-        public List<string> ProcessNames { get; set; }
         public string AccountName { get; set; }
         public string AccountSid { get; set; }
         public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when access rights on a report snapshot were removed.</summary>
-    public class SnapshotAccessRightsRemove : AuditEvent, IReportEvent, IAccessRightEvent
+    public class SnapshotAccessRightsRemove : ReportAuditEvent, IAccessRightEvent
     {
-        public int? ReportId { get; set; }
-        public string ReportName { get; set; }
-        public List<int> ProcessIds { get; set; }
-        public List<string> ProcessNames { get; set; }
         public string AccountName { get; set; }
         public string AccountSid { get; set; }
         public string AccountType { get; set; }
     }
 
     /// <summary>Recorded when a report snapshot was created.</summary>
-    public class SnapshotCreate : AuditEvent, IReportEvent
+    public class SnapshotCreate : ReportAuditEvent
     {
-        public int? ReportId { get; set; }
-        public string ReportName { get; set; }
-        public List<int> ProcessIds { get; set; }
-        public List<string> ProcessNames { get; set; }
         public int? CustomReportId { get; set; }
         public string CustomReportName { get; set; }
     }
 
     /// <summary>Recorded when a report snapshot was deleted.</summary>
-    public class SnapshotDelete : AuditEvent, IReportEvent
+    public class SnapshotDelete : ReportAuditEvent
     {
-        public int? ReportId { get; set; }
-        public string ReportName { get; set; }
-        public List<int> ProcessIds { get; set; }
-        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a report snapshot was downloaded.</summary>
-    public class SnapshotDownload : AuditEvent, IReportEvent
+    public class SnapshotDownload : ReportAuditEvent
     {
-        public int? ReportId { get; set; }
-        public string ReportName { get; set; }
-        public List<int> ProcessIds { get; set; }
-        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a report snapshot was renamed.</summary>
-    public class SnapshotRename : AuditEvent, IReportEvent
+    public class SnapshotRename : ReportAuditEvent
     {
-        public int? ReportId { get; set; }
-        public string ReportName { get; set; }
-        public List<int> ProcessIds { get; set; }
-        public List<string> ProcessNames { get; set; }
         public Change<string> Name { get; set; }
     }
 
     /// <summary>Recorded when a report snapshot was viewed.</summary>
-    public class SnapshotView : AuditEvent, IReportEvent
+    public class SnapshotView : ReportAuditEvent
     {
-        public int? ReportId { get; set; }
-        public string ReportName { get; set; }
-        public List<int> ProcessIds { get; set; }
-        public List<string> ProcessNames { get; set; }
     }
 
     /// <summary>Recorded when a synchronization of a group's members was started.</summary>
@@ -764,10 +622,8 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when a list of tasks was downloaded.</summary>
-    public class TaskDownloadList : AuditEvent, IItemEvent
+    public class TaskDownloadList : ItemAuditEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
         public string Source { get; set; }
     }
 
@@ -797,10 +653,8 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when a list of tasks was viewed.</summary>
-    public class TaskViewList : AuditEvent, IProcessEvent
+    public class TaskViewList : ProcessAuditEvent
     {
-        public int? ProcessId { get; set; }
-        public string ProcessName { get; set; }
         public string Listing { get; set; }
     }
 
@@ -895,17 +749,13 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when an image was added to a theme.</summary>
-    public class ThemeImageAdd : AuditEvent, IItemEvent
+    public class ThemeImageAdd : ItemAuditEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
     }
 
     /// <summary>Recorded when an image of a theme was deleted.</summary>
-    public class ThemeImageDelete : AuditEvent, IItemEvent
+    public class ThemeImageDelete : ItemAuditEvent
     {
-        public int? ItemId { get; set; }
-        public string ItemName { get; set; }
     }
 
     /// <summary>Recorded when a synchronization of the users was started by hand.</summary>
@@ -914,29 +764,23 @@ namespace Obnevio.AuditTrail.Models.V1.Forms
     }
 
     /// <summary>Recorded when the data maintenance settings of a variable were changed.</summary>
-    public class VariableDataMaintenanceSettingsChange : AuditEvent, IProcessEvent
+    public class VariableDataMaintenanceSettingsChange : ProcessAuditEvent
     {
-        public int? ProcessId { get; set; }
-        public string ProcessName { get; set; }
         public int? VariableId { get; set; }
         public string VariableName { get; set; }
         public Change<string> DataMaintenance { get; set; }
     }
 
     /// <summary>Recorded when a variable was deleted.</summary>
-    public class VariableDelete : AuditEvent, IProcessEvent
+    public class VariableDelete : ProcessAuditEvent
     {
-        public int? ProcessId { get; set; }
-        public string ProcessName { get; set; }
         public int? VariableId { get; set; }
         public string VariableName { get; set; }
     }
 
     /// <summary>Recorded when a variable was renamed.</summary>
-    public class VariableRename : AuditEvent, IProcessEvent
+    public class VariableRename : ProcessAuditEvent
     {
-        public int? ProcessId { get; set; }
-        public string ProcessName { get; set; }
         public int? VariableId { get; set; }
         public Change<string> Name { get; set; }
     }
