@@ -18,41 +18,13 @@ namespace Tests
     /// <summary>The modern form designer's page, called as MVC routing calls it: for the process's administrator only.</summary>
     public class ModernDesignerControllerTests : QueryServicesTestBase
     {
-        private class Request : HttpRequestBase
-        {
-            private readonly string path;
-            public Request(string path) { this.path = path; }
-            public override string AppRelativeCurrentExecutionFilePath => "~/" + path;
-            public override string PathInfo => "";
-            public override string HttpMethod => "GET";
-            public override string ApplicationPath => "/";
-            public override NameValueCollection QueryString => new NameValueCollection();
-            public override NameValueCollection ServerVariables => new NameValueCollection();
-        }
-
-        private class Response : HttpResponseBase
-        {
-            public override string ApplyAppPathModifier(string virtualPath) => virtualPath;
-        }
-
-        private class Context : HttpContextBase
-        {
-            private readonly HttpRequestBase request;
-            private readonly HttpResponseBase response = new Response();
-            public Context(HttpRequestBase request) { this.request = request; }
-            public override HttpRequestBase Request => request;
-            public override HttpResponseBase Response => response;
-            public override object GetService(Type serviceType) => null;
-            public override System.Collections.IDictionary Items { get; } = new System.Collections.Hashtable();
-        }
-
         private object Open(cf_users user, int formId)
         {
             var identity = new ObnevioIdentity(user.username, "code", user.sid, tenant.tenant_id, user.user_id);
             WebRequest.Begin(identity);
             var routes = new RouteCollection();
             RouteConfig.RegisterRoutes(routes);
-            var httpContext = new Context(new Request("modernForm/design/" + formId + "/form"));
+            var httpContext = new RoutedContext(new RoutedRequest("modernForm/design/" + formId + "/form"));
             RouteData routeData = routes.GetRouteData(httpContext);
             Assert.Equal("ModernDesigner", routeData.Values["controller"]);
             var requestContext = new RequestContext(httpContext, routeData);
