@@ -38,30 +38,12 @@ namespace Tests
         /// <summary>Runs the controller's action <paramref name="method"/> for a request (with its session) signed in as <paramref name="identity"/>.</summary>
         private static object Run(string method, Type[] types, Dictionary<string, object> parameters, System.Security.Principal.IIdentity identity = null)
         {
-            // the application's virtual path, as a hosted application has it (the sign-in's cookie and redirects resolve against it)
-            object vpath = AppDomain.CurrentDomain.GetData(".appVPath"), ppath = AppDomain.CurrentDomain.GetData(".appPath");
-            AppDomain.CurrentDomain.SetData(".appVPath", "/");
-            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
-            FormsAuthentication.Initialize();
-            HttpContext http = WebRequest.Begin(identity);
-            SessionStateUtility.AddHttpSessionStateToContext(http, new HttpSessionStateContainer("s", new SessionStateItemCollection(),
-                new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
-            var routes = new RouteCollection();
-            RouteConfig.RegisterRoutes(routes);
-            var requestContext = new RequestContext(new HttpContextWrapper(http), new RouteData());
-            var controller = new AccountController { Url = new UrlHelper(requestContext, routes) };
-            controller.ControllerContext = new ControllerContext(requestContext, controller);
-            var action = new ReflectedActionDescriptor(typeof(AccountController).GetMethod(method, types), method, new ReflectedControllerDescriptor(typeof(AccountController)));
-            try
+            return WebRequest.RunAction(r =>
             {
-                return action.Execute(controller.ControllerContext, parameters);
-            }
-            finally
-            {
-                HttpContext.Current = null;
-                AppDomain.CurrentDomain.SetData(".appVPath", vpath);
-                AppDomain.CurrentDomain.SetData(".appPath", ppath);
-            }
+                var routes = new RouteCollection();
+                RouteConfig.RegisterRoutes(routes);
+                return new AccountController { Url = new UrlHelper(r, routes) };
+            }, method, types, parameters, identity, true);
         }
 
         private static object LogIn(string userName, string password)

@@ -18,25 +18,7 @@ namespace Tests
     {
         private static object Run(string method, Dictionary<string, object> parameters, ObnevioIdentity identity)
         {
-            // the application's virtual path, as a hosted application has it (the serializer's configuration is read through it)
-            object vpath = AppDomain.CurrentDomain.GetData(".appVPath"), ppath = AppDomain.CurrentDomain.GetData(".appPath");
-            AppDomain.CurrentDomain.SetData(".appVPath", "/");
-            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
-            HttpContext http = WebRequest.Begin(identity);
-            var requestContext = new RequestContext(new HttpContextWrapper(http), new RouteData());
-            var controller = new AuthorizationController();
-            controller.ControllerContext = new ControllerContext(requestContext, controller);
-            var action = new ReflectedActionDescriptor(typeof(AuthorizationController).GetMethod(method), method, new ReflectedControllerDescriptor(typeof(AuthorizationController)));
-            try
-            {
-                return action.Execute(controller.ControllerContext, parameters);
-            }
-            finally
-            {
-                HttpContext.Current = null;
-                AppDomain.CurrentDomain.SetData(".appVPath", vpath);
-                AppDomain.CurrentDomain.SetData(".appPath", ppath);
-            }
+            return WebRequest.RunAction(r => new AuthorizationController(), method, null, parameters, identity, false);
         }
 
         private static List<cf_v_signup_user_in_role> Listed(ObnevioIdentity admin)

@@ -19,25 +19,7 @@ namespace Tests
     {
         private static string Run(string method, Dictionary<string, object> parameters, ObnevioIdentity identity)
         {
-            object vpath = AppDomain.CurrentDomain.GetData(".appVPath"), ppath = AppDomain.CurrentDomain.GetData(".appPath");
-            AppDomain.CurrentDomain.SetData(".appVPath", "/");
-            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
-            HttpContext http = WebRequest.Begin(identity);
-            SessionStateUtility.AddHttpSessionStateToContext(http, new HttpSessionStateContainer("s", new SessionStateItemCollection(),
-                new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
-            var controller = new UserSettingsController();
-            controller.ControllerContext = new ControllerContext(new RequestContext(new HttpContextWrapper(http), new RouteData()), controller);
-            var action = new ReflectedActionDescriptor(typeof(UserSettingsController).GetMethod(method), method, new ReflectedControllerDescriptor(typeof(UserSettingsController)));
-            try
-            {
-                return ((ContentResult)action.Execute(controller.ControllerContext, parameters)).Content;
-            }
-            finally
-            {
-                HttpContext.Current = null;
-                AppDomain.CurrentDomain.SetData(".appVPath", vpath);
-                AppDomain.CurrentDomain.SetData(".appPath", ppath);
-            }
+            return ((ContentResult)WebRequest.RunAction(r => new UserSettingsController(), method, null, parameters, identity, true)).Content;
         }
 
         [Fact]
