@@ -1,6 +1,7 @@
 // Stand-in for IIS, which these machines do not have (and Debian's xsp4 does not start on Mono 6.8):
 // listens on 127.0.0.1 with HttpListener and hands each request to System.Web's HttpRuntime inside an
-// application domain made over the web application's folder. Usage: WebHost.exe <port> <web folder>
+// application domain made over the web application's folder, under the application path /Forms as IIS installs the
+// product. Usage: WebHost.exe <port> <web folder>
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,6 +15,9 @@ namespace WebHost
 {
     public static class Program
     {
+        /// <summary>The application path the product is installed under (the code appends to ApplicationPath).</summary>
+        public const string AppPath = "/Forms";
+
         public static int Main(string[] args)
         {
             if (args.Length < 2)
@@ -26,12 +30,12 @@ namespace WebHost
             // ApplicationHost loads the host type from the application's bin folder.
             string self = typeof(Program).Assembly.Location;
             File.Copy(self, Path.Combine(appDir, "bin", Path.GetFileName(self)), true);
-            var host = (RequestHost)ApplicationHost.CreateApplicationHost(typeof(RequestHost), "/", appDir);
+            var host = (RequestHost)ApplicationHost.CreateApplicationHost(typeof(RequestHost), AppPath, appDir);
 
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
-            Console.WriteLine("Serving " + appDir + " on http://127.0.0.1:" + port + "/");
+            Console.WriteLine("Serving " + appDir + " on http://127.0.0.1:" + port + AppPath + "/");
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
@@ -44,6 +48,13 @@ namespace WebHost
             HttpListenerRequest request = context.Request;
             try
             {
+                string path = request.Url.AbsolutePath;
+                if (!path.Equals(AppPath, StringComparison.OrdinalIgnoreCase) && !path.StartsWith(AppPath + "/", StringComparison.OrdinalIgnoreCase))
+                {
+                    context.Response.StatusCode = 404; // outside the application, as IIS answers for a path no site serves
+                    context.Response.Close();
+                    return;
+                }
                 byte[] body;
                 using (var buffer = new MemoryStream())
                 {
@@ -52,7 +63,7 @@ namespace WebHost
                 }
                 var headers = request.Headers.AllKeys.Select(k => new[] { k, request.Headers[k] }).ToArray();
                 string query = request.Url.Query.TrimStart('?');
-                Reply reply = host.Process(request.HttpMethod, request.Url.AbsolutePath, query, headers, body,
+                Reply reply = host.Process(request.HttpMethod, path, query, headers, body,
                     request.RemoteEndPoint.Address.ToString(), request.LocalEndPoint.Port);
 
                 context.Response.StatusCode = reply.Status;
@@ -121,7 +132,7 @@ namespace WebHost
         public readonly System.Threading.ManualResetEvent Done = new System.Threading.ManualResetEvent(false);
 
         public WorkerRequest(string method, string path, string query, string[][] headers, byte[] body, string remoteAddress, int localPort)
-            : base(path.TrimStart('/'), query, new StringWriter())
+            : base(path.Substring(Program.AppPath.Length).TrimStart('/'), query, new StringWriter())
         {
             this.method = method;
             this.path = path;
@@ -137,7 +148,7 @@ namespace WebHost
         // The whole path is the file path (SimpleWorkerRequest would take all after the first segment as path info).
         public override string GetFilePath() { return path; }
         public override string GetPathInfo() { return ""; }
-        public override string GetFilePathTranslated() { return Path.Combine(GetAppPathTranslated(), path.TrimStart('/').Replace('/', Path.DirectorySeparatorChar)); }
+        public override string GetFilePathTranslated() { return Path.Combine(GetAppPathTranslated(), path.Substring(Program.AppPath.Length).TrimStart('/').Replace('/', Path.DirectorySeparatorChar)); }
         public override string GetQueryString() { return query; }
         public override byte[] GetQueryStringRawBytes() { return Encoding.UTF8.GetBytes(query); }
         public override string GetRawUrl() { return string.IsNullOrEmpty(query) ? path : path + "?" + query; }
