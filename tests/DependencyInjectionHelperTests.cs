@@ -1,4 +1,6 @@
+using System.Web.Http;
 using E_Forms;
+using E_Forms.WebApi.Version1.Controllers;
 using Forms.Persistence.EntityFramework.Repositories;
 using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Repositories;
@@ -28,6 +30,18 @@ namespace Tests
                 Assert.IsType<FormRepository>(container.GetInstance<IFormRepository>());
             }
             container.Dispose();
+        }
+
+        [Fact]
+        public void TheApplicationsContainerMakesTheControllersThatHaveAConstructorForTheirServicesToo()
+        {
+            DefaultDependencyResolver.Register();
+            using (var scope = GlobalConfiguration.Configuration.DependencyResolver.BeginScope())
+            {
+                Assert.IsType<OAuthController>(scope.GetService(typeof(OAuthController)));
+                Assert.IsType<QueryStringAuthenController>(scope.GetService(typeof(QueryStringAuthenController)));
+            }
+            DefaultDependencyResolver.CleanUp();
         }
     }
 }

@@ -52,6 +52,8 @@ namespace E_Forms
         container.Register<IGlobalLfProfileService, GlobalLfProfileService>(Lifestyle.Scoped);
         container.Register<ILfProfileEverythingServices, LfProfileEverythingServices>(Lifestyle.Scoped);
         container.Register<ILfProfileService, LfProfileServices>(Lifestyle.Scoped);
+        container.Register<IOAuthServices, OAuthServices>(Lifestyle.Scoped);
+        container.Register<IQueryStringAuthenServices, QueryStringAuthenServices>(Lifestyle.Scoped);
 
         container.RegisterWebApiControllers(GlobalConfiguration.Configuration);
       }

@@ -4,7 +4,11 @@ using QuaraZo.EntityModels;
 using QuaraZo.EntityModels.Repositories;
 using QuaraZo.EntityModels.Repositories.Variables;
 using SimpleInjector;
+using SimpleInjector.Advanced;
 using SimpleInjector.Integration.WebApi;
+using System;
+using System.Linq;
+using System.Reflection;
 
 namespace E_Forms
 {
@@ -20,6 +24,20 @@ namespace E_Forms
         {
             Container = new Container();
             Container.Options.DefaultScopedLifestyle = new WebApiRequestLifestyle();
+            Container.Options.ConstructorResolutionBehavior = new MostParametersConstructorBehavior();
+        }
+
+        /// <summary>
+        /// Where a class has several public constructors (a controller's own one and the one its services are handed
+        /// to), the container makes it with the one that takes the most.
+        /// </summary>
+        private class MostParametersConstructorBehavior : IConstructorResolutionBehavior
+        {
+            public ConstructorInfo GetConstructor(Type serviceType, Type implementationType)
+            {
+                return implementationType.GetConstructors().OrderByDescending(c => c.GetParameters().Length).FirstOrDefault()
+                    ?? throw new ActivationException(implementationType.FullName + " has no public constructor.");
+            }
         }
 
         /// <summary>
