@@ -57,5 +57,34 @@ namespace Tests
             Assert.Contains(Listed(identity), u => u.Email == admin.username);
             Assert.False(new TestAppContext().GetPersistenceContext().cf_tenant_user_mapping.Any(m => m.user_id == user.user_id));
         }
+
+        [Fact]
+        public void TheNamedAndParticipantAccountListsAreFilteredSortedAndPagedWithTheirRoles()
+        {
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            var app = new TestAppContext();
+            var db = app.GetPersistenceContext();
+            var adminRole = db.cf_roles.Add(new cf_roles { role_name = "System Administrator", lowered_role_name = "system administrator", role_type = "s" });
+            var creator = db.cf_roles.Add(new cf_roles { role_name = "Creator", lowered_role_name = "creator", role_type = "s" });
+            var admin = db.cf_users.Add(new cf_users { username = "admin" + tag, sid = "S-1-13-" + tag, is_activated = 1, user_type = UserType.FormUser });
+            db.cf_tenant_user_mapping.Add(new cf_tenant_user_mapping { cf_tenants = db.cf_tenants.Add(new cf_tenants { name = "tenant" + tag }), cf_users = admin, cf_roles = adminRole });
+            // groups of the default tenant (0), whose mappings need no tenant row (a user's would): two Forms groups, an LDAP group (a participant)
+            foreach (var group in new[] { "a", "b", "l" })
+            {
+                db.cf_tenant_group_mapping.Add(new cf_tenant_group_mapping { tenant_id = 0, cf_roles = group == "a" ? adminRole : creator,
+                    cf_usergroups = new cf_usergroups { full_group_name = group + tag, sid = "S-1-14-" + group + tag, group_type = group == "l" ? "A" : "F", is_activated = 1 } });
+            }
+            app.Commit();
+            var identity = new ObnevioIdentity(admin.username, null, admin.sid, admin.cf_tenant_user_mapping.Single().tenant_id, admin.user_id);
+
+            var content = (ContentResult)Run("GetAuthNamedUsers", new Dictionary<string, object>
+                { { "filter", tag }, { "sort", "name_des" }, { "offset", 1 }, { "limit", 1 }, { "include", "user,group" } }, identity);
+            Assert.Contains("\"totalNumberOfAccounts\":2", content.Content);
+            Assert.Contains("\"Name\":\"a" + tag + "\",\"Password\":\"\",\"RDN\":\"\",\"RoleId\":" + adminRole.role_id, content.Content);
+            Assert.DoesNotContain("b" + tag, content.Content);
+            content = (ContentResult)Run("GetAuthLDAPAndPUsers", new Dictionary<string, object>
+                { { "filter", tag }, { "sort", "name_asc" }, { "offset", 0 }, { "limit", 10 }, { "include", "user,group" } }, identity);
+            Assert.Contains("\"Name\":\"l" + tag + "\",\"Password\":\"\",\"RDN\":\"\",\"RoleId\":5", content.Content);
+        }
     }
 }

@@ -251,7 +251,6 @@ namespace QuaraZo.EntityModels
         public virtual DbSet<cf_v_operational_tasks> cf_v_operational_tasks { get; set; }
         public virtual DbSet<cf_v_reports_with_fav> cf_v_reports_with_fav { get; set; }
         public virtual DbSet<cf_v_signup_user_in_role> cf_v_signup_user_in_role { get; set; }
-        public virtual DbSet<cf_v_user_group_in_role> cf_v_user_group_in_role { get; set; }
         public virtual DbSet<cf_v_user_performance> cf_v_user_performance { get; set; }
         public virtual DbSet<cf_view_profile_by_bp> cf_view_profile_by_bp { get; set; }
         public virtual DbSet<cf_view_security> cf_view_security { get; set; }

@@ -233,7 +233,7 @@ namespace Forms.Persistence.EntityFramework.Repositories
 
         public List<cf_v_user_group_in_role> GetLDAPAndParticipantAccounts(string filter, string sort, int offset, int limit, out int totalNum, out int activatedNum)
         {
-            var accounts = Context.cf_v_user_group_in_role.Where(a => !a.IsGroup && (a.IsParticipant || a.IsLDAP)).ToList();
+            var accounts = Users.GetLDAPAndParticipantAccounts();
             activatedNum = accounts.Count(a => a.IsActivated);
             return Page(accounts, filter, sort, offset, limit, out totalNum);
         }

@@ -481,6 +481,13 @@ namespace Forms.Persistence.EntityFramework.Repositories
             return GetAllNamedUsers().Include(u => u.cf_tenant_user_mapping.Select(m => m.cf_roles)).ToList().Select(u => ToAccount(u, 0, null)).ToList();
         }
 
+        /// <summary>The participants and LDAP accounts (users), as the account lists show them.</summary>
+        public List<cf_v_user_group_in_role> GetLDAPAndParticipantAccounts()
+        {
+            return All.Where(u => ParticipantTypes.Contains(u.is_domainaccount) || LdapTypes.Contains(u.is_domainaccount))
+                .Include(u => u.cf_tenant_user_mapping.Select(m => m.cf_roles)).ToList().Select(u => ToAccount(u, 0, null)).ToList();
+        }
+
         /// <summary>The users who hold a system role in the tenant.</summary>
         public List<cf_v_user_group_in_role> GetSystemAuthorizedUsers(int tenantId = 0)
         {

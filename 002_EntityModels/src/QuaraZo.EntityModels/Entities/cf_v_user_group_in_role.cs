@@ -5,10 +5,12 @@ namespace QuaraZo.EntityModels
     using System.ComponentModel.DataAnnotations;
     using System.ComponentModel.DataAnnotations.Schema;
 
-    [Table("cf_v_user_group_in_role")]
+    /// <summary>
+    /// An account (user or group) with its role, as the database's view cf_v_user_group_in_role has it. Not a set of the
+    /// model: the code makes these rows from the users and groups, in its queries (UserServices) or from the rows read.
+    /// </summary>
     public partial class cf_v_user_group_in_role : IAggregateRoot
     {
-        [Key]
         public int UniqueId { get; set; }
         public bool CanBeDelete { get; set; }
         public string Email { get; set; }
