@@ -57,6 +57,7 @@ namespace SqlServerStandIn
                         File.Copy(initial, _path + ".new", true);
                         File.Move(_path + ".new", _path);
                         WriteVersion(ReadVersion() + 1);
+                        Load(db, _version); // the version just written is this process's own: the new file's rows are read here
                     }
                 }
                 finally { Unlock(); }
