@@ -11,7 +11,9 @@ using E_Forms.Controllers;
 using E_Forms.Infrastructure;
 using E_Forms.Models.ViewModels.Form;
 using QuaraZo.CommonUtils;
+using QuaraZo.DataObjects;
 using QuaraZo.EntityModels;
+using QuaraZo.Routing;
 using Xunit;
 
 namespace Tests
@@ -48,8 +50,11 @@ namespace Tests
             fieldId = form.cf_fields.Single(f => f.label == "FullName").field_id;
         }
 
-        /// <summary>Runs <paramref name="action"/> of a FormController for a request of <paramref name="page"/> (posting <paramref name="body"/>) by <paramref name="user"/>.</summary>
-        private object Run(cf_users user, string page, string action, IDictionary<string, object> parameters, string body = null, Controller controller = null)
+        /// <summary>
+        /// Runs <paramref name="action"/> of a FormController for a request of <paramref name="page"/> (posting <paramref name="body"/>) by <paramref name="user"/>;
+        /// its result is what <paramref name="render"/> makes of it in the request (as a view would), if given.
+        /// </summary>
+        private object Run(cf_users user, string page, string action, IDictionary<string, object> parameters, string body = null, Controller controller = null, Func<object, object> render = null)
         {
             object result = null;
             HostedRequest.Run(() =>
@@ -65,6 +70,7 @@ namespace Tests
                 try
                 {
                     result = descriptor.Execute(controller.ControllerContext, parameters);
+                    result = render == null ? result : render(result);
                 }
                 catch (Exception ex)
                 {
@@ -138,6 +144,39 @@ namespace Tests
             Assert.True(reopened is PartialViewResult, reopened.ToString());
             Assert.Equal(draft.submission_id, Assert.IsType<ResumeSubmission>(((PartialViewResult)reopened).Model).SubmissionId);
             Assert.Equal(QuaraZo.CommonUtils.Exceptions.FormsErrorCode.DraftOfAnotherUser, Assert.IsType<QuaraZo.CommonUtils.Exceptions.LFFormsException>(refused).GetErrorCode());
+        }
+
+        [Fact]
+        public void TheTaskPageShowsItsApproverTheSubmittedValueAndThenTheTasksDraft()
+        {
+            NewProcess();
+            var db = app.GetPersistenceContext();
+            var review = new cf_bp_steps { name = "Review", process_id = processId, step_type = "userTask",
+                definition_json = "{\"__type\":\"userTask\",\"name\":\"Review\",\"approver\":[{\"tp\":\"u\",\"vl\":\"" + submitter.sid + "\"}],\"approveBtnSelected\":true,\"approveBtn\":\"Approve\"}" };
+            db.cf_bp_step_form_mapping.Add(new cf_bp_step_form_mapping { cf_bp_steps = review, form_id = formId });
+            db.cf_fields.Where(f => f.form_id == formId).ToList().ForEach(f => f.MemberPath = f.cf_bp_dataset.member_id.ToString()); // as the designer binds them
+            db.SaveChanges();
+            db.cf_bp_transitions.Add(new cf_bp_transitions { process_id = processId, source_step_id = stepId, target_step_id = review.step_id });
+            db.SaveChanges();
+            Func<string, SubmissionDataSet> values = name => new SubmissionDataSet { HeaderData = new SubmissionHeaderData { Action = "Submit", SubmissionUniqueId = Guid.NewGuid().ToString(), UserId = submitter.user_id },
+                AttributeDataSet = new[] { new SubmissionAttributeData { AttributeId = db.cf_fields.Find(fieldId).attribute_id.Value, Value = name } } };
+            FormsTaskFactory.StartNew<RoutingEngineAppContext>(() => new RoutingEngineService().StartRouting_Sync(new RoutingRequestParameters
+            {
+                ProcessId = processId, CurrentLogonUser = submitter.user_id, FormsHost = "http://forms", ProcessDataSet = values("Ann " + tag)
+            })).Wait();
+            var task = db.cf_bp_worker_instnc_to_resume.Single(r => r.cf_bp_worker_instances.cf_bp_main_instances.process_id == processId);
+            Func<string> page = () => Run(submitter, "form/approval/" + task.resume_id + "/inbox", "Approval", new Dictionary<string, object> { { "routingResumeId", task.resume_id }, { "returnView", "inbox" } },
+                render: shown => Assert.IsType<Approval>(Assert.IsType<ViewResult>(shown).Model).PopulateForm()).ToString();
+
+            Assert.Contains("value=\"Ann " + tag + "\"", page());
+
+            // its owner saves the task's form as a draft, as Submit does: the draft's values kept with it, the task's draft set through the task
+            task.task_owner_snapshot = db.cf_user_snapshot.First(s => s.sid == submitter.sid);
+            task.cf_submissions = new cf_form_submissions { created_by = submitter.username, date_created = DateTime.UtcNow, action = "Save", status = 1, step_id = review.step_id, process_id = processId,
+                cf_user_snapshot = task.task_owner_snapshot, draft_contains = new WebCommonCtrls.DataContractJsonSerialization().SerializeObject(typeof(SubmissionDataSet), values("Ann draft " + tag)) };
+            db.SaveChanges();
+
+            Assert.Contains("value=\"Ann draft " + tag + "\"", page());
         }
 
         [Fact]

@@ -120,7 +120,7 @@ namespace QuaraZo.EntityModels
             modelBuilder.Entity<cf_bp_worker_instances>().HasRequired(x => x.cf_bp_main_instances).WithMany(t => t.cf_bp_worker_instances).HasForeignKey(x => x.bp_instance_id);
             modelBuilder.Entity<cf_bp_worker_instances>().HasRequired(x => x.cf_bp_steps).WithMany().HasForeignKey(x => x.current_step_id);
             modelBuilder.Entity<cf_bp_worker_instnc_to_resume>().HasRequired(x => x.cf_bp_worker_instances).WithMany(t => t.cf_bp_worker_instnc_to_resume).HasForeignKey(x => x.worker_instance_id);
-            modelBuilder.Entity<cf_bp_worker_instnc_to_resume>().HasOptional(x => x.cf_submissions).WithMany(t => t.cf_bp_worker_instnc_to_resume).HasForeignKey(x => x.last_submission_id);
+            modelBuilder.Entity<cf_bp_worker_instnc_to_resume>().HasOptional(x => x.cf_submissions).WithMany(t => t.cf_bp_worker_instnc_to_resume).HasForeignKey(x => x.draft_id);
             modelBuilder.Entity<cf_bp_worker_instnc_to_resume>().HasOptional(x => x.task_owner_snapshot).WithMany().HasForeignKey(x => x.owner_snapshot_id);
             modelBuilder.Entity<cf_bp_worker_instnc_to_resume>().HasOptional(x => x.team).WithMany().HasForeignKey(x => x.team_id);
             modelBuilder.Entity<cf_bp_worker_instnc_to_resume_archive>().HasOptional(x => x.team).WithMany().HasForeignKey(x => x.team_id);

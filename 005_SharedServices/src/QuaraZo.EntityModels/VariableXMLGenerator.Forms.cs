@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
+using QuaraZo.DataObjects;
+using WebCommonCtrls;
 
 namespace QuaraZo.EntityModels
 {
@@ -88,11 +90,16 @@ namespace QuaraZo.EntityModels
             foreach (cf_submissions submission in AddedSubmissions.Where(s => s != null))
             {
                 int submissionId = submission.submission_id;
-                var rows = _AppContext.GetPersistenceContext().cf_bp_data.Where(d => d.submission_id == submissionId)
-                    .Select(d => new { d.attribute_id, d.repeat_id, d.value, d.cf_bp_dataset.attribute_name, d.cf_bp_dataset.member_id }).ToList();
+                string draft = (submission as cf_form_submissions)?.draft_contains;
+                // a task's draft keeps its values in draft_contains (Submit.WriteSubmissionDraftToDatabase), not in cf_bp_data
+                var rows = string.IsNullOrEmpty(draft)
+                    ? _AppContext.GetPersistenceContext().cf_bp_data.Where(d => d.submission_id == submissionId)
+                        .Select(d => new { d.attribute_id, d.repeat_id, d.value, d.cf_bp_dataset.attribute_name, d.cf_bp_dataset.member_id }).ToList()
+                    : ((SubmissionDataSet)new DataContractJsonSerialization().DeserializeObject(typeof(SubmissionDataSet), draft)).AttributeDataSet
+                        .Select(d => new { attribute_id = d.AttributeId, repeat_id = d.RepeatId, value = d.Value, attribute_name = (string)null, member_id = d.MemberId }).ToList();
                 foreach (var row in rows)
                 {
-                    XElement element = data.Root.Elements().FirstOrDefault(e => (string)e.Attribute("a_id") == row.attribute_id.ToString() && (string)e.Attribute("repeat_id") == row.repeat_id.ToString());
+                    XElement element = data.Root.Elements().FirstOrDefault(e => (string)e.Attribute("a_id") == row.attribute_id.ToString() && ((string)e.Attribute("repeat_id") ?? "0") == row.repeat_id.ToString());
                     if (element == null)
                     {
                         element = new XElement(XmlConvert.EncodeLocalName(string.IsNullOrEmpty(row.attribute_name) ? "a" + row.attribute_id : row.attribute_name),

@@ -56,7 +56,7 @@ namespace QuaraZo.EntityModels.Services
         public bool IsSubmissionVisibleToUser(cf_submissions submission, int userId)
         {
             return submission.cf_user_snapshot != null && submission.cf_user_snapshot.user_id == userId
-                || submission.cf_bp_worker_instnc_to_resume.Any(t => IsTaskVisibleToUser(t, userId));
+                || _appContext.GetPersistenceContext().cf_bp_worker_instnc_to_resume.Where(t => t.last_submission_id == submission.submission_id).ToList().Any(t => IsTaskVisibleToUser(t, userId));
         }
 
         private static bool IsActiveMember(team team, int userId, bool mayApprove)
