@@ -31,8 +31,7 @@ namespace Tests
             db.cf_bp_transitions.Add(new cf_bp_transitions { process_id = process.process_id, source_step_id = start.step_id, target_step_id = review.step_id });
             db.SaveChanges();
             var uniqueId = Guid.NewGuid();
-
-            FormsTaskFactory.StartNew<RoutingEngineAppContext>(() => new RoutingEngineService().StartRouting_Sync(new RoutingRequestParameters
+            var request = new RoutingRequestParameters
             {
                 ProcessId = process.process_id, CurrentLogonUser = initiator.user_id, FormsHost = "http://forms",
                 ProcessDataSet = new SubmissionDataSet
@@ -41,7 +40,12 @@ namespace Tests
                     AttributeDataSet = new[] { new SubmissionAttributeData { AttributeId = variable.attribute_id, Value = "Ann " + tag },
                         new SubmissionAttributeData { AttributeId = variable.attribute_id, RepeatId = 1, Type = "doc", Value = receipt.attachment_id.ToString() } }
                 }
-            })).Wait();
+            };
+            // the web application's backup of the request, which the engine's start would route again while it is there
+            RoutingRequestToFile.WriteRoutingRequestToFile(request, true);
+
+            FormsTaskFactory.StartNew<RoutingEngineAppContext>(() => new RoutingEngineService().StartRouting_Sync(request)).Wait();
+            Assert.False(System.IO.File.Exists(RoutingRequestToFile.GetRoutingErrorFilePath(uniqueId.ToString(), false)));
 
             using (var check = StandInDatabase.Context())
             {

@@ -250,6 +250,12 @@ namespace QuaraZo.Routing
                     request.MainProcessInstanceId, request.LastSubmissionId, false, request.paymentParams, null,
                     request.ActionType == ActionType.None ? ActionType.Normal : request.ActionType, request.ActionComment);
             }
+            // routed (not put off): the web application's backup of the request on disk is done with, and no start routes it again
+            string uniqueId = request.ProcessDataSet?.HeaderData?.SubmissionUniqueId;
+            if (!string.IsNullOrEmpty(uniqueId) && !(context.RoutingResponse?.WaitForLater ?? false))
+            {
+                RoutingRequestToFile.DeleteFile(uniqueId, false);
+            }
         }
     }
 }
