@@ -213,6 +213,55 @@ namespace Tests
         }
 
         [Fact]
+        public void AnImportedCopyGivesItsVariablesMembersOfItsOwnStartingEntity()
+        {
+            var admin = User("copier", "system administrator", "s");
+            var db = app.GetPersistenceContext();
+            if (!db.cf_options.Any(o => o.option_name == "FORMS_UPGRADE_STEP" && o.tenant_id == 0))
+            {
+                db.cf_options.Add(new cf_options { option_name = "FORMS_UPGRADE_STEP", option_value = "659", tenant_id = 0 });
+            }
+            var bp = Process(0, "review");
+            var process = bp.cf_bp_processes.Single();
+            process.starting_entity = new entity { name = "", @namespace = tenant.tenant_id.ToString(), type = entity_type.ProcessDefault, tenant = tenant, top_level_process = process };
+            var form = new cf_forms { name = "form" + tag, date_created = DateTime.UtcNow, unique_id = Guid.NewGuid() };
+            foreach (var variable in new[] { Tuple.Create("Employee", "text", primitive_type.text), Tuple.Create("Days", "number", primitive_type.@int) })
+            {
+                var member = new member { name = variable.Item1, display_name = variable.Item1, member_type_id = (int)variable.Item3, parent_entity = process.starting_entity };
+                form.cf_fields.Add(new cf_fields { label = variable.Item1, type = variable.Item2, position = form.cf_fields.Count + 1, range_datetime_min = DateTime.UtcNow, range_datetime_max = DateTime.UtcNow, currency_format = "EUR", file_extensions = "pdf",
+                    cf_bp_dataset = new cf_bp_section_attributes { attribute_name = "attr" + variable.Item1, attribute_type = variable.Item2, process_id = process.process_id, member = member } });
+            }
+            process.cf_forms.Add(form);
+            process.cf_bp_steps.Single(s => s.name == "review").cf_bp_step_form_mapping = new cf_bp_step_form_mapping { cf_forms = form };
+            db.SaveChanges();
+
+            HostedRequest.Run(() =>
+            {
+                var output = new StringWriter();
+                HttpContext download = Current(admin, "Handlers/BusinessProcessExport.ashx", "BusinessProcessId=" + bp.bp_id + "&IncludeBP=true", output);
+                new BusinessProcessExport().ProcessRequest(download);
+                download.Response.Flush();
+                string answer = Post(admin, new BusinessProcessImporter(), "Handlers/BusinessProcessImporter.ashx", System.Text.Encoding.UTF8.GetBytes(output.ToString()), "keepguids=false");
+                int newId = (int)Newtonsoft.Json.Linq.JObject.Parse(answer)["id"];
+
+                using (var check = new LFFormsEntities())
+                {
+                    var copy = check.cf_business_processes.Single(b => b.bp_id == newId).cf_bp_processes.Single(p => p.is_deleted == 0);
+                    var fields = copy.cf_bp_steps.Single(s => s.name == "review").cf_bp_step_form_mapping.cf_forms.cf_fields.Where(f => f.type != "pagebreak").OrderBy(f => f.position).ToList();
+                    var variables = fields.Select(f => f.cf_bp_dataset).ToList();
+                    Assert.All(fields, f => Assert.Equal("EUR/pdf", f.currency_format + "/" + f.file_extensions));
+                    Assert.Equal(new[] { "attrEmployee", "attrDays" }, variables.Select(d => d.attribute_name));
+                    Assert.Equal(new[] { "Employee", "Days" }, variables.Select(d => d.member.name));
+                    Assert.Equal(variables.Select(d => d.member_id.ToString()), fields.Select(f => f.MemberPath));
+                    Assert.Equal(new[] { (int)primitive_type.text, (int)primitive_type.@int }, variables.Select(d => d.member.member_type_id));
+                    Assert.All(variables, d => Assert.Same(copy.starting_entity, d.member.parent_entity));
+                    Assert.Equal(copy.process_id, copy.starting_entity.top_level_process.process_id);
+                    Assert.NotEqual(process.start_entity_id, copy.start_entity_id);
+                }
+            });
+        }
+
+        [Fact]
         public void AFileMarkedToOverrideReplacesTheProcessAndMovesItsRunningTaskToTheStepThatReplacedItsStep()
         {
             var admin = User("overrider", "system administrator", "s");

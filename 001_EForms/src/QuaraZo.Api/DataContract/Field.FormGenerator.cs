@@ -6,8 +6,11 @@ namespace QuaraZo.Api.DataContract
     /// <summary>What the form generator reads of a field beside its definition: its variable, and the newer input settings.</summary>
     public partial class Field
     {
-        /// <summary>The id of the field's variable (cf_fields.attribute_id), null for a field without one.</summary>
-        [DataMember(Order = 42, Name = "attributeId", EmitDefaultValue = false)]
+        /// <summary>
+        /// The id of the field's variable (cf_fields.attribute_id), null for a field without one. In a process file it follows the
+        /// older attributeID, which the import renames to attributeId, so that the members after it are still read.
+        /// </summary>
+        [DataMember(Order = 35, Name = "attributeId", EmitDefaultValue = false)]
         public int? AttributeId { get; set; }
 
         /// <summary>The type of the field's variable ("number", "currency", "text" ...).</summary>

@@ -223,16 +223,16 @@ namespace QuaraZo.Api.DataContract
                         {
                             foreach (string datasetName in DatasetGroup.DatasetItems(f.Type))
                             {
-                                if (ListDatasets.ContainsKey(f.attributeID.ToString() + "_" + datasetName)){
-                                    cf_field.cf_bp_dataset = cf_field.cf_bp_dataset ?? ListDatasets[f.attributeID.ToString() + "_" + datasetName];
+                                if (ListDatasets.ContainsKey(f.AttributeId.ToString() + "_" + datasetName)){
+                                    cf_field.cf_bp_dataset = cf_field.cf_bp_dataset ?? ListDatasets[f.AttributeId.ToString() + "_" + datasetName];
                                 }
                             }
                         }
                         else
                         {
-                            if (ListDatasets.ContainsKey(f.attributeID.ToString()))
+                            if (ListDatasets.ContainsKey(f.AttributeId.ToString()))
                             {
-                                cf_field.cf_bp_dataset = ListDatasets[f.attributeID.ToString()];
+                                cf_field.cf_bp_dataset = ListDatasets[f.AttributeId.ToString()];
                             }
                         }
                     }

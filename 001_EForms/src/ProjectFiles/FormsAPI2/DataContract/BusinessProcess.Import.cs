@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
+using QuaraZo.CommonUtils;
 using QuaraZo.CommonUtils.Exceptions;
 using QuaraZo.EntityModels;
+using QuaraZo.EntityModels.Factories;
 
 namespace QuaraZo.Api.DataContract
 {
@@ -86,6 +88,14 @@ namespace QuaraZo.Api.DataContract
                     {
                         cf_p.cf_bp_task_reminders.Add(new cf_bp_task_reminders());
                     }
+                }
+                // its variables: members of the top-level process's starting entity, named and typed as the file's variables
+                var start = p == root ? cf_p.starting_entity = EntityFactory.Current.CreateRootProcessEntity(_AppContext.GetPersistenceContext().cf_tenants.Find(TenantId)) : processes[root.ProcessId].starting_entity;
+                foreach (var d in datasets.Where(d => d.Value.member == null))
+                {
+                    var v = (p.Variables ?? new VariableList()).Find(x => x.AttributeId.ToString() == d.Key);
+                    d.Value.member = MemberFactory.Current.CreatePrimitiveMember(v?.Name ?? d.Value.attribute_name, v?.DisplayName ?? d.Value.attribute_name,
+                        v?.Type ?? VariableHelper.Current.getPrimitiveDataType(d.Value.attribute_type), start, v?.Multiplicity);
                 }
                 processes.Add(p.ProcessId, cf_p);
                 cf_bp.cf_bp_processes.Add(cf_p);

@@ -28,9 +28,12 @@ namespace QuaraZo.Api.DataContract
             Variables = new VariableList();
             Variables.AddRange(cf_p.cf_bp_dataset.Where(d => d.is_deleted != 1).Select(d => new Variable
             {
-                VariableId = d.attribute_id,
+                VariableId = d.member_id,
                 AttributeId = d.attribute_id,
-                Name = d.attribute_name,
+                Name = d.member.name,
+                DisplayName = d.member.display_name,
+                Type = (primitive_type)d.member.member_type_id,
+                Multiplicity = d.member.multiplicity,
                 DefaultAttributeType = d.attribute_type,
                 ProcessId = d.process_id
             }));

@@ -55,7 +55,8 @@ namespace E_Forms.Handlers
 
         /// <summary>
         /// Maps the file's ids the written processes still hold: the transitions' steps, the step and process ids in the steps'
-        /// definitions and the called sub processes. On an overwrite, the running instances and waiting tasks at an old step the
+        /// definitions and the called sub processes; the new variables get the paths of their new members (and their fields
+        /// too), and a starting entity its process. On an overwrite, the running instances and waiting tasks at an old step the
         /// file still has (same unique id) move to the step that replaced it, and those old steps are then marked deleted (the
         /// rest were marked so by the write). Saved at once.
         /// </summary>
@@ -64,6 +65,18 @@ namespace E_Forms.Handlers
             var newProcesses = context.ProcessMap.Values.ToList();
             foreach (var process in newProcesses)
             {
+                if (process.starting_entity != null)
+                {
+                    process.starting_entity.top_level_process = process;
+                }
+                foreach (var dataset in process.cf_bp_dataset.Where(d => d.member_path == null))
+                {
+                    dataset.member_path = dataset.member_id.ToString();
+                    foreach (var field in dataset.cf_fields)
+                    {
+                        field.MemberPath = dataset.member_path;
+                    }
+                }
                 foreach (var transition in process.cf_bp_transitions)
                 {
                     transition.source_step_id = NewStepId(transition.source_step_id) ?? transition.source_step_id;
