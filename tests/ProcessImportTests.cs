@@ -273,6 +273,8 @@ namespace Tests
             var bp = Process(0, "review", "approve");
             var process = bp.cf_bp_processes.Single();
             var review = process.cf_bp_steps.Single(s => s.name == "review");
+            review.cf_bp_step_form_mapping = new cf_bp_step_form_mapping { cf_forms = new cf_forms { name = "form" + tag, date_created = DateTime.UtcNow, unique_id = Guid.NewGuid() } };
+            process.cf_forms.Add(review.cf_bp_step_form_mapping.cf_forms);
             var main = new cf_bp_main_instances { title = "running", status = (int)MainInstanceStatus.Active, cf_user_snapshot = new cf_user_snapshot { username = "u" + tag, sid = "u" + tag } };
             process.cf_bp_main_instances.Add(main);
             db.SaveChanges();
@@ -298,6 +300,7 @@ namespace Tests
                 Assert.Equal(1, processes.Single(p => p.process_id == process.process_id).is_deleted);
                 var newReview = processes.Single(p => p.is_deleted == 0).cf_bp_steps.Single(s => s.name == "review");
                 Assert.Equal(review.unique_id, newReview.unique_id);
+                Assert.Equal("form" + tag, newReview.cf_bp_step_form_mapping.cf_forms.name);
                 Assert.Equal(1, check.cf_bp_steps.Single(s => s.step_id == review.step_id).is_deleted);
                 var moved = check.cf_bp_worker_instances.Single(w => w.instance_id == task.instance_id);
                 Assert.Equal(newReview.step_id, moved.current_step_id);

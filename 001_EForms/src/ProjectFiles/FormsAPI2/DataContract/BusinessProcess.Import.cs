@@ -120,6 +120,11 @@ namespace QuaraZo.Api.DataContract
                 var cf_s = steps[s.StepId];
                 cf_s.step_sub_type = s.StepSubtype;
                 cf_s.unique_id = s.UniqueId ?? Guid.NewGuid();
+                if (cf_s.cf_bp_step_form_mapping != null)
+                {
+                    // its form mapping takes the new step's id when saved, not the file's (an overwritten step may still hold it)
+                    cf_s.cf_bp_step_form_mapping.step_id = 0;
+                }
                 if (s.SubProcessId.HasValue && processes.ContainsKey(s.SubProcessId))
                 {
                     cf_s.cf_bp_subprocesses_called = processes[s.SubProcessId];
