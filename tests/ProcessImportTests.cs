@@ -305,6 +305,8 @@ namespace Tests
                 var moved = check.cf_bp_worker_instances.Single(w => w.instance_id == task.instance_id);
                 Assert.Equal(newReview.step_id, moved.current_step_id);
                 Assert.Equal(newReview.process_id, check.cf_bp_main_instances.Single(m => m.bp_instance_id == main.bp_instance_id).process_id);
+                // the business process's global process, whose start event its friendly name opens, is the written one
+                Assert.Equal(newReview.process_id, check.cf_business_processes.Single(b => b.bp_id == bp.bp_id).cf_bp_processes.First(p => p.is_global == 1).process_id);
             }
         }
     }
