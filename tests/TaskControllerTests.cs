@@ -67,6 +67,7 @@ namespace Tests
                 + "\"}],\"approveBtnSelected\":true,\"approveBtn\":\"Approve\",\"rejectBtnSelected\":true,\"rejectBtn\":\"Reject\"}" };
             var end = new cf_bp_steps { name = "end", cf_bp_processes = process, step_type = "endEvent", definition_json = "{\"__type\":\"endEvent\"}" };
             db.cf_bp_steps.AddRange(new[] { start, review, end });
+            db.cf_bp_step_form_mapping.Add(new cf_bp_step_form_mapping { cf_bp_steps = review, cf_forms = new cf_forms { name = "form" + tag, date_created = DateTime.UtcNow } });
             var submission = new cf_submissions { date_created = DateTime.UtcNow, unique_id = Guid.NewGuid(), cf_user_snapshot = db.cf_user_snapshot.First(s => s.sid == approver.sid) };
             db.cf_submissions.Add(submission);
             db.SaveChanges();
@@ -115,6 +116,35 @@ namespace Tests
             {
                 Assert.Equal((int)MainInstanceStatus.Completed, check.cf_bp_main_instances.Single(m => m.bp_instance_id == instance.bp_instance_id).status);
                 Assert.False(check.cf_bp_worker_instnc_to_resume.Any(r => r.resume_id == resumeId));
+            }
+        }
+
+        [Fact]
+        public void TheRoutingEngineKeepsTheApproversSubmissionOfTheTaskWithItsValuesInPlaceOfTheTasksDraft()
+        {
+            var approver = User("approver", "user", "u");
+            var instance = Start(approver);
+            var db = app.GetPersistenceContext();
+            var variable = db.cf_bp_dataset.Add(new cf_bp_dataset { attribute_name = "Days", attribute_type = "number", process_id = process.process_id, member = new member { name = "Days", parent_entity = new entity { name = "e" + tag, @namespace = "ns" } } });
+            // the approver saved the task's form as a draft, as Submit does: its values kept with it, the task's draft set
+            var task = db.cf_bp_worker_instnc_to_resume.Single(r => r.cf_bp_worker_instances.bp_instance_id == instance.bp_instance_id);
+            task.cf_submissions = new cf_form_submissions { action = "Save", status = 1, step_id = review.step_id, process_id = process.process_id, date_created = DateTime.UtcNow, draft_email = "", draft_contains = "{}",
+                cf_user_snapshot = db.cf_user_snapshot.First(s => s.sid == approver.sid) };
+            db.SaveChanges();
+
+            // then approves it with a changed value: the web application hands the routing engine the draft's id in the header
+            FormsTaskFactory.StartNew<RoutingEngineAppContext>(() => new RoutingEngineService().StartRouting_Sync(new RoutingRequestParameters
+            {
+                ProcessWorkerInstanceId = task.worker_instance_id, MainProcessInstanceId = instance.bp_instance_id, CurrentStepId = review.step_id, CurrentLogonUser = approver.user_id,
+                ProcessDataSet = new SubmissionDataSet { HeaderData = new SubmissionHeaderData { SubmissionId = task.draft_id.Value, UserId = approver.user_id, Action = "Approve", Comment = "ok", SubmissionUniqueId = Guid.NewGuid().ToString(), CreationDate = DateTime.UtcNow },
+                    AttributeDataSet = new[] { new SubmissionAttributeData { AttributeId = variable.attribute_id, Value = "7" } } }
+            })).Wait();
+            using (var check = StandInDatabase.Context())
+            {
+                var submission = check.cf_submissions.OfType<cf_form_submissions>().Single(s => s.submission_id == task.draft_id);
+                Assert.Equal(new object[] { 2, "Approve", "ok", approver.username, instance.bp_instance_id, null }, new object[] { submission.status, submission.action, submission.comment, submission.created_by, submission.bp_instance_id, submission.draft_contains });
+                Assert.Equal("7", check.cf_bp_data.Single(d => d.submission_id == submission.submission_id).value);
+                Assert.Equal(submission.submission_id, check.cf_bp_worker_instance_history.Single(h => h.step_id == review.step_id).submission_id);
             }
         }
 

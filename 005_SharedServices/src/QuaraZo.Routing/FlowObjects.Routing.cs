@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Xml;
+using Forms.Persistence.EntityFramework.Repositories;
 using FormsModel.RoutingModels.FlowObjects;
 using Newtonsoft.Json.Linq;
 using QuaraZo.DataObjects;
@@ -197,11 +198,7 @@ namespace QuaraZo.Routing
         public override void Execute(int instanceId, IRoutingContext routingContext)
         {
             cf_bp_worker_instances procInst = routingContext.RoutingProcessInstanceList[instanceId];
-            if (routingContext.LastSubmissionId <= 0 && !routingContext.IsSubmissionDataStored && routingContext.InputData?.HeaderData != null)
-            {
-                routingContext.LastSubmissionId = StoreSubmission(procInst, routingContext.InputData);
-                routingContext.IsSubmissionDataStored = true;
-            }
+            StoreSubmission(procInst, routingContext, procInst.cf_bp_main_instances.cf_user_snapshot);
             if (routingContext.LastSubmissionId > 0)
             {
                 cf_submissions submission = Context.GetPersistenceContext().cf_submissions.FirstOrDefault(s => s.submission_id == routingContext.LastSubmissionId);
@@ -220,32 +217,42 @@ namespace QuaraZo.Routing
             }
             base.Execute(instanceId, routingContext);
         }
+    }
 
+    public abstract partial class FlowObject
+    {
         /// <summary>
-        /// Keeps the trigger form's submission that starts the instance, as the web application handed it over: the
-        /// submission of the start step's form by the instance's initiator, and its values (a file field's, its attachments); the submission's id.
+        /// Keeps the submission that the routing is handed, once (the trigger form's that starts the instance, a task's that
+        /// resumes it), as the web application handed it over: the submission of the step's form in the instance by
+        /// <paramref name="submitter"/>, and its values (a file field's, its attachments); a draft that the header names becomes
+        /// it. It is the routing's last submission then (the step's execution and the next task name it).
         /// </summary>
-        private int StoreSubmission(cf_bp_worker_instances procInst, SubmissionDataSet data)
+        protected void StoreSubmission(cf_bp_worker_instances procInst, IRoutingContext routingContext, cf_user_snapshot submitter)
         {
-            FormsEntities db = Context.GetPersistenceContext();
-            cf_user_snapshot submitter = procInst.cf_bp_main_instances.cf_user_snapshot;
-            Guid uniqueId;
-            var submission = new cf_form_submissions
+            SubmissionDataSet data = routingContext.InputData;
+            if (routingContext.LastSubmissionId > 0 || routingContext.IsSubmissionDataStored || data?.HeaderData == null)
             {
-                bp_instance_id = procInst.bp_instance_id,
-                process_id = procInst.cf_bp_main_instances.process_id,
-                step_id = StepId,
-                form_id = db.cf_bp_step_form_mapping.Where(m => m.step_id == StepId).Select(m => m.form_id).FirstOrDefault(),
-                status = (int)QuaraZo.SharedServices.DataContracts.SubmissionStatus.SUBMITTED,
-                action = data.HeaderData.Action ?? "Submit",
-                comment = data.HeaderData.Comment,
-                ip_address = data.HeaderData.IpAddress,
-                created_by = submitter?.username,
-                cf_user_snapshot = submitter,
-                date_created = data.HeaderData.CreationDate == default(DateTime) ? DateTime.UtcNow : data.HeaderData.CreationDate,
-                unique_id = Guid.TryParse(data.HeaderData.SubmissionUniqueId, out uniqueId) ? uniqueId : Guid.NewGuid()
-            };
-            db.cf_submissions.Add(submission);
+                return;
+            }
+            FormsEntities db = Context.GetPersistenceContext();
+            Guid uniqueId;
+            cf_form_submissions submission = db.cf_submissions.OfType<cf_form_submissions>().FirstOrDefault(s => s.submission_id == data.HeaderData.SubmissionId)
+                ?? (cf_form_submissions)db.cf_submissions.Add(new cf_form_submissions());
+            new SubmissionRepository(Context).ConvertDraftTypeToBpData(submission);
+            db.cf_bp_data.RemoveRange(submission.cf_bp_data.ToList()); // a draft's values give way to those submitted
+            submission.bp_instance_id = procInst.bp_instance_id;
+            submission.process_id = procInst.cf_bp_main_instances.process_id;
+            submission.step_id = StepId;
+            submission.form_id = db.cf_bp_step_form_mapping.Where(m => m.step_id == StepId).Select(m => m.form_id).FirstOrDefault();
+            submission.status = (int)QuaraZo.SharedServices.DataContracts.SubmissionStatus.SUBMITTED;
+            submission.action = data.HeaderData.Action ?? "Submit";
+            submission.comment = data.HeaderData.Comment;
+            submission.ip_address = data.HeaderData.IpAddress;
+            submission.created_by = submitter?.username;
+            submission.cf_user_snapshot = submitter;
+            submission.prev_submission_id = data.HeaderData.PrevSubmissionId > 0 ? data.HeaderData.PrevSubmissionId : submission.prev_submission_id;
+            submission.date_created = data.HeaderData.CreationDate == default(DateTime) ? DateTime.UtcNow : data.HeaderData.CreationDate;
+            submission.unique_id = Guid.TryParse(data.HeaderData.SubmissionUniqueId, out uniqueId) ? uniqueId : Guid.NewGuid();
             foreach (SubmissionAttributeData value in (data.AttributeDataSet ?? new SubmissionAttributeData[0]).Where(v => !v.IgnoredInsertData && v.AttributeId > 0))
             {
                 var row = db.cf_bp_data.Add(new cf_bp_data { attribute_id = value.AttributeId, member_path = value.MemberPath, repeat_id = value.RepeatId, cf_submissions = submission });
@@ -260,7 +267,8 @@ namespace QuaraZo.Routing
                 }
             }
             db.SaveChanges();
-            return submission.submission_id;
+            routingContext.LastSubmissionId = submission.submission_id;
+            routingContext.IsSubmissionDataStored = true;
         }
     }
 
@@ -331,6 +339,7 @@ namespace QuaraZo.Routing
                 procInst.status = RoutingInstanceStatus.ApprovalPending;
                 return;
             }
+            StoreSubmission(procInst, routingContext, cf_users.GetSingleUserById(Context, routingContext.InputData?.HeaderData?.UserId ?? 0)?.GetLatestSnapshot());
             waiting.submission_id = routingContext.LastSubmissionId > 0 ? routingContext.LastSubmissionId : waiting.submission_id;
             RemoveTasks(procInst);
             procInst.status = RoutingInstanceStatus.Active;

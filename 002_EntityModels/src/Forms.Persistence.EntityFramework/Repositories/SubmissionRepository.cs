@@ -11,10 +11,11 @@ namespace Forms.Persistence.EntityFramework.Repositories
         {
         }
 
-        /// <summary>Turns a draft into submitted process data.</summary>
+        /// <summary>Turns a draft into submitted process data: its values are its cf_bp_data then, no draft's (draft_contains), name or e-mail.</summary>
         public void ConvertDraftTypeToBpData(cf_form_submissions Submission)
         {
             Submission.IsDraft = false;
+            Submission.draft_contains = Submission.draft_name = Submission.draft_email = null;
         }
 
         /// <summary>The unique ids of the submissions of the given main instances (their routing requests are filed under them).</summary>
