@@ -123,6 +123,26 @@ namespace Tests
             return HttpContext.Current = context;
         }
 
+        /// <summary>The database's upgrade step, as a new installation has it (the export writes it, the import reads it).</summary>
+        private void UpgradeStep()
+        {
+            var db = app.GetPersistenceContext();
+            if (!db.cf_options.Any(o => o.option_name == "FORMS_UPGRADE_STEP" && o.tenant_id == 0))
+            {
+                db.cf_options.Add(new cf_options { option_name = "FORMS_UPGRADE_STEP", option_value = "659", tenant_id = 0 });
+            }
+        }
+
+        /// <summary>The process file the export handler gives the user for the business process.</summary>
+        private string Export(cf_users user, cf_business_processes bp)
+        {
+            var output = new StringWriter();
+            HttpContext download = Current(user, "Handlers/BusinessProcessExport.ashx", "BusinessProcessId=" + bp.bp_id + "&IncludeBP=true", output);
+            new BusinessProcessExport().ProcessRequest(download);
+            download.Response.Flush();
+            return output.ToString();
+        }
+
         /// <summary>Posts the file to the handler (with the anti-forgery tokens of the user's page); its answer.</summary>
         private string Post(cf_users user, IHttpHandler handler, string page, byte[] file, string query = "")
         {
@@ -150,10 +170,7 @@ namespace Tests
         {
             var admin = User("importer", "system administrator", "s");
             var db0 = app.GetPersistenceContext();
-            if (!db0.cf_options.Any(o => o.option_name == "FORMS_UPGRADE_STEP" && o.tenant_id == 0))
-            {
-                db0.cf_options.Add(new cf_options { option_name = "FORMS_UPGRADE_STEP", option_value = "659", tenant_id = 0 });   // as a new installation has it
-            }
+            UpgradeStep();
             if (!db0.cf_roles.Any(r => r.lowered_role_name == "admin" && r.role_type == "b"))
             {
                 db0.cf_roles.Add(new cf_roles { role_name = "Admin", lowered_role_name = "admin", role_type = "b" });
@@ -164,7 +181,14 @@ namespace Tests
             var start = new cf_bp_steps { name = "start", step_type = "startEvent", unique_id = Guid.NewGuid(), is_firststep = 1, definition_json = "{\"__type\":\"startEvent\",\"id\":\"start\"}" };
             process.cf_bp_steps.Add(start);
             var form = new cf_forms { name = "form" + tag, date_created = DateTime.UtcNow, unique_id = Guid.NewGuid() };
-            form.cf_fields.Add(new cf_fields { label = "Amount", type = "number", position = 1, range_datetime_min = DateTime.UtcNow, range_datetime_max = DateTime.UtcNow });
+            // its fields bound to variables: members of the process's starting entity
+            process.starting_entity = new entity { name = "", @namespace = tenant.tenant_id.ToString(), type = entity_type.ProcessDefault, tenant = tenant, top_level_process = process };
+            foreach (var variable in new[] { Tuple.Create("Employee", "text", primitive_type.text), Tuple.Create("Amount", "number", primitive_type.@int) })
+            {
+                var member = new member { name = variable.Item1, display_name = variable.Item1, member_type_id = (int)variable.Item3, parent_entity = process.starting_entity };
+                form.cf_fields.Add(new cf_fields { label = variable.Item1, type = variable.Item2, position = form.cf_fields.Count + 1, range_datetime_min = DateTime.UtcNow, range_datetime_max = DateTime.UtcNow, currency_format = "EUR", file_extensions = "pdf",
+                    cf_bp_dataset = new cf_bp_section_attributes { attribute_name = "attr" + variable.Item1, attribute_type = variable.Item2, process_id = process.process_id, member = member } });
+            }
             process.cf_forms.Add(form);
             review.cf_bp_step_form_mapping = new cf_bp_step_form_mapping { cf_forms = form };
             app.GetPersistenceContext().SaveChanges();
@@ -173,13 +197,9 @@ namespace Tests
 
             HostedRequest.Run(() =>
             {
-                var exported = new MemoryStream();
-                var output = new StringWriter();
-                HttpContext download = Current(admin, "Handlers/BusinessProcessExport.ashx", "BusinessProcessId=" + bp.bp_id + "&IncludeBP=true", output);
-                new BusinessProcessExport().ProcessRequest(download);
-                download.Response.Flush();
-                byte[] file = System.Text.Encoding.UTF8.GetBytes(output.ToString());
-                Assert.Contains("<businessprocess", output.ToString());
+                string exported = Export(admin, bp);
+                byte[] file = System.Text.Encoding.UTF8.GetBytes(exported);
+                Assert.Contains("<businessprocess", exported);
 
                 // the process is still here: the importer offers to overwrite it; as a new process (keepguids off) it is written anew
                 string offer = Post(admin, new BusinessProcessImporter(), "Handlers/BusinessProcessImporter.ashx", file);
@@ -203,6 +223,17 @@ namespace Tests
                     var newForm = newReview.cf_bp_step_form_mapping.cf_forms;
                     Assert.NotEqual(form.form_id, newForm.form_id);
                     Assert.Equal("Amount", newForm.cf_fields.Single(f => f.type == "number").label);
+                    // its variables, members of its own starting entity, and its fields' settings after the variable
+                    var fields = newForm.cf_fields.Where(f => f.type != "pagebreak").OrderBy(f => f.position).ToList();
+                    var variables = fields.Select(f => f.cf_bp_dataset).ToList();
+                    Assert.All(fields, f => Assert.Equal("EUR/pdf", f.currency_format + "/" + f.file_extensions));
+                    Assert.Equal(new[] { "attrEmployee", "attrAmount" }, variables.Select(d => d.attribute_name));
+                    Assert.Equal(new[] { "Employee", "Amount" }, variables.Select(d => d.member.name));
+                    Assert.Equal(variables.Select(d => d.member_id.ToString()), fields.Select(f => f.MemberPath));
+                    Assert.Equal(new[] { (int)primitive_type.text, (int)primitive_type.@int }, variables.Select(d => d.member.member_type_id));
+                    Assert.All(variables, d => Assert.Same(newProcess.starting_entity, d.member.parent_entity));
+                    Assert.Equal(newProcess.process_id, newProcess.starting_entity.top_level_process.process_id);
+                    Assert.NotEqual(process.start_entity_id, newProcess.start_entity_id);
                     Assert.Contains(db.cf_users_in_role.ToList(), r => r.user_id == admin.user_id && r.bizprocess_applied == newId);
                 }
 
@@ -213,63 +244,11 @@ namespace Tests
         }
 
         [Fact]
-        public void AnImportedCopyGivesItsVariablesMembersOfItsOwnStartingEntity()
-        {
-            var admin = User("copier", "system administrator", "s");
-            var db = app.GetPersistenceContext();
-            if (!db.cf_options.Any(o => o.option_name == "FORMS_UPGRADE_STEP" && o.tenant_id == 0))
-            {
-                db.cf_options.Add(new cf_options { option_name = "FORMS_UPGRADE_STEP", option_value = "659", tenant_id = 0 });
-            }
-            var bp = Process(0, "review");
-            var process = bp.cf_bp_processes.Single();
-            process.starting_entity = new entity { name = "", @namespace = tenant.tenant_id.ToString(), type = entity_type.ProcessDefault, tenant = tenant, top_level_process = process };
-            var form = new cf_forms { name = "form" + tag, date_created = DateTime.UtcNow, unique_id = Guid.NewGuid() };
-            foreach (var variable in new[] { Tuple.Create("Employee", "text", primitive_type.text), Tuple.Create("Days", "number", primitive_type.@int) })
-            {
-                var member = new member { name = variable.Item1, display_name = variable.Item1, member_type_id = (int)variable.Item3, parent_entity = process.starting_entity };
-                form.cf_fields.Add(new cf_fields { label = variable.Item1, type = variable.Item2, position = form.cf_fields.Count + 1, range_datetime_min = DateTime.UtcNow, range_datetime_max = DateTime.UtcNow, currency_format = "EUR", file_extensions = "pdf",
-                    cf_bp_dataset = new cf_bp_section_attributes { attribute_name = "attr" + variable.Item1, attribute_type = variable.Item2, process_id = process.process_id, member = member } });
-            }
-            process.cf_forms.Add(form);
-            process.cf_bp_steps.Single(s => s.name == "review").cf_bp_step_form_mapping = new cf_bp_step_form_mapping { cf_forms = form };
-            db.SaveChanges();
-
-            HostedRequest.Run(() =>
-            {
-                var output = new StringWriter();
-                HttpContext download = Current(admin, "Handlers/BusinessProcessExport.ashx", "BusinessProcessId=" + bp.bp_id + "&IncludeBP=true", output);
-                new BusinessProcessExport().ProcessRequest(download);
-                download.Response.Flush();
-                string answer = Post(admin, new BusinessProcessImporter(), "Handlers/BusinessProcessImporter.ashx", System.Text.Encoding.UTF8.GetBytes(output.ToString()), "keepguids=false");
-                int newId = (int)Newtonsoft.Json.Linq.JObject.Parse(answer)["id"];
-
-                using (var check = new LFFormsEntities())
-                {
-                    var copy = check.cf_business_processes.Single(b => b.bp_id == newId).cf_bp_processes.Single(p => p.is_deleted == 0);
-                    var fields = copy.cf_bp_steps.Single(s => s.name == "review").cf_bp_step_form_mapping.cf_forms.cf_fields.Where(f => f.type != "pagebreak").OrderBy(f => f.position).ToList();
-                    var variables = fields.Select(f => f.cf_bp_dataset).ToList();
-                    Assert.All(fields, f => Assert.Equal("EUR/pdf", f.currency_format + "/" + f.file_extensions));
-                    Assert.Equal(new[] { "attrEmployee", "attrDays" }, variables.Select(d => d.attribute_name));
-                    Assert.Equal(new[] { "Employee", "Days" }, variables.Select(d => d.member.name));
-                    Assert.Equal(variables.Select(d => d.member_id.ToString()), fields.Select(f => f.MemberPath));
-                    Assert.Equal(new[] { (int)primitive_type.text, (int)primitive_type.@int }, variables.Select(d => d.member.member_type_id));
-                    Assert.All(variables, d => Assert.Same(copy.starting_entity, d.member.parent_entity));
-                    Assert.Equal(copy.process_id, copy.starting_entity.top_level_process.process_id);
-                    Assert.NotEqual(process.start_entity_id, copy.start_entity_id);
-                }
-            });
-        }
-
-        [Fact]
         public void AFileMarkedToOverrideReplacesTheProcessAndMovesItsRunningTaskToTheStepThatReplacedItsStep()
         {
             var admin = User("overrider", "system administrator", "s");
             var db = app.GetPersistenceContext();
-            if (!db.cf_options.Any(o => o.option_name == "FORMS_UPGRADE_STEP" && o.tenant_id == 0))
-            {
-                db.cf_options.Add(new cf_options { option_name = "FORMS_UPGRADE_STEP", option_value = "659", tenant_id = 0 });
-            }
+            UpgradeStep();
             var bp = Process(0, "review", "approve");
             var process = bp.cf_bp_processes.Single();
             var review = process.cf_bp_steps.Single(s => s.name == "review");
@@ -284,11 +263,7 @@ namespace Tests
 
             HostedRequest.Run(() =>
             {
-                var output = new StringWriter();
-                HttpContext download = Current(admin, "Handlers/BusinessProcessExport.ashx", "BusinessProcessId=" + bp.bp_id + "&IncludeBP=true", output);
-                new BusinessProcessExport().ProcessRequest(download);
-                download.Response.Flush();
-                byte[] file = System.Text.Encoding.UTF8.GetBytes(output.ToString().Replace("<businessprocess ", "<businessprocess override=\"true\" "));
+                byte[] file = System.Text.Encoding.UTF8.GetBytes(Export(admin, bp).Replace("<businessprocess ", "<businessprocess override=\"true\" "));
 
                 string answer = Post(admin, new BusinessProcessImporter(), "Handlers/BusinessProcessImporter.ashx", file);
                 Assert.Equal(bp.bp_id, (int)Newtonsoft.Json.Linq.JObject.Parse(answer)["id"]);
