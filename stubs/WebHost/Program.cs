@@ -132,7 +132,7 @@ namespace WebHost
         public readonly System.Threading.ManualResetEvent Done = new System.Threading.ManualResetEvent(false);
 
         public WorkerRequest(string method, string path, string query, string[][] headers, byte[] body, string remoteAddress, int localPort)
-            : base(path.Substring(Program.AppPath.Length).TrimStart('/'), query, new StringWriter())
+            : base(AppRelative(path), query, new StringWriter())
         {
             this.method = method;
             this.path = path;
@@ -143,12 +143,15 @@ namespace WebHost
             this.localPort = localPort;
         }
 
+        /// <summary>The path below the application path: the page's path in the application's folder.</summary>
+        private static string AppRelative(string path) { return path.Substring(Program.AppPath.Length).TrimStart('/'); }
+
         public override string GetHttpVerbName() { return method; }
         public override string GetUriPath() { return path; }
         // The whole path is the file path (SimpleWorkerRequest would take all after the first segment as path info).
         public override string GetFilePath() { return path; }
         public override string GetPathInfo() { return ""; }
-        public override string GetFilePathTranslated() { return Path.Combine(GetAppPathTranslated(), path.Substring(Program.AppPath.Length).TrimStart('/').Replace('/', Path.DirectorySeparatorChar)); }
+        public override string GetFilePathTranslated() { return Path.Combine(GetAppPathTranslated(), AppRelative(path).Replace('/', Path.DirectorySeparatorChar)); }
         public override string GetQueryString() { return query; }
         public override byte[] GetQueryStringRawBytes() { return Encoding.UTF8.GetBytes(query); }
         public override string GetRawUrl() { return string.IsNullOrEmpty(query) ? path : path + "?" + query; }

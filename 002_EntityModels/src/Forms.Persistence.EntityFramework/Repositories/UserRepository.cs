@@ -472,28 +472,30 @@ namespace Forms.Persistence.EntityFramework.Repositories
 
         public List<cf_v_user_group_in_role> GetAllNamedUsers(int tid)
         {
-            return GetAllNamedUsers().Where(u => u.cf_tenant_user_mapping.Any(m => m.tenant_id == tid)).Include(u => u.cf_tenant_user_mapping.Select(m => m.cf_roles))
-                .ToList().Select(u => ToAccount(u, tid, null)).ToList();
+            return Accounts(GetAllNamedUsers().Where(u => u.cf_tenant_user_mapping.Any(m => m.tenant_id == tid)), tid);
         }
 
         public List<cf_v_user_group_in_role> GetNamedAccounts()
         {
-            return GetAllNamedUsers().Include(u => u.cf_tenant_user_mapping.Select(m => m.cf_roles)).ToList().Select(u => ToAccount(u, 0, null)).ToList();
+            return Accounts(GetAllNamedUsers(), 0);
         }
 
         /// <summary>The participants and LDAP accounts (users), as the account lists show them.</summary>
         public List<cf_v_user_group_in_role> GetLDAPAndParticipantAccounts()
         {
-            return All.Where(u => ParticipantTypes.Contains(u.is_domainaccount) || LdapTypes.Contains(u.is_domainaccount))
-                .Include(u => u.cf_tenant_user_mapping.Select(m => m.cf_roles)).ToList().Select(u => ToAccount(u, 0, null)).ToList();
+            return Accounts(All.Where(u => ParticipantTypes.Contains(u.is_domainaccount) || LdapTypes.Contains(u.is_domainaccount)), 0);
+        }
+
+        /// <summary>The users as accounts with their role in the tenant (their roles read with them).</summary>
+        private List<cf_v_user_group_in_role> Accounts(IQueryable<cf_users> users, int tenantId)
+        {
+            return users.Include(u => u.cf_tenant_user_mapping.Select(m => m.cf_roles)).ToList().Select(u => ToAccount(u, tenantId, null)).ToList();
         }
 
         /// <summary>The users who hold a system role in the tenant.</summary>
         public List<cf_v_user_group_in_role> GetSystemAuthorizedUsers(int tenantId = 0)
         {
-            return All.Where(u => u.cf_tenant_user_mapping.Any(m => m.tenant_id == tenantId && m.cf_roles != null))
-                .Include(u => u.cf_tenant_user_mapping.Select(m => m.cf_roles)).ToList()
-                .Select(u => ToAccount(u, tenantId, null)).ToList();
+            return Accounts(All.Where(u => u.cf_tenant_user_mapping.Any(m => m.tenant_id == tenantId && m.cf_roles != null)), tenantId);
         }
 
         /// <summary>The groups that hold a role on the business process (option 1: Forms groups only, not Windows ones).</summary>

@@ -69,9 +69,12 @@ namespace QuaraZo.Api.DataContract
             var oldSteps = overwrite
                 ? cf_bp.cf_bp_processes.SelectMany(p => p.cf_bp_steps).Where(s => s.unique_id.HasValue && s.is_deleted == 0).ToList()
                 : new List<cf_bp_steps>();
-            foreach (var replaced in overwrite ? cf_bp.cf_bp_processes.Where(p => p.is_deleted == 1) : new cf_bp_processes[0])
+            if (overwrite)
             {
-                replaced.is_global = 0; // the written top-level process is the business process's global one (its form by the friendly name)
+                foreach (var replaced in cf_bp.cf_bp_processes.Where(p => p.is_deleted == 1))
+                {
+                    replaced.is_global = 0; // the written top-level process is the business process's global one (its form by the friendly name)
+                }
             }
 
             var processes = new Dictionary<int?, cf_bp_processes>();
