@@ -86,5 +86,36 @@ namespace Tests
                 { { "filter", tag }, { "sort", "name_asc" }, { "offset", 0 }, { "limit", 10 }, { "include", "user,group" } }, identity);
             Assert.Contains("\"Name\":\"l" + tag + "\",\"Password\":\"\",\"RDN\":\"\",\"RoleId\":5", content.Content);
         }
+
+        [Fact]
+        public void AParticipantAddedThroughTheSecurityPageIsListedAmongTheParticipants()
+        {
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            var app = new TestAppContext();
+            var db = app.GetPersistenceContext();
+            // a new installation's Default tenant (0), which the participants join, and the server id their SIDs are made from
+            if (!db.cf_tenants.Any(t => t.tenant_id == 0))
+            {
+                var tenant = db.cf_tenants.Add(new cf_tenants { name = "Default" });
+                app.Commit();
+                db.Database.ExecuteSqlCommand("UPDATE cf_tenants SET tenant_id = 0 WHERE tenant_id = " + tenant.tenant_id);
+            }
+            if (!db.cf_options.Any(o => o.option_name == "FormsServerId"))
+            {
+                db.cf_options.Add(new cf_options { option_name = "FormsServerId", option_value = Guid.NewGuid().ToString(), tenant_id = 0 });
+            }
+            var adminRole = db.cf_roles.Add(new cf_roles { role_name = "System Administrator", lowered_role_name = "system administrator", role_type = "s" });
+            var admin = db.cf_users.Add(new cf_users { username = "admin" + tag, sid = "S-1-15-" + tag, is_activated = 1, user_type = UserType.Normal });
+            db.cf_tenant_user_mapping.Add(new cf_tenant_user_mapping { cf_tenants = db.cf_tenants.Add(new cf_tenants { name = "tenant" + tag }), cf_users = admin, cf_roles = adminRole });
+            app.Commit();
+            var identity = new ObnevioIdentity(admin.username, null, admin.sid, admin.cf_tenant_user_mapping.Single().tenant_id, admin.user_id);
+
+            var added = (ContentResult)WebRequest.RunAction(r => new BusinessProcessController(), "AddParticipants", null, new Dictionary<string, object>
+                { { "accounts", new List<cf_v_user_group_in_role> { new cf_v_user_group_in_role { Name = "carol" + tag, RDN = "Carol", Password = "secret" } } }, { "filter", tag }, { "sort", "name_asc" }, { "offset", 0 }, { "limit", 10 }, { "include", "user,group" } }, identity, false);
+            Assert.Contains("\"Name\":\"carol" + tag + "\"", added.Content);
+            var listed = (ContentResult)Run("GetAuthLDAPAndPUsers", new Dictionary<string, object>
+                { { "filter", tag }, { "sort", "name_asc" }, { "offset", 0 }, { "limit", 10 }, { "include", "user,group" } }, identity);
+            Assert.Contains("\"Name\":\"carol" + tag + "\"", listed.Content);
+        }
     }
 }
