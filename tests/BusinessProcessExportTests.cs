@@ -70,7 +70,7 @@ namespace Tests
             var lines = File.ReadAllLines(path);
             Assert.Equal(2, lines.Length);
             Assert.StartsWith(bp.cf_bp_processes.Single().cf_bp_main_instances.First().bp_instance_id + ",\"done, signed\",", lines[1]);
-            Assert.Contains("2026-01-02 03:04:05", lines[1]);
+            Assert.Contains(",Completed,u" + tag + ",2026-01-02 03:04:05", lines[1]);
             Assert.Throws<NotSupportedException>(() => new ProcessInstanceExport(app).Export(new ReportingExportParameters { BpId = bp.bp_id, FileType = ExportFileType.Excel }));
         }
 

@@ -57,6 +57,8 @@ namespace Tests
                 var values = check.cf_bp_data.Where(d => d.submission_id == submission.submission_id).OrderBy(d => d.repeat_id).ToList();
                 Assert.Equal("Ann " + tag, values[0].value);
                 Assert.Equal("receipt" + tag + ".txt", values[1].cf_bp_attachment_data.Single().file_name);
+                // the routing data names the initiator by the SID that the form pages read (dataset/_initiator_sid)
+                Assert.Equal(initiator.sid, (string)new RoutingXMLGenerator(app).PrepareRoutingXMLString(instance.bp_instance_id, XMLListingMode.Default).Root.Element("_initiator_sid"));
             }
         }
 

@@ -69,7 +69,7 @@ namespace QuaraZo.Routing
                 foreach (var instance in instances.OrderBy(i => i.bp_instance_id).ToList())
                 {
                     rows.Add(new[] { instance.bp_instance_id.ToString(), instance.title, ((RoutingMainInstanceStatus)instance.status).ToString(),
-                        instance.initiator, date(instance.start_date), date(instance.end_date) });
+                        new QuaraZo.EntityModels.EntityViewModel.UserStubDC(instance.cf_user_snapshot).DisplayName, date(instance.start_date), date(instance.end_date) });
                 }
             }
             else

@@ -460,7 +460,7 @@ namespace Forms.Persistence.EntityFramework.Repositories
                 switch (condition.Key.ToLowerInvariant())
                 {
                     case "title": case "instancename": query = query.Where(i => i.title.Contains(value)); break;
-                    case "initiator": query = query.Where(i => i.initiator.Contains(value)); break;
+                    case "initiator": query = query.Where(i => i.cf_user_snapshot.displayname.Contains(value)); break;
                     case "bp_instance_id": case "instanceid": query = query.Where(i => i.bp_instance_id.ToString() == value); break;
                 }
             }
@@ -470,7 +470,7 @@ namespace Forms.Persistence.EntityFramework.Repositories
                 case "last_updated": case "lastacted_date": case "lastupdated": query = isAsce ? query.OrderBy(i => i.lastacted_date) : query.OrderByDescending(i => i.lastacted_date); break;
                 case "title": case "instancename": query = isAsce ? query.OrderBy(i => i.title) : query.OrderByDescending(i => i.title); break;
                 case "status": case "main_status": case "runningstatus": query = isAsce ? query.OrderBy(i => i.status) : query.OrderByDescending(i => i.status); break;
-                case "initiator": query = isAsce ? query.OrderBy(i => i.initiator) : query.OrderByDescending(i => i.initiator); break;
+                case "initiator": query = isAsce ? query.OrderBy(i => i.cf_user_snapshot.displayname) : query.OrderByDescending(i => i.cf_user_snapshot.displayname); break;
                 case "bp_instance_id": case "instanceid": query = isAsce ? query.OrderBy(i => i.bp_instance_id) : query.OrderByDescending(i => i.bp_instance_id); break;
                 default: query = isAsce ? query.OrderBy(i => i.start_date) : query.OrderByDescending(i => i.start_date); break;
             }

@@ -445,6 +445,7 @@ namespace QuaraZo.Routing
                 ref_bp_instance_id = refMainProcInstId,
                 process_id = ProcessId,
                 cf_user_snapshot = userSnapshot,
+                initiator = userSnapshot.sid,
                 status = (int)MainInstanceStatus.Active,
                 title = "",
                 bp_name = BPName,
