@@ -128,6 +128,28 @@ namespace Tests
         }
 
         [Fact]
+        public void ADraftSavedThroughTheFormIsListedAmongItsOwnersDrafts()
+        {
+            NewProcess();
+            string uqid = Guid.NewGuid().ToString();
+            HostedRequest.Run(() =>
+            {
+                HttpContext.Current = new HttpContext(new HostedRequest("form/submit", "", TextWriter.Null));
+                SessionVariables.Get(uqid, null).FormDataValues.AddFormDataValues(uqid, new FormDataSet
+                {
+                    formid = formId, processId = processId, xstep = stepId, submitid = 0, workerInstanceId = 0, IsLocked = false, Timezone = "UTC",
+                    FormMode = (int)FormsModel.SharedContracts.FormSetting.Mode.NewForm
+                }, false);
+            });
+
+            var saved = Run(submitter, "form/submit", "Submit", new Dictionary<string, object> { { "collection", new FormCollection() } },
+                "uqid=" + uqid + "&formid=" + formId + "&stepid=" + stepId + "&action=Draft&tfa_draftname=mine&tfa_emailadd=&Field" + fieldId + "=Ann&HiddenFieldIgnore=&HiddenContainerIgnore=&__validator=");
+
+            Assert.False(saved is Exception, saved.ToString());
+            Assert.Equal("mine", Assert.Single(new Forms.Persistence.EntityFramework.Repositories.UserRepository(new TestAppContext()).GetDrafts(submitter.sid)).draft_name);
+        }
+
+        [Fact]
         public void ASavedDraftReopensForItsOwnerAndNotForAnotherUser()
         {
             NewProcess();

@@ -219,6 +219,8 @@ namespace E_Forms.Models.ViewModels.Form
                 cf_user_snapshot = logonUserSnapshot,
                 date_created = DateTime.SpecifyKind(DateTime.UtcNow, DateTimeKind.Unspecified),
                 status = (int)status,
+                IsDraft = status == SubmissionStatus.DRAFT,
+                IsAnonymousDraft = status == SubmissionStatus.DRAFT && userId == BuiltInUsers.ANONYMOUS,
                 action = Action,
                 draft_name = String.IsNullOrEmpty(tfaDraftName) ? null : tfaDraftName,
                 draft_email = String.IsNullOrEmpty(tfaEmail) ? logonUserSnapshot.email : tfaEmail,
