@@ -80,6 +80,23 @@ namespace Tests
             return result;
         }
 
+        /// <summary>Posts <paramref name="fields"/> of the process's new start form to Submit, as its submitter, with the form's session opened as the form page opens it.</summary>
+        private object PostNewForm(string fields)
+        {
+            string uqid = Guid.NewGuid().ToString();
+            HostedRequest.Run(() =>
+            {
+                HttpContext.Current = new HttpContext(new HostedRequest("form/submit", "", TextWriter.Null));
+                SessionVariables.Get(uqid, null).FormDataValues.AddFormDataValues(uqid, new FormDataSet
+                {
+                    formid = formId, processId = processId, xstep = stepId, submitid = 0, workerInstanceId = 0, IsLocked = false, Timezone = "UTC",
+                    FormMode = (int)FormsModel.SharedContracts.FormSetting.Mode.NewForm
+                }, false);
+            });
+            return Run(submitter, "form/submit", "Submit", new Dictionary<string, object> { { "collection", new FormCollection() } },
+                "uqid=" + uqid + "&formid=" + formId + "&stepid=" + stepId + "&" + fields + "&HiddenFieldIgnore=&HiddenContainerIgnore=&__validator=");
+        }
+
         [Fact]
         public void AFriendlyNameOpensTheProcessStartFormForItsSubmitter()
         {
@@ -109,19 +126,7 @@ namespace Tests
         public void ASubmissionWithItsRequiredFieldEmptyIsRefusedByTheFormsValidation()
         {
             NewProcess();
-            string uqid = Guid.NewGuid().ToString();
-            HostedRequest.Run(() =>
-            {
-                HttpContext.Current = new HttpContext(new HostedRequest("form/submit", "", TextWriter.Null));
-                SessionVariables.Get(uqid, null).FormDataValues.AddFormDataValues(uqid, new FormDataSet
-                {
-                    formid = formId, processId = processId, xstep = stepId, submitid = 0, workerInstanceId = 0, IsLocked = false, Timezone = "UTC",
-                    FormMode = (int)FormsModel.SharedContracts.FormSetting.Mode.NewForm
-                }, false);
-            });
-
-            var refused = Run(submitter, "form/submit", "Submit", new Dictionary<string, object> { { "collection", new FormCollection() } },
-                "uqid=" + uqid + "&formid=" + formId + "&stepid=" + stepId + "&action=Submit&Field" + fieldId + "=&HiddenFieldIgnore=&HiddenContainerIgnore=&__validator=");
+            var refused = PostNewForm("action=Submit&Field" + fieldId + "=");
 
             Assert.Contains("Required", Assert.IsAssignableFrom<Exception>(refused).Message);
             Assert.False(app.GetPersistenceContext().cf_bp_main_instances.Any(m => m.process_id == processId));
@@ -131,19 +136,7 @@ namespace Tests
         public void ADraftSavedThroughTheFormIsListedAmongItsOwnersDrafts()
         {
             NewProcess();
-            string uqid = Guid.NewGuid().ToString();
-            HostedRequest.Run(() =>
-            {
-                HttpContext.Current = new HttpContext(new HostedRequest("form/submit", "", TextWriter.Null));
-                SessionVariables.Get(uqid, null).FormDataValues.AddFormDataValues(uqid, new FormDataSet
-                {
-                    formid = formId, processId = processId, xstep = stepId, submitid = 0, workerInstanceId = 0, IsLocked = false, Timezone = "UTC",
-                    FormMode = (int)FormsModel.SharedContracts.FormSetting.Mode.NewForm
-                }, false);
-            });
-
-            var saved = Run(submitter, "form/submit", "Submit", new Dictionary<string, object> { { "collection", new FormCollection() } },
-                "uqid=" + uqid + "&formid=" + formId + "&stepid=" + stepId + "&action=Draft&tfa_draftname=mine&tfa_emailadd=&Field" + fieldId + "=Ann&HiddenFieldIgnore=&HiddenContainerIgnore=&__validator=");
+            var saved = PostNewForm("action=Draft&tfa_draftname=mine&tfa_emailadd=&Field" + fieldId + "=Ann");
 
             Assert.False(saved is Exception, saved.ToString());
             Assert.Equal("mine", Assert.Single(new Forms.Persistence.EntityFramework.Repositories.UserRepository(new TestAppContext()).GetDrafts(submitter.sid)).draft_name);
