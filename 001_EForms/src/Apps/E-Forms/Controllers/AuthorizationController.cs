@@ -586,6 +586,18 @@ namespace E_Forms.Controllers
 
                 AuditDataSourceInfo auditAfter = new AuditDataSourceInfo(displayName, server, db, user);
 
+                if (ruleNames.Count > 0 || affectedRuleNames.Count > 0)
+                {
+                    if (edit)
+                    {
+                        AuditAfterChangeDataSource(dataSourceInfo, auditAfter, dbId, displayName);
+                    }
+                    else
+                    {
+                        AuditAfterCreateDataSource(results.dbId, displayName, auditAfter);
+                    }
+                }
+
                 JavaScriptSerializer js = new JavaScriptSerializer() { MaxJsonLength = Int32.MaxValue };
                 if (ruleNames.Count > 0 && affectedRuleNames.Count > 0)
                 {
