@@ -214,8 +214,8 @@ namespace E_Forms.Classes
 					{
 						var varIdInString = fieldmatch.Groups[1].Value;
 						int fid = int.Parse(varIdInString);
-                        string variablePath = ctx.cf_fields.Where(fd => fd.form_id == FormId && fd.field_id == fid).Select(fd => fd.cf_bp_dataset.member_path).Single();
-                        cf_bp_data bpData = ctx.cf_bp_data.FirstOrDefault(r => r.member_path.Equals(variablePath) && r.submission_id.Equals(SubmissionId));
+                        string variablePath = ctx.cf_fields.Where(fd => fd.form_id == FormId && fd.field_id == fid).Select(fd => fd.cf_bp_dataset.member_path).SingleOrDefault();
+                        cf_bp_data bpData = variablePath == null ? null : ctx.cf_bp_data.FirstOrDefault(r => r.member_path.Equals(variablePath) && r.submission_id.Equals(SubmissionId));
                         string value = bpData == null ? string.Empty : HttpUtility.HtmlEncode(bpData.value);
                         result = result.Replace("%(Field" + varIdInString + ")", value);
 
