@@ -39,7 +39,7 @@ namespace E_Forms.Controllers
         [MVCValidateAntiForgeryToken()]
         public void CancelProcessInstance(int[] bpInstanceIds, string userComment)
         {
-            if (userComment.Length > 500)
+            if (userComment?.Length > 500)
             {
                 throw LFFormsExceptionFactory.Current.NewExceptionToLog(FormsErrorCode.InvalidCommentLength);
             }
@@ -95,7 +95,7 @@ namespace E_Forms.Controllers
         [MVCValidateAntiForgeryToken()]
         public void RetrySteps(int[] instanceIdList, int[] stepIdList, string actionComment)
         {
-            if (actionComment.Length > 500)
+            if (actionComment?.Length > 500)
             {
                 throw LFFormsExceptionFactory.Current.NewExceptionToLog(FormsErrorCode.InvalidCommentLength);
             }
@@ -106,7 +106,7 @@ namespace E_Forms.Controllers
         [MVCValidateAntiForgeryToken()]
         public void SkipSteps(int[] instanceIdList, int[] stepIdList, string actionComment)
         {
-            if (actionComment.Length > 500)
+            if (actionComment?.Length > 500)
             {
                 throw LFFormsExceptionFactory.Current.NewExceptionToLog(FormsErrorCode.InvalidCommentLength);
             }
@@ -117,7 +117,7 @@ namespace E_Forms.Controllers
         [MVCValidateAntiForgeryToken()]
         public void InterruptSteps(int[] instanceIdList, int[] stepIdList, string actionComment)
         {
-            if (actionComment.Length > 500)
+            if (actionComment?.Length > 500)
             {
                 throw LFFormsExceptionFactory.Current.NewExceptionToLog(FormsErrorCode.InvalidCommentLength);
             }
