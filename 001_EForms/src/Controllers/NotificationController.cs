@@ -109,7 +109,7 @@ namespace E_Forms.WebApi.Version1.Controllers
                 {
                     if (registerReq == null)
                     {
-                        sessionVars.Add("LFPushRegistration", registerRequest);
+                        sessionVars["LFPushRegistration"] = registerResponse;
                     }
                     else
                     {
