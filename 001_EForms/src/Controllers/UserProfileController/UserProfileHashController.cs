@@ -37,7 +37,7 @@ namespace E_Forms.WebApi.Version1.Controllers.UserProfile
 
         // GET webapi/userprofile/hash
         [ActionName("DefaultWebApiAction")]
-        public string GetHash(HashParams p)
+        public string GetHash([FromUri] HashParams p)
         {
             return cf_user_profile.GetHash(FormsAppContext.Current, ((ObnevioIdentity)(HttpContext.Current.User.Identity)).SID, p.PageName);
         }
