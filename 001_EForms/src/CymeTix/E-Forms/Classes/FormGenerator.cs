@@ -293,7 +293,7 @@ namespace E_Forms.Classes
                     if (retainPropRows.Count() > repeator)
                     {
                         backUpPropRow = "<input type=\"hidden\" name=\"PropRow_Field" + fieldId.ToString()
-                                        + "\" value=\"" + retainPropRows[repeator] + "\">";
+                                        + "\" value=\"" + HttpUtility.HtmlEncode(retainPropRows[repeator]) + "\">";
                     }
                 }
             }
@@ -486,7 +486,7 @@ namespace E_Forms.Classes
                         sb.Append("<div class='approval-wrap'>");
                         sb.Append("<div class='comment-section'><label>" + Resources.STR_COMMENTS + "</label>" +
                                     "<div id='comments_length' class='pull-right'></div>" +
-                                          "<textarea class='textarea-vertical'" + (_commentSection == HideShowDisabled.Disabled ? "readonly=\"true\"" : "") + " id =\"comments\" name=\"comments\">" + commentText + "</textarea></div>");
+                                          "<textarea class='textarea-vertical'" + (_commentSection == HideShowDisabled.Disabled ? "readonly=\"true\"" : "") + " id =\"comments\" name=\"comments\">" + HttpUtility.HtmlEncode(commentText) + "</textarea></div>");
                         sb.Append("<div class='button-wrap'>");
                     }
 
@@ -534,7 +534,7 @@ namespace E_Forms.Classes
                 sb.Append("<input type=\"hidden\" name=\"CurrentUserSid\" value=\"" + FormsResource.Properties.NoTranslate.STR_TOKEN_LOGON_USER_SID + "\">");
                 if (_useRetainSubmissionData && retainCollection["RetainFormInfo"] != null)
                 {
-                    sb.Append("<input type=\"hidden\" name=\"RetainFormInfo\" value=\"" + retainCollection["RetainFormInfo"].ToString() + "\">");
+                    sb.Append("<input type=\"hidden\" name=\"RetainFormInfo\" value=\"" + HttpUtility.HtmlEncode(retainCollection["RetainFormInfo"].ToString()) + "\">");
                 }
                 sb.Append("</div>");
                 PostConstructFormData();
