@@ -161,7 +161,7 @@ namespace E_Forms.Controllers
             }
 
             profile.Users = users;
-            if (profile.SubViews != null && profile.SubViews.Any())
+            if (profile.SubViews == null || !profile.SubViews.Any())
             {
                 var viewId = profile.ViewId == 0 ? profile.ReportBps.FirstOrDefault(bp => bp.is_deleted != 1).cf_view_profile_by_bp.FirstOrDefault().view_id : profile.ViewId; // first view in this bp
                 profile.GetDataFromDb(viewId, isFillingAllSubViews: true);
@@ -246,7 +246,16 @@ namespace E_Forms.Controllers
                 name = truncatedName;
 
                 UpdateViewDataForSave(view, name, columns, sorts, filters, users, externalUrl,
-                    groupBy, aggregations, reportType, chartInfo, bpList, alsoByYear, subViewId, styleJson, attributesGroups, includeArchivedInst);
+                    groupBy, aggregations, reportType, chartInfo, bpList, alsoByYear, subViewId, styleJson, attributesGroups, includeArchivedInst, false);
+                foreach (var bp in view.BpList)
+                {
+                    if (!LfFormsRoles.Current.IsUserInRole(FormsAppContext.Current, FormsBusinessProcessRole.STR_FormsBPRoleDbAdministrator, bp.Id))
+                    {
+                        AuditCustomReportCreateChangeOrCopy(view, reportType, copy, IdToCopy, edit, viewId, null, FormsErrorCode.NoAuthorityErrorNotFormsDB);
+                        throw LFFormsExceptionFactory.Current.NoAuthorityError();
+                    }
+                }
+                view.UpdateDataToDb(FormsAppContext.Current);
                 view.GetDataFromDb(view.ViewId, isFillingAllSubViews: true);
             }
             else
