@@ -153,6 +153,7 @@ namespace QuaraZo.Api.DataContract
             cf_form.form_width = FormWidth;
             cf_form.label_width = LabelWidth;
             cf_form.label_pos = LabelPosition;
+            cf_form.theme_id = ThemeId;
             cf_form.preview_theme_id = PreviewThemeId;
             cf_form.preview_logo = PreviewLogo;
             cf_form.preview_css = PreviewCss;
