@@ -139,7 +139,7 @@ namespace E_Forms.Classes.FormConverter
                             FieldId = field.Id,
                             Type = fieldType,
                             Field = field,
-                            IsReadonly = field.IsReadonly.Value,
+                            IsReadonly = field.IsReadonly.GetValueOrDefault(),
                             IsAncestorReadonly = fieldComponent.Settings.AncestorReadonly
                         };
 
@@ -188,7 +188,7 @@ namespace E_Forms.Classes.FormConverter
                             }
                         }
                         // a page directly under the form is recorded in the form's page list
-                        else if (parent.Type == "Form")
+                        else if (parent.Type == "Form" && fieldType == "Page")
                         {
                             FormPage page = new FormPage
                             {
