@@ -461,7 +461,7 @@ public partial class FormGenerator
                                 StringBuilder sbFileSubField = new StringBuilder();
 
                                 var filename = childNode.InnerText;
-                                var fileExtension = filename.Substring(filename.LastIndexOf('.')).ToLowerInvariant().Trim('.');
+                                var fileExtension = filename.LastIndexOf('.') >= 0 ? filename.Substring(filename.LastIndexOf('.')).ToLowerInvariant().Trim('.') : "";
                                 bool imageExtension = imgExtension.Contains(fileExtension);
                                 if (childNode.Attributes["attachment_id"] != null)
                                 {
@@ -479,20 +479,20 @@ public partial class FormGenerator
 
                                     if (isDownloadDisabled)
                                     {
-                                        sbFileSubField.Replace("a title=\"\" href=\"\"", "div title=\"" + filename + "\"");
-                                        sbFileSubField.Replace("></a>", ">" + filename + "</div>");
+                                        sbFileSubField.Replace("a title=\"\" href=\"\"", "div title=\"" + HttpUtility.HtmlEncode(filename) + "\"");
+                                        sbFileSubField.Replace("></a>", ">" + HttpUtility.HtmlEncode(filename) + "</div>");
                                     }
                                     else if (childNode.Attributes["attachment_id"].Value == "-1")
                                     {
                                         // Attachment has been partial deleted.
                                         sbFileSubField.Replace("a title=\"\" href=\"\"", "div title=\"" + Resources.STR_FILE_PARTIAL_DELETED + "\" class=\"archived\"");
-                                        sbFileSubField.Replace("></a>", ">" + filename + "</div>");
+                                        sbFileSubField.Replace("></a>", ">" + HttpUtility.HtmlEncode(filename) + "</div>");
                                     }
                                     else
                                     {
-                                        sbFileSubField.Replace("title=\"\" href=\"\"", "title=\"" + filename + "\" href=\"" + urlDownload + "\"");
+                                        sbFileSubField.Replace("title=\"\" href=\"\"", "title=\"" + HttpUtility.HtmlEncode(filename) + "\" href=\"" + urlDownload + "\"");
                                        
-                                         sbFileSubField.Replace("></a>", ">" + filename + "</a>");
+                                         sbFileSubField.Replace("></a>", ">" + HttpUtility.HtmlEncode(filename) + "</a>");
                                     }
 
                                     if (fileSizeUnit == "")
@@ -697,7 +697,7 @@ public partial class FormGenerator
                     fieldLabelAriaByIds = isMatrixField ? "FieldLabel" + fieldDomId +" q"+parentFieldDomId + idSuffix : "FieldLabel" + fieldDomId;
                     sbField.Append("<div class='clearfix'>" + "<input autocomplete='nope' id='Field" + fieldDomId + "' name='Field" + fieldDomId + "' aria-describedby='" + fieldDescAriaByIds + "' aria-labelledby='" + fieldLabelAriaByIds + "' class=\"form-item-field Dataurl_Sig screen-reader-legend " +
                         draftSignature + loadDefaultSignature + "\" value=\"" +
-                        sField.GetValue() + "\" " +
+                        HttpUtility.HtmlEncode(sField.GetValue()) + "\" " +
                         (isBackendReadOnly ? readOnlyAttr : requiredAttribute) + sigVerify + "/>" +
                     "<input type=\"button\" class=\"form-item-field Sign_Sig cf-medium \" " +
                     "value=\"" + Resources.STR_CLICK_TO_SIGN + "\"" + readOnlyAttr + requiredAttribute + "/>" +
