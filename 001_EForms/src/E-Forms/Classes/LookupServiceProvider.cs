@@ -589,11 +589,7 @@ namespace E_Forms.Classes
 
                                         if (tokenType == LookupTokenType.LogOnUser)
                                         {
-                                            parameterValue = EscapeStringForSQL(parameterValue.ToLower());
-                                        }
-                                        else
-                                        {
-                                            parameterValue = EscapeStringForSQL(parameterValue);
+                                            parameterValue = parameterValue.ToLower();
                                         }
 
                                         // If the parameter value is null or empty, Microsoft SQL Sever JDBC does not allow this comparison, just ignore this where clause
@@ -688,11 +684,7 @@ namespace E_Forms.Classes
 
                                         if (tokenType == LookupTokenType.LogOnUser)
                                         {
-                                            parameterValue = EscapeStringForSQL(parameterValue.ToLower());
-                                        }
-                                        else
-                                        {
-                                            parameterValue = EscapeStringForSQL(parameterValue);
+                                            parameterValue = parameterValue.ToLower();
                                         }
 
                                         // Convert date string to standard date string
