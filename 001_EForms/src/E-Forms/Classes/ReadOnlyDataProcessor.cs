@@ -418,12 +418,12 @@ namespace E_Forms.Classes
 
                         foreach (var di in Data.Where(di => di.Key.StartsWith(item.Key + "(")))
                         {
-                            int locid1 = item.Key.IndexOf("(");
+                            int locid1 = di.Key.IndexOf("(");
                             if (locid1 != -1)
                             {
-                                int locid2 = item.Key.IndexOf(")", locid1);
+                                int locid2 = di.Key.IndexOf(")", locid1);
                                 int locindex;
-                                if (locid2 != -1 && int.TryParse(item.Key.Substring(locid1 + 1, locid2 - locid1 - 1), out locindex))
+                                if (locid2 != -1 && int.TryParse(di.Key.Substring(locid1 + 1, locid2 - locid1 - 1), out locindex))
                                 {
                                     defaultArrDic.Add(locindex, di.Value.CurValue);
                                 }
@@ -1246,7 +1246,7 @@ namespace E_Forms.Classes
 
         private static bool CompareDictionary(Dictionary<string, string> dict1, Dictionary<string, string> dict2)
         {
-            return dict1.Count == dict2.Count && !dict1.Except(dict2).Any();
+            return dict2 != null && dict1.Count == dict2.Count && !dict1.Except(dict2).Any();
         }
     }
     #endregion
