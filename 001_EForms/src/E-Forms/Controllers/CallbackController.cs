@@ -379,7 +379,7 @@ namespace E_Forms.Controllers
         private void SetSyncParameters(XmlElement parameters, string secretKey)
         {
             var syncURL = new UriBuilder(Request.Url);
-            syncURL.Path += "/NotifyWorkflowCompleted";
+            syncURL.Path = Url.Action("NotifyWorkflowCompleted");
 
             AddParameter(parameters, "$SyncMethod", "WebService");
             AddParameter(parameters, "$SyncWebAddress", syncURL.Uri.ToString());
