@@ -96,7 +96,7 @@ namespace E_Forms.Controllers
                                     }
                                     else if (string.Compare(roDate, "today", true) == 0)
                                     {
-                                        roDates.Add(TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.SpecifyKind(DateTime.Now, DateTimeKind.Utc), "UTC",
+                                        roDates.Add(TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.SpecifyKind(DateTime.UtcNow, DateTimeKind.Utc), "UTC",
                                                                                                fd.Timezone.ToString()).Date.ToString());
                                     }
                                 }
@@ -176,6 +176,15 @@ namespace E_Forms.Controllers
                 List<FieldPopulation> populations = null;
                 var enableEditMode = formMode == 3;
 
+                //This section is required to prevent a user from passing in a ruleid that is not associated to the form and bypass readonly
+                ILookUpRuleRepository lookupRuleRepository = new Forms.Persistence.EntityFramework.Repositories.LookUpRuleRepository(FormsAppContext.Current);
+                var lookups = lookupRuleRepository.GetLookUpRulesByFormId(formId, false);
+                if (!lookups.Select(p => p.rule_id).Contains(ruleId))
+                {
+                    throw LFFormsExceptionFactory.Current.NewExceptionToLog(FormsErrorCode.FF_LOOKUP_WRONG_FORMID, "Rule doesn't belong to form");
+                }
+                // end higher level readonly section
+
                 if (GlobalVariables.EnableRoutingLookupProxy)
                 {
                     populations = new LookupServiceProxy().GetLookupResult(formId, ruleId, alteredPostedFormData, userName, enableEditMode);
@@ -198,15 +207,6 @@ namespace E_Forms.Controllers
                         population.Column = column;
                     }
                 }
-
-                //This section is required to prevent a user from passing in a ruleid that is not associated to the form and bypass readonly
-                ILookUpRuleRepository lookupRuleRepository = new Forms.Persistence.EntityFramework.Repositories.LookUpRuleRepository(FormsAppContext.Current);
-                var lookups = lookupRuleRepository.GetLookUpRulesByFormId(formId, false);
-                if (!lookups.Select(p => p.rule_id).Contains(ruleId))
-                {
-                    throw LFFormsExceptionFactory.Current.NewExceptionToLog(FormsErrorCode.FF_LOOKUP_WRONG_FORMID, "Rule doesn't belong to form");
-                }
-                // end higher level readonly section
 
                 var modelFormEntity = FormsAppContext.Current.FormRepository.Find(formId);
                 var dropDownLookupFieldTargets = new HashSet<int>();
