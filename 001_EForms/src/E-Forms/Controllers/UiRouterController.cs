@@ -115,7 +115,7 @@ namespace E_Forms.WebApi.Version1.Controllers
             POCCompanyListResponse response = new POCCompanyListResponse();
             Func<POCCompany, bool> companyFilter
                 = delegate (POCCompany company) {
-                    return company.Name.ToLower().Contains(filterByName.ToLower());
+                    return company.Name.ToLower().Contains((filterByName ?? "").ToLower());
                 };
             IEnumerable<POCCompany> filteredCompaniesFromDB = GetCompaniesFromDB().Where(companyFilter);
             switch (sort)
@@ -168,7 +168,7 @@ namespace E_Forms.WebApi.Version1.Controllers
             POCGroupListResponse response = new POCGroupListResponse();
             Func<POCGroup, bool> groupFilter
                 = delegate (POCGroup group) {
-                    return group.Name.ToLower().Contains(filterByName.ToLower());
+                    return group.Name.ToLower().Contains((filterByName ?? "").ToLower());
                 };
             IEnumerable<POCGroup> filteredGroupsFromDB = groupList_id.Where(groupFilter);
             switch (sort)
@@ -211,7 +211,7 @@ namespace E_Forms.WebApi.Version1.Controllers
             POCUserListResponse response = new POCUserListResponse();
             Func<POCUser, bool> userFilter
                 = delegate (POCUser user) {
-                    return user.Name.ToLower().Contains(filterByName.ToLower());
+                    return user.Name.ToLower().Contains((filterByName ?? "").ToLower());
                 };
             IEnumerable<POCUser> filteredUsersFromDB = usersList_id2.Where(userFilter);
             switch (sort)
