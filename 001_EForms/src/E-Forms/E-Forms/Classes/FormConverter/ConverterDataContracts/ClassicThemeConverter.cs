@@ -813,8 +813,14 @@ namespace E_Forms.Classes.FormConverter.ConverterDataContracts
         {
             var formTheme = hasExistingValue ? existingValue : new FormTheme();
 
+            var startDepth = reader.Depth;
             while (reader.Read())
             {
+                if (reader.TokenType == JsonToken.EndObject && reader.Depth == startDepth)
+                {
+                    break;
+                }
+
                 if (reader.TokenType == JsonToken.PropertyName)
                 {
                     var propertyName = reader.Value.ToString();
