@@ -1057,6 +1057,7 @@ namespace E_Forms.Handlers
                     {
                         onlyNameMatch.Add(new ThemeLogo { LogoId = img.Id ?? default, LogoName = img.LogoName, FormName = new List<string> { modernForm.Name } });
                     }
+                    count++;
                 }
             }
         }
