@@ -15,7 +15,10 @@ namespace E_Forms.Infrastructure
         /// <param name="key">The GUID format by-pass key</param>
         public void AddBypassKey(Guid key)
         {
-            ApiAuthByPassKeyDic.Add(key);
+            lock (ApiAuthByPassKeyDic)
+            {
+                ApiAuthByPassKeyDic.Add(key);
+            }
         }
 
         /// <summary>
@@ -25,13 +28,16 @@ namespace E_Forms.Infrastructure
         /// <returns>True if the key is in the dictionary, otherwise false.</returns>
         public bool IsBypassKeyValid(Guid key)
         {
-            if (ApiAuthByPassKeyDic.Contains(key))
+            lock (ApiAuthByPassKeyDic)
             {
-                // Remove the by-pass key because it was used in the api authentication.
-                ApiAuthByPassKeyDic.Remove(key);
-                return true;
+                if (ApiAuthByPassKeyDic.Contains(key))
+                {
+                    // Remove the by-pass key because it was used in the api authentication.
+                    ApiAuthByPassKeyDic.Remove(key);
+                    return true;
+                }
+                return false;
             }
-            return false;
         }
 
         /// <summary>
