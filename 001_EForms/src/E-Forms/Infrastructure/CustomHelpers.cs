@@ -67,7 +67,7 @@ namespace E_Forms.Infrastructure
                 }
             }
             // number of pages is larger than shown count and current page is near till end
-            else if (currentPage > pagingShownCount && currentPage < totalPage - pagingShownCount)
+            else if (currentPage > pagingShownCount && currentPage <= totalPage - pagingShownCount)
             {
                 start = currentPage - pagingHalfWidth;
                 end = currentPage + pagingHalfWidth;
