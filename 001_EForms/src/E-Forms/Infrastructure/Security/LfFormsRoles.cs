@@ -113,6 +113,11 @@ namespace E_Forms.Infrastructure.Security
                 return false;
             }
 
+            if (!WithInScope(scope, -1))
+            {
+                return false;
+            }
+
             var roles = GetRoles();
             return roles.DoesHasRole(role);
         }
