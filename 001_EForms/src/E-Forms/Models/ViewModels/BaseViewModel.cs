@@ -467,12 +467,15 @@ namespace E_Forms.Models.ViewModels
 
         public string GetEncriptedSid()
         {
-            if (!StoredEncryptedUsers.ContainsKey(SID()))
+            lock (StoredEncryptedUsers)
             {
-                StoredEncryptedUsers[SID()] = SidUtils.GetEncriptedSid(SID());
-            }
+                if (!StoredEncryptedUsers.ContainsKey(SID()))
+                {
+                    StoredEncryptedUsers[SID()] = SidUtils.GetEncriptedSid(SID());
+                }
 
-            return StoredEncryptedUsers[SID()];
+                return StoredEncryptedUsers[SID()];
+            }
         }
 
         public string GetSerialNumber()
