@@ -35,7 +35,7 @@ namespace E_Forms.Models.ViewModels.Design
                     FieldName = field.label;
                     FieldType = field.type;
                     Position = field.position;
-                    DataSetId = (int)field.cf_bp_dataset.attribute_id;
+                    DataSetId = field.cf_bp_dataset != null ? (int)field.cf_bp_dataset.attribute_id : 0;
                     AppendedValues = new List<string>();
                 }
             }
