@@ -262,7 +262,7 @@ namespace E_Forms.Models.ViewModels.Design
                         str.Append(String.Format(",\"LogoId\":{0},\"Logo\":\"~/Handlers/FileRouter.ashx?guid={1}\",\"LogoName\":\"{2}\"",
                                                  activeTheme.logo_id,
                                                  activeTheme.logo.unique_id,
-                                                 activeTheme.logo.file_table.file_name.Replace("\"", "\\\"")));
+                                                 HttpUtility.JavaScriptStringEncode(activeTheme.logo.file_table.file_name)));
                     if (activeTheme.json != "{}")
                         str.Append(",");
 
