@@ -30,8 +30,9 @@ namespace E_Forms.Models.ViewModels.Form
             PageIndex = pageIndex;
             Filter = filter;
             SortBy = orderUS;
-            OrderColumn = orderUS.Split('_')[0];
-            Orientation = orderUS.Split('_')[1];
+            string[] orderParts = (orderUS ?? "date_des").Split('_');
+            OrderColumn = orderParts[0];
+            Orientation = orderParts.Length > 1 ? orderParts[1] : string.Empty;
             using (FormsEntities entity = new FormsEntities())
             {
                 string sql = "select a.date_created as DateSubmitted, "
@@ -61,9 +62,9 @@ namespace E_Forms.Models.ViewModels.Form
                 + "order by a.date_created DESC ";
 
                 var temList = entity.ConvertToObjectContext().ExecuteStoreQuery<UserSubmission>(sql, user ?? string.Empty).ToList();
-                TotalItemCount = temList.Count();
-                TotalPageCount = (int)Math.Ceiling(TotalItemCount / (double)PageSize);
                 string newFilter = filter.ToUpper();
+                TotalItemCount = temList.Count(r => r.FormName.ToUpper().Contains(newFilter));
+                TotalPageCount = (int)Math.Ceiling(TotalItemCount / (double)PageSize);
                 switch (orderUS)
                 {
                     //依order属性查找
