@@ -114,7 +114,7 @@ namespace E_Forms.Models.ViewModels
             {
                 userSettings.name = user.username;
                 userSettings.alias = user.GetRawDisplayName() ?? "";
-                userSettings.password = user.password ?? "";
+                userSettings.password = "";
                 userSettings.email = user.email ?? "";
                 userSettings.avatarOriginal = avatarHelper.GetAvatarPath(user, AvatarSizes.Original);
                 userSettings.sid = user.sid;
