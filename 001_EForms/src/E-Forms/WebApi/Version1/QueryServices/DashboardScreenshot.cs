@@ -161,7 +161,7 @@ namespace E_Forms.WebApi.Version1.QueryServices
             string url = "file:///" + _dashboardFolderPath + _tempFileName + ".html";
             return new PuppeteerOptionsBuilder()
                 .SetUrl(url)
-                .SetDisableWebSecurity(true)
+                .SetDisableWebSecurity(false)
                 .SetIgnoreSSLError(true)
                 .SetMaxTimeout()
                 .SetCustomSize(_pageWidthPixels, _pageLengthPixels)
