@@ -94,9 +94,9 @@ namespace E_Forms.WebApi.Version1.QueryServices
             int maxFileAttachmentCount = field.length.HasValue ? field.length.Value : int.MaxValue;
 
             CommonIdentity commonIdentity = ObnevioIdentity.CreateCommonIdentity(HttpContext.Current.User);
-            foreach (var key in _files)
+            for (int i = 0; i < _files.Count; i++)
             {
-                HttpPostedFile filePosted = _files[(string)key];
+                HttpPostedFile filePosted = _files[i];
                 var fileStream = filePosted.InputStream;
                 int contentSize = filePosted.ContentLength;
 
