@@ -150,12 +150,6 @@ namespace E_Forms.WebApi.Version1.QueryServices
             {
                 vars.Members = new QuaraZo.SharedServices.DataContracts.VariableDCList();
                 vars.Members.AddRange(mem.entity_associated.members.Where(e => !e.is_deleted && e != mem && (e.parent_entity == null || e.parent_entity.type != QuaraZo.EntityModels.entity_type.group || e.parent_entity.name != "Address")).Select(t => this.ConvertToDataContract(t, parentPath + "." + t.id.ToString(), ((cf_bp_dataset)t.cf_bp_dataset.Where(d => d.member_path == parentPath + "." + t.id.ToString()).FirstOrDefault()))).ToList());
-
-                foreach (QuaraZo.EntityModels.member child in mem.entity_associated.members.Where(e => !e.is_deleted).ToList())
-                {
-                    if (mem != child)
-                        vars.Members.Add(this.ConvertToDataContract(child, parentPath + "." + child.id.ToString(), ((cf_bp_dataset)child.cf_bp_dataset.Where(d => d.member_path == parentPath + "." + child.id.ToString()).FirstOrDefault())));
-                }
             }
             vars.MemberPath = (_FieldSelector.IsSelected(() => vars.MemberPath) && parentPath != null)? parentPath : "__NA";
 
@@ -301,7 +295,7 @@ namespace E_Forms.WebApi.Version1.QueryServices
         public QuaraZo.SharedServices.DataContracts.ResourceUpdatedResponseDC Delete(IWebApiContext webApiContext, cf_bp_processes topLevelProcess, int memberId)
         {
             cf_users currentUser = null;
-            _getUserAndSetUserRepo(webApiContext);
+            currentUser = _getUserAndSetUserRepo(webApiContext);
             var appContext = webApiContext.AppContext;
 
             var currentLogonUserStub = webApiContext.CurrentLogonUserStub;
