@@ -23,8 +23,8 @@ namespace E_Forms.Classes
                     XmlNode otherDataNode = null;
                     if (choiceMatch == "other")
                     {
-                        childNode = member?.SelectSingleNode("//_other");
-                        otherDataNode = childNode != null ? member.SelectSingleNode("//_other_data") : null;
+                        childNode = member?.SelectSingleNode(".//_other");
+                        otherDataNode = childNode != null ? member.SelectSingleNode(".//_other_data") : null;
                     }
                     else
                     {
@@ -256,7 +256,7 @@ namespace E_Forms.Classes
             // the date part
             string[] formatSplitted = format.Split(',');
             if (DateTime.TryParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out dt) ||
-                (formatSplitted.Length > 1 && DateTime.TryParseExact(value, "yyyy-MM-dd HH:mm:ss tt", CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
+                (formatSplitted.Length > 1 && DateTime.TryParseExact(value, new[] { "yyyy-MM-dd HH:mm:ss tt", "yyyy-MM-dd HH:mm:ss" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
                 )
             {
                 return dt.ToString(newFormat, CultureInfo.InvariantCulture);
