@@ -95,11 +95,11 @@ namespace E_Forms
             string randomPwd;
             var dk = GenerateRandomPassword(user.Email, out randomPwd);
             // send invitation letter
-            var body = string.Format(FormsResource.Properties.Resources.STR_INVITATION_LETTER_BODY, GetActivationUrl(user.Email, dk));
+            var body = string.Format(FormsResource.Properties.Resources.STR_INVITATION_LETTER_BODY, GetActivationUrl(user.Email, randomPwd));
             this.SendEmail(user.Email, FormsResource.Properties.Resources.STR_INVITATION_LETTER_TITLE, body);
             // save sign up record
             var roleId = LfFormsRoles.Current.GetRoleIdByName("creator");
-            cf_users_sign_up.RegisterNewUser(AppContext, user.Email, randomPwd, this.CurrentTenant, roleId);
+            cf_users_sign_up.RegisterNewUser(AppContext, user.Email, dk, this.CurrentTenant, roleId);
         }
 
         public void ValidateRegistration(RegistrationModel account)
@@ -191,7 +191,7 @@ namespace E_Forms
         private void CreatePwdForReset(CreatePasswordModel account)
         {
             // Verify input
-            var user = cf_users.GetActiveUserByName(FormsAppContext.Current, account.Name);
+            var user = cf_users.GetActiveUserByName(FormsAppContext.Current, account.Email);
             if (user == null)
             {
                 throw new RegistrationException(SignUpStatus.NoRegistration, FormsResource.Properties.Resources.ERR_SIGNUP_NOREGISTRATION);
@@ -282,7 +282,7 @@ namespace E_Forms
             model.Token = token;
 
             // Verify input
-            var user = cf_users.GetActiveUserByName(FormsAppContext.Current, model.Name);
+            var user = cf_users.GetActiveUserByName(FormsAppContext.Current, email);
             if (user == null || user.cf_tenant_user_mapping.Count == 0)
             {
                 throw new RegistrationException(SignUpStatus.NoRegistration, FormsResource.Properties.Resources.ERR_SIGNUP_NOREGISTRATION);
@@ -345,11 +345,11 @@ namespace E_Forms
 
             string randomPwd;
             var initPwd = GenerateRandomPassword(record.fullname, out randomPwd);
-            cf_users_sign_up.RegisterNewUser(this.AppContext, record.fullname, randomPwd, record.tenant_id, record.role_id);
+            cf_users_sign_up.RegisterNewUser(this.AppContext, record.fullname, initPwd, record.tenant_id, record.role_id);
             FormsAppContext.Current.Commit();
 
             // Send activation email
-            var body = string.Format(FormsResource.Properties.Resources.STR_INVITATION_REMINDER_BODY, GetActivationUrl(record.fullname, initPwd));
+            var body = string.Format(FormsResource.Properties.Resources.STR_INVITATION_REMINDER_BODY, GetActivationUrl(record.fullname, randomPwd));
             this.SendEmail(record.fullname, FormsResource.Properties.Resources.STR_INVITATION_REMINDER_TITLE, body);
 
             return string.Format(FormsResource.Properties.Resources.STR_REMINDER_SENT, record.fullname);
