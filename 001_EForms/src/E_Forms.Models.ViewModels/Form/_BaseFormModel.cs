@@ -124,7 +124,7 @@ namespace E_Forms.Models.ViewModels.Form
             }
             if (!string.IsNullOrEmpty(css))
             {
-                string applicationPath = System.Web.HttpContext.Current.Request.ApplicationPath;
+                string applicationPath = System.Web.HttpContext.Current.Request.ApplicationPath.TrimEnd('/');
                 css = Regex.Replace(css, @"url\((?=~).*?(?=\))", match => "url(" + applicationPath + match.Value.Substring(5));
             }
             FormCss = MvcHtmlString.Create(string.IsNullOrEmpty(css) ? "" : "<style>" + css + "</style>");
