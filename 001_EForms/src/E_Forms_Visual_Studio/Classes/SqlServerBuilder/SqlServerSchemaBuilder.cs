@@ -159,6 +159,7 @@ namespace E_Forms.Classes.SqlServerBuilder {
                 StringBuilder columnsScript = new StringBuilder();
                 columnsScript.Append("[id] int NOT NULL PRIMARY KEY\n,");
                 columnsScript.Append("[file_name] nvarchar(255) NOT NULL\n,");
+                columnsScript.Append(GetColumn("file_ext").GenerateCreateScript()).Append(",");
                 columnsScript.Append("[file] varbinary(MAX) NOT NULL\n");
 
                 StringBuilder optionsScript = new StringBuilder();
