@@ -33,7 +33,7 @@ namespace E_Forms.Controllers
             var attachmentData = new AttachmentData();
             try
             {
-                string[] emailRecipientsArray = EmailRecipients.ToLower().Split(',');
+                string[] emailRecipientsArray = EmailRecipients.ToLower().Split(',').Select(r => r.Trim()).ToArray();
                 foreach (var email in emailRecipientsArray)
                 {
                     //check for email typo in recipient
