@@ -1,5 +1,7 @@
 using System;
 using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
 using QuaraZo.CommonUtils;
 using QuaraZo.EntityModels;
 
@@ -33,8 +35,19 @@ namespace Forms.Auditing.Service
 
         private static void Write(IEntityContext context, string what, int userId, string authCode, DateTime time)
         {
-            string message = string.Format(CultureInfo.InvariantCulture, "User {0} {1} (session {2}) at {3:u}", userId, what, authCode, time);
+            string message = string.Format(CultureInfo.InvariantCulture, "User {0} {1} (session {2}) at {3:u}", userId, what, Fingerprint(authCode), time);
             FormsLoggingService.Current.LogInfo(context, message, nameof(FormsSessionAuditingService));
+        }
+
+        private static string Fingerprint(string authCode)
+        {
+            if (authCode == null)
+                return string.Empty;
+            using (SHA256 sha = SHA256.Create())
+            {
+                byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(authCode));
+                return BitConverter.ToString(hash, 0, 8).Replace("-", string.Empty);
+            }
         }
     }
 }
