@@ -126,6 +126,9 @@ namespace E_Forms.Classes.FormConverter.ConverterDataContracts
                             case "regex":
                                 customError.RegularExpression = reader.Value.ToString();
                                 break;
+                            default:
+                                reader.Skip();
+                                break;
                         }
                     }
                 }
