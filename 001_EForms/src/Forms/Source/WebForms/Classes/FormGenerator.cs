@@ -131,7 +131,7 @@ namespace E_Forms.Classes
                     rowBuilder.Append("<td data-col=q").Append(_token.FieldId);
 
                     // Added the reference to the table column title for audit trail purpose
-                    rowBuilder.Append(" data-title='" + _token.Label + "'");
+                    rowBuilder.Append(" data-title='" + System.Web.HttpUtility.HtmlEncode(_token.Label) + "'");
 
                     if (!String.IsNullOrWhiteSpace(_token.ClassNames) && !_isEditingMode)
                         rowBuilder.Append(" class='").Append(_token.ClassNames).Append("' ");
@@ -191,7 +191,7 @@ namespace E_Forms.Classes
                             rowVals.Append("<td data-col=q").Append(_token.FieldId);
 
                             // Added the reference to the table column title for audit trail purpose
-                            rowVals.Append(" data-title='" + _token.Label + "'");
+                            rowVals.Append(" data-title='" + System.Web.HttpUtility.HtmlEncode(_token.Label) + "'");
 
                             if (!string.IsNullOrWhiteSpace(_token.ClassNames) && !_isEditingMode)
                             {
