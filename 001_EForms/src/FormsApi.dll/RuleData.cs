@@ -90,6 +90,7 @@ namespace QuaraZo.Api.DataContract
 				{
 					rule.FormId = this.FormId;
 					rule.RuleNo = num;
+					rule._DB = this._DB;
 					rule.CreateDataInDb(null);
 					num++;
 				}
