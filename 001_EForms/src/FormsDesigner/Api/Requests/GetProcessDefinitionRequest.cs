@@ -299,7 +299,10 @@ namespace QuaraZo.Api.Requests
                 var attributeMappedToFields = new Dictionary<string, AttributeDC>();
                 foreach (var attribute in attributes)
                 {
-                    attributeMappedToFields[attribute.MemberPath] = attribute;
+                    if (attribute.MemberPath != null)
+                    {
+                        attributeMappedToFields[attribute.MemberPath] = attribute;
+                    }
                 }
 
                 foreach (var attribute in attributes)
