@@ -52,9 +52,9 @@ namespace E_Forms.Controllers
         public ContentResult SaveUserSettings(string fullName, string friendlyName, string timeZone, string emailAddr,
             ESignature signature)
         {
-            fullName = fullName.Trim();
-            friendlyName = friendlyName.Trim();
-            emailAddr = emailAddr.Trim();
+            fullName = GetTrimedString(fullName);
+            friendlyName = GetTrimedString(friendlyName);
+            emailAddr = GetTrimedString(emailAddr);
 
             var model = new UserSettingsViewModel();
             bool timeZoneChanged, localeChanged;
