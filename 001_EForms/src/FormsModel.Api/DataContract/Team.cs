@@ -145,6 +145,13 @@ namespace FormsModel.Api.DataContract
                         m.team_role.Add(r);
                     }
                 }
+                if (!merge)
+                {
+                    foreach (team_role r in roles.Where(r => member.Roles == null || !member.Roles.Contains(r.name, StringComparer.OrdinalIgnoreCase)))
+                    {
+                        m.team_role.Remove(r);
+                    }
+                }
                 members.Add(m);
             }
 
