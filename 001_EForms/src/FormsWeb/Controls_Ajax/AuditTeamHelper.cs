@@ -984,7 +984,7 @@ namespace E_Forms.Classes
 
                     if (oldModel != null && newTeamMember != null) {
                         // if some member info is updated instead of added or removed completely
-                        if (oldModel.SecurityRoles != newModel.SecurityRoles || oldModel.Roles != newModel.Roles) {
+                        if (newModel != null && (oldModel.SecurityRoles != newModel.SecurityRoles || oldModel.Roles != newModel.Roles)) {
                             var membersChange = GetAuditTeamMemberChanges(oldModel, newModel);
                             newModel.TeamMemberChanges = membersChange;
                             auditTeamMemberModelChangedList.Add(newModel);
@@ -1068,7 +1068,7 @@ namespace E_Forms.Classes
         }
 
         public static bool HasSecurityRolesChanged(AuditSecurityRoles oldRole, AuditSecurityRoles newRole) {
-            return oldRole == newRole;
+            return oldRole != newRole;
         }
 
         /// <summary>
