@@ -193,7 +193,7 @@ namespace E_Forms.Infrastructure.Security
                         emailList.Add(_adHelper.GetEmailByUser(name));
                         found = true;
                     }
-                    else
+                    else if (string.Equals(name, HttpContext.Current.User.Identity.Name, StringComparison.OrdinalIgnoreCase))
                     {
                         var authId = ((ObnevioIdentity)HttpContext.Current.User.Identity).AuthenticationCode;
                         var email = FormsSessionManager.Sessions[authId].GetUserAttribute("[FORMS]Email");
