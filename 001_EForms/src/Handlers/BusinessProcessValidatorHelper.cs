@@ -351,6 +351,10 @@ namespace E_Forms.Handlers
             List<string> taskNames = new List<string>();
             foreach (Process process in processes)
             {
+                if (process.Steps == null)
+                {
+                    continue;
+                }
                 foreach (Step step in process.Steps)
                 {
                     if (!step.IsDeleted && IsSTLStep(step))
