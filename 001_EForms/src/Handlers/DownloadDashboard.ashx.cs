@@ -74,7 +74,7 @@ namespace E_Forms.Handlers
 
                 string fileName = string.Format(FileNameFormat, title, reportTitle, date, ".") + format;
 
-                var diskFileName = FOLDER + request["tempFileName"] + "." + format;
+                var diskFileName = FOLDER + Path.GetFileName(request["tempFileName"]) + "." + format;
                 if (!File.Exists(diskFileName))
                 {
                     throw new FileNotFoundException(diskFileName);
@@ -95,7 +95,7 @@ namespace E_Forms.Handlers
             }
             finally
             {
-                File.Delete(FOLDER + request["tempFileName"] + "." + format);
+                File.Delete(FOLDER + Path.GetFileName(request["tempFileName"]) + "." + format);
             }
         }
 
