@@ -89,19 +89,19 @@ namespace E_Forms.Infrastructure.Security
                 var userDics = users.ToDictionary(kvp => kvp.full_name, kvp => kvp);
 
                 // for saving time, using dictionary
-                // key is role name, value is business process id
-                Dictionary<string, int> roleWithBusinessProcessIdDic = new Dictionary<string, int>();
+                // key is role name, value is business process ids
+                Dictionary<string, List<int>> roleWithBusinessProcessIdDic = new Dictionary<string, List<int>>();
                 for (int i = 0; i < roleNames.Length; i++)
                 {
                     string[] splitName = roleNames[i].Split(new char[] { '|' });
 
                     if (splitName != null && splitName.Length == 2)
                     {
-                        roleWithBusinessProcessIdDic.Add(splitName[0], int.Parse(splitName[1]));
+                        AddRoleBusinessProcess(roleWithBusinessProcessIdDic, splitName[0], int.Parse(splitName[1]));
                     }
                     else
                     {
-                        roleWithBusinessProcessIdDic.Add(roleNames[i], -1);
+                        AddRoleBusinessProcess(roleWithBusinessProcessIdDic, roleNames[i], -1);
                     }
                 }
 
@@ -126,13 +126,27 @@ namespace E_Forms.Infrastructure.Security
                         int userId = userDics[userName].user_id;
 
                         // with the business process Id
-                        int businessProcessId = roleWithBusinessProcessIdDic[roleName];
-
-
-                        InternalAddUserInRole(userId, roleId, businessProcessId);
+                        foreach (int businessProcessId in roleWithBusinessProcessIdDic[roleName])
+                        {
+                            InternalAddUserInRole(userId, roleId, businessProcessId);
+                        }
                     }
                 }
                 db.SaveChanges();
+            }
+        }
+
+        private static void AddRoleBusinessProcess(Dictionary<string, List<int>> dic, string roleName, int businessProcessId)
+        {
+            List<int> ids;
+            if (!dic.TryGetValue(roleName, out ids))
+            {
+                ids = new List<int>();
+                dic.Add(roleName, ids);
+            }
+            if (!ids.Contains(businessProcessId))
+            {
+                ids.Add(businessProcessId);
             }
         }
 
