@@ -55,7 +55,8 @@ namespace E_Forms.Models.ViewModels
             try
             {
                 DataBaseType dbtype = (DataBaseType)dbType;
-                password = string.Equals(password, DummyLFPassword) ? LFEncryptionProvider.Decrypt(cf_external_databases.GetExternalDb(AppContext, dbId).password) : password;
+                var storedDb = string.Equals(password, DummyLFPassword) ? cf_external_databases.GetExternalDb(AppContext, dbId) : null;
+                password = (storedDb != null && string.Equals(storedDb.sql_server, server, StringComparison.OrdinalIgnoreCase)) ? LFEncryptionProvider.Decrypt(storedDb.password) : password;
                 using (OdbcConnector master = OdbcConnector.GetODBCConnection(out winAdmin, out pToken, dbtype, server, db, user, password))
                 {
                     master.TestConnect();
@@ -83,7 +84,8 @@ namespace E_Forms.Models.ViewModels
             try
             {
                 DataBaseType dbtype = (DataBaseType)dbType;
-                pw = string.Equals(pw, DummyLFPassword) ? LFEncryptionProvider.Decrypt(cf_external_databases.GetExternalDb(AppContext, dbId).password) : pw;
+                var storedDb = string.Equals(pw, DummyLFPassword) ? cf_external_databases.GetExternalDb(AppContext, dbId) : null;
+                pw = (storedDb != null && string.Equals(storedDb.sql_server, server, StringComparison.OrdinalIgnoreCase)) ? LFEncryptionProvider.Decrypt(storedDb.password) : pw;
                 using (OdbcConnector master = OdbcConnector.GetODBCConnection(out winAdmin, out pToken, dbtype, server, db, user, pw))
                 {
 
