@@ -50,6 +50,7 @@ namespace E_Forms.WebApi.Version1.QueryServices {
         #region constructors
         public WorkerResumeServices(QueryParameters.IWorkerResumeQueryParameters param)
         {
+            _WorkerResumeQueryObject = new QuaraZo.EntityModels.QueryObjects.WorkerResumeQueryObject();
             _WorkerResumeQueryParameters = param;
             IntializeSubServices();
         }
