@@ -137,7 +137,10 @@ namespace E_Forms.WebApi.Version1.Controllers
                         AuditAfterReportScheduleDelete(schedulingInfos, FormsErrorCode.ERR_AUTH);
                     throw;
                 }
+            }
 
+            foreach (var id in _WebApiContext.ReportSchedulingRepository.FilterExistingSchedules(schedulingIds))
+            {
                 IRoutingEngineServiceProxy routingEngineProxy = new RoutingEngineServiceProxy();
                 if (routingEngineProxy.IsRoutingEngineRunning() && id != 0)
                     routingEngineProxy.DeleteScheduledEmailTrigger(id);
