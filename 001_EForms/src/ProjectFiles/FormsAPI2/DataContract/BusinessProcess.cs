@@ -123,7 +123,7 @@ namespace QuaraZo.Api.DataContract
                 Processes = new ProcessList();
                 if (CollectionofProcesses == null)
                 {
-                    foreach (var p in cf_bp.cf_bp_processes.Where(p => p.bp_id == this.Id).ToList())
+                    foreach (var p in cf_bp.cf_bp_processes.Where(p => p.bp_id == cf_bp.bp_id).ToList())
                     {
                         var process = new Process();
                         process.GetDataFromDb(p, true);
