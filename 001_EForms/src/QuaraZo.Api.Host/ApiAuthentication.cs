@@ -96,7 +96,17 @@ namespace QuaraZo.Api.Host
                     return true;
                 }
 
-                var ipEntries = validHosts.Select(wf => Dns.GetHostEntry(wf));
+                var ipEntries = validHosts.Select(wf =>
+                {
+                    try
+                    {
+                        return Dns.GetHostEntry(wf);
+                    }
+                    catch
+                    {
+                        return null;
+                    }
+                }).Where(entry => entry != null).ToList();
                 if (ipEntries.Any(entry => entry.AddressList.Contains(clientIpAddress)))
                 {
                     return true;
