@@ -48,7 +48,7 @@ namespace QuaraZo.Api.DataContract.Converters
                     OtherChoice = Value(dc.OtherChoice),
                     ValidationPattern = Value(dc.ValidationPattern),
                     Option_Label = dc.Option_Label,
-                    isRepeatable = dc.IsRepeatable == true ? "True" : null,
+                    isRepeatable = dc.IsRepeatable == true ? "Yes" : "No",
                     attributeID = dc.AttributeMapped ?? 0,
                     FileExtension = Value(dc.FileExtension),
                     FileMaxSize = dc.FileMaxSize,
