@@ -184,7 +184,7 @@ namespace QuaraZo.CommonUtils.FormsValidation
                 HiddenFieldValidationType type = treatment(containerId);
                 foreach (var entry in containers.Where(kv => kv.Value.Any(c => c.field_id == containerId)))
                 {
-                    add(entry.Key, type, match.Groups["rows"].Value);
+                    add(entry.Key, treatment(entry.Key) == HiddenFieldValidationType.AlwaysValidate ? HiddenFieldValidationType.AlwaysValidate : type, match.Groups["rows"].Value);
                 }
             }
             return result;
