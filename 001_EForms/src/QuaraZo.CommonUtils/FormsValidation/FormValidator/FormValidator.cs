@@ -210,7 +210,7 @@ namespace QuaraZo.CommonUtils.FormsValidation.FormValidator
 
         private ValidatorErrorException CheckChoice(FieldProps props, string rowIndices, string value, Func<ValidatorErrorCodes, ValidatorErrorException> fail)
         {
-            if (props.bypass_dropdown_validation || props.read_only || string.IsNullOrEmpty(props.default_choices))
+            if (props.bypass_dropdown_validation || props.read_only)
             {
                 return null;
             }
