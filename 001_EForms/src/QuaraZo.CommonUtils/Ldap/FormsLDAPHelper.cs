@@ -159,7 +159,7 @@ namespace QuaraZo.CommonUtils
             {
                 return null;
             }
-            var bytes = values[0] as byte[];
+            var bytes = values.GetValues(typeof(byte[]))[0] as byte[];
             return bytes != null ? new SecurityIdentifier(bytes, 0).Value : values[0].ToString();
         }
 
