@@ -216,11 +216,14 @@ namespace QuaraZo.Api.DataContract
                     searchDataset = new[] { cfField.cf_bp_dataset }.Where(i => (i.attribute_name == (sectionName + "_" + attachedLabel))).FirstOrDefault();
                 }
 
-                attributeID = selectedArr != null ? (this.IsSelected(f => f.attributeID, selectedArr) ? searchDataset.attribute_id : 0) : searchDataset.attribute_id;
+                if (searchDataset != null)
+                {
+                    attributeID = selectedArr != null ? (this.IsSelected(f => f.attributeID, selectedArr) ? searchDataset.attribute_id : 0) : searchDataset.attribute_id;
+                }
             }
             else if (Type == "table" || Type == "collection")
             {
-                attributeID = (int)Size;
+                attributeID = cfField.size ?? 0;
             }
 
             var attrName = "";
