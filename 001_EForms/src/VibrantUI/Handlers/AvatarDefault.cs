@@ -19,7 +19,7 @@ namespace E_Forms.Handlers {
 			var request = HttpContext.Current.Request;
 			var response = HttpContext.Current.Response;
 
-			string HttpHeader = context.Request.Headers["Cache-Control"];
+			string HttpHeader = context.Request.Headers["If-Modified-Since"];
 			if (HttpHeader != null && HttpHeader != "no-cache") {
 				context.Response.StatusCode = 304;
 				context.Response.StatusDescription = "Not Modified";
