@@ -103,7 +103,9 @@ namespace E_Forms.Models.ViewModels.Design
                             }
                             if (f.FieldType == "number")
                             {
-                                f.SortValue = int.Parse(f.AppendedValues[0]);
+                                int numberValue;
+                                int.TryParse(f.AppendedValues[0], out numberValue);
+                                f.SortValue = numberValue;
                             }
                             else
                             {
