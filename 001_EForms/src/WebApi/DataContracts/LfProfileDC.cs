@@ -72,6 +72,6 @@ namespace QuaraZo.Api.DataContract.Repository {
     /// <summary>
     /// Wrapper class of List for Profiles.
     /// </summary>
-    [DataContract(Name = "lfprofiles", Namespace = "")]
+    [CollectionDataContract(Name = "lfprofiles", Namespace = "")]
     public class LfProfileDCList : List<LfProfileDC> { }
 }
