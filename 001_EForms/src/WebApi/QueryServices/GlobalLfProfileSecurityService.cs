@@ -92,7 +92,7 @@ namespace E_Forms.WebApi.Version1.QueryServices
                     {
                         profile.NewId = profile.Id;
                         profile.NewProfileType = LfProfileType.GLOBAL;
-                        profilesAddedToAudit.Add(profile.NewId, profile.Name);
+                        profilesAddedToAudit[profile.NewId] = profile.Name;
                         continue;
                     }
                 }
