@@ -418,6 +418,10 @@ namespace E_Forms.WebApi.Version1.QueryServices
                 return null;
             }
             BusinessProcessDC businessProcessDC = new BusinessProcessDC();
+            if (_UserServices == null)
+            {
+                _UserServices = new UserServices(webApiContext);
+            }
             businessProcessDC.Name = _FieldSelector.IsSelected(() => businessProcessDC.Name) ? businessProcess.name : FormsWebApiConstants.EmptyPropertyStr;
             businessProcessDC.FriendlyName = _FieldSelector.IsSelected(() => businessProcessDC.FriendlyName) ? businessProcess.friendly_bp_id_col : FormsWebApiConstants.EmptyPropertyStr;
             businessProcessDC.Description = _FieldSelector.IsSelected(() => businessProcessDC.Description) ? businessProcess.description : FormsWebApiConstants.EmptyPropertyStr;
@@ -1283,25 +1287,32 @@ namespace E_Forms.WebApi.Version1.QueryServices
         public void DeleteProcessInstanceThread(ObnevioIdentity li, int[] businessProcessList)
         {
 
-            using (LFFormsEntities efContext = new LFFormsEntities())
-            using (GeneralEntityContext eContext = new GeneralEntityContext(efContext))
-            using (MainInstanceRepository repo = new MainInstanceRepository(eContext))
+            try
             {
-                var instIds = repo.GetMainInstanceIdsByBPIds(businessProcessList);
-                if (instIds.Length > 0)
+                using (LFFormsEntities efContext = new LFFormsEntities())
+                using (GeneralEntityContext eContext = new GeneralEntityContext(efContext))
+                using (MainInstanceRepository repo = new MainInstanceRepository(eContext))
                 {
-                    using (SubmissionRepository smtRepo = new SubmissionRepository(eContext))
+                    var instIds = repo.GetMainInstanceIdsByBPIds(businessProcessList);
+                    if (instIds.Length > 0)
                     {
-                        var uqids = smtRepo.GetSubmissionUqidByMainInsts(instIds);
-                        foreach (var uqid in uqids)
+                        using (SubmissionRepository smtRepo = new SubmissionRepository(eContext))
                         {
-                            WebCommonCtrls.CommonUtility.IgnoreExceptions(() =>
+                            var uqids = smtRepo.GetSubmissionUqidByMainInsts(instIds);
+                            foreach (var uqid in uqids)
                             {
-                                RoutingRequestToFile.DeleteFile(uqid, false);
-                            });
+                                WebCommonCtrls.CommonUtility.IgnoreExceptions(() =>
+                                {
+                                    RoutingRequestToFile.DeleteFile(uqid, false);
+                                });
+                            }
                         }
                     }
                 }
+            }
+            catch (Exception e)
+            {
+                FormsLoggingService.Current.HandleError(null, e);
             }
             Thread.CurrentThread.IsBackground = true;
             DeleteProcessInstance(li, businessProcessList);
