@@ -46,7 +46,10 @@ namespace E_Forms.WebApi.Version1.Controllers
                 requestResultMessage = await BatchApiHandler.Server.SendAsync(webApiRequest, cancellationToken);
                 var batchResponse = new BatchApiResponse();
                 batchResponse.HttpStatusCode = requestResultMessage.StatusCode.ToString();
-                batchResponse.Body = await requestResultMessage.Content.ReadAsAsync<dynamic>();
+                if (requestResultMessage.Content != null)
+                {
+                    batchResponse.Body = await requestResultMessage.Content.ReadAsAsync<dynamic>();
+                }
                 batchResponses.Add(batchResponse);
             }
 
