@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
@@ -9,7 +10,16 @@ namespace WebCommonCtrls
     /// <summary>The Braintree (PayPal) merchant account the payment form being written pays into.</summary>
     public static class PayPalBraintreeGateway
     {
-        public static PaymentService Current { get; private set; }
+        private static PaymentService shared;
+
+        [ThreadStatic]
+        private static PaymentService perThread;
+
+        public static PaymentService Current
+        {
+            get { return perThread ?? shared; }
+            private set { perThread = value; shared = value; }
+        }
 
         public static void SetPayPalBraintreeGateway(bool isSandbox, string merchantId, string publicKey, string privateKey)
         {
@@ -20,7 +30,16 @@ namespace WebCommonCtrls
     /// <summary>The Authorize.Net merchant account the payment form being written pays into.</summary>
     public static class AuthorizeNetGateWay
     {
-        public static PaymentService Current { get; private set; }
+        private static PaymentService shared;
+
+        [ThreadStatic]
+        private static PaymentService perThread;
+
+        public static PaymentService Current
+        {
+            get { return perThread ?? shared; }
+            private set { perThread = value; shared = value; }
+        }
 
         public static void SetAuthorizeNetMerchantAuthentication(bool isSandbox, string merchantId, string apiLoginKey, string transactionKey)
         {
@@ -113,7 +132,7 @@ namespace WebCommonCtrls
     /// <summary>The payment dialog of a form paid through Braintree (PayPal): the service's payment form opens with the account's client token.</summary>
     public class PayPalBraintreeForm : PaymentFormBase
     {
-        /// <summary>A client token of the account set last (PayPalBraintreeGateway).</summary>
+        /// <summary>A client token of the account set last on this thread (PayPalBraintreeGateway).</summary>
         public static string GenerateClientToken()
         {
             return PayPalBraintreeGateway.Current.GenerateClientToken();
