@@ -103,10 +103,14 @@ namespace E_Forms.Handlers
                     "Content-Disposition", StringUtility.Current.GetContentDispositionString(fileName + ".xml", context.Request.Browser, false));
 
                 DataContractSerializer serializer = null;
+                object exportObject = BusinessProcess;
                 if (bool.Parse(context.Request["IncludeBP"]))
                     serializer = new DataContractSerializer(BusinessProcess.GetType());
                 else
+                {
+                    exportObject = BusinessProcess.Processes[0].Forms;
                     serializer = new DataContractSerializer(BusinessProcess.Processes[0].Forms.GetType());
+                }
 
                 BusinessProcess.DashboardViewAccessList = ViewAcessList.GetViewerAccessList(
                     _DashboardRepository.GetSecurityViewerListByBpid(BusinessProcess.Id, DashboardType.PerformanceDashboard),
@@ -116,12 +120,12 @@ namespace E_Forms.Handlers
                 {
                     using (XmlTextWriter XmlTexttWriter = new XmlTextWriter(ms, Encoding.UTF8))
                     {
-                        serializer.WriteStartObject(XmlTexttWriter, BusinessProcess);
+                        serializer.WriteStartObject(XmlTexttWriter, exportObject);
                         XmlTexttWriter.WriteAttributeString("upgradestep",
                             _OptionRepository.GetFormsOptions(OptionKeys.FORMS_UPGRADE_STEP));
                         XmlTexttWriter.WriteAttributeString("version", new AssemblyHelper(typeof(MvcApplication)).FileVersion);
 
-                        serializer.WriteObjectContent(XmlTexttWriter, BusinessProcess);
+                        serializer.WriteObjectContent(XmlTexttWriter, exportObject);
                         serializer.WriteEndObject(XmlTexttWriter);
 
                         XmlTexttWriter.Flush();
