@@ -237,7 +237,7 @@ namespace QuaraZo.Api.DataContract
                         u => u.submission_id,
                         ur => ur.submission_id,
                         (u, ur) => new { submission_id = ur.submission_id, process_id = ur.process_id, step_id = ur.step_id })
-                        .Where(u => u.process_id == processId && u.step_id == StepId)).FirstOrDefault().submission_id;
+                        .Where(u => u.process_id == processId && u.step_id == stepId)).Select(u => (int?)u.submission_id).FirstOrDefault();
                 return submissionId;
             }
         }
@@ -335,7 +335,9 @@ namespace QuaraZo.Api.DataContract
                 return;
             }
 
+            var db = _DB;
             int? subid = this.GetSubmissionId((int)ProcessId, (int)stepId);
+            _DB = db;
             if (subid == null)
             {
                 return;
@@ -435,6 +437,7 @@ namespace QuaraZo.Api.DataContract
                     writer.Flush();
                 }
             }
+            outStream.Position = 0;
             return outStream;
         }
         #endregion
