@@ -247,9 +247,10 @@ namespace QuaraZo.Api.DataContract
         {
             Regex regex = new Regex(",\"approver\":.+?]", RegexOptions.IgnoreCase);
             Match match = regex.Match(JSON);
-            if (match.Length > 0)
+            while (match.Success)
             {
                 string baseJson = match.ToString();
+                int next = match.Index + match.Length;
                 int index = baseJson.IndexOf("[");
                 int index2 = baseJson.LastIndexOf("]");
                 if (index != -1)
@@ -290,8 +291,11 @@ namespace QuaraZo.Api.DataContract
                     ser.WriteObject(newStream, ReturnParticipants);
                     newStream.Position = 0;
                     StreamReader reader = new StreamReader(newStream);
-                    JSON = regex.Replace(JSON, ",\"approver\":" + reader.ReadToEnd());
+                    string replacement = ",\"approver\":" + reader.ReadToEnd();
+                    JSON = JSON.Substring(0, match.Index) + replacement + JSON.Substring(match.Index + match.Length);
+                    next = match.Index + replacement.Length;
                 }
+                match = regex.Match(JSON, next);
             }
             return JSON;
         }
