@@ -2120,7 +2120,8 @@ namespace E_Forms.Handlers
                         JObject definitionJObj = (JObject)JsonConvert.DeserializeObject(s.DefinitionJson);
                         if (!s.AttachedToRef.HasValue && definitionJObj["attachTo"] != null)
                         {
-                            s.AttachedToRef = (int?)definitionJObj["attachTo"];
+                            var attachTo = definitionJObj["attachTo"];
+                            s.AttachedToRef = attachTo.Type == JTokenType.String && string.IsNullOrEmpty((string)attachTo) ? 0 : (int?)attachTo;
                         }
                     }
                 }
