@@ -48,7 +48,7 @@ namespace E_Forms.Classes
                 RepeatableRowsType repeatableRowsType = RepeatableRowsType.Both;
                 string RepeatActionName = FormsResource.Properties.Resources.STR_BTN_ADD;
                 int? maxrows = null, minrows = null;
-                int rows = colItems.Count;
+                int rows = colItems?.Count ?? 0;
 
                 string rowPromptUponRowDeletion = string.Empty;
                 if (!string.IsNullOrEmpty(collectionToken.SubLabel))
@@ -333,7 +333,7 @@ namespace E_Forms.Classes
 
         protected string GetExtendedProps()
         {
-            if (_token.MemberPath != null)
+            if (_token.MemberPath != null && _routingXml != null)
             {
                 string xpath = string.Format(@"dataset/_extendedInfo/*[@m_id={0}]", _token.MemberId);
                 var extendedPropsNode = _routingXml.SelectSingleNode(xpath);
