@@ -63,6 +63,7 @@ namespace E_Forms.WebApi.Version1.Controllers
             var allowedDataSources = cf_forms.GetFormById(_WebApiContext.AppContext, formId).cf_fields
                 .Select(f => f.cf_field_column_mapping)
                 .SelectMany(x => x)
+                .Where(m => !m.cf_lookup_rules.IsDisabled)
                 .Select(mapping => mapping.cf_lookup_rules.cf_external_datasources)
                 .Where(d => d.allow_offline == 1)
                 .Select(d => d.datasource_id)
