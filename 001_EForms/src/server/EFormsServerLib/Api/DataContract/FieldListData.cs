@@ -226,16 +226,13 @@ namespace QuaraZo.Api.DataContract
                 //update new field in db, add new field or delete field
                 fieldToUpdate.ForEach(newField =>
                 {
-                    if (oldFieldIndex < oldFields.Count)
+                    while (oldFieldIndex < oldFields.Count && newField.FieldId > oldFields[oldFieldIndex].field_id)
                     {
-                        if (newField.FieldId == oldFields[oldFieldIndex].field_id)
-                        {
-                            newField.WriteDataToDb(oldFields[oldFieldIndex++], null);
-                        }
-                        else if (newField.FieldId > oldFields[oldFieldIndex].field_id)
-                        {
-                            queryCurrentForm.cf_fields.Remove(oldFields[oldFieldIndex++]);
-                        }
+                        queryCurrentForm.cf_fields.Remove(oldFields[oldFieldIndex++]);
+                    }
+                    if (oldFieldIndex < oldFields.Count && newField.FieldId == oldFields[oldFieldIndex].field_id)
+                    {
+                        newField.WriteDataToDb(oldFields[oldFieldIndex++], null);
                     }
                     else
                     {
@@ -245,6 +242,11 @@ namespace QuaraZo.Api.DataContract
                         queryCurrentForm.cf_fields.Add(newFieldData);
                     }
                 });
+
+                while (oldFieldIndex < oldFields.Count)
+                {
+                    queryCurrentForm.cf_fields.Remove(oldFields[oldFieldIndex++]);
+                }
 
 
 
