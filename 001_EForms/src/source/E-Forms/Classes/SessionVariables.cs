@@ -217,7 +217,7 @@ namespace E_Forms.Classes
 
                         if (cache[id].ContainsKey(key) && storeNum < cache[id][key].storeNum)
                         {// skip if already store more recent one
-                            return;
+                            continue;
                         }
 
                         cache[id][key] = temp;
