@@ -169,6 +169,9 @@ namespace E_Forms.Models.ViewModels.Design
 						return this.Value.CompareTo(temp.MultiValue[0]);
 					}
                  }
+				 else if(this.MultiValue == null || temp.Value == null){
+					return 0;
+				 }
 				 else{ //this.MultiValue != null && temp.Value != null
 					 if (int.TryParse(this.MultiValue[0], out val_num1) && int.TryParse(temp.Value, out val_num2))
 					{
