@@ -1843,7 +1843,7 @@ namespace E_Forms.Models.ViewModels.Form
 
         private void CheckRoutingInstanceToResume()
         {
-            ResumeIdIsLocked = TryClaimWorkerInstanceToResume(AppContext, RoutingResumeId, LogonUser.user_id, out this.workerInstance, locking: false);
+            ResumeIdIsLocked = TryClaimWorkerInstanceToResume(AppContext, RoutingResumeId, LogonUser?.user_id ?? BuiltInUsers.ANONYMOUS, out this.workerInstance, locking: false);
         }
 
         public void ReleaseWorkerInstanceToResume()
