@@ -430,7 +430,17 @@ namespace E_Forms.Infrastructure.Security
             }
             if (FirstTime || LastExec.AddHours(SESSION_REFRESH_HOURS).CompareTo(System.DateTime.UtcNow) < 0)
             {
-                System.Threading.Thread thd = new System.Threading.Thread(DeleteInactiveSessions);
+                System.Threading.Thread thd = new System.Threading.Thread(() =>
+                {
+                    try
+                    {
+                        DeleteInactiveSessions();
+                    }
+                    catch (Exception ex)
+                    {
+                        E_Forms.WebCommonCtrlOverrides.FormsLogger.LogException(ex);
+                    }
+                });
                 thd.Start();
                 FirstTime = false;
                 LastExec = System.DateTime.UtcNow;
