@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace QuaraZo.EntityModels.Factories
 {
@@ -114,7 +115,13 @@ namespace QuaraZo.EntityModels.Factories
         public entity DuplicateEntity(entity source, IEntityContext appContext)
         {
             entity newEntity = new entity();
-            foreach (var member in source.members)
+            newEntity.name = source.name;
+            newEntity.@namespace = source.@namespace;
+            newEntity.type = source.type;
+            newEntity.is_deleted = source.is_deleted;
+            newEntity.tenant = source.tenant;
+            newEntity.top_level_process = source.top_level_process;
+            foreach (var member in source.members.ToList())
             {
                 appContext.GetPersistenceContext().ConvertToObjectContext().Detach(member);
                 member.parent_entity = newEntity;
