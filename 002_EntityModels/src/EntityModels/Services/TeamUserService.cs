@@ -217,7 +217,7 @@ namespace QuaraZo.EntityModels.Services
                 user.team_role = user.team_member.SelectMany(m => m.team_role).DistinctBy(r => r.id).ToList();
             }
 
-            return teamUserList.Where(u => u.MemberRights.HasFlag(flag)).ToList();
+            return teamUserList.Where(u => flag == null || u.MemberRights.HasFlag(flag.Value)).ToList();
         }
 
         public List<TeamUserDC> GetAllTeamUsersWithAdminRights(team team, TeamAdminRights? flag)
