@@ -83,7 +83,10 @@ namespace QuaraZo.EntityModels.QueryObjects
                 return this.BuildQuery<TSort>(sortExpression, sortDirection, maximumRows, startRowIndex, entityContext);
 
             if (sortExpression == null)
-                return (ObjectQuery<TDomainObject>)BuildQuery(maximumRows, startRowIndex).Where(where);
+            {
+                IQueryable<TDomainObject> filtered = BuildQuery(where).Skip(startRowIndex);
+                return (ObjectQuery<TDomainObject>)(maximumRows == -1 ? filtered : filtered.Take(maximumRows));
+            }
 
             IQueryable<TDomainObject> query = this.BuildQuery<TSort>(sortExpression, sortDirection)
                 .Where(where)
