@@ -89,7 +89,7 @@ namespace QuaraZo.EntityModels.QueryObjects
         public virtual IEnumerable<cf_business_process_view> DoViewQuery<TSort>(
             System.Linq.Expressions.Expression<System.Func<cf_business_processes, bool>> where
             , System.Linq.Expressions.Expression<System.Func<cf_business_processes, TSort>> sortExpression, SortDirection sortDirection = SortDirection.Descending
-            , int maximumRows = 50, int startRowIndex = 50
+            , int maximumRows = 50, int startRowIndex = 0
             , BusinessProcessPreLoadingComponents eagerLoadingMode = null, IEntityContext entityContext = null)
         {
             return DoQuery(where, sortExpression, sortDirection, maximumRows, startRowIndex, GetEagerLoadingEntities(eagerLoadingMode), entityContext).ProjectToView();
@@ -146,7 +146,7 @@ namespace QuaraZo.EntityModels.QueryObjects
 
                 if (eagerLoadingMode.ProcessPreLoading != null)
                 {
-                    foreach (ProcessComponents pComponent in eagerLoadingMode.ProcessPreLoading.Components)
+                    foreach (ProcessComponents pComponent in eagerLoadingMode.ProcessPreLoading.Components ?? Enumerable.Empty<ProcessComponents>())
                     {
                         var result = EagerLoadingMappingForProcess(pComponent);
                         if (result != null) eagerLoadingMetaList.AddRange(result);
