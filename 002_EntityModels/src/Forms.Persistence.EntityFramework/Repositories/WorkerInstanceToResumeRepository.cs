@@ -46,7 +46,12 @@ namespace Forms.Persistence.EntityFramework.Repositories
                         }
                         foreach (var entry in ex.Entries)
                         {
+                            var wasDeleted = entry.State == EntityState.Deleted;
                             entry.Reload();
+                            if (wasDeleted && entry.State != EntityState.Detached)
+                            {
+                                entry.State = EntityState.Deleted;
+                            }
                         }
                     }
                 }
