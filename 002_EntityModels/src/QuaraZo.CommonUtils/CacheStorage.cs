@@ -6,6 +6,7 @@ using System.Runtime.Caching;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 
 namespace QuaraZo.CommonUtils
 {
@@ -59,7 +60,49 @@ namespace QuaraZo.CommonUtils
         /// </summary>
         private sealed class SharedCacheStorage : CacheStorage
         {
-            private static readonly JsonSerializerSettings Settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto };
+            private static readonly JsonSerializerSettings Settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto, SerializationBinder = new CacheTypeBinder() };
+
+            private sealed class CacheTypeBinder : DefaultSerializationBinder
+            {
+                public override Type BindToType(string assemblyName, string typeName)
+                {
+                    Type type = base.BindToType(assemblyName, typeName);
+                    if (!IsAllowed(type))
+                    {
+                        throw new JsonSerializationException("Type not allowed in cache: " + typeName);
+                    }
+                    return type;
+                }
+
+                private static bool IsAllowed(Type type)
+                {
+                    if (type.IsArray)
+                    {
+                        return IsAllowed(type.GetElementType());
+                    }
+                    if (type.IsGenericType)
+                    {
+                        Type def = type.GetGenericTypeDefinition();
+                        if (def != typeof(List<>) && def != typeof(Dictionary<,>) && def != typeof(Nullable<>))
+                        {
+                            return false;
+                        }
+                        foreach (Type arg in type.GetGenericArguments())
+                        {
+                            if (!IsAllowed(arg))
+                            {
+                                return false;
+                            }
+                        }
+                        return true;
+                    }
+                    return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(object)
+                        || type == typeof(decimal) || type == typeof(DateTime) || type == typeof(DateTimeOffset)
+                        || type == typeof(TimeSpan) || type == typeof(Guid)
+                        || type.Assembly == typeof(CacheStorage).Assembly
+                        || Array.Exists(type.Assembly.GetReferencedAssemblies(), a => a.Name == typeof(CacheStorage).Assembly.GetName().Name);
+                }
+            }
 
             private static string PathOf(string key)
             {
