@@ -294,7 +294,7 @@ namespace QuaraZo.CommonUtils.DataFilter
             AddViewers(db, view);
             foreach (var part in SubViews)
             {
-                var row = view.report_subview.FirstOrDefault(s => s.subview_id == part.SubViewId);
+                var row = part.SubViewId == 0 ? null : view.report_subview.FirstOrDefault(s => s.subview_id == part.SubViewId);
                 if (row == null)
                 {
                     row = new report_subview();
