@@ -123,7 +123,7 @@ namespace QuaraZo.EntityModels
         public void ForceLoadNavigationProperty<T>(T entity, string navigationProperty) where T : class
         {
             var entry = GetPersistenceContext().Entry(entity);
-            if (entry.Member(navigationProperty) is System.Data.Entity.Infrastructure.DbCollectionEntry)
+            if (((DbEntityEntry)entry).Member(navigationProperty) is System.Data.Entity.Infrastructure.DbCollectionEntry)
             {
                 entry.Collection(navigationProperty).Load();
             }
