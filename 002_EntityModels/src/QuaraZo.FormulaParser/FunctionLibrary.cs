@@ -426,7 +426,8 @@ namespace QuaraZo.FormulaParser
         {
             if (value is string)
             {
-                return double.TryParse((string)value, NumberStyles.Float, CultureInfo.InvariantCulture, out d);
+                d = 0;
+                return ((string)value).Trim().Length == 0 || double.TryParse((string)value, NumberStyles.Float, CultureInfo.InvariantCulture, out d);
             }
             d = ToNumber(value);
             return true;
@@ -461,7 +462,7 @@ namespace QuaraZo.FormulaParser
         {
             if (a.Length != 3 && a.Length != 6)
             {
-                throw ValueError(a.Length);
+                throw ValueError((double)a.Length);
             }
             try
             {
