@@ -114,6 +114,7 @@ namespace QuaraZo.Routing
                 catch (Exception ex)
                 {
                     FormsLoggingService.Current.HandleError(routingContext, ex);
+                    timer?.Change(Convert.ToInt32(TimeSpan.FromDays(1).TotalMilliseconds), -1);
                     return;
                 }
             }
