@@ -41,7 +41,7 @@ namespace QuaraZo.Routing
         private ReaderWriterLockSlim approvalParamLock = new ReaderWriterLockSlim();
         public static EmailApproval Current => Instance.Value;
 
-        private static SslPolicyErrors SSLValidateIgnoredErrors = SslPolicyErrors.RemoteCertificateNameMismatch | SslPolicyErrors.RemoteCertificateChainErrors;
+        private static SslPolicyErrors SSLValidateIgnoredErrors = SslPolicyErrors.None;
 
         public string EmailAddressForEmailApproval
         {
@@ -249,8 +249,8 @@ namespace QuaraZo.Routing
                         }
                         else
                         {
-                            approvalPreCheckService.EmailErrorBack(approvalItem.SubmitterEmail, approvalParam.ApprovalEmailUserName,
-                                                    approvalParam.ApprovalEmailNotification, ex);
+                            approvalPreCheckService.EmailErrorBack(approvalItem.SubmitterEmail, EmailAddressForEmailApproval,
+                                                    EmailAddressForEmailApprovalNotification, ex);
                             FormsLoggingService.Current.HandleError(routingContext, ex);
                         }
                     }
@@ -320,7 +320,15 @@ namespace QuaraZo.Routing
                                 FormsLoggingService.Current.HandleError(routingContext, dbException);
                             }
 
-                            approvalParam = null;
+                            approvalParamLock.EnterWriteLock();
+                            try
+                            {
+                                approvalParam = null;
+                            }
+                            finally
+                            {
+                                approvalParamLock.ExitWriteLock();
+                            }
                         }
                     }
 
@@ -450,12 +458,12 @@ namespace QuaraZo.Routing
                                             };
                                             approvalItems.Add(emailApprovalItem);
                                         }
+                                    }
 
-                                        // Naming for inbox folder varies for languages, use ImapSelectInbox instead
-                                        if (imap.CurrentFolder.Name != "Inbox")
-                                        {
-                                            imap.SelectInbox();
-                                        }
+                                    // Naming for inbox folder varies for languages, use ImapSelectInbox instead
+                                    if (imap.CurrentFolder.Name != "Inbox")
+                                    {
+                                        imap.SelectInbox();
                                     }
                                 }
 
