@@ -86,8 +86,10 @@ namespace QuaraZo.Routing
                                     }
                                 }
                             }
-                            catch (IOException)
+                            catch (IOException ex)
                             {
+                                FormsLoggingService.Current.HandleError(entityContext, ex);
+                                if (!string.IsNullOrEmpty(pollingPath) && File.Exists(RoutingRequestToFile.GetRoutingErrorFilePath(pollingPath, false))) AddToDoSubmissions(pollingPath);
                             }
                             catch (OperationCanceledException) { /* Catch if Cancel called */ }
                             catch (Exception ex)
