@@ -346,6 +346,7 @@ namespace QuaraZo.Routing
         {
             try
             {
+                CRAStart = true;
                 CRAEvent.Set();
                 CRAThread = new Thread(CRA) { IsBackground = true, Name = "AggregatedEmailNotificationServiceCRA" };
                 CRAThread.Start(this);
