@@ -168,7 +168,7 @@ namespace QuaraZo.CommonUtils.LFDSSync
                     if (deactivateRemovedUsers)
                     {
                         List<string> memberSids = members.Select(m => m.Sid).ToList();
-                        foreach (cf_users removed in users.Where(u => u.lfds_sid != null && u.is_activated == 1 && !memberSids.Contains(u.lfds_sid)).ToList())
+                        foreach (cf_users removed in users.Where(u => u.lfds_sid != null && u.is_activated == 1 && !memberSids.Contains(u.lfds_sid)).ToList().Where(u => u.IsParticipantUser()))
                         {
                             removed.is_activated = 0;
                             report.Deactivated++;
