@@ -49,14 +49,22 @@ namespace QuaraZo.Routing
         /// <summary>Sets the timer of the next run after now and records its time.</summary>
         public void SetTrigger()
         {
-            SetTrigger(_WebApiContext.AppContext, null);
+            try
+            {
+                SetTrigger(_WebApiContext.AppContext, null);
+            }
+            catch
+            {
+                Timer?.Dispose();
+                Timer = null;
+                throw;
+            }
         }
 
         private void SetTrigger(IEntityContext appContext, DateTime? lastTriggerTime)
         {
             DateTime now = DateTime.UtcNow;
-            NextTriggerTime = GetNextTriggerTime(now);
-            email_report_timer.SetNextTriggerTime(appContext, _SchedulingId, NextTriggerTime, lastTriggerTime);
+            NextTriggerTime = GetNextTriggerTime(lastTriggerTime.HasValue && NextTriggerTime.HasValue && NextTriggerTime.Value > now ? NextTriggerTime.Value : now);
             Timer?.Dispose();
             Timer = null;
             if (NextTriggerTime.HasValue)
@@ -64,6 +72,7 @@ namespace QuaraZo.Routing
                 long dueTime = Math.Min(MaxTimerDueTime, Math.Max(0L, (long)(NextTriggerTime.Value - now).TotalMilliseconds));
                 Timer = new Timer(Fire, null, dueTime, Timeout.Infinite);
             }
+            email_report_timer.SetNextTriggerTime(appContext, _SchedulingId, NextTriggerTime, lastTriggerTime);
         }
 
         /// <summary>
