@@ -34,6 +34,10 @@ namespace QuaraZo.Service
         /// <summary>Ends the context's work (the background routing it served): it is disposed with what it holds.</summary>
         public void Detach()
         {
+            if (ReferenceEquals(_Current, this))
+            {
+                _Current = null;
+            }
             Dispose();
         }
 
