@@ -26,6 +26,10 @@ namespace QuaraZo.Routing
 
         public static void StopEmailScheduledReportTrigger()
         {
+            foreach (var emailScheduledReportService in EmailTriggerPool.Values)
+            {
+                emailScheduledReportService.Timer?.Dispose();
+            }
             EmailTriggerPool.Clear();
             FormsLoggingService.Current.LogInfo("Email scheduled reports trigger thread stopped successfully.", "Routing engine onStop evt", Array.Empty<object>());
         }
