@@ -67,8 +67,12 @@ namespace QuaraZo.Routing
                         FormsLoggingService.Current.HandleError(context, ex);
                     }
 
-                    if (timer != null)
-                        timer.Change(this.predictionRefreshInterval, -1);
+                    Timer current = timer;
+                    if (current != null)
+                    {
+                        try { current.Change(this.predictionRefreshInterval, -1); }
+                        catch (ObjectDisposedException) { }
+                    }
                 }
             }
         }
