@@ -135,7 +135,18 @@ namespace FormsModel.SharedContracts
 
         public bool IsRoutingEngineRunning()
         {
-            return Call(proxy => proxy.IsInGoodCondition(false));
+            try
+            {
+                return Call(proxy => proxy.IsInGoodCondition(false));
+            }
+            catch (CommunicationException)
+            {
+                return false;
+            }
+            catch (TimeoutException)
+            {
+                return false;
+            }
         }
 
         public RoutingResponseParameters ProcessNotification(RoutingCallbackNotification notification)
