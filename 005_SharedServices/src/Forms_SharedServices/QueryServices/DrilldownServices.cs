@@ -467,7 +467,7 @@ namespace QuaraZo.SharedServices.QueryServices
                 {
                     list.Add(_columnDict[parameter.RegularColumnId.Value]);
                 }
-                else if (parameter.AttributesGroupingId != null)
+                else if (parameter.AttributesGroupingId != null && attributeDict != null)
                 {
                     list.Add(new Column(parameter.AttributesGroupingId.ToString(), var, parameter.AttributesGroupingId, attributeDict[parameter.AttributesGroupingId.Value].Select(i => i.attribute_id).ToList(), parameter.AttributeType));
                 }
