@@ -566,7 +566,7 @@ namespace QuaraZo.Api.InternalObject
             {
                 DataContractSerializer ser = new DataContractSerializer(typeof(T));
 
-                LfXmlTextWriter writer = new LfXmlTextWriter(completeMessageStream, Encoding.Default);
+                LfXmlTextWriter writer = new LfXmlTextWriter(completeMessageStream, new UTF8Encoding(false));
                 ser.WriteObject(writer, objectToSerialize);
                 writer.Flush();
 
