@@ -317,6 +317,10 @@ namespace QuaraZo.Routing
             cf_bp_worker_instance_history waiting = GetOpenHistory(procInst);
             if (waiting == null || !waiting.IsStatus("waiting"))
             {
+                if (waiting == null)
+                {
+                    StartHistory(procInst, routingContext, "waiting");
+                }
                 UpdateEndStatus(procInst, routingContext, "waiting");
                 cf_bp_steps step = procInst.cf_bp_steps ?? GetStep(StepId, routingContext);
                 cf_bp_step_form_mapping mapping = Context.GetPersistenceContext().cf_bp_step_form_mapping.FirstOrDefault(m => m.step_id == StepId);
@@ -420,7 +424,8 @@ namespace QuaraZo.Routing
             {
                 List<cf_bp_worker_instances> others = Context.GetPersistenceContext().cf_bp_worker_instances
                     .Where(w => w.bp_instance_id == procInst.bp_instance_id && w.instance_id != instanceId).ToList()
-                    .Where(w => !w.ToBeDeleted && EndEvent.IsUnderWay(w.status)).ToList();
+                    .Concat(routingContext.NewInstanceList)
+                    .Where(w => w != procInst && !w.ToBeDeleted && EndEvent.IsUnderWay(w.status)).ToList();
                 if (others.Any(w => w.current_step_id != StepId || w.status != RoutingInstanceStatus.Waiting))
                 {
                     UpdateEndStatus(procInst, routingContext, "waiting");
