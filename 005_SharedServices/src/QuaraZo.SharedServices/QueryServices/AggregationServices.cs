@@ -137,7 +137,8 @@ namespace QuaraZo.SharedServices.QueryServices
                 .Where(n => n.Number.HasValue).ToList();
             // min and max keep the value as the column gives it: a number by its size, else (dates, texts) in order
             var ordered = numbers.Any() ? numbers.OrderBy(n => n.Number).Select(n => n.Value).ToList()
-                : values.OrderBy(v => Convert.ToString(v, CultureInfo.InvariantCulture), StringComparer.Ordinal).ToList();
+                : values.OrderBy(v => DateTime.TryParse(Convert.ToString(v, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date)
+                    ? date.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fffffff", CultureInfo.InvariantCulture) : Convert.ToString(v, CultureInfo.InvariantCulture), StringComparer.Ordinal).ToList();
             switch (operation)
             {
                 case AggregationType.Sum:
