@@ -148,7 +148,7 @@ namespace QuaraZo.SharedServices.QueryServices
             {
                 draft.ProcessId = formsub.process_id;
             }
-            if (_FieldSelector.IsSelected(() => draft.FormId))
+            if (_FieldSelector.IsSelected(() => draft.FormId) && formsub.cf_bp_step_form_mapping != null)
             {
                 draft.FormId = formsub.cf_bp_step_form_mapping.form_id;
             }
@@ -172,12 +172,12 @@ namespace QuaraZo.SharedServices.QueryServices
             bool bpNameIsSelected = _FieldSelector.IsSelected(() => draft.BusinessProcessName);
             if (bpIdIsSelected || bpNameIsSelected)
             {
-                cf_business_processes bp = formsub.cf_bp_step_form_mapping.cf_bp_steps.cf_bp_processes.cf_business_processes;
-                if (bpIdIsSelected)
+                cf_business_processes bp = formsub.cf_bp_step_form_mapping?.cf_bp_steps?.cf_bp_processes?.cf_business_processes;
+                if (bpIdIsSelected && bp != null)
                 {
                     draft.BusinessProcessId = bp.bp_id;
                 }
-                if (bpNameIsSelected)
+                if (bpNameIsSelected && bp != null)
                 {
                     draft.BusinessProcessName = bp.name;
                 }
