@@ -15,7 +15,7 @@ namespace QuaraZo.SharedServices.QueryServices.QueryParameters
         string[] _ApprovalList = new string[] { };
         string _InstanceFields;
         string _WorkerInstanceFields;
-        List<WorkerInstanceToResumeStatus> _WorkerResumeStatus;
+        List<WorkerInstanceToResumeStatus> _WorkerResumeStatus = new List<WorkerInstanceToResumeStatus>();
         string _instanceStatus;
         string[] _Empty = new string[] { };
 
