@@ -116,6 +116,10 @@ namespace QuaraZo.SharedServices.QueryServices
             IQueryable<cf_submissions> submissions = db.cf_submissions.Where(s => s.action != null && s.action != "" && s.cf_bp_main_instances != null);
             if (bpid.HasValue)
             {
+                if (!LfFormsRoles.Current.IsUserInRole(_WebApiContext.AppContext, FormsBusinessProcessRole.MONITOR_INSTANCES_ROLE, bpid.Value))
+                {
+                    throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.AccessDenied);
+                }
                 submissions = submissions.Where(s => s.cf_bp_main_instances.cf_bp_processes.bp_id == bpid.Value);
             }
             else
