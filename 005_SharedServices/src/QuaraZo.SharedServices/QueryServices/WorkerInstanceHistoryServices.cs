@@ -74,11 +74,11 @@ namespace QuaraZo.SharedServices.QueryServices
             foreach (var ro in wi.cf_bp_worker_instance_history.ToList<cf_bp_worker_instance_history>()) {
                 _WorkerInstanceHistoryDC = this.ConvertToDataContract(webApiContext, ro);
 
-                if ((_WorkerHistoryMode.HasFlag(WorkerInstanceHistoryListingMode.RUNNING) && (_WorkerInstanceHistoryDC.Status == "running" || _WorkerInstanceHistoryDC.Status == "waiting"))
-                    || (_WorkerHistoryMode.HasFlag(WorkerInstanceHistoryListingMode.COMPLETE) && (_WorkerInstanceHistoryDC.Status == "complete"))
-                    || (_WorkerHistoryMode.HasFlag(WorkerInstanceHistoryListingMode.SUSPENDED) && (_WorkerInstanceHistoryDC.Status == "suspended"))
-                    || (_WorkerHistoryMode.HasFlag(WorkerInstanceHistoryListingMode.TERMINATED) && (_WorkerInstanceHistoryDC.Status == "terminate"))
-                    || (_WorkerHistoryMode.HasFlag(WorkerInstanceHistoryListingMode.INTERRUPTED) && (_WorkerInstanceHistoryDC.Status == "interrupte"))) {
+                if ((_WorkerHistoryMode.HasFlag(WorkerInstanceHistoryListingMode.RUNNING) && (ro.status == "running" || ro.status == "waiting"))
+                    || (_WorkerHistoryMode.HasFlag(WorkerInstanceHistoryListingMode.COMPLETE) && (ro.status == "complete"))
+                    || (_WorkerHistoryMode.HasFlag(WorkerInstanceHistoryListingMode.SUSPENDED) && (ro.status == "suspended"))
+                    || (_WorkerHistoryMode.HasFlag(WorkerInstanceHistoryListingMode.TERMINATED) && (ro.status == "terminate"))
+                    || (_WorkerHistoryMode.HasFlag(WorkerInstanceHistoryListingMode.INTERRUPTED) && (ro.status == "interrupte"))) {
                     _List.Add(_WorkerInstanceHistoryDC);
                 }
             }
