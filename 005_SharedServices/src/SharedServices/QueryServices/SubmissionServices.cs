@@ -87,6 +87,7 @@ namespace QuaraZo.SharedServices.QueryServices
             webApiContext.AppContext.GetPersistenceContext().Database.CommandTimeout = 180; // Temporary increase timeout to 180s, ref RFORMS-1306
 
             int queryLimit = recordQueriedCount == -1 ? -1 : (recordQueriedCount + 1);
+            int fetchLimit = queryLimit == -1 ? -1 : (queryLimit + recordSkippedCount);
 
             // executing queries
             IEnumerable<string> includePropertyList = new List<string>() { "cf_bp_worker_instances.cf_bp_main_instances", "cf_bp_worker_instances.cf_bp_main_instances.cf_bp_worker_instances", "submission", "cf_bp_worker_instnc_to_resume_archive" };
@@ -100,21 +101,21 @@ namespace QuaraZo.SharedServices.QueryServices
             dynamic SortingModeThen = GetSortingMode(string.IsNullOrEmpty(thenby) ? sort : thenby, webApiContext.CurrentLogonUserStub);
 
             dynamic submissionList = _WorkerHistoryQueryObject.DoQueryWithSorting(where, sortingMode.SortKey, sortingMode.SortDirection,
-                SortingModeThen.SortKey, SortingModeThen.SortDirection, queryLimit, recordSkippedCount, includePropertyList, webApiContext.AppContext);
+                SortingModeThen.SortKey, SortingModeThen.SortDirection, fetchLimit, 0, includePropertyList, webApiContext.AppContext);
 
             IEnumerable<cf_bp_worker_instance_history> historyPendingTasks = submissionList;
 
             IEnumerable<cf_bp_worker_instance_history> startEventSubmissionList = _WorkerHistoryQueryObject.DoQueryWithSorting(startEventWhere, sortingMode.SortKey, sortingMode.SortDirection,
-                SortingModeThen.SortKey, SortingModeThen.SortDirection, queryLimit, recordSkippedCount, includePropertyList, webApiContext.AppContext);
+                SortingModeThen.SortKey, SortingModeThen.SortDirection, fetchLimit, 0, includePropertyList, webApiContext.AppContext);
 
             IEnumerable<cf_bp_worker_instance_history> startEventPendingTasks = startEventSubmissionList;
 
             Type sortByKeyType = sortingMode.SortKeyType;
-            IEnumerable<cf_bp_worker_instance_history> submissionPendingTasks = (IEnumerable<cf_bp_worker_instance_history>)typeof(SubmissionServices).GetMethod("GetCompletedTasks").MakeGenericMethod(sortByKeyType).Invoke(null, new object[] { Enumerable.Concat(historyPendingTasks, startEventPendingTasks), sortingMode, SortingModeThen, queryLimit });
+            IEnumerable<cf_bp_worker_instance_history> submissionPendingTasks = SortAndTakeTasks(Enumerable.Concat(historyPendingTasks, startEventPendingTasks), sortingMode, SortingModeThen, fetchLimit);
 
             if (submissionPendingTasks != null)
             {
-                var sNew = submissionPendingTasks.ToList();
+                var sNew = submissionPendingTasks.Skip(recordSkippedCount).ToList();
                 if (sNew.Count() == queryLimit)
                 {
                     sNew.RemoveAt(queryLimit - 1);
@@ -146,7 +147,7 @@ namespace QuaraZo.SharedServices.QueryServices
                 throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.SPECIFIED_ENTITY_NOT_FOUND);
             }
 
-            if (cf_s.cf_user_snapshot.sid == webApiContext.CurrentLogonUserStub.SID || !cf_s.worker_instance_history.Any(h => h.team != null && !h.team.team_member.Any(m => m.cf_users.sid == webApiContext.CurrentLogonUserStub.SID && (m.leave_date == null) &&
+            if (cf_s.cf_user_snapshot.sid == webApiContext.CurrentLogonUserStub.SID || cf_s.worker_instance_history.Any(h => h.team != null && h.team.team_member.Any(m => m.cf_users.sid == webApiContext.CurrentLogonUserStub.SID && (m.leave_date == null) &&
             (!h.team.settings.HasFlag(TeamSettings.AdminHideTasks) || m.admin_rights.HasFlag(TeamAdminRights.ADMIN_TEAM)))) || LfFormsRoles.Current.IsUserInRole(webApiContext.AppContext,
                     FormsBusinessProcessRole.ViewSubmissions, cf_s.cf_bp_main_instances.cf_bp_processes.bp_id.Value))
             {
@@ -334,7 +335,8 @@ namespace QuaraZo.SharedServices.QueryServices
                     }
                     else
                     {
-                        filterByInstanceNameCriteria = (s => instanceIdList.ToList().Contains(s.cf_bp_worker_instances.bp_instance_id));
+                        List<int> instanceIds = instanceIdList.ToList();
+                        filterByInstanceNameCriteria = (s => instanceIds.Contains(s.cf_bp_worker_instances.bp_instance_id));
                     }
                 }
 
@@ -430,8 +432,8 @@ namespace QuaraZo.SharedServices.QueryServices
 
                 if (team == null) { throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.TEAM_NOT_FOUND); }
 
-                if (team.settings.HasFlag(TeamSettings.AdminHideTasks) && team.team_member.Any(m => m.leave_date == null && m.cf_users.sid == webApiContext.CurrentLogonUserStub.SID) &&
-                    !team.team_member.Any(m => m.leave_date == null && m.admin_rights.HasFlag(TeamAdminRights.ADMIN_TEAM) && m.cf_users.sid == webApiContext.CurrentLogonUserStub.SID))
+                if (!((!team.settings.HasFlag(TeamSettings.AdminHideTasks) && team.team_member.Any(m => m.leave_date == null && m.cf_users.sid == webApiContext.CurrentLogonUserStub.SID)) ||
+                    team.team_member.Any(m => m.leave_date == null && m.admin_rights.HasFlag(TeamAdminRights.ADMIN_TEAM) && m.cf_users.sid == webApiContext.CurrentLogonUserStub.SID)))
                 {
                     IList<int> userSnapshotList;
                     using (var dbContext = new GeneralEntityContext(webApiContext.AppContext))
@@ -636,6 +638,17 @@ namespace QuaraZo.SharedServices.QueryServices
 
             // Slice the top N records after sorted
             return recordQueriedCount != -1 ? sorting.Take(recordQueriedCount) : sorting;
+        }
+
+        private static IEnumerable<cf_bp_worker_instance_history> SortAndTakeTasks<T, TThen>(IEnumerable<cf_bp_worker_instance_history> tasks,
+            QuerySortParameter<cf_bp_worker_instance_history, T> tSort, QuerySortParameter<cf_bp_worker_instance_history, TThen> tSortThen, int count)
+        {
+            IOrderedEnumerable<cf_bp_worker_instance_history> sorting = tSort.SortDirection == SortDirection.ASCENDING ? tasks.OrderBy(tSort.SortKey.Compile()) : tasks.OrderByDescending(tSort.SortKey.Compile());
+            if (tSortThen.SortKey != null && tSortThen.SortKey.ToString() != tSort.SortKey.ToString())
+            {
+                sorting = tSortThen.SortDirection == SortDirection.ASCENDING ? sorting.ThenBy(tSortThen.SortKey.Compile()) : sorting.ThenByDescending(tSortThen.SortKey.Compile());
+            }
+            return count != -1 ? sorting.Take(count) : sorting;
         }
 
 
