@@ -241,7 +241,7 @@ namespace QuaraZo.SharedServices.QueryServices
             DateTime d = DateTime.UtcNow;
             var newRole = new team_role()
             {
-                description = teamRoleDC.Description.Substring(0, Math.Min(teamRoleDC.Description.Length, ROLEDESCRIPTION_MAX)),
+                description = (teamRoleDC.Description ?? string.Empty).Substring(0, Math.Min((teamRoleDC.Description ?? string.Empty).Length, ROLEDESCRIPTION_MAX)),
                 name = this.SanitizeTeamRoleName(teamRoleDC.Name),
                 date_updated = d,
                 cf_updated_by_usersnapshot = userSnapshot,
@@ -405,7 +405,7 @@ namespace QuaraZo.SharedServices.QueryServices
                 name = FindUniqueTeamName(teamDC.Name),
                 settings = teamDC.Settings == null ? TeamSettings.None : (TeamSettings)teamDC.Settings,
                 date_created = saveTime,
-                description = teamDC.Description.Substring(0, Math.Min(teamDC.Description.Length, TEAMDESCRIPTION_MAX)),
+                description = (teamDC.Description ?? string.Empty).Substring(0, Math.Min((teamDC.Description ?? string.Empty).Length, TEAMDESCRIPTION_MAX)),
                 creator_snapshot = userSnapshot,
                 is_deleted = false,
                 cf_tenants = _WebApiContext.TenantRepository.GetTenant(_WebApiContext.CurrentLogonUserStub.TenantId),
@@ -802,7 +802,7 @@ namespace QuaraZo.SharedServices.QueryServices
                     team_role currentRole = roles.FirstOrDefault(r => r.name.ToLowerInvariant() == roleParam.Name.ToLowerInvariant());
                     if (currentRole == null)
                     {
-                        currentRole = this.CreateRole(t.id, roleParam);
+                        currentRole = this.CreateRole(t, roleParam);
                     }
                     m.team_role.Add(currentRole);
                 }
