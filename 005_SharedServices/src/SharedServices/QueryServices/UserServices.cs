@@ -296,6 +296,14 @@ namespace QuaraZo.SharedServices.QueryServices
         /// <summary>The account, user or group, whose SID is <paramref name="sid"/>; refused where there is none.</summary>
         public AccountDC GetSingleAccount(string sid)
         {
+            var lfIdent = LfFormsRoles.Current.GetObnevioIdentity();
+            if (!LfFormsRoles.Current.IsUserInRole(_WebApiContext.AppContext, FormsBusinessProcessRole.FILL_FORMS_NECESSARY_INFO_RO))
+            {
+                if (lfIdent == null || lfIdent.SID != sid)
+                {
+                    _UserQueryParameters.SetLimitedRights();
+                }
+            }
             cf_users user = _WebApiContext.UserRepository.GetUserBySID(sid);
             if (user != null)
             {
