@@ -60,6 +60,7 @@ namespace QuaraZo.SharedServices.QueryServices
         {
             this._WebApiContext = webContext;
             this._WorkerResumeQueryParameters = param;
+            _WorkerResumeQueryObject = new QuaraZo.EntityModels.QueryObjects.WorkerResumeQueryObject();
 
             IntializeSubServices();
         }
