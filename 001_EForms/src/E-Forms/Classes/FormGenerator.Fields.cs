@@ -514,7 +514,7 @@ namespace E_Forms.Classes
             }
             if (storedBackendCount == -1)
             {
-                storedBackendCount = _form.IsDraft ? draftBackendCount : colItems.Count;
+                storedBackendCount = _form.IsDraft ? draftBackendCount : (colItems?.Count ?? 0);
             }
             return storedBackendCount;
         }
@@ -525,7 +525,7 @@ namespace E_Forms.Classes
         /// </summary>
         protected int GetStoredBackendCountForField(XmlNodeList colItems, Dictionary<int, int> LookupStoredIds, XmlNodeList draftColItems, Dictionary<string, string> extendedPropsDict)
         {
-            int storedBackendCountForField = colItems.Count;
+            int storedBackendCountForField = colItems?.Count ?? 0;
             if (_form.IsDraft)
             {
                 int draftBackendCount = GetDraftBackendCount(draftColItems, extendedPropsDict);

@@ -764,7 +764,7 @@ namespace E_Forms.Classes
 			this.GetToken();
 			(XmlNodeList colItems, XmlNodeList draftRootColItems) = GetColItems(collectionToken);
 			RepeatableRowsType rowType = RepeatableRowsType.RowCount;
-			int rows = colItems.Count;
+			int rows = colItems?.Count ?? 0;
 			if (!string.IsNullOrEmpty(collectionToken.SubLabel))
 			{
 				CommonUtility.IgnoreExceptions(() =>
