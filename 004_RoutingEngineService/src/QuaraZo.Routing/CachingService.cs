@@ -181,7 +181,8 @@ namespace QuaraZo.Routing
                 }
             }
 
-            timer?.Change(cacheRefreshInterval, Timeout.Infinite);
+            try { timer?.Change(cacheRefreshInterval, Timeout.Infinite); }
+            catch (ObjectDisposedException) { }
         }
 
         // ISelfManagedService implementation
