@@ -671,7 +671,8 @@ namespace QuaraZo.SharedServices.QueryServices
                         }
                         else
                         {
-                            wInstanceName = (wr => instanceIdList.ToList().Contains(wr.cf_bp_worker_instances.bp_instance_id));
+                            List<int> instanceIds = instanceIdList.ToList();
+                            wInstanceName = (wr => instanceIds.Contains(wr.cf_bp_worker_instances.bp_instance_id));
                         }
                     }
 
