@@ -275,7 +275,7 @@ namespace E_Forms.Models.ViewModels.Form
                     css = Regex.Replace(css, @"url\((?=~).*?(?=\))",
                         delegate (Match match)
                         {
-                            return @"url(" + System.Web.HttpContext.Current.Request.ApplicationPath.ToString() + match.ToString().Substring(5);
+                            return @"url(" + System.Web.HttpContext.Current.Request.ApplicationPath.TrimEnd('/') + match.ToString().Substring(5);
                         });
                     css = css?.Replace(".cf-section-header h1", ".cf-section-header h2");
                     this.FormCss = MvcHtmlString.Create("<style>@media all{" + AddCustomFontToCSS(css) + "}</style>");
