@@ -33,6 +33,10 @@ namespace Tests
             Assert.Contains(modern.FieldDCList, f => f.Type == "section-end" && f.Id == -5);
             Assert.False(string.IsNullOrEmpty(modern.FormSettings.Component));
             Assert.False(string.IsNullOrEmpty(modern.FormSettings.Wrapper));
+
+            // a form with no section or page: its field stands right under the form, and its read-only flag may be unset
+            classic.FieldDCList = new FieldDCList { new FieldDC { Id = 7, Type = "text", Label = "Name" } };
+            Assert.Contains(new ClassicToModernFormConverter().Convert(classic).FieldDCList, f => f.Id == 7);
         }
     }
 }
