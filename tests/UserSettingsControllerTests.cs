@@ -46,6 +46,13 @@ namespace Tests
             Assert.Contains("\"type_name\":\"S. " + tag + "\"", settings);
             Assert.Contains("\"auto_generated\":false", settings);
 
+            // an input left empty is posted as none; the stored password is never sent back
+            save["friendlyName"] = null;
+            Assert.Contains("timeZoneChanged", Run("SaveUserSettings", save, identity));
+            user.password = "stored-hash-" + tag;
+            app.Commit();
+            Assert.DoesNotContain("stored-hash-", Run("GetUserSettings", new Dictionary<string, object>(), identity));
+
             // a time zone that is none is refused
             save["timeZone"] = "Nowhere/Zone" + tag;
             var ex = Assert.Throws<LFFormsException>(() => Run("SaveUserSettings", save, identity));
