@@ -58,7 +58,7 @@ namespace Tests
                 try
                 {
                     result = action.Execute(controller.ControllerContext, parameters);
-                    result = result is ContentResult content ? JObject.Parse(content.Content) : result;
+                    result = result is ContentResult content ? JToken.Parse(content.Content) : result;
                 }
                 catch (Exception ex)
                 {
@@ -99,6 +99,11 @@ namespace Tests
             var part = loaded["SubViews"].Single();
             Assert.Equal(new[] { "STARTDATE", "INSTANCENAME" }, part["columns"].Select(c => ((ReportRegularColumnName)(int)c["RegularColumnId"]).ToString()));
             Assert.Equal("a", (string)part["filter"]["rootOperator"]["children"][0]["value"]);
+
+            // the process's reports: its default one (the user's shown columns, one part), then the saved one
+            var reports = Assert.IsType<JArray>(Report(builder, "reporting/default", "GET", new Dictionary<string, object> { { "id", null }, { "bpid", bp.bp_id }, { "subViewId", null } }));
+            Assert.Single(reports[0]["SubViews"]);
+            Assert.Contains(reports, r => (int)r["ViewId"] == viewId);
 
             var model = new ViewProfile();
             model.GetDataFromDbIncludeDefault(app, builder.sid, bp.bp_id, viewId);
