@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Security.Principal;
 using System.Text;
 using System.Web;
@@ -27,17 +28,33 @@ namespace Tests
             return HttpContext.Current = context;
         }
 
-        private static JToken Upload(int formId, string uqid, int fieldId, string fileName, string content)
+        /// <summary>Posts the files (a name, then its content, for each) in one request, each under the name "file", as the page posts them.</summary>
+        private static JArray Upload(int formId, string uqid, int fieldId, params string[] namesAndContents)
         {
             const string boundary = "----upload";
-            string body = "--" + boundary + "\r\nContent-Disposition: form-data; name=\"file\"; filename=\"" + fileName + "\"\r\n"
-                + "Content-Type: application/octet-stream\r\n\r\n" + content + "\r\n--" + boundary + "--\r\n";
+            string body = "";
+            for (int i = 0; i < namesAndContents.Length; i += 2)
+            {
+                body += "--" + boundary + "\r\nContent-Disposition: form-data; name=\"file\"; filename=\"" + namesAndContents[i] + "\"\r\n"
+                    + "Content-Type: application/octet-stream\r\n\r\n" + namesAndContents[i + 1] + "\r\n";
+            }
+            body += "--" + boundary + "--\r\n";
             var output = new StringWriter();
             HttpContext post = Current("Handlers/FileUploadHandler.ashx", "formId=" + formId + "&uqid=" + uqid + "&fieldId=" + fieldId,
                 output, "multipart/form-data; boundary=" + boundary, Encoding.UTF8.GetBytes(body));
             new FileUploadHandler().ProcessRequest(post);
             post.Response.Flush();
-            return JObject.Parse(output.ToString())["uploadedFiles"][0];
+            return (JArray)JObject.Parse(output.ToString())["uploadedFiles"];
+        }
+
+        /// <summary>What the link's download through DownLoadAttachment.ashx answers.</summary>
+        private static string Download(string link)
+        {
+            var received = new StringWriter();
+            HttpContext download = Current("Handlers/DownLoadAttachment.ashx", link.Substring(link.IndexOf('?') + 1), received);
+            new DownLoadAttachment().ProcessRequest(download);
+            download.Response.Flush();
+            return received.ToString();
         }
 
         [Fact]
@@ -62,20 +79,20 @@ namespace Tests
             string uqid = "page" + tag;
             HostedRequest.Run(() =>
             {
-                JToken refused = Upload(formId, uqid, fieldId, "tool.exe", "MZ");
+                JToken refused = Upload(formId, uqid, fieldId, "tool.exe", "MZ")[0];
                 Assert.False((bool)refused["uploadSuccess"]);
 
-                JToken uploaded = Upload(formId, uqid, fieldId, "receipt.txt", "paid in full");
+                JToken uploaded = Upload(formId, uqid, fieldId, "receipt.txt", "paid in full")[0];
                 Assert.True((bool)uploaded["uploadSuccess"], (string)uploaded["errorMessage"]);
                 Assert.Equal("receipt.txt", (string)uploaded["fileName"]);
                 string link = (string)uploaded["downloadLink"];
                 Assert.Contains("DownLoadAttachment.ashx?req=DownLoad&aid=", link);
+                Assert.Equal("paid in full", Download(link));
 
-                var received = new StringWriter();
-                HttpContext download = Current("Handlers/DownLoadAttachment.ashx", link.Substring(link.IndexOf('?') + 1), received);
-                new DownLoadAttachment().ProcessRequest(download);
-                download.Response.Flush();
-                Assert.Equal("paid in full", received.ToString());
+                // two files posted at once are both stored, each as itself
+                JArray both = Upload(formId, uqid, fieldId, "first.txt", "one", "second.txt", "two");
+                Assert.Equal(new[] { "first.txt", "second.txt" }, both.Select(f => (string)f["fileName"]));
+                Assert.Equal("two", Download((string)both[1]["downloadLink"]));
             });
         }
     }
