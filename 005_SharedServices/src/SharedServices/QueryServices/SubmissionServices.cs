@@ -110,8 +110,7 @@ namespace QuaraZo.SharedServices.QueryServices
 
             IEnumerable<cf_bp_worker_instance_history> startEventPendingTasks = startEventSubmissionList;
 
-            Type sortByKeyType = sortingMode.SortKeyType;
-            IEnumerable<cf_bp_worker_instance_history> submissionPendingTasks = SortAndTakeTasks(Enumerable.Concat(historyPendingTasks, startEventPendingTasks), sortingMode, SortingModeThen, fetchLimit);
+            IEnumerable<cf_bp_worker_instance_history> submissionPendingTasks = GetCompletedTasks(Enumerable.Concat(historyPendingTasks, startEventPendingTasks), sortingMode, SortingModeThen, fetchLimit);
 
             if (submissionPendingTasks != null)
             {
@@ -608,9 +607,9 @@ namespace QuaraZo.SharedServices.QueryServices
         /// Sort the tasks and take the top records.
         /// </summary>
         /// <typeparam name="T"></typeparam>
-        public static IEnumerable<cf_bp_worker_instance_history> GetCompletedTasks<T>(IEnumerable<cf_bp_worker_instance_history> completedTasks,
+        public static IEnumerable<cf_bp_worker_instance_history> GetCompletedTasks<T, TThen>(IEnumerable<cf_bp_worker_instance_history> completedTasks,
             QuerySortParameter<cf_bp_worker_instance_history, T> tSort,
-            QuerySortParameter<cf_bp_worker_instance_history, T> tSortThen, int recordQueriedCount)
+            QuerySortParameter<cf_bp_worker_instance_history, TThen> tSortThen, int recordQueriedCount)
         {
             // Sort by the primary sort key and direction.
             IOrderedEnumerable<cf_bp_worker_instance_history> sorting = null;
@@ -638,17 +637,6 @@ namespace QuaraZo.SharedServices.QueryServices
 
             // Slice the top N records after sorted
             return recordQueriedCount != -1 ? sorting.Take(recordQueriedCount) : sorting;
-        }
-
-        private static IEnumerable<cf_bp_worker_instance_history> SortAndTakeTasks<T, TThen>(IEnumerable<cf_bp_worker_instance_history> tasks,
-            QuerySortParameter<cf_bp_worker_instance_history, T> tSort, QuerySortParameter<cf_bp_worker_instance_history, TThen> tSortThen, int count)
-        {
-            IOrderedEnumerable<cf_bp_worker_instance_history> sorting = tSort.SortDirection == SortDirection.ASCENDING ? tasks.OrderBy(tSort.SortKey.Compile()) : tasks.OrderByDescending(tSort.SortKey.Compile());
-            if (tSortThen.SortKey != null && tSortThen.SortKey.ToString() != tSort.SortKey.ToString())
-            {
-                sorting = tSortThen.SortDirection == SortDirection.ASCENDING ? sorting.ThenBy(tSortThen.SortKey.Compile()) : sorting.ThenByDescending(tSortThen.SortKey.Compile());
-            }
-            return count != -1 ? sorting.Take(count) : sorting;
         }
 
 
