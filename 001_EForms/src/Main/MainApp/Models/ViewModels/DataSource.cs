@@ -48,6 +48,16 @@ namespace E_Forms.Models.ViewModels
             return JsonRetData;
         }
 
+        /// <summary>
+        /// The password to connect with: the stored one of data source <paramref name="dbId"/> where the page sent its placeholder
+        /// and the server is still the stored one, else <paramref name="password"/> as it was sent.
+        /// </summary>
+        private string StoredPasswordFor(string password, string server, int dbId)
+        {
+            var storedDb = string.Equals(password, DummyLFPassword) ? cf_external_databases.GetExternalDb(AppContext, dbId) : null;
+            return (storedDb != null && string.Equals(storedDb.sql_server, server, StringComparison.OrdinalIgnoreCase)) ? LFEncryptionProvider.Decrypt(storedDb.password) : password;
+        }
+
         public void TestDatasource(int dbId, int dbType, string server, string db, string user, string password)
         {
             WindowsImpersonationContext winAdmin = null;
@@ -55,8 +65,7 @@ namespace E_Forms.Models.ViewModels
             try
             {
                 DataBaseType dbtype = (DataBaseType)dbType;
-                var storedDb = string.Equals(password, DummyLFPassword) ? cf_external_databases.GetExternalDb(AppContext, dbId) : null;
-                password = (storedDb != null && string.Equals(storedDb.sql_server, server, StringComparison.OrdinalIgnoreCase)) ? LFEncryptionProvider.Decrypt(storedDb.password) : password;
+                password = StoredPasswordFor(password, server, dbId);
                 using (OdbcConnector master = OdbcConnector.GetODBCConnection(out winAdmin, out pToken, dbtype, server, db, user, password))
                 {
                     master.TestConnect();
@@ -84,8 +93,7 @@ namespace E_Forms.Models.ViewModels
             try
             {
                 DataBaseType dbtype = (DataBaseType)dbType;
-                var storedDb = string.Equals(pw, DummyLFPassword) ? cf_external_databases.GetExternalDb(AppContext, dbId) : null;
-                pw = (storedDb != null && string.Equals(storedDb.sql_server, server, StringComparison.OrdinalIgnoreCase)) ? LFEncryptionProvider.Decrypt(storedDb.password) : pw;
+                pw = StoredPasswordFor(pw, server, dbId);
                 using (OdbcConnector master = OdbcConnector.GetODBCConnection(out winAdmin, out pToken, dbtype, server, db, user, pw))
                 {
 
