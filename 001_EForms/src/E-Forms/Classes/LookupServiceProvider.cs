@@ -1193,12 +1193,6 @@ namespace E_Forms.Classes
 
         }
 
-        // Very basic escaping mechanism to escape ' character
-        private static string EscapeStringForSQL(string rawValue)
-        {
-            return rawValue.Replace("'", "''");
-        }
-
         private static string GetStandardDateString(string dateString, string format)
         {
             if (string.IsNullOrEmpty(dateString)) return string.Empty;
