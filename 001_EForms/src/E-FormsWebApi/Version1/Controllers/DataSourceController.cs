@@ -58,7 +58,7 @@ namespace E_Forms.WebApi.Version1.Controllers
         [ActionName("table")]
         public List<DataSourceTable> GetTables(int id, int formId)
         {
-            if (!HasAdminRights(formId))
+            if (!HasAdminRights(formId, id))
             {
                 throw LFFormsExceptionFactory.Current.NoAuthorityError();
             }
@@ -84,7 +84,7 @@ namespace E_Forms.WebApi.Version1.Controllers
         [ActionName("storedprocedure")]
         public List<DataSourceTable> GetStoredProcudures(int id, int formId)
         {
-            if (!HasAdminRights(formId))
+            if (!HasAdminRights(formId, id))
             {
                 throw LFFormsExceptionFactory.Current.NoAuthorityError();
             }
@@ -111,12 +111,17 @@ namespace E_Forms.WebApi.Version1.Controllers
         [ActionName("table")]
         public List<DataSourceTableColumn> GetTableColumns(int id, int id2, int formId)
         {
-            if (!HasAdminRights(formId))
+            if (!HasAdminRights(formId, id))
             {
                 throw LFFormsExceptionFactory.Current.NoAuthorityError();
             }
 
             var source = new DataSource(_WebApiContext.AppContext);
+
+            if (!source.GetDataSource(id).Any(s => s.sourceId == id2))
+            {
+                throw LFFormsExceptionFactory.Current.NoAuthorityError();
+            }
 
             return source.GetDataSourceColumns(id2);
         }
@@ -137,12 +142,17 @@ namespace E_Forms.WebApi.Version1.Controllers
         [ActionName("storedprocedure")]
         public List<DataSourceTableColumn> GetStoredProceduresParams(int id, int id2, int formId)
         {
-            if (!HasAdminRights(formId))
+            if (!HasAdminRights(formId, id))
             {
                 throw LFFormsExceptionFactory.Current.NoAuthorityError();
             }
 
             var source = new DataSource(_WebApiContext.AppContext);
+
+            if (!source.GetStoredProcedures(id).Any(s => s.sourceId == id2))
+            {
+                throw LFFormsExceptionFactory.Current.NoAuthorityError();
+            }
 
             return source.GetDataSourceStoredProc(id2);
         }
@@ -243,6 +253,12 @@ namespace E_Forms.WebApi.Version1.Controllers
             var bp = _BusinessProcessRepository.GetBusinessProcessByFormId(formId);
 
             return HasAdminRights(bp);
+        }
+
+        /// <summary>Whether the user designs the form, and the form's process may read the external database <paramref name="databaseId"/>.</summary>
+        private bool HasAdminRights(int formId, int databaseId)
+        {
+            return HasAdminRights(formId) && new DataSourceSecurityService(_WebApiContext.AppContext, LfFormsRoles.Current).GetAvailableDataSourcesByForm(formId).Any(d => d.DBId == databaseId);
         }
 
         private bool HasAdminRights(cf_business_processes bp)
