@@ -64,6 +64,13 @@ namespace Tests
 
             Assert.IsType<HttpNotFoundResult>(Post(""));
             Assert.Equal((int)HttpStatusCode.Accepted, Assert.IsType<HttpStatusCodeResult>(Post("key")).StatusCode);
+
+            // a workflow is only started on a registered workflow server
+            var refused = Assert.ThrowsAny<Exception>(() => Execute(new CallbackController(), "StartWorkflow", new Dictionary<string, object>
+            {
+                { "workflowServer", "http://localhost:9/workflow" }, { "workflowName", "w" + tag }, { "secretKey", "key" }
+            }));
+            Assert.Contains(QuaraZo.CommonUtils.Exceptions.FormsErrorCode.InsufficientPrivilege.ToString(), refused.ToString());
         }
 
         /// <summary>Runs the action as MVC does once LogActionFilter lets the request through.</summary>

@@ -36,6 +36,12 @@ namespace E_Forms.Controllers
                 workflowServer = new UriBuilder("http", Environment.MachineName, 80, "workflow").ToString();
 
             }
+            else if (!FormsAppContext.Current.GetPersistenceContext().workflow_server.Where(wf => !wf.is_deleted).ToList()
+                .Any(wf => string.Equals(wf.workflow_host, new Uri(workflowServer).Authority, StringComparison.OrdinalIgnoreCase)))
+            {
+                // only a registered workflow server is sent the request, with the service's own credentials
+                throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.InsufficientPrivilege);
+            }
 
             if (!workflowServer.EndsWith("/"))
             {
