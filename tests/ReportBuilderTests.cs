@@ -68,7 +68,7 @@ namespace Tests
             return result;
         }
 
-        private JObject Save(cf_users builder, string name, cf_users reader)
+        private JObject Save(cf_users builder, string name, cf_users reader, string attributesGroups = "[]")
         {
             return (JObject)Report(builder, "reporting/default", "POST", new Dictionary<string, object>
             {
@@ -78,7 +78,7 @@ namespace Tests
                 { "filters", "{\"rootOperator\":{\"operator\":\"AND\",\"children\":[{\"regularColumnId\":\"INSTANCENAME\",\"comparison\":\"contains\",\"value\":\"a\"}]}}" },
                 { "users", new ViewUserList { new ViewUser { tp = "u", vl = reader.sid } } },
                 { "externalUrl", "" }, { "groupBy", "[]" }, { "aggregations", "[]" }, { "reportType", 0 }, { "chartInfo", "[]" }, { "alsoByYear", false },
-                { "bpList", "[{\"Id\":" + bp.bp_id + "}]" }, { "styleJson", "" }, { "attributesGroups", "[]" }, { "includeArchivedInst", true },
+                { "bpList", "[{\"Id\":" + bp.bp_id + "}]" }, { "styleJson", "" }, { "attributesGroups", attributesGroups }, { "includeArchivedInst", true },
                 { "copy", false }, { "IdToCopy", null }, { "edit", false }
             });
         }
@@ -117,7 +117,19 @@ namespace Tests
             var builder = Viewer("owner");
             ProcessRole(builder, "data admin");
             var other = Viewer("other");
-            int viewId = (int)Save(builder, "taken " + tag, other)["ViewId"];
+            var variable = app.GetPersistenceContext().cf_bp_dataset.Add(new cf_bp_dataset { attribute_name = "Amount", attribute_type = "number", process_id = process.process_id,
+                member = new member { name = "Amount", parent_entity = new entity { name = "e" + tag, @namespace = "ns" } } });
+            app.GetPersistenceContext().SaveChanges();
+            var groupId = Guid.NewGuid();
+            var saved = Save(builder, "taken " + tag, other, "[{\"attributesGroupingId\":\"" + groupId + "\",\"name\":\"amounts\",\"attributeIds\":[" + variable.attribute_id + "]}]");
+            int viewId = (int)saved["ViewId"];
+            // only a data administrator of the report's processes deletes its variable groups and parts
+            var group = new Dictionary<string, object> { { "agkId", groupId } };
+            var part = new Dictionary<string, object> { { "subViewId", (int)saved["SubViews"][0]["subViewId"] } };
+            Assert.IsType<QuaraZo.CommonUtils.Exceptions.LFFormsException>(Report(other, "BPResultView/PostIndexAttributesGroupingKeyDelete", "POST", group));
+            Assert.IsType<QuaraZo.CommonUtils.Exceptions.LFFormsException>(Report(other, "BPResultView/PostIndexSubViewDelete", "POST", part));
+            Assert.Equal("ok", Report(builder, "BPResultView/PostIndexAttributesGroupingKeyDelete", "POST", group));
+            Assert.Equal("ok", Report(builder, "BPResultView/PostIndexSubViewDelete", "POST", part));
             var available = new Dictionary<string, object> { { "name", "TAKEN " + tag } };
             Assert.False((bool)((JObject)Report(builder, "BPResultView/IsNameAvailable", "GET", available))["d"]);
 

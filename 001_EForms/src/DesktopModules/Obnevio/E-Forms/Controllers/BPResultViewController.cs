@@ -374,6 +374,7 @@ namespace E_Forms.Controllers
 
         private string _PostIndexSubViewDelete(int subViewId)
         {
+            CheckSubViewDeleteAuthority(subViewId);
             SubViewProfile.DeleteDataInDb(FormsAppContext.Current, subViewId);
             FormsAppContext.Current.Commit();
             return "ok";
@@ -381,6 +382,7 @@ namespace E_Forms.Controllers
 
         private string _PostIndexAgkDelete(Guid agkId)
         {
+            CheckSubViewDeleteAuthority(FormsAppContext.Current.GetPersistenceContext().attributes_grouping_key.Where(k => k.attributes_grouping_key_guid == agkId).Select(k => k.subview_id).FirstOrDefault());
             var attributesGroupDeleted = attributes_grouping_key.DeleteAttributesGroup(FormsAppContext.Current, agkId);
             
             if (!attributesGroupDeleted)
@@ -390,6 +392,23 @@ namespace E_Forms.Controllers
 
             FormsAppContext.Current.Commit();
             return "ok";
+        }
+
+        /// <summary>
+        /// As for a report's delete, the user must be a data administrator of every process of the report that the part
+        /// <paramref name="subViewId"/> belongs to.
+        /// </summary>
+        private void CheckSubViewDeleteAuthority(int? subViewId)
+        {
+            var db = FormsAppContext.Current.GetPersistenceContext();
+            int? viewId = db.report_subview.Where(s => s.subview_id == subViewId).Select(s => (int?)s.view_id).FirstOrDefault();
+            foreach (var bp in db.cf_view_profile_by_bp.Where(v => v.view_id == viewId).SelectMany(v => v.cf_business_processes).ToList())
+            {
+                if (!LfFormsRoles.Current.IsUserInRole(FormsAppContext.Current, FormsBusinessProcessRole.STR_FormsBPRoleDbAdministrator, bp.bp_id))
+                {
+                    throw LFFormsExceptionFactory.Current.NoAuthorityError();
+                }
+            }
         }
 
         private List<cf_view_profile_by_bp> AuditBeforeCustomReportDelete(List<int> ids)
