@@ -49,7 +49,7 @@ namespace E_Forms.WebApi.Version1.Controllers
             }
 
             var topLevelProcess = cf_bp_processes.GetProcessByAttributeId(FormsAppContext.Current, id, ProcessPreLoading.SelfAndPermission);
-            CheckAuthority(topLevelProcess);
+            CheckAuthority(topLevelProcess, FormsBusinessProcessRole.Author);
 
 
             var myQueryService = new AttributeServices();
@@ -63,14 +63,14 @@ namespace E_Forms.WebApi.Version1.Controllers
 
         [NonAction]
         [System.Web.Http.Description.ApiExplorerSettings(IgnoreApi = true)]
-        protected void CheckAuthority(cf_bp_processes topLevelProcess)
+        protected void CheckAuthority(cf_bp_processes topLevelProcess, FormsBusinessProcessRole role = FormsBusinessProcessRole.View)
         {
             if (!topLevelProcess.IsGlobal)
                 throw new Exception(FormsResource.Properties.Resources.STR_ERR_NOTROOTPROCESS);
             // Get the role object
             LfFormsRoles myRoles = LfFormsRoles.Current;
 
-            if (!myRoles.IsUserInRole(_WebApiContext.AppContext, FormsBusinessProcessRole.View, topLevelProcess.bp_id ?? -1, TenantScope.All))
+            if (!myRoles.IsUserInRole(_WebApiContext.AppContext, role, topLevelProcess.bp_id ?? -1, TenantScope.All))
             {
                 throw new FormsAppException(FormsErrorCode.AccessViolation, false);
             }
