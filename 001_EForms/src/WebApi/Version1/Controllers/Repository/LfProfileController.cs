@@ -151,6 +151,11 @@ namespace E_Forms.WebApi.Version1.Controllers.Repository
         public void DeleteProfile(int id, int bpId)
         {
             CheckAuth(bpId);
+            int? processId = cf_bp_lfrepo_profiles.GetById(id, _Context)?.process_id;
+            if (!_Context.GetPersistenceContext().cf_bp_processes.Any(p => p.process_id == processId && p.bp_id == bpId))
+            {
+                throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.InsufficientPrivilege);
+            }
             _LfProfileService.DeleteProfile(id);
         }
 
