@@ -139,7 +139,11 @@ namespace Tests
             var saved = PostNewForm("action=Draft&tfa_draftname=mine&tfa_emailadd=&Field" + fieldId + "=Ann");
 
             Assert.False(saved is Exception, saved.ToString());
-            Assert.Equal("mine", Assert.Single(new Forms.Persistence.EntityFramework.Repositories.UserRepository(new TestAppContext()).GetDrafts(submitter.sid)).draft_name);
+            var draft = Assert.Single(new Forms.Persistence.EntityFramework.Repositories.UserRepository(new TestAppContext()).GetDrafts(submitter.sid));
+            Assert.Equal("mine", draft.draft_name);
+            // its owner opens it from the drafts list
+            var viewed = Run(submitter, "form/submission/draft/" + draft.submission_id, "ViewDraft", new Dictionary<string, object> { { "submissionid", draft.submission_id } });
+            Assert.True(viewed is PartialViewResult, viewed is ViewResult view ? ((E_Forms.Models.ViewModels.Error)view.Model).Message_Line1.ToString() : viewed.ToString());
         }
 
         [Fact]

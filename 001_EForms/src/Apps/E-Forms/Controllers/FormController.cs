@@ -54,7 +54,8 @@ namespace E_Forms.Controllers
                         throw LFFormsExceptionFactory.Current.NewException(FormsErrorCode.BizProcNotFoundById);
                     }
                     
-                    if (!submission.IsAnonymousDraft)
+                    var identity = User.Identity as ObnevioIdentity;
+                    if (!submission.IsAnonymousDraft && (identity == null || submission.cf_user_snapshot?.user_id != identity.UserId))
                     {
                         FormsAuditEventFactory.DraftViewDetail(
                             HttpContext.Request.UserAgent, User.Identity, submission.submission_id, submission.draft_name, bp.bp_id, bp.name
