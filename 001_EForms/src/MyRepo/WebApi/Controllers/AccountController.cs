@@ -145,7 +145,7 @@ namespace E_Forms.WebApi.Version1.Controllers
  
 
         [HttpGet]
-        [Route("webapi/v{version}/account")]
+        [Route("webapi/v{version}/account/timeout")]
         public object GetRemainingTimeoutTime()
         {
             RemainingTimeoutTimeDC retVal = new RemainingTimeoutTimeDC();
