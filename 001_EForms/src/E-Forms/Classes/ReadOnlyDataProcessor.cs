@@ -140,7 +140,7 @@ namespace E_Forms.Classes
 
                                 if (choices != null)
                                 {
-                                    MaxAllowed = (int?)Math.Min(Math.Max(lookupCacheByTrigger.FieldValues.Count + choices.rowMinAdd ?? 0, num), lookupCacheByTrigger.FieldValues.Count + choices.rowMaxAdd ?? 10000);
+                                    MaxAllowed = (int?)Math.Min(Math.Max(lookupCacheByTrigger.FieldValues.Count + (choices.rowMinAdd ?? 0), num), lookupCacheByTrigger.FieldValues.Count + choices.rowMaxAdd ?? 10000);
                                 }
 
                                 if (lookupCacheByTrigger.ExpandColTable)
@@ -155,7 +155,7 @@ namespace E_Forms.Classes
                                 int.TryParse(form["PropCount_Field" + CollectionTable.field_id] ?? string.Empty, out num);
                                 if (choices != null)
                                 {
-                                    MaxAllowed = (int?)Math.Min(Math.Max(TableRepeatablesBefore.Count + choices.rowMinAdd ?? 0, num), Math.Max(TableRepeatablesBefore.Count + choices.rowMaxAdd ?? 10000, maxValues));
+                                    MaxAllowed = (int?)Math.Min(Math.Max(TableRepeatablesBefore.Count + (choices.rowMinAdd ?? 0), num), Math.Max(TableRepeatablesBefore.Count + choices.rowMaxAdd ?? 10000, maxValues));
                                 }
                             }
                         }
