@@ -35,6 +35,11 @@ namespace Tests
             Assert.Equal(1, lookup.ParentField);
             Assert.True(lookup.IsTrigger);
             Assert.Equal("code", lookup.ExternalColumn);
+
+            // a choice field whose choices are stored empty loads with none
+            var empty = new Field();
+            empty.GetDataFromDb(new cf_fields { field_id = 4, type = "radio", choices = "" });
+            Assert.Empty(empty.Option_Label);
         }
     }
 }

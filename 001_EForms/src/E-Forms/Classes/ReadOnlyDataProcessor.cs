@@ -539,7 +539,7 @@ namespace E_Forms.Classes
             if (IsTable)
             {
                 var jsonString = CollectionTable.choices;
-                if (jsonString.Substring(0, 1) != "[")
+                if (!jsonString.StartsWith("["))
                 {
                     jsonString = "[" + jsonString + "]";
                 }

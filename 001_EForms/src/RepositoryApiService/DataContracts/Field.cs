@@ -274,7 +274,7 @@ namespace QuaraZo.Api.DataContract
                 var jSer = new JavaScriptSerializer();
                 jSer.RegisterConverters(new[] { new DynamicJsonConverter() });
 
-                if (choicesStr.Substring(0, 1) != "[")
+                if (!choicesStr.StartsWith("["))
                 {
                     choicesStr = "[" + choicesStr + "]";
                 }
