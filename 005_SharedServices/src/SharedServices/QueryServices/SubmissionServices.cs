@@ -1220,7 +1220,7 @@ namespace QuaraZo.SharedServices.QueryServices
                 }
             }
             routingrequest.ProcessDataSet.AttributeDataSet = submissionData.ToArray();
-            routingrequest.ProcessDataSet.HeaderData.SubmissionUniqueId = !string.IsNullOrEmpty(receivedSub.UniqueId) ? receivedSub.UniqueId : new Guid().ToString();
+            routingrequest.ProcessDataSet.HeaderData.SubmissionUniqueId = !string.IsNullOrEmpty(receivedSub.UniqueId) ? receivedSub.UniqueId : Guid.NewGuid().ToString();
 
             FormsTaskFactory.StartNew<GeneralEntityContext>(() =>
             {
