@@ -199,7 +199,7 @@ namespace QuaraZo.Api.DataContract
                         u => u.submission_id,
                         ur => ur.submission_id,  
                         (u, ur) => new { submission_id = ur.submission_id, process_id = ur.process_id, step_id = ur.step_id })
-                        .Where(u => u.process_id == processId && u.step_id == StepId)).FirstOrDefault().submission_id;
+                        .Where(u => u.process_id == processId && u.step_id == StepId)).Select(u => u.submission_id).FirstOrDefault();
             }
         }
 
