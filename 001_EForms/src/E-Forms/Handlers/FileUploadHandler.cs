@@ -46,7 +46,7 @@ namespace E_Forms.Handlers
 
         /// <summary>
         /// The extensions (lower case, without dot) the field takes: its own list, within the server's allowing list
-        /// when both have one; empty when neither limits them.
+        /// when both have one (empty when they share none); null when neither limits them.
         /// </summary>
         public static string[] GetAllowedExts(cf_fields field)
         {
@@ -56,7 +56,7 @@ namespace E_Forms.Handlers
             {
                 return own.Intersect(server).ToArray();
             }
-            return own.Length > 0 ? own : server;
+            return own.Length > 0 ? own : server.Length > 0 ? server : null;
         }
 
         /// <summary>
@@ -83,7 +83,7 @@ namespace E_Forms.Handlers
 
         /// <summary>
         /// Whether a file with the extension <paramref name="ext"/> may be uploaded: not on the server's blocking list (when
-        /// blocking is on), and in <paramref name="allowedExts"/> when that is not empty.
+        /// blocking is on), and in <paramref name="allowedExts"/> when that is given.
         /// </summary>
         public static bool IsValidExtension(string ext, string[] allowedExts = null)
         {
@@ -92,7 +92,7 @@ namespace E_Forms.Handlers
             {
                 return false;
             }
-            return allowedExts == null || allowedExts.Length == 0 || allowedExts.Contains(ext);
+            return allowedExts == null || allowedExts.Contains(ext);
         }
 
         /// <summary>Whether the image may carry an orientation (EXIF) to apply before it is stored.</summary>
