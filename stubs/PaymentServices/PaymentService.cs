@@ -50,13 +50,17 @@ namespace PaymentServices
 
     public class PaymentResult
     {
-        public PaymentResult(bool isPaid, string message)
+        public PaymentResult(bool isPaid, string message, string transactionId = null)
         {
             IsPaid = isPaid;
             Message = message;
+            TransactionId = transactionId;
         }
 
         public bool IsPaid { get; }
         public string Message { get; }
+
+        /// <summary>The service's identifier of the charge (none when nothing was charged).</summary>
+        public string TransactionId { get; }
     }
 }

@@ -61,7 +61,7 @@ namespace E_Forms.Controllers
         /// <summary>
         /// The payment the form's gateway takes for the submission: the amount of the form's amount variable (else the
         /// amount the form was shown with), in the gateway's currency, charged with the payment method the page posted
-        /// ("payment_method_nonce"); its status is what the gateway answered.
+        /// ("payment_method_nonce"); its status and transaction are what the gateway answered.
         /// </summary>
         private PaymentParams SetPaymentRequestParams(FormCollection collection, FormDataSet formData, SubmissionAttributeData[] attributes)
         {
@@ -86,7 +86,7 @@ namespace E_Forms.Controllers
             {
                 throw LFFormsExceptionFactory.Current.NewExceptionToLog(FormsErrorCode.Custom, result.Message);
             }
-            return new PaymentParams { Amount = amount, Currency = config.currency, Gateway = config.gateway_type.ToString(), Status = result.Message, TransactionId = Guid.NewGuid().ToString() };
+            return new PaymentParams { Amount = amount, Currency = config.currency, Gateway = config.gateway_type.ToString(), Status = result.Message, TransactionId = result.TransactionId };
         }
 
         /// <summary>Audits a submission of the start form (or its draft) refused to a user who may not start the process.</summary>
