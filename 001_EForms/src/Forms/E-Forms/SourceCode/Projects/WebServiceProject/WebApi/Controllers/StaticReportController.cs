@@ -96,9 +96,10 @@ namespace E_Forms.WebApi.Version1.Controllers
                 throw;
             }
             StaticReportServices srSvc = new StaticReportServices(_WebApiContext);
+            string oldName = _WebApiContext.StaticReportRepository.GetStaticReportInstance(sr_id).name;
             srSvc.UpdateName(sr_id, newName.Trim());
             _WebApiContext.AppContext.Commit();
-            AuditSnapshotRename(sr_id, newName);
+            AuditSnapshotRename(sr_id, newName, oldName: oldName);
         }
 
         [HttpPost]
@@ -436,7 +437,7 @@ namespace E_Forms.WebApi.Version1.Controllers
             auditEvent.Record();
         }
 
-        private void AuditSnapshotRename(int sr_id, string newName, FormsErrorCode? errorCode = null)
+        private void AuditSnapshotRename(int sr_id, string newName, FormsErrorCode? errorCode = null, string oldName = null)
         {
             if (!FormsAuditingService.Current.AuditEventLoggerEnabled)
             {
@@ -445,7 +446,7 @@ namespace E_Forms.WebApi.Version1.Controllers
             cf_bp_static_reports staticReport = _WebApiContext.StaticReportRepository.GetStaticReportInstance(sr_id);
             List<int> processIds = staticReport.static_report_process_mapping.Select(bp => bp.bp_id).ToList();
             List<string> processNames = staticReport.static_report_process_mapping.Select(bp => bp.bp_name).ToList();
-            string oldName = _WebApiContext.StaticReportRepository.GetStaticReportInstance(sr_id).name;
+            oldName = oldName ?? _WebApiContext.StaticReportRepository.GetStaticReportInstance(sr_id).name; // a refused rename: the name is unchanged
             FormsAuditEventFactory.SnapshotRename(HttpContext.Current.Request.UserAgent, HttpContext.Current.User.Identity, sr_id, newName, oldName,
                 processIds, processNames, errorCode.HasValue).RecordSuccessOrFailure(errorCode);
         }
