@@ -101,6 +101,12 @@ namespace Tests
                     .Select(m => m.cf_users.username)
                     .ToArray();
                 Assert.Equal(new[] { "user2" + tag, "user1" + tag }, page);
+                // without a sort, the page is taken in the order the rows were added (their key)
+                var unsorted = new QueryObject<team_member>()
+                    .DoQuery<DateTime>(m => m.team.name == "paged " + tag, null, SortDirection.DESC, 2, 1, new[] { "cf_users" }, app)
+                    .Select(m => m.cf_users.username)
+                    .ToArray();
+                Assert.Equal(new[] { "user1" + tag, "user2" + tag }, unsorted);
             }
         }
 

@@ -44,7 +44,7 @@ namespace QuaraZo.EntityModels.QueryObjects
         private ObjectQuery<TDomainObject> BuildQuery(int maximumRows, int startRowIndex, IEntityContext entityContext = null)
         {
             GetEntityContext(entityContext);
-            IQueryable<TDomainObject> query = _ctx.CreateQuery<TDomainObject>("[" + GetEntitySetName(typeof(TDomainObject).Name) + "]")
+            IQueryable<TDomainObject> query = OrderByKey(_ctx.CreateQuery<TDomainObject>("[" + GetEntitySetName(typeof(TDomainObject).Name) + "]"))
                 .Skip(startRowIndex);
 
             if (maximumRows == -1)
@@ -84,7 +84,7 @@ namespace QuaraZo.EntityModels.QueryObjects
 
             if (sortExpression == null)
             {
-                IQueryable<TDomainObject> filtered = BuildQuery(where).Skip(startRowIndex);
+                IQueryable<TDomainObject> filtered = OrderByKey(BuildQuery(where)).Skip(startRowIndex);
                 return (ObjectQuery<TDomainObject>)(maximumRows == -1 ? filtered : filtered.Take(maximumRows));
             }
 
@@ -93,6 +93,16 @@ namespace QuaraZo.EntityModels.QueryObjects
                 .Skip(startRowIndex)
                 .Take(maximumRows);
             return (ObjectQuery<TDomainObject>)query;
+        }
+
+        /// <summary>The query sorted by the entity's key: a page of it (Skip) must be taken from sorted rows.</summary>
+        private IQueryable<TDomainObject> OrderByKey(IQueryable<TDomainObject> query)
+        {
+            var p = Expression.Parameter(typeof(TDomainObject), typeof(TDomainObject).Name);
+            var keyName = _ctx.MetadataWorkspace.GetEntityContainer(_ctx.DefaultContainerName, System.Data.Entity.Core.Metadata.Edm.DataSpace.CSpace).BaseEntitySets
+                .First(meta => meta.ElementType.Name == typeof(TDomainObject).Name).ElementType.KeyMembers.First().Name;
+            var key = Expression.Lambda(Expression.Property(p, keyName), p);
+            return query.Provider.CreateQuery<TDomainObject>(Expression.Call(typeof(Queryable), "OrderBy", new[] { typeof(TDomainObject), key.Body.Type }, query.Expression, Expression.Quote(key)));
         }
 
         private ObjectQuery<TDomainObject> BuildEagerLoadingQuery(ObjectQuery<TDomainObject> query, IEnumerable<string> eagerLoadingEntities)
