@@ -446,7 +446,7 @@ namespace E_Forms.WebApi.Version1.Controllers
             cf_bp_static_reports staticReport = _WebApiContext.StaticReportRepository.GetStaticReportInstance(sr_id);
             List<int> processIds = staticReport.static_report_process_mapping.Select(bp => bp.bp_id).ToList();
             List<string> processNames = staticReport.static_report_process_mapping.Select(bp => bp.bp_name).ToList();
-            oldName = oldName ?? _WebApiContext.StaticReportRepository.GetStaticReportInstance(sr_id).name; // a refused rename: the name is unchanged
+            oldName = oldName ?? staticReport.name; // a refused rename: the name is unchanged
             FormsAuditEventFactory.SnapshotRename(HttpContext.Current.Request.UserAgent, HttpContext.Current.User.Identity, sr_id, newName, oldName,
                 processIds, processNames, errorCode.HasValue).RecordSuccessOrFailure(errorCode);
         }
